@@ -1,0 +1,10 @@
+using Microsoft.Xna.Framework;
+
+namespace PELRILOR.Base
+{
+    public interface ISelectable
+    {
+        bool selected { get; set; }
+
+    }
+}

@@ -1,0 +1,12 @@
+using Microsoft.Xna.Framework.Content;
+using PELRILOR.Rpg.System.Characters.EnumStats;
+using Environment = System.Environment;
+using System;
+using System.Runtime.CompilerServices;
+
+namespace PELRILOR.Game
+{
+    public class GameHelpers
+    {
+    }
+}
