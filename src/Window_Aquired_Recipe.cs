@@ -1,4 +1,4 @@
-using System;using PELRILOR.Game;using PELRILOR.Base;using System.Collections.Generic;using PELRILOR.Drawing;using PELRILOR.Rpg;using System.Linq;using PELRILOR.Input;using PELRILOR.Spriteset;using Game_Actor=PELRILOR.Game.Game_Actor;namespace PELRILOR.Windows{public class Window_Aquired_Recipe:Window_DB_Base{
+using System;using PELRILOR.Game;using PELRILOR.Base;using System.Collections.Generic;using PELRILOR.Drawing;using PELRILOR.Rpg;using System.Linq;using PELRILOR.Input;using Game_Actor=PELRILOR.Game.Game_Actor;namespace PELRILOR.Windows{public class Window_Aquired_Recipe:Window_DB_Base{
 /// <summary>卡片</summary>
 private Control_ItemDescription_Panel description_panel; 
 /// <summary>當前獲得的配方</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using JeffWilcox.Utilities.Silverlight;
 
 namespace PELRILOR.Base
 {

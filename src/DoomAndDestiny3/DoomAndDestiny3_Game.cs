@@ -10,15 +10,10 @@ using PELRILOR.Input;
 using PELRILOR.Rpg;
 using PELRILOR.Scene;
 using PELRILOR.Sprites;
-using HB.Trigger;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Content;
-using PELRILOR.Rpg.Script;
-using PELRILOR.Drawing.Gui;
-using PELRILOR.Base.Json;
-using HB.Assest;
 
 namespace DoomAndDestiny3
 {

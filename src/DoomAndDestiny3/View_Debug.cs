@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using PELRILOR.Base;
-using PELRILOR.Camera;
 using PELRILOR.Drawing;
 using PELRILOR.Game;
 using PELRILOR.Input;

@@ -5,7 +5,6 @@ using PELRILOR.Base;
 using PELRILOR.Base.Performance;
 using PELRILOR.Drawing;
 using PELRILOR.Game;
-using PELRILOR.Game.Game_Data;
 using PELRILOR.Input;
 using PELRILOR.Scene;
 using Microsoft.Xna.Framework;

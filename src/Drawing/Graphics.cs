@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Content;
 using System.Linq;
 using System.IO;
 using System.Runtime.CompilerServices;
-using PELRILOR.Base.Database;
 using PELRILOR.Base.Performance;
 using Microsoft.Xna.Framework.Media;
 using System.Collections;
@@ -21,6 +20,7 @@ using Matrix = Microsoft.Xna.Framework.Matrix;
 using SpriteBatch = Microsoft.Xna.Framework.Graphics.SpriteBatch;
 using Texture2D = Microsoft.Xna.Framework.Graphics.Texture2D;
 using TaskSupport = PELRILOR.Base.TaskSupport;
+using Game = Microsoft.Xna.Framework.Game;
 
 namespace PELRILOR.Drawing
 {
@@ -642,7 +642,7 @@ namespace PELRILOR.Drawing
 
 
 
-        public static RenderTarget2D pool_rendertarget(int width, int height, bool clear)
+        public static RenderTarget2D pool_rendertarget(int width, int height, bool clear = false)
         {
             return pool_rendertarget(width, height, DepthFormat.None, null, clear);
         }
@@ -652,7 +652,7 @@ namespace PELRILOR.Drawing
         /// one with PreserveContents, so its contents survive being set and unset. Width and height
         /// must be positive. The result is counted as in use until it is released.
         /// </summary>
-        public static RenderTarget2D pool_rendertarget(int width, int height, DepthFormat depthFormat, string name, bool clear)
+        public static RenderTarget2D pool_rendertarget(int width, int height, DepthFormat depthFormat, string name = null, bool clear = false)
         {
             if(width <= 0)
             {
@@ -1541,7 +1541,7 @@ namespace PELRILOR.Drawing
         /// Texture slot 0 is cleared first so a target still bound there as a texture is not also
         /// set as output. The depth buffer is cleared only when the target has one.
         /// </summary>
-        public static void ClearAndSetRenderTarget(RenderTarget2D rtd, Color color)
+        public static void ClearAndSetRenderTarget(RenderTarget2D rtd, Color color = default)
         {
             if (Device == null) { throw new NotImplementedException("Device"); }
             if(Device.Textures == null) { throw new NotImplementedException("Device.Textures"); }
@@ -1575,7 +1575,7 @@ namespace PELRILOR.Drawing
             }
         }
 
-        public static void saveRenderTarget(int index)
+        public static void saveRenderTarget(int index = 0)
         {
             oldRts[index] = currentRt;
         }

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 using PELRILOR.Base;
-using PELRILOR.Codecs;
 using PELRILOR.Storage;
 
 namespace PELRILOR.Drawing

@@ -1,6 +1,5 @@
 using PELRILOR.Game;
 using PELRILOR.Rpg;
-using PELRILOR.Rpg.DisplayMessage;
 using System.Collections.Generic;
 
 namespace PELRILOR.Game

@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework.Content;
-using PELRILOR.Rpg.System.Characters.EnumStats;
 using Environment = System.Environment;
 using System;
 using System.Runtime.CompilerServices;

@@ -1,9 +1,7 @@
 using PELRILOR;
 using PELRILOR.Base;
-using PELRILOR.Base.FileFormats;
 using PELRILOR.Game;
 using PELRILOR.Input;
-using PELRILOR.Multiplayer;
 using PELRILOR.Rpg;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Input;

@@ -8,7 +8,6 @@ namespace PELRILOR.Game
 	using PELRILOR.Drawing;
 	using Microsoft.Xna.Framework; 
 	using Microsoft.Xna.Framework.Graphics;
-	using PELRILOR.File; 
 	using Color = Microsoft.Xna.Framework.Color;
 	
 

@@ -7,8 +7,8 @@ using Microsoft.Xna.Framework.Input;
 using PELRILOR.Base;
 using PELRILOR.Drawing;
 using PELRILOR.Rpg;
-using PELRILOR.Rpg.EventTemplate;
-using PELRILOR.Rpg.EventTemplate.Page;
+using static PELRILOR.Rpg.EventTemplate;
+using static PELRILOR.Rpg.EventTemplate.Page;
 
 using static PELRILOR.Rpg.EventTemplate.Page.Condition;
 using static PELRILOR.Rpg.EventTemplate.Page.ConditionCode;

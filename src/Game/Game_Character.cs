@@ -4,11 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using PELRILOR.Base;
-using PELRILOR.Base.Persistence;
 using PELRILOR.Drawing;
 using PELRILOR.Rpg;
-using PELRILOR.Rpg.Animation;
-using PELRILOR.Rpg.NavMesh;
+using static PELRILOR.Rpg.Animation;
+using static PELRILOR.Rpg.NavMesh;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 

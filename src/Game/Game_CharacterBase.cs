@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Microsoft.Xna.Framework;
 using PELRILOR.Base;
-using PELRILOR.GameLogic;
 using PELRILOR.Drawing;
 using PELRILOR.Rpg;
 using static PELRILOR.Rpg.EventTemplate.Page;

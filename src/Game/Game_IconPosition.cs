@@ -1,4 +1,3 @@
-using PELRILOR.Platform;
 using Microsoft.Xna.Framework;
 
 namespace PELRILOR.Game

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using PELRILOR.Rpg;
-using PELRILOR.Rpg.Recipe;
+using static PELRILOR.Rpg.Recipe;
 using PELRILOR.Base;
 
 namespace PELRILOR.Game {

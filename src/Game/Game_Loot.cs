@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 
 using PELRILOR.Rpg;
-using PELRILOR.Rpg.Notifications;
 
 using PELRILOR.Base;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PELRILOR.Base;
-using PELRILOR.Dao;
-using PELRILOR.FullSail;
 using PELRILOR.Rpg;
 using Microsoft.Xna.Framework;
 using PELRILOR.Input;

@@ -6,7 +6,6 @@ using PELRILOR.Base;
 using PELRILOR.Base.Performance;
 using PELRILOR.Rpg;
 
-using PELRILOR.Base.Statics;
 using static PELRILOR.Base.Statics.DebugLog;
 
 
@@ -30,7 +29,6 @@ using memory_stream = Microsoft
 using memory_stream_new = Microsoft
     .IO.RecyclableMemoryStream;
 
-using Microsoft.IO;
 
 #endif
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Collections.Generic;
 using PELRILOR.Base;
-using MonoGame.Framework.Utilities.Deflate;
 using PELRILOR.Rpg;
 namespace PELRILOR.Game {
     public partial class Game_Map : IBinarizable {

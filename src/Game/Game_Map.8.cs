@@ -7,7 +7,6 @@ using System.Linq;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using PELRILOR.Game;
-using HB2D.GameText;
 using PELRILOR.Rpg;
 
 

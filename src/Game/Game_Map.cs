@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PELRILOR.Rpg;
-using PELRILOR.Rpg.GameAction;
 using Microsoft.Xna.Framework;
 using PELRILOR.Base;
 using Microsoft.Xna.Framework.Graphics;

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using PELRILOR.File;
 using PELRILOR.Base;
 using System.Linq;
-using PELRILOR.Collections;
-using PELRILOR.Platform;
 using System.IO;
 using PELRILOR.Rpg;
 

@@ -9,8 +9,6 @@ using Microsoft.Xna.Framework.Graphics;
 using PELRILOR.Base;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
-using PELRILOR.AI;
-using PELRILOR.Game.Achievs;
 using PELRILOR.Drawing;
 
 namespace PELRILOR.Game

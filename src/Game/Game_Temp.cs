@@ -1,11 +1,8 @@
 using PELRILOR;
 using PELRILOR.Base;
-using PELRILOR.Base.FileFormats;
-using PELRILOR.Data.UI;
 using PELRILOR.Drawing;
 using PELRILOR.Input;
-using PELRILOR.Multiplayer;
-using PELRILOR.Rpg.EventTemplate;
+using static PELRILOR.Rpg.EventTemplate;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using PELRILOR.Base;
-using PELRILOR.Base.Interpolation;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
 using Microsoft.Xna.Framework;

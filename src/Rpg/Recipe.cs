@@ -2,8 +2,6 @@ using System;
 using PELRILOR.Base;
 using System.IO;
 using System.Linq;
-using PELRILOR.Checks;
-using PELRILOR.Productivity;
 using Microsoft.Xna.Framework;
 
 namespace PELRILOR.Rpg {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 
-using PELRILOR.Gfx;
 using PELRILOR.Base;
-using PELRILOR.Tmp;
 
 namespace PELRILOR.Rpg
 {

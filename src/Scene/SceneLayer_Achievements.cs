@@ -5,13 +5,10 @@ using Microsoft.Xna.Framework;
 using PELRILOR.Base;
 using PELRILOR.Game;
 using PELRILOR.Rpg;
-using PELRILOR.Sound;
-using PELRILOR.Rpg.AreaEntity;
 using Microsoft.Xna.Framework.Input.Touch;
 using PELRILOR.SpriteSet;
 using PELRILOR.Windows;
 using System.Linq;
-using PELRILOR.Text;
 
 namespace PELRILOR.Scene
 {

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using PELRILOR.Rpg;
-using PELRILOR.Drawing.Effects;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input.Touch;
 using PELRILOR.Input;

@@ -4,26 +4,15 @@ using System.Linq;
 using PELRILOR.Base;
 using PELRILOR.Drawing;
 using PELRILOR.Game;
-using PELRILOR.MultiPlayer;
 using PELRILOR.Rpg;
-using PELRILOR.Rpg.Data;
 using PELRILOR.Sprites;
 using PELRILOR.Windows;
-using PELRILOR.Windows.Draw;
 using Microsoft.Xna.Framework;
-using VBRuby;
-using PELRILOR.Windows.Services;
 using Microsoft.Xna.Framework.Graphics;
 using System.Runtime.CompilerServices;
-using PELRILOR.Resolution;
 using Object = VBRuby.Object;
 using System.Diagnostics.CodeAnalysis;
-using PELRILOR.Game.Enum;
-using PELRILOR.Data;
-using PELRILOR.Input.Gestures;
 using PELRILOR.Input;
-using PELRILOR.Sprites.Battle;
-using PELRILOR.Maps;
 
 namespace PELRILOR.Scene
 {

@@ -1,8 +1,6 @@
 using PELRILOR.Base;
 using PELRILOR.Drawing;
-using PELRILOR.Exceptions;
 using PELRILOR.Game;
-using PELRILOR.GameHandlers;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
 using PELRILOR.SpriteSet;

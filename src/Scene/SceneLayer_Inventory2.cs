@@ -3,22 +3,15 @@ namespace PELRILOR.Scene {
     using System.Collections.Generic;
     using System.Linq;
     using PELRILOR.Base;
-    using PELRILOR.Base.Analysis;
-    using PELRILOR.CharacterSet;
     using PELRILOR.Drawing;
-    using PELRILOR.Drawing.Effects;
     using PELRILOR.Game;
     using PELRILOR.Input;
     using PELRILOR.Rpg;
     using PELRILOR.SpriteSet;
-    using PELRILOR.SpriteSet.Components;
     using PELRILOR.Sprites;
     using PELRILOR.Windows;
     using Microsoft.Xna.Framework;
-    using PELRILOR.Differed;
-    using PELRILOR.Property;
     using Microsoft.Xna.Framework.Input.Touch;
-    using PELRILOR.Platform;
     public partial class SceneLayer_Inventory2 : SceneLayer_MenuBase {
         private Scene_Map scene_map;
 

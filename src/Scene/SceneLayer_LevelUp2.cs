@@ -5,7 +5,6 @@ using PELRILOR.Base;
 using PELRILOR.Drawing;
 using PELRILOR.Game;
 using PELRILOR.Input;
-using PELRILOR.Library;
 using PELRILOR.Scene;
 using PELRILOR.Sprites;
 using PELRILOR.Windows;

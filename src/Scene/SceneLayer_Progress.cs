@@ -8,7 +8,6 @@ using PELRILOR.Rpg;
 using Microsoft.Xna.Framework.Input.Touch;
 using PELRILOR.SpriteSet;
 using PELRILOR.Windows;
-using PELRILOR.Text;
 
 namespace PELRILOR.Scene
 {

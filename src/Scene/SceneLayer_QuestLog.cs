@@ -4,7 +4,7 @@ using PELRILOR.Base;
 using PELRILOR.Rpg;
 using PELRILOR.Drawing;
 using PELRILOR.Game;
-using PELRILOR.Game.Game_Quests;
+using static PELRILOR.Game.Game_Quests;
 using PELRILOR.Input;
 using PELRILOR.Windows;
 

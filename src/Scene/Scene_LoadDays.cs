@@ -14,7 +14,6 @@ using PELRILOR.Windows;
 using PELRILOR.Drawing;
 using PELRILOR.Rpg;
 using PELRILOR.Base;
-using PELRILOR.Audio;
 using PELRILOR.Storage;
 
 

@@ -2,7 +2,6 @@ using PELRILOR.Windows;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework.Input.Touch;
 using PELRILOR.Base;
-using PELRILOR.Windows.RPG;
 using PELRILOR.Drawing;
 using System.Linq;
 using Microsoft.Xna.Framework;

@@ -14,7 +14,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
 using System.Collections;
-using PELRILOR.Data;
 using System.IO;
 using System.Threading.Tasks;
 using static PELRILOR.Scene.Scene_Map;

@@ -6,7 +6,7 @@ namespace PELRILOR.Sprites
     using PELRILOR.Drawing;
     using PELRILOR.Base;
     using Microsoft.Xna.Framework.Graphics;
-    using PELRILOR.Rpg.Voice;
+    using static PELRILOR.Rpg.Voice;
 
     /// <summary>
     /// Builds one sprite per glyph layer and keeps each layer's base position, so effects can

@@ -3,7 +3,6 @@ using PELRILOR.Drawing;
 using PELRILOR.Game;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
-using PELRILOR.UI;
 using PELRILOR.Windows;
 using Microsoft.Xna.Framework;
 using System;

@@ -1,6 +1,5 @@
 using PELRILOR.Base;
 using PELRILOR.Rpg;
-using PELRILOR.UI;
 using Microsoft.Xna.Framework;
 using System;
 

@@ -7,7 +7,6 @@ using PELRILOR.Game;
 using System;
 using System.Xml.Serialization;
 using MonoGame = Microsoft.Xna.Framework;
-using FakeXNA;
 
 namespace PELRILOR.Windows
 {

@@ -2,7 +2,6 @@ using PELRILOR.Base;
 using PELRILOR.Drawing;
 using PELRILOR.Game;
 using PELRILOR.Input;
-using PELRILOR.Plugins.API;
 using PELRILOR.Rpg;
 using Microsoft.Xna.Framework;
 using System;

@@ -4,8 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using PELRILOR.Base;
 using PELRILOR.Rpg;
-using PELRILOR.Gui;
-using PELRILOR.Sounds;
 using PELRILOR.Input;
 using PELRILOR.Drawing;
 using PELRILOR.Game;

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using PELRILOR.Rpg;
 using PELRILOR.Base;
-using PELRILOR.Rpg.Data;
 using PELRILOR.Input;
 using PELRILOR.Game;
 #if ANDROID

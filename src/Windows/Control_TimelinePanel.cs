@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using PELRILOR.Base;
 using PELRILOR.Rpg;
-using PELRILOR.Window;
 using Microsoft.Xna.Framework;
 
 namespace PELRILOR.Windows

@@ -1,4 +1,3 @@
-using PELRILOR.Graphics;
 
 namespace PELRILOR.Windows
 {

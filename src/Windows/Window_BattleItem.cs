@@ -2,7 +2,6 @@ using System;
 using System.Dynamic;
 using System.Linq;
 using PELRILOR.Game;
-using PELRILOR.Scenes;
 using PELRILOR.Windows;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;

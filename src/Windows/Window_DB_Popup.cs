@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using PELRILOR.Rpg;
-using PELRILOR.Rpg.UserInterface;
 namespace PELRILOR.Windows
 {
     /// <summary>

@@ -1,10 +1,7 @@
 using PELRILOR.Base;
 using PELRILOR.Game;
-using PELRILOR.Game.Processes;
-using PELRILOR.Graphics;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
-using PELRILOR.Scenes;
 using Microsoft.Xna.Framework;
 
 namespace PELRILOR.Windows

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Microsoft.Xna.Framework;
-using PELRILOR.Controls;
 using PELRILOR.Drawing;
 using PELRILOR.Base;
 using PELRILOR.Game;

@@ -8,7 +8,6 @@ using PELRILOR.Drawing;
 using PELRILOR.Game;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
-using PELRILOR.Inline;
 using PELRILOR.Sprites;
 using Color = PELRILOR.Base.Color;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PELRILOR.Rpg.UserInterface;
 using PELRILOR.Rpg;
 using PELRILOR.Base;
 using Microsoft.Xna.Framework;

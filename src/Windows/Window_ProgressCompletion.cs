@@ -7,7 +7,6 @@ using PELRILOR.Drawing;
 using PELRILOR.Game;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
-using PELRILOR.Scripting;
 using Microsoft.Xna.Framework;
 using Color = PELRILOR.Base.Color;
 

@@ -7,7 +7,6 @@ using PELRILOR.Input;
 using PELRILOR.Rpg;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input.Touch;
-using PELRILOR.Constants;
 using System.Linq;
 
 namespace PELRILOR.Windows

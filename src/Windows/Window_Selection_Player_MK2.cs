@@ -9,7 +9,6 @@ using Rectangle = Microsoft.Xna.Framework.Rectangle;
 using Color = Microsoft.Xna.Framework.Color;
 using Microsoft.Xna.Framework;
 using PELRILOR.Rpg;
-using PELRILOR.Rpg.Sounds;
 using PELRILOR.Input;
 using System.Linq;
 using Window_NewGameMode = PELRILOR.Windows.Window_NewGameMode;

@@ -6,7 +6,6 @@ using Window = PELRILOR.Drawing.Window;
 using PELRILOR.Input;
 using Microsoft.Xna.Framework.Graphics;
 using PELRILOR.Rpg;
-using PELRILOR.Rpg.Sounds;
 using PELRILOR.Game;
 
 namespace PELRILOR.Windows

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using PELRILOR.Rpg;
 using PELRILOR.Drawing;
 using PELRILOR.Base;
-using PELRILOR.Rpg.UserInterface;
 using PELRILOR.Input;
 namespace PELRILOR.Windows
 {
