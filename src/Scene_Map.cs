@@ -1007,7 +1007,7 @@ namespace PELRILOR
                 if (firstPlayer != null)
                 {
                     if (GameLogic.temp.save_game_fireplace_requested)
-                        success_save = DataManager.save_game(from_game, GameLogic.variables[(int)VariableSystem.LastFireplace]);
+                        success_save = DataManager.save_game(from_game, GameLogic.variables[(int)VariableIndex.LastFireplace]);
                     else
                         success_save = DataManager.save_game(from_game);
                 }
@@ -1023,7 +1023,7 @@ namespace PELRILOR
                 return success_save ? CannotSaveError.None : CannotSaveError.GenericError;
             }
 
-            internal void toggle_party_states_for_player(int player_index, bool detailed, bool inventory_positioning)
+            internal void toggle_party_states_for_player(int player_index, bool detailed, bool inventory_positioning = false)
             {
                 survival_spritesets[player_index].toggle_mode(detailed);
                 survival_reposition(player_index, inventory_positioning);
@@ -1459,8 +1459,8 @@ namespace PELRILOR
                             // Item ids are compared as unsigned values. The scan runs only when
                             // the id is past both thresholds and the throttle has reached
                             // max_sec_sprite_crafting (180 frames).
-                            if (w.player.current_building_item._item_id >= (ulong)(DataBase.Constants.ID_Vals.IV_Weapons+1) //any weapon
-                                   && player.current_building_item._item_id >= (ulong)(DataBase.Constants.ID_Vals.IV_DefaultConstructibles+1) ////all constructibles items
+                            if (w.player.current_building_item._item_id >= (ulong)(DataBase.placeable_tiles_start_id+1) //past any weapon id
+                                   && player.current_building_item._item_id >= (ulong)(DataBase.placeable_events_start_id+1) ////all constructibles items (placeable events)
                                    && this.timer_sprite_crafting >= max_sec_sprite_crafting)
                             {
 
@@ -1470,7 +1470,7 @@ namespace PELRILOR
                                 //Target has Crafting tag						
                                 bool crafting_tagged = player.eventTemplate_to_build.get_tags((int[])DataCache.crafting_tag_ids);
                                 //Target is chest
-                                bool chest_flagged = !crafting_tagged && player.eventTemplate_to_build.get_tag((int) Tags.Chest);
+                                bool chest_flagged = !crafting_tagged && player.eventTemplate_to_build.get_tag((int) Tags.chest_inventory_ev_tag);
 
 
                                 if (crafting_tagged || chest_flagged)
@@ -1486,7 +1486,7 @@ namespace PELRILOR
                                     foreach (Game_Event ev in events)
                                     {
                                         if ((ev.template.get_tags((int[])DataCache.crafting_tag_ids) ||
-                                               (ev.template.get_tag((int) Tags.Chest)
+                                               (ev.template.get_tag((int) Tags.chest_inventory_ev_tag)
                                                    && ev.inventory != null && ev.inventory.bag_capacity(0) > 0)))
                                         {
                                             //hardcoded crafting 

@@ -1,4 +1,4 @@
-using System;using System.Linq;using PELRILOR.Base;using PELRILOR.Game;using PELRILOR.Input;using PELRILOR.Rpg;using static PELRILOR.Game.GameLogic;using Object=PELRILOR.Rpg.Object;using Game_Actor=PELRILOR.Game.Game_Actor;namespace PELRILOR.Windows{public class Window_ControlTextBox:Window_DB_Popup{
+using System;using System.Linq;using PELRILOR.Base;using PELRILOR.Game;using PELRILOR.Input;using PELRILOR.Rpg;using static PELRILOR.Game.GameLogic;using Game_Actor=PELRILOR.Game.Game_Actor;namespace PELRILOR.Windows{public class Window_ControlTextBox:Window_DB_Popup{
 /// <summary>輸入的名稱</summary>
 public string name; 
 /// <summary>名稱編輯窗口的當前編輯位置</summary>

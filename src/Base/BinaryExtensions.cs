@@ -267,6 +267,21 @@ namespace PELRILOR.Base
 				list = null;
 			}
 		}
+		/// <summary>
+		/// Counterpart of ReadArrayOfBin: a presence flag (false for null), then the values in
+		/// WriteIBinarizableArray's layout.
+		/// </summary>
+		public static void WriteArrayOfBin<T>(this BinaryWriter bw, IEnumerable<T> values) where T : IBinarizable
+		{
+			if(values == null)
+			{
+				bw.Write(false);
+				return;
+			}
+			bw.Write(true);
+			bw.WriteIBinarizableArray(values.ToArray());
+		}
+
 		public static T[] ReadArrayOfBin<T>(this BinaryReader br) where T : IBinarizable, new()
 		{
 			if(br.ReadBoolean()) 
@@ -541,7 +556,7 @@ namespace PELRILOR.Base
 			}
 		}
 
-        public static T[] ReadValueArray<T>(this BinaryReader br, bool compact_empty_to_null)
+        public static T[] ReadValueArray<T>(this BinaryReader br, bool compact_empty_to_null = true)
 		{
 			int l = br.ReadInt32 ();
 			// Example: a stored length of 0 with compaction on returns null without touching the

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using AndroidRuntimeException = Android.Runtime.AndroidRuntimeException;
 using AndroidEnvironment = Android.Runtime.AndroidEnvironment;
 using RaiseThrowableEventArgs = Android.Runtime.RaiseThrowableEventArgs;
-using AndroidText = Android.Text;
 
 namespace PELRILOR.Base
 {

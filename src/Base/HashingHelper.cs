@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Security.Cryptography;
 
 namespace PELRILOR.Base
 {
@@ -27,6 +28,6 @@ namespace PELRILOR.Base
             return hashed_str;
         }
 
-        static MD5 md5Hasher = JeffWilcox.Utilities.Silverlight.MD5.Create();
+        static MD5 md5Hasher = MD5.Create();
     }
 }

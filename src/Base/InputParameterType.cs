@@ -30,5 +30,6 @@ namespace PELRILOR.Base
         , Switch
         , ListOrVariable
         , Int32
+        , VariablesArray
     }
 }

@@ -83,6 +83,11 @@ namespace PELRILOR.Base{
             if (MessageLogged != null) MessageLogged(severity_0_to_10, message, null, false, null);
         }
 
+        public static void LogMessage(LogType type, string message, params object[] parameters)
+        {
+            LogMessage((int)type, message, parameters);
+        }
+
         public static void LogMessage(int severity_0_to_10, string message, Dictionary<string, string> datas, bool try_save_stack=false)
         {
             WriteLine(message, LogFlags.General);
@@ -102,6 +107,11 @@ namespace PELRILOR.Base{
                 WriteLine(error_description, LogFlags.General);
             }
             if (MessageLogged != null) MessageLogged(severity_0_to_10, error_description, e, true, null);
+        }
+
+        public static void LogError(LogType type, string error_description, Exception e, params object[] parameters)
+        {
+            LogError((int)type, error_description, e, parameters);
         }
 
         /// <summary>

@@ -18,6 +18,13 @@ namespace PELRILOR.Base
         }
 
         /// <summary>
+        /// A copy of the given dictionary's pairs.
+        /// </summary>
+        public SDictionary(IDictionary<TKey, TValue> dictionary) : base(dictionary)
+        {
+        }
+
+        /// <summary>
         /// Costruttore con keys e vals alla base
         /// </summary>
         /// <param name="keys"></param>

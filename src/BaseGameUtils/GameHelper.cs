@@ -1,15 +1,9 @@
 using Android.Content;
-using Android.Gms.Auth.Api;
-using Android.Gms.Auth.Api.SignIn;
-using Android.Gms.Games;
-using Android.Gms.Games.Achievement;
-using Android.Gms.Drive;
 using Android.OS;
 using BaseGameUtils;
 using PELRILOR.Base;
 using PELRILOR.Game;
 using Xamarin.Essentials;
-using Log = Android.Util.Log;
 
 namespace BaseGameUtils
 {

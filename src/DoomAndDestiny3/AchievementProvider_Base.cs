@@ -158,7 +158,7 @@ namespace DoomAndDestiny3
 				
 				// Removing the tracked item only on completion keeps it tracked after a reset.
 				if(completed){
-					p.delete_item_and_refresh_tracked(new Game_BaseItem(DataBase.achievements[achi_id]), -1,1);
+					p.delete_item_and_refresh_tracked(new Game_BaseItem(DataBase.achievements[achi_id]), -1,1, false, false);
 				}
 			}
         }

@@ -14,6 +14,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Content;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace DoomAndDestiny3
 {
@@ -54,7 +55,7 @@ namespace DoomAndDestiny3
             
 			MyDebug.WriteLine("-----------------------------------", MyDebug.LogFlags.General);
 			MyDebug.WriteLine("thread id "+TaskSupport.CurrentId.ToString() , MyDebug.LogFlags.General);
-            MyDebug.WriteLine(String.Format("{0} starting, V: {1}.{2}.{3}", gameName, ApplicationSettings.maj_version,DataBase.version_id, ApplicationSettings.svn_version) , MyDebug.LogFlags.General);
+            MyDebug.WriteLine(String.Format("{0} starting, V: {1}.{2}.{3}", gameName, ApplicationSettings.maj_version,DataBase.version, ApplicationSettings.svn_version) , MyDebug.LogFlags.General);
 
 			// The platform layer has to be initialized before the game is constructed. Otherwise
 			// construction fails here.
@@ -338,7 +339,7 @@ namespace DoomAndDestiny3
 			base.Dispose(disposing);
 		}
 
-		protected override void OnExiting(Object sender, EventArgs args)
+		protected override void OnExiting(Object sender, ExitingEventArgs args)
 		{
 			Sound.Stop_audio();
 			Graphics.SetRenderTarget(null);

@@ -231,7 +231,8 @@ namespace DoomAndDestiny3
                         await GameLogic.serviceprovider.CommitDataToSave(
                             cloud_op_in_progress.filename
                         , cloud_op_in_progress.bytes
-                        , cloud_op_in_progress.game_ticks);
+                        , cloud_op_in_progress.game_ticks
+                        , 0); // the queued operation carries no progress value
                         break;
                     case DataManager.CloudFileToSend.Operation.move:
                         switch (cloud_op_in_progress.subject)

@@ -6,6 +6,7 @@ using PELRILOR.Base;
 using PELRILOR.Drawing;
 using PELRILOR.Game;
 using PELRILOR.Input;
+using PELRILOR.Rpg;
 using PELRILOR.Scene;
 
 namespace DoomAndDestiny3

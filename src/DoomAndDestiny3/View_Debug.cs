@@ -10,6 +10,7 @@ using PELRILOR.Game;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
 using PELRILOR.Scene;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace DoomAndDestiny3
 {

@@ -10,6 +10,8 @@ using PELRILOR.Scene;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
+using Color = Microsoft.Xna.Framework.Color;
+using Performance = PELRILOR.Base.Performance;
 
 namespace DoomAndDestiny3
 {
@@ -45,11 +47,11 @@ namespace DoomAndDestiny3
                 }
                 else if (mode == 1)
                 {
-                    return Performance.MC.content_refresh_rate;
+                    return MC.content_refresh_rate;
                 }
                 else
                 {
-                    return Performance.MC.garbage_refresh_rate;
+                    return MC.garbage_refresh_rate;
                 }
             }
             private set
@@ -60,11 +62,11 @@ namespace DoomAndDestiny3
                 }
                 else if (mode == 1)
                 {
-                    Performance.MC.content_refresh_rate = value;
+                    MC.content_refresh_rate = value;
                 }
                 else
                 {
-                    Performance.MC.garbage_refresh_rate = value;
+                    MC.garbage_refresh_rate = value;
                 }
             }
         }
@@ -351,8 +353,8 @@ RCTRL-'-' REDUCE SAMPLING"
             spriteBatch.Draw(Graphics.mono, new Rectangle(GraphicSettings.window_width - 512, 12, 512, 24), color: bg_color);
 
             spriteBatch.DrawString(Font.default_spritefont, String.Format("Total Content:{0:0.00} MB ({1:0.0%} IN POOL)",
-                                Performance.MC.totalContentMemory / 1024.0 / 1024.0,
-                                (double)Performance.MC.totalContentMemoryInPool / (double)Performance.MC.totalContentMemory
+                                MC.totalContentMemory / 1024.0 / 1024.0,
+                                (double)MC.totalContentMemoryInPool / (double)MC.totalContentMemory
                                 ),
                                 new Vector2(GraphicSettings.window_width - 512, 12),
                                 Color.White);

@@ -11,6 +11,7 @@ using PELRILOR.Game;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
 using PELRILOR.Scene;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace DoomAndDestiny3 {
     abstract class View_Special {
@@ -146,7 +147,7 @@ namespace DoomAndDestiny3 {
                 // a blue dot at the computed point and a cyan dot from the returned width and
                 // height.
                 for (int i = 0; i < 4; i++) {
-                    cha.calc_collision_parameters(cha.px, cha.py, (i + 1) * 2, left_border_offset: 1, out width, out height, out x, out y);
+                    cha.calc_collision_parameters(cha.px, cha.py, (i + 1) * 2, distance_px: 1, out width, out height, out x, out y);
 
                     tile_x_px = (int)((x * PX.Tile + PX.Body_Axis[0]) * 32f);
                     tile_y_px = (int)((y * PX.Tile + PX.Body_Axis[1]) * 32f - cha.jump_height);

@@ -421,7 +421,7 @@ namespace PELRILOR.Drawing
             if (space_available)
             { // center align
                 position_offset = (new Vector2(width, height) - text_sizef) / 2;
-                position_offset = position_offset.Floor();
+                position_offset.Floor();
                 // padding scales the centred gap: 0 for left, 1 for centre, 2 for right.
                 position_offset.X *= padding; // left/right edge align
                 Vector2 position = new Vector2(x, y) + position_offset;
@@ -448,7 +448,7 @@ namespace PELRILOR.Drawing
             if (space_available)
             { // center align
                 position_offset = (rect.Size - font.text_sizef(text)) / 2;
-                position_offset = position_offset.Floor();
+                position_offset.Floor();
                 position_offset.X *= padding;
                 Vector2 position = rect.Pos + position_offset;
                 Graphics.DrawText(texture, font, text,position,Vector2.One);
@@ -462,7 +462,7 @@ namespace PELRILOR.Drawing
                 scale.Y = Math.Min(scale.X * 2, 1f);
                 if (scale.Y < 1) rect.y += (int)(font.size * (1f - scale.Y));
                 position_offset = (rect.Size - font.text_sizef(text) * scale) / 2;
-                position_offset = position_offset.Floor();
+                position_offset.Floor();
                 Graphics.DrawText(texture, font, text, rect.Pos + position_offset, scale);
             }
         }
@@ -557,7 +557,7 @@ namespace PELRILOR.Drawing
             fill_rect(new Rect(x, y, width, height), (XnaColor)gauge_back_color);
         }
         public void blt(int x, int y, Bitmap source, Rect source_rect, byte alpha
-            , float scale, Vector2 pivot)
+            , float scale, Vector2 pivot = default)
         {
             Graphics.blt_with_scale(texture, x, y, source, source_rect, alpha, scale, pivot, false);
         }

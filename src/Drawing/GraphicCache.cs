@@ -1197,7 +1197,7 @@ namespace PELRILOR.Drawing
             return load_bitmap( name, "Titles2", Titles2, 0 );
         }
 
-        public static Bitmap animation ( string name, int hue )
+        public static Bitmap animation ( string name, int hue = 0 )
         {
             return load_bitmap( name, "Animations", Animations, hue );
         }

@@ -20,7 +20,6 @@ using Matrix = Microsoft.Xna.Framework.Matrix;
 using SpriteBatch = Microsoft.Xna.Framework.Graphics.SpriteBatch;
 using Texture2D = Microsoft.Xna.Framework.Graphics.Texture2D;
 using TaskSupport = PELRILOR.Base.TaskSupport;
-using Game = Microsoft.Xna.Framework.Game;
 
 namespace PELRILOR.Drawing
 {
@@ -65,7 +64,7 @@ namespace PELRILOR.Drawing
 
         private static List<SortableGraphicItem> viewportsNorphanedSprites;
 		private static bool initialized;
-		private static Game game;
+		private static Microsoft.Xna.Framework.Game game;
         public static GraphicsDevice Device;
         public static GraphicsDeviceManager Manager;
 		public static long frame_count = 0;
@@ -191,7 +190,7 @@ namespace PELRILOR.Drawing
         /// Must run before init. It replaces any earlier resolution handler, so only the handler
         /// passed in here gets called.
         /// </summary>
-        public static void pre_init(Game ingame, GraphicsDevice device, GraphicsDeviceManager manager, bool mobile_mode, Action on_resolution_changed_handler)
+        public static void pre_init(Microsoft.Xna.Framework.Game ingame, GraphicsDevice device, GraphicsDeviceManager manager, bool mobile_mode, Action on_resolution_changed_handler)
         {
             Graphics.mobile_mode = mobile_mode;
             Graphics.game = ingame;
@@ -1481,7 +1480,7 @@ namespace PELRILOR.Drawing
         /// Opens and closes a draw session around the fill only when none is open yet. Inside an
         /// open session the layer only matters if that session sorts by depth.
         /// </summary>
-        public static void fill_rect(Texture2D tex, Rect rect, Color gc1, float layer)
+        public static void fill_rect(Texture2D tex, Rect rect, Color gc1, float layer = 0.5f)
         {
             var mismatched_outer_drawing = drawing_over != null;
             if (!mismatched_outer_drawing)

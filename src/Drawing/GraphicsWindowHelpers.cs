@@ -14,7 +14,7 @@ namespace PELRILOR.Drawing
 		/// <summary>
 		/// player_index -1 selects entry 0 of back_border_source; valid indices run from -1 to 3.
 		/// </summary>
-		public static void window_back(Bitmap backTex, int width, int height, string back_filename, int player_index, int back_color, Color linescolor, int background, int y_off)
+		public static void window_back(Bitmap backTex, int width, int height, string back_filename, int player_index, int back_color, Color linescolor, int background, int y_off = 0)
 		{
 			int yoff = y_off;
 			// The window is centred horizontally in backTex; yoff is used as given.

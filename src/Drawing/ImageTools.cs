@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using PELRILOR.Base;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace PELRILOR.Drawing
 {
@@ -54,7 +55,7 @@ namespace PELRILOR.Drawing
             Matrix.CreateOrthographicOffCenter(0, destination.Width, destination.Height, 0, 0, -1, out halfPixelOffset);
             // Some back ends sample at pixel corners; shifting by half a pixel, scaled into clip
             // space by M11 and M22, keeps texels aligned one to one.
-            if (SpriteBatch.NeedsHalfPixelOffset)
+            if (Graphics.Device.UseHalfPixelOffset)
             {
                 halfPixelOffset.M41 += -0.5f * halfPixelOffset.M11;
                 halfPixelOffset.M42 += -0.5f * halfPixelOffset.M22;
@@ -93,7 +94,7 @@ namespace PELRILOR.Drawing
             Graphics.SetRenderTarget(output);
             Matrix halfPixelOffset = Matrix.Identity;
             Matrix.CreateOrthographicOffCenter(0, w, h, 0, 0, -1, out halfPixelOffset);
-            if (SpriteBatch.NeedsHalfPixelOffset)
+            if (Graphics.Device.UseHalfPixelOffset)
             {
                 halfPixelOffset.M41 += -0.5f * halfPixelOffset.M11;
                 halfPixelOffset.M42 += -0.5f * halfPixelOffset.M22;

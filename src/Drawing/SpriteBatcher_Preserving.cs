@@ -308,7 +308,7 @@ namespace PELRILOR.Drawing {
             Matrix.CreateOrthographicOffCenter(0, vp.Width, vp.Height, 0, -1, 0, out projection);
             // Shifts by half a pixel on platforms that sample at pixel corners, so texels line up
             // with screen pixels.
-            if (SpriteBatch.NeedsHalfPixelOffset) {
+            if (device.UseHalfPixelOffset) {
                 projection.M41 += -0.5f * projection.M11;
                 projection.M42 += -0.5f * projection.M22;
             }

@@ -12,10 +12,10 @@ namespace PELRILOR.Drawing {
         private int _height;
         private Func<Sprite[],int,int, Sprite[]> resize_method;
 
-        public SpriteSet_Rect(string name, Func<Sprite[],int,int, Sprite[]> creation_update_method, int width, int height) {
+        public SpriteSet_Rect(string name, Func<Sprite[],int,int, Sprite[]> reserve, int width, int height) {
             this.name = name;
-            resize_method = creation_update_method;
-            this._spriteArray = creation_update_method(null, width, height);
+            resize_method = reserve;
+            this._spriteArray = reserve(null, width, height);
             for (int i = 0; i < _spriteArray.Length; i++) {
                 _spriteArray[i].name = $"{name}_{i}";
             }

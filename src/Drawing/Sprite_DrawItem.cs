@@ -204,7 +204,7 @@ namespace PELRILOR.Drawing
 
 		private void update_has_special_effect()
 		{
-			has_special_effect = (!tone.isDefault || color_effect.A != 0 || _blend_type != SpriteBlend.NONE);
+			has_special_effect = (!tone.isDefault || color_effect.A != 0 || _blend_type != SpriteBlend.Normal);
 		}
 
 		public Tone tone

@@ -83,6 +83,21 @@ namespace PELRILOR.Drawing
 
 		}
 
+		/// <summary>
+		/// Multiplies each pixel's red, green and blue by its alpha, in place, for textures loaded
+		/// straight from a png.
+		/// </summary>
+		public static void ToPremultipliedAlpha(this Texture2D texture)
+		{
+			Color[] data = new Color[texture.Width * texture.Height];
+			texture.GetData(data);
+			for (int i = 0; i < data.Length; i++)
+			{
+				data[i] = Color.FromNonPremultiplied(data[i].R, data[i].G, data[i].B, data[i].A);
+			}
+			texture.SetData(data);
+		}
+
 		public static void SaveChannels(this Texture2D source)
 		{
 			SaveChannelPng(source, 0, "red");

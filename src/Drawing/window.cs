@@ -884,7 +884,7 @@ namespace PELRILOR.Drawing
 		/// </summary>
 		public void UpdateTransition(float transitionTimer)
 		{
-			if (transitionBehav != TransitionBehaviour.NONE)
+			if (transitionBehav != TransitionBehaviour.none)
 			{
 				SetXY((int)MathHelper.Lerp(_start.X, _target.X, transitionTimer),
 					(int)MathHelper.Lerp(_start.Y, _target.Y, transitionTimer));

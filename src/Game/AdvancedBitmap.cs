@@ -110,7 +110,7 @@ namespace PELRILOR.Game
         }
         
 
-        public void draw_text_ex(int x, int y, string text, int width, int height, int centering)
+        public void draw_text_ex(int x, int y, string text, int width, int height, int centering = 0)
         {
             text = convert_escape_characters(text);
            
@@ -444,7 +444,7 @@ namespace PELRILOR.Game
         {
             var measure = font.text_size(c);
             draw_text(pos.x, pos.y, (int)(measure.width * pos.scale), pos.height, c, 0,
-                pos.scale);
+                pos.scale, pos.scale);
             pos.x += (int)(measure.width * pos.scale);
         }
 
@@ -582,7 +582,7 @@ namespace PELRILOR.Game
 
         }
 
-        public void draw_icon_angle(int icon_index, int x, int y, bool enabled, int angle)
+        public void draw_icon_angle(int icon_index, int x, int y, bool enabled, int angle = 0)
         {
             if (icon_index <= 0) { return; }
             Bitmap bitmap = GraphicCache.system("IconSetSquared");
@@ -708,7 +708,7 @@ namespace PELRILOR.Game
             }
         }
 
-        public void draw_icon_with_scale(int icon_index, int x, int y, bool enabled, float scale)
+        public void draw_icon_with_scale(int icon_index, int x, int y, bool enabled = true, float scale = 1f)
         {
             draw_icon_with_scale(icon_index, x, y, enabled, scale, new Microsoft.Xna.Framework.Vector2(12, 12));
         }

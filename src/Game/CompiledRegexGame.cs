@@ -18,7 +18,7 @@ namespace PELRILOR.Game
 
             GM.gsub_ip(ref result, "\u0007V\\[(\\d+)\\]", (i) => GameLogic.variables[i].ToString());
             GM.gsub_ip(ref result, "\u0007IV\\[(\\d+)\\]", (i) => GameLogic.island.variables[i].ToString());
-            GM.gsub_ip(ref result, "\u0007EV\\[(\\d+)\\]", (i) => "[EVENT NAME]");
+            GM.gsub_ip(ref result, "\u0007EV\\[(\\d+)\\]", (int i) => "[EVENT NAME]");
             GM.gsub_ip(ref result, "\u0007PV\\[(\\d+)\\]", (i) => GameLogic.parties[player_index].variables[i].ToString());
             GM.gsub_ip(ref result, "\u0007STRING\\[(\\d+)\\,(\\d+)\\]", (i, j) => "[CODE CONTROLLED TEXT]");
 
@@ -67,7 +67,7 @@ namespace PELRILOR.Game
                 return DataBase.enemies[i].ToStringEx(ListDisplayMode.Name);
             });
 
-            GM.gsub_ip(ref result, "\u0007TERM\\[(\\d+)\\]", (i) =>
+            GM.gsub_ip(ref result, "\u0007TERM\\[(\\d+)\\]", (int i) =>
             {
                 return DataBase.system.terms.vocab[i].name.localization;
             });
@@ -78,13 +78,13 @@ namespace PELRILOR.Game
                 return Vocab.get_ex(s);
             });
 
-            GM.gsub_ip(ref result, "\u0007PLATFORM\\[(\\d+)\\]", (i) =>
+            GM.gsub_ip(ref result, "\u0007PLATFORM\\[(\\d+)\\]", (int i) =>
             {
                 new_icons += 1;
                 return DataBase.system.terms.platform[i].ToStringEx(false);
             });
 
-            GM.gsub_ip(ref result, "\u0007CMD\\[(\\w+)\\]", (s) =>
+            GM.gsub_ip(ref result, "\u0007CMD\\[(\\w+)\\]", (string s) =>
             {
                 new_icons += 1;
                 return "[KEY BINDING]";
@@ -100,11 +100,11 @@ namespace PELRILOR.Game
             return result;
         }
 
-        public static string convert_escape_characters_game(string text, int player_index)
+        public static string convert_escape_characters_game(this string text, int player_index)
         {
             return convert_escape_characters_game(text, player_index, -1);
         }
-        public static string convert_escape_characters_game(string text, int player_index, int event_id)
+        public static string convert_escape_characters_game(this string text, int player_index, int event_id)
         {
             string result = text;
             GM.gsub_ip(ref result, "¶\n", "¶§");
@@ -208,7 +208,7 @@ namespace PELRILOR.Game
                 return DataBase.enemies[i].ToStringEx(ListDisplayMode.Name);
             });
 
-            GM.gsub_ip(ref result, "\u0007TERM\\[(\\d+)\\]", (i) =>
+            GM.gsub_ip(ref result, "\u0007TERM\\[(\\d+)\\]", (int i) =>
             {
                 new_icons += 1;
                 return DataBase.system.terms.vocab[i].ToStringEx(false);
@@ -226,7 +226,7 @@ namespace PELRILOR.Game
                 return s;
             });
 
-            GM.gsub_ip(ref result, "\u0007PLATFORM\\[(\\d+)\\]", (i) =>
+            GM.gsub_ip(ref result, "\u0007PLATFORM\\[(\\d+)\\]", (int i) =>
             {
                 new_icons += 1;
                 return DataBase.system.terms.platform[i].ToStringEx(false);

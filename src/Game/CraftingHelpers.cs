@@ -195,7 +195,7 @@ namespace PELRILOR.Game
                 int player = include_in_list(item, player_index, event_id, is_recipe_book);
                 if (player >= 0)
                 {
-                    result.Add(new Menu_BaseItem(item, enable: true, player_index: player));
+                    result.Add(new Menu_BaseItem(item, true, player));
                 }
             }
 

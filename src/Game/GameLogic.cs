@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using PELRILOR.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace PELRILOR.Game
 {
@@ -687,7 +688,7 @@ namespace PELRILOR.Game
         /// Uses the same scopes as get_switch_set. For set_type 1, this always returns the current
         /// island's variables. For an event id of 0, null is returned.
         /// </summary>
-        public static Game_Variables get_variable_set(int set_type, int event_id, int map_id, int island_id, int player_index)
+        public static Game_Variables get_variable_set(int set_type, int event_id, int map_id, int island_id, int player_index = 0)
         {
             if (set_type == 0)
                 return variables;

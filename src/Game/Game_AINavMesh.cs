@@ -31,7 +31,7 @@ namespace PELRILOR.Game
 			foreach (var i in mesh.list_nodes)
 			{
 				var color = (Color)Bitmap.text_color(i.version % 32, "gui_window_game");
-				if (i.z < MapConnection.g_level(MapConnection.layer_map.water) && map.has_water)
+				if (i.z < WaterSettings.water_z && map.has_water)
 				{
 					color = new Color(color.ToVector4() * new Vector4(0.5f, 0.5f, 1f, 1f));
 				}

@@ -2068,7 +2068,7 @@ namespace PELRILOR.Game
                         var cod = feature.code;
                         if (cod == FeatureCode.SKILL_ADD)
                         {
-                            if (feature.data_id == item._item_id)
+                            if ((ulong)feature.data_id == item._item_id)
                             {
                                 return equip.@object;
                             }

@@ -10,17 +10,10 @@ using PELRILOR.Rpg;
 using static PELRILOR.Rpg.EventTemplate;
 using static PELRILOR.Rpg.EventTemplate.Page;
 
-using static PELRILOR.Rpg.EventTemplate.Page.Condition;
 using static PELRILOR.Rpg.EventTemplate.Page.ConditionCode;
 
-using static PELRILOR.Rpg.EventTemplate.Move;
-using static PELRILOR.Rpg.EventTemplate.Move.AvantMoveCommand;
-using static PELRILOR.Rpg.EventTemplate.Move.MoveRoute;
-using static PELRILOR.Rpg.EventTemplate.Move.MoveRoute.MoveRoutePart;
-using static PELRILOR.Rpg.EventTemplate.Move.MoveRoute.MoveRoutePart.CommandCode;
 
 using static PELRILOR.Rpg.DataBase;
-using static PELRILOR.Rpg.DataManager;
 
 namespace PELRILOR.Game
 {

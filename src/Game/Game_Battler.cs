@@ -894,7 +894,7 @@ namespace PELRILOR.Game
 		//   item : Skill, item
 		internal virtual float item_hit_by_user(Game_Battler user, UsableItem item)
 		{
-			var hit = item.success_rate;
+			float hit = item.success_rate;
 			if (item.certain)
 				return hit;
 			var negative_eva = 0f;
@@ -946,7 +946,7 @@ namespace PELRILOR.Game
 		// Apply item
 		//   user : Source
 		//   item : Skill, item
-		public virtual void item_apply(Game_Battler user, UsableItem item, bool is_passive_activation)
+		public virtual void item_apply(Game_Battler user, UsableItem item, bool is_passive_activation = false)
 		{
 			result.clear();
 			// If a preview queued a result, the real application replays it instead of rolling

@@ -404,6 +404,9 @@ namespace PELRILOR.Game {
       public int triggering_map_event = -1;
 
       public virtual Game_Inventory inventory { get; set; } 
+
+      // Set when an event is erased; other characters never are.
+      public bool erased;
       #endregion
 
       #region Methods
@@ -1116,7 +1119,7 @@ namespace PELRILOR.Game {
             dest_z = GameLogic.map.map.calc_land_height(dest_xi, dest_yi, 3);
           }
           destination = new Vector3(dest_xf, dest_yf, dest_z);
-          water_behave behave = waterborn ? water_behave.ONLY_WATER : water_behave.ONLY_GROUND;
+          water_behave behave = waterborn ? water_behave.ONLY_UNDERWATER : water_behave.ONLY_ABOVEWATER;
           if (this is Game_Player) {
             behave = water_behave.WALK_BETWEEN_WATERANDGROUND;
           }
@@ -1153,7 +1156,7 @@ namespace PELRILOR.Game {
           for (int i = 0; i < candidates.Count; i++) {
             Game_Character target = candidates[i];
             destination = new Vector3(target.feet_xi, target.feet_yi, target.z);
-            water_behave behave = waterborn ? water_behave.ONLY_WATER : water_behave.ONLY_GROUND;
+            water_behave behave = waterborn ? water_behave.ONLY_UNDERWATER : water_behave.ONLY_ABOVEWATER;
             if (this is Game_Player) {
               behave = water_behave.WALK_BETWEEN_WATERANDGROUND;
             }
@@ -1762,7 +1765,7 @@ namespace PELRILOR.Game {
         }
         if (!this.through) {
           if (z_plus != 0) {
-            var free_passage = pixel_passable((int) (px + x_plus*PX.Pixel), (int)(py + y_plus*PX.Pixel), z+z_plus, usePxRate: true);
+            var free_passage = pixel_passable((int) (px + x_plus*PX.Pixel), (int)(py + y_plus*PX.Pixel), z+z_plus, for_jump: true);
             if (!free_passage) {
               int land_height = GameLogic.map.map.calc_land_height((int)(cpx*PX.Tile + x_plus + PX.Body_Axis[0]),
                 (int)(cpy*PX.Tile + y_plus + PX.Body_Axis[1]), z+z_plus);
@@ -1779,7 +1782,7 @@ namespace PELRILOR.Game {
                 }
               }
             }
-          } else if (!pixel_passable((int) (px + x_plus*PX.Pixel), (int)(py + y_plus*PX.Pixel), z, usePxRate: true)) {
+          } else if (!pixel_passable((int) (px + x_plus*PX.Pixel), (int)(py + y_plus*PX.Pixel), z, for_jump: true)) {
             return;
           }
         }
@@ -2234,6 +2237,54 @@ namespace PELRILOR.Game {
         float maxDir2 = (((distance * PX.Pixel)) + cy + 1.24F);
         fpy = py + maxDir2 * PX.Dir_One[axis_index][1];
       }
+
+      #region Filter tests
+      // What event filters test on any character; events answer from their template, switches,
+      // variables and inventory, other characters have none of those.
+
+      internal virtual int template_id { get { return 0; } }
+
+      internal virtual bool has_tag(params int[] tags) { return false; }
+
+      // With a legacy [variable, value] the variable must equal the value; otherwise
+      // [variable, 1 for equal or else not equal, value]. 1 when it holds, else 0.
+      internal virtual int get_value(int[] parameters) { return 0; }
+
+      // 1 when the switch is on, else 0.
+      internal virtual int get_switch(int switch_id) { return 0; }
+
+      // parameters: [id, amount]; the type of item is kind.
+      internal virtual bool any_n_item(Game_Map map, int[] parameters) { return false; }
+      internal virtual bool any_n_armor(Game_Map map, int[] parameters) { return false; }
+      internal virtual bool any_n_weapon(Game_Map map, int[] parameters) { return false; }
+
+      // The point (pixels) is inside the collision box.
+      internal bool intersects(float fpx, float fpy) {
+        return Math_Extensions.abs(cpx - fpx) <= cx && Math_Extensions.abs(cpy - fpy) <= cy;
+      }
+
+      // Standing where the event's front trigger point falls.
+      internal bool in_front_of(int event_id) {
+        var ev = GameLogic.map.events[event_id];
+        if (ev == null) return false;
+        float fpx, fpy;
+        ev.get_trigger_there_center(0, out fpx, out fpy);
+        return intersects(fpx, fpy);
+      }
+
+      // Within the ring from start_radius to end_radius tiles around center and between the two
+      // angles in degrees (0 is east, 90 south, the way y grows), going clockwise from start.
+      internal bool in_arc(Game_Character center, int start_angle, int end_angle, int start_radius, int end_radius) {
+        float dx = x - center.x;
+        float dy = y - center.y;
+        double distance = Math.Sqrt(dx * dx + dy * dy);
+        if (distance < start_radius || distance > end_radius) return false;
+        double angle = (Math.Atan2(dy, dx) * 180 / Math.PI + 360) % 360;
+        double from = ((start_angle % 360) + 360) % 360;
+        double span = (((end_angle - start_angle) % 360) + 360) % 360;
+        return (angle - from + 360) % 360 <= span;
+      }
+      #endregion
 
       /// <summary>
       /// Box check on x and y. Height must match, unless the character flies or swims.

@@ -1468,7 +1468,7 @@ namespace PELRILOR.Game
             original_pattern = 1;
         }
 
-        public virtual float distance_from_character(Game_CharacterBase other, bool consider_z_distance)
+        public virtual float distance_from_character(Game_CharacterBase other, bool consider_z_distance = false)
         {
             if (other == null)
             {
@@ -1546,7 +1546,7 @@ namespace PELRILOR.Game
         /// <summary>
         /// Check if the pixel (px, py) of the map is passable to the character, using characters CX, CY and geometry.
         /// </summary>
-        internal virtual bool pixel_passable(int px, int py, int z, int d, bool for_jump)
+        internal virtual bool pixel_passable(int px, int py, int z, int d = 0, bool for_jump = false)
         {
             int nx, ny;
             float npx, npy;
@@ -2064,10 +2064,10 @@ namespace PELRILOR.Game
                 wait = false,
                 list = new MoveCommand[]
                 {
-                    new MoveCommand( MoveCommand.Code.ChangeSpeed, move_speed),
-                    new MoveCommand( MoveCommand.Code.DirBackward),
-                    new MoveCommand( MoveCommand.Code.ChangeSpeed, speed_of_moved_character),
-                    new MoveCommand( MoveCommand.Code.STOP),
+                    new MoveCommand( MoveCommand.Code.CHANGE_SPEED, move_speed),
+                    new MoveCommand( MoveCommand.Code.MOVE_BACKWARD),
+                    new MoveCommand( MoveCommand.Code.CHANGE_SPEED, speed_of_moved_character),
+                    new MoveCommand( MoveCommand.Code.END),
                 }
             };
             // Route commands are reversed before use so they apply in their stored form.
@@ -2106,7 +2106,7 @@ namespace PELRILOR.Game
             return result;
         }
 
-        internal virtual Game_Character collision_character(float px, float py, int dest_z, int dir)
+        internal virtual Game_Character collision_character(float px, float py, int dest_z, int dir = 0)
         {
             foreach (Game_Character collided_character in characters_colliding_to_character(px, py, cx, cy, dest_z, dir))
             {
@@ -2141,7 +2141,7 @@ namespace PELRILOR.Game
             }
         }
 
-        internal static IEnumerable<Game_Event> events_intersecting_character(float other_px, float other_py, float other_cx, float other_cy, int z, int dir, IEnumerable<Game_Event> list = null)
+        internal static IEnumerable<Game_Event> events_intersecting_character(float other_px, float other_py, float other_cx, float other_cy, int z, int dir = 0, IEnumerable<Game_Event> list = null)
         {
             // Directions 2 and 8 give -1, 4 gives 0 and 6 gives 1: vertical moves widen both axes,
             // horizontal moves widen only one axis by the mover's box, with 10% overlap allowed.
@@ -2264,7 +2264,7 @@ namespace PELRILOR.Game
             move_dpixel(horz, vert);
         }
 
-        internal virtual void move_pixel(int d, bool turn_ok)
+        internal virtual void move_pixel(int d, bool turn_ok = true)
         {
             // A failed move keeps x, y and z and only turns the character when turn_ok is set;
             // can_jump_delta stays set for a jump.

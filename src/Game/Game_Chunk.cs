@@ -42,5 +42,18 @@ namespace PELRILOR.Game {
 		}
 		internal void dispose() {
         }
+
+		/// <summary>
+		/// The chunk's place in the map's chunk grid; binary_read reads it back in this order.
+		/// </summary>
+		public void binary_write(System.IO.BinaryWriter bw) {
+			bw.Write(u);
+			bw.Write(w);
+		}
+
+		public void binary_read(System.IO.BinaryReader br) {
+			u = br.ReadInt32();
+			w = br.ReadInt32();
+		}
 	}
 }

@@ -48,8 +48,6 @@ namespace PELRILOR.Game
 		public EventTemplate template;
 		public int variant_id;
 
-		public bool erased;
-
         public Game_Interpreter interpreter;
 
         public EventTemplate.Page page;
@@ -680,8 +678,8 @@ namespace PELRILOR.Game
 			// resolves against the base pages.
 			if (variant_id > 1 && !template.variant_valid(variant_id))
 			{
-				MyDebug.LogMessage(MyDebug.MessageLevel.Error, string.Format("variants[{0}] should not be null: impl = [{1}] templ = [{2}] x={3} y={4} is={5} mp={6}", (variant_id - 1), this.implementation, this.template, x, y, GameLogic.island.island_id, GameLogic.map._map_id));
-				MyDebug.LogMessage(MyDebug.MessageLevel.Warning, "Detected at unsubscribe_to_changes, locally fixed by setting variant_id = 0");
+				MyDebug.LogMessage(LogType.Error, string.Format("variants[{0}] should not be null: impl = [{1}] templ = [{2}] x={3} y={4} is={5} mp={6}", (variant_id - 1), this.implementation, this.template, x, y, GameLogic.island.island_id, GameLogic.map._map_id));
+				MyDebug.LogMessage(LogType.Warning, "Detected at unsubscribe_to_changes, locally fixed by setting variant_id = 0");
 				variant_id = 0;
 			}
 			if (pages == null)
@@ -818,6 +816,48 @@ namespace PELRILOR.Game
 			}
 			// Cleared after release, so a second call finds nothing to undo.
 			event_subscriptions?.Clear();
+		}
+
+		internal override int template_id { get { return template?.id ?? 0; } }
+
+		internal override bool has_tag(params int[] tags)
+		{
+			return template != null && template.get_tags(tags);
+		}
+
+		internal override int get_value(int[] parameters)
+		{
+			if (variables == null)
+				init_variables();
+			int value = variables[parameters[0]];
+			bool holds;
+			if (parameters.Length == 2)
+				holds = value == parameters[1];
+			else
+				holds = (parameters[1] == 1) == (value == parameters[2]);
+			return holds ? 1 : 0;
+		}
+
+		internal override int get_switch(int switch_id)
+		{
+			if (switches == null)
+				init_switches();
+			return switches[switch_id] ? 1 : 0;
+		}
+
+		internal override bool any_n_item(Game_Map map, int[] parameters)
+		{
+			return inventory != null && inventory.item_number(GameLogic.implementItem(parameters[0])) >= parameters[1];
+		}
+
+		internal override bool any_n_armor(Game_Map map, int[] parameters)
+		{
+			return inventory != null && inventory.item_number(GameLogic.implementPreconfArmor(parameters[0])) >= parameters[1];
+		}
+
+		internal override bool any_n_weapon(Game_Map map, int[] parameters)
+		{
+			return inventory != null && inventory.item_number(GameLogic.implementPreconfWeapon(parameters[0])) >= parameters[1];
 		}
 
 		public void init_switches()
@@ -1298,7 +1338,7 @@ namespace PELRILOR.Game
 		{
 			if (template == null)
 			{
-				MyDebug.LogMessage(MyDebug.MessageLevel.Error, string.Format("EventH:{0} : template is null at find_proper_page", GetHashCode()));
+				MyDebug.LogMessage(LogType.Error, string.Format("EventH:{0} : template is null at find_proper_page", GetHashCode()));
 				return null;
 			}
 			EventTemplate.Page[] p = pages;
@@ -1579,7 +1619,7 @@ namespace PELRILOR.Game
 								{
 									return false;
 								}
-								if (player.vehicle.type != sc.parameters[0])
+								if ((int)player.vehicle.type != sc.parameters[0])
 								{
 									return false;
 								}

@@ -368,16 +368,19 @@ namespace PELRILOR.Game {
                 case State.Wait:
                     fishingline_character.step_anime = false;
                     fishingline_character.direction = 2;
+                    // The four branch poses are the four directions of the line's sheet, and the
+                    // route repeats to loop through them.
                     Rpg.MoveRoute mr = new Rpg.MoveRoute(false, false,
-                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.Loop_Branch_Down_Left, null),
-                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.Wait, new object[]{wait_frames, 0}),
-                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.Loop_Branch_Up_Left, null),
-                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.Wait, new object[]{wait_frames, 0}),
-                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.Loop_Branch_Up_Right, null),
-                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.Wait, new object[]{wait_frames, 0}),
-                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.Loop_Branch_Down_Right, null),
-                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.Loop_Jump, null)
+                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.TURN_DOWN, null),
+                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.WAIT, new object[]{wait_frames, 0}),
+                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.TURN_LEFT, null),
+                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.WAIT, new object[]{wait_frames, 0}),
+                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.TURN_UP, null),
+                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.WAIT, new object[]{wait_frames, 0}),
+                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.TURN_RIGHT, null),
+                        new Rpg.MoveCommand(Rpg.MoveCommand.Code.WAIT, new object[]{wait_frames, 0})
                     );
+                    mr.repeat = true;
                     foreach (var command in mr.list) {
                         // Only commands that carry parameters go through ReverseDigest; the branch
                         // and jump commands have none.

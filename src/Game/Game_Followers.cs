@@ -55,6 +55,16 @@ namespace PELRILOR.Game
 		/// The index is not checked; it goes straight to data.
 		/// </summary>
 		internal Game_Follower this[int index] { get { return data[index]; } }
+
+		/// <summary>
+		/// The follower at index that has an actor, as a sequence of one; empty otherwise.
+		/// </summary>
+		internal IEnumerable<Game_Follower> get_follower(int index)
+		{
+			var follower = data.ElementAtOrDefault(index);
+			if (follower != null && follower.actor != null)
+				yield return follower;
+		}
 		public void refresh()
 		{
 			foreach (var follower in this)

@@ -444,7 +444,7 @@ namespace PELRILOR.Game
             #endregion NotificationType End
         }
 
-        public static Game_InstantMessage Show(Game_Character target, string text, float life, bool lock_to_screen)
+        public static Game_InstantMessage Show(Game_Character target, string text, float life = 120, bool lock_to_screen = false)
         {
             // life is given in frames and turned into seconds here.
             var im = new Game_InstantMessage(target, text, life / 60f, lock_to_screen, Sprite_InstantMessage.Notification_Type.Normal, Sprite_InstantMessage.NotificationAnimation_Type.SlideUp, Sprite_InstantMessage.NotificationAnimation_Type.SlideUp, false, true);

@@ -891,8 +891,8 @@ namespace PELRILOR.Game
                 index++;
             }
 
-            SceneManagerProxy.set_parametric_layer(player_index: player_index,
-                show_value_view: iparamToBool(1), param_screen_title: DataBase.system.terms.vocab[(int)_params[0]].ToStringEx(false), parent_player_change_disabled_until_child_dispose: false);
+            SceneManagerProxy.set_parametric_layer(player_index,
+                iparamToBool(1), DataBase.system.terms.vocab[(int)_params[0]].ToStringEx(false), false);
 
             try_wait_while(() => player.busy);
 
@@ -1017,7 +1017,7 @@ namespace PELRILOR.Game
             {
                 // Without a character the rectangle is absolute and the level is computed at its
                 // centre tile; example: x1 2, x2 6, y1 4, y2 8 samples tile (4, 6).
-                z = GameLogic.map.map.calc_land_height(x1: (x2 + x1) / 2, y1: (y2 + y1) / 2, z1: 3);
+                z = GameLogic.map.map.calc_land_height((x2 + x1) / 2, (y2 + y1) / 2, 3);
             }
             int terrain_level = (int)_params[9];
 
@@ -1095,7 +1095,7 @@ namespace PELRILOR.Game
                 return;
             }
             // Only events triggered by player action are queued.
-            if (eve.trigger != EventTemplate.Page.EventTrigger.PlayerAction)
+            if (eve.trigger != EventTrigger.ActionButton)
             {
                 return;
             }
@@ -1219,7 +1219,7 @@ namespace PELRILOR.Game
         {
             if (GameLogic.achievements == null)
             {
-                MyDebug.LogMessage(MyDebug.VerbosityType.error, "achievements is null in c_AchievementComplete in game interpreter");
+                MyDebug.LogMessage(LogType.Error, "achievements is null in c_AchievementComplete in game interpreter");
                 return;
             }
             var achievement_id = (int)_params[0];
@@ -1229,7 +1229,7 @@ namespace PELRILOR.Game
         {
             if (GameLogic.achievements == null)
             {
-                MyDebug.LogMessage(MyDebug.VerbosityType.error, "achievements is null in c_AchievementReveal in game interpreter");
+                MyDebug.LogMessage(LogType.Error, "achievements is null in c_AchievementReveal in game interpreter");
                 return;
             }
             var achievement_id = (int)_params[0];
@@ -1246,10 +1246,10 @@ namespace PELRILOR.Game
             {
                 if (GameLogic.achievements == null)
                 {
-                    MyDebug.LogMessage(MyDebug.VerbosityType.error, "achievements is null in c_AchievementStep in game interpreter");
+                    MyDebug.LogMessage(LogType.Error, "achievements is null in c_AchievementStep in game interpreter");
                     return;
                 }
-                GameLogic.achievements.IncreaseSteps(achievement_id, incrts, increase_only_if_revealed: false);
+                GameLogic.achievements.IncreaseSteps(achievement_id, incrts, false);
             }
 
         }
@@ -1259,7 +1259,7 @@ namespace PELRILOR.Game
             var code = get_int_or_variable(1, 2);
             if (GameLogic.achievements == null)
             {
-                MyDebug.LogMessage(MyDebug.VerbosityType.error, "achievements is null in c_AchievementCodedStep in game interpreter");
+                MyDebug.LogMessage(LogType.Error, "achievements is null in c_AchievementCodedStep in game interpreter");
                 return;
             }
             GameLogic.achievements.SetStepCodeCompleted(achievement_id, code);
@@ -1268,7 +1268,7 @@ namespace PELRILOR.Game
         void c_InsertIslandName()
         {
             if (party.in_battle) { return; }
-            SceneManagerProxy.set_name_layer(player_index: player_index, event_id: 0, variable_id: 20, mode: NameInputMode.Island, forced_string: null, parent_player_change_disabled_until_child_dispose: false);
+            SceneManagerProxy.set_name_layer(player_index, 0, 20, NameInputMode.Island, null, false);
             // Breaking ends this pass after the name layer opens; the wait set below keeps the
             // interpreter held while the player is busy.
             fiber_data.breaking = true;
@@ -1281,8 +1281,8 @@ namespace PELRILOR.Game
             var parent_read_only = (1 == (int)_params[1]);
 
             if (party.in_battle) { return; }
-            SceneManagerProxy.set_name_layer(player_index: player_index, event_id: event_id, variable_id: 20, mode: NameInputMode.EventString, forced_string: (int)_params[0], 
-                parent_player_change_disabled_until_child_dispose: false);
+            SceneManagerProxy.set_name_layer(player_index, event_id, 20, NameInputMode.EventString, (int)_params[0], 
+                false);
             fiber_data.breaking = true;
             try_wait_while(() => player.busy);
         }
@@ -1438,7 +1438,7 @@ namespace PELRILOR.Game
                 point_y += (int)rif_char.y;
             }
 
-            GameLogic.world.add_exploration_point(point_x, point_y, island_id, 10, tile_type, check_if_tile: true);
+            GameLogic.world.add_exploration_point(point_x, point_y, island_id, 10, tile_type, true);
             GameLogic.map.release_filter_temporary(rif_char);
 
         }
@@ -1522,7 +1522,7 @@ namespace PELRILOR.Game
             }
             
             DataManagerProxy.create_island_preview(island, GameLogic.island.custom_cartography_texture as Microsoft.Xna.Framework.Graphics.RenderTarget2D,
-                diameter: 10, compressed: false);
+                10, false);
                 
             try_wait_while(() => GameLogic.temp.is_refreshing_game_map);
         }
@@ -1782,7 +1782,7 @@ namespace PELRILOR.Game
             var target_char = get_character(filter_id, allow_cached: true);
             if (target_char != null)
             {
-                Game_InstantMessage.Show(target_char, text: text, duration: time, follow: should_follow);
+                Game_InstantMessage.Show(target_char, text, time, should_follow);
             }
             if (wait_for_completion)
             {
@@ -1859,7 +1859,7 @@ namespace PELRILOR.Game
                     {
                         error_message = string.Format("MISSINK TEXT : {0} at LINE {1} of ET {2}", speechname, index, get_interpreter_character().id);
                     }                    
-                    MyDebug.LogMessage(MyDebug.VerbosityType.missing_locale, error_message);
+                    MyDebug.LogMessage(LogType.MissingLocale, error_message);
                     lines = new string[]{error_message};
                 }
                 foreach (var line in lines)
@@ -2596,7 +2596,7 @@ namespace PELRILOR.Game
                     try
                     { debug_error = make_interpreter_debug_message(); }
                     catch { }
-                    MyDebug.LogMessage(MyDebug.VerbosityType.error, "E.template is null in Game_Interpreter.get_variable_set " + debug_error);
+                    MyDebug.LogMessage(LogType.Error, "E.template is null in Game_Interpreter.get_variable_set " + debug_error);
                     characters.RemoveAt(i);
                     i--;
                 }
@@ -3540,7 +3540,7 @@ namespace PELRILOR.Game
             int value_again;
             if (value < 0)
             {
-                value_again = game_event.inventory.gain_item(item: item, number: value, max_count: -1);
+                value_again = game_event.inventory.gain_item(item, value, -1);
                 if (value_again < 0 && game_event is Game_BattleCharacter)
                 {
                     // Equipment can be counted against the remaining amount when include_equip is
@@ -3578,7 +3578,7 @@ namespace PELRILOR.Game
                         var playerc = game_event as Game_Player;
                         if (playerc != null)
                         { 
-                            int placed_amount = playerc.party.lose_item( item: item, number: -value_again, include_equip: 0);
+                            int placed_amount = playerc.party.lose_item(item, -value_again, 0);
                             value_again = -placed_amount;
                         }
                     }
@@ -3852,7 +3852,7 @@ namespace PELRILOR.Game
             {
                 // Transfers from an event go through its destination door; otherwise to the
                 // nearest other event with the template.
-                var door = GameLogic.island.find_destination_door_from_event(map_id, my_event_id: my_eve.id);
+                var door = GameLogic.island.find_destination_door_from_event(map_id, my_eve.id);
                 map_id_1 = door.map_id;
                 // Horizontal offset is halved at a door; example: facing right gives an x offset
                 // of 0.5.
@@ -3875,7 +3875,7 @@ namespace PELRILOR.Game
                 z = trg.z;
             }
 
-            player.reserve_transfer(map_id: map_id_1, x, y, z, direction: direction, transfer_type: Game_Player.TransferType.HardChange);
+            player.reserve_transfer(map_id_1, x, y, z, direction, Game_Player.TransferType.HardChange);
            
             GameLogic.temp.fade_type = (int)_params[2];
             try_wait_while(() => player.transferring);
@@ -4154,8 +4154,8 @@ namespace PELRILOR.Game
             {
                 float x, y;
                 player.front_place_position(out x, out y, out param_z);
-                eventImpl = GameLogic.map.gameplay_addEvent(template_id: template_id,
-                    variantId: param_id, x: x, y: y, z: param_z, player_creator: eve, jitterRespectsCollisions: true);
+                eventImpl = GameLogic.map.gameplay_addEvent(template_id,
+                    param_id, x, y, param_z, eve, true);
             }
             
             else
@@ -4196,8 +4196,8 @@ namespace PELRILOR.Game
                 {
                     throw new EventCommandException(this, "event could not be created due to switch requirement");
                 }
-                eventImpl = GameLogic.map.gameplay_addEvent(template_id: template_id,
-                    variantId: param_id, x: param_x, y: param_y, z: param_z, player_creator: eve, jitterRespectsCollisions: true);
+                eventImpl = GameLogic.map.gameplay_addEvent(template_id,
+                    param_id, param_x, param_y, param_z, eve, true);
             }
 
             Game_Event evento = null;
@@ -4290,7 +4290,7 @@ namespace PELRILOR.Game
 
             int local_z = eve.z + get_int_or_variable(9, 10);
             GameLogic.map.release_filter_temporary(eve);
-            var implementations = GameLogic.map.apply_prefab(this, cevent_id, x: local_x, y: local_y, z: local_z);
+            var implementations = GameLogic.map.apply_prefab(this, cevent_id, local_x, local_y, local_z);
             try_wait_while(() => check_prefab_completed(implementations), () =>
             { 
                 rotate_prefab_events(implementations, dir);
@@ -4722,7 +4722,7 @@ namespace PELRILOR.Game
             string filename = (string)_params[0];			// Get File name
             if (filename.Length > 0)
             {		// Not End
-                SceneManagerProxy.play_movie("Movies/" + filename);
+                PELRILOR.Drawing.Graphics.play_movie("Movies/" + filename);
             }
         }
 
@@ -4974,8 +4974,8 @@ namespace PELRILOR.Game
                                    _event,
                                    process_battle_result,
                                    _event_id,
-                                   starts_with_back_atk: battle_ran,
-                                   with_initiative_bonus: initiative_x_bonus
+                                   preemptive: initiative_x_bonus,
+                                   surprise: battle_ran
                                );
                     int dir = player.direction;
                     // The player turns to face an event it touched.
@@ -5206,21 +5206,21 @@ namespace PELRILOR.Game
             if (party.in_battle) { return; }
             if (DataBase.actors[(int)_params[0]] != null)
             {
-                SceneManagerProxy.set_name_layer(player_index: player_index, event_id: (int)_params[0], variable_id: (int)_params[1], mode: NameInputMode.Actor, forced_string: null, parent_player_change_disabled_until_child_dispose: false);
+                SceneManagerProxy.set_name_layer(player_index, (int)_params[0], (int)_params[1], NameInputMode.Actor, null, false);
                 try_wait_while(() => player.busy);
             }
         }
         public void c_BrowseProcessing()
         {
             if (party.in_battle) { return; }
-            SceneManagerProxy.set_inventory_layer(player: player.player_index, event_id: event_id, combat_mode: false);
+            SceneManagerProxy.set_inventory_layer(player.player_index, event_id, false);
             try_wait_while(() => player.busy);
         }
 
         public void c_CraftingProcessing()
         {
             if (party.in_battle) { return; }
-            SceneManagerProxy.set_crafting_layer(player: player.player_index);
+            SceneManagerProxy.set_crafting_layer(player.player_index);
             try_wait_while(() => player.busy);
         }
 
@@ -5233,7 +5233,7 @@ namespace PELRILOR.Game
             }
             player.update();
             var fishingRules = FishingRule.FromListInt((List<int[]>)_params[0]);
-            SceneManagerProxy.set_fishing_layer(player_index: player.player_index, event_id: event_id, rules: fishingRules);
+            SceneManagerProxy.set_fishing_layer(player.player_index, event_id, fishingRules);
             try_wait_while(() => player.busy);
         }
 
@@ -5265,7 +5265,7 @@ namespace PELRILOR.Game
                 {
                     try
                     {
-                        Game_InstantMessage.Show((Game_Character)actor.character, string.Format("{0:+#;-#;0} \\I[69]", hpdiff), duration: 2, follow: true);
+                        Game_InstantMessage.Show((Game_Character)actor.character, string.Format("{0:+#;-#;0} \\I[69]", hpdiff), 2, true);
                         GameLogic.temp.quick_window_needs_refresh[actor.player_index] = true;
                     }
                     catch { }
@@ -5325,7 +5325,7 @@ namespace PELRILOR.Game
                         MessageManager.create(
                             actor.player_index,
                             Vocab.get("EscapeRatioRecovered"),
-                            priority: 2,
+                            2,
                             Game_Message.Position.Middle,
                             false);
                         GameLogic.temp.recovery_message_shown = true;
@@ -5485,7 +5485,7 @@ namespace PELRILOR.Game
                 equip_item = GameLogic.implementPreconfArmor(equip_id);
             }
 
-            actor.change_equip(equip_type, equip_item, true, update_all_actors: false, old_preset:-1);
+            actor.change_equip(equip_type, equip_item, true, false, -1);
         }
 
         public void c_ChangeActorName()
@@ -5670,7 +5670,7 @@ namespace PELRILOR.Game
         public void c_MenuScreen()
         {
             if (party.in_battle) { return; }
-            SceneManagerProxy.set_inventory_layer(player: player.player_index, event_id: 0, combat_mode: false);
+            SceneManagerProxy.set_inventory_layer(player.player_index, 0, false);
             try_wait_while(() => player.busy);
         }
 
@@ -5713,7 +5713,7 @@ namespace PELRILOR.Game
         public void c_Script()
         {
             EventCommand.ScriptType scriptType = (EventCommand.ScriptType)(int)_params[0];
-            if (scriptType == EventCommand.ScriptType.RefreshDayNightClock)
+            if (scriptType == EventCommand.ScriptType.RefreshWeather)
             {
                 GameLogic.temp.daynight_clock_need_refresh = true;
             }
@@ -5798,7 +5798,7 @@ namespace PELRILOR.Game
         public void c_ProgressScreen()
         {
             if (party.in_battle) { return; }
-            SceneManagerProxy.set_progress_layer(player_index: player_index, overall_progress_mode: iparamToBool(0), per_island_mode: iparamToBool(1), parametric_mode: iparamToBool(2));
+            SceneManagerProxy.set_progress_layer(player_index, iparamToBool(0), iparamToBool(1), iparamToBool(2));
             try_wait_while(() => player.busy);
         }
 

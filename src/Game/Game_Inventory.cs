@@ -251,7 +251,7 @@ namespace PELRILOR.Game {
         /// <param name="fav_bag_index">this is the prefered bag index where to search free slot / where to first remove the item</param>
         /// <param name="prevent_stack">prevents stacking</param>
         /// <returns>items that could not fit in inventory (loss for amount<0, gain for amount>0)</returns>
-        public int gain_item(Game_BaseItem item, int amount,
+        public int gain_item(Game_BaseItem item, int amount = 1,
             int fav_bag_index = -1, bool prevent_stack = false, bool sort = false) {
             if (amount == 0) return 0;//redundant
             if (item == null) return 0;
@@ -721,7 +721,7 @@ namespace PELRILOR.Game {
         /// <param name="slot"></param>
         /// <param name="count"></param>
         /// <returns></returns>
-        public int remove_at_slot(int bag, int slot, int count) {
+        public int remove_at_slot(int bag, int slot, int count = 1) {
             // A count of 0 or less is returned as it is and changes nothing.
             if (count <= 0) return count;
             if (!sorting) _sorting_mode = 0;
@@ -750,7 +750,7 @@ namespace PELRILOR.Game {
         /// <param name="item"></param>
         /// <param name="count"></param>
         /// <returns></returns>
-        public bool set_at_slot(int bag, int slot, Game_BaseItem item, int count) {
+        public bool set_at_slot(int bag, int slot, Game_BaseItem item, int count = 1) {
             if (!sorting) _sorting_mode = 0;
             var old_item = item_at_slot(bag, slot);
             if (item == null || item.is_nil) {
@@ -816,7 +816,7 @@ namespace PELRILOR.Game {
         /// <param name="slot_dest_indx"></param>
         /// <param name="origin_item"></param>
         /// <param name="item_amount"></param>
-        public void add_item(Game_Inventory dest_inv, int bag_dest_indx, int slot_dest_indx, Game_BaseItem origin_item, int item_amount) {
+        public void add_item(Game_Inventory dest_inv, int bag_dest_indx, int slot_dest_indx, Game_BaseItem origin_item, int item_amount = 1) {
             // Writes straight into the destination arrays with no stack limit, tag check or
             // callback.
             dest_inv._inventory[bag_dest_indx, slot_dest_indx] = origin_item;
@@ -958,7 +958,7 @@ namespace PELRILOR.Game {
         /// </summary>
         /// <param name="bag_index"></param>
         /// <returns></returns>
-        public int bag_capacity(int bag_index) {
+        public int bag_capacity(int bag_index = 0) {
             return bag_index < _bag_slots.Length ? _bag_slots[bag_index] : 0;
         }
 

@@ -510,7 +510,7 @@ namespace PELRILOR.Game
             DataBase.world.bookmarks_changed = true;
         }
 
-        internal void after_entering_gameplay(int player_index, bool immediate)
+        internal void after_entering_gameplay(int player_index, bool immediate = false)
         {
             if (island.customizations != null)
             {

@@ -531,7 +531,7 @@ namespace PELRILOR.Game {
 		/// <summary>
 		/// Returns -1 when nothing was damaged, 0 when the tile took damage, and 1 when it broke.
 		/// </summary>
-		internal int damage_tile(Point3 point, int damage, bool drop_if_broken, bool is_character_damage, bool damage_only_if_has_ce) {
+		internal int damage_tile(Point3 point, int damage, bool drop_if_broken = true, bool is_character_damage = false, bool damage_only_if_has_ce = false) {
 			uint[] carpet = map.carpet_autotile[point.X, point.Y, point.Z];
 			if (carpet != null) {
 				bool special_carpet_placement = false;
@@ -696,7 +696,7 @@ namespace PELRILOR.Game {
 					var point = confining_carpet_point + new Point3(i,j,0);
 					// Compares each cell of the 3x3 area with the snapshot taken in
 					// gameplay_begin_carpet_editing. gameplay_begin_carpet_editing must run first.
-					if (!map.carpet_autotile[point.X,point.Y,point.Z].ElementWiseEquals(confining_carpet_before[i+1,j+1,0])) {
+					if (!ArrayExtensions.ElementWiseEquals(map.carpet_autotile[point.X,point.Y,point.Z], confining_carpet_before[i+1,j+1,0])) {
 						uint[] new_one = map.carpet_autotile[point.X,point.Y,point.Z] == null?
 							null
 							: map.carpet_autotile[point.X,point.Y,point.Z].Select(x => x).ToArray();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PELRILOR.Base;
+using Performance = PELRILOR.Base.Performance;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using PELRILOR.Rpg;

@@ -6,7 +6,6 @@ using PELRILOR.Base;
 using PELRILOR.Base.Performance;
 using PELRILOR.Rpg;
 
-using static PELRILOR.Base.Statics.DebugLog;
 
 
 
@@ -95,7 +94,7 @@ namespace PELRILOR.Game
                 var new_chunk_id = map.get_chunk_id(new_event.x, new_event.y); //chunk id of new position
                 if (new_event.template == null)
                 {
-                    MyDebug.LogMessage(MyDebug.MessageType.FileNotFound,
+                    MyDebug.LogMessage(LogType.FileNotFound,
                         $"new_event.template null in storeeventdata isl:{GameLogic.island.island_id} ev_id:{new_event.id}");
                     return;
                 }
@@ -356,7 +355,7 @@ namespace PELRILOR.Game
 
         }
 
-        public void editorsetup_change_locked_tile(int x, int y, int z, uint new_tile_id, bool ignore_autotile = false, bool ignore_height = false, bool is_batch = false)
+        public Game_TileChange editorsetup_change_locked_tile(int x, int y, int z, uint new_tile_id, bool ignore_autotile = false, bool ignore_height = false, bool is_batch = false)
         {
             var to_lock = false;
             if (isLockedTile(x, y, z)) 
@@ -364,8 +363,9 @@ namespace PELRILOR.Game
                 to_lock = true; 
                 UnLockTile(x, y, z); 
             }
-            editorsetup_change_tile(x, y, z, new_tile_id, ignore_autotile, ignore_height, is_batch);
+            var change = editorsetup_change_tile(x, y, z, new_tile_id, ignore_autotile, ignore_height, is_batch);
             if (to_lock) LockTile(x, y, z);
+            return change;
         }
 
         public Game_TileChange editorsetup_change_tile(int x, int y, int z, uint new_tile_id, bool ignore_autotile = false, bool ignore_height = false, bool is_batch = false)
@@ -795,7 +795,7 @@ namespace PELRILOR.Game
         }
 
         public IEnumerable<Game_Character> filter_events(Game_Player player, int event_id, EventFilter eventFilter,
-            bool allow_caching)
+            bool allow_caching = false)
         {
             Game_Character center_owner_character = null;
             if (event_id > 0)

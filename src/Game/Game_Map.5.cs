@@ -13,7 +13,7 @@ namespace PELRILOR.Game
 		/// an iterator, nothing executes until enumerated, and an early yield break leaves
 		/// temporary filter events in place because clean_filter_events is skipped on those paths.
 		/// </summary>
-		internal IEnumerable<Game_Character> filter_events(Game_Player player, Game_Character current_event, EventFilter eventFilter, bool allow_caching){
+		internal IEnumerable<Game_Character> filter_events(Game_Player player, Game_Character current_event, EventFilter eventFilter, bool allow_caching = false){
 			Game_Event current_ev = current_event as Game_Event;
 			int event_id = -1;
 			if (current_ev != null)
@@ -184,9 +184,9 @@ namespace PELRILOR.Game
 								break;
 							}
 							//Returns all characters (Could be events, although currently won't) in the current screen that matches the actor ID
-							resultList = GameLogic.players.Where(x => x.actor != null && x.actor.id_template == actorId);
+							resultList = GameLogic.players.Where(x => x.actor != null && x.actor.actor_id == actorId);
 							resultList = resultList.Concat(GameLogic.players.SelectMany(x => x.followers.data.Where(x2 => x2.actor != null 
-																																						 && x2.actor.id_template == actorId
+																																						 && x2.actor.actor_id == actorId
 																																						 && x2.actor.party.reinforcement_player_index != x.player_index)));
 						}break;
 						#endregion
@@ -314,7 +314,7 @@ namespace PELRILOR.Game
 							int end_angle = cmd.parameters[1];
 							int start_radius = cmd.parameters[2];
 							int end_radius = cmd.parameters[3];
-							resultList = resultList.Where(x => x.in_arc(start_angle, end_angle, start_radius, end_radius));
+							resultList = resultList.Where(x => x.in_arc(current_event, start_angle, end_angle, start_radius, end_radius));
 						}break;
 						case FilterCommand.Code.IN_ARC_VARS:{
 							if (current_event == null){
@@ -325,7 +325,7 @@ namespace PELRILOR.Game
 							int end_angle = get_int_or_variable(cmd.parameters[2], cmd.parameters[3], event_id, player.player_index);
 							int start_radius = get_int_or_variable(cmd.parameters[4], cmd.parameters[5], event_id, player.player_index);
 							int end_radius = get_int_or_variable(cmd.parameters[6], cmd.parameters[7], event_id, player.player_index);
-							resultList = resultList.Where(x => x.in_arc(start_angle, end_angle, start_radius, end_radius));
+							resultList = resultList.Where(x => x.in_arc(current_event, start_angle, end_angle, start_radius, end_radius));
 						}break;
 						case FilterCommand.Code.IN_FRONT:{
 							if (current_event == null){
@@ -374,13 +374,13 @@ namespace PELRILOR.Game
 							resultList = resultList.Where(x => !x.erased && value_comparison(x.z, comp_operator, current_event.z + value_2));
 						}break;
 						case FilterCommand.Code.HAS_N_ITEM:{
-							resultList = resultList.Where(x => x.parts.Any(y => y.events.Any(z => z.events.Any(w => w.any_n_item(this, cmd.parameters)))));
+							resultList = resultList.Where(x => x.any_n_item(this, cmd.parameters));
 						}break;
 						case FilterCommand.Code.HAS_N_ARMOR:{
-							resultList = resultList.Where(x => x.parts.Any(y => y.events.Any(z => z.events.Any(w => w.any_n_armor(this, cmd.parameters)))));
+							resultList = resultList.Where(x => x.any_n_armor(this, cmd.parameters));
 						}break;
 						case FilterCommand.Code.HAS_N_WEAPON:{
-							resultList = resultList.Where(x => x.parts.Any(y => y.events.Any(z => z.events.Any(w => w.any_n_weapon(this, cmd.parameters)))));
+							resultList = resultList.Where(x => x.any_n_weapon(this, cmd.parameters));
 						}break;
 						
 						case FilterCommand.Code.VAR_EVENTO:{

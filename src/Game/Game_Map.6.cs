@@ -87,7 +87,7 @@ namespace PELRILOR.Game {
             }
         }
 
-        internal void vehicolize(int event_id, VehicleType type, BGM bgm) {
+        internal void vehicolize(int event_id, VehicleType type, BGM bgm = null) {
             if (type == Rpg.VehicleType.Disabled) {
                 var myVehicle = vehicles.
                     FirstOrDefault(x => x.original_event_id == event_id);
@@ -921,7 +921,7 @@ namespace PELRILOR.Game {
             }
         }
 
-        public void full_tiles_refresh(bool should_apply_autotile) {
+        public void full_tiles_refresh(bool should_apply_autotile = true) {
             if (batch_refresh_operation == null) { return; }
 
             // Order matters: heights first, then shadows, then tiles, then carpets. Shadows read

@@ -398,7 +398,7 @@ namespace PELRILOR.Game
             for (int i = 0; i < prefab.subtable_max_z; i++)
             {
                 //also check what's above and under
-                bool tile_is_valid = tile_valid(point.X, point.Y, i + offset_z, check_up_down: true);
+                bool tile_is_valid = tile_valid(point.X, point.Y, i + offset_z, true);
                 if (tile_is_valid)
                 {
                     uint tile_new_id = prefab.tiles[source_x, source_y, i];

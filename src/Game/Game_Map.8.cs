@@ -15,19 +15,6 @@ namespace PELRILOR.Game
 	public partial class Game_Map : IBinarizable
 	{
 
-		//MAP MODES - DON'T CHANGE NUMBERS!
-		public enum MapMode
-		{
-			/// <summary>
-			/// Stored by ordinal, so reordering or inserting members changes how saved values are
-			/// read.
-			/// </summary>
-			OutWorld,
-			InWorld
-		}
-
-
-
 		internal partial class HeatingZone
 		{
 			internal List<List<int[]>> frozen_tiles_by_z = new List<List<int[]>>();

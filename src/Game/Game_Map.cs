@@ -6,17 +6,13 @@ using Microsoft.Xna.Framework;
 using PELRILOR.Base;
 using Microsoft.Xna.Framework.Graphics;
 using PELRILOR.Base.Performance;
-using Resource = PELRILOR.Base.Resource;
 using Microsoft.Xna.Framework.Audio;
 using Color = PELRILOR.Base.Color;
 using Rectangle = Microsoft.Xna.Framework.Rectangle;
 using Point = Microsoft.Xna.Framework.Point;
-using MessageBox = PELRILOR.GameImplementation.MessageBox;
 using Game = Microsoft.Xna.Framework.Game;
 using Microsoft.Xna.Framework.Input;
 using Matrix = Microsoft.Xna.Framework.Matrix;
-using BinaryReader = PELRILOR.Base.BinaryReader;
-using BinaryWriter = PELRILOR.Base.BinaryWriter;
 using System.IO;
 
 namespace PELRILOR.Game
@@ -451,7 +447,7 @@ namespace PELRILOR.Game
             TC.tocktick_console("... ChangeCarpet");
             foreach (var pc in player_changed_carpets.with_indices)
             {
-                ChangeCarpet(pc.x, pc.y, pc.z, pc.value, allow_change_external:true, update_tile:false);
+                ChangeCarpet(pc.x, pc.y, pc.z, pc.value, true, false);
             }
 
             TC.tocktick_console("... player_changed_shadows");

@@ -202,7 +202,7 @@ namespace PELRILOR.Game
 			}
 			catch(Exception e)
 			{
-				MyDebug.LogMessage(MyDebug.LogType.ErrorReport, "An exception " + e.GetType().Name + " was thrown when writing Game_Map_Data.\n" + DebugToString());
+				MyDebug.LogMessage(LogType.ErrorReport, "An exception " + e.GetType().Name + " was thrown when writing Game_Map_Data.\n" + DebugToString());
 				MyDebug.RethrowWithOriginalTrace(e);
 			}
 			Map.current_version_id = existing_version_id;

@@ -1,3 +1,4 @@
+using PELRILOR.Base;
 using System;
 using Microsoft.Xna.Framework.Input;
 using System.Collections.Generic;

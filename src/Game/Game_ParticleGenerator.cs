@@ -38,7 +38,7 @@ namespace PELRILOR.Game
         public int override_limity;
         public bool window_mode = false;
 
-        public Game_ParticleGenerator(ParticleGenerator data, int x, int y, int z, Game_CharacterBase parent)
+        public Game_ParticleGenerator(ParticleGenerator data, int x, int y, int z, Game_CharacterBase parent = null)
         {
             this._data = data;
             this.x = x;

@@ -422,7 +422,7 @@ namespace PELRILOR.Game
 		{
 			if (GameLogic.achievements == null)
 			{
-				MyDebug.LogMessage(MyDebug.player, "achievements is null in achievement_get_blueprint in game party");
+				MyDebug.LogMessage(LogType.Error, "achievements is null in achievement_get_blueprint in game party");
 				return;
 			}
 			GameLogic.achievements.SetStepCodeCompleted((int)Achievements.AchievementCodes.ACHIEVEMENT_BLUEPRINTS, code);
@@ -608,7 +608,7 @@ namespace PELRILOR.Game
 						{
 							continue;
 						}
-						if (Extensions.Contains(GameLogic.players_choosen_pg, i - 1))
+						if (PELRILOR.Base.Extensions.Contains(GameLogic.players_choosen_pg, i - 1))
 						{
 							continue;
 						}
@@ -930,7 +930,7 @@ namespace PELRILOR.Game
 			Recipe crafting_recipe = item.get_recipe();
 			foreach (Recipe.RecipeIngredient ingr in crafting_recipe.ingredients)
 			{
-				if (ingr.slot_type == Recipe.RecipeIngregientSlotType.RECIPE_SLOT_INPUT)
+				if (ingr.slot_type == Recipe.RecipeSlotType.Recipe)
 				{
 					if (!has_recipe_item(ingr.id))
 					{
@@ -1538,7 +1538,7 @@ namespace PELRILOR.Game
 		}
 
 
-		public int gain_item(Game_BaseItem item, int amount, int suggested_actor_battle_index, int bag_index, bool prevent_stack, bool smart_target = false)
+		public int gain_item(Game_BaseItem item, int amount, int suggested_actor_battle_index = 0, int bag_index = -1, bool prevent_stack = false, bool smart_target = false)
 		{
 			if (smart_target)
 			{

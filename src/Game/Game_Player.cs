@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using PELRILOR.Base;
+using Performance = PELRILOR.Base.Performance;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
 using PELRILOR.Drawing;
@@ -544,7 +545,7 @@ namespace PELRILOR.Game
 				if (new_filter_id > 0)
 				{
 					var filter_list = GameLogic.map.filter_events(this, this,
-						DataBase.filters[new_filter_id], disable_and_send_to_corner: false);
+						DataBase.filters[new_filter_id], false);
 					var filter_source = filter_list.FirstOrDefault();
 					if (filter_source != null)
 					{
@@ -655,7 +656,7 @@ namespace PELRILOR.Game
 		/// moving in direction d. It also sets touch-UI hints as side effects:
 		/// near_tile_to_destroy, destination_event, weapon suggestions and the hybrid A button.
 		/// </summary>
-		internal override bool pixel_passable(int px, int py, int z, int d, bool for_jump)
+		internal override bool pixel_passable(int px, int py, int z, int d = 0, bool for_jump = false)
 		{
 			if (!for_jump)
 				near_tile_to_destroy = false;
@@ -2797,7 +2798,7 @@ namespace PELRILOR.Game
 						x=>x.code == EffectCode.COMMON_EVENT))
 					{
 						//normal player way with item
-						if (party.lose_item(current_building_item, 1, with_lock: Aspect.Plan) == 0)
+						if (party.lose_item(current_building_item, 1) == 0)
 						{
 							party.last_item = current_building_item;
 							var ce_effect = ((UsableItem)current_building_item.@object).effects.Where(
@@ -2830,7 +2831,7 @@ namespace PELRILOR.Game
 						is_placed = building_place_event_tile_carpet(current_building_item, is_tapestry);
 						if (is_placed)
 						{
-							party.lose_item(current_building_item, 1, with_lock: Aspect.Plan);
+							party.lose_item(current_building_item, 1);
 							GameLogic.map.full_tiles_refresh();
 						}
 					}
@@ -2841,7 +2842,7 @@ namespace PELRILOR.Game
 					is_placed = building_place_event_tile_carpet(current_building_item, is_tapestry);
 					if (is_placed)
 					{
-						party.lose_item(current_building_item, 1, with_lock: Aspect.Plan);
+						party.lose_item(current_building_item, 1);
 						GameLogic.map.full_tiles_refresh();
 
 						achievement_build();
@@ -4670,7 +4671,7 @@ namespace PELRILOR.Game
 		/// Skips this character and the vehicle it rides, so boarded players never block
 		/// themselves.
 		/// </summary>
-		internal override Game_Character collision_character(float px, float py, int dest_z, int dir)
+		internal override Game_Character collision_character(float px, float py, int dest_z, int dir = 0)
 		{
 			foreach (var character in characters_colliding_to_character(px, py, cx, cy, dest_z, dir))
 			{
@@ -4740,7 +4741,7 @@ namespace PELRILOR.Game
 			}
 		}
 
-		internal override void move_pixel(int d, bool turn_ok)
+		internal override void move_pixel(int d, bool turn_ok = true)
 		{
 			int prev_dir = direction;
 			base.move_pixel(d, turn_ok);

@@ -311,13 +311,13 @@ namespace PELRILOR.Game
             clear();
         }
 
-        public void start_fadeout(int duration)
+        public void start_fadeout(int duration = 30)
         {
             fadeout_duration = duration;
             fadein_duration = 0;
         }
 
-        public void start_fadein(int duration)
+        public void start_fadein(int duration = 30)
         {
             fadein_duration = duration;
             fadeout_duration = 0;

@@ -1,3 +1,4 @@
+using PELRILOR.Base;
 using PELRILOR.Rpg;
 using System;
 using System.Collections.Generic;

@@ -3,6 +3,7 @@ using PELRILOR.Base;
 using PELRILOR.Drawing;
 using PELRILOR.Input;
 using static PELRILOR.Rpg.EventTemplate;
+using static PELRILOR.Rpg.EventTemplate.Page;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -236,7 +236,7 @@ namespace PELRILOR.Game
 			// they wait for a later phase.
 			if (GameLogic.temp.event_reserved && phase != BattleEventPhase.BattleStart && phase != BattleEventPhase.Constructor) {
 				//戦闘中のパーティイベントキュー
-				PELRILOR.Base.EventReservation reservation = GameLogic.temp.reserved_events.Dequeue();
+				EventReservation reservation = GameLogic.temp.reserved_events.Dequeue();
 				// An event for another player, or one that arrives while the interpreter is busy,
 				// goes back to the queue.
 				if (reservation.player_index != this.player_index || this.interpreter.is_running) {

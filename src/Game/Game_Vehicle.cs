@@ -93,7 +93,7 @@ namespace PELRILOR.Game
                 return;
 
             if (this.original_event.template == null)
-                MyDebug.LogMessage(MyDebug.LogType.Error, "template is null at refresh vehicle");
+                MyDebug.LogMessage(LogType.Error, "template is null at refresh vehicle");
 
             if (this.driving)
             {
@@ -110,7 +110,7 @@ namespace PELRILOR.Game
 
             this.original_event.refresh();
             if (this.original_event.template == null)
-                MyDebug.LogMessage(MyDebug.LogType.Error, "template is null at refresh vehicle 2");
+                MyDebug.LogMessage(LogType.Error, "template is null at refresh vehicle 2");
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace PELRILOR.Game
         /// The first player to board, or the current driver boarding again, becomes the driver and
         /// gets the vehicle's speed. Any other player is appended to additional_players.
         /// </summary>
-        public void get_on(int player_index, bool forced)
+        public void get_on(int player_index, bool forced = false)
         {
             this.driving = true;
 

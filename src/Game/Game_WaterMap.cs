@@ -1,4 +1,5 @@
 using PELRILOR.Base;
+using Performance = PELRILOR.Base.Performance;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
 using Microsoft.Xna.Framework;
@@ -8,7 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static PELRILOR.Base.Performance;
+using PELRILOR.Base.Performance;
 using static PELRILOR.Game.Game_DebugInfo;
 
 namespace PELRILOR.Game

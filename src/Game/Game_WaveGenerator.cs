@@ -16,7 +16,7 @@ namespace PELRILOR.Game
         int last_vchunk_x, last_vchunk_y;
         float[] selected_wave_point = new float[4];
         float speed_mod;
-        public Game_WaveGenerator(ParticleGenerator data, int x, int y, int z, Game_CharacterBase parent) : base(data, x, y, z, parent)
+        public Game_WaveGenerator(ParticleGenerator data, int x, int y, int z, Game_CharacterBase parent = null) : base(data, x, y, z, parent)
         {
             visible_wave_points_indices = new List<int>();
         }
@@ -46,9 +46,9 @@ namespace PELRILOR.Game
             // The margin is 10 tiles beyond the viewport on each side.
             int viewport_margin = 10;
             float minw = GameLogic.map.display_x - viewport_margin;
-            float maxw = GameLogic.map.display_x + GraphicSettings.render_width / GraphicSettings.tileWidth + viewport_margin;
+            float maxw = GameLogic.map.display_x + GraphicSettings.render_width / GraphicSettings.tileSize + viewport_margin;
             float minh = GameLogic.map.display_y - viewport_margin;
-            float maxh = GameLogic.map.display_y + GraphicSettings.render_height / GraphicSettings.tileHeight + viewport_margin;
+            float maxh = GameLogic.map.display_y + GraphicSettings.render_height / GraphicSettings.tileSize + viewport_margin;
             for (int i = 0; i < wave_points.Count; i++)
             {
                 float waveX = wave_points[i][0];
@@ -149,7 +149,7 @@ namespace PELRILOR.Game
             }
             // Converts the water height into a tile-row offset so the wave sits on the water
             // surface.
-            selected_wave_point[1] -= GraphicSettings.tileDepth * WaterSettings.water_z / (float)GraphicSettings.tileHeight;
+            selected_wave_point[1] -= GraphicSettings.tileDepth * WaterSettings.water_z / (float)GraphicSettings.tileSize;
             speed_mod = data.exit_velocity_modulus_pxps.generate();
             if (multi_particles > 1)
             {
@@ -169,8 +169,8 @@ namespace PELRILOR.Game
         public override void setup_particle(float[] coords, float[] velocity, out float p_angle, out float p_angle_velocity, out int p_limit_y, out string name)
         {
             // The selected point is in tiles and is converted to pixels here.
-            coords[0] = selected_wave_point[0] * GraphicSettings.tileWidth;
-            coords[1] = selected_wave_point[1] * GraphicSettings.tileHeight;
+            coords[0] = selected_wave_point[0] * GraphicSettings.tileSize;
+            coords[1] = selected_wave_point[1] * GraphicSettings.tileSize;
             // Each call moves forward one segment along the tangent, so consecutive particles form
             // a line.
             if (multi_particles > 1)

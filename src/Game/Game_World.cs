@@ -8,6 +8,7 @@ using PELRILOR.Drawing;
 using PELRILOR.Rpg;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Color = Microsoft.Xna.Framework.Color;
 using GM = PELRILOR.Base.GM;
 
 namespace PELRILOR.Game {

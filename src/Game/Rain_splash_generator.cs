@@ -10,7 +10,7 @@ namespace PELRILOR.Game
         public ParticleGenerator ground_splash_data;
         public bool next_is_water = false;
 
-        public Rain_splash_generator(ParticleGenerator ground, ParticleGenerator water, int x, int y, int z, Game_CharacterBase parent) : base(ground, x, y, z, parent)
+        public Rain_splash_generator(ParticleGenerator ground, ParticleGenerator water, int x, int y, int z, Game_CharacterBase parent = null) : base(ground, x, y, z, parent)
         {
             water_splash_data = water;
             ground_splash_data = ground;
@@ -21,9 +21,9 @@ namespace PELRILOR.Game
         public override void setup_particle(float[] coords, float[] velocity, out float p_angle, out float p_angle_velocity, out int p_limit_y, out string name)
         {
             base.setup_particle(coords, velocity, out p_angle, out p_angle_velocity, out p_limit_y, out name);
-            // Both axes are divided by tileWidth, so tiles are assumed square here.
-            int x = (int)coords[0] / GraphicSettings.tileWidth;
-            int y = (int)coords[1] / GraphicSettings.tileWidth;
+            // Both axes are divided by tileSize, so tiles are assumed square here.
+            int x = (int)coords[0] / GraphicSettings.tileSize;
+            int y = (int)coords[1] / GraphicSettings.tileSize;
             if (GameLogic.map.valid(x, y, 3))
             {
                 int calculated_land_height = GameLogic.map.map.calc_land_height(x, y, 128);

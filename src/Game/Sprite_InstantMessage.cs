@@ -214,8 +214,8 @@ namespace PELRILOR.Game {
             this.y = (int)message.overridePos.Y;
             this.z = 200;
             this.center_pivot();
-            this.zoom_x = message.zoom;
-            this.zoom_y = message.zoom;
+            this.zoom_x = message.scale;
+            this.zoom_y = message.scale;
             this.translucency = false;
             this.opacity = 0;
 

@@ -32,11 +32,12 @@ namespace PELRILOR.Input
         ,FixedAnalog    = Fixed|Analog
         ,FixedDigital   = Fixed|Digital
         ,FullScreenAnalog = Analog|Digital
+        ,Drag       = 0b01000 //not assigned yet
     }
 
     /// <summary>
-    /// VirtualGamepad_Hybrid sets the Mouse bit and one bit that no named member uses alone. All
-    /// also covers two bits with no name.
+    /// VirtualGamepad_Hybrid and VirtualGamepad_ControllerStyle each set the Mouse bit and one bit
+    /// that no named member uses alone. All also covers one bit with no name.
     /// </summary>
     [Flags]
     public enum InputMode
@@ -47,6 +48,7 @@ namespace PELRILOR.Input
         ,Mouse=0b00_00000100
         ,MouseKeyboardGamepad=(Gamepad|Mouse|Keyboard)
         ,VirtualGamepad_Hybrid=0b00_00100100
+        ,VirtualGamepad_ControllerStyle=0b00_00010100
         ,All=0b00_00111111
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using PELRILOR.Base;
+using Color = Microsoft.Xna.Framework.Color;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -125,7 +126,7 @@ namespace PELRILOR.Input
 			}
 		}
 
-		public static void DetachAllHandlersFrom(object owner, int player_index, bool dispose)
+		public static void DetachAllHandlersFrom(object owner, int player_index = 0, bool dispose = false)
 		{
 			// A player beyond the mapping is ignored rather than throwing.
 			if (player_index >= InputManager.player_to_input_index.Length)
@@ -261,7 +262,7 @@ namespace PELRILOR.Input
 			TouchPanel.EnabledGestures = (GestureType.Tap | GestureType.DoubleTap | GestureType.FreeDrag | GestureType.Pinch | GestureType.Flick | GestureType.DragComplete);
 		}
 
-		public static void init(Game ingame)
+		public static void init(Microsoft.Xna.Framework.Game ingame)
 		{
 			// The bitmask is computed before any other setup and reflects whatever mapping exists
 			// at this point.
@@ -730,7 +731,7 @@ namespace PELRILOR.Input
 			InputManager.oldGamepads[i] = default(GamePadState);
 		}
 
-		public static void sleep(int player_index, int frames)
+		public static void sleep(int player_index, int frames = 10)
 		{
 			InputManager.clicked_outside_window = false;
 			// -1 never starts a sleep. It only shortens a running sleep to its last frame, and a
@@ -1341,10 +1342,9 @@ namespace PELRILOR.Input
 			{
 				left.Y = 0f;
 			}
-			// Rebuilt with IndependentAxes so the adjusted left stick is kept as given rather than
-			// reprocessed as a circular dead zone. The right stick, triggers, buttons and d-pad
-			// pass through.
-			return new GamePadState(new GamePadThumbSticks(left, gamePadState.ThumbSticks.Right, GamePadDeadZone.IndependentAxes), gamePadState.Triggers, gamePadState.Buttons, gamePadState.DPad);
+			// Rebuilt with no dead zone applied, so the adjusted left stick is kept as given rather
+			// than reprocessed. The right stick, triggers, buttons and d-pad pass through.
+			return new GamePadState(new GamePadThumbSticks(left, gamePadState.ThumbSticks.Right), gamePadState.Triggers, gamePadState.Buttons, gamePadState.DPad);
 		}
 
 		public static void rumbleOrNotify(int player_index, InputManager.NotificationType type)
@@ -2629,7 +2629,7 @@ namespace PELRILOR.Input
 
 		public static bool on_pause_menu;
 
-		private static Game game;
+		private static Microsoft.Xna.Framework.Game game;
 
 		private static GamePadState[] gamepads;
 

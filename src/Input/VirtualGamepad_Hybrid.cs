@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
 using PELRILOR.Base;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace PELRILOR.Input
 {
@@ -134,7 +135,7 @@ namespace PELRILOR.Input
         public static void makeDpadDests(int buttons_reference_x = -1, int buttons_reference_y = -1, int move_reference_x = -1, int move_reference_y = -1,bool fix_outside=false)
         {
             var metrics = new Android.Util.DisplayMetrics();
-            ((Android.App.Activity)Game.Activity).WindowManager.DefaultDisplay.GetMetrics(metrics);
+            ((Android.App.Activity)Microsoft.Xna.Framework.Game.Activity).WindowManager.DefaultDisplay.GetMetrics(metrics);
             
             // Pixels per millimetre, taken as dpi / 25. For example, 480 dpi gives 19.2.
             float dpmm = (int)metrics.DensityDpi / 25f;
@@ -632,6 +633,16 @@ namespace PELRILOR.Input
                 makeDpadDests(-1, -1, position.X, position.Y, fix_outside);
             else
                 makeDpadDests(position.X, position.Y, -1, -1, fix_outside);
+        }
+
+        /// <summary>
+        /// The drag layout makes no button rects and draws no buttons, so no touch is taken as a
+        /// button: all of them stay in the list for the movement parser.
+        /// </summary>
+        private static void ParseDragButtons(List<TouchLocation> game_space_touches, out GamePadTriggers triggers, out Buttons buttons)
+        {
+            triggers = new GamePadTriggers();
+            buttons = 0;
         }
 
         /// <summary>

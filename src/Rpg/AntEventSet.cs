@@ -69,7 +69,7 @@ namespace PELRILOR.Rpg
             events.Add(even);
         }
 
-        public bool pickDropEvent(System.Random rdn, Cell[,] grid, int x, int y,int diceRoll,int moisture,int temperature,bool overwritable)
+        public bool pickDropEvent(System.Random rdn, Cell[,] grid, int x, int y,int diceRoll,int moisture,int temperature,bool overwritable = false)
         {
             if (grid[x, y].alreadyOccupied) return false;
 

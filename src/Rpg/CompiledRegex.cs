@@ -23,7 +23,7 @@ namespace PELRILOR.Rpg
     /// <summary>
     /// Replaces escape codes with readable placeholders for the editor
     /// </summary>
-    public static string convert_escape_characters_editor(string text)
+    public static string convert_escape_characters_editor(this string text)
     {
       var result = text;
       // A backslash becomes \a so that "\\\\" turns into \a\a and then back into a literal

@@ -79,6 +79,16 @@ namespace PELRILOR.Rpg
             data[index] = value;
         }
 
+        public float get_float_parameter(int index)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void set_parameter(int index, float value)
+        {
+            throw new NotSupportedException();
+        }
+
         public object[] get_parameters_as_objects()
         {
             return data.Select(x => (object) x).ToArray();

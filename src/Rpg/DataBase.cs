@@ -19,9 +19,9 @@ namespace PELRILOR.Rpg
       /// reordering shifts every index after the change.
       /// </summary>
       public static WaterCell[] watercells = Enumerable.Concat(
-           Enumerable.Concat(Extensions.Times(10).Select(x => new WaterCell(0, 0, 0) { level = (short)x }), //0-9 => 0/9 to 9/9
-           Extensions.Times(10).Select(x => new WaterCell(0, 0, 0) { source = (short)(x + 1) })),
-           Extensions.Times(10).Select(x => new WaterCell(0, 0, 0) { source = (short)(-1 - x) }))
+           Enumerable.Concat(Base.Extensions.Times(10).Select(x => new WaterCell(0, 0, 0) { level = (short)x }), //0-9 => 0/9 to 9/9
+           Base.Extensions.Times(10).Select(x => new WaterCell(0, 0, 0) { source = (short)(x + 1) })),
+           Base.Extensions.Times(10).Select(x => new WaterCell(0, 0, 0) { source = (short)(-1 - x) }))
            .ToArray();
 
       //bump this when a database change would cause errors (not when there's a new field on a Rpg type)
@@ -495,7 +495,7 @@ namespace PELRILOR.Rpg
                   }
                   else
                   {
-                     writer.WriteValueArray(array);
+                     writer.WriteValueArray<T>(array);
                   }
                }
             }

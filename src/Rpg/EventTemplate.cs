@@ -55,7 +55,7 @@ namespace PELRILOR.Rpg
         /// If variants are missing or too few for the id, this reads from the base pages. page_id
         /// is not range-checked here.
         /// </summary>
-        public Page getPage(int variant_id, int page_id)
+        public Page getPage(int variant_id, int page_id = 0)
         {
             if (variants == null || variants.Length < variant_id) 
                 return pages[page_id];

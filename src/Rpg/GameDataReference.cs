@@ -46,6 +46,16 @@ namespace PELRILOR.Rpg
             parameters[index] = value;
         }
 
+        public float get_float_parameter(int index)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public void set_parameter(int index, float value)
+        {
+            throw new System.NotSupportedException();
+        }
+
         public object[] get_parameters_as_objects()
         {
             return parameters.Select(x => (object)x).ToArray();

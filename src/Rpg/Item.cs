@@ -15,7 +15,7 @@ namespace PELRILOR.Rpg
         /// <summary>
         /// The key item flag comes from tags rather than from a stored field.
         /// </summary>
-        public bool key_item => has_tag(Tags.ItemFlag.key_item);
+        public bool key_item => has_tag(Tags.unsellable_key_item);
         public bool consumable = true;
         public Item(BinaryReader br)
         {
@@ -86,7 +86,7 @@ namespace PELRILOR.Rpg
                 int sid = int.Parse(match.Groups[1].Value);
                 return elements.Where(x => x == null || x.list_id == 0 ||
                 ((x as Item).recipe != null && 
-                (x as Item).recipe.ingredients.Any(y => y.slot_type == Tags.MetaType.Item && y.id == sid)));
+                (x as Item).recipe.ingredients.Any(y => y.type == Recipe.IngredientType.Item && y.id == sid)));
             }
             return BaseItem.FilterByString(elements, search_pattern);
         }

@@ -110,6 +110,13 @@ namespace PELRILOR.Rpg
             START_DIRECTIONAL_STEPPING_PATTERN,
             INCREASE_VARIABLE
         }
+        // Codes as plain ints, for routes built in code.
+        public const int END_CODE = (int)Code.END;
+        public const int MOVE_DOWN_CODE = (int)Code.MOVE_DOWN;
+        public const int MOVE_LEFT_CODE = (int)Code.MOVE_LEFT;
+        public const int MOVE_RIGHT_CODE = (int)Code.MOVE_RIGHT;
+        public const int MOVE_UP_CODE = (int)Code.MOVE_UP;
+
         public static Dictionary<Code, CommandDescriptor> code_commanddescriptor_map;
         public static List<CommandDescriptor> command_descriptions;
         /// <summary>
@@ -211,10 +218,14 @@ namespace PELRILOR.Rpg
         /// When commands are built this way, the typed lists stay empty until ReverseDigest runs,
         /// so call it before binary_write.
         /// </summary>
-        public MoveCommand(int code, object[] parameters)
+        public MoveCommand(int code, params object[] parameters)
         {
             this.code = code;
             this.parameters = parameters;
+        }
+
+        public MoveCommand(Code code, params object[] parameters) : this((int)code, parameters)
+        {
         }
 
         public void binary_write(BinaryWriter bw)
@@ -534,6 +545,22 @@ namespace PELRILOR.Rpg
         public void set_parameter(int index, int value)
         {
             parameters[index] = value;
+        }
+
+        public float get_float_parameter(int index)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void set_parameter(int index, float value)
+        {
+            throw new NotSupportedException();
+        }
+
+        public int intCode
+        {
+            get => code;
+            set => code = value;
         }
 
         /// <summary>

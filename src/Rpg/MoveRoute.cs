@@ -20,7 +20,7 @@ namespace PELRILOR.Rpg
             binary_read(br);
         }
 
-        public MoveRoute(bool wait, bool skip, MoveCommand[] commands)
+        public MoveRoute(bool wait, bool skip, params MoveCommand[] commands)
         {
             this.wait = wait;
             skippable = skip;

@@ -113,7 +113,7 @@ namespace PELRILOR.Rpg {
             public void binary_write(BinaryWriter bw) {
                 // Written as a value array and read back as a non-null array, so a cell
                 // round-trips as empty rather than null.
-                bw.WriteValueArray(_array);
+                bw.WriteValueArray<EventImplementation>(_array);
             }
 
             public IEnumerator<EventImplementation> GetEnumerator() {

@@ -61,7 +61,7 @@ public class DataCache
 			var recipe = obj.get_recipe();
 			if (recipe != null) {  //only items with a recipe can be crafted first.
 				foreach (var res in recipe.ingredients) {
-					if (res.slot_type == Recipe.Slot.Item) {  //only item ressources can be unlockers ( no tile and no actor)
+					if (res.type == Recipe.IngredientType.Item) {  //only item ressources can be unlockers ( no tile and no actor)
 
 						// DataBase.items is indexed by the ingredient id, so every Item ingredient
 						// id must exist there. Crafting resources are still recorded in
@@ -284,7 +284,7 @@ public class DataCache
 		{
 			foreach (Customization customization in template.customizations)
 			{
-				if (customization.type == Customization.Type.GameVariable) //is this a variable being set?
+				if (customization.type == Customization.Type.Variable) //is this a variable being set?
 				{
 					int value = 0;
 					value = customization.get_parameter(1); //Variable new value
@@ -301,7 +301,7 @@ public class DataCache
 		{
 			foreach (Customization customization in variant.customizations)
 			{
-				if (customization.type == Customization.Type.GameVariable) //also a variable
+				if (customization.type == Customization.Type.Variable) //also a variable
 				{
 					int variable_id;
 					int value;

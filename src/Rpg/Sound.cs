@@ -537,7 +537,11 @@ namespace PELRILOR.Rpg
             try
             {
                 // A failed controller reset is ignored, and the code goes on to reload the sounds.
+                // Only the Android MonoGame build has a public Reset; the desktop one keeps the
+                // controller internal.
+#if ANDROID
                 Microsoft.Xna.Framework.Audio.OpenALSoundController.Reset();
+#endif
             }
             catch
             {
@@ -579,7 +583,10 @@ namespace PELRILOR.Rpg
                 {
                     MediaPlayerPlay(BGM_song);
                 }
+                // Only the Android MediaPlayer takes a pitch.
+#if ANDROID
                 MediaPlayer.Pitch = BGM_Pitch;
+#endif
                 BGMonMediaPlayer_song = BGM_song;
                 MediaPlayer.Volume = calc_exp(BGM_Volume);
             }
@@ -897,7 +904,7 @@ namespace PELRILOR.Rpg
             }
         }
 
-        public static void play_SE(string name, int volume, int pitch)
+        public static void play_SE(string name, int volume = 100, int pitch = 100)
         {
             if (Mute)
             {
@@ -1052,7 +1059,10 @@ namespace PELRILOR.Rpg
                     {
                         MediaPlayerPlay(BGM_song);
                     }
+                    // Only the Android MediaPlayer takes a pitch.
+#if ANDROID
                     MediaPlayer.Pitch = BGM_Pitch;
+#endif
                     BGMonMediaPlayer_song = BGM_song;
                 }
                 BGM_name = name;
@@ -1325,7 +1335,7 @@ namespace PELRILOR.Rpg
             stop_ME();
         }
 
-        public static void fade_bgm(int millisec)
+        public static void fade_bgm(int millisec = 1000)
         {
             BGMfadeoff = millisec;
             BGMtime = 0;
@@ -1348,7 +1358,7 @@ namespace PELRILOR.Rpg
             }
         }
 
-        public static void fade_bgs(int millisec, string bgs_name = null)
+        public static void fade_bgs(int millisec = 1000, string bgs_name = null)
         {
             if (BGS_sei == null)
             {
@@ -1653,7 +1663,12 @@ namespace PELRILOR.Rpg
         {
             // Counts the live instances, grouped by their ToString text, and puts that count in
             // the exception message thrown in place of the play-limit error.
+            // Only the Android MonoGame build lists its instances; the desktop pool is internal.
+#if ANDROID
             var sound_effect_instance_pool = SoundEffectInstance.GetInstances().GroupBy(x => x.ToString()).Select(x => string.Format("(x{0})of({1})", x.Count(), x.Key)).ToArray();
+#else
+            var sound_effect_instance_pool = new string[0];
+#endif
             throw new Exception("Exception while playing sound: objects in pool are:" + string.Join(",", sound_effect_instance_pool), iple);
         }
 

@@ -8,6 +8,12 @@ namespace PELRILOR.Rpg {
     [Serializable]
     public class State : BaseItem {
         public const int darkness_state_id = 129;
+        /// <summary>
+        /// Fixed state ids. Id 0 is the table's first slot, before death (1): the normal state.
+        /// </summary>
+        public static class defaults {
+            public enum IDS { NormalStateIndex = 0 }
+        }
         public enum Restriction {
             None,
             AttackAnEnemy,

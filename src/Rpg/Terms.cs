@@ -67,7 +67,7 @@ namespace PELRILOR.Rpg
         { 
             bw.Write(_list_id);
             bw.Write(_list_name);
-            bw.WriteValueArray(_list.ToArray());
+            bw.WriteValueArray<Term>(_list.ToArray());
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using PELRILOR.Base;
 using Microsoft.Xna.Framework;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace PELRILOR.Rpg
 {

@@ -114,6 +114,15 @@ namespace PELRILOR.Rpg
 		}
 
 		/// <summary>
+		/// Fixed positions in the vocab terms (CraftingCategory.vocab_desc_id); 382 is the
+		/// favourites category description beside them.
+		/// </summary>
+		public enum key_id
+		{
+			crafting_tracked_cat_description = 383
+		}
+
+		/// <summary>
 		/// If formatting fails, for example when the placeholders need more arguments than given,
 		/// the unformatted key is returned.
 		/// </summary>

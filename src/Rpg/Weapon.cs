@@ -83,7 +83,7 @@ namespace PELRILOR.Rpg
 				var sid = int.Parse(match_skill.Groups[1].Value);
 				return elements.Where(x => x == null || x.list_id == 0 ||
 				((x as EquipItem).recipe != null && (x as EquipItem).recipe.ingredients.Any(
-					 y => y.slot_type == RecipeSlotType.ITEM && y.id == sid)));
+					 y => y.type == Recipe.IngredientType.Item && y.id == sid)));
 			}
 
 			var tags_matching_part = DataBase.system.terms.etypes.

@@ -15,6 +15,7 @@ using PELRILOR.Storage;
 using System.Threading.Tasks;
 using System.Runtime.ExceptionServices;
 using Microsoft.Xna.Framework.Input;
+using Color = Microsoft.Xna.Framework.Color;
 
 
 namespace PELRILOR.Scene
@@ -117,7 +118,7 @@ namespace PELRILOR.Scene
                 GameLogic.options.apply();
                 yield return "GameLogic.options.apply";
 
-                DataBase.load_dictionary(GameLogic.options.active_language_id, progress: false);
+                DataBase.load_dictionary(GameLogic.options.active_language_id, false);
                 yield return "load_dictionary";
 
                 LocString.lang = GameLogic.options.active_language_id;
@@ -156,7 +157,7 @@ namespace PELRILOR.Scene
         {
             fileManager.BeginStorageAccess(StorageAccessRequest.SaveSettings, true);
 
-            DataBase.load_dictionary(GameLogic.options.active_language_id, progress: false);
+            DataBase.load_dictionary(GameLogic.options.active_language_id, false);
 
 
             // The language is compared before and after the change, so OnLanguageChanged only
@@ -210,7 +211,7 @@ namespace PELRILOR.Scene
 
                 if (GameLogic.achievements == null)
                 {
-                    MyDebug.LogMessage(LogCategory.Error, "achievements is null in load_achievements in DataManager");
+                    MyDebug.LogMessage(LogType.Error, "achievements is null in load_achievements in DataManager");
                     return;
                 }
 
@@ -219,7 +220,7 @@ namespace PELRILOR.Scene
                 // in-range entries, so a single bad id does not wipe the valid ones.
                 if (GameLogic.achievements.Any(x => x.id > DataBase.achievements.Length+1))
                 {
-                    MyDebug.LogMessage(LogCategory.Error, "Achievements data is invalid, resetting");
+                    MyDebug.LogMessage(LogType.Error, "Achievements data is invalid, resetting");
                     Game_Achievements new_achievements = new Game_Achievements();
                     foreach(Game_Achievement achi in GameLogic.achievements)
                     {
@@ -235,7 +236,7 @@ namespace PELRILOR.Scene
             }
             catch(Exception e)
             {
-                MyDebug.LogMessage(LogCategory.Error, "Could not load achievements : " + e.ToString());
+                MyDebug.LogMessage(LogType.Error, "Could not load achievements : " + e.ToString());
                 GameLogic.achievements = new Game_Achievements();
             }
 
@@ -254,7 +255,7 @@ namespace PELRILOR.Scene
 			{
                 if (GameLogic.achievements == null)
                 {
-                    MyDebug.LogMessage(LogCategory.Error, "achievements is null in save_achievements in DataManager");
+                    MyDebug.LogMessage(LogType.Error, "achievements is null in save_achievements in DataManager");
                     return;
                 }
 
@@ -303,7 +304,7 @@ namespace PELRILOR.Scene
                 if (System.Diagnostics.Debugger.IsAttached)
                     System.Diagnostics.Debugger.Break();
 
-                MyDebug.LogError(LogCategory.Error, "Error on write_achievements_to_disk", e);
+                MyDebug.LogError(LogType.Error, "Error on write_achievements_to_disk", e);
                 // On this failure path EndStorageAccess is not called before returning.
                 return false;
             }
@@ -600,7 +601,7 @@ namespace PELRILOR.Scene
                 if (System.Diagnostics.Debugger.IsAttached)
                     System.Diagnostics.Debugger.Break();
                 else
-                    MyDebug.LogMessage(LogCategory.Error, "Tried saving to disk while andother save was in progress");
+                    MyDebug.LogMessage(LogType.Error, "Tried saving to disk while andother save was in progress");
 
                 return;
             }
@@ -847,7 +848,7 @@ namespace PELRILOR.Scene
             {// Remove a previous operation on same file or directory.
                 files_to_send.Remove(old_op);
              
-                MyDebug.LogMessage(LogCategory.Maintenance, $"[Maintenance] Removing existing operation {old_op} as it is conflicting with new operation {new_op}");
+                MyDebug.LogMessage(LogType.Maintenance, $"[Maintenance] Removing existing operation {old_op} as it is conflicting with new operation {new_op}");
 
                 old_op = files_to_send.ToArray().FirstOrDefault(x => conflicting_data(x, new_op));
             }
@@ -1166,7 +1167,7 @@ namespace PELRILOR.Scene
             LoadFileError ret = LoadFileError.None;
             try
             {
-				var zip = zipmanager.Open(filename, frombytes: false);
+				var zip = zipmanager.Open(filename, keepinmemory: false);
 				try
 				{
 					try
@@ -2169,7 +2170,7 @@ namespace PELRILOR.Scene
                 info = new PlayerInfo() { list_name = unsafename };
             }
 
-            var numberOfSubfolders = fileManager.GetSubfoldersCount(dir, includesinsubdirs: false);
+            var numberOfSubfolders = fileManager.GetSubfoldersCount(dir, recursive: false);
             var numberOfCompressedFiles = fileManager.GetFiles(dir, "*.zip").Length;
 
             var numberOfSaveFiles = numberOfSubfolders + numberOfCompressedFiles;
@@ -3167,12 +3168,12 @@ namespace PELRILOR.Scene
                         {
                             player.vehicle_id = vehicle.id;
                             player.vehicle = vehicle;
-                            vehicle.get_on(player.player_index, groundcheck: false);
+                            vehicle.get_on(player.player_index, true);
                             foreach (var v in extra_player)
                             {
                                 v.vehicle_id = vehicle.id;
                                 v.vehicle = vehicle;
-                                vehicle.get_on(v.player_index, groundcheck: false);
+                                vehicle.get_on(v.player_index, true);
                             }
                         }
                     }
@@ -3227,7 +3228,7 @@ namespace PELRILOR.Scene
             {
                 // Picks the slot among the 16 whose header was written most recently. Slots
                 // without a header count as time 0.
-                return Extensions.Times(savefile_max)
+                return PELRILOR.Base.Extensions.Times(savefile_max)
                     .GetMax(i => savefile_time_stamp(i).Ticks);
             }
         }
@@ -3298,7 +3299,7 @@ namespace PELRILOR.Scene
             }
             catch (Exception e)
             {
-                MyDebug.LogError(LogCategory.Error, "Generic error while saving", e);
+                MyDebug.LogError(LogType.Error, "Generic error while saving", e);
 
                 if (allow_parallel_thread)
                 {
@@ -3311,7 +3312,7 @@ namespace PELRILOR.Scene
                     }
                     catch (Exception e2)
                     {
-                        MyDebug.LogError(LogCategory.Error, "Generic error while saving", e2);
+                        MyDebug.LogError(LogType.Error, "Generic error while saving", e2);
                     }
                 }
 
@@ -3489,7 +3490,7 @@ namespace PELRILOR.Scene
 
             create_world_objects();
             create_player_objects(for_edit: true);
-            DataBase.load_dictionary(0, progress: false);
+            DataBase.load_dictionary(0, false);
 
             GameLogic.map = new Game_CreativeMap();
 
@@ -3533,7 +3534,7 @@ namespace PELRILOR.Scene
         {
             create_world_objects();
             create_player_objects(for_edit: true);
-            DataBase.load_dictionary(0, progress: false);
+            DataBase.load_dictionary(0, false);
             
             if (!(fileManager.tryReadFromFile<EditorPreferences>("Preferences.bin", out GameLogic.editor_preferences)))
                 GameLogic.editor_preferences = new EditorPreferences();

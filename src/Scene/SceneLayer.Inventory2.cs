@@ -583,7 +583,7 @@ namespace PELRILOR.Scene
                             // tab_pressed moves the cursor to its first control.
                             if (control?.window != description_window_right)
                             {
-                                description_window_right.tab_pressed(from_menu: false);
+                                description_window_right.tab_pressed(false);
                             }
                         }
                         else if (window_confronto_1 != null && window_confronto_1.visible && window_confronto_1.any_selectable() && pop_shop_window == null)
@@ -613,7 +613,7 @@ namespace PELRILOR.Scene
                                 Control control = Control.selected_control(player_index);
                                 if (control?.window != window_confronto_1)
                                 {
-                                    window_confronto_1.tab_pressed(from_menu: false);
+                                    window_confronto_1.tab_pressed(false);
                                     control = Control.selected_control(player_index);
                                 }
 

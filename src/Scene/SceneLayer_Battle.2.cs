@@ -157,7 +157,7 @@ namespace PELRILOR.Scene
 						{
 							// Each level-up screen calls after_levelup_closed when it closes. The
 							// map is restored only after the last open screen has terminated.
-							SceneLayer_LevelUp2 levelUpScene = new SceneLayer_LevelUp2(index, list, sbs: false, oncloseAction: new Action(after_levelup_closed));
+							SceneLayer_LevelUp2 levelUpScene = new SceneLayer_LevelUp2(index, list, false, new Action(after_levelup_closed));
 							levelup_to_wait_for.Add(levelUpScene);
 							SceneManager.add_layer(levelUpScene);
 							list.Clear();
@@ -675,7 +675,7 @@ namespace PELRILOR.Scene
 			
 		}
 		public IEnumerator<bool> battle_end_procedure(BattleResult battleresult){
-			if(status_window != null && status_window.mode != BattleStatusMode.Hidden) status_window.mode = BattleStatusMode.PartyStatus;
+			if(status_window != null && status_window.mode != BattleStatusMode.None) status_window.mode = BattleStatusMode.PartyStatus;
 			// Regen messages are staggered 5 frames apart: HP offset up by 16, MP down by 16.
 			while(spriteset.animation) { yield return false; }
 			int time_to_wait = 0;

@@ -10,7 +10,6 @@ using PELRILOR.Windows;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System.Runtime.CompilerServices;
-using Object = VBRuby.Object;
 using System.Diagnostics.CodeAnalysis;
 using PELRILOR.Input;
 

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using static PELRILOR.Scene.Scene_Base;
-using static PELRILOR.Sprites.SpriteShaderEffects;
 
 #nullable enable
 
@@ -447,12 +446,12 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
                     // è confuso
                     Game_BattleCharacter? cc = character_for_battler(subject);
                     // A confused battler shows its first state whose restriction is between 1 and
-                    // AttackRandomly. The message blocks for 2 seconds before the action runs.
-                    State? st = subject.states.FirstOrDefault(x => x.restriction > 0 && x.restriction <= State.Restriction.AttackRandomly);
+                    // AttackAlly (the confusion restrictions). The message blocks for 2 seconds before the action runs.
+                    State? st = subject.states.FirstOrDefault(x => x.restriction > 0 && x.restriction <= State.Restriction.AttackAlly);
                     // mostra azione
                     if (cc != null && st != null)
                     {
-                        Game_InstantMessage.Show(cc, st.ToStringEx(ListDisplayMode.IconColoredName), 2f, blocking: true);
+                        Game_InstantMessage.Show(cc, st.ToStringEx(ListDisplayMode.IconColoredName), 2f, true);
                     }
                 }
                 else
@@ -462,7 +461,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
                     State? st = subject.states.FirstOrDefault(x => x.restriction == State.Restriction.CannotMove);
                     if (cc != null && st != null)
                     {
-                        Game_InstantMessage.Show(cc, st.ToStringEx(ListDisplayMode.IconColoredName), 2f, blocking: true);
+                        Game_InstantMessage.Show(cc, st.ToStringEx(ListDisplayMode.IconColoredName), 2f, true);
                     }
                 }
             }
@@ -487,7 +486,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
         }
         else if (!battle_manager.reinforcements.Any(x => !x.join_completed))
         {
-            MyDebug.LogMessage(LogEntryType.BattleFlow,
+            MyDebug.LogMessage(LogType.BattleFlow,
                                 $"starting actor command selection : in next_action_procedure battle_manager.reinforcements are {battle_manager.reinforcements.Count}");
 
             start_actor_command_selection();
@@ -541,7 +540,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
         GameLogic.temp.battlestatus_needs_refresh[player_index] = true;
         status_window.unselect();
         status_window.open();
-        MyDebug.LogMessage(LogEntryType.BattleFlow, "starting actor command selection : in command_fight");
+        MyDebug.LogMessage(LogType.BattleFlow, "starting actor command selection : in command_fight");
 
         start_actor_command_selection();
         battle_manager.selected_battlers = null;
@@ -551,7 +550,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
     public void command_escape()
     {
         MyDebug.LogMessage("command_escape" + window_state_log());
-        MyDebug.LogMessage(LogEntryType.Escape, $"battle escape begin PL: {party_command_window.player_index} {window_state_log()}");
+        MyDebug.LogMessage(LogType.Escape, $"battle escape begin PL: {party_command_window.player_index} {window_state_log()}");
 
         // In debug mode, holding CTRL forces the outcome: escape_ratio is set to 1, or to 0 when
         // SHIFT is also held.
@@ -597,7 +596,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
 
         if (!escape_success)
         {
-            MyDebug.LogMessage(LogEntryType.Escape, $"battle escape FAIL PL:{escaping_player_index} {window_state_log()}");
+            MyDebug.LogMessage(LogType.Escape, $"battle escape FAIL PL:{escaping_player_index} {window_state_log()}");
             if (turn_list_sprites != null)
             {
                 turn_list_sprites.visible = true;
@@ -622,7 +621,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
             yield break;
         }
 
-        MyDebug.LogMessage(LogEntryType.Escape, $"battle escape SUCCESS PL:{escaping_player_index} {window_state_log()}");
+        MyDebug.LogMessage(LogType.Escape, $"battle escape SUCCESS PL:{escaping_player_index} {window_state_log()}");
         // With one player the whole battle ends as aborted, and no hand-over takes place.
         if (player_count == 1)
         {
@@ -847,7 +846,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
         // is not already selecting, actor selection starts again.
         if (!check_player_in_control() && battle_manager.actor != null && battle_manager.actor.alive && (!actor_command_window.active || !actor_command_window.selected))
         {
-            MyDebug.LogMessage(LogEntryType.BattleFlow,
+            MyDebug.LogMessage(LogType.BattleFlow,
                                 $"starting actor command selection : in after_reinforce_player_change battle_manager.actor is {battle_manager.actor} ACW active:{actor_command_window.active} selected:{actor_command_window.selected}");
 
             start_actor_command_selection();
@@ -916,7 +915,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
         actor_command_window.setup(battle_manager.actor);
         if (back_sprite != null)
         {
-            change_back_sprite_visibility(show: true);
+            change_back_sprite_visibility(true);
         }
 
         actor_command_window.show();
@@ -1073,7 +1072,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
         status_window.unselect();
         status_window.usableItem = usableItem;
         status_window.mode = BattleStatusMode.ActorTarget;
-        status_window.activate(locked: true);
+        status_window.activate(true);
         battle_manager.active_battler = null;
         // The status window's current actor is the first target, and each extra repeat adds that
         // same actor again.

@@ -240,7 +240,7 @@ namespace PELRILOR.Scene
             // The description window sits to the right of the main window, one window_spacing gap
             // away, and takes the same y and height.
             description_window = new Window_Craft_Description(player_index, multiplayer_mode, main_window.right + window_spacing, main_window.y, description_window_width, main_window.height, GameLogic.map.interpreters[player_index].event_id, 
-                is_recipe_book? Control_ItemDescription_Panel.Usage.recipe_book : Control_ItemDescription_Panel.Usage.inventory,//usage
+                is_recipe_book? Control_ItemDescription_Panel.Usage.RecipeBook : Control_ItemDescription_Panel.Usage.Inventory,//usage
                 null,
                 null);
             description_window.description_panel.show_param_updown = false;
@@ -418,7 +418,7 @@ namespace PELRILOR.Scene
                main_window.width, 
                main_window.height, 
                -1,
-               is_recipe_book ? Control_ItemDescription_Panel.Usage.recipe_book : Control_ItemDescription_Panel.Usage.inventory,//usage
+               is_recipe_book ? Control_ItemDescription_Panel.Usage.RecipeBook : Control_ItemDescription_Panel.Usage.Inventory,//usage
                       null,
                       null):
             description_window_left;
@@ -557,9 +557,9 @@ namespace PELRILOR.Scene
             if (InputManager.clicked_outside_window)
                 return;
 
-            for (int i = 0; i < InputManager.game_space_touches.Count; i++)
+            for (int i = 0; i < InputManager.game_space_touches.Count(); i++)
             {
-                TouchLocation touch = InputManager.game_space_touches[i];
+                TouchLocation touch = InputManager.game_space_touches.ElementAt(i);
 
                 for (int j = 0; j < old_touches.Count; j++)
                 {
@@ -1169,9 +1169,9 @@ namespace PELRILOR.Scene
 				}
 
 				// The mode hint needs extra inventories, no effect hints and no feedback, and only
-				// before the Insert phase.
+				// before the ingredient phases.
 				bool hint_show_mode_active = (party!=null && party.additional_inventories!=null && party.additional_inventories.Length>0) && (effect_sprites == null || effect_sprites.Count <= 0) && main_window.feedback_sprite==null;
-				hint_show_mode_active = hint_show_mode_active && main_window.phase < Crafting_Phase.Insert;
+				hint_show_mode_active = hint_show_mode_active && main_window.phase < Crafting_Phase.Select_Primary_Ingredient;
 				bool draw_compare_hint_or_mode = compare_mode || hint_show_mode_active;
 				// While CTRL is held, the ctrl hint hides and the combo hints (mode, compare) show
 				// instead. Sort and inspect follow the ctrl hint.

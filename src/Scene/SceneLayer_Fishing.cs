@@ -277,7 +277,7 @@ namespace PELRILOR.Scene
 
         private void exit_start(int player_index)
         {
-            create_message(Rpg.DataBase.system.terms.commands["FishingExit"].name, player_index, new[] { Rpg.DataBase.system.terms.commands["FishingExitYes"].name, Rpg.DataBase.system.terms.commands["FishingExitNo"].name }, new Action[] { exit_minigame, exit_minigame_cancel });
+            create_message(Rpg.DataBase.system.terms.commands["FishingExit"].name, player_index, new string[] { Rpg.DataBase.system.terms.commands["FishingExitYes"].name, Rpg.DataBase.system.terms.commands["FishingExitNo"].name }, new Action[] { exit_minigame, exit_minigame_cancel });
         }
 
         private void exit_minigame()

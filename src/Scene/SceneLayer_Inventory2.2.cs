@@ -140,7 +140,7 @@ namespace PELRILOR.Scene
 			update_operation();
 		}
 
-		public override void begin_close(bool KeepUIHidden, SceneLayer_Base next_scene = null)
+		public override void begin_close(bool KeepUIHidden = false, SceneLayer_Base next_scene = null)
 		{
 			if (next_scene == null)
 			{

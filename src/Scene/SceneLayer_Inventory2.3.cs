@@ -12,16 +12,9 @@ using PELRILOR.Windows;
 using static PELRILOR.Windows.Control;
 using static PELRILOR.Windows.Control_ImageTable;
 using static PELRILOR.Windows.Inventory_Command;
-using static PELRILOR.Windows.Window_CompareItem;
 using static PELRILOR.Windows.Window_InventoryGrid_Base;
-using static PELRILOR.Windows.Window_InventoryGrid_CraftList2;
-using static PELRILOR.Rpg.DataBase.Core.GraphicsSettings.InventorySettings;
-using static PELRILOR.Windows.Window_Command_CustomButtons;
-using static PELRILOR.Base.Animation.Graphics_Tween;
 
-using RpgRuleset = PELRILOR.Rpg.DataBase.Core.GraphicsSettings.ItemListSettings.RpgRuleset;
 using static PELRILOR.Rpg.Sound;
-using SmallBag = PELRILOR.Windows.Window_ActorBagSmallPreview;
 using Microsoft.Xna.Framework;
 
 namespace PELRILOR.Scene
@@ -453,7 +446,7 @@ namespace PELRILOR.Scene
                             var selected_control = Control.selected_control(player_index);
                             if (window_confronto_1 == null)
                             {
-                                MyDebug.LogMessage(MyDebug.LogFlags.Warnings, "window_confronto_1 was null at SceneLayer_Inventory2.Cancel_Operation Inventory_Command.Inspect 1");
+                                MyDebug.LogMessage(LogType.Warning, "window_confronto_1 was null at SceneLayer_Inventory2.Cancel_Operation Inventory_Command.Inspect 1");
                                 break;
                             }
                             // tab_pressed runs only when selecting did not already put focus on
@@ -482,7 +475,7 @@ namespace PELRILOR.Scene
             Sound.play_cancel();
             if (item_grid_window == null)
             {
-                MyDebug.LogMessage(MyDebug.LogFlags.Warnings, "item_grid_window was null at SceneLayer_Inventory2.Cancel_Operation Inventory_Command.Inspect 2");
+                MyDebug.LogMessage(LogType.Warning, "item_grid_window was null at SceneLayer_Inventory2.Cancel_Operation Inventory_Command.Inspect 2");
             }
             else
             {
@@ -513,7 +506,7 @@ namespace PELRILOR.Scene
             }
             last_control = null;
             if (item_inspected_window == null)
-                MyDebug.LogMessage(MyDebug.LogFlags.Warnings, "item_inspected_window was null at SceneLayer_Inventory2.Cancel_Operation Inventory_Command.Inspect 4");
+                MyDebug.LogMessage(LogType.Warning, "item_inspected_window was null at SceneLayer_Inventory2.Cancel_Operation Inventory_Command.Inspect 4");
         }
         void accept_pressed()
         {
@@ -690,6 +683,11 @@ namespace PELRILOR.Scene
             }
             return false;
         }
+        /// <summary>
+        /// Id of the item tag that allows Use and Place on a boat: as in Tags, the position of its
+        /// key in it_tags (-1, no item, when the database lacks it).
+        /// </summary>
+        static int UsableWithBoat => DataBase.system.terms.it_tags.FindIndex(x => x.name.key == "#UsableWithBoat");
         /// <summary>
         /// Returns None when the command is allowed. Boat and favorites-window checks come before
         /// any per-command rule.

@@ -124,7 +124,7 @@ namespace PELRILOR.Scene
                     {
                         actor_ids.Add(actor.actor_id);
                     }
-                    begin_close(true, new SceneLayer_LevelUp2(player_index, actor_ids));
+                    begin_close(true, new SceneLayer_LevelUp2(player_index, actor_ids, true, null));
                     break;
                 case PELRILOR.Windows.Inventory_Command.QuestLog:
                     begin_close(true, new SceneLayer_QuestLog(player_index, true));
@@ -134,7 +134,7 @@ namespace PELRILOR.Scene
                     // nothing, so the menu stays open rather than opening a scene without data.
                     if(GameLogic.achievements == null)
                     {
-                        MyDebug.LogMessage(MyDebugVerbosity.Minimal, "achievements is null in option_selected in scenelayer inventory2");
+                        MyDebug.LogMessage(LogType.Warning, "achievements is null in option_selected in scenelayer inventory2");
                     }
                     if(GameLogic.achievements != null)
                     {
@@ -288,7 +288,7 @@ namespace PELRILOR.Scene
             }
 
             //fix for useitem use of combattech using all allies always potentially
-            if(selected_item.is_usableItem && ((selected_item.@object as UsableItem).scope == ItemTarget.AllyAll || selected_item.@object.id > 1000))
+            if(selected_item.is_usableItem && ((selected_item.@object as UsableItem).scope == UsableItem.Scope.AllAllies || selected_item.@object.id > 1000))
             {
                 // Party-wide items, and any item whose id is above 1000, skip target choice and
                 // are used with a null target.

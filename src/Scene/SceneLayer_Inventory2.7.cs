@@ -116,7 +116,7 @@ namespace PELRILOR.Scene
 			Sound.play(SystemSound.MoveItem);
 		}
 
-		public void repair_start(bool quick)
+		public void repair_start(bool quick = false)
 		{
 			// Loops because cancel_operation may unwind only one level of a nested operation;
 			// repairs start only with no operation pending.

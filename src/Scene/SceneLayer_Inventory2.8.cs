@@ -52,7 +52,7 @@ namespace PELRILOR.Scene
 				break;
 			case Inventory_Command.UseItemAllParty:
 				Window_Command_ActorChoice.item_target_actors_string(player_index, selected_item, actor, out option_texts, out list_actors, out enabled_options, true);
-				int item_count = party.item_number_from_id(selected_item._item_id); 
+				int item_count = party.item_number_from_id((int)selected_item._item_id); 
 				// Using the item on the whole party takes one unit per member of the first target
 				// group. For example, with 2 units and a group of 3 actors, it reports
 				// insufficient items and rejects the command.
@@ -382,7 +382,7 @@ namespace PELRILOR.Scene
 			case Inventory_Command.UseItemAllParty:
 				// The all-party list is rebuilt only while there are enough units for every battle
 				// actor. Otherwise option_texts stays null, and the check below closes the popup.
-				if ( party.item_number_from_id(selected_item._item_id) >=  party.battle_actors.Count)
+				if ( party.item_number_from_id((int)selected_item._item_id) >=  party.battle_actors.Count)
 					Window_Command_ActorChoice.item_target_actors_string(player_index, selected_item, actor, out option_texts, out list_actors, out enabled_options, true);
 				break;
 			case Inventory_Command.UseItem:
@@ -460,7 +460,7 @@ namespace PELRILOR.Scene
 			if (slot_index<0)
 			{
 				//selected_item this in public but we do nullcheck
-				MyDebug.LogMessage( MyDebug.LogLevel.WARNING , "Unexpected Behaviour, origin slot_index<0 in SLI2.equip_to_target");
+				MyDebug.LogMessage( LogType.Warning , "Unexpected Behaviour, origin slot_index<0 in SLI2.equip_to_target");
 				Sound.play_buzzer();
 				operation_end();
 				return;

@@ -227,7 +227,7 @@ namespace PELRILOR.Scene {
             stored_inventory_layer_event_ids[player_index] = new int[2];
         }
 
-        public SceneLayer_Inventory2(int player_index, int event_id, bool take_only, int start_actor) : base(player_index) {
+        public SceneLayer_Inventory2(int player_index, int event_id, bool take_only, int start_actor = -1) : base(player_index) {
             this.other_inv_is_take_only = take_only;
             this.restore_scenelayer = false;
             this.start_actor = start_actor;
@@ -238,7 +238,7 @@ namespace PELRILOR.Scene {
             stored_inventory_layer_event_ids[player_index] = new int[] { event_id, take_only ? 1 : 0 };
         }
 
-        public SceneLayer_Inventory2(int player_index, int event_id, List<ShopRule> shop_parameters, int start_actor) : base(player_index) {
+        public SceneLayer_Inventory2(int player_index, int event_id, List<ShopRule> shop_parameters, int start_actor = -1) : base(player_index) {
             // The shop counts as take-only when any rule is SpecialRule with data_id 1.
             this.other_inv_is_take_only = shop_parameters.Any(x => x.code == ShopRule.RuleCode.SpecialRule && x.data_id == 1);
             this.start_actor = start_actor;

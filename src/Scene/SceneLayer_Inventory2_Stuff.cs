@@ -1,5 +1,3 @@
-using Android.Content;
-using Android.OS;
 using PELRILOR;
 using PELRILOR.Base;
 using PELRILOR.Drawing;
@@ -60,7 +58,7 @@ namespace PELRILOR.Scene
 
 
         // called when using item on actor(s)
-        internal virtual void use_item(IEnumerable<Game_Battler> targets, bool all_party)
+        internal virtual void use_item(IEnumerable<Game_Battler> targets, bool all_party = false)
         {
 
 
@@ -283,7 +281,7 @@ namespace PELRILOR.Scene
         {
             if (actor_sprite == null)
                 return;
-            actor_sprite.start_animation(animation, 0);
+            actor_sprite.start_animation(animation, 0, 0);
             animation = null;
             // animation is set to null after it starts, so a second arrival does not replay it.
             animation_initialized = true;

@@ -76,7 +76,7 @@ namespace PELRILOR.Scene
             // callback are already set, so the screen still works.
             if(GameLogic.achievements==null)
             {
-                MyDebug.LogMessage(LogLevel.ERROR,"achievements is null in SceneLayer_LevelUp2 in SceneLayer_LevelUp2");
+                MyDebug.LogMessage(LogType.Error,"achievements is null in SceneLayer_LevelUp2 in SceneLayer_LevelUp2");
                 return;
             }
 

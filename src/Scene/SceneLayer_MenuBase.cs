@@ -406,7 +406,7 @@ namespace PELRILOR.Scene
 			//do nothing by default
 		}
 
-		public virtual void begin_close(bool KeepUIHidden, SceneLayer_Base next_scene = null)
+		public virtual void begin_close(bool KeepUIHidden = false, SceneLayer_Base next_scene = null)
 		{
 			// The back sprite is removed at once, so it does not stay on screen during the closing
 			// animation.

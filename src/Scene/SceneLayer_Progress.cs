@@ -44,7 +44,7 @@ namespace PELRILOR.Scene
 		/// window; setting both leaves no windows, and update then dereferences a null completion
 		/// window.
 		/// </summary>
-		public SceneLayer_Progress(int player_index, bool only_statistics, bool only_progress, bool individual = false, bool from_inventory = false) : base(player_index) {
+		public SceneLayer_Progress(int player_index, bool only_statistics, bool only_progress = false, bool individual = false, bool from_inventory = false) : base(player_index) {
 			this.only_statistics = only_statistics;
 			this.only_progress = only_progress;
 			this.individual = individual;

@@ -138,7 +138,8 @@ namespace PELRILOR.Scene
                 x: bounds.x, y: bounds.y,
                 width: p_width, height: width,
                 commands: this.list_states_command,
-                player_index: player_index, viewplane: this.viewport, arrow_visibile: true);
+                player_index: player_index, viewport: this.viewport);
+            this.main_window.arrows_visible = true;
             this.main_window.activate(true);
             this.main_window.update_scrollbar();
             this.main_window.transitionBehav = TransitionBehaviour.top;
@@ -150,7 +151,7 @@ namespace PELRILOR.Scene
 	            (player_index, false,
                     main_window.x + main_window.width + window_spacing,
                     main_window.y,
-                    descrWindowWidth, width, -1, control_description_usage: Control_ItemDescription_Panel.Usage.States, viewplane: null, usable_offset_2k: null);
+                    descrWindowWidth, width, -1, usage: Control_ItemDescription_Panel.Usage.States);
             this.description_window.viewport = this.viewport;
             // This indexes list_states with the main window's index, so the list must not be
             // empty.
@@ -195,7 +196,7 @@ namespace PELRILOR.Scene
 
 	        if (!main_window.active)
 		    {
-		        main_window.update_touch_selection(allow_mouse_buttons:true);
+		        main_window.update_touch_selection(true);
 		    }
             if (ApplicationSettings.DebugMode && InputManager.trigger(player_index, Command.CTRL, true)) {
                 debug = !debug;
@@ -261,7 +262,7 @@ namespace PELRILOR.Scene
 	    internal override void terminate()
 	    {
 		    
-		    InputManager.DetachAllHandlersFrom(this, player_index, keyboard_too: true);
+		    InputManager.DetachAllHandlersFrom(this, player_index, dispose: true);
             base.terminate();
         }
 	    

@@ -47,12 +47,12 @@ public class Scene_Debug : Scene_MenuBase
 		// the left list has focus.
 		if (left_window.active && InputManager.press(player_index, Command.CTRL))
 		{
-			if (InputManager.trigger(player_index, Command.L, valid_argument: true))
+			if (InputManager.trigger(player_index, Command.L, trigger_once: true))
 			{
 				GameLogic.debug.toggle_switches();
 				refresh();
 			}
-			else if (InputManager.trigger(player_index, Command.R, valid_argument: true))
+			else if (InputManager.trigger(player_index, Command.R, trigger_once: true))
 			{
 				GameLogic.debug.toggle_variables();
 				refresh();

@@ -400,11 +400,11 @@ internal class Scene_File : Scene_MenuBase
 
 	public void update_savefile_selection()
 	{
-		if (InputManager.trigger(player_index, Command.C, valid_argument: true))
+		if (InputManager.trigger(player_index, Command.C, trigger_once: true))
 		{
 			on_savefile_ok();
 		}
-		else if (InputManager.trigger(player_index, Command.B, valid_argument: true))
+		else if (InputManager.trigger(player_index, Command.B, trigger_once: true))
 		{
 			on_savefile_cancel();
 		}
@@ -429,17 +429,17 @@ internal class Scene_File : Scene_MenuBase
 		if (InputManager.repeat(player_index, Command.DOWN))
 		{
 			// Held keys repeat without wrapping; wrapping happens only on the first press.
-			cursor_down(InputManager.trigger(player_index, Command.DOWN, valid_argument: true));
+			cursor_down(InputManager.trigger(player_index, Command.DOWN, trigger_once: true));
 		}
 		if (InputManager.repeat(player_index, Command.UP))
 		{
-			cursor_up(InputManager.trigger(player_index, Command.UP, valid_argument: true));
+			cursor_up(InputManager.trigger(player_index, Command.UP, trigger_once: true));
 		}
-		if (InputManager.trigger(player_index, Command.R, valid_argument: true))
+		if (InputManager.trigger(player_index, Command.R, trigger_once: true))
 		{
 			cursor_pagedown();
 		}
-		if (InputManager.trigger(player_index, Command.L, valid_argument: true))
+		if (InputManager.trigger(player_index, Command.L, trigger_once: true))
 		{
 			cursor_pageup();
 		}

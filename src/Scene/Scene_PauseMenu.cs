@@ -680,7 +680,7 @@ namespace PELRILOR.Scene
             }
             else 
             {
-                MyDebug.LogMessage(MyDebug.LogFlags.Exceptions, $"achievements is null in command_cheats in ScenePause menu");
+                MyDebug.LogMessage(LogType.Error, $"achievements is null in command_cheats in ScenePause menu");
             }
             cheats_window.center();
             cheats_window.viewport = viewport;
@@ -1247,12 +1247,12 @@ namespace PELRILOR.Scene
                 else
                 {
                     cheats_window.close();
-                    command_window.activate(active: true);
+                    command_window.activate(true);
                 }
             }
             else
             {
-                command_window.activate(active: true);
+                command_window.activate(true);
             }
         }
         private void command_disconnect()
@@ -1453,7 +1453,7 @@ namespace PELRILOR.Scene
             IEnumerator<int> awaiter = ProcedureManager.await_window(window_text_input, () => entered_cheat = window_text_input.get_text(), () => exit = true);
             while (awaiter.MoveNext()) yield return 1;
 
-            InputManager.DetachAllHandlersFrom(window_text_input, player_index, delete_control: true);
+            InputManager.DetachAllHandlersFrom(window_text_input, player_index, dispose: true);
             opwin.dismiss_popup(window_text_input);
             window_text_input = null;
             // Cancelling the popup or confirming an empty text ends the procedure without a

@@ -172,7 +172,7 @@ namespace PELRILOR.Scene
 			background_sprite.zoom_x = background_sprite.zoom_y = (float)GraphicSettings.render_height / (float)background_sprite.bitmap.height;
 			center_sprite(background_sprite);
 
-			version_sprite = Sprite.Create_Label(null, DataBase.ApplicationFullVersionText);
+			version_sprite = Sprite.Create_Label(null, DataBase.ApplicationFullVersionText, new PELRILOR.Base.Color(0f, 0f, 0f, 0f), true);
 			version_sprite.ox = 0;
 			version_sprite.oy = version_sprite.height;
 			version_sprite.x = 6;
@@ -181,7 +181,7 @@ namespace PELRILOR.Scene
 			// A 512-pixel label, centred horizontally and anchored 48 pixels above the bottom
 			// edge. Pooling is turned off for its bitmap because it is redrawn every frame while
 			// it lives.
-			status_sprite = Sprite.Create_Label(null, 512);
+			status_sprite = Sprite.Create_Label(null, 512, new PELRILOR.Base.Color(0f, 0f, 0f, 0f), true);
 			status_sprite.bitmap.rt_pool_disabled = true;
 			status_sprite.ox = status_sprite.width / 2;
 			status_sprite.oy = 0;

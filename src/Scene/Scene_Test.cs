@@ -227,7 +227,7 @@ namespace PELRILOR.Scene
 				// row.
 				foreach (var prop in DataBase.system.preconfigured_armors)
 				{
-						if (prop != null && prop.type != Items.GearType.none && prop.recipe_id > 0)
+						if (prop != null && prop.type != ItemType.none && prop.recipe_id > 0)
 						{
 							var item = GameLogic.implementPreconfArmor(prop.list_id);
 							b1.draw_item_icon(item, j, k, true, odd);
@@ -248,7 +248,7 @@ namespace PELRILOR.Scene
 					bool odd = false;
 					foreach (var prop in DataBase.system.preconfigured_armors)
 					{
-						if (prop != null && prop.type != Items.GearType.none && prop.recipe_id > 0)
+						if (prop != null && prop.type != ItemType.none && prop.recipe_id > 0)
 						{
 							var item = GameLogic.implementPreconfArmor(prop.list_id);
 							b2.draw_icon(prop.list_icon, j, k, true);

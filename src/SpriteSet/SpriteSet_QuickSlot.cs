@@ -243,7 +243,7 @@ namespace PELRILOR.SpriteSet
 
 				// Every icon and text draw up to end_draw_over is batched onto contents. The box
 				// backgrounds are blitted before this call so that they end up underneath.
-				Graphics.prepare_draw_over("barra_equip", this.contents, draw_target_is_screen: false, depth_test: false, inverse_transform, null);
+				Graphics.prepare_draw_over("barra_equip", this.contents, false, false, inverse_transform, null);
 				int src_y = 0;
 				int src_icon_size = icon_size;
 				for (int j = 0; j < this.party.actors_no_reinf.Length; j++)
@@ -256,14 +256,14 @@ namespace PELRILOR.SpriteSet
 						drawy_base = item_rect.y + (SpriteSet_QuickSlot.big_box_source_rect.height - icon_size) / 2;
 					if(kind == 0 && GameLogic.actors[actor_id].battle_weapon != null)
 					{
-						this.contents.draw_item_icon(GameLogic.actors[actor_id].battle_weapon, x + icon_size / 6, drawy_base + (j * item_height), centered: true);
+						this.contents.draw_item_icon(GameLogic.actors[actor_id].battle_weapon, x + icon_size / 6, drawy_base + (j * item_height), true);
 						this.contents.draw_icon_with_scale(IconId.EQUIP, x + icon_size / 6 + 15, drawy_base + (j * item_height));
 					}
 					else if(equips != null)
 					{
 						if (equips.@object != null)
 						{
-							this.contents.draw_item_icon(equips, x + icon_size / 6, drawy_base + (j * item_height), centered: true);
+							this.contents.draw_item_icon(equips, x + icon_size / 6, drawy_base + (j * item_height), true);
 						}
 					}
 					else
@@ -274,10 +274,10 @@ namespace PELRILOR.SpriteSet
 						this.contents.draw_icon(icon, x + icon_size / 6, drawy_base + (j * item_height), true);
 					}
 					var armor = equips?.@object as Armor;
-					this.contents.draw_icon(DataBase.system.terms.@params[13].icon_index, dest_x_of_icon, src_y, centered: true);
-					this.contents.draw_icon(DataBase.system.terms.@params[14].icon_index, dest_x_of_icon, src_y + icon_size, centered: true);
-					this.contents.draw_icon(DataBase.system.terms.@params[15].icon_index, dest_x_of_icon, src_y + icon_size*2, centered: true);
-					this.contents.draw_icon(DataBase.system.terms.@params[16].icon_index, dest_x_of_icon, src_y + icon_size*3, centered: true);
+					this.contents.draw_icon(DataBase.system.terms.@params[13].icon_index, dest_x_of_icon, src_y, true);
+					this.contents.draw_icon(DataBase.system.terms.@params[14].icon_index, dest_x_of_icon, src_y + icon_size, true);
+					this.contents.draw_icon(DataBase.system.terms.@params[15].icon_index, dest_x_of_icon, src_y + icon_size*2, true);
+					this.contents.draw_icon(DataBase.system.terms.@params[16].icon_index, dest_x_of_icon, src_y + icon_size*3, true);
 
 					this.contents.draw_text(dest_x_of_icon, src_y + (src_icon_size/4), 24, 24, GameLogic.actors[ actor_id ].STR.ToString(), 1, 1f, 1f, 0f);
 					this.contents.draw_text(dest_x_of_icon, src_y + icon_size + (src_icon_size/4), 24, 24, GameLogic.actors[ actor_id ].AGI.ToString(), 1, 1f, 1f, 0f);
@@ -318,7 +318,7 @@ namespace PELRILOR.SpriteSet
 					dest_x_of_icon += item_width;
 				}
 
-				Graphics.prepare_draw_over("barra_equip", this.contents, draw_target_is_screen: false, depth_test: false, inverse_transform, null);
+				Graphics.prepare_draw_over("barra_equip", this.contents, false, false, inverse_transform, null);
 				int param_spacing = 0;
 				int icon_size = 24;
 				int param_x_base = 14;
@@ -329,14 +329,14 @@ namespace PELRILOR.SpriteSet
 					var equips = GameLogic.actors[actor_id].equips.ElementAt(kind);
 					if(kind == 0 && GameLogic.actors[actor_id].battle_weapon != null)
 					{
-						this.contents.draw_item_icon(GameLogic.actors[actor_id].battle_weapon, src_x + 6, 12, centered: true);
+						this.contents.draw_item_icon(GameLogic.actors[actor_id].battle_weapon, src_x + 6, 12, true);
 						this.contents.draw_icon_with_scale(IconId.EQUIP, src_x + icon_size - 2, icon_size);
 					}
 					else if(equips != null)
 					{
 						if (equips.@object != null)
 						{
-							this.contents.draw_item_icon(equips, src_x + 6, 12, centered: true);
+							this.contents.draw_item_icon(equips, src_x + 6, 12, true);
 						}
 					}
 					else
@@ -345,10 +345,10 @@ namespace PELRILOR.SpriteSet
 						this.contents.draw_icon(icon, src_x + 6, 12, true);
 					}
 					var armor = equips?.@object as Armor;
-					this.contents.draw_icon(DataBase.system.terms.@params[13].icon_index, src_x + icon_size + param_spacing + param_x_base, src_y, centered: true);
-					this.contents.draw_icon(DataBase.system.terms.@params[14].icon_index, src_x + (icon_size + param_spacing) * 2 + param_x_base, src_y, centered: true);
-					this.contents.draw_icon(DataBase.system.terms.@params[15].icon_index, src_x + (icon_size + param_spacing) * 3 + param_x_base, src_y, centered: true);
-					this.contents.draw_icon(DataBase.system.terms.@params[16].icon_index, src_x + (icon_size + param_spacing) * 4 + param_x_base, src_y, centered: true);
+					this.contents.draw_icon(DataBase.system.terms.@params[13].icon_index, src_x + icon_size + param_spacing + param_x_base, src_y, true);
+					this.contents.draw_icon(DataBase.system.terms.@params[14].icon_index, src_x + (icon_size + param_spacing) * 2 + param_x_base, src_y, true);
+					this.contents.draw_icon(DataBase.system.terms.@params[15].icon_index, src_x + (icon_size + param_spacing) * 3 + param_x_base, src_y, true);
+					this.contents.draw_icon(DataBase.system.terms.@params[16].icon_index, src_x + (icon_size + param_spacing) * 4 + param_x_base, src_y, true);
 
 					this.contents.draw_text(src_x + icon_size + param_spacing + param_x_base, src_y + 10, 24, 24, GameLogic.actors[actor_id].STR.ToString(), 1, 1f, 1f, 0f);
 					this.contents.draw_text(src_x + (icon_size + param_spacing) * 2 + param_x_base, src_y + 10, 24, 24, GameLogic.actors[actor_id].AGI.ToString(), 1, 1f, 1f, 0f);
@@ -633,7 +633,7 @@ namespace PELRILOR.SpriteSet
 
 			if (left) {
 				if (this.vertical) {
-					text.draw_icon_angle(DataBase.system.terms.commands[ 230 ].icon_index, 0, 0, centered: true, 90);
+					text.draw_icon_angle(DataBase.system.terms.commands[ 230 ].icon_index, 0, 0, true, 90);
 					text.draw_text_ex(16, 0, GameTextHelper.convert_hotkey(player_index, Command.L) ?? "", text.width / 2, text.height);
 
 					sprite.x = x;
@@ -654,7 +654,7 @@ namespace PELRILOR.SpriteSet
 			} else {
 				if (this.vertical) {
 					text.draw_text_ex(0, 0, GameTextHelper.convert_hotkey(player_index, Command.R) ?? "", text.width / 2, text.height);
-					text.draw_icon_angle(DataBase.system.terms.commands[ 231 ].icon_index, 16, 0, centered: true, 90);
+					text.draw_icon_angle(DataBase.system.terms.commands[ 231 ].icon_index, 16, 0, true, 90);
 
 					sprite.x = this.x + this.width - text.width + 4;
 				} else {

@@ -193,7 +193,7 @@ namespace PELRILOR.SpriteSet
         }
 
         //refresh the displayed status effects and descriptions
-        public void refresh_actor_states(Game.Game_Actor sel_actor)
+        public void refresh_actor_states(Game.Game_Actor sel_actor = null)
         {
             if (_detailed)
             {

@@ -7,6 +7,7 @@ namespace PELRILOR.Sprites
     using PELRILOR.Base;
     using Microsoft.Xna.Framework.Graphics;
     using static PELRILOR.Rpg.Voice;
+    using Viewport = PELRILOR.Drawing.Viewport;
 
     /// <summary>
     /// Builds one sprite per glyph layer and keeps each layer's base position, so effects can

@@ -7,9 +7,7 @@ using PELRILOR.Game;
 using PELRILOR.Rpg;
 using PELRILOR.Drawing;
 using Color = PELRILOR.Base.Color;
-using RColor = PELRILOR.Base.RColor;
 using Dictionary = System.Collections.Generic.Dictionary<object, object>;
-using static PELRILOR.Debug.Debug;
 namespace PELRILOR.Sprites
 {
   /*===============================================================

@@ -284,7 +284,7 @@ namespace PELRILOR.Sprites {
                 AdvancedBitmap bitmap = new AdvancedBitmap((int)size.X, (int)size.Y);
                 bitmap.clear(label_color);
                 if (line_count > 1) {
-                    bitmap.draw_text_ex(0, 0, text, lineHeight: line_count* GraphicSettings.default_line_height, terminator: 1);
+                    bitmap.draw_text_ex(0, 0, text, bitmap.width, line_count* GraphicSettings.default_line_height, 1);
                 } else {
                     bitmap.draw_text(0, 0, bitmap.width, line_count * GraphicSettings.default_line_height, text, 1);
                 }
@@ -531,7 +531,7 @@ namespace PELRILOR.Sprites {
                     float downward_offset = (minpos + 2 * (floating_remainder - 1));
                     // Sprites drawn below others, or without ripples, sink 2 more pixels and sort
                     // just above the next water sub-level.
-                    if (character.priority_type == Game_CharacterBase.PriorityType.BelowCharacters || !character.ripples_enabled) {
+                    if (character.priority_type == EventTemplate.Page.PriorityType.BelowCharacters || !character.ripples_enabled) {
                         dz = (0.125f + (((relative_water_level + 2) / (float)WaterSettings.water_subdivisions)) * 1f) / 255f;
                         y -= (int)downward_offset + 2;
                     } else {
@@ -583,7 +583,7 @@ namespace PELRILOR.Sprites {
                 int vertical_offset = parent.height / 4;
                 float minpos = Math.Max(boxposition - vertical_offset, 0);
                 float downward_offset = (minpos + 2 * (floating_remainder - 1));
-                if (character.priority_type == Game_CharacterBase.PriorityType.BelowCharacters) {
+                if (character.priority_type == EventTemplate.Page.PriorityType.BelowCharacters) {
                     y -= (int)downward_offset + 2;
                 } else {
                     y -= (int)downward_offset;

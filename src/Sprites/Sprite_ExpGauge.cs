@@ -122,7 +122,7 @@ namespace PELRILOR.Sprites
             {
                 if (!error_logged)
                 {
-                    MyDebug.LogMessage(LogChannel.Warning ,
+                    MyDebug.LogMessage(LogType.Warning ,
                         "Actor was null in the sprite_expgauge.refresh() method, this is unwanted and might happen in multiplayer games. Please fix as soon as possible");
                     error_logged = true;
                 }

@@ -28,7 +28,7 @@ namespace PELRILOR.Sprites
 
         public int particle_count => particles.Count;
 
-        public Sprite_ParticleGenerator(Game.Game_ParticleGenerator generator, Viewport vp, Sprite_Base parent)
+        public Sprite_ParticleGenerator(Game.Game_ParticleGenerator generator, Viewport vp, Sprite_Base parent = null)
         {
             this.generator = generator;
             parent_sprite = parent;
@@ -130,16 +130,16 @@ namespace PELRILOR.Sprites
             generator.start_instantate();
             Point zero = Point.Zero;
             var type = generator.data.type;
-            if (generator.override_position != ParticleGenerator.ParticleGeneratorType.Self)
+            if (generator.override_position != ParticleGenerator.ParticleGeneratorType.Default)
             {
                 type = generator.override_position;
             }
 
             if (parent_sprite != null && !parent_sprite.disposed &&
-                type != ParticleGenerator.ParticleGeneratorType.Self &&
+                type != ParticleGenerator.ParticleGeneratorType.Default &&
                 type != ParticleGenerator.ParticleGeneratorType.AboveLight)
             {
-                // Generator types after Self map onto anchor types shifted by one.
+                // Generator types after Default map onto anchor types shifted by one.
                 zero = parent_sprite.get_anchor((AnchorType)(type - 1));
             }
 

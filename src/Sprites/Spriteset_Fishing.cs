@@ -8,6 +8,7 @@ using PELRILOR.Rpg;
 using PELRILOR.Input;
 
 using PELRILOR.SpriteSet;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace PELRILOR.Sprites
 {
@@ -217,9 +218,9 @@ namespace PELRILOR.Sprites
 				// player gets -1.
 				if (GameLogic.players.Length > 1)
 				{
-					bmp.window_back(bmp.width, bmp.height, set, player_index, GraphicSettings.ui_recolor, Bitmap.ui_color(3, set));
+					GraphicsWindowHelpers.window_back(bmp, bmp.width, bmp.height, set, player_index, GraphicSettings.ui_recolor, Bitmap.ui_color(3, set), GraphicSettings.ui_background);
 				}
-				else bmp.window_back(bmp.width, bmp.height, set, -1, GraphicSettings.ui_recolor, Bitmap.ui_color(3, set));
+				else GraphicsWindowHelpers.window_back(bmp, bmp.width, bmp.height, set, -1, GraphicSettings.ui_recolor, Bitmap.ui_color(3, set), GraphicSettings.ui_background);
 			}
 
 			// The whole interior is repainted on every call, so a refresh covers the previous

@@ -9,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Viewport = PELRILOR.Drawing.Viewport;
+using Color = Microsoft.Xna.Framework.Color;
+using Performance = PELRILOR.Base.Performance;
 
 namespace PELRILOR.Sprites {
     public class Spriteset_Map {

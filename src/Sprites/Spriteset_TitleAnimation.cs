@@ -861,7 +861,7 @@ namespace PELRILOR.Sprites {
 			AdvancedBitmap ab = new AdvancedBitmap(150, 95);
 			ab.blt(0, 0, GraphicCache.title1(name), new Rect(0, 0, 150, 95));
 			// Sale percentage drawn tilted by pi/12 rad (15 degrees).
-			ab.draw_text(45, -8, 150, 95, string.Format("{0}%", sale), alignment: 0, scale_x: 1.8f, scale_y: 1.8f, angle: 0.2617993877991494f);
+			ab.draw_text(45, -8, 150, 95, string.Format("{0}%", sale), padding: 0, scale_x: 1.8f, scale_y: 1.8f, angle: 0.2617993877991494f);
 			banner.bitmap = ab;
 
 			banner.ox = banner.bitmap.width / 2;

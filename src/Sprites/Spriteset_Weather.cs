@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using PELRILOR.Base;
 using Color = PELRILOR.Base.Color;
-using RColor = PELRILOR.Base.RColor;
 using PELRILOR.Drawing;
 using PELRILOR.Rpg;
 

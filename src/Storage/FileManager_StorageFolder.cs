@@ -424,14 +424,14 @@ namespace PELRILOR.Storage
 					}
 					catch (Exception ex)
 					{
-						try { MyDebug.LogMessage(LC.STORAGE, String.Format("Exception e:[[{0}]] while reading drive:{1} in FM_SF.getAvailableSpace", ex.Message, drive)); }
-						catch (Exception e2) { MyDebug.LogMessage(LC.STORAGE, "Exception 2 e:[[" + ex.Message + "]] e2 :[[" + e2.Message + "]] while reading a drive in FM_SF.getAvailableSpace"); }
+						try { MyDebug.LogMessage(LogType.Storage, String.Format("Exception e:[[{0}]] while reading drive:{1} in FM_SF.getAvailableSpace", ex.Message, drive)); }
+						catch (Exception e2) { MyDebug.LogMessage(LogType.Storage, "Exception 2 e:[[" + ex.Message + "]] e2 :[[" + e2.Message + "]] while reading a drive in FM_SF.getAvailableSpace"); }
 					}
 				}
 			}
 			catch (Exception ex3)
 			{
-				MyDebug.LogMessage(LC.STORAGE, "Exception 3 e3:[[" + ex3.Message + "]] while reading drives in FM_SF.getAvailableSpace");
+				MyDebug.LogMessage(LogType.Storage, "Exception 3 e3:[[" + ex3.Message + "]] while reading drives in FM_SF.getAvailableSpace");
 			}
 			return size;
 		}
@@ -439,6 +439,20 @@ namespace PELRILOR.Storage
 		public override bool Empty()
 		{
 			return this.GetDirs(".").Length == 0 && this.GetFiles().Length == 0;
+		}
+
+		/// <summary>
+		/// Deletes the files of the folder itself (GetFiles()) whose name is not in
+		/// paths_to_exclude; subfolders are left alone.
+		/// </summary>
+		public override void CleanUp(string[] paths_to_exclude)
+		{
+			foreach (var file in GetFiles())
+			{
+				if (paths_to_exclude != null && paths_to_exclude.Contains(file))
+					continue;
+				DeleteFile(file);
+			}
 		}
 	}
 }

@@ -405,6 +405,15 @@ namespace PELRILOR.Storage
 
     public abstract class FileManager
     {
+        /// <summary>
+        /// Which kind of store a file manager writes to.
+        /// </summary>
+        public enum SaveMethod
+        {
+            NOTSET,
+            STORAGEFOLDER
+        }
+
         bool _initialized = false;
 
         public bool Initialized
@@ -508,6 +517,10 @@ namespace PELRILOR.Storage
         }
 
         public abstract string[] GetDirs(string name);        
+        public string[] GetDirs()
+        {
+            return GetDirs("*");
+        }
         public abstract string[] GetSubfolders(string name, bool recursive);
         public int GetSubfoldersCount(string name, bool recursive)
         {
@@ -518,6 +531,10 @@ namespace PELRILOR.Storage
         public String[] GetFiles()
         {
             return GetFiles(".", "*", false);
+        }
+        public String[] GetFiles(String path, String pattern)
+        {
+            return GetFiles(path, pattern, false);
         }
 
         public abstract string getWinPath(String path);

@@ -62,6 +62,10 @@ namespace PELRILOR.Storage
 		public abstract long getExtractedSize(string archiveFilenameIn, out List<string> content);
 
 		public abstract void extractFile(Stream fs, string overrideRoot, List<string> ignore_files);
+		public void extractFile(Stream fs, string overrideRoot)
+		{
+			this.extractFile(fs, overrideRoot, null);
+		}
 
 		public abstract void packFolders(string filename, List<string> folder_names, bool recursive);
 		public void packFolders(string filename, List<string> folder_names)
@@ -115,7 +119,7 @@ namespace PELRILOR.Storage
 		}
 		public abstract Stream getFile(object genericZipFile, string internal_file);
 
-		public abstract object Open(string filename, bool keepinmemory);
+		public abstract object Open(string filename, bool keepinmemory = false);
 
 		public abstract void Close(object genericZipFile, bool close_underlying_stream);
 

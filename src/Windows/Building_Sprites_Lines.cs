@@ -234,17 +234,17 @@ namespace PELRILOR.Windows
                 // Indoor floor mode never draws walls, even for tiles that have a wall_id.
                 bool wall = tileInfo.wall_id != 0 && tileInfo.layer == 0 && !building_player.building_mode_PavimentiInterni;
                 // Walls get extra height below the top face, one tileDepth for each wall level, so
-                // a 2-level wall is tileWidth + 2*tileDepth tall.
-                Bitmap bitmap = new Bitmap((int)GraphicSettings.tileWidth, (int)GraphicSettings.tileWidth + (wall ? GraphicSettings.tileDepth * altezza_muro : 0));
+                // a 2-level wall is tileSize + 2*tileDepth tall.
+                Bitmap bitmap = new Bitmap((int)GraphicSettings.tileSize, (int)GraphicSettings.tileSize + (wall ? GraphicSettings.tileDepth * altezza_muro : 0));
                 Bitmap bmp = GraphicCache.tileset(tileInfo.bitmap_name);
                 if (bmp == null)
                     return;
 
                 Base.Rect src_rect = new Base.Rect(tileInfo.make_source_rect());
-                src_rect.width = (int)GraphicSettings.tileWidth;
-                src_rect.height = (int)GraphicSettings.tileWidth;
+                src_rect.width = (int)GraphicSettings.tileSize;
+                src_rect.height = (int)GraphicSettings.tileSize;
 
-                bitmap.blt(new Base.Rect(0, 0, (int)GraphicSettings.tileWidth, (int)GraphicSettings.tileWidth), bmp, src_rect);
+                bitmap.blt(new Base.Rect(0, 0, (int)GraphicSettings.tileSize, (int)GraphicSettings.tileSize), bmp, src_rect);
 
                 //muri
                 if (wall)
@@ -261,7 +261,7 @@ namespace PELRILOR.Windows
                             src_rect = new Base.Rect(wall_src_rect.X + (w % 2) * 16 * 3,
                             wall_src_rect.Y + (w / 2) * 12 * 3,
                             16, 12);
-                            bitmap.blt(new Base.Rect((w % 2) * 16, (w / 2) * 12 + GraphicSettings.tileWidth + i * GraphicSettings.tileDepth, 16, 12), wall_bmp, src_rect);
+                            bitmap.blt(new Base.Rect((w % 2) * 16, (w / 2) * 12 + GraphicSettings.tileSize + i * GraphicSettings.tileDepth, 16, 12), wall_bmp, src_rect);
                         }
                 }
 
@@ -285,12 +285,12 @@ namespace PELRILOR.Windows
                 // When building above the player indoors, the preview is rebuilt with one wall
                 // level for each level of height difference. oy is set to the top face so the
                 // extra wall hangs below the target cell.
-                if (building_preview_sprite.height != GraphicSettings.tileWidth + GraphicSettings.tileDepth * (dest_z - player.z))
+                if (building_preview_sprite.height != GraphicSettings.tileSize + GraphicSettings.tileDepth * (dest_z - player.z))
                 {
                     setup_building_item_preview(dest_z - player.z);
                     // This oy applies only to the freshly rebuilt bitmap. Later frames take the
                     // else branch and anchor at full height.
-                    building_preview_sprite.oy = GraphicSettings.tileWidth;
+                    building_preview_sprite.oy = GraphicSettings.tileSize;
                 }
                 else
                     building_preview_sprite.oy = building_preview_sprite.height;
@@ -299,13 +299,13 @@ namespace PELRILOR.Windows
             {
                 // Carpets expect no wall band, while other tiles expect one level. The preview is
                 // rebuilt whenever its height does not match that.
-                if (building_preview_sprite.height != GraphicSettings.tileWidth + GraphicSettings.tileDepth * (player.tile_to_build.is_carpet ? 0 : 1))
+                if (building_preview_sprite.height != GraphicSettings.tileSize + GraphicSettings.tileDepth * (player.tile_to_build.is_carpet ? 0 : 1))
                     setup_building_item_preview(1);
             }
             // Tile positions snap to whole cells by truncating fdest. Object and event previews
             // use the fractional position instead.
-            building_preview_sprite.x = (int)(fdest_x) * GraphicSettings.tileWidth + GraphicSettings.tileWidth / 2;
-            building_preview_sprite.y = ((int)(fdest_y) + 1) * GraphicSettings.tileWidth - dest_z * GraphicSettings.tileDepth;
+            building_preview_sprite.x = (int)(fdest_x) * GraphicSettings.tileSize + GraphicSettings.tileSize / 2;
+            building_preview_sprite.y = ((int)(fdest_y) + 1) * GraphicSettings.tileSize - dest_z * GraphicSettings.tileDepth;
             building_preview_sprite.z = dest_z;
         }
         private void create_event_building_preview_sprite(float fdest_x, float fdest_y, int dest_z, PlacementError cell_error, Base.Color color)
@@ -333,8 +333,8 @@ namespace PELRILOR.Windows
             // through their character instead, so that sub-graphics follow.
             if (!(building_preview_sprite is Sprite_Character event_sprite))
             {
-                int dest_x = (int)(fdest_x * GraphicSettings.tileWidth + GraphicSettings.tileWidth / 2);
-                int dest_y = (int)((fdest_y + 1) * GraphicSettings.tileWidth - dest_z * GraphicSettings.tileDepth);
+                int dest_x = (int)(fdest_x * GraphicSettings.tileSize + GraphicSettings.tileSize / 2);
+                int dest_y = (int)((fdest_y + 1) * GraphicSettings.tileSize - dest_z * GraphicSettings.tileDepth);
                 if (color != null)
                     building_preview_sprite.color = color;
                 building_preview_sprite.x = dest_x;
@@ -409,8 +409,8 @@ namespace PELRILOR.Windows
                 if (player.current_building_item._item_id < 1000)
                 {
 
-                    building_preview_sprite.x = (int)(fdest_x * GraphicSettings.tileWidth + GraphicSettings.tileWidth / 2);
-                    building_preview_sprite.y = (int)((fdest_y + 1) * GraphicSettings.tileWidth - dest_z * GraphicSettings.tileDepth);
+                    building_preview_sprite.x = (int)(fdest_x * GraphicSettings.tileSize + GraphicSettings.tileSize / 2);
+                    building_preview_sprite.y = (int)((fdest_y + 1) * GraphicSettings.tileSize - dest_z * GraphicSettings.tileDepth);
                     building_preview_sprite.z = dest_z;
                     building_preview_sprite.color = color;
                 }
@@ -743,7 +743,7 @@ namespace PELRILOR.Windows
             sprite_zoom_touch.x = orig_ric_rect.X;
             // The 2x zoom and an ox/oy at the bottom-right corner lift the enlarged icon above the
             // finger instead of under it.
-            sprite_zoom_touch.y = orig_ric_rect.Y + (int)(sprite_zoom_touch.height * sprite_zoom_touch.zoom_y - sprite_zoom_touch.height * sprite_zoom_touch.zoom_y / 2f + GraphicSettings.tileWidth / 2);
+            sprite_zoom_touch.y = orig_ric_rect.Y + (int)(sprite_zoom_touch.height * sprite_zoom_touch.zoom_y - sprite_zoom_touch.height * sprite_zoom_touch.zoom_y / 2f + GraphicSettings.tileSize / 2);
 
             var v = Vector2.Transform(new Vector2(0, sprite_zoom_touch.height * sprite_zoom_touch.zoom_y * viewport.zoom), viewport.inverse_draw_transform);
 
@@ -1042,8 +1042,8 @@ namespace PELRILOR.Windows
                     if (location_bitmap != null)
                     {
                         Rectangle rect = tile.make_source_rect();
-                        rect.Width = (int)GraphicSettings.tileWidth;
-                        rect.Height = (int)GraphicSettings.tileWidth;
+                        rect.Width = (int)GraphicSettings.tileSize;
+                        rect.Height = (int)GraphicSettings.tileSize;
                         Base.Rect src_rect = new Base.Rect(rect);
                         s[id_linea].bitmap.blt(dest_rect_icon, location_bitmap, src_rect);
                     }
@@ -1099,8 +1099,8 @@ namespace PELRILOR.Windows
                     if (location_bitmap != null)
                     {
                         Rectangle rect = tile.make_source_rect();
-                        rect.Width = (int)GraphicSettings.tileWidth;
-                        rect.Height = (int)GraphicSettings.tileWidth;
+                        rect.Width = (int)GraphicSettings.tileSize;
+                        rect.Height = (int)GraphicSettings.tileSize;
                         Base.Rect src_rect = new Base.Rect(rect);
                         bitmap.blt(dest_rect_icon, location_bitmap, src_rect);
                     }

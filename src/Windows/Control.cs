@@ -11,6 +11,12 @@ namespace PELRILOR.Windows
 {
     public abstract class Control : TreeNode
     {
+        /// <summary>
+        /// Horizontal text alignment, passed as int to the draw_text "padding"/"align" argument,
+        /// which multiplies the centring offset: 0 left, 1 centre, 2 right.
+        /// </summary>
+        public enum AlignmentEnum { Left = 0, Center = 1, Right = 2 }
+
         protected bool _uses_special_viewport = false;
         /// <summary>
         /// Indexed by player index, so at most four players; a larger index throws.
@@ -153,7 +159,7 @@ namespace PELRILOR.Windows
         {
             ForceSelect(player_index, _last_selected_control[player_index], trigger_selection_changed: false);
         }
-        static public void UnSelect(int pindex)
+        static public void UnSelect(int pindex = 0)
         {
             last_finalized_forced = false;
             selected_control_candidate = null;

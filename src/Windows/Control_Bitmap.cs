@@ -37,7 +37,7 @@ namespace PELRILOR.Windows
 
         }
 
-        public Control_Bitmap(Bitmap bitmap, Rect src_rect)
+        public Control_Bitmap(Bitmap bitmap, Rect src_rect = null)
         {
             setup(bitmap, src_rect);
         }
@@ -45,7 +45,8 @@ namespace PELRILOR.Windows
         public void setup(Bitmap bitmap, Rect src_rect)
         {
             this.bitmap = bitmap;
-            this.src_rect = src_rect;
+            // No source rect means the whole bitmap.
+            this.src_rect = src_rect ?? bitmap?.rect;
             Invalidate();
         }
 
@@ -237,7 +238,7 @@ namespace PELRILOR.Windows
                     filename = string.Format("{0}_{1:00}", original, i);
 
                 bitmap.save(filename);
-                window.show_feedback("Character saved to " + filename + ".png", 1.5f, Point.Zero, Microsoft.Xna.Framework.Input.Keys.LeftAlt);                
+                window.show_feedback("Character saved to " + filename + ".png", 1.5f, Point.Zero, 164);                
             }
             else if(InputManager.keyHold(Microsoft.Xna.Framework.Input.Keys.LeftShift))
             {                

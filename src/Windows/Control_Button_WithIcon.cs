@@ -3,10 +3,11 @@ using PELRILOR.Base;
 using PELRILOR.Rpg;
 using PELRILOR.Drawing;
 using System;
-using MonoGame = Microsoft.Xna.Framework;
 
 namespace PELRILOR.Windows
 {
+    // Inside the namespace, so that it wins over MonoGame's own global namespace MonoGame.
+    using MonoGame = Microsoft.Xna.Framework;
     public class Control_Button_WithIcon : Control_Button
     {
         private bool _disabled;
@@ -27,7 +28,7 @@ namespace PELRILOR.Windows
         }
 
         public Control_Button_WithIcon(string filename_up, string filename_down, Action on_click)
-        : base(text: null, on_click: on_click)
+        : base(label: null, clicked_callback: on_click)
         {
             picture_down = filename_down;
             picture_up = filename_up;

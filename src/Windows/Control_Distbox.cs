@@ -42,15 +42,15 @@ namespace PELRILOR.Windows
 
         private string get_button_symbol()
         {
-            if (dist.type == Dist.DistributionType.static_)
+            if (dist.type == Dist.DistributionType.rectangular)
                 return "-";
             return "+-";
         }
 
         private bool cycle_mode(Point arg)
         {
-            // Static goes to normal, and any other type goes to rectangular.
-            if (dist.type == Dist.DistributionType.static_)
+            // Rectangular goes to normal, and normal goes back to rectangular.
+            if (dist.type == Dist.DistributionType.rectangular)
                 dist.type = Dist.DistributionType.normal;
             else
                 dist.type = Dist.DistributionType.rectangular;

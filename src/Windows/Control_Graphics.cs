@@ -20,14 +20,14 @@ namespace PELRILOR.Windows {
         bool constrain_proportions;
 
         Sprite_Character sprite;
-        public Control_Graphics(Rectangle rect, PELRILOR.Rpg.EventTemplate.Page.Graphic graphic, float max_scale, int forced_dir) {
+        public Control_Graphics(Rectangle rect, PELRILOR.Rpg.EventTemplate.Page.Graphic graphic, float max_scale = float.MaxValue, int rotate_by = 0) {
             this.x = rect.X;
             this.y = rect.Y;
             this.width = rect.Width;
             this.height = rect.Height;
             this.graphic = graphic;
             this.max_scale = max_scale;
-            this.forced_dir = forced_dir;
+            this.forced_dir = rotate_by;
             this.constrain_proportions = true;
 
             this.refresh();
@@ -394,7 +394,7 @@ namespace PELRILOR.Windows {
 
             if(this._current_bitmap.text_name.Contains("IconSetSquared")) {
                 // The icon id assumes 42 icons per row in that sheet.
-                this.window?.show_feedback("IconId: " + (new_pos.X +new_pos.Y*42), 1.5f, ui_size: 164);
+                this.window?.show_feedback("IconId: " + (new_pos.X +new_pos.Y*42), 1.5f, opacity: 164);
             }
             arg.Consumed = true;
         }
@@ -525,9 +525,9 @@ namespace PELRILOR.Windows {
         public BaseItem item;
 
         public float scale = 1;
-        public Control_IconValue(int icon_id, string text, bool enabled, bool overlay_number, int color = 0, float scale = 1) {
+        public Control_IconValue(int icon_id, string text = null, bool enabled = true, bool use_default_control_position = true, int color = 0, float scale = 1) {
             this.icon_id = icon_id;
-            this.overlay_number = overlay_number;
+            this.overlay_number = use_default_control_position;
             this.height = 24;
             this.width = 50;
             this.text = text;
@@ -549,7 +549,7 @@ namespace PELRILOR.Windows {
             return false;
         }
 
-        public Control_IconValue(BaseItem item, string text, bool enabled, bool overlay_number, int color = 0, float scale = 1) {
+        public Control_IconValue(BaseItem item, string text = null, bool enabled = true, bool overlay_number = true, int color = 0, float scale = 1) {
             this.item = item;
             this.icon_id = -1;
             this.overlay_number = overlay_number;
@@ -560,7 +560,7 @@ namespace PELRILOR.Windows {
             this.color = color;
             this.scale = scale;
         }
-        public Control_IconValue(Game_BaseItem gitem, string text, bool enabled, bool overlay_number, int color = 0, float scale = 1) {
+        public Control_IconValue(Game_BaseItem gitem, string text = null, bool enabled = true, bool overlay_number = true, int color = 0, float scale = 1) {
             this.gitem = gitem;
             this.icon_id = -1;
             this.overlay_number = overlay_number;
@@ -795,7 +795,7 @@ namespace PELRILOR.Windows {
                 x = x / 2;
                 y = y / 2;
             }
-            Graphics.prepare_draw_over("Draw", window.contents, depth_testing: false, transformMatrix: transformMatrix);
+            Graphics.prepare_draw_over("Draw", window.contents, false, matrix: transformMatrix);
             if (this.icon_id >= 0) {
                 window.draw_icon(this.icon_id, x, y, this.enabled);
             } else if (this.item != null) {

@@ -284,7 +284,7 @@ namespace PELRILOR.Windows
             if (curr_item != null)
             {
                 window.draw_item_icon(curr_item, draw_rect.x, draw_rect.y,
-                    use_transparency: is_usable, large_text: true);
+                    enabled: is_usable);
             }
             else
             {

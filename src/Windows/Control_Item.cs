@@ -6,10 +6,11 @@ using PELRILOR.Rpg;
 using PELRILOR.Game;
 using System;
 using System.Xml.Serialization;
-using MonoGame = Microsoft.Xna.Framework;
 
 namespace PELRILOR.Windows
 {
+    // Inside the namespace, so that it wins over MonoGame's own global namespace MonoGame.
+    using MonoGame = Microsoft.Xna.Framework;
     public class Control_Item : Control_Selectable
     {
         public Control_Item(BaseItem item, int cost)

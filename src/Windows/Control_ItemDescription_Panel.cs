@@ -533,10 +533,10 @@ namespace PELRILOR.Windows {
 
             int xx = child_width + 2;
             if (panel == null) {
-                this.add_child(new Control_Label(Vocab.get("description_recipe") + ":", line_padding: 0) { x = this.lx, y = y - 6, width = child_width, font_size = 16 });
+                this.add_child(new Control_Label(Vocab.get("description_recipe") + ":", alignment: 0) { x = this.lx, y = y - 6, width = child_width, font_size = 16 });
             }
             else {
-                panel.add_child(new Control_Label(Vocab.get("description_recipe") + ":", line_padding: 0) { x = this.lx, y = y - 6, width = child_width, font_size = 16 });
+                panel.add_child(new Control_Label(Vocab.get("description_recipe") + ":", alignment: 0) { x = this.lx, y = y - 6, width = child_width, font_size = 16 });
             }
             for (int i = 0; i < rec_ingr.Count; ++i) {
                 int is_first_last = -1;
@@ -1449,7 +1449,7 @@ namespace PELRILOR.Windows {
                         // (none when it is zero). Otherwise the range is shown as min/max.
                         if (min_val == max_val) {
                             if (min_val != 0) {
-                                var c1 = new Control_Item(new BaseItem() { icon_index = DataBase.system.terms.@params[17].icon_index, name =  DataBase.system.terms.@params[17].name }, String.Format("{0:+#;-#;0}C°", min_val), icon_size: 32);
+                                var c1 = new Control_Item(new BaseItem() { icon_index = DataBase.system.terms.@params[17].icon_index, name =  DataBase.system.terms.@params[17].name }, String.Format("{0:+#;-#;0}C°", min_val), extra_cost_space: 32);
                                 c1.y = y;
                                 c1.height = 24;
                                 add_child(c1);
@@ -1457,7 +1457,7 @@ namespace PELRILOR.Windows {
                             }
                         }
                         else {
-                            var c1 = new Control_Item(new BaseItem() { icon_index = DataBase.system.terms.@params[17].icon_index, name = DataBase.system.terms.@params[17].name }, String.Format("{0:+#;-#;0}/{1:+#;-#;0}C°", min_val, max_val), icon_size: 32);
+                            var c1 = new Control_Item(new BaseItem() { icon_index = DataBase.system.terms.@params[17].icon_index, name = DataBase.system.terms.@params[17].name }, String.Format("{0:+#;-#;0}/{1:+#;-#;0}C°", min_val, max_val), extra_cost_space: 32);
                             c1.y = y;
                             c1.height = 24;
                             add_child(c1);
@@ -1467,7 +1467,7 @@ namespace PELRILOR.Windows {
                         //intrinsic -> calore stufa
                         if (instrinsic_temp_modif != 0) {
                             var c1 = new Control_Item(new BaseItem() { icon_index = DataBase.system.terms.@params[17].icon_index, name = DataBase.system.terms.@params[17].name },
-                                String.Format("{0:+#;-#;0}C°", instrinsic_temp_modif), icon_size: 32);
+                                String.Format("{0:+#;-#;0}C°", instrinsic_temp_modif), extra_cost_space: 32);
                             c1.y = y;
                             c1.height = 24;
                             add_child(c1);
@@ -2220,7 +2220,7 @@ namespace PELRILOR.Windows {
         }
 
         /// <summary>
-        /// Features between a BEGIN_INGREDIENT_IF, BEGIN_INGREDIENT_IFNOT or ELSE_INGREDIENT marker
+        /// Features between a BEGIN_INGREDIENT_IF, REVERT_INGREDIENT or BEGIN_INGREDIENT marker
         /// and the next END_INGREDIENT are dropped, and so are the markers themselves. Brackets are
         /// not counted, so the first END_INGREDIENT closes any open block.
         /// </summary>
@@ -2230,8 +2230,8 @@ namespace PELRILOR.Windows {
             foreach (var feat in selected_item.features) {
                 switch (feat.code)
                 {
-                    case FeatureCode.BEGIN_INGREDIENT_IFNOT:
-                    case FeatureCode.ELSE_INGREDIENT:
+                    case FeatureCode.REVERT_INGREDIENT:
+                    case FeatureCode.BEGIN_INGREDIENT:
                     case FeatureCode.BEGIN_INGREDIENT_IF:
                         active_bracket = true;
                             continue;
@@ -2247,8 +2247,8 @@ namespace PELRILOR.Windows {
             active_bracket = false;
             foreach (var feat in original_item.features) {
                 switch (feat.code) {
-                    case FeatureCode.BEGIN_INGREDIENT_IFNOT:
-                    case FeatureCode.ELSE_INGREDIENT:
+                    case FeatureCode.REVERT_INGREDIENT:
+                    case FeatureCode.BEGIN_INGREDIENT:
                     case FeatureCode.BEGIN_INGREDIENT_IF:
                         active_bracket = true;
                         continue;

@@ -25,10 +25,10 @@ namespace PELRILOR.Windows
         #endregion
 
         #region constructor
-        public Control_Label(string label, int padding = 0, float scale_x = 1.0f, float scale_y = 1.0f)
+        public Control_Label(string label, int alignment = 0, float scale_x = 1.0f, float scale_y = 1.0f)
         {
             _text = label;
-            this.padding = padding;
+            this.padding = alignment;
             this.height = 32;
 
             this.scale_x = scale_x;
@@ -244,7 +244,7 @@ namespace PELRILOR.Windows
 
 
             if (allow_formatting)
-                window.draw_text_ex(draw_rect.x + 4, draw_rect.y, _text, draw_rect.width - 8, draw_rect.height-1, padding: padding);
+                window.draw_text_ex(draw_rect.x + 4, draw_rect.y, _text, draw_rect.width - 8, draw_rect.height-1, padding);
             else{
                 if (scale_x != 1 || scale_y != 1)
                     window.draw_text(draw_rect.x + 4, draw_rect.y, draw_rect.width - 8, draw_rect.height, _text, padding, scale_x, scale_y);

@@ -6,10 +6,11 @@ using PELRILOR.Rpg;
 using System;
 using System.Linq;
 using System.Xml.Serialization;
-using MonoGame = Microsoft.Xna.Framework;
 
 namespace PELRILOR.Windows
 {
+    // Inside the namespace, so that it wins over MonoGame's own global namespace MonoGame.
+    using MonoGame = Microsoft.Xna.Framework;
     /// <summary>
     /// 长针视图，用于显示较大的文字
     /// </summary>
@@ -216,7 +217,7 @@ namespace PELRILOR.Windows
                     // Rows are placed by their absolute index minus oy, so the scroll offset comes
                     // from oy and not from top_row.
                     window.draw_text_ex(x: draw_rect.x + 4, y: draw_rect.y + 2 + i * line_height - oy,
-                        text: _lines[i], width: text_width, height: System.Math.Min(height - 4, line_height), shadow: padding);
+                        text: _lines[i], width: text_width, height: System.Math.Min(height - 4, line_height), centering: padding);
                 }
             }
             else
@@ -226,7 +227,7 @@ namespace PELRILOR.Windows
                     window.contents.font.size = font_size;
                     window.draw_text(x: draw_rect.x + 4, y: draw_rect.y + 2 + i * line_height - oy,
                         width: text_width, height: System.Math.Min(height - 4, line_height),
-                        str: _lines[i], padding: padding);
+                        str: _lines[i], align: padding);
                 }
             }
 

@@ -92,13 +92,13 @@ namespace PELRILOR.Windows
             selectable = true;
         }
 
-        public Control_ListBox(List<string> starting_list, int start_index, Action<int, string> selection_changed)
+        public Control_ListBox(List<string> starting_list, int start_index = 0, Action<int, string> text_pos_callback = null)
         {
             lx = 0;
             clicked_handler += on_listClick;
             list = starting_list;
             selectedIndex = start_index;
-            selectionChanged += selection_changed;
+            selectionChanged += text_pos_callback;
         }
 
         public override int height
@@ -350,7 +350,7 @@ namespace PELRILOR.Windows
             {
                 writer.Write(builder.ToString());
             }
-            this.window.show_feedback("List exported to file :" + filename, 1.5f, default(Point), Color.LightGreen);
+            this.window.show_feedback("List exported to file :" + filename, 1.5f, default(Point));
         }
 
         public override void Invalidate(bool from_child = false)

@@ -33,7 +33,7 @@ namespace PELRILOR.Windows
 				// transparent black.
 				if (this.bg_override == null)
 				{
-					Microsoft.Xna.Framework.Color color = Microsoft.Xna.Framework.Color.TransparentBlack;
+					Microsoft.Xna.Framework.Color color = Microsoft.Xna.Framework.Color.Transparent;
 					this.back_color = new PELRILOR.Base.Color(color);
 				}
 			}

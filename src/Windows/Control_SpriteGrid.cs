@@ -166,7 +166,7 @@ namespace PELRILOR.Windows {
             return rect;
         }
 
-        public Control_SpriteGrid(object[] item_array, Action<object, Rect> draw_method, Func<object, string, bool> filter_method, Func<int, int, int> sorting_method) {
+        public Control_SpriteGrid(object[] item_array, Action<object, Rect> draw_method, Func<object, string, bool> filter_method = null, Func<int, int, int> sorting_method = null) {
             if(item_array == null)
                 throw new NullReferenceException("item_array");
             this.selectable = true;

@@ -1,6 +1,7 @@
-using MonoGame = Microsoft.Xna.Framework;
 namespace PELRILOR.Windows
 {
+    // Inside the namespace, so that it wins over MonoGame's own global namespace MonoGame.
+    using MonoGame = Microsoft.Xna.Framework;
     public class EventClickArgs : System.EventArgs
     {
         /// <summary>

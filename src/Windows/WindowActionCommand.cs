@@ -14,7 +14,7 @@ namespace PELRILOR.Windows
 		{
 
 			protected IEnumerable<WindowActionCommand> _commands;
-			public Window_ActionCommand(int x, int y, IEnumerable<WindowActionCommand> commands,int player_index)
+			public Window_ActionCommand(int x, int y, IEnumerable<WindowActionCommand> commands,int player_index = 0)
 			{
 				this.player_index = player_index;
 				_commands = commands;
@@ -97,7 +97,7 @@ namespace PELRILOR.Windows
 		internal bool enabled;
 		internal Action action;
 
-		public WindowActionCommand(string name,Action action, bool enabled)
+		public WindowActionCommand(string name,Action action, bool enabled = true)
 		{
 			this.name = name;
 			this.action = action;

@@ -168,7 +168,7 @@ namespace PELRILOR.Windows
                 Control.ForceSelect(player_index, listbox);
             }
         }
-        public Window_Pop_List(int width, int height, System.Collections.Generic.List<string> list, int original_selection)
+        public Window_Pop_List(int width, int height, System.Collections.Generic.List<string> list, int original_selection = 0)
             : base(width, height)
         {
             listToVis = new System.Collections.Generic.List<string>();
@@ -522,8 +522,8 @@ namespace PELRILOR.Windows
         public LocalDictionary[] BackupDictionaries { get; private set; }
         string prompt;
 
-        public Window_Pop_Text(string prompt, string starting_value, int max_chars, int max_lines,
-            bool allow_localization, bool autowrap = false)
+        public Window_Pop_Text(string prompt, string starting_value, int max_chars, int max_lines = 1,
+            bool allow_localization = false, bool autowrap = false)
         {
             big_buttons = Input.InputManager.touch_friendly_ui;
 

@@ -70,7 +70,7 @@ namespace PELRILOR.Windows
             if (achi_id == 0) return;
 
 			if (GameLogic.achievements == null) {
-				MyDebug.LogMessage(LogMessageType.Error, $"achievements is null in refresh in Window_AchievementNotificationCompleted");
+				MyDebug.LogMessage(LogType.Error, $"achievements is null in refresh in Window_AchievementNotificationCompleted");
 				return;
 			}
 			if (GameLogic.achievements[achi_id].completed) {

@@ -52,13 +52,13 @@ namespace PELRILOR.Windows
         {
             if (GameLogic.achievements == null)
             {
-                MyDebug.LogMessage(MyDebug.LogType.ERROR,
+                MyDebug.LogMessage(LogType.Error,
                     "achievements is null in process_ok in Window_Achievements");
                 return;
             }
             if (DataBase.achievements == null)
             {
-                MyDebug.LogMessage(MyDebug.LogType.ERROR,
+                MyDebug.LogMessage(LogType.Error,
                     "Database.achievements is null in process_ok in Window_Achievements");
                 return;
             }
@@ -114,7 +114,7 @@ namespace PELRILOR.Windows
                     if (
                         GameLogic.achievements[achi_index] == null)
                     {
-                        MyDebug.LogMessage(MyDebug.LogType.ERROR,
+                        MyDebug.LogMessage(LogType.Error,
                             "GameLogic.achievements[achi_index] is null in process_ok in Window_Achievements");
                         return;
                     }
@@ -134,7 +134,7 @@ namespace PELRILOR.Windows
                     if (
                         GameLogic.achievements[achi_index] == null)
                     {
-                        MyDebug.LogMessage(MyDebug.LogType.ERROR,
+                        MyDebug.LogMessage(LogType.Error,
                             "GameLogic.achievements[achi_index] is null in process_ok in Window_Achievements");
                         return;
                     }
@@ -188,7 +188,7 @@ namespace PELRILOR.Windows
                         if (
                             GameLogic.achievements[achi_index] == null)
                         {
-                            MyDebug.LogMessage(MyDebug.LogType.ERROR,
+                            MyDebug.LogMessage(LogType.Error,
                                 "GameLogic.achievements[achi_index] is null in process_ok in Window_Achievements");
                             return;
                         }
@@ -282,7 +282,7 @@ namespace PELRILOR.Windows
 
             if (GameLogic.achievements == null)
             {
-                MyDebug.LogMessage(MyDebug.LogType.ERROR,
+                MyDebug.LogMessage(LogType.Error,
                     "achievements is null in draw_item in Window_Achievements");
                 return;
             }

@@ -568,11 +568,11 @@ namespace PELRILOR.Windows
         {
             contents.draw_text(rect, text, padding);
         }
-        public void draw_text(int x, int y, int w, int h, string text, int padding = 0)
+        public void draw_text(int x, int y, int width, int height, string str, int align = 0)
         {
-            contents.draw_text(x, y, w, h, text, padding);
+            contents.draw_text(x, y, width, height, str, align);
         }
-        public void draw_text(int x, int y, int w, int h, string text, int padding, float scale_x, float scale_y)
+        public void draw_text(int x, int y, int w, int h, string text, int padding, float scale_x, float scale_y = 1f)
         {
             contents.draw_text(x, y, w, h, text, padding, scale_x, scale_y, 0f);
         }
@@ -594,7 +594,7 @@ namespace PELRILOR.Windows
             // next draw call on the same contents.
             reset_font_settings();
         }
-        public void draw_text_ex(int x, int y, string text, int width, int height, int centering, bool pre_converted = false, int lh = 0)
+        public void draw_text_ex(int x, int y, string text, int width, int height = 0, int centering = 0, bool pre_converted = false, int lh = 0)
         {
             if (!pre_converted)
             {
@@ -1343,7 +1343,7 @@ namespace PELRILOR.Windows
 
         }
 
-        public void draw_icon_with_scale(string filename, Microsoft.Xna.Framework.Point size, int icon_index, int x, int y, bool enabled, float scale)
+        public void draw_icon_with_scale(string filename, Microsoft.Xna.Framework.Point size, int icon_index, int x, int y, bool enabled = true, float scale = 1f)
         {
             Bitmap bitmap = GraphicCache.system(filename);
             int icons_per_row = bitmap.width / size.X;
@@ -2141,10 +2141,10 @@ namespace PELRILOR.Windows
                 feedback_sprite = Sprite.Create();
                 feedback = text;
                 TextPos m = measure_text_ex(feedback);
-                var btm = new AdvancedBitmap(m.max_x + padding * 2, m.max_y + m.height + padding * 2);
-                btm.clear(new Color(255, 0, 0));
-                btm.draw_text_ex(padding, padding, feedback, btm.width - 2*padding, btm.height - 2*padding, 1);
-                feedback_sprite.bitmap = btm;
+                var editor_btm = new AdvancedBitmap(m.max_x + padding * 2, m.max_y + m.height + padding * 2);
+                editor_btm.clear(new Color(255, 0, 0));
+                editor_btm.draw_text_ex(padding, padding, feedback, editor_btm.width - 2*padding, editor_btm.height - 2*padding, 1);
+                feedback_sprite.bitmap = editor_btm;
                 feedback_sprite.ox = feedback_sprite.width / 2;
                 feedback_sprite.oy = feedback_sprite.height / 2;
                 feedback_sprite.visible = true;

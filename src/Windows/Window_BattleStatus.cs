@@ -295,7 +295,7 @@ namespace PELRILOR.Windows
                     n++;
                 }
                 //绘制敌人名字
-                draw_text_ex(x: rect.x, y: rect.y, text: name, width: w, height: rect.height, draw_icons: false);
+                draw_text_ex(x: rect.x, y: rect.y, text: name, width: w, height: rect.height);
 
                 rect.x += w;
                 if (!show_states)
@@ -305,7 +305,7 @@ namespace PELRILOR.Windows
                 //绘制icon与仇恨值
                 if (show_states)
                 {
-                    draw_actor_icons((Game_Battler)enemy, rect.x, rect.y, rect.width - 2 - 12, maxstates: maxstates * 2, fill_empty: true, show_message_icons: true);
+                    draw_actor_icons((Game_Battler)enemy, rect.x, rect.y, rect.width - 2 - 12);
                     rect.x += rect.width - 12;
                 }
                 // The second line starts back at the row's left edge, one line plus 6 pixels
@@ -317,7 +317,7 @@ namespace PELRILOR.Windows
                 //绘制血量与符石
                 if (draw_hate)
                 {
-                    draw_text(rect, new_text: "(" + string.Join(",", enemy.hate.Values) + ")");
+                    draw_text(rect, "(" + string.Join(",", enemy.hate.Values) + ")");
                 }
                 else
                 {
@@ -362,7 +362,7 @@ namespace PELRILOR.Windows
                 // draw_text_ex to be interpreted rather than printed as typed.
                 if (name.Contains('\\'))
                 {
-                    draw_text_ex(x: rect.x, y: rect.y, text: name, width: w, height: rect.height, draw_icons: false);
+                    draw_text_ex(x: rect.x, y: rect.y, text: name, width: w, height: rect.height);
                 }
                 else
                 {
@@ -378,7 +378,7 @@ namespace PELRILOR.Windows
                 //绘制icon与仇恨值
                 if (show_states)
                 {
-                    draw_actor_icons((Game_Battler)enemy, rect.x, rect.y, rect.width - 2 - 12, maxstates: maxstates * 2, fill_empty: true, show_message_icons: true);
+                    draw_actor_icons((Game_Battler)enemy, rect.x, rect.y, rect.width - 2 - 12);
                     rect.x += rect.width - 12;
                 }
                 rect.width *= 2;
@@ -386,7 +386,7 @@ namespace PELRILOR.Windows
                 //绘制血量与符石
                 if (draw_hate)
                 {
-                    draw_text(rect, new_text: enemy.get_formatted_hate_string());
+                    draw_text(rect, enemy.get_formatted_hate_string());
                 }
                 else
                 {
@@ -430,7 +430,7 @@ namespace PELRILOR.Windows
                 rect.height = line_height;
                 // draw_actor_icons returns true when icons were drawn; the name is then kept to
                 // the left half, otherwise it may use the full row.
-                var result = draw_actor_icons((Game_Battler)actor, rect.x, rect.y, rect.width, maxstates: maxstates * 2, fill_empty: true, show_message_icons: false);
+                var result = draw_actor_icons((Game_Battler)actor, rect.x, rect.y, rect.width);
                 if (result)
                 {
                     draw_actor_name(actor, x: originalx, y: rect.y, width: rect.width - 2 + 12);
@@ -459,7 +459,7 @@ namespace PELRILOR.Windows
                 rect.width /= 2;
                 rect.x += rect.width;
 
-                var result = draw_actor_icons((Game_Battler)actor, rect.x, rect.y, rect.width, maxstates: maxstates * 2, fill_empty: true, show_message_icons: false);
+                var result = draw_actor_icons((Game_Battler)actor, rect.x, rect.y, rect.width);
                 rect.x += rect.width;
                 // Adding and then subtracting leaves rect.x 12 pixels right of the icon column
                 // start, matching the 12 extra pixels given to the name.
@@ -645,7 +645,7 @@ namespace PELRILOR.Windows
                     {
                         // Actors that cannot receive the item are skipped. If the scan runs off
                         // either end, the selection is left unchanged.
-                        while (!act.item_test(user: null, item: usableItem, force: false))
+                        while (!act.item_test(user: null, item: usableItem, without_survival_effects: false))
                         {
                             iindex += change;
                             if (iindex < 0 || iindex >= battleparty.battle_actors.Count)

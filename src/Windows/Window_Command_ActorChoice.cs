@@ -148,7 +148,7 @@ namespace PELRILOR.Windows {
             if (enabled_list[index]) {
                 draw_text_ex(rect.x, _y, options_list[index], rect.width);
             } else {
-                change_color(text_color(Rpg.Window.colors.DISABLED));
+                change_color(text_color((int)VocabColor.System));
                 draw_text_ex(rect.x, _y, options_list[index], rect.width);
             }
             // Tall rows get a one-pixel separator on their top edge, inset 4 px on each side. The
@@ -160,7 +160,7 @@ namespace PELRILOR.Windows {
                 rect.x += 4;
                 rect.width -= 8;
 
-                Graphics.fill_rect(contents, rect, get_ui_color(Rpg.Window.colors.ITEM_LINE));
+                Graphics.fill_rect(contents, rect, get_ui_color(UiColorOpt.ColorGrayColorGrey2));
             }
         }
 
@@ -229,7 +229,7 @@ namespace PELRILOR.Windows {
 
                 // Both rows are enabled only if the owned count covers every target. For example,
                 // 3 targets with 2 items owned gives a disabled row.
-                int numero = actor.party.item_number_from_id(selected_item._item_id);
+                int numero = actor.party.item_number_from_id((int)selected_item._item_id);
                 bool filled = actors_list.Count == self_party.Count;
 
                 if (!filled) {

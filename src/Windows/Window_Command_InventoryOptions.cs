@@ -19,7 +19,7 @@ namespace PELRILOR.Windows
         /// Commands are stored in a dictionary keyed by command, so duplicates in the list collapse
         /// into one entry and the menu follows the dictionary's order.
         /// </summary>
-        public Window_Command_InventoryOptions(int player_index, Viewport viewport, bool versione_ridotta, Game_BaseItem selected_item, List<Inventory_Command> commands, Predicate<Inventory_Command> is_command_valid, int x, int y)
+        public Window_Command_InventoryOptions(int player_index, Viewport viewport, bool versione_ridotta, Game_BaseItem selected_item, List<Inventory_Command> commands, Predicate<Inventory_Command> is_command_valid, int x = 0, int y = 0)
         {
             MyDebug.WriteLine("Window inventory option open", MyDebug.LogFlags.General);
             this.viewport = viewport;
@@ -182,7 +182,7 @@ namespace PELRILOR.Windows
 
                 if (item != null)
                 {
-                    if (item._class == ItemClass.item)
+                    if (item._class == ItemType.item)
                     {
                         if (item.@object != null)
                         {
@@ -243,7 +243,7 @@ namespace PELRILOR.Windows
             // goes first and Take, TakeAll, Move and Favorite are withdrawn.
             if (item.has_tag(20))
             {
-                if (!party.has_recipe_item(item._item_id))
+                if (!party.has_recipe_item((int)item._item_id))
                 {
                     commands.Insert(0, Inventory_Command.Learn);
                     commands.Remove(Inventory_Command.TakeAll);
@@ -464,7 +464,7 @@ namespace PELRILOR.Windows
                         // An item whose scope is self is always allowed. Any other scope needs at
                         // least one valid target in the actor's party, otherwise no use command is
                         // added.
-                        if (temp_item.scope == UsableItem.ItemScope.self
+                        if (temp_item.scope == UsableItem.Scope.TheUser
                             || Window_Command_ActorChoice.item_target_list(actor.party, item, actor).Any())
                         {
                             menu_ok = true;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using static PELRILOR.Rpg.DataBase;
 using System;
-using static PELRILOR.Game.Game_Picked_events;
 
 namespace PELRILOR.Windows
 {

@@ -179,7 +179,7 @@ namespace PELRILOR.Windows
 			{
 				foreach (var y2 in (curr_item.@object as Item).damages)
 				{
-					if (y2.type != Damage.TypeEnum.None)
+					if (y2.type != Damage.DamageType.None)
 					{
 						draw_text(0, y, this.contents_width, line_height, y2.type.ToString(), 1);
 						y += line_height;
@@ -280,7 +280,7 @@ namespace PELRILOR.Windows
 		/// Ignored while the window is selected. The panel is rebuilt only when the actor or the
 		/// preview item changes.
 		/// </summary>
-		public void setup_for_actor(Game_Actor actor, Game_BaseItem preview_item)
+		public void setup_for_actor(Game_Actor actor, Game_BaseItem preview_item = null)
 		{
             if(selected)
             {

@@ -1443,11 +1443,11 @@ namespace PELRILOR.Windows
                 // path below nothing is lost.
                 consume_crafting_ingredients();
 
-                var SE_datacheck = current_recipe.ingredients.FirstOrDefault(x => x.slot_type == Recipe.RecipeSlotType.SE);
-                if(SE_datacheck != null){
+                var SE_data_fav = current_recipe.ingredients.FirstOrDefault(x => x.slot_type == Recipe.RecipeSlotType.SE);
+                if(SE_data_fav != null){
                     // The SE ingredient packs two values into count: the remainder mod 1000 and
                     // the quotient by 1000. Example: 1250 gives 250 and 1.
-                    Sound.SE_Hash(SE_datacheck.id, SE_datacheck.count % 1000, SE_datacheck.count / 1000).play();
+                    Sound.SE_Hash(SE_data_fav.id, SE_data_fav.count % 1000, SE_data_fav.count / 1000).play();
                 }else{
                     Sound.play(SystemSound.Crafting);
                 }
@@ -1724,17 +1724,17 @@ namespace PELRILOR.Windows
                 {
                     if (item.item.crafted_properties != null)
                     {
-                        party.lose_item(item.item, item.ingredients_requested, 0, Game_Inventory.DestroyCause.Crafting);
+                        party.lose_item(item.item, item.ingredients_requested, 0);
                     }
                     else
                     {
                         var baseItem = GameLogic.implementItem((int)item.item._item_id);
-                        party.lose_item(baseItem, item.ingredients_requested, 0, Game_Inventory.DestroyCause.Crafting);
+                        party.lose_item(baseItem, item.ingredients_requested, 0);
                     }
                 }
                 else
                 {
-                    party.lose_item(item.item, item.ingredients_requested, 0, Game_Inventory.DestroyCause.Crafting);
+                    party.lose_item(item.item, item.ingredients_requested, 0);
                 }
             }
         }
@@ -2938,17 +2938,17 @@ namespace PELRILOR.Windows
             {
                 if (command_old.player_index_from != playerIndex)
                 {
-                    int icon = DataBase.system.terms.it_player[0].icon_index;  // Letter verde
+                    int icon = 884;  // Letter verde (the player letters of window_trackedit)
                     switch (command_old.player_index_from)
                     {
                         case 1:
-                            icon = DataBase.system.terms.it_player[16].icon_index; // Letter rosso
+                            icon = 900; // Letter rosso
                             break;
                         case 2:
-                            icon = DataBase.system.terms.it_player[12].icon_index; // Letter blu
+                            icon = 852; // Letter blu
                             break;
                         case 3:
-                            icon = DataBase.system.terms.it_player[8].icon_index; // Letter giallo
+                            icon = 868; // Letter giallo
                             break;
                         default:
                             break;
@@ -2971,7 +2971,7 @@ namespace PELRILOR.Windows
 
             if (this.phase == Crafting_Phase.Select_Recipe && command_old.player_allowed != this.player_index)
             {
-                int skullicon = DataBase.system.terms.it_main[22].icon_index;
+                int skullicon = 155; // skull, as in the cartography markers
                 draw_icon(skullicon, rect.x, rect.y);
             }
 

@@ -123,7 +123,7 @@ namespace PELRILOR.Windows
         /// Rebuilds the window from scratch for the given data: clears the frame, recreates
         /// controls, redraws and activates. Called again by update after Invalidate.
         /// </summary>
-        public virtual void setup(object ext)
+        public virtual void setup(object ext = null)
         {
             this.ext = ext;
             // Reset before controls are made; add_control sets it again if any control needs a
@@ -677,7 +677,7 @@ namespace PELRILOR.Windows
             if (interface_control != null) { interface_control.selectAll(); }
         }
 
-        public void tab_pressed(bool backward)
+        public void tab_pressed(bool backward = false)
         {
             if (!active)
             {
@@ -724,7 +724,7 @@ namespace PELRILOR.Windows
             Control.ForceSelect(player_index, selected, true);
         }
 
-        public virtual void cursor_up(bool wrap, bool shift_down) {
+        public virtual void cursor_up(bool wrap, bool shift_down = false) {
             // Cursor moves throw on a disposed window or control rather than acting on freed
             // state.
             if(disposed) { throw new InvalidOperationException("the window is disposed"); }
@@ -752,7 +752,7 @@ namespace PELRILOR.Windows
             selected.cursor_up(wrap, shift_down);
         }
 
-        public virtual void cursor_down(bool wrap, bool shift_down) {
+        public virtual void cursor_down(bool wrap, bool shift_down = false) {
             if(disposed) { throw new InvalidOperationException("the window is disposed"); }
             //move the selection cursor down
             if (!active)
@@ -777,7 +777,7 @@ namespace PELRILOR.Windows
             selected.cursor_down(wrap, shift_down);
         }
 
-        public virtual void cursor_left(bool wrap, bool shift_down) {
+        public virtual void cursor_left(bool wrap, bool shift_down = false) {
             if(disposed) { throw new InvalidOperationException("the window is disposed"); }
             //move the selection cursor left
             if (!active)
@@ -805,7 +805,7 @@ namespace PELRILOR.Windows
             selected.cursor_left(wrap, shift_down);
         }
 
-        public virtual void cursor_right(bool wrap, bool shift_down) {
+        public virtual void cursor_right(bool wrap, bool shift_down = false) {
             if(disposed) { throw new InvalidOperationException("the window is disposed"); }
             //move the selection cursor right
             if (!active)

@@ -68,7 +68,7 @@ namespace PELRILOR.Windows
             if (items.Count <= 0)
             {
                 Sound.play_ME("Audio/SE/Inventory_Sort", 80, 100);
-                var stolen = new Control_Label(Vocab.get("fishing_take_nothing"), text_align.center) { height = 24, y = 24 };
+                var stolen = new Control_Label(Vocab.get("fishing_take_nothing"), (int)Control.AlignmentEnum.Center) { height = 24, y = 24 };
                 this.add_control(stolen);
                 return;
             }
@@ -80,7 +80,7 @@ namespace PELRILOR.Windows
             var buttons = new List<Control>();
             var foot = new List<Control>();
 
-            var stolen_label = new Control_Label(Vocab.get("fishing_take"), text_align.center){height = 24};
+            var stolen_label = new Control_Label(Vocab.get("fishing_take"), (int)Control.AlignmentEnum.Center){height = 24};
             this.add_control(stolen_label);
 
             // Only an OK button is shown. It must be created by the base before its y is used

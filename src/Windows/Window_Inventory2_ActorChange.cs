@@ -5,7 +5,7 @@ using PELRILOR.Drawing;
 using PELRILOR.Base;
 using PELRILOR.Game;
 using PELRILOR.Rpg;
-using Control = PELRILOR.Controls.Control;
+using Control = PELRILOR.Windows.Control;
 
 namespace PELRILOR.Windows
 {
@@ -157,7 +157,7 @@ namespace PELRILOR.Windows
             {
                 // After an actor change the grid is force-selected so input focus follows the new
                 // actor.
-                PELRILOR.Controls.Control.ForceSelect(this.player_index, this.grid, true);
+                PELRILOR.Windows.Control.ForceSelect(this.player_index, this.grid, true);
             }
         }
     }

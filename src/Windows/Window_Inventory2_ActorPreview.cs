@@ -194,10 +194,10 @@ namespace PELRILOR.Windows
             buffer.begin_batch();
 
             buffer.font.size = 18 * zm;
-            buffer.draw_text(namedest, this.actor.name, HAlignment.Center);
+            buffer.draw_text(namedest, this.actor.name, (int)Control.AlignmentEnum.Center);
 
             buffer.font.size = 12 * zm;
-            buffer.draw_text(expdest, Vocab.level_a + " " + this.actor.level.ToString(), HAlignment.Center);
+            buffer.draw_text(expdest, Vocab.level_a + " " + this.actor.level.ToString(), (int)Control.AlignmentEnum.Center);
             var xp_text = string.Format("{0} {1}/{2}", Vocab.xp_a, this.actor.exp, this.actor.next_level_exp);
             // When the full XP text is too wide and exp exceeds 10000, it is abbreviated in
             // thousands, e.g. 12345/20000 becomes 12K/20K.
@@ -208,7 +208,7 @@ namespace PELRILOR.Windows
             }
 
             buffer.font.size = 12 * zm;
-            buffer.draw_text(scorebottom, xp_text, HAlignment.Center);
+            buffer.draw_text(scorebottom, xp_text, (int)Control.AlignmentEnum.Center);
 
             buffer.end_batch();
 
@@ -329,7 +329,7 @@ namespace PELRILOR.Windows
                 return;
 
             // Four slots, for the four attribute params 13 to 16.
-            object[] stat_slots = Extensions.Times(4).Select(x => (object)x).ToArray();
+            object[] stat_slots = Base.Extensions.Times(4).Select(x => (object)x).ToArray();
             this.colors = new int[stat_slots.Length];
             this.texts = new string[stat_slots.Length];
 
@@ -384,7 +384,7 @@ namespace PELRILOR.Windows
             // drawing is unaffected.
             contents.font.render_scale *= 0.5f;
             change_color(text_color(this.colors[index]));
-            this.draw_text(target_x, rect.bottom / 2 - 11, this.grid.item_width / 2, 8, this.texts[index], HorzAlignmentType.Center);
+            this.draw_text(target_x, rect.bottom / 2 - 11, this.grid.item_width / 2, 8, this.texts[index], (int)Control.AlignmentEnum.Center);
             contents.font.render_scale = f;
         }
 

@@ -420,7 +420,7 @@ namespace PELRILOR.Windows
             var f = contents.font.render_scale;
             contents.font.render_scale *= 0.5f;
             change_color(text_color(this.colors[index]));
-            draw_text(target_x + 25, target_y, grid.item_width / 2 - 27, 24, this.texts[index], HorzAlignmentType.Center);
+            draw_text(target_x + 25, target_y, grid.item_width / 2 - 27, 24, this.texts[index], (int)Control.AlignmentEnum.Center);
             contents.font.render_scale = f;
 
         }

@@ -590,7 +590,7 @@ namespace PELRILOR.Windows
             {
                 // Only slot 19 shows the total amount of currency, and is always drawn enabled.
                 // Other currency slots show a count of 1.
-                if (currency_id == item._item_id)
+                if (currency_id == (int)item._item_id)
                 {
                     if ((index == 19))
                     {

@@ -109,7 +109,7 @@ namespace PELRILOR.Windows
 			}
 			return false;
 		}
-		protected int cell_size
+		protected static int cell_size
 		{
 			get
 			{
@@ -119,7 +119,7 @@ namespace PELRILOR.Windows
 		/// <summary>
 		/// With cell_spacing 4 this gives 52: a 48-pixel cell plus the gap.
 		/// </summary>
-		protected int cell_size_spacing => 48 + cell_spacing;
+		protected static int cell_size_spacing => 48 + cell_spacing;
 		protected virtual void begin_draw()
 		{
 			Matrix transform = Matrix.Identity;
@@ -148,7 +148,7 @@ namespace PELRILOR.Windows
 				grid?.select_filtered_index(selected_index);
 			}
 		}
-		protected void draw_slot(Rect rect, Game_BaseItem equip, int count, int x, int y, bool is_shop)
+		protected void draw_slot(Rect rect, Game_BaseItem equip, int count, int x, int y, bool is_shop = false)
 		{
 			draw_item_icon(equip, x, y, internal_item_enabled(equip, is_shop));
 			// A count of one or less shows only the icon, with no "xN" label.

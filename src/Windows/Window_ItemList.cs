@@ -24,7 +24,7 @@ namespace PELRILOR.Windows
 			}
 			// A null key means no category holds the last item; the index then falls back to 0.
 			var cat = data_by_category.FirstOrDefault(x => x.Value.Contains(party.last_item)).Key;
-			select(data.FindIndex(cat).or(0));
+			select(Math.Max(data.FindIndex(cat), 0));
 		}
 
 		public override void select_last()
@@ -40,7 +40,7 @@ namespace PELRILOR.Windows
 				select_last();
 				return;
 			}
-			select(data.FindIndex(party.last_item).or(0));
+			select(Math.Max(data.FindIndex(party.last_item), 0));
 		}
 
 		internal override void draw_item(int index)

@@ -30,7 +30,7 @@ namespace PELRILOR.Windows
     internal int visible_line_number { get { return 4; } }
 
     private bool line_show_fast;
-    public Window_Message(int player_index, Viewport viewport = null)
+    public Window_Message(int player_index = 0, Viewport viewport = null)
     {
       this.player_index = player_index;
         this.lang = LocString.lang;

@@ -99,7 +99,7 @@ namespace PELRILOR.Windows
 
 				// Above the message window unless the message sits at the top, in which case the
 				// list goes below it.
-				if (position != Game_Message.Position.UP)
+				if (position != Game_Message.Position.Top)
 					this.y = message_window.y - this.height;
 				else
 					this.y = message_window.y + message_window.height;
@@ -174,7 +174,7 @@ namespace PELRILOR.Windows
 			{
 				// Reports the choice index tied to cancel, e.g. a cancel type of 2 reports choice
 				// 1.
-				GameLogic.messages[player_index].choice_proc(GameLogic.messages[player_index].choice_cancel_type - 1);
+				GameLogic.messages[player_index].choice_proc((int)GameLogic.messages[player_index].choice_cancel_type - 1);
 			}
 			this.close();
 		}

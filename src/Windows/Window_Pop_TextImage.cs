@@ -4,7 +4,6 @@ using PELRILOR.Game;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
 using System.Collections.Generic;
-using static PELRILOR.Plugins.API.API_SteamAchievements;
 using static PELRILOR.Rpg.DataBase;
 
 namespace PELRILOR.Windows

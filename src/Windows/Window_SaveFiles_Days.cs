@@ -44,8 +44,8 @@ namespace PELRILOR.Windows
             this.on_file_selected = on_file_selected;
 
             setup();
-            AddInputHandler(new TriggerOperation(OperationFlags.None, next_column, Command.R));
-            AddInputHandler(new TriggerOperation(OperationFlags.None, previous_column, Command.L));
+            AddInputHandler(new TriggerOperation(0, next_column, Command.R));
+            AddInputHandler(new TriggerOperation(0, previous_column, Command.L));
         }
 
         public override void dispose()
@@ -98,7 +98,7 @@ namespace PELRILOR.Windows
             const int h_high_opt = 96 + 6;
             add_control(new Control_Button("<<", previous_column), int.MinValue);
             add_control(new Control_Button(">>", next_column), int.MinValue);
-            frame.distribute_horizontal(width: 1, controls: frame.sub_controls.Reverse().Take(2).Reverse(), new Rect(0, y - 6, frame.width, h_top_btn + lx), null);
+            frame.distribute_horizontal(1, frame.sub_controls.Reverse().Take(2).Reverse(), new Rect(0, y - 6, frame.width, h_top_btn + lx), null);
 
             // Splits the height left between the top buttons and the cancel button evenly into
             // nrows + 1 gaps around the panels.

@@ -589,7 +589,7 @@ namespace PELRILOR.Windows
 				}
 			}
 		}
-		public void top_row_up_public(bool wrap)
+		public void top_row_up_public(bool wrap = false)
 		{
 			if (top_row > 0)
 			{
@@ -597,7 +597,7 @@ namespace PELRILOR.Windows
 				select(Math.Max(_index - 1, 0));
 			}
 		}
-		public void top_row_down_public(bool wrap)
+		public void top_row_down_public(bool wrap = false)
 		{
 			if (top_row + page_row_max < row_max)
 			{
@@ -950,7 +950,7 @@ namespace PELRILOR.Windows
 				} 
 			}
 		}
-		public void update_touch_selection(bool activate)
+		public void update_touch_selection(bool activate = true)
 		{
 			Vector2 pos;
 			Rect rect;

@@ -13,8 +13,6 @@ using PELRILOR.Input;
 using System.Linq;
 using Window_NewGameMode = PELRILOR.Windows.Window_NewGameMode;
 using PELRILOR.Windows;
-using Window_DB_Popup = PELRILOR.Windows.Window_DB_Popup<PELRILOR.Rpg.PlayerInfo>;
-using SaveEntryInfo = PELRILOR.Windows.SaveEntryInfo;
 using Vocab = PELRILOR.Rpg.Vocab;
 using Microsoft.Xna.Framework.Input;
 

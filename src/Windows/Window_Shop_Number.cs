@@ -139,7 +139,7 @@ namespace PELRILOR.Windows
                 switch (rule.code)
                 {
                     case ShopRule.RuleCode.DiscountVariable:
-                        int[] variables = GameLogic.get_variable_set(rule.get_parameter(0), shop_event_id, GameLogic.map.map_id, GameLogic.island.island_id, player_index);
+                        var variables = GameLogic.get_variable_set(rule.get_parameter(0), shop_event_id, GameLogic.map.map_id, GameLogic.island.island_id, player_index);
                         int real_index = rule.get_parameter(1);
                         int percent = variables[real_index];
                         orig_price = orig_price + orig_price * percent / 100;

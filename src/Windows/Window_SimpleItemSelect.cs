@@ -100,7 +100,9 @@ namespace PELRILOR.Windows
             if(this._items.Length <= _index) { return; } //somehow we're out of bounds here ><
 
             var title = convert_escape_characters(_items[_index].name);
-            help_window.draw_text_ex(0, Padding, title, help_window.contents.width, 24, TextStyle.Bold);
+            // The title is bold; draw_text_ex resets the font when it is done.
+            help_window.contents.font.bold = true;
+            help_window.draw_text_ex(0, Padding, title, help_window.contents.width, 24);
 
             var descriptionArray = _items[_index].description.localization_array;
             if (descriptionArray != null && descriptionArray.Length > 0)

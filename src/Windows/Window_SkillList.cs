@@ -121,12 +121,12 @@ namespace PELRILOR.Windows
 		{
 			if (data == null)
 			{
-				Base.MyDebug.LogMessage(Base.MyDebug.DebugSeverity.NORMAL, "Unexpected behaviour: window_skilllist.data is null at select_last");
+				Base.MyDebug.LogMessage(Base.LogType.Warning, "Unexpected behaviour: window_skilllist.data is null at select_last");
 				return;
 			}
 			if(actor == null)
 			{
-				Base.MyDebug.LogMessage(Base.MyDebug.DebugSeverity.NORMAL, "Unexpected behaviour: this.actor is null at select_last");
+				Base.MyDebug.LogMessage(Base.LogType.Warning, "Unexpected behaviour: this.actor is null at select_last");
 				return;
 			}
 			uint last_skill_id = 0;

@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Input.Touch;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MessageMode = PELRILOR.Game.Game_Message.Mode;
 
 namespace PELRILOR.Windows
 {

@@ -301,7 +301,7 @@ namespace PELRILOR.Windows
             }
             else if (contents.has_texture == false)
             {
-                MyDebug.LogMessage(MyDebug.Channel.warning, string.Format("Window_Track Contents texture is null (contents.disposed? {0})", contents.disposed));
+                MyDebug.LogMessage(LogType.Warning, string.Format("Window_Track Contents texture is null (contents.disposed? {0})", contents.disposed));
                 this.create_contents();
             }
 
@@ -449,7 +449,7 @@ namespace PELRILOR.Windows
 						}
 
 						//icon
-						draw_item_name(item, rect.x, rect.y, IsEnable: true, rect.width * 5);
+						draw_item_name(item, rect.x, rect.y, true, rect.width * 5);
 						rect.x += rect.width * 5;
 						//number
 						var text = string.Format("{0}", num_item_or_step);

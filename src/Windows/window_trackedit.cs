@@ -471,7 +471,7 @@ namespace PELRILOR.Windows
 					int xxx = rect.width * 3 - 48;
 					if (touch_mode)
 						xxx += 48;
-					draw_text(rect.x + 24, rect.y, xxx, rect.height,item.@object.gameplay_name, TextAlignment.Left);
+					draw_text(rect.x + 24, rect.y, xxx, rect.height,item.@object.gameplay_name, (int)Control.AlignmentEnum.Left);
 				}
 				else
 				{
@@ -543,7 +543,7 @@ namespace PELRILOR.Windows
 				}
 				else
 				{
-					draw_text(rect, actual_num.ToString(), touch_mode ? TextAlignment.Right : TextAlignment.Center);
+					draw_text(rect, actual_num.ToString(), touch_mode ? (int)Control.AlignmentEnum.Right : (int)Control.AlignmentEnum.Center);
 				}
 			}
 			else
@@ -587,7 +587,7 @@ namespace PELRILOR.Windows
 						if (item._class == ItemType.achievement)
 						{
 							draw_icon_with_scale("achievements", new Point(32, 32), DataBase.achievements[item._item_id].icon_index, rect.x - 6, icony - 4, true, 0.75f);
-							draw_text(rect.x + 24, rect.y, rect.width - num_width - 24 - 10 - 36, rect.height, item.@object.gameplay_name, TextAlignment.Left);
+							draw_text(rect.x + 24, rect.y, rect.width - num_width - 24 - 10 - 36, rect.height, item.@object.gameplay_name, (int)Control.AlignmentEnum.Left);
 						}
 						else
 						{
@@ -598,7 +598,7 @@ namespace PELRILOR.Windows
 						{
 							amount = string.Format("{0}/{1}", GameLogic.achievements[(int)item._item_id].steps, GameLogic.achievements[(int)item._item_id].steps_max);
 						}
-						draw_text(rect, amount, TextAlignment.Right);
+						draw_text(rect, amount, (int)Control.AlignmentEnum.Right);
 						rect.x += rect.width;
 						return;
 					}
@@ -634,7 +634,7 @@ namespace PELRILOR.Windows
 					}
 					new_rec.x += 30;
 					new_rec.width -= 30;
-					draw_text(new_rec, string.Format("{0}/{1}", ing_count, ing.count.ToString()), TextAlignment.Right);
+					draw_text(new_rec, string.Format("{0}/{1}", ing_count, ing.count.ToString()), (int)Control.AlignmentEnum.Right);
 					index += 1;
 					ing = ingredients.ElementAtOrDefault(index);
 					if (ing == null)
@@ -652,7 +652,7 @@ namespace PELRILOR.Windows
 					}
 					new_rec2.x += 30;
 					new_rec2.width -= 30;
-					draw_text(new_rec2, string.Format("{0}/{1}", ing_count, ing.count.ToString()), TextAlignment.Right);
+					draw_text(new_rec2, string.Format("{0}/{1}", ing_count, ing.count.ToString()), (int)Control.AlignmentEnum.Right);
 				}
 				else
 				{
@@ -693,15 +693,15 @@ namespace PELRILOR.Windows
 					}
 					if (big_buttons)
 					{
-						draw_text(rect.x + 24 + 10, icony, rect.width - 24 - 10 - strwidth, rect.height, ing.get_name_index(), TextAlignment.Left);
+						draw_text(rect.x + 24 + 10, icony, rect.width - 24 - 10 - strwidth, rect.height, ing.get_name_index(), (int)Control.AlignmentEnum.Left);
 					}
 					if (ing.count > 0)
 					{
-						draw_text(rect.x, icony, rect.width, rect.height, string.Format("{0}/{1}", ing_count, ing.count.ToString()), TextAlignment.Right);
+						draw_text(rect.x, icony, rect.width, rect.height, string.Format("{0}/{1}", ing_count, ing.count.ToString()), (int)Control.AlignmentEnum.Right);
 					}
 					else
 					{
-						draw_text(rect.x, icony, rect.width, rect.height, "-", TextAlignment.Right);
+						draw_text(rect.x, icony, rect.width, rect.height, "-", (int)Control.AlignmentEnum.Right);
 					}
 				}
 				rect.x += rect.width;
@@ -1017,13 +1017,13 @@ namespace PELRILOR.Windows
 								// Adds to every entry with this id, whatever its type.
 								if (actual_itemid == ing.id)
 								{
-									ing.count += fact * track.item.num_item;
+									ing.count += fact * track.num_item;
 								}
 							}
 						}
 						else
 						{
-							ingredients.Add(new Rpg.Recipe.RecipeIngredient() { id = actual_itemid, count = fact * track.item.num_item, type = type });
+							ingredients.Add(new Rpg.Recipe.RecipeIngredient() { id = actual_itemid, count = fact * track.num_item, type = type });
 						}
 					}
 				}

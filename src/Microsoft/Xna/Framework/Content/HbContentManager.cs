@@ -41,10 +41,14 @@ namespace Microsoft.Xna.Framework.Content
         private static string[] spriteFontSupportedExtensions = new string[] { ".spritefont" };
         private List<FileManager> filemanagers;
         /// <summary>
-        /// Caches the asset-folder listing per directory. It is never created in the shown code, so
-        /// Normalize returns null until it is assigned elsewhere.
+        /// Caches the asset-folder listing per directory.
         /// </summary>
-        private static Dictionary<string, string[]> filesInFolders;
+        private static Dictionary<string, string[]> filesInFolders = new Dictionary<string, string[]>();
+        /// <summary>
+        /// What RecordDisposable records; Unload disposes it along with what the base loader
+        /// recorded.
+        /// </summary>
+        private List<IDisposable> disposableAssets = new List<IDisposable>();
         /// <summary>
         /// Static, so the name set by the most recent ReadAsset on any instance is what
         /// RecordDisposable writes onto new textures and sounds.
@@ -127,7 +131,6 @@ namespace Microsoft.Xna.Framework.Content
             }
             string[] files = null;
 
-            // Without the cache nothing is listed and no raw fallback is possible.
             if (filesInFolders == null)
                 return null;
 
@@ -156,7 +159,7 @@ namespace Microsoft.Xna.Framework.Content
         /// Looks in every registered file manager and falls back to the base content stream only
         /// when none has the file.
         /// </summary>
-        public override Stream OpenStream(string assetName)
+        protected override Stream OpenStream(string assetName)
         {
             if (filemanagers != null)
             {
@@ -215,7 +218,68 @@ namespace Microsoft.Xna.Framework.Content
                 }
             }
 
+            // The base adds ".xnb" to every name, so a raw file (a name with its own extension) is
+            // opened here from the title folder. Names found by Normalize already start with the
+            // root.
+            if (Path.HasExtension(assetName))
+            {
+                try
+                {
+                    return TitleContainer.OpenStream(GetFilename(assetName).StartsWith(RootDirectory + Path.DirectorySeparatorChar) ? assetName : Path.Combine(RootDirectory, assetName));
+                }
+                catch (FileNotFoundException fileNotFound)
+                {
+                    throw new ContentLoadException("The content file was not found.", fileNotFound);
+                }
+                catch (DirectoryNotFoundException directoryNotFound)
+                {
+                    throw new ContentLoadException("The directory was not found.", directoryNotFound);
+                }
+                catch (Exception exception)
+                {
+                    throw new ContentLoadException("Opening stream error.", exception);
+                }
+            }
+
             return base.OpenStream(assetName);
+        }
+
+        internal Stream OpenContentStream(string assetName)
+        {
+            return OpenStream(assetName);
+        }
+
+        /// <summary>
+        /// Loads through this class's ReadAsset, which the base Load can't reach, and caches the
+        /// result under the name with '/' separators, as the base does.
+        /// </summary>
+        public override T Load<T>(string assetName)
+        {
+            if (string.IsNullOrEmpty(assetName))
+                throw new ArgumentNullException("assetName");
+
+            var key = assetName.Replace('\\', '/');
+            object asset = null;
+            if (LoadedAssets.TryGetValue(key, out asset) && asset is T)
+                return (T)asset;
+
+            T result = ReadAsset<T>(assetName, null);
+            LoadedAssets[key] = result;
+            return result;
+        }
+
+        /// <summary>
+        /// Disposes what RecordDisposable recorded, then what the base recorded.
+        /// </summary>
+        public override void Unload()
+        {
+            foreach (var disposable in disposableAssets)
+            {
+                if (disposable != null)
+                    disposable.Dispose();
+            }
+            disposableAssets.Clear();
+            base.Unload();
         }
 
         /// <summary>
@@ -246,7 +310,7 @@ namespace Microsoft.Xna.Framework.Content
         /// directly. Names without one, or ending in .xnb, go to the base loader first and fall
         /// back to a raw file on ContentLoadException.
         /// </summary>
-        protected override T ReadAsset<T>(string assetName, Action<IDisposable> recordDisposableObject)
+        protected new T ReadAsset<T>(string assetName, Action<IDisposable> recordDisposableObject)
         {
             // Must be set before any load so RecordDisposable can name the asset it records.
             loading_asset_name = assetName;
@@ -306,7 +370,7 @@ namespace Microsoft.Xna.Framework.Content
         /// <summary>
         /// Copies the current asset name onto textures and sound effects before recording them.
         /// </summary>
-        public override void RecordDisposable(IDisposable obj)
+        public void RecordDisposable(IDisposable obj)
         {
             if (obj is Texture2D)
             {
@@ -316,7 +380,8 @@ namespace Microsoft.Xna.Framework.Content
                 (obj as SoundEffect).Name = loading_asset_name;
             }
             
-            base.RecordDisposable(obj);
+            if (obj != null && !disposableAssets.Contains(obj))
+                disposableAssets.Add(obj);
         }
 
         /// <summary>
@@ -366,7 +431,7 @@ namespace Microsoft.Xna.Framework.Content
                 else
                 {
 
-                    var asset = new Song(pname);
+                    var asset = Song.FromUri(pname, new Uri(Path.Combine(AppContext.BaseDirectory, pname)));
                     return asset;
 
                 }
@@ -429,7 +494,7 @@ namespace Microsoft.Xna.Framework.Content
             else if (typeof(T) == typeof(Song))
             {
 
-                var asset = new Song(assetName);
+                var asset = Song.FromUri(assetName, new Uri(Path.Combine(AppContext.BaseDirectory, assetName)));
                 return asset;
 
             }
@@ -478,6 +543,21 @@ namespace Microsoft.Xna.Framework.Content
         {
             if (!filemanagers.Contains(fm))
                 filemanagers.Add(fm);
+        }
+    }
+
+    /// <summary>
+    /// MonoGame keeps ContentManager.OpenStream protected; this opens a stream through the game's
+    /// content manager (an HbContentManager) the way the game calls it.
+    /// </summary>
+    public static class HbContentManagerExtensions
+    {
+        extension(ContentManager content)
+        {
+            public Stream OpenStream(string assetName)
+            {
+                return ((HbContentManager)content).OpenContentStream(assetName);
+            }
         }
     }
 }

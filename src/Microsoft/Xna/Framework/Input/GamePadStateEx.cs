@@ -1,3 +1,5 @@
+using System;
+
 namespace Microsoft.Xna.Framework.Input
 {
     /// <summary>
@@ -5,6 +7,39 @@ namespace Microsoft.Xna.Framework.Input
     /// </summary>
     public static class GamePadStateEx
     {
+        extension(GamePadState state)
+        {
+            /// <summary>
+            /// Every button flag the state reports as pressed: the buttons it carries, the D-pad,
+            /// and the stick directions and triggers that count as pressed, the same set
+            /// IsButtonDown tests.
+            /// </summary>
+            public Buttons GetVirtualButtons()
+            {
+                var virtualButtons = (Buttons)0;
+                foreach (Buttons button in Enum.GetValues(typeof(Buttons)))
+                {
+                    if (button != 0 && state.IsButtonDown(button))
+                        virtualButtons |= button;
+                }
+                return virtualButtons;
+            }
+        }
+
+        extension(GamePadButtons buttons)
+        {
+            /// <summary>
+            /// All the flags the buttons were made with, D-pad and trigger flags included.
+            /// </summary>
+            public Buttons Buttons
+            {
+                get
+                {
+                    return new GamePadState(default(GamePadThumbSticks), default(GamePadTriggers), buttons, default(GamePadDPad)).GetVirtualButtons();
+                }
+            }
+        }
+
         /// <summary>
         /// Returns the pressed buttons of a gamepad state, with thumbstick directions
         /// beyond the given dead zones counted as buttons.

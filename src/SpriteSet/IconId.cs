@@ -1,0 +1,18 @@
+namespace PELRILOR.SpriteSet
+{
+    /// <summary>
+    /// Indices in IconSetSquared of the badges drawn over item icons; the inventory windows draw
+    /// the same numbers.
+    /// </summary>
+    public static class IconId
+    {
+        /// <summary>
+        /// Badge of the item set as the battle weapon.
+        /// </summary>
+        public const int EQUIP = 977;
+        /// <summary>
+        /// Badge of an item in the favourite slots.
+        /// </summary>
+        public const int INV_FAVORITE = 979;
+    }
+}

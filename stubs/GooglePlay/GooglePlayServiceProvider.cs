@@ -1,0 +1,171 @@
+// Stand-in for Google Play games services (sign-in and Saved Games cloud saves), which have no desktop version
+// and no desktop binding on NuGet. Sign-in does not sign in: every attempt fails, and after 3 failed attempts
+// TooManyFailedConnectionAttempts lets the start go on without it. Cloud saves are a small working
+// replacement: the committed files are stored, listed, moved and deleted in a local folder.
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BaseGameUtils;
+using PELRILOR.Base;
+using PELRILOR.Rpg;
+
+namespace DoomAndDestiny3
+{
+	public class GooglePlayServiceProvider : PlatformServiceProvider_Base, IGameHelperListener
+	{
+		/// <summary>
+		/// Failed sign-in attempts after which the game stops signing in by itself.
+		/// </summary>
+		const int max_sign_in_attempts = 3;
+
+		int failed_sign_in_attempts;
+
+		/// <summary>
+		/// The local folder that holds the committed cloud files.
+		/// </summary>
+		public readonly string cloud_folder;
+
+		public GooglePlayServiceProvider(Microsoft.Xna.Framework.Game game, string cloud_folder) : base(game)
+		{
+			this.cloud_folder = cloud_folder;
+		}
+
+		#region sign-in
+
+		public override bool IsConnected { get { return false; } }
+		public override bool can_show_achievements { get { return IsConnected; } }
+		public override bool can_play_multiplayer { get { return IsConnected; } }
+		public override bool can_check_other_players_content { get { return IsConnected; } }
+		public override bool can_submit_content { get { return IsConnected; } }
+		public override bool can_check_other_players_infos { get { return IsConnected; } }
+		public override string UserPublicNameGamerTag { get { return null; } }
+		public override string UserWebAccountId { get { return null; } }
+
+		/// <summary>
+		/// No account, so no profanity filter: the text is returned as it is.
+		/// </summary>
+		public override string MaskProfanity(string v)
+		{
+			return v;
+		}
+
+		/// <summary>
+		/// Signs in by itself until the attempts run out.
+		/// </summary>
+		public override void Connect()
+		{
+			if (!TooManyFailedConnectionAttempts)
+				sign_in();
+		}
+
+		/// <summary>
+		/// The player asked to sign in: it is tried even after the attempts ran out.
+		/// </summary>
+		public override void UserExplicitConnect()
+		{
+			sign_in();
+		}
+
+		void sign_in()
+		{
+			IsConnecting = true;
+			// There is no games service to sign in to on the desktop.
+			OnSignInFailed();
+		}
+
+		public void OnSignInFailed()
+		{
+			failed_sign_in_attempts++;
+			if (failed_sign_in_attempts >= max_sign_in_attempts)
+				TooManyFailedConnectionAttempts = true;
+			logger?.WriteLine("Google Play games sign-in failed (" + failed_sign_in_attempts + "): not available on this platform");
+			IsConnecting = false;
+			OnDisconnected();
+		}
+
+		public void OnSignInSucceeded()
+		{
+			IsConnecting = false;
+			OnConnected();
+		}
+
+		public override void Disconnect()
+		{
+		}
+
+		public override void Update()
+		{
+		}
+
+		public override void OnResume()
+		{
+		}
+
+		/// <summary>
+		/// Sends the game to the background, as the Android back-to-home does.
+		/// </summary>
+		public override void sendToBackground()
+		{
+			Microsoft.Xna.Framework.Game.Activity.MoveTaskToBack(true);
+		}
+
+		#endregion
+
+		#region cloud saves
+
+		public override bool cloud_saves_require_commit { get { return true; } }
+
+		string cloud_path(string name)
+		{
+			return Path.Combine(cloud_folder, name);
+		}
+
+		public override async Task<bool> CommitDataToSave(string dirname, byte[] data, long millisplaytime, long progress)
+		{
+			var path = cloud_path(dirname);
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			await File.WriteAllBytesAsync(path, data);
+			return true;
+		}
+
+		public override async Task<bool> CommitDataToDelete(string filename)
+		{
+			File.Delete(cloud_path(filename));
+			return true;
+		}
+
+		public override async Task<bool> CommitDirectoryToDelete(string original_name)
+		{
+			if (Directory.Exists(cloud_path(original_name)))
+				Directory.Delete(cloud_path(original_name), true);
+			return true;
+		}
+
+		public override async Task<bool> CommitDirectoryMove(string original_dir, string destination_dir)
+		{
+			if (Directory.Exists(cloud_path(destination_dir)))
+				Directory.Delete(cloud_path(destination_dir), true);
+			Directory.Move(cloud_path(original_dir), cloud_path(destination_dir));
+			return true;
+		}
+
+		/// <summary>
+		/// Lists the committed files to the logger, then calls back (on the calling thread).
+		/// </summary>
+		public override void GetCloudSaveMetadata(Action on_metadata_received, bool forceReload)
+		{
+			if (Directory.Exists(cloud_folder))
+			{
+				foreach (var file in Directory.GetFiles(cloud_folder, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+				{
+					var info = new FileInfo(file);
+					logger?.WriteLine(string.Format("cloud: {0} {1} bytes {2:u}", Path.GetRelativePath(cloud_folder, file), info.Length, info.LastWriteTimeUtc));
+				}
+			}
+			on_metadata_received.Invoke();
+		}
+
+		#endregion
+	}
+}
