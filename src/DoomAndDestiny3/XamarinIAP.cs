@@ -92,7 +92,7 @@ namespace DoomAndDestiny3
                 }
                 if (string.IsNullOrWhiteSpace(msg))
                     return false;
-                PELRILOR.Game.MessageManager.create(PELRILOR.Game.MessageBehaviour.StayExplosion, msg);
+                PELRILOR.Game.MessageManager.create(0, msg);
             }
             catch (Exception ex)
             {

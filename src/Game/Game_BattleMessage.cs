@@ -121,7 +121,7 @@ namespace PELRILOR.Game
 		}
 
 		public Game_BattleMessage(int value, Drawing.Viewport viewport, float life, Game_Character parent, 
-			MessDamageType d_type, bool critic, float delay_seconds)
+			MessDamageType d_type, bool critic, float delay_seconds = 0f)
 		{
 			if (GameCache.battlemessage_configs == null)
 			{

@@ -857,7 +857,7 @@ namespace PELRILOR.Game
         /// <summary>
         ///     Reset Graphics</summary>
         public void setup_graphic(EventTemplate.Page.Graphic page_graphic
-            , Queue<int[]> stepping_pattern, EventTemplate.Page page)
+            , Queue<int[]> stepping_pattern, EventTemplate.Page page = null)
         {
             // A new sheet always takes the page index; on the same sheet the index is only reset
             // when no stepping pattern runs or the index is unchanged, so a running pattern keeps

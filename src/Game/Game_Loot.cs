@@ -845,7 +845,7 @@ namespace PELRILOR.Game
 		public const float duration_transition = 0.2f;
 		public const float duration = 5f;
 
-		public LootNotification(int p_index, int amount, Game_BaseItem item, bool expires, string add_text = "") {
+		public LootNotification(int p_index, int amount, Game_BaseItem item, bool expires = true, string add_text = "") {
 			this.player_id = p_index;
 			this.amount = amount;
 			this.item = item;

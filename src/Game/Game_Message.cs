@@ -45,7 +45,8 @@ namespace PELRILOR.Game
         {
             Normal,
             Scroll,
-            WithTitle
+            WithTitle,
+            Custom
         }
         public Mode mode = Mode.Normal;
         /// <summary>

@@ -281,7 +281,7 @@ namespace PELRILOR.Game
 		/// A tracked entry is matched by exact item first, then by shared recipe. Entries at zero
 		/// or below are removed. player_index_requested -1 matches any owner.
 		/// </summary>
-		public void delete_item_and_refresh_tracked(Game_BaseItem generated_game_baseitem, int player_index_requested, int amount, bool is_tracked_recipe, bool is_order)
+		public void delete_item_and_refresh_tracked(Game_BaseItem generated_game_baseitem, int player_index_requested, int amount, bool is_tracked_recipe, bool is_order = false)
 		{
 			if(is_tracked_recipe==false && is_order==true)
 			{
@@ -4858,7 +4858,7 @@ namespace PELRILOR.Game
 		/// did not place give way: 47 is erased and 72 drops itself, but only when destroy_n_drop
 		/// is set. Any other event is a Collision.
 		/// </summary>
-		public PlacementError building_placement_error(float fdest_x, float fdest_y, int dest_z, bool destroy_n_drop)
+		public PlacementError building_placement_error(float fdest_x, float fdest_y, int dest_z, bool destroy_n_drop = false)
 		{
 			bool building_tile = tile_to_build != null;
 			bool building_carpet = building_tile && tile_to_build.is_carpet;

@@ -174,7 +174,7 @@ namespace PELRILOR.Game
             }
         }
 
-        public void player_tracking_change(int player_index, bool change)
+        public void player_tracking_change(int player_index, bool change = true)
         {
             someone_change_tracking = change;
             track_window_needs_refresh[player_index] = change;

@@ -70,7 +70,7 @@ namespace PELRILOR.Game
         /// the same order. Otherwise they are shown at once and the window is created on the next
         /// Update.
         /// </summary>
-        public static void create_with_choices(int player_index, string prompt, string[] choices, Action[] actions, MessageCancelType cancel_type, bool blocking)
+        public static void create_with_choices(int player_index, string prompt, string[] choices, Action[] actions, MessageCancelType cancel_type, bool blocking = false)
         {
             Game_Message message = GameLogic.messages[player_index];
             if (message == null) return;

@@ -62,7 +62,7 @@ namespace PELRILOR.Game
 		}
 		
 		
-		public Game_Enemy(int player_index, int index, int enemy_id, Game_Character original_character)
+		public Game_Enemy(int player_index, int index, int enemy_id, Game_Character original_character = null)
 		{
 			this.player_index = player_index;
 			this._index = index;

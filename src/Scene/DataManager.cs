@@ -1823,7 +1823,7 @@ namespace PELRILOR.Scene
             GameLogic.temp.someone_add_remove_item_tracked = true;
 
             for (int i = 0; i < MultiplayerSettings.maxPlayers; i++)
-                GameLogic.temp.player_tracking_change(i, force_remove: true);
+                GameLogic.temp.player_tracking_change(i, true);
 
             if (character_to_move_after_loading != null)
             {

@@ -258,7 +258,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
                 for (int count = 0; count < current_item.repeats; count++)
                 {
                     // creo una pseudo sequenza dell'azione ripetuta
-                    target.make_damage_value(subject, current_item, result, surpress_visuals: true);
+                    target.make_damage_value(subject, current_item, result, true);
 
                     if (current_item.effects == null)
                     {
@@ -863,7 +863,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
         {
             Debugger.Break();
         }
-        active_battler_player.block_quick_bar(blocking: false);
+        active_battler_player.block_quick_bar(false);
         if (GameLogic.IsSurvivalMode && SceneManager.scene is Scene_Map scene_Map)
         {
             Spriteset_SurvivalGUI spriteset_SurvivalGUI = scene_Map.survival_spritesets![player_index];

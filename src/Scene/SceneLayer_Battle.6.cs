@@ -63,7 +63,7 @@ namespace PELRILOR.Scene
 
             if (user != null && game_item != null)
             {
-                user.use_item(game_item, item_index: -1, troop_index_of_origin: -1);
+                user.use_item(game_item, -1, -1);
             }
             else
             {

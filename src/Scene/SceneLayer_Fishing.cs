@@ -457,7 +457,7 @@ namespace PELRILOR.Scene
                                 int amount = 1;
                                 // gain_item returns the amount that did not fit in the inventory;
                                 // that overflow is dropped as map loot near the player.
-                                int result = GameLogic.players[pl.player_index].party.gain_item(it, amount, operateInventory: false);
+                                int result = GameLogic.players[pl.player_index].party.gain_item(it, amount);
                                 if(result > 0) {
                                     it.create_map_loot(result, player);
                                 }

@@ -406,7 +406,7 @@ namespace PELRILOR.Scene
                     // The move goes into the currently shown bag only (this.bag_index, not the
                     // source bag_index local), and can_add_bags false keeps a moved bag item from
                     // being equipped as a bag on the way.
-                    inv.gain_item_selective(item, amount: count, selected_bag_index: this.bag_index, selected_actor_index: 0, can_add_bags: false, start_bag_index: -1);
+                    inv.gain_item_selective(item, count, this.bag_index, 0, false, -1);
                     source_inv.remove_at_slot(bag_index, slot_index, count);
 
                     if (sprite_move_to_destination.Count > 0)
@@ -781,7 +781,7 @@ namespace PELRILOR.Scene
             {
                 throw new NullReferenceException("adbmp");
             }
-            adbmp.draw_item_icon(item, 0, 0, full_name: true);
+            adbmp.draw_item_icon(item, 0, 0, true);
             Graphics.end_draw_over();
 
             //must have viewport to draw icon larger

@@ -1188,7 +1188,7 @@ namespace PELRILOR.Scene
                 foreach (Window_Message w in map.message_windows) { if (w != null) w.select_if_visible(); }
                 foreach (Game_Player p in GameLogic.players) p.OnMapInputEnabled();
             }
-            GameLogic.world.check_gameover(dispose: true);
+            GameLogic.world.check_gameover();
         }
         private void command_window_confirm_quit()
         {

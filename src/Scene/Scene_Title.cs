@@ -582,7 +582,7 @@ namespace PELRILOR.Scene
         private void open_advise_report_error(Window_Base win)
         {
             options_window.deactivate();
-            MessageManager.create_with_choices(player_index, Vocab.get("advise_report_error_from_title"), new[] { DataBase.system.terms.commands[19].name, DataBase.system.terms.commands[22].name }, new System.Action[] { report_error, cancel_report_error }, MessageCancelType.Disallow);
+            MessageManager.create_with_choices(player_index, Vocab.get("advise_report_error_from_title"), new string[] { DataBase.system.terms.commands[19].name, DataBase.system.terms.commands[22].name }, new System.Action[] { report_error, cancel_report_error }, MessageCancelType.Disallow);
             GameLogic.messages[player_index].visible = true;
         }
         internal void report_error() {

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -9,29 +10,8 @@ using XColor = Microsoft.Xna.Framework.Color;
 
 namespace Program.Tests
 {
-	// Font keeps its sprite fonts in static fields: the text tests run in this one collection.
-	[Collection("Font")]
 	public class DrawingTests
 	{
-		// A monospace font with no texture: every glyph is 10 px wide and 20 px high, which is
-		// all MeasureString reads.
-		static SpriteFont MonoFont()
-		{
-			var chars = Enumerable.Range(' ', '~' - ' ' + 1).Select(c => (char)c).Append('¶').ToList();
-			var bounds = chars.Select(c => new Rectangle(0, 0, 10, 20)).ToList();
-			var kerning = chars.Select(c => new Vector3(0, 10, 0)).ToList();
-			return new SpriteFont(null, bounds, bounds, chars, 20, 0, kerning, '*');
-		}
-
-		static Font NewFont()
-		{
-			Font.fonts = new Dictionary<string, SpriteFont[]>();
-			Font.default_name = "mono";
-			var mono = MonoFont();
-			Font.fonts["mono"] = Enumerable.Repeat(mono, 6).ToArray();
-			return new Font();
-		}
-
 		// ---- rectangle and tile maths ----
 
 		[Fact]
@@ -97,50 +77,6 @@ namespace Program.Tests
 			var ui = new List<Sprite_DrawItem> { high_later, high, low };
 			ui.Sort(Sprite_DrawItem.comparerUI);
 			Assert.Equal(new[] { low, high, high_later }, ui);
-		}
-
-		// ---- text layout and wrapping ----
-
-		[Fact]
-		public void Font_size_picks_the_next_sprite_font_up_and_scales_to_it()
-		{
-			var font = NewFont();
-			Assert.Equal(40, font.text_size("abcd").width);
-			font.size = 22;                       // drawn with the 24 font at 22/24
-			Assert.Equal(36, font.text_size("abcd").width);
-			font.size = 30;                       // past the largest (28): scaled up
-			Assert.Equal(107, font.text_size("abcdefghij").width);
-		}
-
-		[Fact]
-		public void Measure_counts_lines_and_icons_at_the_font_size()
-		{
-			var font = NewFont();
-			var m = font.measure_text_ex("ab\ncdef");
-			Assert.Equal(40, m.max_x);
-			Assert.Equal(48, m.max_y);
-
-			Assert.Equal(24 + 20, font.measure_text_ex("\aI[5]ab").max_x);
-			font.size = 12;
-			Assert.Equal(12 + 20, font.measure_text_ex("\aI[5]ab").max_x);
-		}
-
-		[Fact]
-		public void Bigger_text_escapes_raise_the_line_height_and_keep_the_size()
-		{
-			var font = NewFont();
-			Assert.Equal(24, font.calc_line_height("plain"));
-			Assert.Equal(32, font.calc_line_height("a\a{b\a{c\a}"));
-			Assert.Equal(24, font.size);
-		}
-
-		[Fact]
-		public void Wrap_breaks_between_words_and_only_at_pilcrow_newlines()
-		{
-			var font = NewFont();
-			Assert.Equal(new[] { "aaa bbb ", "ccc" }, font.TextWrap("aaa bbb ccc", 75));
-			Assert.Equal(new[] { "aaa ", "bbb ", "ccc" }, font.TextWrap("aaa bbb ccc", 45));
-			Assert.Equal(new[] { "onetwo¶", "three" }, font.TextWrap("one\ntwo¶\nthree", 1000));
 		}
 
 		// ---- colour and tone maths ----
@@ -218,6 +154,84 @@ namespace Program.Tests
 			back.binary_read(new BinaryReader(ms));
 			Assert.Equal(pixels, back.ToColorArray());
 			Assert.Equal(new XColor(1, 2, 3, 4), back.getPix(1));
+		}
+	}
+
+	// Font keeps its sprite fonts in static fields, which the game's own start also fills: these
+	// tests run in the DataBase collection and put the fields back when done.
+	[Collection("DataBase")]
+	public class DrawingTextTests : IDisposable
+	{
+		readonly Dictionary<string, SpriteFont[]> saved_fonts = Font.fonts;
+		readonly string saved_name = Font.default_name;
+
+		public void Dispose()
+		{
+			Font.fonts = saved_fonts;
+			Font.default_name = saved_name;
+		}
+
+		// A monospace font with no texture: every glyph is 10 px wide and 20 px high, which is
+		// all MeasureString reads.
+		static SpriteFont MonoFont()
+		{
+			var chars = Enumerable.Range(' ', '~' - ' ' + 1).Select(c => (char)c).Append('¶').ToList();
+			var bounds = chars.Select(c => new Rectangle(0, 0, 10, 20)).ToList();
+			var kerning = chars.Select(c => new Vector3(0, 10, 0)).ToList();
+			return new SpriteFont(null, bounds, bounds, chars, 20, 0, kerning, '*');
+		}
+
+		static Font NewFont()
+		{
+			Font.fonts = new Dictionary<string, SpriteFont[]>();
+			Font.default_name = "mono";
+			var mono = MonoFont();
+			Font.fonts["mono"] = Enumerable.Repeat(mono, 6).ToArray();
+			return new Font();
+		}
+
+		// ---- text layout and wrapping ----
+
+		[Fact]
+		public void Font_size_picks_the_next_sprite_font_up_and_scales_to_it()
+		{
+			var font = NewFont();
+			Assert.Equal(40, font.text_size("abcd").width);
+			font.size = 22;                       // drawn with the 24 font at 22/24
+			Assert.Equal(36, font.text_size("abcd").width);
+			font.size = 30;                       // past the largest (28): scaled up
+			Assert.Equal(107, font.text_size("abcdefghij").width);
+		}
+
+		[Fact]
+		public void Measure_counts_lines_and_icons_at_the_font_size()
+		{
+			var font = NewFont();
+			var m = font.measure_text_ex("ab\ncdef");
+			Assert.Equal(40, m.max_x);
+			Assert.Equal(48, m.max_y);
+
+			Assert.Equal(24 + 20, font.measure_text_ex("\aI[5]ab").max_x);
+			font.size = 12;
+			Assert.Equal(12 + 20, font.measure_text_ex("\aI[5]ab").max_x);
+		}
+
+		[Fact]
+		public void Bigger_text_escapes_raise_the_line_height_and_keep_the_size()
+		{
+			var font = NewFont();
+			Assert.Equal(24, font.calc_line_height("plain"));
+			Assert.Equal(32, font.calc_line_height("a\a{b\a{c\a}"));
+			Assert.Equal(24, font.size);
+		}
+
+		[Fact]
+		public void Wrap_breaks_between_words_and_only_at_pilcrow_newlines()
+		{
+			var font = NewFont();
+			Assert.Equal(new[] { "aaa bbb ", "ccc" }, font.TextWrap("aaa bbb ccc", 75));
+			Assert.Equal(new[] { "aaa ", "bbb ", "ccc" }, font.TextWrap("aaa bbb ccc", 45));
+			Assert.Equal(new[] { "onetwo¶", "three" }, font.TextWrap("one\ntwo¶\nthree", 1000));
 		}
 	}
 }
