@@ -572,20 +572,9 @@ namespace PELRILOR.Game
 			_state_ticks.Remove(state_id);
 		}
 
-		public virtual void add_state(int state_id)
-		{
-			if (!state(state_id))
-			{
-				_states.push(state_id);
-				sort_states();
-			}
-		}
+		public abstract void add_state(int state_id);
 
-		public virtual void remove_state(int state_id)
-		{
-			if (state(state_id))
-				erase_state(state_id);
-		}
+		public abstract void remove_state(int state_id);
 
 		public bool state(int state_id)
 		{

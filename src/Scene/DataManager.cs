@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using System.Runtime.ExceptionServices;
 using Microsoft.Xna.Framework.Input;
 using Color = Microsoft.Xna.Framework.Color;
+using Performance = PELRILOR.Base.Performance;
 
 
 namespace PELRILOR.Scene
