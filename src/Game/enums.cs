@@ -51,7 +51,7 @@ namespace PELRILOR.Game
     }
 
     /// <summary>
-    /// How a floating message moves and leaves; PurchaseItem uses StayExplosion for store errors.
+    /// How a floating message moves and leaves.
     /// </summary>
     public enum MessageBehaviour {
         StayExplosion,

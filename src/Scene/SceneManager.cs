@@ -215,7 +215,7 @@ namespace PELRILOR.Scene{
 			}
 			// Scenes replaced by change_scene, stack_scene or @return are finished here before any
 			// new frame runs. Each pending scene is marked Terminating and pumped through main()
-			// until it reports terminated, then removed from the end of the list. Normal ticks,
+			// until it reports terminated, then removed from the list. Normal ticks,
 			// procedures and messages wait until the list is empty.
 			if (termination_stack.Count > 0) {
 				while (termination_stack.Count > 0) {
@@ -225,9 +225,9 @@ namespace PELRILOR.Scene{
 						scene_var1.sceneFiberData.main_state = Scene_Base.SceneFiberData.SceneMainState.Terminating;
 					}
 					if (!scene_var0.terminated) { scene_var0.main(); }
-					// The Count check is needed because main() can call terminated(), which
-					// already removes this scene from the list.
-					if (scene_var0.terminated && termination_stack.Count > 0) { termination_stack.RemoveAt(termination_stack.Count - 1); }
+					// main() can call terminated(), which already removes this scene from the list, so
+					// the scene itself is removed and not whatever is last.
+					if (scene_var0.terminated) { termination_stack.Remove(scene_var0); }
 				}
 				return;
 			}

@@ -428,7 +428,8 @@ namespace PELRILOR.Windows {
             // Repeats until a valid cell is reached. Wrapping hands the move to the base control,
             // which may take focus away and end the loop.
             do {
-                var ni = index1 / items_per_row;
+                // Row within the page, as nipr is, so the last row stops the cursor on every page.
+                var ni = (index1 % items_per_page) / items_per_row;
                 int nipr = (nitems_this_page - 1) / items_per_row;
                 if(ni == nipr) {
                     if(!wrap)
