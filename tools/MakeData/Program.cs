@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using PELRILOR.Base;
 using PELRILOR.Drawing;
+using PELRILOR.Game;
 using PELRILOR.Rpg;
 using PELRILOR.Storage;
 
@@ -24,10 +25,11 @@ namespace MakeData
 			string root = args.Length > 0 ? args[0] : Directory.GetCurrentDirectory();
 
 			File.WriteAllBytes(Path.Combine(root, "Content/FX/ToneColor.xnb"), ToneColorEffect.Xnb());
-			// The colour table Bitmap.get_pixel reads for the 1x1 blank placeholder (stride 1): every pixel the windows
-			// sample their text and interface colours from is plain white, so text shows on the blank screens.
-			new FileManager_StorageFolder(Path.Combine(root, "Content")).writeToFile("Graphics/Missing.bin",
-				new PixelData(Enumerable.Repeat(Microsoft.Xna.Framework.Color.White, 256).ToArray()));
+			// The pixels Bitmap.get_pixel reads for the blank 64x128 placeholder (Graphics/Missing), laid out as the window
+			// skins it stands in for: the text colours (Bitmap.text_color, rows 96 and below) plain white and the interface
+			// colours above them (Bitmap.ui_color) plain black, so text shows on the blank screens.
+			new FileManager_StorageFolder(Path.Combine(root, "Content")).writeToFile("Graphics/Missing.bin", new PixelData(
+				Enumerable.Range(0, 64 * 128).Select(i => i < 64 * 96 ? Microsoft.Xna.Framework.Color.Black : Microsoft.Xna.Framework.Color.White).ToArray()));
 
 			fm = DataBase.fileManager = new FileManager_StorageFolder(Path.Combine(root, "DataBase"));
 			var system = DataBase.system = new SystemRpg {
@@ -35,64 +37,93 @@ namespace MakeData
 				party_variables = new string[] { null, "" }, party_switches = new string[] { null, "" },
 				party_variables_colors = new int[2], party_switches_colors = new int[2],
 			};
-			fm.writeToFile("Data/System.bin", system);
+			Save("Data/System.bin", system);
 
 			// English texts: the vocabulary the code sets up itself, and the keys read from Dictionary_eng.txt.
 			LocString.Dictionaries = new LocalDictionary[LanguagePreferences.Languages.Length];
 			var english = LocString.Dictionaries[1] = new LocalDictionary(new StreamReader(Path.Combine(root, "tools/MakeData/Dictionary_eng.txt")));
+			// The term lists, as long as the code indexes them. Where the code says what an entry is, its key is its English
+			// text (a key with no translation shows as itself); the others are named after their list and place.
 			var terms = system.terms;
 			Vocab.setup();
-			Pad(terms.vocab, 409);
-			Fill(terms.basic, "Level", "Lv", "HP", "HP", "MP", "MP", "SP", "SP", "EXP", "EXP");
-			Fill(terms.@params, "Max HP", "Max MP", "Attack", "Defense", "M.Attack", "M.Defense", "Agility", "Luck");
-			Pad(terms.@params, 27);
-			Fill(terms.@params, "Max Hunger", "Max Thirst", "Max Sleep", "Hunger", "Thirst", "Sleep"); // CharParams
-			Fill(terms.etypes, "Weapon", "Shield", "Head", "Body", "Accessory");
-			Fill(terms.commands, "Fight", "Escape", "Attack", "Guard", "Items", "Skills", "Equip", "Status", "Formation", "Save",
+			Terms(terms.vocab, 409);
+			Terms(terms.basic, 10, "Level", "Lv", "HP", "HP", "MP", "MP", "SP", "SP", "EXP", "EXP"); // Vocab.basic
+			Terms(terms.@params, 33, "Max HP", "Max SP", "Max MP", "Attack", "SP Skill Bonus", "MP Skill Bonus", "SP Regen", "MP Regen",
+				"Critical Power", "SP at Battle Start", "MP at Battle Start", "SP Cost Change", "MP Cost Change", "Strength", "Agility",
+				"Intelligence", "Wisdom", "Temperature Shielding");
+			Name(terms.@params, (27, "Max Hunger"), (28, "Max Thirst"), (29, "Max Sleep"), (30, "Hunger"), (31, "Thirst"), (32, "Sleep")); // CharParams
+			Terms(terms.xparams, 11);
+			Name(terms.xparams, (0, "Evasion"), (1, "Critical Rate"), (2, "Hit Rate"), (5, "Magic Reflection"), (6, "Counter"), (7, "HP Regen Rate"),
+				(10, "Durability"));
+			Terms(terms.sparams, 10);
+			Terms(terms.etypes, 5, "Weapon", "Shield", "Head", "Body", "Accessory");
+			Terms(terms.commands, 397, "Fight", "Escape", "Attack", "Guard", "Items", "Skills", "Equip", "Status", "Formation", "Save",
 				"Game End", "", "Weapons", "Armor", "Key Items", "Change Equipment", "Optimize", "Clear", "New Game", "Continue",
-				"Shut Down", "Go to Title", "Cancel", "Editor", "Database");
-			Pad(terms.commands, 397);
-			Fill(terms.event_tiles_tags, "DEV_Bookmark", "#DOOR_TRANSFER", "#STAIR_TRANSFER_UP", "#STAIR_TRANSFER_DOWN", "#FROZEN");
-			Pad(terms.event_tiles_tags, 116);
-			Fill(terms.it_tags, "", "#Upgrade", "#Gadget", "#Underwear", "#Backpack", "#Blueprint", "#Bomb", "#Throw", "#Scroll", "#Potion",
-				"#PlaceableEvent", "#PlaceableTile", "#Seed", "#Miscellanea");
-			Pad(terms.it_tags, 130);
-			Fill(terms.languages, LanguagePreferences.LanguageEnglishNames);
-			Pad(terms.xparams, 11);
-			Pad(terms.sparams, 10);
+				"Shut Down", "Go to Title", "Cancel", "Editor", "Database"); // Vocab.command
+			// Tags: those the code finds by key (SystemRpg.on_after_terms_loaded, Tags.refresh, ItemTag) and those it names by
+			// number (Tags, ItemTags, TagType), each in the place its number gives.
+			Terms(terms.event_tiles_tags, 116, "DEV_Bookmark", "#DOOR_TRANSFER", "#STAIR_TRANSFER_UP", "#STAIR_TRANSFER_DOWN", "#FROZEN");
+			Name(terms.event_tiles_tags, (Tags.chest_inventory_ev_tag, "#Chest Inventory"), (TagType.Forever, "#Forever"),
+				(TagType.KeepEvenOutsideWorld, "#Keep Even Outside World"), (Tags.boat_tag, "#Boat"),
+				(Tags.persist_between_resets, "#Persist Between Resets"));
+			Terms(terms.it_tags, 130);
+			Name(terms.it_tags, (Tags.ingot_tag, "#Ingot"), (10, "#Upgrade"), (11, "#Underwear"), (12, "#Backpack"), (13, "#Bomb"), (14, "#Throw"),
+				(15, "#Scroll"), (16, "#PlaceableEvent"), (17, "#PlaceableTile"), (18, "#Seed"), (19, "#Miscellanea"), (21, "#Crafting Resource"),
+				((int)ItemTags.food, "#Food"), ((int)ItemTags.potion, "#Potion"), ((int)ItemTags.ammunition, "#Ammunition"),
+				((int)ItemTags.fuel, "#Fuel"), ((int)ItemTags.kindling, "#Kindling"), ((int)ItemTags.blueprint, "#Blueprint"),
+				((int)ItemTags.gadget, "#Gadget"), (Tags.unsellable_key_item, "#Key Item"));
+			Terms(terms.languages, LanguagePreferences.LanguageEnglishNames.Length, LanguagePreferences.LanguageEnglishNames);
 			foreach (var platform in new[] { terms.platform_pc, terms.platform_xbox, terms.platform_ps, terms.platform_nintendo, terms.platform_android, terms.platform_ios })
-				Pad(platform, 39);
-			fm.writeToFile("Data/Terms.bin", terms);
-			fm.writeToFile("Data/Dictionary_eng.bin", english);
+				Terms(platform, 39);
+			Save("Data/Terms.bin", terms);
+			Save("Data/Dictionary_eng.bin", english);
 			Table("Extra", system.colored_lists);
 
 			// The new game's party: actor 1 (SystemRpg.party_members) of class 1.
 			Table("Actors", null, new Actor { id = 1, name = new LocString("Hero") });
 			Table("Classes", null, new Class { id = 1, name = new LocString("Adventurer") });
+			// Item 20 is the bag every actor starts with (Game_Actor.setup); its BAG feature gives its slots.
+			var bag = new Item { id = 20, name = new LocString("Bag") };
+			bag.features.Add(new BaseItem.Feature(FeatureCode.BAG, 20));
+			Table("Items", Rows(21, bag));
+			// Skill 1 attacks and 2 guards (Game_BattlerBase.attack_skill_id, guard_skill_id).
+			Table("Skills", Rows(3, new Skill { id = 1, name = new LocString("Attack") }, new Skill { id = 2, name = new LocString("Guard") }));
+			// The particle generators the code starts by number: the characters' footsteps (1), bubbles (2), cold breath
+			// (71) and water circles (206), the level-up (20), the weather's rain (81) and rain on water (107), the waves (82) and
+			// the cartography (339).
+			Table("ParticleGenerators", Rows(340, Generator("Footsteps", 1), Generator("Bubbles", 2), Generator("Level Up", 20),
+				Generator("Cold Breath", 71), Generator("Rain", 81), Generator("Waves", 82), Generator("Rain on Water", 107),
+				Generator("Water Circles", 206), Generator("Cartography", 339)));
+			// Area 1 is the water abyss (WaterSettings.water_abyss_area_id) that surrounds every island.
+			Table("Areas", Rows(2, new AreaInfo { id = WaterSettings.water_abyss_area_id, name = "Abyss" }));
+			// The states the code sets by number: 1 the death state (Game_BattlerBase.death_state_id), 73 to 81 the party's
+			// hunger, thirst and sleep (States), 82 to 85 the temperature states (Game_Actor.check_temperature), 129 darkness
+			// (State.darkness_state_id).
+			Table("States", Rows(130, State("Death", 1), State("Hungry", 73, true), State("Starving", 74, true), State("Famished", 75, true),
+				State("Thirsty", 76, true), State("Parched", 77, true), State("Dehydrated", 78, true), State("Sleepy", 79, true),
+				State("Tired", 80, true), State("Insomniac", 81, true), State("Hot", 82), State("Very Hot", 83), State("Cold", 84),
+				State("Very Cold", 85), State("Darkness", PELRILOR.Rpg.State.darkness_state_id)));
 
 			// The start island of the title's New Game (Scene_Title: start_island_id = 6), with the bookmark
 			// DataManager.ApplyStartingPoint starts from (the first one with an event) at the middle of its outside map.
 			var island = new Island(6, "Start", new Microsoft.Xna.Framework.Rectangle(0, 0, 128, 128));
 			var world = new World();
 			world.islands[island.id] = island;
-			fm.writeToFile("Data/World.bin", world);
-			fm.writeToFile("Islands/000006/LocalContents.bin", new Island.LocalContents {
+			Save("Data/World.bin", world);
+			Save("Islands/000006/LocalContents.bin", new Island.LocalContents {
 				enabled_levels = new HashSet<int> { 10 },
 				bookmarks = new List<Bookmark> { new Bookmark(island.id, 10, "", 1, 48, 48, WaterSettings.water_z) },
 				all_doors = new List<TransferInfo>(),
 				localized_name = new LocString("Start"),
 				lockedTiles = new HashSet<int>(),
 			});
-			fm.writeToFile("Data/SeHashTable.bin", new SDictionary<int, string>());
+			Save("Data/SeHashTable.bin", new SDictionary<int, string>());
 
 			// The other tables hold only their reserved entry 0 until the jobs that need them add theirs.
-			Table<Skill>("Skills");
-			Table<Item>("Items");
 			Table<Weapon>("Weapons");
 			Table<Armor>("Armors");
 			Table<Enemy>("Enemies");
 			Table<Troop>("Troops");
-			Table<State>("States");
 			Table<Animation>("Animations");
 			Table<TileInfo>("Tiles");
 			Table<Talent>("Talents");
@@ -103,40 +134,77 @@ namespace MakeData
 			Table<Quest>("Quests");
 			Table<Achievement>("Achievements");
 			Table<Particle>("Particles");
-			Table<ParticleGenerator>("ParticleGenerators");
 			Table<Biome>("Biomes");
 			Table<AntFamily>("AntFamilies");
 			Table<GenerationPattern>("GenerationPatterns");
 			Table<AntEventSet>("AntEventSets");
-			Table<AreaInfo>("Areas");
 			Table<Prefab>("Prefabs");
 			Table<Item>("PlaceableTiles");
 			Table<Item>("PlaceableEvents");
 		}
 
 		/// <summary>
-		/// A table as load_datas reads it (DataBase.write_datas' combined form). With no rows, only the reserved entry 0.
+		/// Writes a file with the game's writer, then again from what the game's reader reads of it, as the game's own
+		/// files are saved from data it has read (its reader keeps an empty list as none: BinaryExtensions.ReadArrayOf).
+		/// </summary>
+		static void Save<T>(string path, T data) where T : IBinarizable, new()
+		{
+			fm.writeToFile(path, data);
+			fm.writeToFile(path, fm.readFromFile<T>(path));
+		}
+
+		/// <summary>
+		/// A table as load_datas reads it (DataBase.write_datas' combined form), written as Save writes. With no rows,
+		/// only the reserved entry 0.
 		/// </summary>
 		static void Table<T>(string name, params T[] rows) where T : IBinarizable, new()
 		{
-			using (var writer = fm.OpenStreamBinaryWrite("Data/" + name + ".bin"))
-				writer.WriteValueArray<T>(rows.Length > 0 ? rows : new T[1]);
+			string path = "Data/" + name + ".bin";
+			for (int pass = 0; pass < 2; pass++)
+			{
+				if (pass == 1)
+					using (var reader = fm.OpenStreamBinaryReadMemory(path))
+						rows = reader.ReadNonNullArrayOfBin<T>();
+				using (var writer = fm.OpenStreamBinaryWrite(path))
+					writer.WriteValueArray<T>(rows.Length > 0 ? rows : new T[1]);
+			}
 		}
 
 		/// <summary>
-		/// Appends terms whose keys are their English text (a key with no translation shows as itself).
+		/// A table of count entries holding the given rows at their ids; the other entries stay empty.
 		/// </summary>
-		static void Fill(TermList list, params string[] keys)
+		static T[] Rows<T>(int count, params T[] rows) where T : IListItem
+		{
+			var table = new T[count];
+			foreach (var row in rows) table[row.list_id] = row;
+			return table;
+		}
+
+		static State State(string name, int id, bool party = false)
+		{
+			return new State { id = id, name = new LocString(name), is_party_state = party };
+		}
+
+		static ParticleGenerator Generator(string name, int id)
+		{
+			return new ParticleGenerator { id = id, name = name, template = new Particle() };
+		}
+
+		/// <summary>
+		/// Fills a term list to count entries: the given keys first, then keys naming the list and the place.
+		/// </summary>
+		static void Terms(TermList list, int count, params string[] keys)
 		{
 			foreach (var key in keys) list.Add(new Term(key));
+			while (list.Count < count) list.Add(new Term($"{list.list_name} {list.Count}"));
 		}
 
 		/// <summary>
-		/// Pads a list to the count the code indexes, each added term named after its list and place.
+		/// Gives the entries the code names by number their keys.
 		/// </summary>
-		static void Pad(TermList list, int count)
+		static void Name(TermList list, params (int id, string key)[] named)
 		{
-			while (list.Count < count) list.Add(new Term($"{list.list_name} {list.Count}"));
+			foreach (var (id, key) in named) list[id].name = new LocString(key);
 		}
 	}
 }

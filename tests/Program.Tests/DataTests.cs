@@ -1,0 +1,196 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using DoomAndDestiny3;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using PELRILOR.Base;
+using PELRILOR.Drawing;
+using PELRILOR.Rpg;
+using PELRILOR.Sprites;
+using PELRILOR.Storage;
+using Xunit;
+using XnaColor = Microsoft.Xna.Framework.Color;
+
+namespace Program.Tests
+{
+	/// <summary>
+	/// The database and content the game ships (DataBase/ and Content/, copied beside the program), read the way the game
+	/// reads them.
+	/// </summary>
+	[Collection("DataBase")]
+	public class DataTests
+	{
+		[Fact]
+		public void The_shipped_database_loads_to_its_end_and_every_file_reads_back_unchanged()
+		{
+			var log = new MemoryStream();
+			var saved_output = MyDebug.OutputStream;
+			MyDebug.OutputStream = new StreamWriter(log) { AutoFlush = true };
+			try
+			{
+				// As Platform.Initialize registers it: the DataBase folder beside the program.
+				DataBase.fileManager = new FileManager_TitleContainer("DataBase");
+				Assert.Equal("Item_Dictionary", DataBase.load_database_proc().Last());
+			}
+			finally
+			{
+				MyDebug.OutputStream = saved_output;
+			}
+			// load_data and load_datas log a file they could not open or read, and fall back.
+			var text = Encoding.UTF8.GetString(log.ToArray());
+			Assert.DoesNotContain("Exception in DataBase.load_data", text);
+			Assert.DoesNotContain("Could not load file", text);
+			Assert.Equal(DataBase.version, DataBase.system.version_id);
+			Assert.Equal("Hero", (string)DataBase.actors[DataBase.system.party_members[0]].name);
+			Assert.Contains(DataBase.world.islands[6].bookmarks, x => x.island_id == 6 && x.event_id != 0);
+
+			// load_datas skips a row that fails to read, so each table must also write back to the bytes it was read from.
+			ReadsBack<SystemRpg>("Data/System");
+			ReadsBack<Terms>("Data/Terms");
+			ReadsBack<LocalDictionary>("Data/Dictionary_eng");
+			ReadsBack<World>("Data/World");
+			ReadsBack<Island.LocalContents>("Islands/000006/LocalContents");
+			ReadsBack<SDictionary<int, string>>("Data/SeHashTable");
+			TableReadsBack<ColoredList>("Extra");
+			TableReadsBack<Actor>("Actors");
+			TableReadsBack<Class>("Classes");
+			TableReadsBack<Skill>("Skills");
+			TableReadsBack<Item>("Items");
+			TableReadsBack<Weapon>("Weapons");
+			TableReadsBack<Armor>("Armors");
+			TableReadsBack<Enemy>("Enemies");
+			TableReadsBack<Troop>("Troops");
+			TableReadsBack<State>("States");
+			TableReadsBack<Animation>("Animations");
+			TableReadsBack<TileInfo>("Tiles");
+			TableReadsBack<Talent>("Talents");
+			TableReadsBack<EventTemplate>("EventTemplate");
+			TableReadsBack<CommonEvent>("CommonEvents");
+			TableReadsBack<EventFilter>("EventFilters");
+			TableReadsBack<BattleClip>("Clips");
+			TableReadsBack<Quest>("Quests");
+			TableReadsBack<Achievement>("Achievements");
+			TableReadsBack<Particle>("Particles");
+			TableReadsBack<ParticleGenerator>("ParticleGenerators");
+			TableReadsBack<Biome>("Biomes");
+			TableReadsBack<AntFamily>("AntFamilies");
+			TableReadsBack<GenerationPattern>("GenerationPatterns");
+			TableReadsBack<AntEventSet>("AntEventSets");
+			TableReadsBack<AreaInfo>("Areas");
+			TableReadsBack<Prefab>("Prefabs");
+			TableReadsBack<Item>("PlaceableTiles");
+			TableReadsBack<Item>("PlaceableEvents");
+		}
+
+		static void ReadsBack<T>(string path) where T : IBinarizable, new()
+		{
+			var bytes = DataBase.fileManager.getBytes(path + ".bin");
+			var read = DataBase.fileManager.readFromFile<T>(path + ".bin");
+			Assert.Equal(bytes, Written(w => read.binary_write(w)));
+		}
+
+		static void TableReadsBack<T>(string name) where T : IBinarizable, new()
+		{
+			var bytes = DataBase.fileManager.getBytes("Data/" + name + ".bin");
+			T[] rows;
+			using (var reader = DataBase.fileManager.OpenStreamBinaryReadMemory("Data/" + name + ".bin"))
+				rows = reader.ReadNonNullArrayOfBin<T>();
+			Assert.Equal(bytes, Written(w => w.WriteValueArray<T>(rows)));
+		}
+
+		static byte[] Written(Action<BinaryWriter> write)
+		{
+			var memory = new MemoryStream();
+			write(new BinaryWriter(memory));
+			return memory.ToArray();
+		}
+
+		/// <summary>
+		/// The game started as Main starts it, for one frame: its Initialize loads the font, the placeholder texture and
+		/// the system data through the game's content manager and file managers.
+		/// </summary>
+		static void StartGame()
+		{
+			if (DoomAndDestiny3Game.Instance != null)
+				return;
+			GamePlatform.Initialize(new DND_Activity());
+			var game = new DoomAndDestiny3Game();
+			game.graphics.IsFullScreen = false;
+			Graphics.fullscreen = false;
+			game.RunOneFrame();
+		}
+
+		[Fact]
+		public void The_content_loads_through_the_games_content_manager()
+		{
+			StartGame();
+
+			Assert.True(Font.default_spritefont.MeasureString("New Game").X > 0);
+			Assert.Equal('*', Font.default_spritefont.DefaultCharacter);
+
+			// A picture that is not shipped is the blank placeholder; the window colours are read from its pixel data.
+			var skin = GraphicCache.system("gui_window_game");
+			Assert.True(GraphicCache.IsMissing(skin));
+			Assert.Equal(XnaColor.White, (XnaColor)Bitmap.text_color(0));
+			Assert.Equal(XnaColor.Black, (XnaColor)Bitmap.ui_color(0));
+
+			// The title's first scene lays out and animates every picture its layout file names.
+			var title = new Spriteset_TitleAnimation(null);
+			title.update();
+			title.dispose();
+		}
+
+		[Fact]
+		public void The_sprite_effect_draws_its_techniques_as_their_parameters_say()
+		{
+			StartGame();
+			var effect = GraphicCache.effect("ToneColor");
+			var device = Graphics.Device;
+			var target = new RenderTarget2D(device, 2, 2);
+			var texture = new Texture2D(device, 1, 1);
+			texture.SetData(new[] { new XnaColor(200, 100, 50, 255) });
+			var batch = new SpriteBatch(device);
+			effect.Parameters["Projection"].SetValue(Matrix.CreateOrthographicOffCenter(0, 2, 2, 0, 0, 10));
+			effect.Parameters["alphatreshold"].SetValue(24f / 255f);
+			effect.Parameters["color_flash"].SetValue(Vector4.Zero);
+			effect.Parameters["tone"].SetValue(Vector4.Zero);
+			effect.Parameters["opacity"].SetValue(1f);
+			effect.Parameters["WaterA"].SetValue(0f);
+			effect.Parameters["WaterL"].SetValue(48f);
+			effect.Parameters["DepthStart"].SetValue(0.9882353f);
+			effect.Parameters["DepthLength"].SetValue(-0.0235f);
+
+			XnaColor draw(string technique, XnaColor tint)
+			{
+				effect.CurrentTechnique = effect.Techniques[technique];
+				device.SetRenderTarget(target);
+				device.Clear(XnaColor.Transparent);
+				batch.Begin(SpriteSortMode.Immediate, BlendState.Opaque, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone, effect);
+				batch.Draw(texture, new Rectangle(0, 0, 2, 2), tint);
+				batch.End();
+				device.SetRenderTarget(null);
+				var pixels = new XnaColor[4];
+				target.GetData(pixels);
+				return pixels[0];
+			}
+
+			// Texture times colour; below the alpha threshold nothing is drawn.
+			Assert.Equal(new XnaColor(200, 100, 50, 255), draw("Simple_Technique", XnaColor.White));
+			Assert.Equal(new XnaColor(200, 100, 50, 255), draw("Simple_UW_Technique", XnaColor.White));
+			Assert.Equal(XnaColor.Transparent, draw("Simple_Technique", new XnaColor(0, 0, 0, 16)));
+			// The tone's gray desaturates, the flash colour covers by its alpha, and opacity scales the result.
+			effect.Parameters["tone"].SetValue(new Vector4(0, 0, 0, 1));
+			var gray = draw("ToneColor_Technique", XnaColor.White);
+			Assert.True(gray.R == gray.G && gray.G == gray.B && gray.A == 255, gray.ToString());
+			effect.Parameters["tone"].SetValue(Vector4.Zero);
+			effect.Parameters["color_flash"].SetValue(new Vector4(1, 1, 1, 1));
+			Assert.Equal(XnaColor.White, draw("ToneColor_UW_Technique", XnaColor.White));
+			effect.Parameters["color_flash"].SetValue(Vector4.Zero);
+			effect.Parameters["opacity"].SetValue(0.5f);
+			Assert.Equal(new XnaColor(100, 50, 25, 128), draw("ToneColor_Technique", XnaColor.White));
+			effect.Parameters["opacity"].SetValue(1f);
+		}
+	}
+}
