@@ -1999,6 +1999,13 @@ namespace PELRILOR.Input
 			// current is cleared before being refilled.
 			InputManager.old_screen_space_touches = InputManager.screen_space_touches;
 			InputManager.screen_space_touches = TouchPanel.GetState();
+			// The desktop touch panel reports nothing (DesktopGL raises no touch events), so a held
+			// or just released left button stands in as touch id 0, the id a mouse click marks.
+			if (InputManager.screen_space_touches.Count == 0 && (InputManager.mouse.LeftButton == ButtonState.Pressed || InputManager.oldMouse.LeftButton == ButtonState.Pressed))
+			{
+				TouchLocationState state = InputManager.oldMouse.LeftButton == ButtonState.Released ? TouchLocationState.Pressed : (InputManager.mouse.LeftButton == ButtonState.Pressed ? TouchLocationState.Moved : TouchLocationState.Released);
+				InputManager.screen_space_touches = new TouchCollection(new TouchLocation[] { new TouchLocation(0, state, new Vector2((float)InputManager.mouse.X, (float)InputManager.mouse.Y)) });
+			}
 			InputManager.update_gestures();
 			List<TouchLocation> list = InputManager.old_game_space_touches;
 			InputManager.old_game_space_touches = InputManager._game_space_touches;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using DoomAndDestiny3;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using PELRILOR.Base;
@@ -43,7 +42,7 @@ namespace Program.Tests
 			Assert.DoesNotContain("Exception in DataBase.load_data", text);
 			Assert.DoesNotContain("Could not load file", text);
 			Assert.Equal(DataBase.version, DataBase.system.version_id);
-			Assert.Equal("Hero", (string)DataBase.actors[DataBase.system.party_members[0]].name);
+			Assert.Equal("Nigel", (string)DataBase.actors[DataBase.system.party_members[0]].name);
 			Assert.Contains(DataBase.world.islands[6].bookmarks, x => x.island_id == 6 && x.event_id != 0);
 
 			// load_datas skips a row that fails to read, so each table must also write back to the bytes it was read from.
@@ -108,18 +107,12 @@ namespace Program.Tests
 		}
 
 		/// <summary>
-		/// The game started as Main starts it, for one frame: its Initialize loads the font, the placeholder texture and
-		/// the system data through the game's content manager and file managers.
+		/// The game started as Main starts it (GameHost), run for a frame: its Initialize loads the font, the placeholder
+		/// texture and the system data through the game's content manager and file managers.
 		/// </summary>
 		static void StartGame()
 		{
-			if (DoomAndDestiny3Game.Instance != null)
-				return;
-			GamePlatform.Initialize(new DND_Activity());
-			var game = new DoomAndDestiny3Game();
-			game.graphics.IsFullScreen = false;
-			Graphics.fullscreen = false;
-			game.RunOneFrame();
+			GameHost.Start().RunOneFrame();
 		}
 
 		[Fact]

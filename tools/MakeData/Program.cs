@@ -6,6 +6,7 @@ using PELRILOR.Base;
 using PELRILOR.Drawing;
 using PELRILOR.Game;
 using PELRILOR.Rpg;
+using PELRILOR.Scene;
 using PELRILOR.Storage;
 
 namespace MakeData
@@ -41,7 +42,7 @@ namespace MakeData
 
 			// English texts: the vocabulary the code sets up itself, and the keys read from Dictionary_eng.txt.
 			LocString.Dictionaries = new LocalDictionary[LanguagePreferences.Languages.Length];
-			var english = LocString.Dictionaries[1] = new LocalDictionary(new StreamReader(Path.Combine(root, "tools/MakeData/Dictionary_eng.txt")));
+			var english = LocString.Dictionaries[1] = new LocalDictionary(new StringReader(File.ReadAllText(Path.Combine(root, "tools/MakeData/Dictionary_eng.txt"))));
 			// The term lists, as long as the code indexes them. Where the code says what an entry is, its key is its English
 			// text (a key with no translation shows as itself); the others are named after their list and place.
 			var terms = system.terms;
@@ -57,8 +58,11 @@ namespace MakeData
 				(10, "Durability"));
 			Terms(terms.sparams, 10);
 			Terms(terms.etypes, 5, "Weapon", "Shield", "Head", "Body", "Accessory");
+			// Element, skill, weapon and armor type 0 are the "none" every entry has until it is given one.
+			foreach (var types in new[] { terms.elements, terms.skill_types, terms.weapon_types, terms.armor_types })
+				Terms(types, 1, "None");
 			Terms(terms.commands, 397, "Fight", "Escape", "Attack", "Guard", "Items", "Skills", "Equip", "Status", "Formation", "Save",
-				"Game End", "", "Weapons", "Armor", "Key Items", "Change Equipment", "Optimize", "Clear", "New Game", "Continue",
+				"Game End", null, "Weapons", "Armor", "Key Items", "Change Equipment", "Optimize", "Clear", "New Game", "Continue",
 				"Shut Down", "Go to Title", "Cancel", "Editor", "Database"); // Vocab.command
 			// Tags: those the code finds by key (SystemRpg.on_after_terms_loaded, Tags.refresh, ItemTag) and those it names by
 			// number (Tags, ItemTags, TagType), each in the place its number gives.
@@ -79,8 +83,9 @@ namespace MakeData
 			Save("Data/Dictionary_eng.bin", english);
 			Table("Extra", system.colored_lists);
 
-			// The new game's party: actor 1 (SystemRpg.party_members) of class 1.
-			Table("Actors", null, new Actor { id = 1, name = new LocString("Hero") });
+			// The heroes New Game offers (Window_NewGameMode's Nigel, Mike, Johnny and Francis are actors 1 to 4), of class 1;
+			// actor 1 is the party's first (SystemRpg.party_members).
+			Table("Actors", Rows(5, Actor("Nigel", 1), Actor("Mike", 2), Actor("Johnny", 3), Actor("Francis", 4)));
 			Table("Classes", null, new Class { id = 1, name = new LocString("Adventurer") });
 			// Item 20 is the bag every actor starts with (Game_Actor.setup); its BAG feature gives its slots.
 			var bag = new Item { id = 20, name = new LocString("Bag") };
@@ -103,6 +108,15 @@ namespace MakeData
 				State("Thirsty", 76, true), State("Parched", 77, true), State("Dehydrated", 78, true), State("Sleepy", 79, true),
 				State("Tired", 80, true), State("Insomniac", 81, true), State("Hot", 82), State("Very Hot", 83), State("Cold", 84),
 				State("Very Cold", 85), State("Darkness", PELRILOR.Rpg.State.darkness_state_id)));
+
+			// The achievements the code counts by number (Game_Actor, Game_Map, Game_Player, Game_Party, Window_Crafting_Mk2):
+			// 23 every actor at max level (its codes are the actor ids), 24 blueprints and 30 buildings (codes), 26 and 27
+			// tiles placed and destroyed, 28 throwables and 29 potions made (steps).
+			Table("Achievements", Rows(31, new Achievement { id = (int)AchCategory.LevelUp, name = new LocString("Max Level"), required_coded_steps = new[] { 1 } },
+				Achievement("Blueprints", (int)PELRILOR.Game.Achievements.AchievementCodes.ACHIEVEMENT_BLUEPRINTS),
+				Achievement("Tiles Placed", (int)AchievementsIDs.PIECES_OF_ALOT), Achievement("Tiles Destroyed", 27),
+				Achievement("Throwables Made", (int)AchievementID.ThrowablesCreated), Achievement("Potions Made", (int)AchievementID.PotionsCreated),
+				Achievement("Buildings", (int)AchievementID.BuildingsBuilt)));
 
 			// The start island of the title's New Game (Scene_Title: start_island_id = 6), with the bookmark
 			// DataManager.ApplyStartingPoint starts from (the first one with an event) at the middle of its outside map.
@@ -132,7 +146,6 @@ namespace MakeData
 			Table<EventFilter>("EventFilters");
 			Table<BattleClip>("Clips");
 			Table<Quest>("Quests");
-			Table<Achievement>("Achievements");
 			Table<Particle>("Particles");
 			Table<Biome>("Biomes");
 			Table<AntFamily>("AntFamilies");
@@ -185,17 +198,28 @@ namespace MakeData
 			return new State { id = id, name = new LocString(name), is_party_state = party };
 		}
 
+		static Actor Actor(string name, int id)
+		{
+			return new Actor { id = id, name = new LocString(name), class_id = 1 };
+		}
+
+		static Achievement Achievement(string name, int id)
+		{
+			return new Achievement { id = id, name = new LocString(name) };
+		}
+
 		static ParticleGenerator Generator(string name, int id)
 		{
 			return new ParticleGenerator { id = id, name = name, template = new Particle() };
 		}
 
 		/// <summary>
-		/// Fills a term list to count entries: the given keys first, then keys naming the list and the place.
+		/// Fills a term list to count entries: the given keys first, then (and for a null key) keys naming the list and the
+		/// place.
 		/// </summary>
 		static void Terms(TermList list, int count, params string[] keys)
 		{
-			foreach (var key in keys) list.Add(new Term(key));
+			foreach (var key in keys) list.Add(new Term(key ?? $"{list.list_name} {list.Count}"));
 			while (list.Count < count) list.Add(new Term($"{list.list_name} {list.Count}"));
 		}
 

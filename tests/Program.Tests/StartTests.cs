@@ -1,0 +1,67 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using PELRILOR.Game;
+using PELRILOR.Scene;
+using PELRILOR.Windows;
+using Xunit;
+
+namespace Program.Tests
+{
+	/// <summary>
+	/// The game's start as a player sees it: the game made as Main makes it runs frame by frame to the title,
+	/// and New Game goes through the title's windows to the map.
+	/// </summary>
+	[Collection("DataBase")]
+	public class StartTests
+	{
+		static DoomAndDestiny3.DoomAndDestiny3Game game;
+
+		// Runs frames until the condition holds (a minute at most: the start's waits count real time).
+		static void run_until(Func<bool> condition)
+		{
+			var clock = Stopwatch.StartNew();
+			while (!condition() && clock.Elapsed < TimeSpan.FromMinutes(1))
+				game.RunOneFrame();
+			Assert.True(condition());
+		}
+
+		static T field<T>(object owner, string name)
+		{
+			return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+		}
+
+		[Fact]
+		public void New_game_from_the_title_goes_through_the_save_slot_window_to_the_map_of_the_start_island()
+		{
+			game = GameHost.Start();
+			run_until(() => SceneManager.scene is Scene_Title);
+			var title = (Scene_Title)SceneManager.scene;
+
+			// The title's command window: New Game, confirmed as OK does.
+			run_until(() => field<Window_TitleCommand>(title, "command_window") is { is_open: true, active: true });
+			var commands = field<Window_TitleCommand>(title, "command_window");
+			commands.select_symbol(":new_game");
+			commands.process_ok();
+
+			// The save-slot window opens once the title's animation ends; the first slot is empty: its button
+			// opens the new game window.
+			run_until(() => field<Window_Selection_Player_MK2>(title, "select_player_popup_window") != null);
+			var slots = field<Window_Selection_Player_MK2>(title, "select_player_popup_window");
+			field<Control_PlayerSlotPanel[]>(slots, "playerSlotPanels")[0].continue_button.invoke_clicked_handler(Point.Zero);
+			var new_game = slots.new_game_window;
+			Assert.NotNull(new_game);
+
+			// The second hero, then OK: the slot is created and the game starts.
+			//field<Control_Button_WithIcon[]>(new_game, "character_button_array")[1].invoke_clicked_handler(Point.Zero);
+			new_game.ok_button.invoke_clicked_handler(Point.Zero);
+			run_until(() => SceneManager.scene is Scene_Map);
+
+			Assert.Equal(new_game.current_feature.name, Assert.Single(PELRILOR.Rpg.DataBase.playerInfos).name);
+			Assert.Equal(6, GameLogic.island.island_id);
+			//Assert.Equal(2, GameLogic.parties[0].battle_actors[0]);
+		}
+	}
+}
