@@ -171,11 +171,11 @@ namespace PELRILOR.Drawing
 
             clear_dictionary( Composites );
             // Unloading the content manager invalidates every Texture2D it produced, so all caches
-            // are emptied before this. The placeholder is then stale, but the field still holds it
-            // and it is not reloaded.
+            // are emptied before this. The placeholder goes too and is reloaded on its next use.
             Content?.Unload();
             if ( _texture_missing != null ) {
                 TextureMissing?.Dispose();
+                _texture_missing = null;
             }
 
             cached_noShadow?.Clear();

@@ -231,8 +231,8 @@ namespace Program.Tests
 		[Fact]
 		public void On_the_desktop_the_left_button_is_touch_0_pressed_held_and_released()
 		{
-			// A frame sets up the input manager; the touches are read as handed on, with no handler run on them.
-			GameHost.Start().RunOneFrame();
+			// The game's first frame (GameHost) sets up the input manager; the touches are read as handed on, with no handler run on them.
+			GameHost.Start();
 			InputManager.override_touch_system = true;
 			var down = new MouseState(30, 40, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
 			var up = new MouseState(30, 40, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);

@@ -112,7 +112,7 @@ namespace Program.Tests
 		/// </summary>
 		static void StartGame()
 		{
-			GameHost.Start().RunOneFrame();
+			GameHost.Start();
 		}
 
 		[Fact]

@@ -7,7 +7,8 @@ namespace Program.Tests
 	/// <summary>
 	/// The one game of the test process (MonoGame has one game per process): made as Main makes it, in a window,
 	/// with the user data folder (saves, the cloud stand-in's folder) in a temporary folder. The first call
-	/// constructs it; each test then runs its frames with game.RunOneFrame().
+	/// constructs it and runs its first frame (Initialize: platform, input, content, fonts; the database starts
+	/// loading); a test that needs the game further on runs its own frames with game.RunOneFrame().
 	/// </summary>
 	static class GameHost
 	{
@@ -22,6 +23,7 @@ namespace Program.Tests
 				game = new DoomAndDestiny3Game();
 				game.graphics.IsFullScreen = false;
 				PELRILOR.Drawing.Graphics.fullscreen = false;
+				game.RunOneFrame();
 			}
 			return game;
 		}

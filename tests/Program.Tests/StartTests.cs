@@ -34,7 +34,7 @@ namespace Program.Tests
 		}
 
 		[Fact]
-		public void New_game_from_the_title_goes_through_the_save_slot_window_to_the_map_of_the_start_island()
+		public void A_New_game_from_the_title_goes_through_the_save_slot_window_to_the_map_of_the_start_island()
 		{
 			game = GameHost.Start();
 			run_until(() => SceneManager.scene is Scene_Title);
@@ -55,13 +55,14 @@ namespace Program.Tests
 			Assert.NotNull(new_game);
 
 			// The second hero, then OK: the slot is created and the game starts.
-			//field<Control_Button_WithIcon[]>(new_game, "character_button_array")[1].invoke_clicked_handler(Point.Zero);
+			field<Control_Button_WithIcon[]>(new_game, "character_button_array")[1].invoke_clicked_handler(Point.Zero);
 			new_game.ok_button.invoke_clicked_handler(Point.Zero);
-			run_until(() => SceneManager.scene is Scene_Map);
+			// The map starts and fades in.
+			run_until(() => SceneManager.scene is Scene_Map { spriteset: not null } && PELRILOR.Drawing.Graphics.brightness == 255);
 
 			Assert.Equal(new_game.current_feature.name, Assert.Single(PELRILOR.Rpg.DataBase.playerInfos).name);
 			Assert.Equal(6, GameLogic.island.island_id);
-			//Assert.Equal(2, GameLogic.parties[0].battle_actors[0]);
+			Assert.Equal(2, GameLogic.parties[0].battle_actors[0]);
 		}
 	}
 }
