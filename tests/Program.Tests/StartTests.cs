@@ -34,7 +34,7 @@ namespace Program.Tests
 		}
 
 		[Fact]
-		public void A_New_game_from_the_title_goes_through_the_save_slot_window_to_the_map_of_the_start_island()
+		public void New_game_from_the_title_goes_through_the_save_slot_window_to_the_map_of_the_start_island()
 		{
 			game = GameHost.Start();
 			run_until(() => SceneManager.scene is Scene_Title);
