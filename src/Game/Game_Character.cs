@@ -2239,8 +2239,8 @@ namespace PELRILOR.Game {
       }
 
       #region Filter tests
-      // What event filters test on any character; events answer from their template, switches,
-      // variables and inventory, other characters have none of those.
+      // What event filters test on any character; events answer from their template, switches and
+      // variables, other characters have none of those. Any character with an inventory can hold items.
 
       internal virtual int template_id { get { return 0; } }
 
@@ -2254,9 +2254,18 @@ namespace PELRILOR.Game {
       internal virtual int get_switch(int switch_id) { return 0; }
 
       // parameters: [id, amount]; the type of item is kind.
-      internal virtual bool any_n_item(Game_Map map, int[] parameters) { return false; }
-      internal virtual bool any_n_armor(Game_Map map, int[] parameters) { return false; }
-      internal virtual bool any_n_weapon(Game_Map map, int[] parameters) { return false; }
+      internal bool any_n_item(Game_Map map, int[] parameters)
+      {
+        return inventory != null && inventory.item_number(GameLogic.implementItem(parameters[0])) >= parameters[1];
+      }
+      internal bool any_n_armor(Game_Map map, int[] parameters)
+      {
+        return inventory != null && inventory.item_number(GameLogic.implementPreconfArmor(parameters[0])) >= parameters[1];
+      }
+      internal bool any_n_weapon(Game_Map map, int[] parameters)
+      {
+        return inventory != null && inventory.item_number(GameLogic.implementPreconfWeapon(parameters[0])) >= parameters[1];
+      }
 
       // The point (pixels) is inside the collision box.
       internal bool intersects(float fpx, float fpy) {

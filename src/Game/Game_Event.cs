@@ -845,21 +845,6 @@ namespace PELRILOR.Game
 			return switches[switch_id] ? 1 : 0;
 		}
 
-		internal override bool any_n_item(Game_Map map, int[] parameters)
-		{
-			return inventory != null && inventory.item_number(GameLogic.implementItem(parameters[0])) >= parameters[1];
-		}
-
-		internal override bool any_n_armor(Game_Map map, int[] parameters)
-		{
-			return inventory != null && inventory.item_number(GameLogic.implementPreconfArmor(parameters[0])) >= parameters[1];
-		}
-
-		internal override bool any_n_weapon(Game_Map map, int[] parameters)
-		{
-			return inventory != null && inventory.item_number(GameLogic.implementPreconfWeapon(parameters[0])) >= parameters[1];
-		}
-
 		public void init_switches()
 		{
 			switches = new Game_Switches();
