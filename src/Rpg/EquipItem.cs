@@ -70,12 +70,11 @@ namespace PELRILOR.Rpg
 		public virtual int performance => @params.Sum();
 
 		/// <summary>
-		/// The same base equipment (its id; crafting_id tells the crafted ones apart), whatever
-		/// materials it was crafted with.
+		/// The same base equipment, whatever materials it was crafted with.
 		/// </summary>
 		public bool ConditionBranchSimilar(EquipItem other)
 		{
-			return other != null && other.id == id;
+			return Equals(other);
 		}
 
 		public override void binary_read(BinaryReader br)

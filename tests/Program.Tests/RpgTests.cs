@@ -137,6 +137,9 @@ namespace Program.Tests
 			Assert.Equal(10, helm.@params[3]);
 			Assert.Equal(3, helm.features.Count);
 			Assert.Same(crafted, DataBase.getArmor(crafting_id));
+			// An event's "has armor" condition names the recipe: the crafted armor answers for it, another does not.
+			Assert.True(crafted.ConditionBranchSimilar(helm));
+			Assert.False(crafted.ConditionBranchSimilar(DataBase.armors[1]));
 		}
 
 		[Fact]
