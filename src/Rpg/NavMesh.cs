@@ -1995,8 +1995,8 @@ namespace PELRILOR.Rpg
         {
             this.list_nodes = br.ReadArrayOfBin<MapNode>().ToList();
             this.connections = br.ReadArrayOfBin<MapNode.Connection>().ToList();
-            this.id_nodes_to_recycle = new Queue<int>(br.ReadArrayOf<int>().ToList());
-            this.id_connections_to_recycle = new Queue<int>(br.ReadArrayOf<int>().ToList());
+            this.id_nodes_to_recycle = new Queue<int>(br.ReadArrayOf<int>(false));
+            this.id_connections_to_recycle = new Queue<int>(br.ReadArrayOf<int>(false));
             this.incrementalIdNodes = br.ReadInt32();
             this.incrementalIdConn = br.ReadInt32();
         }

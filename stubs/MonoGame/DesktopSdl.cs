@@ -41,14 +41,15 @@ static class DesktopSdl
 	}
 
 	/// <summary>
-	/// Diagonal dots per inch of the first screen; 0 when SDL can't tell.
+	/// Diagonal dots per inch of the first screen; Android's baseline density, 160, when SDL can't tell (as under
+	/// Xvfb).
 	/// </summary>
 	public static unsafe float DisplayDpi()
 	{
 		var get_dpi = function("SDL_GetDisplayDPI");
 		float diagonal = 0, horizontal = 0, vertical = 0;
-		if (get_dpi == IntPtr.Zero || ((delegate* unmanaged[Cdecl]<int, float*, float*, float*, int>)get_dpi)(0, &diagonal, &horizontal, &vertical) != 0)
-			return 0;
+		if (get_dpi == IntPtr.Zero || ((delegate* unmanaged[Cdecl]<int, float*, float*, float*, int>)get_dpi)(0, &diagonal, &horizontal, &vertical) != 0 || diagonal <= 0)
+			return 160;
 		return diagonal;
 	}
 }

@@ -81,6 +81,11 @@ namespace Program.Tests
 			TableReadsBack<Prefab>("Prefabs");
 			TableReadsBack<Item>("PlaceableTiles");
 			TableReadsBack<Item>("PlaceableEvents");
+
+			// The start island's outside map, read as the island loads a level (its navigation mesh with it), writes
+			// back to the bytes the game's writer wrote.
+			var map = DataBase.world.islands[6].setup_map(10, true);
+			Assert.Equal(DataBase.fileManager.getBytes("Islands/000006/10.bin"), Written(map.binary_write));
 		}
 
 		static void ReadsBack<T>(string path) where T : IBinarizable, new()

@@ -63,6 +63,23 @@ namespace Program.Tests
 			Assert.Equal(new_game.current_feature.name, Assert.Single(PELRILOR.Rpg.DataBase.playerInfos).name);
 			Assert.Equal(6, GameLogic.island.island_id);
 			Assert.Equal(2, GameLogic.parties[0].battle_actors[0]);
+
+			// The start event (the bookmark's event 1) turns the interface on and erases itself: the clock shows.
+			var map = (Scene_Map)SceneManager.scene;
+			run_until(() => !GameLogic.system.game_gui_disabled && map.clock_spriteset.visible);
+			Assert.True(GameLogic.map.events[1].erased);
+
+			// The hero stands on the island's land and walks a few cells east on it, on foot.
+			var player = GameLogic.players[0];
+			Assert.False(player.swimming);
+			int x = (int)player.x, y = (int)player.y;
+			run_until(() =>
+			{
+				if (player.x < x + 4) player.move_toward_xy(x + 4, y);
+				return player.x == x + 4 && !player.moving;
+			});
+			Assert.False(player.swimming);
+			Assert.Equal(y, player.y);
 		}
 	}
 }

@@ -17,9 +17,28 @@ namespace MakeData
 	/// files of Content/ (the effect and the placeholder's pixel data). Run from the repository root:
 	/// dotnet run --project tools/MakeData
 	/// </summary>
-	static class Program
+	static partial class Program
 	{
 		static FileManager fm;
+
+		// The rows of the tables that the jobs' parts (the other files of tools/MakeData) add to; each table is written
+		// once every part has added its rows, as long as its highest id.
+		static readonly List<Item> items = new List<Item>();
+		static readonly List<Skill> skills = new List<Skill>();
+		static readonly List<Class> classes = new List<Class>();
+		static readonly List<Weapon> weapons = new List<Weapon>();
+		static readonly List<Armor> armors = new List<Armor>();
+		static readonly List<Enemy> enemies = new List<Enemy>();
+		static readonly List<Troop> troops = new List<Troop>();
+		static readonly List<Animation> animations = new List<Animation>();
+		static readonly List<TileInfo> tiles = new List<TileInfo>();
+		static readonly List<Talent> talents = new List<Talent>();
+		static readonly List<EventTemplate> templates = new List<EventTemplate>();
+		static readonly List<CommonEvent> common_events = new List<CommonEvent>();
+		static readonly List<BattleClip> clips = new List<BattleClip>();
+		static readonly List<Quest> quests = new List<Quest>();
+		static readonly List<Item> placeable_tiles = new List<Item>();
+		static readonly List<Item> placeable_events = new List<Item>();
 
 		static void Main(string[] args)
 		{
@@ -37,6 +56,8 @@ namespace MakeData
 				version_id = DataBase.version, shadow_files = new HashSet<string>(),
 				party_variables = new string[] { null, "" }, party_switches = new string[] { null, "" },
 				party_variables_colors = new int[2], party_switches_colors = new int[2],
+				// A silent entry for each system sound the code plays (SystemSound): "(none)" is the code's no sound.
+				sounds = Enum.GetValues<SystemSound>().Select(x => new SE("(none)", 100, 100)).ToArray(),
 			};
 			Save("Data/System.bin", system);
 
@@ -86,13 +107,14 @@ namespace MakeData
 			// The heroes New Game offers (Window_NewGameMode's Nigel, Mike, Johnny and Francis are actors 1 to 4), of class 1;
 			// actor 1 is the party's first (SystemRpg.party_members).
 			Table("Actors", Rows(5, Actor("Nigel", 1), Actor("Mike", 2), Actor("Johnny", 3), Actor("Francis", 4)));
-			Table("Classes", null, new Class { id = 1, name = new LocString("Adventurer") });
+			classes.Add(new Class { id = 1, name = new LocString("Adventurer") });
 			// Item 20 is the bag every actor starts with (Game_Actor.setup); its BAG feature gives its slots.
 			var bag = new Item { id = 20, name = new LocString("Bag") };
 			bag.features.Add(new BaseItem.Feature(FeatureCode.BAG, 20));
-			Table("Items", Rows(21, bag));
+			items.Add(bag);
 			// Skill 1 attacks and 2 guards (Game_BattlerBase.attack_skill_id, guard_skill_id).
-			Table("Skills", Rows(3, new Skill { id = 1, name = new LocString("Attack") }, new Skill { id = 2, name = new LocString("Guard") }));
+			skills.Add(new Skill { id = 1, name = new LocString("Attack") });
+			skills.Add(new Skill { id = 2, name = new LocString("Guard") });
 			// The particle generators the code starts by number: the characters' footsteps (1), bubbles (2), cold breath
 			// (71) and water circles (206), the level-up (20), the weather's rain (81) and rain on water (107), the waves (82) and
 			// the cartography (339).
@@ -124,36 +146,47 @@ namespace MakeData
 			var world = new World();
 			world.islands[island.id] = island;
 			Save("Data/World.bin", world);
-			Save("Islands/000006/LocalContents.bin", new Island.LocalContents {
+			var contents = new Island.LocalContents {
 				enabled_levels = new HashSet<int> { 10 },
-				bookmarks = new List<Bookmark> { new Bookmark(island.id, 10, "", 1, 48, 48, WaterSettings.water_z) },
+				bookmarks = new List<Bookmark> { new Bookmark(island.id, 10, "", 1, start_x, start_y, WaterSettings.water_z) },
 				all_doors = new List<TransferInfo>(),
 				localized_name = new LocString("Start"),
 				lockedTiles = new HashSet<int>(),
-			});
+			};
 			Save("Data/SeHashTable.bin", new SDictionary<int, string>());
 
+			// The jobs' parts: each adds its rows to the tables above, and its events to the start island's maps.
+			StartIsland();
+
+			Save($"Islands/{island.id:000000}/LocalContents.bin", contents);
+			Table("Classes", Rows(classes));
+			Table("Items", Rows(items));
+			Table("Skills", Rows(skills));
+			Table("Weapons", Rows(weapons));
+			Table("Armors", Rows(armors));
+			Table("Enemies", Rows(enemies));
+			Table("Troops", Rows(troops));
+			Table("Animations", Rows(animations));
+			Table("Tiles", Rows(tiles));
+			Table("Talents", Rows(talents));
+			Table("EventTemplate", Rows(templates));
+			Table("CommonEvents", Rows(common_events));
+			Table("Clips", Rows(clips));
+			Table("Quests", Rows(quests));
+			Table("PlaceableTiles", Rows(placeable_tiles));
+			Table("PlaceableEvents", Rows(placeable_events));
 			// The other tables hold only their reserved entry 0 until the jobs that need them add theirs.
-			Table<Weapon>("Weapons");
-			Table<Armor>("Armors");
-			Table<Enemy>("Enemies");
-			Table<Troop>("Troops");
-			Table<Animation>("Animations");
-			Table<TileInfo>("Tiles");
-			Table<Talent>("Talents");
-			Table<EventTemplate>("EventTemplate");
-			Table<CommonEvent>("CommonEvents");
 			Table<EventFilter>("EventFilters");
-			Table<BattleClip>("Clips");
-			Table<Quest>("Quests");
 			Table<Particle>("Particles");
 			Table<Biome>("Biomes");
 			Table<AntFamily>("AntFamilies");
 			Table<GenerationPattern>("GenerationPatterns");
 			Table<AntEventSet>("AntEventSets");
 			Table<Prefab>("Prefabs");
-			Table<Item>("PlaceableTiles");
-			Table<Item>("PlaceableEvents");
+
+			// The maps are built on the database as the game loads it (their events' templates, their tiles).
+			foreach (var step in DataBase.load_database_proc()) { }
+			MakeMaps(island);
 		}
 
 		/// <summary>
@@ -191,6 +224,15 @@ namespace MakeData
 			var table = new T[count];
 			foreach (var row in rows) table[row.list_id] = row;
 			return table;
+		}
+
+		/// <summary>
+		/// A table holding the given rows at their ids, as long as the highest of them; with none, only the reserved
+		/// entry 0.
+		/// </summary>
+		static T[] Rows<T>(List<T> rows) where T : IListItem
+		{
+			return Rows(rows.Count == 0 ? 1 : rows.Max(x => x.list_id) + 1, rows.ToArray());
 		}
 
 		static State State(string name, int id, bool party = false)
