@@ -305,7 +305,7 @@ namespace PELRILOR.Windows
                 //绘制icon与仇恨值
                 if (show_states)
                 {
-                    draw_actor_icons((Game_Battler)enemy, rect.x, rect.y, rect.width - 2 - 12);
+                    draw_actor_icons((Game_Battler)enemy, rect.x, rect.y, width: rect.width - 2 - 12);
                     rect.x += rect.width - 12;
                 }
                 // The second line starts back at the row's left edge, one line plus 6 pixels
@@ -378,7 +378,7 @@ namespace PELRILOR.Windows
                 //绘制icon与仇恨值
                 if (show_states)
                 {
-                    draw_actor_icons((Game_Battler)enemy, rect.x, rect.y, rect.width - 2 - 12);
+                    draw_actor_icons((Game_Battler)enemy, rect.x, rect.y, width: rect.width - 2 - 12);
                     rect.x += rect.width - 12;
                 }
                 rect.width *= 2;
@@ -430,7 +430,7 @@ namespace PELRILOR.Windows
                 rect.height = line_height;
                 // draw_actor_icons returns true when icons were drawn; the name is then kept to
                 // the left half, otherwise it may use the full row.
-                var result = draw_actor_icons((Game_Battler)actor, rect.x, rect.y, rect.width);
+                var result = draw_actor_icons((Game_Battler)actor, rect.x, rect.y, width: rect.width);
                 if (result)
                 {
                     draw_actor_name(actor, x: originalx, y: rect.y, width: rect.width - 2 + 12);
@@ -459,7 +459,7 @@ namespace PELRILOR.Windows
                 rect.width /= 2;
                 rect.x += rect.width;
 
-                var result = draw_actor_icons((Game_Battler)actor, rect.x, rect.y, rect.width);
+                var result = draw_actor_icons((Game_Battler)actor, rect.x, rect.y, width: rect.width);
                 rect.x += rect.width;
                 // Adding and then subtracting leaves rect.x 12 pixels right of the icon column
                 // start, matching the 12 extra pixels given to the name.
