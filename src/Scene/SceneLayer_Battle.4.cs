@@ -446,12 +446,13 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
                     // è confuso
                     Game_BattleCharacter? cc = character_for_battler(subject);
                     // A confused battler shows its first state whose restriction is between 1 and
-                    // AttackAlly (the confusion restrictions). The message blocks for 2 seconds before the action runs.
+                    // AttackAlly (the confusion restrictions). The message shows for 2 seconds (120 frames); it does not
+                    // hold the action back.
                     State? st = subject.states.FirstOrDefault(x => x.restriction > 0 && x.restriction <= State.Restriction.AttackAlly);
                     // mostra azione
                     if (cc != null && st != null)
                     {
-                        Game_InstantMessage.Show(cc, st.ToStringEx(ListDisplayMode.IconColoredName), 2f, true);
+                        Game_InstantMessage.Show(cc, st.ToStringEx(ListDisplayMode.IconColoredName), 120);
                     }
                 }
                 else
@@ -461,7 +462,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
                     State? st = subject.states.FirstOrDefault(x => x.restriction == State.Restriction.CannotMove);
                     if (cc != null && st != null)
                     {
-                        Game_InstantMessage.Show(cc, st.ToStringEx(ListDisplayMode.IconColoredName), 2f, true);
+                        Game_InstantMessage.Show(cc, st.ToStringEx(ListDisplayMode.IconColoredName), 120);
                     }
                 }
             }
