@@ -14,20 +14,21 @@ namespace PELRILOR.Base
 	public static class ObjectDumper {
 		/// <summary>
 		/// recursionLevel is how many levels of member objects are opened below element,
-		/// indentLevel the spaces each level is indented by, and charLimit how much of one value is
-		/// written: a longer text or number is cut to that many characters and a longer collection
-		/// to that many items, each followed by "...". Other objects are written as {TypeName}.
+		/// indentLevel the spaces each level is indented by, and charLimit how many objects are
+		/// dumped: once that many have been opened the rest are only named, and a longer collection
+		/// is cut to that many items, followed by "...". Texts and numbers are written whole;
+		/// other objects as {TypeName}.
 		/// </summary>
 		public static string Dump(object element, int recursionLevel, int indentLevel, int charLimit) {
 			var sb = new StringBuilder();
 			var seen = new HashSet<object>(ReferenceEqualityComparer.Instance);
-			sb.AppendLine(ValueText(element, charLimit));
+			sb.AppendLine(ValueText(element));
 			DumpMembers(sb, element, 1, recursionLevel, indentLevel, charLimit, seen);
 			return sb.ToString();
 		}
 
 		static void DumpMembers(StringBuilder sb, object element, int level, int recursionLevel, int indentLevel, int charLimit, HashSet<object> seen) {
-			if (element == null || IsSimple(element.GetType()) || level > recursionLevel)
+			if (element == null || IsSimple(element.GetType()) || level > recursionLevel || seen.Count >= charLimit)
 				return;
 			if (!seen.Add(element)) {
 				sb.Append(' ', level * indentLevel).AppendLine("(already dumped)");
@@ -43,7 +44,7 @@ namespace PELRILOR.Base
 						sb.Append(indent).AppendLine("...");
 						break;
 					}
-					sb.Append(indent).Append('[').Append(i).Append("]: ").AppendLine(ValueText(item, charLimit));
+					sb.Append(indent).Append('[').Append(i).Append("]: ").AppendLine(ValueText(item));
 					DumpMembers(sb, item, level + 1, recursionLevel, indentLevel, charLimit, seen);
 					i++;
 				}
@@ -64,7 +65,7 @@ namespace PELRILOR.Base
 					sb.Append(indent).Append(member.Name).Append(": <").Append(e.GetType().Name).AppendLine(">");
 					continue;
 				}
-				sb.Append(indent).Append(member.Name).Append(": ").AppendLine(ValueText(value, charLimit));
+				sb.Append(indent).Append(member.Name).Append(": ").AppendLine(ValueText(value));
 				DumpMembers(sb, value, level + 1, recursionLevel, indentLevel, charLimit, seen);
 			}
 		}
@@ -74,15 +75,12 @@ namespace PELRILOR.Base
 				|| type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(TimeSpan);
 		}
 
-		static string ValueText(object value, int charLimit) {
+		static string ValueText(object value) {
 			if (value == null)
 				return "null";
 			if (!IsSimple(value.GetType()))
 				return "{" + value.GetType().Name + "}";
-			string text = value.ToString();
-			if (text.Length > charLimit)
-				text = text.Substring(0, charLimit) + "...";
-			return value is string ? "\"" + text + "\"" : text;
+			return value is string ? "\"" + value + "\"" : value.ToString();
 		}
 	}
 }
