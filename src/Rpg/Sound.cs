@@ -537,11 +537,7 @@ namespace PELRILOR.Rpg
             try
             {
                 // A failed controller reset is ignored, and the code goes on to reload the sounds.
-                // Only the Android MonoGame build has a public Reset; the desktop one keeps the
-                // controller internal.
-#if ANDROID
                 Microsoft.Xna.Framework.Audio.OpenALSoundController.Reset();
-#endif
             }
             catch
             {
@@ -583,10 +579,7 @@ namespace PELRILOR.Rpg
                 {
                     MediaPlayerPlay(BGM_song);
                 }
-                // Only the Android MediaPlayer takes a pitch.
-#if ANDROID
                 MediaPlayer.Pitch = BGM_Pitch;
-#endif
                 BGMonMediaPlayer_song = BGM_song;
                 MediaPlayer.Volume = calc_exp(BGM_Volume);
             }
@@ -1059,10 +1052,7 @@ namespace PELRILOR.Rpg
                     {
                         MediaPlayerPlay(BGM_song);
                     }
-                    // Only the Android MediaPlayer takes a pitch.
-#if ANDROID
                     MediaPlayer.Pitch = BGM_Pitch;
-#endif
                     BGMonMediaPlayer_song = BGM_song;
                 }
                 BGM_name = name;
@@ -1663,12 +1653,7 @@ namespace PELRILOR.Rpg
         {
             // Counts the live instances, grouped by their ToString text, and puts that count in
             // the exception message thrown in place of the play-limit error.
-            // Only the Android MonoGame build lists its instances; the desktop pool is internal.
-#if ANDROID
             var sound_effect_instance_pool = SoundEffectInstance.GetInstances().GroupBy(x => x.ToString()).Select(x => string.Format("(x{0})of({1})", x.Count(), x.Key)).ToArray();
-#else
-            var sound_effect_instance_pool = new string[0];
-#endif
             throw new Exception("Exception while playing sound: objects in pool are:" + string.Join(",", sound_effect_instance_pool), iple);
         }
 
