@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using PELRILOR.Base;
 using PELRILOR.Drawing;
@@ -23,44 +22,16 @@ namespace DoomAndDestiny3
             GamePlatform.Initialize(new DND_Activity());
             using (var game = new DoomAndDestiny3Game())
             {
-                // The game asks for the full screen. A virtual screen has no monitor to fill, so there the game
-                // runs in a window.
-                if (ScreenIsVirtual())
+                // The game asks for the full screen; the start option fullscreen=false keeps it in a window. Where no
+                // window manager runs (Xvfb), a full-screen window keeps its first size and place: the picture is
+                // cut and the mouse misses what it shows.
+                if (ApplicationSettings.startup_options.TryGetValue("fullscreen", out var fullscreen) && fullscreen == "false")
                 {
                     game.graphics.IsFullScreen = false;
                     Graphics.fullscreen = false;
                 }
                 game.Run();
             }
-        }
-
-        /// <summary>
-        /// True when the X display the game opens (DISPLAY, e.g. ":99") is served by Xvfb, the X server that
-        /// keeps its screen in memory.
-        /// </summary>
-        static bool ScreenIsVirtual()
-        {
-            var display = Environment.GetEnvironmentVariable("DISPLAY");
-            if (string.IsNullOrEmpty(display) || !display.Contains(':') || !Directory.Exists("/proc"))
-                return false;
-            var number = display.Substring(display.IndexOf(':')).Split('.')[0];
-            foreach (var process in Directory.GetDirectories("/proc"))
-            {
-                try
-                {
-                    var command = File.ReadAllText(Path.Combine(process, "cmdline")).Split('\0');
-                    if (Path.GetFileName(command[0]) == "Xvfb" && command.Contains(number))
-                        return true;
-                }
-                catch (IOException)
-                {
-                    // the process ended, or is not ours to read
-                }
-                catch (UnauthorizedAccessException)
-                {
-                }
-            }
-            return false;
         }
     }
 }
