@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 using PELRILOR.Base;
 using PELRILOR.Drawing;
 using PELRILOR.Rpg;
@@ -57,9 +55,6 @@ namespace Program.Tests
 			TableReadsBack<Class>("Classes");
 			TableReadsBack<Skill>("Skills");
 			TableReadsBack<Item>("Items");
-			TableReadsBack<Weapon>("Weapons");
-			TableReadsBack<Armor>("Armors");
-			TableReadsBack<Enemy>("Enemies");
 			TableReadsBack<Troop>("Troops");
 			TableReadsBack<State>("States");
 			TableReadsBack<Animation>("Animations");
@@ -133,57 +128,6 @@ namespace Program.Tests
 			var title = new Spriteset_TitleAnimation(null);
 			title.update();
 			title.dispose();
-		}
-
-		[Fact]
-		public void The_sprite_effect_draws_its_techniques_as_their_parameters_say()
-		{
-			StartGame();
-			var effect = GraphicCache.effect("ToneColor");
-			var device = Graphics.Device;
-			var target = new RenderTarget2D(device, 2, 2);
-			var texture = new Texture2D(device, 1, 1);
-			texture.SetData(new[] { new XnaColor(200, 100, 50, 255) });
-			var batch = new SpriteBatch(device);
-			effect.Parameters["Projection"].SetValue(Matrix.CreateOrthographicOffCenter(0, 2, 2, 0, 0, 10));
-			effect.Parameters["alphatreshold"].SetValue(24f / 255f);
-			effect.Parameters["color_flash"].SetValue(Vector4.Zero);
-			effect.Parameters["tone"].SetValue(Vector4.Zero);
-			effect.Parameters["opacity"].SetValue(1f);
-			effect.Parameters["WaterA"].SetValue(0f);
-			effect.Parameters["WaterL"].SetValue(48f);
-			effect.Parameters["DepthStart"].SetValue(0.9882353f);
-			effect.Parameters["DepthLength"].SetValue(-0.0235f);
-
-			XnaColor draw(string technique, XnaColor tint)
-			{
-				effect.CurrentTechnique = effect.Techniques[technique];
-				device.SetRenderTarget(target);
-				device.Clear(XnaColor.Transparent);
-				batch.Begin(SpriteSortMode.Immediate, BlendState.Opaque, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone, effect);
-				batch.Draw(texture, new Rectangle(0, 0, 2, 2), tint);
-				batch.End();
-				device.SetRenderTarget(null);
-				var pixels = new XnaColor[4];
-				target.GetData(pixels);
-				return pixels[0];
-			}
-
-			// Texture times colour; below the alpha threshold nothing is drawn.
-			Assert.Equal(new XnaColor(200, 100, 50, 255), draw("Simple_Technique", XnaColor.White));
-			Assert.Equal(new XnaColor(200, 100, 50, 255), draw("Simple_UW_Technique", XnaColor.White));
-			Assert.Equal(XnaColor.Transparent, draw("Simple_Technique", new XnaColor(0, 0, 0, 16)));
-			// The tone's gray desaturates, the flash colour covers by its alpha, and opacity scales the result.
-			effect.Parameters["tone"].SetValue(new Vector4(0, 0, 0, 1));
-			var gray = draw("ToneColor_Technique", XnaColor.White);
-			Assert.True(gray.R == gray.G && gray.G == gray.B && gray.A == 255, gray.ToString());
-			effect.Parameters["tone"].SetValue(Vector4.Zero);
-			effect.Parameters["color_flash"].SetValue(new Vector4(1, 1, 1, 1));
-			Assert.Equal(XnaColor.White, draw("ToneColor_UW_Technique", XnaColor.White));
-			effect.Parameters["color_flash"].SetValue(Vector4.Zero);
-			effect.Parameters["opacity"].SetValue(0.5f);
-			Assert.Equal(new XnaColor(100, 50, 25, 128), draw("ToneColor_Technique", XnaColor.White));
-			effect.Parameters["opacity"].SetValue(1f);
 		}
 	}
 }

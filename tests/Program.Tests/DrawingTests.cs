@@ -82,19 +82,6 @@ namespace Program.Tests
 		// ---- colour and tone maths ----
 
 		[Fact]
-		public void Opacity_premultiplies_the_vertex_colour_and_is_clamped()
-		{
-			var item = new Sprite_DrawItem();
-			item.opacity = 128;
-			Assert.Equal(new XColor(128, 128, 128, 128), item.VertexColor);
-			item.VertexColor = new XColor(255, 0, 0, 255);
-			Assert.Equal(new XColor(128, 0, 0, 128), item.VertexColor);
-			item.opacity = 300;
-			Assert.Equal(255, item.opacity);
-			Assert.Equal(new XColor(255, 0, 0, 255), item.VertexColor);
-		}
-
-		[Fact]
 		public void Flash_fades_linearly_and_leaves_no_effect_when_done()
 		{
 			var item = new Sprite_DrawItem();

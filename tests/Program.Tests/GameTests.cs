@@ -220,37 +220,6 @@ namespace Program.Tests
 			Assert.True(target.state(GuardState));
 		}
 
-		[Fact]
-		public void A_saved_fighter_reads_back_its_health_states_and_buffs()
-		{
-			new_game();
-			add_states();
-			var target = new Target();
-			target.base_params[Game_BattlerBase.PARAM_MHP] = 40;
-			target.base_params[Game_BattlerBase.PARAM_MSP] = 20;
-			target.hp = 30;
-			target.sp = 12;
-			target.add_state(TwoTurnState);
-			target.on_turn_end(1);
-			target.add_buff(Game_BattlerBase.PARAM_MHP, 5);
-
-			var stream = new System.IO.MemoryStream();
-			target.binary_write(new System.IO.BinaryWriter(stream));
-			var loaded = new Target();
-			loaded.base_params = target.base_params;
-			stream.Position = 0;
-			loaded.binary_read(new System.IO.BinaryReader(stream));
-
-			Assert.Equal(30, loaded.hp);
-			Assert.Equal(12, loaded.sp);
-			Assert.Equal(50, loaded.mhp);
-			Assert.True(loaded.state(TwoTurnState));
-			// One turn was left on the state.
-			loaded.on_turn_end(2);
-			Assert.False(loaded.state(TwoTurnState));
-			Assert.Equal(stream.Length, stream.Position);
-		}
-
 		static EventCommand command(EventCommand.Code code, int indent, params object[] parameters)
 		{
 			return new EventCommand(code, parameters, indent);

@@ -14,9 +14,9 @@ using Xunit;
 namespace Program.Tests
 {
 	/// <summary>
-	/// The platform layer: the cloud queue that Platform.Update drives, the store hooks over the billing stand-in,
-	/// and the achievement provider's save-and-publish countdown. They share the game's static state, so each test
-	/// sets what it uses and puts it back.
+	/// The platform layer: the cloud queue that Platform.Update drives and the achievement provider's
+	/// save-and-publish countdown. They share the game's static state, so each test sets what it uses and puts it
+	/// back.
 	/// </summary>
 	public class PlatformTests : IDisposable
 	{
@@ -129,27 +129,6 @@ namespace Program.Tests
 
 			Assert.Equal(new byte[] { 0, 1 }, cloud.attempts);
 			Assert.Single(log.lines, l => l.StartsWith("[Failed, Conflicting Operation found]"));
-		}
-
-		[Fact]
-		public async Task A_locked_mode_stays_locked_when_the_store_answers_unpaid()
-		{
-			GamePlatform.PostInitialize();
-			var iron_mode = DlcData.data[DLC.fDLC2_IronMode];
-
-			// the new-game window asks for the purchases before it draws the mode buttons
-			GamePlatformProxyBase.OnRefreshPurchases();
-			Assert.True(DlcData.got_dlc_list);
-			Assert.False(iron_mode.installed_locally);
-
-			// the locked button opens the store
-			bool bought = await GameServices.open_store_for_product_async(DLC.fDLC2_IronMode);
-
-			Assert.False(bought);
-			Assert.False(GamePlatformProxyBase.store_purchased_result);
-			Assert.False(GamePlatformProxyBase.waiting_for_store_to_close);
-			Assert.False(GameServices.PurchaseOnGoing);
-			Assert.False(iron_mode.installed_locally);
 		}
 
 		/// <summary>

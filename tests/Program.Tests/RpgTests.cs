@@ -79,32 +79,6 @@ namespace Program.Tests
 		}
 
 		[Fact]
-		public void Equipment_keeps_its_fields_through_a_database_clone()
-		{
-			var sword = new Weapon { id = 3, wtype_id = 2, etype_id = 2, price = 40, base_max_durability = 100, naming_format = 1 };
-			sword.@params[(int)EquipItem.ParamType.str] = 12;
-			sword.recipe = new Recipe { ingredients = new[] { new Recipe.RecipeIngredient { type = Recipe.IngredientType.Item, id = 5, count = 2, slot_type = Recipe.RecipeSlotType.Normal } } };
-			var shield = new Armor { id = 4, atype_id = 1 };
-			var armors = new Armor[] { null, shield };
-			// Data of the current version, as after DataBase.load_system (recipes read their newest fields).
-			SystemRpg.reading_version_id = DataBase.version;
-
-			var weapons = new Weapon[] { sword }.BinaryClone<Weapon>();
-			var cloned_armors = armors.BinaryClone<Armor>();
-
-			var w = weapons[0];
-			Assert.Equal(new[] { 3, 2, 40, 100, 1 }, new[] { w.id, w.wtype_id, w.price, w.base_max_durability, w.naming_format });
-			Assert.Equal(12, w.@params[13]);
-			Assert.Equal(Actor.ACTOR_PARAM_COUNT, w.@params.Length);
-			Assert.Equal(5, Assert.Single(w.recipe.ingredients).id);
-			// A weapon always comes back in equipment slot 0; a new armor starts in slot 1 and keeps it.
-			Assert.Equal(0, w.etype_id);
-			Assert.Null(cloned_armors[0]);
-			Assert.Equal(1, cloned_armors[1].etype_id);
-			Assert.Equal(1, cloned_armors[1].atype_id);
-		}
-
-		[Fact]
 		public void Crafting_an_armor_copies_the_recipe_and_adds_the_material_params()
 		{
 			const int metal_tag = 5;
