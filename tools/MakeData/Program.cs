@@ -39,6 +39,8 @@ namespace MakeData
 		static readonly List<Quest> quests = new List<Quest>();
 		static readonly List<Item> placeable_tiles = new List<Item>();
 		static readonly List<Item> placeable_events = new List<Item>();
+		// The start island's levels, bookmarks and doors.
+		static Island.LocalContents contents;
 
 		static void Main(string[] args)
 		{
@@ -146,7 +148,7 @@ namespace MakeData
 			var world = new World();
 			world.islands[island.id] = island;
 			Save("Data/World.bin", world);
-			var contents = new Island.LocalContents {
+			contents = new Island.LocalContents {
 				enabled_levels = new HashSet<int> { 10 },
 				bookmarks = new List<Bookmark> { new Bookmark(island.id, 10, "", 1, start_x, start_y, WaterSettings.water_z) },
 				all_doors = new List<TransferInfo>(),
