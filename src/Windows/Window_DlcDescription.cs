@@ -120,8 +120,10 @@ namespace PELRILOR.Windows
 			screenshot_graphic_control.y = item_name_label.bottom + lx;
 			screenshot_graphic_control.width = this.frame.width - 2 * lx; ;
             // Height keeps the aspect ratio at the available width, e.g. a 400x200 image in 440 px
-            // becomes 220 high.
-            screenshot_graphic_control.height = screenshot_bmp.height * (frame.width - 2 * lx) / screenshot_bmp.width;
+            // becomes 220 high, up to the room that leaves the description, the season pass line and
+            // the buttons below it (a taller picture would be drawn over the buttons).
+            screenshot_graphic_control.height = Math.Min(screenshot_bmp.height * (frame.width - 2 * lx) / screenshot_bmp.width,
+                ok_button.y - 6 * line_height - screenshot_graphic_control.y);
 			this.add_control(screenshot_graphic_control, int.MinValue);
             screenshot_graphic_control.clicked_handler += Screenshot_bitmap_clicked_handler;
             // Needs a press before a click, so a drag does not open the full screen view.
