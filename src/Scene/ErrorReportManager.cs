@@ -232,7 +232,7 @@ namespace PELRILOR.Scene
         {
             SmtpClient client = null;
             {
-                using (client = new SmtpClient(smtpClient, smtpPort))
+                using (client = new SmtpClient(smtp_host, smtp_port))
                 {
                     using (var message = new MailMessage())
                     {
@@ -249,7 +249,7 @@ namespace PELRILOR.Scene
                             }
                         }
 
-                        client.Port = smtpPort;
+                        client.Port = smtp_port;
                         client.Credentials = new NetworkCredential("SMTP_USERNAME", accountPassword);
                         client.Send(message);
                     }
@@ -279,6 +279,13 @@ namespace PELRILOR.Scene
 
         private static string smtpClient = "mail.reports.example";
         private static int smtpPort = 587;
+
+        /// <summary>
+        /// The mail server the reports go to: the start options smtp_host and smtp_port (e.g. smtp_host=localhost
+        /// smtp_port=2525) point it elsewhere; without them it is the one above.
+        /// </summary>
+        private static string smtp_host => ApplicationSettings.startup_options.GetValueOrDefault("smtp_host", smtpClient);
+        private static int smtp_port => ApplicationSettings.startup_options.TryGetValue("smtp_port", out var port) ? int.Parse(port) : smtpPort;
 
         /// <summary>
         /// Each part is collected inside its own try, so a failing part is skipped and the rest

@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using DoomAndDestiny3;
 using PELRILOR.Base;
 using PELRILOR.Game;
@@ -287,6 +291,57 @@ namespace Program.Tests
 			DataManager.remove_player_slot(DataBase.playerInfos.First(x => x.name == "Bob"));
 			Assert.Equal(new[] { "Dora" }, DataBase.playerInfos.Select(x => x.name));
 			Assert.Single(Directory.GetDirectories(folder), d => !d.EndsWith("cloud"));
+		}
+
+		// A mail server on this machine that takes one mail and answers every other command with 250.
+		static string receive_one_mail(TcpListener listener)
+		{
+			using var client = listener.AcceptTcpClient();
+			using var stream = client.GetStream();
+			var reader = new StreamReader(stream);
+			var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
+			var mail = new StringBuilder();
+			writer.WriteLine("220 test");
+			for (string line; (line = reader.ReadLine()) != null && line != "QUIT";)
+			{
+				if (line == "DATA")
+				{
+					writer.WriteLine("354 go on");
+					while ((line = reader.ReadLine()) != ".")
+						mail.AppendLine(line);
+				}
+				writer.WriteLine("250 ok");
+			}
+			return mail.ToString();
+		}
+
+		[Fact]
+		public async Task An_error_report_goes_with_its_saves_to_the_mail_server_the_start_options_name()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var mail = Task.Run(() => receive_one_mail(listener));
+			ApplicationSettings.startup_options["smtp_host"] = "127.0.0.1";
+			ApplicationSettings.startup_options["smtp_port"] = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+			try
+			{
+				new_game("Anna");
+				Assert.True(DataManager.save_game(false));
+
+				// what the report from the options sends, without its windows
+				var attachments = ErrorReportManager.PrepareAttachmentsForErrorReport(false, 4, false, true, out var fm);
+				ErrorReportManager.email_send("board@example", "V: 1 it broke", "on the title", attachments.ToArray(), fm);
+
+				var received = await mail.WaitAsync(TimeSpan.FromSeconds(10));
+				Assert.Contains("Subject: V: 1 it broke", received);
+				Assert.Contains("name=Save.ddws", received);
+			}
+			finally
+			{
+				ApplicationSettings.startup_options.Remove("smtp_host");
+				ApplicationSettings.startup_options.Remove("smtp_port");
+				listener.Stop();
+			}
 		}
 	}
 }
