@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading.Tasks;
 using PELRILOR.Base;
 using PELRILOR.Game;
@@ -58,9 +59,12 @@ namespace DoomAndDestiny3
             GameLogic.serviceprovider = new GooglePlayServiceProvider(game, SystemPaths.UserDataFolder(DoomAndDestiny3Game.gameName + " Cloud", false));
         }
 
+        /// <summary>
+        /// The achievement service keeps its steps in a file of its own, beside the saves.
+        /// </summary>
         public static void InitializeAchievements(Game game)
         {
-            AchievementProvider = new GooglePlayAchievementProvider();
+            AchievementProvider = new GooglePlayAchievementProvider(Path.Combine(SystemPaths.UserDataFolder(DoomAndDestiny3Game.gameName + " Play Games", false), "achievements.txt"));
         }
 
         /// <summary>

@@ -1,7 +1,8 @@
 // Stand-in for Google Play games services (sign-in and Saved Games cloud saves), which have no desktop version
-// and no desktop binding on NuGet. Sign-in does not sign in: every attempt fails, and after 3 failed attempts
-// TooManyFailedConnectionAttempts lets the start go on without it. Cloud saves are a small working
-// replacement: the committed files are stored, listed, moved and deleted in a local folder.
+// and no desktop binding on NuGet. The desktop has no account service, so sign-in signs in a local player (the
+// user's login name): the answer comes on the provider's next Update, as a phone's sign-in answers later, and
+// signing out and in again works from the game's menus. Sign-in is no purchase or licence check. Cloud saves are
+// a small working replacement: the committed files are stored, listed, moved and deleted in a local folder.
 using System;
 using System.IO;
 using System.Linq;
@@ -21,6 +22,8 @@ namespace DoomAndDestiny3
 
 		int failed_sign_in_attempts;
 
+		bool signed_in;
+
 		/// <summary>
 		/// The local folder that holds the committed cloud files.
 		/// </summary>
@@ -33,13 +36,13 @@ namespace DoomAndDestiny3
 
 		#region sign-in
 
-		public override bool IsConnected { get { return false; } }
+		public override bool IsConnected { get { return signed_in; } }
 		public override bool can_show_achievements { get { return IsConnected; } }
 		public override bool can_play_multiplayer { get { return IsConnected; } }
 		public override bool can_check_other_players_content { get { return IsConnected; } }
 		public override bool can_submit_content { get { return IsConnected; } }
 		public override bool can_check_other_players_infos { get { return IsConnected; } }
-		public override string UserPublicNameGamerTag { get { return null; } }
+		public override string UserPublicNameGamerTag { get { return signed_in ? Environment.UserName : null; } }
 		public override string UserWebAccountId { get { return null; } }
 
 		/// <summary>
@@ -67,11 +70,12 @@ namespace DoomAndDestiny3
 			sign_in();
 		}
 
+		/// <summary>
+		/// The sign-in succeeds on the next Update.
+		/// </summary>
 		void sign_in()
 		{
 			IsConnecting = true;
-			// There is no games service to sign in to on the desktop.
-			OnSignInFailed();
 		}
 
 		public void OnSignInFailed()
@@ -86,16 +90,22 @@ namespace DoomAndDestiny3
 
 		public void OnSignInSucceeded()
 		{
+			signed_in = true;
 			IsConnecting = false;
+			logger?.WriteLine("Google Play games signed in: " + UserPublicNameGamerTag);
 			OnConnected();
 		}
 
 		public override void Disconnect()
 		{
+			signed_in = false;
+			OnDisconnected();
 		}
 
 		public override void Update()
 		{
+			if (IsConnecting)
+				OnSignInSucceeded();
 		}
 
 		public override void OnResume()
