@@ -83,7 +83,9 @@ namespace PELRILOR.Game
 		daylight_session_phase = 4981,
 		Language_current_lang = 4982,
 		PlayerDetails_index = 4983,
-		// Island id of the fireplace last used to save.
+		// The day number of the last rest at a fireplace: the fireplace event sets it (the clock's day is variable
+		// 11) before its save command; Scene_Map.perform_autosave saves under that day (Day_NNNN) and the load
+		// window (Scene_LoadDays) lists it as "Day N".
 		LastFireplace = 4984,
 		SeasonalEvent_halloween_year = 4985,
 		SeasonalEvent_questing_last_year = 4986,
