@@ -46,7 +46,7 @@ namespace DoomAndDestiny3
 		/// <summary>
 		/// The steps the service keeps, by achievement id.
 		/// </summary>
-		public Dictionary<int, int> kept_steps()
+		Dictionary<int, int> kept_steps()
 		{
 			lock (file)
 			{

@@ -203,5 +203,44 @@ namespace Program.Tests
 				GameLogic.achievements = saved_achievements;
 			}
 		}
+
+		[Fact]
+		public void An_achievement_earned_once_signed_in_is_saved_and_read_back_after_a_restart()
+		{
+			var game = GameHost.Start();
+			for (int frame = 0; frame < 600 && !DataManager.initialized; frame++)
+				game.RunOneFrame();
+			var saved_players = GameLogic.players;
+			var saved_files = DataManager.fileManager;
+			var saved_achievements = GameLogic.achievements;
+			try
+			{
+				GameLogic.players = new Game_Player[0];
+				DataManager.fileManager = new FileManager_StorageFolder(folder);
+				GameLogic.serviceprovider = new LocalOnly(Path.Combine(folder, "cloud"));
+				// as GamePlatform.InitializeAchievements makes it: the games service signs in on its next update, and the
+				// achievements are recorded from then on
+				var provider = new GooglePlayAchievementProvider(Path.Combine(folder, "play", "achievements.txt"));
+				Assert.False(provider.Connected);
+				GameLogic.serviceprovider.Update();
+				Assert.True(provider.Connected);
+
+				// the fireplace's achievement (its event's AchievementComplete), saved on the provider's next update
+				GameLogic.achievements.Complete(20);
+				provider.Update();
+				for (int i = 0; i < 100 && !File.Exists(Path.Combine(folder, "Achievements.bin")); i++)
+					System.Threading.Thread.Sleep(50);
+
+				// a restart reads the game's own record back
+				DataManager.load_achievements();
+				Assert.True(GameLogic.achievements[20].completed);
+			}
+			finally
+			{
+				GameLogic.players = saved_players;
+				DataManager.fileManager = saved_files;
+				GameLogic.achievements = saved_achievements;
+			}
+		}
 	}
 }

@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using PELRILOR.Base;
 using PELRILOR.Game;
+using PELRILOR.Rpg;
 using PELRILOR.Scene;
 using PELRILOR.Windows;
 using Xunit;
@@ -80,6 +82,59 @@ namespace Program.Tests
 			});
 			Assert.False(player.swimming);
 			Assert.Equal(y, player.y);
+		}
+
+		[Fact]
+		public void Resting_at_the_fireplace_saves_its_day_which_the_load_window_lists_and_loads()
+		{
+			// The title (a map or no scene that another test left gives way to it, as the pause menu's "to title" does).
+			game = GameHost.Start();
+			run_until(() => SceneManager.scene is Scene_Title || DoomAndDestiny3.GamePlatform.AchievementProvider != null && !(SceneManager.scene is Scene_PreLoading));
+			if (!(SceneManager.scene is Scene_Title))
+			{
+				SceneManager.clear();
+				SceneManager.change_scene(new Scene_Title(true));
+			}
+			run_until(() => SceneManager.scene is Scene_Title t && field<Window_TitleCommand>(t, "command_window") is { is_open: true, active: true });
+
+			// A new slot, started as the save-slot window starts it once the new game window is confirmed.
+			var info = new PlayerInfo { name = "Rest" };
+			DataManager.add_playerworld(info);
+			typeof(Scene_Title).GetMethod("command_continue", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(SceneManager.scene, new object[] { info });
+			run_until(() => SceneManager.scene is Scene_Map { spriteset: not null } && !GameLogic.system.game_gui_disabled);
+			try
+			{
+				// The hero walks north until the fireplace stops him, and rests there (the action button): the day is saved.
+				var player = GameLogic.players[0];
+				float stop = -1;
+				run_until(() =>
+				{
+					if (player.moving) return false;
+					if (player.y == stop) return true;
+					stop = player.y;
+					player.move_toward_xy(48, 37);
+					return false;
+				});
+				Assert.True(player.check_action_event());
+				int day = GameLogic.variables[11];
+				run_until(() => DataManager.fileManager.FileExists(info.GetDailySaveDirectory(day) + ".zip") && !DataManager.saving_to_disk);
+				Assert.Equal(day, GameLogic.variables[(int)VariableIndex.LastFireplace]);
+
+				// The load window lists the day; loading it brings the hero back by the fireplace.
+				var window = new Window_SaveFiles_Days(DataManager.fileManager, false, null);
+				var listed = field<System.Collections.Generic.List<Control_SaveSlotPanel.SaveFileDataInfo>>(window, "savefile_datas").Single(x => x.day == day);
+				window.dispose();
+				player.moveto(48, 48, player.z);
+				Assert.Equal(LoadFileError.None, DataManager.try_load_day_from_file(info, listed.day, listed.filename));
+				Assert.Equal(stop, GameLogic.players[0].y);
+			}
+			finally
+			{
+				SceneManager.clear();
+				SceneManager.change_scene(new Scene_Title(true));
+				run_until(() => SceneManager.scene is Scene_Title);
+				DataManager.remove_player_slot(info);
+			}
 		}
 	}
 }

@@ -140,7 +140,8 @@ namespace MakeData
 				Achievement("Blueprints", (int)PELRILOR.Game.Achievements.AchievementCodes.ACHIEVEMENT_BLUEPRINTS),
 				Achievement("Tiles Placed", (int)AchievementsIDs.PIECES_OF_ALOT), Achievement("Tiles Destroyed", 27),
 				Achievement("Throwables Made", (int)AchievementID.ThrowablesCreated), Achievement("Potions Made", (int)AchievementID.PotionsCreated),
-				Achievement("Buildings", (int)AchievementID.BuildingsBuilt)));
+				Achievement("Buildings", (int)AchievementID.BuildingsBuilt),
+				new Achievement { id = fireplace_achievement_id, name = new LocString("Rested by a Fireplace"), enabled = true })); // #20
 
 			// The start island of the title's New Game (Scene_Title: start_island_id = 6), with the bookmark
 			// DataManager.ApplyStartingPoint starts from (the first one with an event) at the middle of its outside map.
@@ -159,6 +160,7 @@ namespace MakeData
 
 			// The jobs' parts: each adds its rows to the tables above, and its events to the start island's maps.
 			StartIsland();
+			Fireplace();
 
 			Save($"Islands/{island.id:000000}/LocalContents.bin", contents);
 			Table("Classes", Rows(classes));
