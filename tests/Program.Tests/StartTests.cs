@@ -14,7 +14,7 @@ namespace Program.Tests
 {
 	/// <summary>
 	/// The game's start as a player sees it: the game made as Main makes it runs frame by frame to the title,
-	/// and New Game goes through the title's windows to the map.
+	/// and New Game goes through the title's windows to the map; the slots and saves a player makes from there.
 	/// </summary>
 	[Collection("DataBase")]
 	public class StartTests
@@ -33,6 +33,21 @@ namespace Program.Tests
 		static T field<T>(object owner, string name)
 		{
 			return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+		}
+
+		// The title with its commands ready (a map or no scene that another test left gives way to it, as the pause
+		// menu's "to title" does).
+		static Scene_Title to_title()
+		{
+			game = GameHost.Start();
+			run_until(() => SceneManager.scene is Scene_Title || DoomAndDestiny3.GamePlatform.AchievementProvider != null && !(SceneManager.scene is Scene_PreLoading));
+			if (!(SceneManager.scene is Scene_Title))
+			{
+				SceneManager.clear();
+				SceneManager.change_scene(new Scene_Title(true));
+			}
+			run_until(() => SceneManager.scene is Scene_Title t && field<Window_TitleCommand>(t, "command_window") is { is_open: true, active: true });
+			return (Scene_Title)SceneManager.scene;
 		}
 
 		[Fact]
@@ -87,15 +102,7 @@ namespace Program.Tests
 		[Fact]
 		public void Resting_at_the_fireplace_saves_its_day_which_the_load_window_lists_and_loads()
 		{
-			// The title (a map or no scene that another test left gives way to it, as the pause menu's "to title" does).
-			game = GameHost.Start();
-			run_until(() => SceneManager.scene is Scene_Title || DoomAndDestiny3.GamePlatform.AchievementProvider != null && !(SceneManager.scene is Scene_PreLoading));
-			if (!(SceneManager.scene is Scene_Title))
-			{
-				SceneManager.clear();
-				SceneManager.change_scene(new Scene_Title(true));
-			}
-			run_until(() => SceneManager.scene is Scene_Title t && field<Window_TitleCommand>(t, "command_window") is { is_open: true, active: true });
+			to_title();
 
 			// A new slot, started as the save-slot window starts it once the new game window is confirmed.
 			var info = new PlayerInfo { name = "Rest" };
@@ -134,6 +141,40 @@ namespace Program.Tests
 				SceneManager.change_scene(new Scene_Title(true));
 				run_until(() => SceneManager.scene is Scene_Title);
 				DataManager.remove_player_slot(info);
+			}
+		}
+
+		[Fact]
+		public void A_slot_renamed_from_the_save_slot_window_shows_its_new_name_there_and_on_disk()
+		{
+			var title = to_title();
+			DataManager.add_playerworld(new PlayerInfo { name = "Anna" });
+			var commands = field<Window_TitleCommand>(title, "command_window");
+			commands.select_symbol(":new_game");
+			commands.process_ok();
+			run_until(() => field<Window_Selection_Player_MK2>(title, "select_player_popup_window") != null);
+			var slots = field<Window_Selection_Player_MK2>(title, "select_player_popup_window");
+			var panel = field<Control_PlayerSlotPanel[]>(slots, "playerSlotPanels").Single(x => x.info?.name == "Anna");
+			try
+			{
+				// The slot's Rename asks for the name; the new one is typed and confirmed.
+				string old_folder = panel.info.GetMainDirectory();
+				panel.rename_pressed(panel.info);
+				run_until(() => slots.popup_window is Window_Pop_Text);
+				var prompt = (Window_Pop_Text)slots.popup_window;
+				prompt.textbox.text = "Dora";
+				prompt.ok_button.invoke_clicked_handler(Point.Zero);
+				run_until(() => DataBase.playerInfos.Contains(panel.info) && panel.info.name == "Dora");
+
+				Assert.DoesNotContain(DataBase.playerInfos, x => x.name == "Anna");
+				Assert.True(DataManager.fileManager.DirectoryExists(panel.info.GetMainDirectory()));
+				Assert.False(DataManager.fileManager.DirectoryExists(old_folder));
+			}
+			finally
+			{
+				foreach (var slot in DataBase.playerInfos.Where(x => x.name == "Anna" || x.name == "Dora").ToArray())
+					DataManager.remove_player_slot(slot);
+				slots.cancel_button.invoke_clicked_handler(Point.Zero);
 			}
 		}
 	}
