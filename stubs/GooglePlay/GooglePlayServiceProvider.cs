@@ -1,8 +1,8 @@
 // Stand-in for Google Play games services (sign-in and Saved Games cloud saves), which have no desktop version
 // and no desktop binding on NuGet. The desktop has no account service, so sign-in signs in a local player (the
-// user's login name): the answer comes on the provider's next Update, as a phone's sign-in answers later, and
-// signing out and in again works from the game's menus. Sign-in is no purchase or licence check. Cloud saves are
-// a small working replacement: the committed files are stored, listed, moved and deleted in a local folder.
+// user's login name): the answer comes on the provider's next Update, as a phone's sign-in answers later;
+// Disconnect signs out until the next sign-in. Sign-in is no purchase or licence check. Cloud saves are a small
+// working replacement: the committed files are stored, listed, moved and deleted in a local folder.
 using System;
 using System.IO;
 using System.Linq;
