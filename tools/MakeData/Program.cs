@@ -161,6 +161,7 @@ namespace MakeData
 			// The jobs' parts: each adds its rows to the tables above, and its events to the start island's maps.
 			StartIsland();
 			Fireplace();
+			Boat();
 
 			Save($"Islands/{island.id:000000}/LocalContents.bin", contents);
 			Table("Classes", Rows(classes));
