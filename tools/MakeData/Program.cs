@@ -87,6 +87,7 @@ namespace MakeData
 			Terms(terms.commands, 397, "Fight", "Escape", "Attack", "Guard", "Items", "Skills", "Equip", "Status", "Formation", "Save",
 				"Game End", null, "Weapons", "Armor", "Key Items", "Change Equipment", "Optimize", "Clear", "New Game", "Continue",
 				"Shut Down", "Go to Title", "Cancel", "Editor", "Database"); // Vocab.command
+			Name(terms.commands, (139, "Favorite"), (336, "Place")); // the inventory's item commands (Window_Command_InventoryOptions)
 			// Tags: those the code finds by key (SystemRpg.on_after_terms_loaded, Tags.refresh, ItemTag) and those it names by
 			// number (Tags, ItemTags, TagType), each in the place its number gives.
 			Terms(terms.event_tiles_tags, 116, "DEV_Bookmark", "#DOOR_TRANSFER", "#STAIR_TRANSFER_UP", "#STAIR_TRANSFER_DOWN", "#FROZEN");
@@ -161,6 +162,7 @@ namespace MakeData
 			// The jobs' parts: each adds its rows to the tables above, and its events to the start island's maps.
 			StartIsland();
 			Fireplace();
+			Building();
 			Boat();
 
 			Save($"Islands/{island.id:000000}/LocalContents.bin", contents);
@@ -180,8 +182,9 @@ namespace MakeData
 			Table("Quests", Rows(quests));
 			Table("PlaceableTiles", Rows(placeable_tiles));
 			Table("PlaceableEvents", Rows(placeable_events));
+			// Filters 1 and 2 are the calling character and the player (Game_Map.filter_events): an event command's target.
+			Table("EventFilters", Rows(3, new EventFilter { id = 1, name = "This Event" }, new EventFilter { id = 2, name = "Player" }));
 			// The other tables hold only their reserved entry 0 until the jobs that need them add theirs.
-			Table<EventFilter>("EventFilters");
 			Table<Particle>("Particles");
 			Table<Biome>("Biomes");
 			Table<AntFamily>("AntFamilies");
