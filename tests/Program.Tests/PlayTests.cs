@@ -1,0 +1,185 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using PELRILOR.Base;
+using PELRILOR.Game;
+using PELRILOR.Rpg;
+using PELRILOR.Scene;
+using PELRILOR.SpriteSet;
+using PELRILOR.Storage;
+using PELRILOR.Windows;
+using Xunit;
+
+namespace Program.Tests
+{
+	/// <summary>
+	/// The start map played as the player plays it: building from the quick bar, and the boat. Each test plays a new game
+	/// of the database the game ships, with its saves in the test's folder, and ends at the title.
+	/// </summary>
+	[Collection("DataBase")]
+	public class PlayTests : IDisposable
+	{
+		readonly string folder = Path.Combine(Path.GetTempPath(), "play-tests-" + Guid.NewGuid().ToString("N"));
+		readonly FileManager saved_saves_manager = ApplicationSettings.GetFileManagerFor(FileUsageContext.Saves);
+		readonly FileManager saved_file_manager = DataManager.fileManager;
+		readonly PlayerInfo[] saved_player_infos = DataBase.playerInfos;
+		DoomAndDestiny3.DoomAndDestiny3Game game;
+
+		public void Dispose()
+		{
+			to_title();
+			DataManager.fileManager = saved_file_manager;
+			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, saved_saves_manager);
+			DataBase.playerInfos = saved_player_infos;
+			Directory.Delete(folder, true);
+		}
+
+		// Runs frames until the condition holds (a minute at most).
+		void run_until(Func<bool> condition)
+		{
+			var clock = Stopwatch.StartNew();
+			while (!condition() && clock.Elapsed < TimeSpan.FromMinutes(1))
+				game.RunOneFrame();
+			Assert.True(condition());
+		}
+
+		static T field<T>(object owner, string name)
+		{
+			return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+		}
+
+		// A new slot played from the title.
+		Game_Player new_game()
+		{
+			game = GameHost.Start();
+			// The game's start runs to its first scene (the title), or was run by an earlier test.
+			run_until(() => SceneManager._xna_game != null && !(SceneManager.scene is Scene_PreLoading));
+			DataBase.fileManager = new FileManager_TitleContainer("DataBase");
+			foreach (var _ in DataBase.load_database_proc()) { }
+			Directory.CreateDirectory(folder);
+			DataManager.fileManager = new FileManager_StorageFolder(folder);
+			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, DataManager.fileManager);
+			DataBase.playerInfos = new PlayerInfo[0];
+			GameLogic.playerInfo = new PlayerInfo { name = "Tester" };
+			DataManager.add_playerworld(GameLogic.playerInfo);
+			play();
+			return GameLogic.players[0];
+		}
+
+		// The title plays the chosen slot as its save-slot window does (Scene_Title.do_play): a new game on the start
+		// map, or the slot's last save (Continue); the start event turns the interface on.
+		void play()
+		{
+			var title = to_title();
+			run_until(() => field<Window_TitleCommand>(title, "command_window") is { is_open: true, active: true });
+			title.GetType().GetMethod("do_play", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(title, new object[] { -1, null });
+			run_until(() => SceneManager.scene is Scene_Map { spriteset: not null } && !GameLogic.system.game_gui_disabled);
+		}
+
+		Scene_Title to_title()
+		{
+			if (SceneManager.scene is Scene_Title title)
+				return title;
+			SceneManager.clear();
+			SceneManager.change_scene(title = new Scene_Title(true));
+			game?.RunOneFrame();
+			return title;
+		}
+
+		// The player stands at (x, y) on the ground (or the water), turned in direction d.
+		static void stand(Game_Player player, int x, int y, int d)
+		{
+			player.moveto(x, y, Math.Max(GameLogic.map.map.calc_land_height(x, y, GameLogic.map.depth - 1), WaterSettings.water_z));
+			player.sett_direction(d);
+		}
+
+		// A tap on a slot of the quick bar (SpriteSet_QuickSlot.select_by_touch): on a horizontal bar the first tap selects
+		// the slot and the second uses it.
+		static void tap_quick_bar(int slot)
+		{
+			var bar = ((Scene_Map)SceneManager.scene).quickslot_windows[0];
+			var select_by_touch = typeof(SpriteSet_QuickSlot).GetMethod("select_by_touch", BindingFlags.Instance | BindingFlags.NonPublic);
+			select_by_touch.Invoke(bar, new object[] { slot });
+			if (!GameLogic.temp.building_mode[0])
+				select_by_touch.Invoke(bar, new object[] { slot });
+		}
+
+		[Fact]
+		public void A_tile_and_an_event_built_from_the_quick_bar_are_on_the_map_after_a_save_and_continue()
+		{
+			var player = new_game();
+			var actor = player.actor;
+			// The crate south-east of the start gives a plank and a post on the A button.
+			stand(player, 50, 50, 8);
+			Assert.True(player.perform_interaction(true));
+			var plank = GameLogic.implementItem(1060);
+			var post = GameLogic.implementItem(2062);
+			run_until(() => player.party.item_number(post) == 5);
+			Assert.Equal(5, player.party.item_number(plank));
+
+			// Both go to the quick bar (the inventory's Favorite); a slot starts building with its item, and a tap on the
+			// preview places it in front of the player, using up one.
+			actor.set_favorite_item(1, plank);
+			actor.set_favorite_item(2, post);
+			stand(player, 53, 53, 6);
+			tap_quick_bar(2);
+			Assert.True(GameLogic.temp.building_mode[0]);
+			player.virtual_tryplacing = true;
+			run_until(() => player.party.item_number(plank) == 4);
+			Assert.Equal(60u, GameLogic.map.map.tiles[54, 53, WaterSettings.water_z + 1] / 48);
+			player.building_mode_end();
+			player.sett_direction(2);
+			tap_quick_bar(3);
+			player.virtual_tryplacing = true;
+			// The event shows on the map from the next frames.
+			run_until(() => GameLogic.map.events.Values.Any(e => e?.template.id == 62 && e.x == 53 && e.y == 54));
+			Assert.Equal(4, player.party.item_number(post));
+			player.building_mode_end();
+
+			// Save and go to title from the pause menu, then Continue.
+			var pause = new Scene_PauseMenu(0, Scene_Map.CannotSaveError.None);
+			SceneManager.stack_scene(pause);
+			run_until(() => field<Window_PauseMenuCommand>(pause, "command_window") is { is_open: true });
+			pause.command_to_title();
+			play();
+			Assert.Equal(60u, GameLogic.map.map.tiles[54, 53, WaterSettings.water_z + 1] / 48);
+			Assert.Single(GameLogic.map.events.Values, e => e?.template.id == 62 && e.x == 53 && e.y == 54);
+			Assert.Equal(4, GameLogic.players[0].party.item_number(post));
+		}
+
+		[Fact]
+		public void The_boat_off_the_east_shore_is_boarded_sailed_and_left_with_the_A_button()
+		{
+			var player = new_game();
+			var boat = GameLogic.map.events[2];
+			stand(player, 60, 48, 6);
+			Assert.True(player.perform_interaction(true));
+			run_until(() => player.vehicle != null && !player.vehicle_getting_on);
+			Assert.Equal((61f, 48f), (player.x, player.y));
+
+			// The boat goes where its driver sails, on the water only.
+			run_until(() =>
+			{
+				if (player.x < 65 && !player.moving) player.move_straight(6);
+				return player.x >= 65 && !player.moving;
+			});
+			Assert.Equal((player.x, player.y), (boat.x, boat.y));
+			run_until(() =>
+			{
+				if (!player.moving) player.move_straight(4);
+				return !player.moving && player.x == 61;
+			});
+			player.move_straight(4);
+			Assert.Equal(61, player.x);
+
+			// Leaving it: the party lands on the shore and the boat stays on the water.
+			Assert.True(player.perform_interaction(true));
+			run_until(() => player.vehicle == null && !player.vehicle_getting_off && !player.jumping);
+			Assert.False(player.swimming);
+			Assert.True(player.x <= 60);
+			Assert.Equal(61f, boat.x);
+		}
+	}
+}
