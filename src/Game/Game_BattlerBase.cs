@@ -206,17 +206,18 @@ namespace PELRILOR.Game
 			return slow_rate + (rate > slow_rate ? SLOW_RATE_STEP : -SLOW_RATE_STEP);
 		}
 
-		// Drops resisted states, clamps HP and MP and adds or removes the death state.
+		// Drops resisted states, clamps HP and MP; HP 0 kills a living battler through die(), which
+		// adds the death state, and HP above 0 removes it.
 		internal virtual void refresh()
 		{
 			foreach (var state_id in state_resist_set)
 				erase_state(state_id);
 			_hp = Math.Max(Math.Min(_hp, mhp), 0);
 			_mp = Math.Max(Math.Min(_mp, mmp), 0);
-			if (_hp == 0)
-				add_state(death_state_id);
-			else
+			if (_hp != 0)
 				remove_state(death_state_id);
+			else if (alive)
+				die();
 		}
 
 		internal virtual void recover_all()
@@ -226,9 +227,10 @@ namespace PELRILOR.Game
 			_mp = mmp;
 		}
 
+		// Game_Battler.die has set HP to 0 and cleared states and buffs by now.
 		public virtual void die()
 		{
-			refresh();
+			add_state(death_state_id);
 		}
 
 		//

@@ -185,6 +185,37 @@ namespace Program.Tests
 			Assert.False(target.result.used);
 		}
 
+		[Fact]
+		public void A_killing_hit_runs_die_once_which_clears_states_and_buffs_and_HP_brings_back_to_life()
+		{
+			new_game();
+			add_states();
+			GameLogic.IsClassicMode = true;
+			GameLogic.troops = new[] { new Game_Troop(0) };
+			DataBase.enemies = new[] { null, new Enemy { id = 1 } };
+			DataBase.enemies[1].@params[Game_BattlerBase.PARAM_MHP] = 10;
+			Sound.data_system = DataBase.system;
+			var enemy = new Game_Enemy { enemy_id = 1, player_index = 0 };
+			enemy.hp = 10;
+			int deaths = 0;
+			enemy.on_battler_death += () => deaths++;
+			enemy.add_state(TwoTurnState);
+			enemy.add_buff(Game_BattlerBase.PARAM_ATK, 3);
+
+			enemy.item_apply(null, strike(15));
+			Assert.Equal(1, deaths);
+			Assert.True(enemy.dead);
+			Assert.Equal(new[] { DeathState }, enemy.states.Select(s => s.id));
+			Assert.Empty(enemy.buff_icons);
+			// Already dead: no second death.
+			enemy.hp = 0;
+			Assert.Equal(1, deaths);
+
+			enemy.hp = 5;
+			Assert.True(enemy.alive);
+			Assert.Empty(enemy.states);
+		}
+
 		const int TwoTurnState = 2;
 		const int GuardState = 3;
 		const int ResistedState = 4;
