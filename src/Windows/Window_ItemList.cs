@@ -109,9 +109,9 @@ namespace PELRILOR.Windows
 
 			var inventories = party.item_pool_for_battle_actor_ids.Select(x => GameLogic.actors[x].inventory);
 			var all_inventory = inventories.SelectMany(inv => inv.all_inventory_with_count()).ToArray();
-			// Groups stacks by item id so the same item held by several actors appears once with
+			// Groups stacks by kind and id so the same item held by several actors appears once with
 			// its total count. The first stack's item is the one used as the key.
-			var all_items = all_inventory.GroupBy(x => x.Item1._item_id);
+			var all_items = all_inventory.GroupBy(x => (x.Item1._class, x.Item1._item_id));
 
 			foreach (var grouped_item_keep in all_items)
 			{
