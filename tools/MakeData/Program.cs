@@ -164,7 +164,10 @@ namespace MakeData
 			Fireplace();
 			Building();
 			Boat();
+			Battle();
 
+			// Again, with the preconfigured equipment the parts add.
+			Save("Data/System.bin", system);
 			Save($"Islands/{island.id:000000}/LocalContents.bin", contents);
 			Table("Classes", Rows(classes));
 			Table("Items", Rows(items));
