@@ -140,8 +140,14 @@ namespace Program.Tests
 
 			run_until(() => out_of_battle() && GameLogic.map.events[SlimeEvent].erased);
 			Assert.Equal(exp + SlimeExp, hero.exp);
-			// The potion it drops flies into the inventory.
-			run_until(() => potions == 1);
+			// The potion it drops lies where it fell; the hero walks there and picks it up.
+			var player = GameLogic.players[0];
+			var slime = GameLogic.map.events[SlimeEvent];
+			run_until(() =>
+			{
+				player.move_toward_xy((int)slime.x, (int)slime.y);
+				return potions == 1;
+			});
 		}
 
 		static bool out_of_battle() => battle == null && !GameLogic.parties[0].in_battle;
