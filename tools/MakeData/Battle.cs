@@ -87,7 +87,7 @@ namespace MakeData
 			// common event 408 (Game_CommonEvent.gameover_rest_and_tutorial_id) fades the screen back in.
 			templates.Add(Template(599, "Defeat", Page(EventTrigger.ActionButton)));
 			common_events.Add(new CommonEvent { id = 408, name = "Respawn",
-				list = new RList<EventCommand> { Command(EventCommand.Code.Fadein, 0) } });
+				list = new RList<EventCommand> { Command(EventCommand.Code.Fadein, 0), new EventCommand() } });
 		}
 	}
 }
