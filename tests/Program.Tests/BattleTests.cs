@@ -18,63 +18,13 @@ namespace Program.Tests
 	/// and its windows are answered as a player's taps answer them.
 	/// </summary>
 	[Collection("DataBase")]
-	public class BattleTests : IDisposable
+	public class BattleTests : NewGameTests
 	{
 		const int SlimeEvent = 41, Potion = 40, SlimeExp = 10;
 
-		readonly string folder = Path.Combine(Path.GetTempPath(), "battle-tests-" + Guid.NewGuid().ToString("N"));
-		readonly FileManager saved_file_manager = DataManager.fileManager;
-		readonly FileManager saved_saves_manager = ApplicationSettings.GetFileManagerFor(FileUsageContext.Saves);
-		readonly PlayerInfo[] saved_player_infos = DataBase.playerInfos;
-		static DoomAndDestiny3.DoomAndDestiny3Game game;
-
-		// Runs frames until the condition holds (two minutes at most: the map's waits count real time).
-		static void run_until(Func<bool> condition)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!condition() && clock.Elapsed < TimeSpan.FromMinutes(2))
-				game.RunOneFrame();
-			Assert.True(condition());
-		}
-
-		static T field<T>(object owner, string name)
-		{
-			return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-		}
-
-		/// <summary>
-		/// A new game on the start island, in a save folder of the test's own, as the title's save-slot window starts one
-		/// (Scene_Title.do_play on a new slot), on the database the game ships (other tests put tables of their own in
-		/// its place); it runs until the start event has faded the map in.
-		/// </summary>
 		public BattleTests()
 		{
-			game = GameHost.Start();
-			// The game's start ends on the title (or on the map of an earlier game); a test may have left no scene.
-			run_until(() => SceneManager._xna_game != null);
-			if (SceneManager.scene == null)
-				SceneManager.change_scene(new Scene_Title());
-			run_until(() => SceneManager.scene is Scene_Title or Scene_Map);
-			foreach (var _ in DataBase.load_database_proc()) { }
-			DataManager.fileManager = new FileManager_StorageFolder(folder);
-			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, DataManager.fileManager);
-			DataBase.playerInfos = new PlayerInfo[0];
-			GameLogic.playerInfo = new PlayerInfo { name = "Battle" };
-			DataManager.add_playerworld(GameLogic.playerInfo);
-			typeof(Scene_Title).GetMethod("do_play", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new Scene_Title(), new object[] { -1, null });
-			run_until(() => SceneManager.scene is Scene_Map { spriteset: not null } && GameLogic.map.events[1].erased && !GameLogic.system.game_gui_disabled);
-		}
-
-		// Back to a title with no slots, as a new process has it.
-		public void Dispose()
-		{
-			SceneManager.clear();
-			SceneManager.change_scene(new Scene_Title());
-			DataManager.fileManager = saved_file_manager;
-			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, saved_saves_manager);
-			DataBase.playerInfos = saved_player_infos;
-			if (Directory.Exists(folder))
-				Directory.Delete(folder, true);
+			new_game();
 		}
 
 		static SceneLayer_Battle battle => SceneManager.scene.layers.OfType<SceneLayer_Battle>().FirstOrDefault();
@@ -140,12 +90,12 @@ namespace Program.Tests
 
 			run_until(() => out_of_battle() && GameLogic.map.events[SlimeEvent].erased);
 			Assert.Equal(exp + SlimeExp, hero.exp);
-			// The potion it drops lies where it fell; the hero walks there and picks it up.
+			// The potion it drops falls near where it fell; the hero walks there and picks it up.
 			var player = GameLogic.players[0];
-			var slime = GameLogic.map.events[SlimeEvent];
 			run_until(() =>
 			{
-				player.move_toward_xy((int)slime.x, (int)slime.y);
+				foreach (var loot in GameLogic.map.loot.Values)
+					player.move_toward_xy((int)Math.Round(loot.moving_x), (int)Math.Round(loot.moving_y));
 				return potions == 1;
 			});
 		}

@@ -20,6 +20,9 @@ namespace Program.Tests
 	/// </summary>
 	public class PlatformTests : IDisposable
 	{
+		// The game's first frame makes the platform's service provider, which each test puts back as it found it.
+		static PlatformTests() => GameHost.Start();
+
 		readonly string folder = Path.Combine(Path.GetTempPath(), "platform-tests-" + Guid.NewGuid().ToString("N"));
 		readonly PlatformServiceProvider_Base saved_provider = GameLogic.serviceprovider;
 		readonly ILogReceiver saved_logger = DataManagerProxy.logger;

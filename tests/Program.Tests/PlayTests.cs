@@ -19,75 +19,8 @@ namespace Program.Tests
 	/// of the database the game ships, with its saves in the test's folder, and ends at the title.
 	/// </summary>
 	[Collection("DataBase")]
-	public class PlayTests : IDisposable
+	public class PlayTests : NewGameTests
 	{
-		readonly string folder = Path.Combine(Path.GetTempPath(), "play-tests-" + Guid.NewGuid().ToString("N"));
-		readonly FileManager saved_saves_manager = ApplicationSettings.GetFileManagerFor(FileUsageContext.Saves);
-		readonly FileManager saved_file_manager = DataManager.fileManager;
-		readonly PlayerInfo[] saved_player_infos = DataBase.playerInfos;
-		DoomAndDestiny3.DoomAndDestiny3Game game;
-
-		public void Dispose()
-		{
-			to_title();
-			DataManager.fileManager = saved_file_manager;
-			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, saved_saves_manager);
-			DataBase.playerInfos = saved_player_infos;
-			Directory.Delete(folder, true);
-		}
-
-		// Runs frames until the condition holds (a minute at most).
-		void run_until(Func<bool> condition)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!condition() && clock.Elapsed < TimeSpan.FromMinutes(1))
-				game.RunOneFrame();
-			Assert.True(condition());
-		}
-
-		static T field<T>(object owner, string name)
-		{
-			return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-		}
-
-		// A new slot played from the title.
-		Game_Player new_game()
-		{
-			game = GameHost.Start();
-			// The game's start runs to its first scene (the title), or was run by an earlier test.
-			run_until(() => SceneManager._xna_game != null && !(SceneManager.scene is Scene_PreLoading));
-			DataBase.fileManager = new FileManager_TitleContainer("DataBase");
-			foreach (var _ in DataBase.load_database_proc()) { }
-			Directory.CreateDirectory(folder);
-			DataManager.fileManager = new FileManager_StorageFolder(folder);
-			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, DataManager.fileManager);
-			DataBase.playerInfos = new PlayerInfo[0];
-			GameLogic.playerInfo = new PlayerInfo { name = "Tester" };
-			DataManager.add_playerworld(GameLogic.playerInfo);
-			play();
-			return GameLogic.players[0];
-		}
-
-		// The title plays the chosen slot as its save-slot window does (Scene_Title.do_play): a new game on the start
-		// map, or the slot's last save (Continue); the start event turns the interface on.
-		void play()
-		{
-			var title = to_title();
-			run_until(() => field<Window_TitleCommand>(title, "command_window") is { is_open: true, active: true });
-			title.GetType().GetMethod("do_play", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(title, new object[] { -1, null });
-			run_until(() => SceneManager.scene is Scene_Map { spriteset: not null } && !GameLogic.system.game_gui_disabled);
-		}
-
-		Scene_Title to_title()
-		{
-			if (SceneManager.scene is Scene_Title title)
-				return title;
-			SceneManager.clear();
-			SceneManager.change_scene(title = new Scene_Title(true));
-			game?.RunOneFrame();
-			return title;
-		}
-
 		// The player stands at (x, y) on the ground (or the water), turned in direction d.
 		static void stand(Game_Player player, int x, int y, int d)
 		{

@@ -25,6 +25,9 @@ namespace Program.Tests
 	[Collection("DataBase")]
 	public class SceneTests : IDisposable
 	{
+		// The game's first frame makes the platform's service provider, which each test puts back as it found it.
+		static SceneTests() => GameHost.Start();
+
 		readonly string folder = Path.Combine(Path.GetTempPath(), "scene-tests-" + Guid.NewGuid().ToString("N"));
 		readonly FileManager saved_file_manager = DataManager.fileManager;
 		readonly FileManager saved_saves_manager = ApplicationSettings.GetFileManagerFor(FileUsageContext.Saves);

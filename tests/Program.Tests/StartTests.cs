@@ -17,48 +17,14 @@ namespace Program.Tests
 	/// and New Game goes through the title's windows to the map; the slots and saves a player makes from there.
 	/// </summary>
 	[Collection("DataBase")]
-	public class StartTests
+	public class StartTests : NewGameTests
 	{
-		static DoomAndDestiny3.DoomAndDestiny3Game game;
-
-		// Runs frames until the condition holds (a minute at most: the start's waits count real time).
-		static void run_until(Func<bool> condition)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!condition() && clock.Elapsed < TimeSpan.FromMinutes(1))
-				game.RunOneFrame();
-			Assert.True(condition());
-		}
-
-		static T field<T>(object owner, string name)
-		{
-			return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-		}
-
-		// The title with its commands ready (a map or no scene that another test left gives way to it, as the pause
-		// menu's "to title" does).
-		static Scene_Title to_title()
-		{
-			game = GameHost.Start();
-			run_until(() => SceneManager.scene is Scene_Title || DoomAndDestiny3.GamePlatform.AchievementProvider != null && !(SceneManager.scene is Scene_PreLoading));
-			if (!(SceneManager.scene is Scene_Title))
-			{
-				SceneManager.clear();
-				SceneManager.change_scene(new Scene_Title(true));
-			}
-			run_until(() => SceneManager.scene is Scene_Title t && field<Window_TitleCommand>(t, "command_window") is { is_open: true, active: true });
-			return (Scene_Title)SceneManager.scene;
-		}
-
 		[Fact]
 		public void New_game_from_the_title_goes_through_the_save_slot_window_to_the_map_of_the_start_island()
 		{
-			game = GameHost.Start();
-			run_until(() => SceneManager.scene is Scene_Title);
-			var title = (Scene_Title)SceneManager.scene;
+			var title = to_title();
 
 			// The title's command window: New Game, confirmed as OK does.
-			run_until(() => field<Window_TitleCommand>(title, "command_window") is { is_open: true, active: true });
 			var commands = field<Window_TitleCommand>(title, "command_window");
 			commands.select_symbol(":new_game");
 			commands.process_ok();
