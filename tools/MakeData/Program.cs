@@ -88,6 +88,13 @@ namespace MakeData
 				"Game End", null, "Weapons", "Armor", "Key Items", "Change Equipment", "Optimize", "Clear", "New Game", "Continue",
 				"Shut Down", "Go to Title", "Cancel", "Editor", "Database"); // Vocab.command
 			Name(terms.commands, (139, "Favorite"), (336, "Place")); // the inventory's item commands (Window_Command_InventoryOptions)
+			// The inventory's other commands and the phone's entries (Window_Command_InventoryOptions.option_description).
+			Name(terms.commands, (31, "Move"), (32, "Split"), (33, "Inspect"), (34, "Compare"), (35, "Throw"), (36, "Unequip"), (37, "Equip"),
+				(38, "Use"), (49, "Give to"), (56, "Recipe Book"), (57, "Level Up"), (64, "Crafting"), (65, "Resign"), (122, "Order All"),
+				(136, "Quest Log"), (251, "Bestiary"), (344, "States"), (345, "Encyclopedia"), (353, "Order Bag"),
+				(82, "Strength"), (83, "Agility"), (84, "Intelligence"), (85, "Wisdom")); // the level up's attributes
+			// The crafting categories the code finds by their names (DataCache.setup: bombs and potions).
+			Name(terms.commands, (70, "Battle_Item_Bomb"), (71, "Potions"));
 			// Tags: those the code finds by key (SystemRpg.on_after_terms_loaded, Tags.refresh, ItemTag) and those it names by
 			// number (Tags, ItemTags, TagType), each in the place its number gives.
 			Terms(terms.event_tiles_tags, 116, "DEV_Bookmark", "#DOOR_TRANSFER", "#STAIR_TRANSFER_UP", "#STAIR_TRANSFER_DOWN", "#FROZEN");
@@ -99,7 +106,7 @@ namespace MakeData
 				(15, "#Scroll"), (16, "#PlaceableEvent"), (17, "#PlaceableTile"), (18, "#Seed"), (19, "#Miscellanea"), (21, "#Crafting Resource"),
 				((int)ItemTags.food, "#Food"), ((int)ItemTags.potion, "#Potion"), ((int)ItemTags.ammunition, "#Ammunition"),
 				((int)ItemTags.fuel, "#Fuel"), ((int)ItemTags.kindling, "#Kindling"), ((int)ItemTags.blueprint, "#Blueprint"),
-				((int)ItemTags.gadget, "#Gadget"), (Tags.unsellable_key_item, "#Key Item"));
+				((int)ItemTags.gadget, "#Gadget"), (Tags.unsellable_key_item, "#Key Item"), (72, "#Crafting Station"));
 			Terms(terms.languages, LanguagePreferences.LanguageEnglishNames.Length, LanguagePreferences.LanguageEnglishNames);
 			foreach (var platform in new[] { terms.platform_pc, terms.platform_xbox, terms.platform_ps, terms.platform_nintendo, terms.platform_android, terms.platform_ios })
 				Terms(platform, 39);
@@ -108,8 +115,8 @@ namespace MakeData
 			Table("Extra", system.colored_lists);
 
 			// The heroes New Game offers (Window_NewGameMode's Nigel, Mike, Johnny and Francis are actors 1 to 4), of class 1;
-			// actor 1 is the party's first (SystemRpg.party_members).
-			Table("Actors", Rows(5, Actor("Nigel", 1), Actor("Mike", 2), Actor("Johnny", 3), Actor("Francis", 4)));
+			// actor 1 is the party's first (SystemRpg.party_members). Actor 5 joins in play (#19's Companion).
+			Table("Actors", Rows(6, Actor("Nigel", 1), Actor("Mike", 2), Actor("Johnny", 3), Actor("Francis", 4), Companion()));
 			classes.Add(new Class { id = 1, name = new LocString("Adventurer") });
 			// Item 20 is the bag every actor starts with (Game_Actor.setup); its BAG feature gives its slots.
 			var bag = new Item { id = 20, name = new LocString("Bag") };
@@ -165,6 +172,8 @@ namespace MakeData
 			Building();
 			Boat();
 			Battle();
+			Inventory();
+			Phone();
 
 			// Again, with the preconfigured equipment the parts add.
 			Save("Data/System.bin", system);

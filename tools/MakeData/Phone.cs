@@ -1,0 +1,50 @@
+using System.Linq;
+using PELRILOR.Base;
+using PELRILOR.Game;
+using PELRILOR.Rpg;
+
+namespace MakeData
+{
+	/// <summary>
+	/// #19, the phone menu's entries: a recipe item the statistics count and the crafting lists (a category of
+	/// potions), a talent the first level's point unlocks, and event 71 on the south rows that gives the party a level
+	/// once (talk to it with A).
+	/// </summary>
+	static partial class Program
+	{
+		const int bandage_id = 71, strength_talent_id = 70;
+
+		static void Phone()
+		{
+			// The bandage is made of one vitamin; its recipe icon lists it in the statistics (Game_Statistics reads
+			// the blue one) and its #Potion tag in the potions category.
+			var bandage = new Item { id = bandage_id, name = new LocString("Bandage"), icon_index = Game_Statistics.blue_recipe_icon_index, max_stack_size = 10, price = 1 };
+			bandage.features.Add(new BaseItem.Feature(FeatureCode.TAG, (int)ItemTags.potion));
+			bandage.recipe = new Recipe { ingredients = new[] { new Recipe.RecipeIngredient { type = Recipe.IngredientType.Item, id = vitamin_id, count = 1, slot_type = Recipe.RecipeSlotType.Normal } } };
+			items.Add(bandage);
+			// The vitamin unlocks the bandage's recipe: Game_Party.set_recipe shows it and reserves common event 581,
+			// which has nothing more to do here.
+			common_events.Add(new CommonEvent { id = 581, name = "Recipe Acquired" });
+			// The crafting categories the code finds by name (DataCache.setup: the bombs and potions by their command
+			// terms 70 and 71, the crafting stations by their tag 72); only the potions have a recipe to list.
+			DataBase.system.crafting_categories = DataBase.system.crafting_categories.Concat(new[] {
+				new CraftingCategory(70) { command_name_id = 70, kind = 5, item_tag_list = new[] { 13 }, show_in_crafting_menu = true }, // #Bomb
+				new CraftingCategory(71) { command_name_id = 71, kind = 5, item_tag_list = new[] { (int)ItemTags.potion }, show_in_crafting_menu = true },
+				new CraftingCategory(72) { kind = 5, item_tag_list = new[] { 72 }, show_in_crafting_menu = true } }).ToArray();
+
+			// The statistics count the party's key stones, item 252 (Window_ProgressCompletion).
+			items.Add(new Item { id = 252, name = new LocString("Key Stone") });
+
+			// A level gives one point (SystemRpg.level_up_points); the first point in Strength (param 1) reaches the
+			// talent.
+			DataBase.system.level_up_points = 1;
+			talents.Add(new Talent { id = strength_talent_id, name = new LocString("Strong"), param_index = 1, level_to_unlock = 1 });
+
+			// Event 71 raises every party member one level (ChangeLevel on actor 0, the party).
+			templates.Add(Template(71, "Trainer", Page(EventTrigger.ActionButton,
+				Command(EventCommand.Code.ChangeLevel, 0, 0, 0, 0, 0, 1, true, 0, 0),
+				Command(EventCommand.Code.EraseEvent, 0))));
+			Place(10, 71, 71, start_x + 2, land_max - 1);
+		}
+	}
+}
