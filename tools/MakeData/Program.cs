@@ -174,6 +174,7 @@ namespace MakeData
 			Battle();
 			Inventory();
 			Phone();
+			Languages();
 
 			// Again, with the preconfigured equipment the parts add.
 			Save("Data/System.bin", system);
