@@ -1,0 +1,299 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using PELRILOR.Base;
+using PELRILOR.Game;
+using PELRILOR.Rpg;
+using PELRILOR.Scene;
+using PELRILOR.Windows;
+using Xunit;
+
+namespace Program.Tests
+{
+	/// <summary>
+	/// The inventory's commands, a craft and a talent, as a player meets them on the start island: a new game from
+	/// the title (once for the class), the companion's and the trainer's events run by the A button, and the
+	/// inventory's windows answered as a tap answers them.
+	/// </summary>
+	[Collection("DataBase")]
+	public class InventoryTests
+	{
+		const int Vitamin = 70, Bandage = 71, Sword = 70, Companion = 5, StrengthTalent = 70;
+		static DoomAndDestiny3.DoomAndDestiny3Game game;
+		static bool started;
+
+		static void run_until(Func<bool> condition)
+		{
+			var clock = Stopwatch.StartNew();
+			while (!condition() && clock.Elapsed < TimeSpan.FromMinutes(1))
+				game.RunOneFrame();
+			Assert.True(condition());
+		}
+
+		static T field<T>(object owner, string name)
+		{
+			for (var type = owner.GetType(); type != null; type = type.BaseType)
+			{
+				var info = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+				if (info != null) return (T)info.GetValue(owner);
+			}
+			throw new MissingFieldException(name);
+		}
+
+		static void call(object owner, string name, params object[] args)
+		{
+			owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, args);
+		}
+
+		static T layer<T>() where T : SceneLayer_Base => SceneManager.scene.layers.OfType<T>().LastOrDefault(x => !x.terminating);
+
+		// The database the game ships, read as the game's start reads it (a test of another class may have put its own
+		// tables, or its own folder, in its place).
+		internal static void shipped_database()
+		{
+			DataBase.fileManager = ApplicationSettings.GetFileManagerFor(FileUsageContext.DataBase);
+			foreach (var step in DataBase.load_database_proc()) { }
+		}
+
+		// A new game from the title, into the first empty save slot, on the shipped database, until the start event has
+		// faded the map in.
+		static Game_Player start()
+		{
+			if (!started)
+			{
+				game = GameHost.Start();
+				run_until(() => DataManager.initialized);
+				shipped_database();
+				if (SceneManager.scene != null) SceneManager.clear();
+				SceneManager.change_scene(new Scene_Title(false));
+				run_until(() => SceneManager.scene is Scene_Title t && field<Window_TitleCommand>(t, "command_window") is { is_open: true, active: true });
+				var title = (Scene_Title)SceneManager.scene;
+				var commands = field<Window_TitleCommand>(title, "command_window");
+				commands.select_symbol(":new_game");
+				commands.process_ok();
+				run_until(() => field<Window_Selection_Player_MK2>(title, "select_player_popup_window") != null);
+				var slots = field<Window_Selection_Player_MK2>(title, "select_player_popup_window");
+				field<Control_PlayerSlotPanel[]>(slots, "playerSlotPanels").First(x => x.info == null).continue_button.invoke_clicked_handler(Point.Zero);
+				slots.new_game_window.ok_button.invoke_clicked_handler(Point.Zero);
+				run_until(() => SceneManager.scene is Scene_Map { spriteset: not null } && !GameLogic.system.game_gui_disabled);
+				started = true;
+			}
+			return GameLogic.players[0];
+		}
+
+		// The hero faces the event on the south rows and presses A; the event's commands run to their end. An event
+		// that has run erases itself: false.
+		static bool talk(int event_id)
+		{
+			var player = GameLogic.players[0];
+			var ev = GameLogic.map.events[event_id];
+			if (ev.erased) return false;
+			player.moveto(ev.x, ev.y - 1, player.z);
+			player.direction = 2;
+			Assert.True(player.check_action_event());
+			run_until(() => !GameLogic.map.interpreters[0].is_running);
+			return true;
+		}
+
+		// The companion joins and gives the items; the new recipe it unlocks is shown, and closed with its button once
+		// the button takes taps.
+		static void companion()
+		{
+			if (!talk(70)) return;
+			run_until(() => Game_Temp.player_blocking_windows[0] is Window_Aquired_Recipe { is_open: true });
+			var recipe = (Window_Aquired_Recipe)Game_Temp.player_blocking_windows[0];
+			var button = field<Control_ItemDescription_Panel>(recipe, "description_panel").sub_controls.OfType<Control_Button>().Last();
+			run_until(() => button.active);
+			button.invoke_clicked_handler(Point.Zero);
+			run_until(() => !recipe.visible || recipe.is_close);
+		}
+
+		// B opens the inventory on the hero.
+		static SceneLayer_Inventory2 inventory()
+		{
+			GameLogic.players[0].menu_calling = MenuType.Inventory;
+			run_until(() => layer<SceneLayer_Inventory2>() is { } l && field<Window_Inventory2_ItemGrid>(l, "item_grid_window") is { is_open: true });
+			return layer<SceneLayer_Inventory2>();
+		}
+
+		// A tap on the slot, a tap on it again (its options), a tap on the command.
+		static void command(SceneLayer_Inventory2 inventory, int slot, string symbol)
+		{
+			call(inventory, "select_slot", slot);
+			game.RunOneFrame();
+			call(inventory, "accept_pressed");
+			var options = field<Window_Command_InventoryOptions>(inventory, "pop_options_window");
+			options.select_symbol(symbol);
+			Assert.Equal(symbol, options.current_symbol);
+			options.process_ok();
+		}
+
+		// A tap on the phone cell, a tap on it again (its menu), a tap on the entry.
+		static void phone(SceneLayer_Inventory2 inventory, string symbol)
+		{
+			var bags = field<Window_Inventory2_BagGrid>(inventory, "bag_grid_window");
+			bags.activate(true);
+			WindowManager.Select(0, bags);
+			bags.select(Window_Inventory2_BagGrid.phone_index);
+			game.RunOneFrame();
+			call(inventory, "accept_pressed");
+			var options = field<Window_Command_InventoryOptions>(inventory, "pop_options_window");
+			options.select_symbol(symbol);
+			Assert.Equal(symbol, options.current_symbol);
+			options.process_ok();
+		}
+
+		// The layer closes back to the map.
+		static void close(SceneLayer_MenuBase open)
+		{
+			open.begin_close();
+			run_until(() => !SceneManager.scene.layers.Contains(open));
+		}
+
+		static int slot_of(Game_Inventory inventory, Func<Game_BaseItem, bool> match)
+		{
+			return Enumerable.Range(0, inventory.bag_capacity(0)).First(i => inventory.item_at_slot(0, i) is { } item && !item.is_nil && match(item));
+		}
+
+		[Fact]
+		public void A_stack_is_split_an_item_used_on_the_hero_and_a_sword_equipped_from_the_inventory()
+		{
+			var party = start().party;
+			companion();
+			var hero = GameLogic.players[0].actor;
+			Assert.Contains(Companion, party.battle_actors);
+			var bag = hero.inventory;
+			int vitamins = party.item_number_from_id(Vitamin), max_hp = hero.mhp;
+			var window = inventory();
+
+			// Split: one vitamin stays, the rest go to a slot of their own.
+			int stack = slot_of(bag, x => x.is_item && x.@object.id == Vitamin);
+			command(window, stack, "Split");
+			field<Window_Split_Number>(window, "pop_split_window").process_ok();
+			Assert.Equal(1, bag.count_at_slot(0, stack));
+			Assert.Equal(vitamins, party.item_number_from_id(Vitamin));
+
+			// Use: a vitamin on the hero (the first row) raises his max HP.
+			command(window, stack, "UseItem");
+			var targets = field<Window_Command_ActorChoice>(window, "pop_actors_window");
+			targets.index = 0;
+			targets.process_ok();
+			Assert.True(hero.mhp > max_hp);
+			Assert.Equal(vitamins - 1, party.item_number_from_id(Vitamin));
+
+			// Equip: the sword goes from the bag to the hero's weapon slot.
+			int sword = slot_of(bag, x => x.is_weapon && x.@object.id == Sword);
+			command(window, sword, "Equip");
+			targets = field<Window_Command_ActorChoice>(window, "pop_actors_window");
+			targets.index = 0;
+			targets.process_ok();
+			var weapon = hero.equips.First();
+			Assert.True(weapon.is_weapon);
+			Assert.Equal(Sword, weapon.@object.id);
+			Assert.True(bag.item_at_slot(0, sword) == null || bag.item_at_slot(0, sword).is_nil);
+			close(window);
+		}
+
+		[Fact]
+		public void A_bandage_is_crafted_from_a_vitamin_through_the_phones_crafting()
+		{
+			var party = start().party;
+			companion();
+			int vitamins = party.item_number_from_id(Vitamin), bandages = party.item_number_from_id(Bandage);
+			phone(inventory(), "Crafting");
+			run_until(() => layer<SceneLayer_Crafting_MK2>() is { } l && field<Window_Crafting_Mk2>(l, "main_window") is { is_open: true });
+			var crafting = field<Window_Crafting_Mk2>(layer<SceneLayer_Crafting_MK2>(), "main_window");
+
+			// The potions category, the bandage in it, then Create.
+			foreach (Func<CraftingItemCommand, bool> row in new Func<CraftingItemCommand, bool>[] {
+				x => x.phase == Crafting_Phase.Select_Category,
+				x => x.phase == Crafting_Phase.Select_Recipe && x.item.@object.id == Bandage,
+				x => x.phase == Crafting_Phase.Create && !x.tracking && !x.order })
+			{
+				crafting.index = crafting.data.ToList().FindIndex(x => row(x));
+				Assert.True(crafting.index >= 0);
+				crafting.process_ok();
+			}
+			Assert.Equal(bandages + 1, party.item_number_from_id(Bandage));
+			Assert.Equal(vitamins - 1, party.item_number_from_id(Vitamin));
+			close(layer<SceneLayer_Crafting_MK2>());
+		}
+
+		[Fact]
+		public void The_point_of_a_level_put_in_strength_unlocks_a_talent_the_hero_takes()
+		{
+			start();
+			talk(71);
+			var hero = GameLogic.players[0].actor;
+			Assert.Equal(1, hero.levelup_points_to_assign);
+			phone(inventory(), "LevelUp");
+			run_until(() => layer<SceneLayer_LevelUp2>() is { lvlup_window: { is_open: true } });
+			var level_up = layer<SceneLayer_LevelUp2>();
+
+			// The point goes to Strength (the first row); Proceed shows the talents it unlocked.
+			var stats = level_up.lvlup_window;
+			stats.grid.select_filtered_index(0);
+			Control.ForceSelect(0, stats.grid);
+			stats.accept();
+			Assert.Equal(0, hero.levelup_points_to_assign);
+			stats.confirm_button.invoke_clicked_handler(Point.Zero);
+			run_until(() => level_up.actor_talent_window is { visible: true, is_open: true });
+
+			var talents = level_up.actor_talent_window;
+			talents.grid.select_filtered_index(0);
+			Control.ForceSelect(0, talents.grid);
+			talents.accept();
+			Assert.Contains(StrengthTalent, hero.talents_ids);
+			close(level_up);
+		}
+	}
+
+	/// <summary>
+	/// A language chosen in the options, kept in the saved options and shown again after a restart.
+	/// </summary>
+	[Collection("DataBase")]
+	public class LanguageTests
+	{
+		const int Chinese = 8;
+
+		[Fact]
+		public void Chinese_chosen_in_the_options_is_read_back_after_a_restart_and_its_texts_show()
+		{
+			var game = GameHost.Start();
+			for (int frame = 0; frame < 3600 && !DataManager.initialized; frame++)
+				game.RunOneFrame();
+			InventoryTests.shipped_database();
+			int chosen = GameLogic.options._favored_language;
+			try
+			{
+				// Chosen in the options' list, then Back: the options are applied and saved (Scene_Title.options_closed).
+				GameLogic.options._favored_language = Chinese;
+				GameLogic.options.apply();
+				DataManager.apply_save_options();
+
+				// The restart: no dictionary yet; the options are read from the saves as DataManager.init reads them,
+				// then their language's dictionary.
+				LocString.Dictionaries[Chinese] = null;
+				Assert.True(DataManager.fileManager.tryReadFromFile<Game_Options>("Options.bin", out var options));
+				options.apply();
+				DataBase.load_dictionary(options.active_language_id, false);
+				LocString.lang = options.active_language_id;
+				Assert.Equal(Chinese, LocString.lang);
+
+				// A text with no Chinese translation shows in English, drawn with the language's font.
+				Assert.Equal("Resume", new LocString("pausemenu_resume").localization);
+				var font = new PELRILOR.Drawing.Font();
+				Assert.Equal(DataBase.system.game_font_name_chinese, font.name);
+				Assert.True(font.text_sizef("Resume").X > 0);
+			}
+			finally
+			{
+				GameLogic.options._favored_language = chosen;
+				GameLogic.options.apply();
+				DataManager.apply_save_options();
+			}
+		}
+	}
+}
