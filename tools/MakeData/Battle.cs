@@ -53,9 +53,10 @@ namespace MakeData
 				new CraftingCategory(40) { kind = 5, command_name_id = 4, show_in_battle_item_menu = true },
 				new CraftingCategory(41) { kind = 0, command_name_id = 12, show_in_battle_equip_menu = true } }).ToArray();
 
-			// The slime: 4 HP and no SP (each hit takes 1 HP), it attacks, and drops a potion. Its graphic's name lists it in
-			// the bestiary (SceneLayer_Bestiary shows the enemies that have one).
-			var slime = new Enemy { id = slime_id, name = new LocString("Slime"), exp = 10, character_name = "Slime",
+			// The slime: 4 HP and no SP (each hit takes 1 HP), it attacks, and drops a potion; its exp is a level's
+			// (Class.exp_for_level(2)), whose point takes a talent (#19). Its graphic's name lists it in the bestiary
+			// (SceneLayer_Bestiary shows the enemies that have one).
+			var slime = new Enemy { id = slime_id, name = new LocString("Slime"), exp = 100, character_name = "Slime",
 				actions = new RList<Enemy.Action> { new Enemy.Action { skill_id = 1 } },
 				drop_items = new[] { new Enemy.Drop_item((int)Enemy.Drop_item.Type.Item, 1, 100, potion_id) } };
 			slime.@params[Game_BattlerBase.PARAM_MHP] = 4;

@@ -7,8 +7,7 @@ namespace MakeData
 {
 	/// <summary>
 	/// #19, the phone menu's entries: a recipe item the statistics count and the crafting lists (a category of
-	/// potions), a talent the first level's point unlocks, and event 71 on the south rows that gives the party a level
-	/// once (talk to it with A).
+	/// potions), and a talent the first level's point unlocks.
 	/// </summary>
 	static partial class Program
 	{
@@ -35,16 +34,10 @@ namespace MakeData
 			// The statistics count the party's key stones, item 252 (Window_ProgressCompletion).
 			items.Add(new Item { id = 252, name = new LocString("Key Stone") });
 
-			// A level gives one point (SystemRpg.level_up_points); the first point in Strength (param 1) reaches the
-			// talent.
+			// A level (the slime's exp: Battle) gives one point (SystemRpg.level_up_points); the first point in Strength
+			// (param 1) reaches the talent.
 			DataBase.system.level_up_points = 1;
 			talents.Add(new Talent { id = strength_talent_id, name = new LocString("Strong"), param_index = 1, level_to_unlock = 1 });
-
-			// Event 71 raises every party member one level (ChangeLevel on actor 0, the party).
-			templates.Add(Template(71, "Trainer", Page(EventTrigger.ActionButton,
-				Command(EventCommand.Code.ChangeLevel, 0, 0, 0, 0, 0, 1, true, 0, 0),
-				Command(EventCommand.Code.EraseEvent, 0))));
-			Place(10, 71, 71, start_x + 2, land_max - 1);
 		}
 	}
 }
