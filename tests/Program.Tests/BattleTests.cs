@@ -20,7 +20,7 @@ namespace Program.Tests
 	[Collection("DataBase")]
 	public class BattleTests : NewGameTests
 	{
-		const int SlimeEvent = 41, Potion = 40, SlimeExp = 10;
+		const int SlimeEvent = 41, Potion = 40, SlimeExp = 100;
 
 		public BattleTests()
 		{
@@ -68,14 +68,12 @@ namespace Program.Tests
 
 		static int potions => GameLogic.parties[0].item_number(GameLogic.implementItem(Potion));
 
-		[Fact]
-		public void The_slime_falls_to_attacks_and_a_potion_gives_exp_and_drops_a_potion_and_is_gone_from_the_map()
+		// The slime (4 HP) hits back after each turn; the hero (3 HP) drinks the potion it starts with after two. Its exp
+		// is a level: the battle ends once the level up it opens has closed.
+		internal static SceneLayer_LevelUp2 beat_the_slime()
 		{
 			var hero = (Game_Actor)GameLogic.players[0].actor;
-			int exp = hero.exp;
 			var battle = touch_the_slime();
-
-			// The slime (4 HP) hits back after each turn; the hero (3 HP) drinks the potion it starts with after two.
 			attack(battle);
 			attack(battle);
 			run_until(() => battle.actor_command_window.active);
@@ -87,6 +85,17 @@ namespace Program.Tests
 			choose_first(battle.status_window);
 			attack(battle);
 			attack(battle);
+			run_until(() => SceneManager.scene.layers.OfType<SceneLayer_LevelUp2>().FirstOrDefault() is { lvlup_window: { is_open: true } });
+			return SceneManager.scene.layers.OfType<SceneLayer_LevelUp2>().First();
+		}
+
+		[Fact]
+		public void The_slime_falls_to_attacks_and_a_potion_gives_exp_and_drops_a_potion_and_is_gone_from_the_map()
+		{
+			var hero = (Game_Actor)GameLogic.players[0].actor;
+			int exp = hero.exp;
+			// The level up's point is left for later.
+			beat_the_slime().lvlup_window.posticipa_button.invoke_clicked_handler(Microsoft.Xna.Framework.Point.Zero);
 
 			run_until(() => out_of_battle() && GameLogic.map.events[SlimeEvent].erased);
 			Assert.Equal(exp + SlimeExp, hero.exp);
