@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
@@ -7,39 +6,25 @@ using PELRILOR.Base;
 using PELRILOR.Game;
 using PELRILOR.Rpg;
 using PELRILOR.Scene;
+using PELRILOR.Storage;
 using PELRILOR.Windows;
 using Xunit;
 
 namespace Program.Tests
 {
 	/// <summary>
-	/// The inventory's commands, a craft and a talent, as a player meets them on the start island: a new game from
-	/// the title (once for the class), the companion's and the trainer's events run by the A button, and the
-	/// inventory's windows answered as a tap answers them.
+	/// The inventory's commands, a craft and a talent, as a player meets them on the start island: a new game, the
+	/// companion's event run by the A button, the slime's battle, and the inventory's windows answered as a tap answers
+	/// them.
 	/// </summary>
 	[Collection("DataBase")]
-	public class InventoryTests
+	public class InventoryTests : NewGameTests
 	{
 		const int Vitamin = 70, Bandage = 71, Sword = 70, Companion = 5, StrengthTalent = 70;
-		static DoomAndDestiny3.DoomAndDestiny3Game game;
-		static bool started;
 
-		static void run_until(Func<bool> condition)
+		public InventoryTests()
 		{
-			var clock = Stopwatch.StartNew();
-			while (!condition() && clock.Elapsed < TimeSpan.FromMinutes(1))
-				game.RunOneFrame();
-			Assert.True(condition());
-		}
-
-		static T field<T>(object owner, string name)
-		{
-			for (var type = owner.GetType(); type != null; type = type.BaseType)
-			{
-				var info = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-				if (info != null) return (T)info.GetValue(owner);
-			}
-			throw new MissingFieldException(name);
+			new_game();
 		}
 
 		static void call(object owner, string name, params object[] args)
@@ -49,65 +34,21 @@ namespace Program.Tests
 
 		static T layer<T>() where T : SceneLayer_Base => SceneManager.scene.layers.OfType<T>().LastOrDefault(x => !x.terminating);
 
-		// The database the game ships, read as the game's start reads it (a test of another class may have put its own
-		// tables, or its own folder, in its place).
-		internal static void shipped_database()
-		{
-			DataBase.fileManager = ApplicationSettings.GetFileManagerFor(FileUsageContext.DataBase);
-			foreach (var step in DataBase.load_database_proc()) { }
-		}
-
-		// A new game from the title, into the first empty save slot, on the shipped database, until the start event has
-		// faded the map in.
-		static Game_Player start()
-		{
-			if (!started)
-			{
-				game = GameHost.Start();
-				run_until(() => DataManager.initialized);
-				shipped_database();
-				if (SceneManager.scene != null) SceneManager.clear();
-				SceneManager.change_scene(new Scene_Title(false));
-				run_until(() => SceneManager.scene is Scene_Title t && field<Window_TitleCommand>(t, "command_window") is { is_open: true, active: true });
-				var title = (Scene_Title)SceneManager.scene;
-				var commands = field<Window_TitleCommand>(title, "command_window");
-				commands.select_symbol(":new_game");
-				commands.process_ok();
-				run_until(() => field<Window_Selection_Player_MK2>(title, "select_player_popup_window") != null);
-				var slots = field<Window_Selection_Player_MK2>(title, "select_player_popup_window");
-				field<Control_PlayerSlotPanel[]>(slots, "playerSlotPanels").First(x => x.info == null).continue_button.invoke_clicked_handler(Point.Zero);
-				slots.new_game_window.ok_button.invoke_clicked_handler(Point.Zero);
-				run_until(() => SceneManager.scene is Scene_Map { spriteset: not null } && !GameLogic.system.game_gui_disabled);
-				started = true;
-			}
-			return GameLogic.players[0];
-		}
-
-		// The hero faces the event on the south rows and presses A; the event's commands run to their end. An event
-		// that has run erases itself: false.
-		static bool talk(int event_id)
+		// The hero faces the companion on the south rows and presses A: it joins and gives the items; the new recipe they
+		// unlock is shown, and closed with its button once the button takes taps.
+		static void companion()
 		{
 			var player = GameLogic.players[0];
-			var ev = GameLogic.map.events[event_id];
-			if (ev.erased) return false;
+			var ev = GameLogic.map.events[70];
 			player.moveto(ev.x, ev.y - 1, player.z);
 			player.direction = 2;
 			Assert.True(player.check_action_event());
-			run_until(() => !GameLogic.map.interpreters[0].is_running);
-			return true;
-		}
-
-		// The companion joins and gives the items; the new recipe it unlocks is shown, and closed with its button once
-		// the button takes taps.
-		static void companion()
-		{
-			if (!talk(70)) return;
 			run_until(() => Game_Temp.player_blocking_windows[0] is Window_Aquired_Recipe { is_open: true });
 			var recipe = (Window_Aquired_Recipe)Game_Temp.player_blocking_windows[0];
 			var button = field<Control_ItemDescription_Panel>(recipe, "description_panel").sub_controls.OfType<Control_Button>().Last();
 			run_until(() => button.active);
 			button.invoke_clicked_handler(Point.Zero);
-			run_until(() => !recipe.visible || recipe.is_close);
+			run_until(() => (!recipe.visible || recipe.is_close) && !GameLogic.map.interpreters[0].is_running);
 		}
 
 		// B opens the inventory on the hero.
@@ -160,7 +101,7 @@ namespace Program.Tests
 		[Fact]
 		public void A_stack_is_split_an_item_used_on_the_hero_and_a_sword_equipped_from_the_inventory()
 		{
-			var party = start().party;
+			var party = GameLogic.players[0].party;
 			companion();
 			var hero = GameLogic.players[0].actor;
 			Assert.Contains(Companion, party.battle_actors);
@@ -199,7 +140,7 @@ namespace Program.Tests
 		[Fact]
 		public void A_bandage_is_crafted_from_a_vitamin_through_the_phones_crafting()
 		{
-			var party = start().party;
+			var party = GameLogic.players[0].party;
 			companion();
 			int vitamins = party.item_number_from_id(Vitamin), bandages = party.item_number_from_id(Bandage);
 			phone(inventory(), "Crafting");
@@ -222,15 +163,11 @@ namespace Program.Tests
 		}
 
 		[Fact]
-		public void The_point_of_a_level_put_in_strength_unlocks_a_talent_the_hero_takes()
+		public void The_point_of_the_battles_level_put_in_strength_unlocks_a_talent_the_hero_takes()
 		{
-			start();
-			talk(71);
 			var hero = GameLogic.players[0].actor;
+			var level_up = BattleTests.beat_the_slime();
 			Assert.Equal(1, hero.levelup_points_to_assign);
-			phone(inventory(), "LevelUp");
-			run_until(() => layer<SceneLayer_LevelUp2>() is { lvlup_window: { is_open: true } });
-			var level_up = layer<SceneLayer_LevelUp2>();
 
 			// The point goes to Strength (the first row); Proceed shows the talents it unlocked.
 			var stats = level_up.lvlup_window;
@@ -254,17 +191,15 @@ namespace Program.Tests
 	/// A language chosen in the options, kept in the saved options and shown again after a restart.
 	/// </summary>
 	[Collection("DataBase")]
-	public class LanguageTests
+	public class LanguageTests : NewGameTests
 	{
 		const int Chinese = 8;
 
 		[Fact]
 		public void Chinese_chosen_in_the_options_is_read_back_after_a_restart_and_its_texts_show()
 		{
-			var game = GameHost.Start();
-			for (int frame = 0; frame < 3600 && !DataManager.initialized; frame++)
-				game.RunOneFrame();
-			InventoryTests.shipped_database();
+			DataBase.fileManager = new FileManager_TitleContainer("DataBase");
+			foreach (var _ in DataBase.load_database_proc()) { }
 			int chosen = GameLogic.options._favored_language;
 			try
 			{
