@@ -30,6 +30,8 @@ namespace DoomAndDestiny3
                     game.graphics.IsFullScreen = false;
                     Graphics.fullscreen = false;
                 }
+                // The left button reaches MonoGame's touch panel, whose gestures the game reads.
+                game.Components.Add(new Microsoft.Xna.Framework.MouseTouch(game));
                 game.Run();
             }
         }
