@@ -60,6 +60,8 @@ namespace PELRILOR.Scene
         public SceneLayer_Fishing(int player_index,int event_id,List<Rpg.FishingRule> rules) : base(player_index)
         {
             this.event_id = event_id;
+            // The event makes its variables on first use; the attempts rule and terminate use them.
+            if (GameLogic.map.events[event_id].variables == null) GameLogic.map.events[event_id].init_variables();
             //Si consultano le regole del minigioco
             foreach(var v in rules) {
                 switch (v.code) {
