@@ -95,6 +95,9 @@ namespace MakeData
 				(82, "Strength"), (83, "Agility"), (84, "Intelligence"), (85, "Wisdom")); // the level up's attributes
 			// The crafting categories the code finds by their names (DataCache.setup: bombs and potions).
 			Name(terms.commands, (70, "Battle_Item_Bomb"), (71, "Potions"));
+			// The chest's commands and the shop's messages (SceneLayer_Inventory2).
+			Name(terms.commands, (29, "Take"), (30, "Take All"), (62, "Move to Chest"), (142, "The merchant has no room."),
+				(143, "The merchant can't pay."), (144, "You have no room."), (145, "You can't pay."), (368, "Sort Box"));
 			// Tags: those the code finds by key (SystemRpg.on_after_terms_loaded, Tags.refresh, ItemTag) and those it names by
 			// number (Tags, ItemTags, TagType), each in the place its number gives.
 			Terms(terms.event_tiles_tags, 116, "DEV_Bookmark", "#DOOR_TRANSFER", "#STAIR_TRANSFER_UP", "#STAIR_TRANSFER_DOWN", "#FROZEN");
@@ -175,6 +178,11 @@ namespace MakeData
 			Inventory();
 			Phone();
 			Languages();
+			Chest();
+			Shop();
+			Fishing();
+			Cartography();
+			Naming();
 
 			// Again, with the preconfigured equipment the parts add.
 			Save("Data/System.bin", system);
