@@ -1,0 +1,246 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Input.Touch;
+using PELRILOR.Base;
+using PELRILOR.Game;
+using PELRILOR.Input;
+using PELRILOR.Rpg;
+using PELRILOR.Scene;
+using PELRILOR.Storage;
+using PELRILOR.Windows;
+using Xunit;
+
+namespace Program.Tests
+{
+	/// <summary>
+	/// The screens that the start map's events open, met as the player meets them: the hero stands in front of an event
+	/// and presses the action button, then works the screen. Each test plays a new game of the shipped database, with
+	/// its saves in the test's folder, and ends at the title.
+	/// </summary>
+	[Collection("DataBase")]
+	public class EventScreenTests : IDisposable
+	{
+		readonly string folder = Path.Combine(Path.GetTempPath(), "event-screen-tests-" + Guid.NewGuid().ToString("N"));
+		readonly FileManager saved_saves_manager = ApplicationSettings.GetFileManagerFor(FileUsageContext.Saves);
+		readonly FileManager saved_file_manager = DataManager.fileManager;
+		readonly PlayerInfo[] saved_player_infos = DataBase.playerInfos;
+		DoomAndDestiny3.DoomAndDestiny3Game game;
+
+		[UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnTextInput")]
+		static extern void OnTextInput(GameWindow window, TextInputEventArgs e);
+
+		public void Dispose()
+		{
+			SceneManager.clear();
+			SceneManager.change_scene(new Scene_Title(true));
+			game.RunOneFrame();
+			DataManager.fileManager = saved_file_manager;
+			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, saved_saves_manager);
+			DataBase.playerInfos = saved_player_infos;
+			Directory.Delete(folder, true);
+		}
+
+		void run_until(Func<bool> condition)
+		{
+			var clock = Stopwatch.StartNew();
+			while (!condition() && clock.Elapsed < TimeSpan.FromMinutes(1))
+				game.RunOneFrame();
+			Assert.True(condition());
+		}
+
+		void frames(int count)
+		{
+			for (int i = 0; i < count; i++)
+				game.RunOneFrame();
+		}
+
+		static object call(object owner, string method, params object[] args)
+		{
+			return owner.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, args);
+		}
+
+		static T field<T>(object owner, string name)
+		{
+			return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+		}
+
+		// A new slot played from the title as its save-slot window plays it (Scene_Title.do_play); the hero stands at
+		// (x, y) turned in direction d and presses the action button.
+		Game_Player press_action_at(int x, int y, int d)
+		{
+			game = GameHost.Start();
+			run_until(() => SceneManager._xna_game != null && !(SceneManager.scene is Scene_PreLoading));
+			DataBase.fileManager = new FileManager_TitleContainer("DataBase");
+			foreach (var _ in DataBase.load_database_proc()) { }
+			Directory.CreateDirectory(folder);
+			DataManager.fileManager = new FileManager_StorageFolder(folder);
+			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, DataManager.fileManager);
+			DataBase.playerInfos = new PlayerInfo[0];
+			GameLogic.playerInfo = new PlayerInfo { name = "Tester" };
+			DataManager.add_playerworld(GameLogic.playerInfo);
+			if (!(SceneManager.scene is Scene_Title title))
+			{
+				SceneManager.clear();
+				SceneManager.change_scene(title = new Scene_Title(true));
+			}
+			run_until(() => field<Window_TitleCommand>(title, "command_window") is { is_open: true, active: true });
+			call(title, "do_play", -1, null);
+			run_until(() => SceneManager.scene is Scene_Map { spriteset: not null } && !GameLogic.system.game_gui_disabled);
+			var player = GameLogic.players[0];
+			player.moveto(x, y, Math.Max(GameLogic.map.map.calc_land_height(x, y, GameLogic.map.depth - 1), WaterSettings.water_z));
+			player.sett_direction(d);
+			Assert.True(player.perform_interaction(true));
+			return player;
+		}
+
+		// The screen of type T that the press opens.
+		T open<T>(int x, int y, int d) where T : SceneLayer_MenuBase
+		{
+			press_action_at(x, y, d);
+			return started<T>();
+		}
+
+		// The screen of type T, once it has started and moved in.
+		T started<T>() where T : SceneLayer_MenuBase
+		{
+			var transitioning = typeof(SceneLayer_MenuBase).GetField("transitioning", BindingFlags.Instance | BindingFlags.NonPublic);
+			run_until(() => SceneManager.scene.layers.OfType<T>().Any(x => x.layerFiberData.main_state == SceneLayer_Base_Linearized.LayerFiberData.SceneLayerMainState.Updating
+				&& !(bool)transitioning.GetValue(x)));
+			return SceneManager.scene.layers.OfType<T>().Single();
+		}
+
+		// A slot of the screen's chest side (or of the hero's bag) tapped twice (selected, then its menu), then a command
+		// of the menu.
+		void choose(SceneLayer_Inventory2 screen, string select, int slot, Inventory_Command command)
+		{
+			call(screen, select, slot);
+			frames(5);
+			call(screen, "accept_pressed");
+			frames(5);
+			var menu = field<Window_Command_InventoryOptions>(screen, "pop_options_window");
+			menu.index = menu.options_list.Keys.ToList().IndexOf(command);
+			call(screen, "on_option_ok");
+		}
+
+		// Types into the game's window as its keyboard delivers it: Backspace over the default text, the text, then Enter.
+		void type(string text, int erase)
+		{
+			for (int i = 0; i < erase; i++)
+				OnTextInput(game.Window, new TextInputEventArgs('\b', Keys.Back));
+			foreach (char c in text)
+				OnTextInput(game.Window, new TextInputEventArgs(c, Keys.None));
+			OnTextInput(game.Window, new TextInputEventArgs('\r', Keys.Enter));
+			game.RunOneFrame();
+		}
+
+		// A name screen's text box, tapped, typed into and confirmed.
+		void enter_name(SceneLayer_Name layer, string text)
+		{
+			var window = field<Window_ControlTextBox>(layer, "controlTextBox");
+			var textbox = field<Control_Textbox>(window, "textbox");
+			textbox.invoke_clicked_handler(Point.Zero);
+			Assert.True(Microsoft.Xna.Framework.GamerServices.Guide.IsVisible);
+			type(text, textbox.text.Length);
+			window.clicked_OK();
+			run_until(() => !SceneManager.scene.layers.Contains(layer));
+		}
+
+		[Fact]
+		public void The_chest_gives_its_items_and_takes_them_back()
+		{
+			var chest = open<SceneLayer_Inventory2>(47, 50, 4);
+			var party = GameLogic.players[0].party;
+			var shell = GameLogic.implementItem(51);
+			var chest_inventory = GameLogic.map.events[50].inventory;
+			Assert.Equal(3, chest_inventory.number_by_baseitem(shell));
+			Assert.Equal(30, chest_inventory.item_number_from_id(50));
+
+			choose(chest, "select_chest_slot", 0, Inventory_Command.Take);
+			run_until(() => party.item_number(shell) == 3);
+			Assert.Equal(0, chest_inventory.number_by_baseitem(shell));
+
+			var actor = GameLogic.actors[party.battle_actors[0]];
+			choose(chest, "select_slot", actor.inventory.first_item_in_inventory(shell, out _).Item2, Inventory_Command.MoveToChest);
+			run_until(() => chest_inventory.number_by_baseitem(shell) == 3);
+			Assert.Equal(0, party.item_number(shell));
+		}
+
+		[Fact]
+		public void The_shop_sells_for_coins_and_buys_back_paying_a_quarter()
+		{
+			var shop = open<SceneLayer_Inventory2>(44, 49, 2);
+			var party = GameLogic.players[0].party;
+			var coin = GameLogic.implementItem(50);
+			var rope = GameLogic.implementItem(52);
+			var stock = GameLogic.map.events[51].inventory;
+			party.gain_item(coin, 30);
+
+			choose(shop, "select_chest_slot", 0, Inventory_Command.Buy);
+			call(shop, "on_shop_number_ok");
+			run_until(() => party.item_number(rope) == 1);
+			Assert.Equal(20, party.item_number(coin));
+			Assert.Equal(110, stock.item_number_from_id(50));
+
+			var actor = GameLogic.actors[party.battle_actors[0]];
+			choose(shop, "select_slot", actor.inventory.first_item_in_inventory(rope, out _).Item2, Inventory_Command.Sell);
+			call(shop, "on_shop_number_ok");
+			run_until(() => party.item_number(rope) == 0);
+			Assert.Equal(22, party.item_number(coin));
+			Assert.Equal(108, stock.item_number_from_id(50));
+			Assert.Equal(5, stock.number_by_baseitem(rope));
+		}
+
+		[Fact]
+		public void Fishing_from_the_boat_keeps_the_spot_attempts_in_its_variable()
+		{
+			// On the shore facing the boat: the first press makes it a vehicle, the second boards it.
+			var player = press_action_at(36, 53, 4);
+			run_until(() => GameLogic.map.vehicles.Any(v => v.original_event_id == 52));
+			Assert.True(player.perform_interaction(true));
+			run_until(() => player.vehicle != null && !player.vehicle_getting_on);
+			run_until(() =>
+			{
+				if (player.x > 31) player.move_toward_xy(31, 53);
+				return player.x <= 31 && !player.moving;
+			});
+
+			// Over the spot, the action button starts the minigame with the attempts of the spot's variable 1.
+			Assert.Null(GameLogic.map.events[53].variables);
+			Assert.True(player.perform_interaction(true));
+			var fishing = started<SceneLayer_Fishing>();
+			Assert.Equal(3, field<int>(fishing, "attempts"));
+			fishing.GetType().GetField("attempts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(fishing, 2);
+			call(fishing, "close_all");
+			run_until(() => !SceneManager.scene.layers.Contains(fishing));
+			Assert.Equal(2, GameLogic.map.events[53].variables[1]);
+		}
+
+		[Fact]
+		public void A_double_tap_then_a_tap_on_the_cartography_map_places_a_pin_named_as_typed()
+		{
+			var map = open<SceneLayer_Cartography>(42, 49, 2);
+			var center = field<Window_Base>(map, "main_window").rectangle.Center.ToVector2();
+			run_until(() => InputManager.gesture_handlers.ContainsKey(GestureType.DoubleTap));
+			InputManager.gesture_handlers[GestureType.DoubleTap](new GestureSample(GestureType.DoubleTap, TimeSpan.Zero, center, Vector2.Zero, Vector2.Zero, Vector2.Zero));
+			frames(10);
+			InputManager.gesture_handlers[GestureType.Tap](new GestureSample(GestureType.Tap, TimeSpan.Zero, center, Vector2.Zero, Vector2.Zero, Vector2.Zero));
+			enter_name(started<SceneLayer_Name>(), "Camp");
+			Assert.Contains(GameLogic.world.mapPins, pin => pin.player_custom_text == "Camp");
+		}
+
+		[Fact]
+		public void The_island_sign_names_the_island_as_typed()
+		{
+			var name = open<SceneLayer_Name>(38, 49, 2);
+			enter_name(name, "Gull Rock");
+			Assert.Equal("Gull Rock", GameLogic.island.display_name);
+			Assert.Contains("Gull Rock", GameLogic.island.name_with_icon_as_shown_to_player);
+		}
+	}
+}
