@@ -199,11 +199,9 @@ namespace Program.Tests
 		[Fact]
 		public void Fishing_from_the_boat_keeps_the_spot_attempts_in_its_variable()
 		{
-			// On the shore facing the boat: the first press makes it a vehicle, the second boards it.
+			// On the shore facing the boat, the action button boards it.
 			var player = press_action_at(36, 53, 4);
-			run_until(() => GameLogic.map.vehicles.Any(v => v.original_event_id == 52));
-			Assert.True(player.perform_interaction(true));
-			run_until(() => player.vehicle != null && !player.vehicle_getting_on);
+			run_until(() => player.vehicle?.original_event_id == 52 && !player.vehicle_getting_on);
 			run_until(() =>
 			{
 				if (player.x > 31) player.move_toward_xy(31, 53);
