@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -12,7 +10,6 @@ using PELRILOR.Game;
 using PELRILOR.Input;
 using PELRILOR.Rpg;
 using PELRILOR.Scene;
-using PELRILOR.Storage;
 using PELRILOR.Windows;
 using Xunit;
 
@@ -24,35 +21,10 @@ namespace Program.Tests
 	/// its saves in the test's folder, and ends at the title.
 	/// </summary>
 	[Collection("DataBase")]
-	public class EventScreenTests : IDisposable
+	public class EventScreenTests : NewGameTests
 	{
-		readonly string folder = Path.Combine(Path.GetTempPath(), "event-screen-tests-" + Guid.NewGuid().ToString("N"));
-		readonly FileManager saved_saves_manager = ApplicationSettings.GetFileManagerFor(FileUsageContext.Saves);
-		readonly FileManager saved_file_manager = DataManager.fileManager;
-		readonly PlayerInfo[] saved_player_infos = DataBase.playerInfos;
-		DoomAndDestiny3.DoomAndDestiny3Game game;
-
 		[UnsafeAccessor(UnsafeAccessorKind.Method, Name = "OnTextInput")]
 		static extern void OnTextInput(GameWindow window, TextInputEventArgs e);
-
-		public void Dispose()
-		{
-			SceneManager.clear();
-			SceneManager.change_scene(new Scene_Title(true));
-			game.RunOneFrame();
-			DataManager.fileManager = saved_file_manager;
-			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, saved_saves_manager);
-			DataBase.playerInfos = saved_player_infos;
-			Directory.Delete(folder, true);
-		}
-
-		void run_until(Func<bool> condition)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!condition() && clock.Elapsed < TimeSpan.FromMinutes(1))
-				game.RunOneFrame();
-			Assert.True(condition());
-		}
 
 		void frames(int count)
 		{
@@ -65,34 +37,10 @@ namespace Program.Tests
 			return owner.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, args);
 		}
 
-		static T field<T>(object owner, string name)
-		{
-			return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-		}
-
-		// A new slot played from the title as its save-slot window plays it (Scene_Title.do_play); the hero stands at
-		// (x, y) turned in direction d and presses the action button.
+		// A new game; the hero stands at (x, y) turned in direction d and presses the action button.
 		Game_Player press_action_at(int x, int y, int d)
 		{
-			game = GameHost.Start();
-			run_until(() => SceneManager._xna_game != null && !(SceneManager.scene is Scene_PreLoading));
-			DataBase.fileManager = new FileManager_TitleContainer("DataBase");
-			foreach (var _ in DataBase.load_database_proc()) { }
-			Directory.CreateDirectory(folder);
-			DataManager.fileManager = new FileManager_StorageFolder(folder);
-			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, DataManager.fileManager);
-			DataBase.playerInfos = new PlayerInfo[0];
-			GameLogic.playerInfo = new PlayerInfo { name = "Tester" };
-			DataManager.add_playerworld(GameLogic.playerInfo);
-			if (!(SceneManager.scene is Scene_Title title))
-			{
-				SceneManager.clear();
-				SceneManager.change_scene(title = new Scene_Title(true));
-			}
-			run_until(() => field<Window_TitleCommand>(title, "command_window") is { is_open: true, active: true });
-			call(title, "do_play", -1, null);
-			run_until(() => SceneManager.scene is Scene_Map { spriteset: not null } && !GameLogic.system.game_gui_disabled);
-			var player = GameLogic.players[0];
+			var player = new_game();
 			player.moveto(x, y, Math.Max(GameLogic.map.map.calc_land_height(x, y, GameLogic.map.depth - 1), WaterSettings.water_z));
 			player.sett_direction(d);
 			Assert.True(player.perform_interaction(true));
