@@ -63,6 +63,8 @@ namespace Program.Tests
 			to_title();
 			DataBase.fileManager = new FileManager_TitleContainer("DataBase");
 			foreach (var _ in DataBase.load_database_proc()) { }
+			// The game's start hands the loaded system to the sounds (DoomAndDestiny3Game), which a unit test may have replaced.
+			Sound.data_system = DataBase.system;
 			Directory.CreateDirectory(folder);
 			DataManager.fileManager = new FileManager_StorageFolder(folder);
 			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, DataManager.fileManager);
