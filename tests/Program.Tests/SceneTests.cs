@@ -319,7 +319,7 @@ namespace Program.Tests
 		}
 
 		[Fact]
-		public async Task An_error_report_goes_with_its_saves_to_the_mail_server_the_start_options_name()
+		public void An_error_report_goes_with_its_saves_to_the_mail_server_the_start_options_name()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
@@ -335,7 +335,9 @@ namespace Program.Tests
 				var attachments = ErrorReportManager.PrepareAttachmentsForErrorReport(false, 4, false, true, out var fm);
 				ErrorReportManager.email_send("board@example", "V: 1 it broke", "on the title", attachments.ToArray(), fm);
 
-				var received = await mail.WaitAsync(TimeSpan.FromSeconds(10));
+				// Waited for on this thread: the game's own thread (MonoGame's UI thread) runs the tests after this one.
+				Assert.True(mail.Wait(TimeSpan.FromSeconds(10)));
+				var received = mail.Result;
 				Assert.Contains("Subject: V: 1 it broke", received);
 				Assert.Contains("name=Save.ddws", received);
 			}
