@@ -79,8 +79,8 @@ namespace PELRILOR.Game
 	/// </summary>
 	public enum VariableIndex
 	{
-		// 3 is night.
-		daylight_session_phase = 4981,
+		// 3 is night. The window colours follow its changes (SceneManager.on_var_12_change_refresh_ui).
+		daylight_session_phase = 12,
 		Language_current_lang = 4982,
 		PlayerDetails_index = 4983,
 		// The day number of the last rest at a fireplace: the fireplace event sets it (the clock's day is variable
