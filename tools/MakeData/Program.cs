@@ -183,6 +183,7 @@ namespace MakeData
 			Fishing();
 			Cartography();
 			Naming();
+			MapEvents();
 
 			// Again, with the preconfigured equipment the parts add.
 			Save("Data/System.bin", system);
