@@ -1,13 +1,7 @@
-using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using PELRILOR.Base;
 using PELRILOR.Game;
-using PELRILOR.Rpg;
 using PELRILOR.Scene;
-using PELRILOR.Storage;
 using PELRILOR.Windows;
 using Xunit;
 
@@ -18,56 +12,15 @@ namespace Program.Tests
 	/// and choice, his quest and the old stone, the house's door, and the clock. Each test ends at the title.
 	/// </summary>
 	[Collection("DataBase")]
-	public class MapEventTests : IDisposable
+	public class MapEventTests : NewGameTests
 	{
 		const int Quest = 30, QuestSwitch = 31;
 
-		readonly string folder = Path.Combine(Path.GetTempPath(), "map-event-tests-" + Guid.NewGuid().ToString("N"));
-		readonly FileManager saved_file_manager = DataManager.fileManager;
-		readonly FileManager saved_saves_manager = ApplicationSettings.GetFileManagerFor(FileUsageContext.Saves);
-		readonly PlayerInfo[] saved_player_infos = DataBase.playerInfos;
-		readonly DoomAndDestiny3.DoomAndDestiny3Game game;
 		readonly Game_Player player;
 
-		// A new game in a save folder of the test's own, started as the title's save-slot window starts it
-		// (Scene_Title.do_play), until the start event has faded the map in.
 		public MapEventTests()
 		{
-			game = GameHost.Start();
-			// The game's start ends on the title (or on the map of an earlier game); a test may have left no scene.
-			run_until(() => SceneManager._xna_game != null);
-			if (SceneManager.scene == null)
-				SceneManager.change_scene(new Scene_Title());
-			run_until(() => SceneManager.scene is Scene_Title or Scene_Map);
-			DataBase.fileManager = new FileManager_TitleContainer("DataBase");
-			foreach (var _ in DataBase.load_database_proc()) { }
-			DataManager.fileManager = new FileManager_StorageFolder(folder);
-			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, DataManager.fileManager);
-			DataBase.playerInfos = new PlayerInfo[0];
-			GameLogic.playerInfo = new PlayerInfo { name = "Events" };
-			DataManager.add_playerworld(GameLogic.playerInfo);
-			typeof(Scene_Title).GetMethod("do_play", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new Scene_Title(), new object[] { -1, null });
-			run_until(() => SceneManager.scene is Scene_Map { spriteset: not null } && GameLogic.map.events[1].erased && !GameLogic.system.game_gui_disabled);
-			player = GameLogic.players[0];
-		}
-
-		public void Dispose()
-		{
-			SceneManager.clear();
-			SceneManager.change_scene(new Scene_Title());
-			DataManager.fileManager = saved_file_manager;
-			ApplicationSettings.SetFileManagerFor(FileUsageContext.Saves, saved_saves_manager);
-			DataBase.playerInfos = saved_player_infos;
-			if (Directory.Exists(folder))
-				Directory.Delete(folder, true);
-		}
-
-		void run_until(Func<bool> condition, int minutes = 1)
-		{
-			var clock = Stopwatch.StartNew();
-			while (!condition() && clock.Elapsed < TimeSpan.FromMinutes(minutes))
-				game.RunOneFrame();
-			Assert.True(condition());
+			player = new_game();
 		}
 
 		static Window_Message message_window => ((Scene_Map)SceneManager.scene).message_windows[0];
@@ -106,9 +59,8 @@ namespace Program.Tests
 		// The elder's message ends in a choice of Yes and No, taken as a tap on the choice window takes it.
 		void choose(int index)
 		{
-			var field = typeof(Window_Message).GetField("choice_window", BindingFlags.Instance | BindingFlags.NonPublic);
-			run_until(() => field.GetValue(message_window) is Window_MessageChoiceList { active: true, is_open: true });
-			var choices = (Window_MessageChoiceList)field.GetValue(message_window);
+			run_until(() => field<object>(message_window, "choice_window") is Window_MessageChoiceList { active: true, is_open: true });
+			var choices = field<Window_MessageChoiceList>(message_window, "choice_window");
 			Assert.Equal(text("ev15_elder_hello"), GameLogic.messages[0].texts.ToArray());
 			Assert.Equal(text("ev15_elder_choices"), GameLogic.messages[0].choices.ToArray());
 			choices.select(index);
@@ -163,7 +115,7 @@ namespace Program.Tests
 		public void The_clock_passes_an_hour_and_the_day_turns_at_midnight()
 		{
 			GameLogic.variables[2] = 23;
-			run_until(() => GameLogic.variables[2] != 23, 3);
+			run_until(() => GameLogic.variables[2] != 23);
 			Assert.Equal(0, GameLogic.variables[2]);
 			Assert.Equal(1, GameLogic.variables[11]);
 			Assert.Equal(1, GameLogic.variables[46]);
