@@ -81,7 +81,8 @@ namespace PELRILOR.Drawing
         /// </summary>
         private static void reload_system_static_bitmap ( ref Bitmap static_bitmap, string name, bool pixel_data, bool premultiply, int recolor = -1 )
         {
-            if ( static_bitmap != null && !static_bitmap.disposed ) {
+            // The shared placeholder of a missing picture stays: every missing picture's bitmap holds it.
+            if ( static_bitmap != null && !static_bitmap.disposed && !IsMissing( static_bitmap ) ) {
                 static_bitmap.texture.Dispose();
                 static_bitmap.dispose();
             }
