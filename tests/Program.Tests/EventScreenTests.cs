@@ -32,17 +32,11 @@ namespace Program.Tests
 				game.RunOneFrame();
 		}
 
-		static object call(object owner, string method, params object[] args)
-		{
-			return owner.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, args);
-		}
-
 		// A new game; the hero stands at (x, y) turned in direction d and presses the action button.
 		Game_Player press_action_at(int x, int y, int d)
 		{
 			var player = new_game();
-			player.moveto(x, y, Math.Max(GameLogic.map.map.calc_land_height(x, y, GameLogic.map.depth - 1), WaterSettings.water_z));
-			player.sett_direction(d);
+			stand(player, x, y, d);
 			Assert.True(player.perform_interaction(true));
 			return player;
 		}

@@ -27,11 +27,6 @@ namespace Program.Tests
 			new_game();
 		}
 
-		static void call(object owner, string name, params object[] args)
-		{
-			owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, args);
-		}
-
 		static T layer<T>() where T : SceneLayer_Base => SceneManager.scene.layers.OfType<T>().LastOrDefault(x => !x.terminating);
 
 		// The hero faces the companion on the south rows and presses A: it joins and gives the items; the new recipe they

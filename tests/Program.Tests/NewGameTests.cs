@@ -57,6 +57,19 @@ namespace Program.Tests
 			return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 		}
 
+		// A private method of the owner called as its window or screen calls it.
+		protected static void call(object owner, string name, params object[] args)
+		{
+			owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(owner, args);
+		}
+
+		// The player stands at (x, y) on the ground (or the water), turned in direction d.
+		protected static void stand(Game_Player player, int x, int y, int d)
+		{
+			player.moveto(x, y, Math.Max(GameLogic.map.map.calc_land_height(x, y, GameLogic.map.depth - 1), WaterSettings.water_z));
+			player.sett_direction(d);
+		}
+
 		// A new slot played from the title; the start event has turned the interface on.
 		protected Game_Player new_game()
 		{

@@ -21,13 +21,6 @@ namespace Program.Tests
 	[Collection("DataBase")]
 	public class PlayTests : NewGameTests
 	{
-		// The player stands at (x, y) on the ground (or the water), turned in direction d.
-		static void stand(Game_Player player, int x, int y, int d)
-		{
-			player.moveto(x, y, Math.Max(GameLogic.map.map.calc_land_height(x, y, GameLogic.map.depth - 1), WaterSettings.water_z));
-			player.sett_direction(d);
-		}
-
 		// A tap on a slot of the quick bar (SpriteSet_QuickSlot.select_by_touch): on a horizontal bar the first tap selects
 		// the slot and the second uses it.
 		static void tap_quick_bar(int slot)
