@@ -71,6 +71,7 @@ namespace MakeData
 			var terms = system.terms;
 			Vocab.setup();
 			Terms(terms.vocab, 409);
+			Name(terms.vocab, (225, "Survival mode"), (226, "Unbreakable mode"), (227, "Iron mode"), (228, "Random world mode"), (229, "Classic mode")); // the New Game window's mods 1 to 5 (Window_NewGameMode.check_store)
 			Terms(terms.basic, 10, "Level", "Lv", "HP", "HP", "MP", "MP", "SP", "SP", "EXP", "EXP"); // Vocab.basic
 			Terms(terms.@params, 33, "Max HP", "Max SP", "Max MP", "Attack", "SP Skill Bonus", "MP Skill Bonus", "SP Regen", "MP Regen",
 				"Critical Power", "SP at Battle Start", "MP at Battle Start", "SP Cost Change", "MP Cost Change", "Strength", "Agility",
@@ -113,13 +114,16 @@ namespace MakeData
 			Terms(terms.languages, LanguagePreferences.LanguageEnglishNames.Length, LanguagePreferences.LanguageEnglishNames);
 			foreach (var platform in new[] { terms.platform_pc, terms.platform_xbox, terms.platform_ps, terms.platform_nintendo, terms.platform_android, terms.platform_ios })
 				Terms(platform, 39);
+			Name(terms.platform_pc, (37, "Store")); // the store's name and the add-on popup's OK button (Window_NewGameMode.check_store, Window_DlcDescription)
 			Save("Data/Terms.bin", terms);
 			Save("Data/Dictionary_eng.bin", english);
 			Table("Extra", system.colored_lists);
 
 			// The heroes New Game offers (Window_NewGameMode's Nigel, Mike, Johnny and Francis are actors 1 to 4), of class 1;
 			// actor 1 is the party's first (SystemRpg.party_members). Actor 5 joins in play (#19's Companion).
-			Table("Actors", Rows(6, Actor("Nigel", 1), Actor("Mike", 2), Actor("Johnny", 3), Actor("Francis", 4), Companion()));
+			// Each with the description the window shows when he is chosen (Window_NewGameMode.changing_description_character).
+			Table("Actors", Rows(6, Actor("Nigel", 1, "Nigel, an adventurer stranded on the island."), Actor("Mike", 2, "Mike, an adventurer stranded on the island."),
+				Actor("Johnny", 3, "Johnny, an adventurer stranded on the island."), Actor("Francis", 4, "Francis, an adventurer stranded on the island."), Companion()));
 			classes.Add(new Class { id = 1, name = new LocString("Adventurer") });
 			// Item 20 is the bag every actor starts with (Game_Actor.setup); its BAG feature gives its slots.
 			var bag = new Item { id = 20, name = new LocString("Bag") };
@@ -270,9 +274,9 @@ namespace MakeData
 			return new State { id = id, name = new LocString(name), is_party_state = party };
 		}
 
-		static Actor Actor(string name, int id)
+		static Actor Actor(string name, int id, string description = "")
 		{
-			return new Actor { id = id, name = new LocString(name), class_id = 1 };
+			return new Actor { id = id, name = new LocString(name), class_id = 1, description = new LocString(description) };
 		}
 
 		static Achievement Achievement(string name, int id)
