@@ -1184,6 +1184,7 @@ namespace PELRILOR.Windows
 
         private void set_effect_volume(float value) {
             GameLogic.options.effects_volume = value;
+            stored_volume = -1;
             Sound.play_cursor(player_index);
         }
 

@@ -66,6 +66,38 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void An_effects_volume_set_while_the_music_slider_previews_is_kept_when_the_preview_ends()
+		{
+			var title = to_title();
+			float music = GameLogic.options.music_volume, effects = GameLogic.options.effects_volume;
+			var commands = field<Window_TitleCommand>(title, "command_window");
+			commands.select_symbol(":options");
+			commands.process_ok();
+			var options = field<Window_DB_Options>(title, "options_window");
+			run_until(() => options.is_open);
+			try
+			{
+				// Music lowered (for 15 frames its value previews as the effects volume), then Effects at once.
+				field<Control_SoundSlider>(options, "bgm_slider").decrease();
+				var slider = field<Control_SoundSlider>(options, "effects_slider");
+				slider.decrease();
+				slider.decrease();
+				float chosen = GameLogic.options.effects_volume;
+				for (int i = 0; i < 20; i++)
+					game.RunOneFrame();
+				Assert.Equal(chosen, GameLogic.options.effects_volume);
+			}
+			finally
+			{
+				field<Control_Button>(options, "back_button").invoke_clicked_handler(Point.Zero);
+				run_until(() => field<Window_DB_Options>(title, "options_window") == null);
+				GameLogic.options.music_volume = music;
+				GameLogic.options.effects_volume = effects;
+				DataManager.apply_save_options();
+			}
+		}
+
+		[Fact]
 		public void Resting_at_the_fireplace_saves_its_day_which_the_load_window_lists_and_loads()
 		{
 			to_title();
