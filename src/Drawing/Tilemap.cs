@@ -1062,7 +1062,8 @@ namespace PELRILOR.Drawing
 									Graphics.SpriteBatch.Draw(Graphics.mono, dest_rect, null, textColors[DataBase.areas[area_data[i, j]].list_color], 0f, Vector2.Zero, SpriteEffects.None, 0.6f);
 							}
 
-							uint shadow_value = 0; bool draw_shadow = (_show_shadows && shadow_data.TryGetValue(i, j, k, out shadow_value));
+							uint shadow_value = 0;
+							bool draw_shadow = (_show_shadows && shadow_data.TryGetValue(i, j, k, out shadow_value));
 							if (draw_shadow)
 							{
 								Rectangle this_shadow_source = new Rectangle((int)((shadow_value % 4) * tileSize), (int)((shadow_value / 4) * tileSize), tileSize, tileSize);

@@ -1,7 +1,6 @@
 // Stand-in for the billing plugin Plugin.InAppBilling (CrossInAppBilling and its types), which NuGet does not
 // serve for the desktop. There is no store to pay on the desktop: the stand-in connects, knows no products and
-// answers every purchase as unpaid (BillingUnavailable). Only a test's own call (SetPurchasedForTest) may record
-// a purchase.
+// answers every purchase as unpaid (BillingUnavailable).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,16 +25,6 @@ namespace Plugin.InAppBilling
 
 	public class InAppBillingImplementation
 	{
-		readonly List<InAppBillingPurchase> purchases = new List<InAppBillingPurchase>();
-
-		/// <summary>
-		/// Records a paid purchase of the product. Tests only: nothing in the game pays.
-		/// </summary>
-		public void SetPurchasedForTest(string productId)
-		{
-			purchases.Add(new InAppBillingPurchase { ProductId = productId, PurchaseToken = "test-" + productId, State = PurchaseState.Purchased, IsAcknowledged = true });
-		}
-
 		public Task<bool> ConnectAsync(bool enablePendingPurchases = true)
 		{
 			return Task.FromResult(true);
@@ -53,23 +42,20 @@ namespace Plugin.InAppBilling
 
 		public Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType)
 		{
-			return Task.FromResult<IEnumerable<InAppBillingPurchase>>(purchases.ToArray());
+			return Task.FromResult(Enumerable.Empty<InAppBillingPurchase>());
 		}
 
 		/// <summary>
-		/// Nothing can be paid: every purchase fails with BillingUnavailable, except one a test recorded.
+		/// Nothing can be paid: every purchase fails with BillingUnavailable.
 		/// </summary>
 		public Task<InAppBillingPurchase> PurchaseAsync(string productId, ItemType itemType, string obfuscatedAccountId = null, string obfuscatedProfileId = null)
 		{
-			var purchase = purchases.FirstOrDefault(p => p.ProductId == productId);
-			if (purchase == null)
-				return Task.FromException<InAppBillingPurchase>(new InAppBillingPurchaseException(PurchaseError.BillingUnavailable, "There is no store to pay on this platform."));
-			return Task.FromResult(purchase);
+			return Task.FromException<InAppBillingPurchase>(new InAppBillingPurchaseException(PurchaseError.BillingUnavailable, "There is no store to pay on this platform."));
 		}
 
 		public Task<IEnumerable<(string Id, bool Success)>> FinalizePurchaseAsync(params string[] transactionIdentifier)
 		{
-			return Task.FromResult(transactionIdentifier.Select(id => (id, purchases.Any(p => p.PurchaseToken == id))));
+			return Task.FromResult(transactionIdentifier.Select(id => (id, false)));
 		}
 	}
 

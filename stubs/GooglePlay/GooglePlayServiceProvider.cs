@@ -7,21 +7,13 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using BaseGameUtils;
 using PELRILOR.Base;
 using PELRILOR.Rpg;
 
 namespace DoomAndDestiny3
 {
-	public class GooglePlayServiceProvider : PlatformServiceProvider_Base, IGameHelperListener
+	public class GooglePlayServiceProvider : PlatformServiceProvider_Base
 	{
-		/// <summary>
-		/// Failed sign-in attempts after which the game stops signing in by itself.
-		/// </summary>
-		const int max_sign_in_attempts = 3;
-
-		int failed_sign_in_attempts;
-
 		bool signed_in;
 
 		/// <summary>
@@ -53,18 +45,11 @@ namespace DoomAndDestiny3
 			return v;
 		}
 
-		/// <summary>
-		/// Signs in by itself until the attempts run out.
-		/// </summary>
 		public override void Connect()
 		{
-			if (!TooManyFailedConnectionAttempts)
-				sign_in();
+			sign_in();
 		}
 
-		/// <summary>
-		/// The player asked to sign in: it is tried even after the attempts ran out.
-		/// </summary>
 		public override void UserExplicitConnect()
 		{
 			sign_in();
@@ -76,16 +61,6 @@ namespace DoomAndDestiny3
 		void sign_in()
 		{
 			IsConnecting = true;
-		}
-
-		public void OnSignInFailed()
-		{
-			failed_sign_in_attempts++;
-			if (failed_sign_in_attempts >= max_sign_in_attempts)
-				TooManyFailedConnectionAttempts = true;
-			logger?.WriteLine("Google Play games sign-in failed (" + failed_sign_in_attempts + "): not available on this platform");
-			IsConnecting = false;
-			OnDisconnected();
 		}
 
 		public void OnSignInSucceeded()
