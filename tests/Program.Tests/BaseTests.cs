@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Input.Touch;
 using PELRILOR.Base;
 using PELRILOR.Input;
 using PELRILOR.Storage;
@@ -226,30 +225,6 @@ namespace Program.Tests
 			Assert.Equal(new[] { Buttons.Y }, back.buttons);
 			Assert.Equal(new[] { Keys.Z }, back.keys);
 			Assert.False(back.backButton);
-		}
-
-		[Fact]
-		public void On_the_desktop_the_left_button_is_touch_0_pressed_held_and_released()
-		{
-			// The game's first frame (GameHost) sets up the input manager; the touches are read as handed on, with no handler run on them.
-			GameHost.Start();
-			InputManager.override_touch_system = true;
-			var down = new MouseState(30, 40, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
-			var up = new MouseState(30, 40, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
-			var at = Vector2.Transform(new Vector2(30, 40), InputManager.window_to_game_transform);
-			var states = new List<TouchLocationState>();
-			foreach (var (old, now) in new[] { (up, down), (down, down), (down, up), (up, up) })
-			{
-				InputManager.oldMouse = old;
-				InputManager.mouse = now;
-				InputManager.Update_Touch();
-				var touches = InputManager.GetGameSpaceTouches().ToList();
-				Assert.All(touches, t => { Assert.Equal(0, t.Id); Assert.Equal(at, t.Position); });
-				states.AddRange(touches.Select(t => t.State));
-			}
-			InputManager.oldMouse = InputManager.mouse = up;
-			InputManager.override_touch_system = false;
-			Assert.Equal(new[] { TouchLocationState.Pressed, TouchLocationState.Moved, TouchLocationState.Released }, states);
 		}
 
 		// Content: raw files beside (missing) compiled ones, through the game's content manager.

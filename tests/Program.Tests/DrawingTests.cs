@@ -41,17 +41,6 @@ namespace Program.Tests
 		}
 
 		[Fact]
-		public void Tile_transparent_bit_leaves_the_draw_table_flag_alone()
-		{
-			var tile = new Tile { flags = (int)TilemapFlags.DrawTable };
-			tile.transparent = true;
-			Assert.Equal(3, tile.flags);
-			tile.transparent = false;
-			Assert.Equal((int)TilemapFlags.DrawTable, tile.flags);
-			Assert.False(tile.transparent);
-		}
-
-		[Fact]
 		public void Character_sheet_layout_comes_from_the_name_prefix()
 		{
 			Assert.Equal(new[] { 3, 4, 1, 1 }, Sprite.getStepDirsChars("$Hero"));

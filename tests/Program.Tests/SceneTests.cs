@@ -211,28 +211,6 @@ namespace Program.Tests
 		}
 
 		[Fact]
-		public void A_new_game_saved_for_a_day_loads_back_from_that_day_and_from_the_autosave()
-		{
-			new_game("Anna");
-			GameLogic.variables[5] = 42;
-
-			Assert.True(DataManager.save_game(false, 3));
-			GameLogic.variables[5] = 7;
-			GameLogic.actors[1].hp = 1;
-
-			Assert.Equal(LoadFileError.None, DataManager.try_load_day_from_file(GameLogic.playerInfo, 3, null));
-			Assert.Equal(42, GameLogic.variables[5]);
-			Assert.Equal(new[] { 1 }, GameLogic.parties[0].battle_actors);
-			Assert.Equal(GameLogic.actors[1].mhp, GameLogic.actors[1].hp);
-			// A day's save is also the slot's latest save (day -1), which Continue loads; the slot is no longer new.
-			GameLogic.variables[5] = 7;
-			Assert.Equal(LoadFileError.None, DataManager.try_load_day_from_file(GameLogic.playerInfo, -1, null));
-			Assert.Equal(42, GameLogic.variables[5]);
-			DataManager.update_saved_games();
-			Assert.False(Assert.Single(DataBase.playerInfos).newPlayer);
-		}
-
-		[Fact]
 		public void A_damaged_autosave_loads_from_its_backup_and_a_damaged_day_save_does_not_load()
 		{
 			new_game("Bob");
@@ -276,24 +254,6 @@ namespace Program.Tests
 			Assert.Equal(new[] { "Bob", "Anna" }, DataBase.playerInfos.Select(x => x.name));
 			Assert.False(DataBase.playerInfos[1].newPlayer);
 			Assert.Equal(anna.GetMainDirectory(), Path.GetFileName(DataBase.playerInfos[1].ActualFolder));
-		}
-
-		[Fact]
-		public void A_renamed_slot_moves_its_folder_and_a_removed_one_leaves_the_list()
-		{
-			use_save_folder();
-			DataManager.add_playerworld(new PlayerInfo { name = "Anna" });
-			DataManager.add_playerworld(new PlayerInfo { name = "Bob" });
-			var anna = DataBase.playerInfos.First(x => x.name == "Anna");
-			string old_folder = anna.GetMainDirectory();
-
-			DataManager.rename_player_slot(anna, "Dora");
-			Assert.False(Directory.Exists(Path.Combine(folder, old_folder)));
-			Assert.Equal(new[] { "Bob", "Dora" }, DataBase.playerInfos.Select(x => x.name).OrderBy(x => x));
-
-			DataManager.remove_player_slot(DataBase.playerInfos.First(x => x.name == "Bob"));
-			Assert.Equal(new[] { "Dora" }, DataBase.playerInfos.Select(x => x.name));
-			Assert.Single(Directory.GetDirectories(folder), d => !d.EndsWith("cloud"));
 		}
 
 		// A mail server on this machine that takes one mail and answers every other command with 250.

@@ -98,7 +98,7 @@ namespace Program.Tests
 		}
 
 		[Fact]
-		public void Resting_at_the_fireplace_saves_its_day_which_the_load_window_lists_and_loads()
+		public void Resting_at_the_fireplace_saves_its_day_which_the_load_window_lists_and_loads_and_so_does_Continue()
 		{
 			to_title();
 
@@ -125,13 +125,23 @@ namespace Program.Tests
 				run_until(() => DataManager.fileManager.FileExists(info.GetDailySaveDirectory(day) + ".zip") && !DataManager.saving_to_disk);
 				Assert.Equal(day, GameLogic.variables[(int)VariableIndex.LastFireplace]);
 
-				// The load window lists the day; loading it brings the hero back by the fireplace.
+				// The load window lists the day; loading it brings the hero back by the fireplace, with the party and its hit points.
 				var window = new Window_SaveFiles_Days(DataManager.fileManager, false, null);
 				var listed = field<System.Collections.Generic.List<Control_SaveSlotPanel.SaveFileDataInfo>>(window, "savefile_datas").Single(x => x.day == day);
 				window.dispose();
+				int hero = GameLogic.parties[0].battle_actors[0];
 				player.moveto(48, 48, player.z);
+				GameLogic.actors[hero].hp = 1;
 				Assert.Equal(LoadFileError.None, DataManager.try_load_day_from_file(info, listed.day, listed.filename));
 				Assert.Equal(stop, GameLogic.players[0].y);
+				Assert.Equal(new[] { hero }, GameLogic.parties[0].battle_actors);
+				Assert.Equal(GameLogic.actors[hero].mhp, GameLogic.actors[hero].hp);
+				// The day's save is also the slot's latest save (day -1), which Continue loads; the slot is no longer new.
+				GameLogic.variables[(int)VariableIndex.LastFireplace] = -1;
+				Assert.Equal(LoadFileError.None, DataManager.try_load_day_from_file(info, -1, null));
+				Assert.Equal(day, GameLogic.variables[(int)VariableIndex.LastFireplace]);
+				DataManager.update_saved_games();
+				Assert.False(DataBase.playerInfos.Single(x => x.name == "Rest").newPlayer);
 			}
 			finally
 			{
@@ -143,7 +153,7 @@ namespace Program.Tests
 		}
 
 		[Fact]
-		public void A_slot_renamed_from_the_save_slot_window_shows_its_new_name_there_and_on_disk()
+		public void A_slot_renamed_from_the_save_slot_window_shows_its_new_name_there_and_on_disk_and_once_removed_leaves_both()
 		{
 			var title = to_title();
 			DataManager.add_playerworld(new PlayerInfo { name = "Anna" });
@@ -167,6 +177,14 @@ namespace Program.Tests
 				Assert.DoesNotContain(DataBase.playerInfos, x => x.name == "Anna");
 				Assert.True(DataManager.fileManager.DirectoryExists(panel.info.GetMainDirectory()));
 				Assert.False(DataManager.fileManager.DirectoryExists(old_folder));
+
+				// The slot's Remove, confirmed: the slot leaves the list, the window and the disk.
+				var dora = field<Control_PlayerSlotPanel[]>(slots, "playerSlotPanels").Single(x => x.info?.name == "Dora");
+				string folder = dora.info.GetMainDirectory();
+				dora.remove_pressed(dora.info);
+				Assert.DoesNotContain(DataBase.playerInfos, x => x.name == "Dora");
+				Assert.DoesNotContain(field<Control_PlayerSlotPanel[]>(slots, "playerSlotPanels"), x => x.info?.name == "Dora");
+				Assert.False(DataManager.fileManager.DirectoryExists(folder));
 			}
 			finally
 			{
