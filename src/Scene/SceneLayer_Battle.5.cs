@@ -310,8 +310,8 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized {
         var item = equip_window.item;
         var curr_Actor = equip_window.actor;
         // The equipment type is read before anything changes. Favorites of that type are cleared
-        // for every branch, including unequipping.
-        int equip_type = (item.@object as EquipItem).etype_id;
+        // for every branch, including unequipping (item 200, no equipment: the weapon's type 0).
+        int equip_type = (item.@object as EquipItem)?.etype_id ?? 0;
         curr_Actor.clear_subfavorites_by_etype_id(equip_type);
         // set/unset weapon
         if (item.@object == DataBase.items[200]) {

@@ -109,6 +109,28 @@ namespace Program.Tests
 			});
 		}
 
+		[Fact]
+		public void With_the_sword_on_the_equip_list_offers_Unequip_which_takes_it_off()
+		{
+			var hero = (Game_Actor)GameLogic.players[0].actor;
+			var battle = touch_the_slime();
+			var equip = field<Window_BattleEquip>(battle, "equip_window");
+			// Weapons, then the sword the supplies gave.
+			choose(battle.actor_command_window, ":change_equip");
+			choose_first(equip);
+			choose_first(equip);
+			Assert.False(hero.equips.ElementAt(0).is_nil);
+
+			// The category after Weapons holds item 200, Unequip.
+			choose(battle.actor_command_window, ":change_equip");
+			run_until(() => equip.active && equip.visible);
+			equip.select(1);
+			equip.process_ok();
+			Assert.Same(DataBase.items[200], equip.item?.@object);
+			choose_first(equip);
+			Assert.True(hero.equips.ElementAt(0).is_nil);
+		}
+
 		static bool out_of_battle() => battle == null && !GameLogic.parties[0].in_battle;
 
 		[Fact]

@@ -48,10 +48,12 @@ namespace MakeData
 				? new CraftedProperties(ItemType.weapon, sword_id, new int[0]) { index = i } : new CraftedProperties { type = ItemType.weapon, index = i }).ToArray();
 
 			// The battle's item list and equipment list show their entries by category (Window_ItemList,
-			// Window_EquipList): the usable items under Items, the weapons under Weapons (command terms 4 and 12).
+			// Window_EquipList): the usable items under Items, the weapons under Weapons, and item 200 (the
+			// equipment list's only item) under Unequip (command terms 4, 12 and 36).
 			DataBase.system.crafting_categories = DataBase.system.crafting_categories.Concat(new[] {
 				new CraftingCategory(40) { kind = 5, command_name_id = 4, show_in_battle_item_menu = true },
-				new CraftingCategory(41) { kind = 0, command_name_id = 12, show_in_battle_equip_menu = true } }).ToArray();
+				new CraftingCategory(41) { kind = 0, command_name_id = 12, show_in_battle_equip_menu = true },
+				new CraftingCategory(42) { kind = 5, command_name_id = 36, show_in_battle_equip_menu = true } }).ToArray();
 
 			// The slime: 4 HP and no SP (each hit takes 1 HP), it attacks, and drops a potion; its exp is a level's
 			// (Class.exp_for_level(2)), whose point takes a talent (#19). Its graphic's name lists it in the bestiary
