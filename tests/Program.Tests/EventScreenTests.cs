@@ -138,10 +138,9 @@ namespace Program.Tests
 			Assert.Equal(5, stock.number_by_baseitem(rope));
 		}
 
-		[Fact]
-		public void Fishing_from_the_boat_keeps_the_spot_attempts_in_its_variable()
+		// On the shore facing the boat, the action button boards it; the boat goes west over the fishing spot.
+		Game_Player sail_to_the_fishing_spot()
 		{
-			// On the shore facing the boat, the action button boards it.
 			var player = press_action_at(36, 53, 4);
 			run_until(() => player.vehicle?.original_event_id == 52 && !player.vehicle_getting_on);
 			run_until(() =>
@@ -149,16 +148,44 @@ namespace Program.Tests
 				if (player.x > 31) player.move_toward_xy(31, 53);
 				return player.x <= 31 && !player.moving;
 			});
+			return player;
+		}
+
+		// The minigame of the spot, left with the given attempts.
+		void fish_leaving(int attempts)
+		{
+			var fishing = started<SceneLayer_Fishing>();
+			fishing.GetType().GetField("attempts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(fishing, attempts);
+			call(fishing, "close_all");
+			run_until(() => !SceneManager.scene.layers.Contains(fishing));
+		}
+
+		[Fact]
+		public void Fishing_from_the_boat_keeps_the_spot_attempts_in_its_variable()
+		{
+			var player = sail_to_the_fishing_spot();
 
 			// Over the spot, the action button starts the minigame with the attempts of the spot's variable 1.
 			Assert.Null(GameLogic.map.events[53].variables);
 			Assert.True(player.perform_interaction(true));
-			var fishing = started<SceneLayer_Fishing>();
-			Assert.Equal(3, field<int>(fishing, "attempts"));
-			fishing.GetType().GetField("attempts", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(fishing, 2);
-			call(fishing, "close_all");
-			run_until(() => !SceneManager.scene.layers.Contains(fishing));
+			Assert.Equal(3, field<int>(started<SceneLayer_Fishing>(), "attempts"));
+			fish_leaving(2);
 			Assert.Equal(2, GameLogic.map.events[53].variables[1]);
+		}
+
+		[Fact]
+		public void The_fishing_spot_with_its_attempts_spent_says_there_is_nothing_more_to_catch()
+		{
+			var player = sail_to_the_fishing_spot();
+			Assert.True(player.perform_interaction(true));
+			fish_leaving(0);
+
+			// The next press shows the spot's message and starts no round.
+			Assert.True(player.perform_interaction(true));
+			run_until(() => ((Scene_Map)SceneManager.scene).message_windows[0].pause);
+			Assert.Equal(new LocString("fishing_spot_spent").localization_array, GameLogic.messages[0].texts.ToArray());
+			Assert.Empty(SceneManager.scene.layers.OfType<SceneLayer_Fishing>());
+			Assert.Equal(0, GameLogic.map.events[53].variables[1]);
 		}
 
 		[Fact]
