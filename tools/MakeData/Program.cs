@@ -70,7 +70,12 @@ namespace MakeData
 			// text (a key with no translation shows as itself); the others are named after their list and place.
 			var terms = system.terms;
 			Vocab.setup();
+			// The file's texts win over the defaults Vocab.setup gives its keys (the Italian ItemBreak and ItemSubstitution).
+			foreach (var (key, text) in new LocalDictionary(new StringReader(File.ReadAllText(Path.Combine(root, "tools/MakeData/Dictionary_eng.txt")))))
+				english[key] = text;
 			Terms(terms.vocab, 409);
+			// The week's days, which the cartography's calendar text names by variable 46 (\TERM[weekday_\V[46]]).
+			foreach (var day in Enumerable.Range(0, 7)) terms.vocab.Add(new Term($"weekday_{day}"));
 			Terms(terms.basic, 10, "Level", "Lv", "HP", "HP", "MP", "MP", "SP", "SP", "EXP", "EXP"); // Vocab.basic
 			Terms(terms.@params, 33, "Max HP", "Max SP", "Max MP", "Attack", "SP Skill Bonus", "MP Skill Bonus", "SP Regen", "MP Regen",
 				"Critical Power", "SP at Battle Start", "MP at Battle Start", "SP Cost Change", "MP Cost Change", "Strength", "Agility",
@@ -93,6 +98,11 @@ namespace MakeData
 				(38, "Use"), (49, "Give to"), (56, "Recipe Book"), (57, "Level Up"), (64, "Crafting"), (65, "Resign"), (122, "Order All"),
 				(136, "Quest Log"), (251, "Bestiary"), (344, "States"), (345, "Encyclopedia"), (353, "Order Bag"),
 				(82, "Strength"), (83, "Agility"), (84, "Intelligence"), (85, "Wisdom")); // the level up's attributes
+			// The level up's attribute descriptions (Window_ActorLevelUp2: 86 on), the debug command that removes a member
+			// (63), and the inventory's sorting modes its hint names (Inventory.SortingMode, by key).
+			Name(terms.commands, (86, "Unlocks talents and gear."), (87, "Unlocks talents and gear."), (88, "Unlocks talents and gear."),
+				(89, "Unlocks talents and gear."), (63, "Remove from Party"));
+			foreach (var mode in Enumerable.Range(0, Game_BaseItem.sorting_methods.Length)) terms.commands.Add(new Term($"Inventory.SortingMode{mode}"));
 			// The crafting categories the code finds by their names (DataCache.setup: bombs and potions).
 			Name(terms.commands, (70, "Battle_Item_Bomb"), (71, "Potions"));
 			// The chest's commands and the shop's messages (SceneLayer_Inventory2).
