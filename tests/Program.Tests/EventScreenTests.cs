@@ -138,10 +138,14 @@ namespace Program.Tests
 			Assert.Equal(5, stock.number_by_baseitem(rope));
 		}
 
-		// On the shore facing the boat, the action button boards it; the boat goes west over the fishing spot.
+		// The companion joins; on the shore facing the boat, the action button boards it; the boat goes west over the fishing
+		// spot.
 		Game_Player sail_to_the_fishing_spot()
 		{
-			var player = press_action_at(36, 53, 4);
+			var player = new_game();
+			InventoryTests.companion();
+			stand(player, 36, 53, 4);
+			Assert.True(player.perform_interaction(true));
 			run_until(() => player.vehicle?.original_event_id == 52 && !player.vehicle_getting_on);
 			run_until(() =>
 			{
@@ -168,7 +172,12 @@ namespace Program.Tests
 			// Over the spot, the action button starts the minigame with the attempts of the spot's variable 1.
 			Assert.Null(GameLogic.map.events[53].variables);
 			Assert.True(player.perform_interaction(true));
-			Assert.Equal(3, field<int>(started<SceneLayer_Fishing>(), "attempts"));
+			var fishing = started<SceneLayer_Fishing>();
+			Assert.Equal(3, field<int>(fishing, "attempts"));
+			// The round starts: the hero and the companion each cast a line from their seats.
+			var lines = field<System.Collections.Generic.List<Game_FishingInfo>>(fishing, "players_fishing")[0].fishingline_characters;
+			run_until(() => lines.All(x => x.character_name.StartsWith("$fishingline_")));
+			Assert.Equal(2, lines.Length);
 			fish_leaving(2);
 			Assert.Equal(2, GameLogic.map.events[53].variables[1]);
 		}

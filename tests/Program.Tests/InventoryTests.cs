@@ -31,7 +31,7 @@ namespace Program.Tests
 
 		// The hero faces the companion on the south rows and presses A: it joins and gives the items; the new recipe they
 		// unlock is shown, and closed with its button once the button takes taps.
-		static void companion()
+		internal static void companion()
 		{
 			var player = GameLogic.players[0];
 			var ev = GameLogic.map.events[70];
