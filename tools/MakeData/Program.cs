@@ -65,12 +65,12 @@ namespace MakeData
 
 			// English texts: the vocabulary the code sets up itself, and the keys read from Dictionary_eng.txt.
 			LocString.Dictionaries = new LocalDictionary[LanguagePreferences.Languages.Length];
-			var english = LocString.Dictionaries[1] = new LocalDictionary(new StringReader(File.ReadAllText(Path.Combine(root, "tools/MakeData/Dictionary_eng.txt"))));
+			var english = LocString.Dictionaries[1] = new LocalDictionary();
 			// The term lists, as long as the code indexes them. Where the code says what an entry is, its key is its English
 			// text (a key with no translation shows as itself); the others are named after their list and place.
 			var terms = system.terms;
 			Vocab.setup();
-			// The file's texts win over the defaults Vocab.setup gives its keys (the Italian ItemBreak and ItemSubstitution).
+			// The file's texts, over the defaults Vocab.setup gives its keys (the Italian ItemBreak and ItemSubstitution).
 			foreach (var (key, text) in new LocalDictionary(new StringReader(File.ReadAllText(Path.Combine(root, "tools/MakeData/Dictionary_eng.txt")))))
 				english[key] = text;
 			Terms(terms.vocab, 409);
