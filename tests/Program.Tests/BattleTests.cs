@@ -131,6 +131,19 @@ namespace Program.Tests
 			Assert.True(hero.equips.ElementAt(0).is_nil);
 		}
 
+		[Fact]
+		public void The_companions_blade_takes_hp_off_the_slime()
+		{
+			InventoryTests.companion();
+			var battle = touch_the_slime();
+			var slime = GameLogic.troops[0].members.First();
+			// The hero waits; the companion attacks with the blade he joined with.
+			choose(battle.actor_command_window, ":wait");
+			run_until(() => battle.actor_command_window.active && battle.actor_command_window.actor?.id == 5);
+			attack(battle);
+			run_until(() => slime.hp < slime.mhp);
+		}
+
 		static bool out_of_battle() => battle == null && !GameLogic.parties[0].in_battle;
 
 		[Fact]

@@ -24,7 +24,7 @@ namespace MakeData
 			vitamin.effects = new[] { new UsableItem.Effect { code = EffectCode.GROW, data_id = 0, value1 = 10 } };
 			items.Add(vitamin);
 			items.Add(new Item { id = wax_id, name = new LocString("Wax"), max_stack_size = 10, price = 1 });
-			weapons.Add(new Weapon { id = blade_id, name = new LocString("Blade"), etype_id = 0, base_max_durability = 10, price = 10 });
+			weapons.Add(new Weapon { id = blade_id, name = new LocString("Blade"), battleclip_id = 1, etype_id = 0, base_max_durability = 10, price = 10 });
 			armors.Add(new Armor { id = shirt_id, name = new LocString("Shirt"), etype_id = 3, base_max_durability = 10, price = 10 });
 			// The preconfigured equipment events and actors give (SystemRpg.preconfigured_weapons/armors, and their packed
 			// ids that Game_BaseItem.set_equip reads), added to those of the other parts: the blade whole, the shirt at
