@@ -20,7 +20,7 @@ namespace Program.Tests
 	[Collection("DataBase")]
 	public class InventoryTests : NewGameTests
 	{
-		const int Vitamin = 70, Bandage = 71, Sword = 70, Companion = 5, StrengthTalent = 70;
+		const int Vitamin = 70, Bandage = 71, Sword = 70, Potion = 40, Companion = 5, StrengthTalent = 70;
 
 		public InventoryTests()
 		{
@@ -129,6 +129,32 @@ namespace Program.Tests
 			Assert.True(weapon.is_weapon);
 			Assert.Equal(Sword, weapon.@object.id);
 			Assert.True(bag.item_at_slot(0, sword) == null || bag.item_at_slot(0, sword).is_nil);
+			close(window);
+		}
+
+		[Fact]
+		public void Fill_with_potions_on_the_companions_bag_pulls_the_heros_potion_into_it_and_leaves_the_weapons()
+		{
+			companion();
+			var hero = GameLogic.players[0].actor.inventory;
+			var bag = GameLogic.actors[Companion].inventory;
+			int count(Game_Inventory inventory, Func<Game_BaseItem, bool> match) =>
+				inventory.items_in_bag(0).Zip(inventory.amount_in_bag(0)).Where(x => x.First is { is_nil: false } item && match(item)).Sum(x => x.Second);
+			Func<Game_BaseItem, bool> potion = x => x.is_item && x.@object.id == Potion, weapon = x => x.is_weapon;
+			int potions = count(hero, potion), hero_weapons = count(hero, weapon), companion_weapons = count(bag, weapon);
+			Assert.True(potions > 0 && count(bag, potion) == 0);
+
+			// The companion's bag, Fill with, then Potions.
+			var window = inventory();
+			call(window, "select_actor", Companion);
+			command(window, 0, "FillWith");
+			var categories = field<Window_Command>(window, "crafting_categories_window");
+			categories.select_symbol("71");
+			Assert.Equal("71", categories.current_symbol);
+			categories.process_ok();
+			Assert.Equal(potions, count(bag, potion));
+			Assert.Equal(0, count(hero, potion));
+			Assert.Equal((hero_weapons, companion_weapons), (count(hero, weapon), count(bag, weapon)));
 			close(window);
 		}
 

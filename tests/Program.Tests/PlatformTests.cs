@@ -229,11 +229,15 @@ namespace Program.Tests
 				// the fireplace's achievement (its event's AchievementComplete), saved on the provider's next update
 				GameLogic.achievements.Complete(20);
 				provider.Update();
-				for (int i = 0; i < 100 && !File.Exists(Path.Combine(folder, "Achievements.bin")); i++)
-					System.Threading.Thread.Sleep(50);
 
-				// a restart reads the game's own record back
-				DataManager.load_achievements();
+				// a restart reads the game's own record back, once the background write has made it (a minute at most)
+				var clock = System.Diagnostics.Stopwatch.StartNew();
+				do
+				{
+					System.Threading.Thread.Sleep(50);
+					DataManager.load_achievements();
+				}
+				while (!GameLogic.achievements[20].completed && clock.Elapsed < TimeSpan.FromMinutes(1));
 				Assert.True(GameLogic.achievements[20].completed);
 			}
 			finally

@@ -35,10 +35,12 @@ namespace MakeData
 				hit_type = UsableItem.HitType.PhysicalAttack,
 				damages = new[] { new Damage { type = Damage.DamageType.HP_Damage, base_modifier = 2, variance = 0 } } });
 
-			// The potion heals one ally; the sword is preconfigured weapon 40 (what the event commands and drops hand
-			// out: GameLogic.implementPreconfWeapon).
-			items.Add(new Item { id = potion_id, name = new LocString("Potion"), max_stack_size = 10, scope = UsableItem.Scope.OneAlly,
-				damages = new[] { new Damage { type = Damage.DamageType.HP_Recover, base_modifier = 2, variance = 0 } } });
+			// The potion heals one ally (its #Potion tag puts it in the potions category); the sword is preconfigured
+			// weapon 40 (what the event commands and drops hand out: GameLogic.implementPreconfWeapon).
+			var potion = new Item { id = potion_id, name = new LocString("Potion"), max_stack_size = 10, scope = UsableItem.Scope.OneAlly,
+				damages = new[] { new Damage { type = Damage.DamageType.HP_Recover, base_modifier = 2, variance = 0 } } };
+			potion.features.Add(new BaseItem.Feature(FeatureCode.TAG, (int)ItemTags.potion));
+			items.Add(potion);
 			// Item 200 stands for taking the weapon off in the battle's equipment list (Game_Party.get_allowed_equip_for_actor).
 			items.Add(new Item { id = 200, name = new LocString("Unequip") });
 			var sword = new Weapon { id = sword_id, name = new LocString("Sword"), battleclip_id = 1, animation_id_1 = 1, animation_id_2 = 1 };
@@ -49,10 +51,11 @@ namespace MakeData
 
 			// The battle's item list and equipment list show their entries by category (Window_ItemList,
 			// Window_EquipList): the usable items under Items, the weapons under Weapons, and item 200 (the
-			// equipment list's only item) under Unequip (command terms 4, 12 and 36).
+			// equipment list's only item) under Unequip (command terms 4, 12 and 36). The inventory's "Fill with"
+			// lists the weapons too.
 			DataBase.system.crafting_categories = DataBase.system.crafting_categories.Concat(new[] {
 				new CraftingCategory(40) { kind = 5, command_name_id = 4, show_in_battle_item_menu = true },
-				new CraftingCategory(41) { kind = 0, command_name_id = 12, show_in_battle_equip_menu = true },
+				new CraftingCategory(41) { kind = 0, command_name_id = 12, show_in_battle_equip_menu = true, show_in_inv_fill_menu = true },
 				new CraftingCategory(42) { kind = 5, command_name_id = 36, show_in_battle_equip_menu = true } }).ToArray();
 
 			// The slime: 4 HP and no SP (each hit takes 1 HP), it attacks, and drops a potion; its exp is a level's

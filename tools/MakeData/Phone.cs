@@ -25,10 +25,11 @@ namespace MakeData
 			// which has nothing more to do here.
 			common_events.Add(new CommonEvent { id = 581, name = "Recipe Acquired" });
 			// The crafting categories the code finds by name (DataCache.setup: the bombs and potions by their command
-			// terms 70 and 71, the crafting stations by their tag 72); only the potions have a recipe to list.
+			// terms 70 and 71, the crafting stations by their tag 72); only the potions have a recipe to list, and the
+			// inventory's "Fill with" lists them.
 			DataBase.system.crafting_categories = DataBase.system.crafting_categories.Concat(new[] {
 				new CraftingCategory(70) { command_name_id = 70, kind = 5, item_tag_list = new[] { 13 }, show_in_crafting_menu = true }, // #Bomb
-				new CraftingCategory(71) { command_name_id = 71, kind = 5, item_tag_list = new[] { (int)ItemTags.potion }, show_in_crafting_menu = true },
+				new CraftingCategory(71) { command_name_id = 71, kind = 5, item_tag_list = new[] { (int)ItemTags.potion }, show_in_crafting_menu = true, show_in_inv_fill_menu = true },
 				new CraftingCategory(72) { kind = 5, item_tag_list = new[] { 72 }, show_in_crafting_menu = true } }).ToArray();
 
 			// The statistics count the party's key stones, item 252 (Window_ProgressCompletion).
