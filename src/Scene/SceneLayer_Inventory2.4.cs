@@ -560,7 +560,11 @@ namespace PELRILOR.Scene
 
             crafting_categories_window = new Window_Command(0, 0, 300, 344, commands.ToArray(), player_index, viewport, true);
             // Chest event variable 208 remembers the last category index picked for that chest. 0
-            // leaves the cursor on the first entry.
+            // leaves the cursor on the first entry. An event makes its variables when first needed.
+            if(other_event != null && other_event.variables == null)
+            {
+                other_event.init_variables();
+            }
             if(other_window_is_selected && other_event != null && other_event.variables[208] != 0)
             {
                 crafting_categories_window.index = other_event.variables[208];

@@ -114,6 +114,26 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void Fill_with_same_on_the_chest_takes_the_kinds_it_holds_out_of_the_bag()
+		{
+			var chest = open<SceneLayer_Inventory2>(47, 50, 4);
+			var party = GameLogic.players[0].party;
+			var shell = GameLogic.implementItem(51);
+			var chest_inventory = GameLogic.map.events[50].inventory;
+			party.gain_item(shell, 2);
+			int potions = party.item_number_from_id(40);
+
+			// Fill with on the chest's side, then its first entry: the kinds that the chest already holds.
+			choose(chest, "select_chest_slot", 0, Inventory_Command.FillWith);
+			var categories = field<Window_Command>(chest, "crafting_categories_window");
+			Assert.Equal(-999, categories.current_ext);
+			categories.process_ok();
+			Assert.Equal(5, chest_inventory.number_by_baseitem(shell));
+			Assert.Equal(0, party.item_number(shell));
+			Assert.Equal(potions, party.item_number_from_id(40));
+		}
+
+		[Fact]
 		public void The_shop_sells_for_coins_and_buys_back_paying_a_quarter()
 		{
 			var shop = open<SceneLayer_Inventory2>(44, 49, 2);
