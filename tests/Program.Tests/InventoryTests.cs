@@ -138,11 +138,9 @@ namespace Program.Tests
 			companion();
 			var hero = GameLogic.players[0].actor.inventory;
 			var bag = GameLogic.actors[Companion].inventory;
-			int count(Game_Inventory inventory, Func<Game_BaseItem, bool> match) =>
-				inventory.items_in_bag(0).Zip(inventory.amount_in_bag(0)).Where(x => x.First is { is_nil: false } item && match(item)).Sum(x => x.Second);
-			Func<Game_BaseItem, bool> potion = x => x.is_item && x.@object.id == Potion, weapon = x => x.is_weapon;
-			int potions = count(hero, potion), hero_weapons = count(hero, weapon), companion_weapons = count(bag, weapon);
-			Assert.True(potions > 0 && count(bag, potion) == 0);
+			int weapons(Game_Inventory inventory) => inventory.all_inventory_with_count().Where(x => x.Item1.is_weapon).Sum(x => x.Item2);
+			int potions = hero.item_number_from_id(Potion), hero_weapons = weapons(hero), companion_weapons = weapons(bag);
+			Assert.True(potions > 0 && bag.item_number_from_id(Potion) == 0);
 
 			// The companion's bag, Fill with, then Potions.
 			var window = inventory();
@@ -152,9 +150,9 @@ namespace Program.Tests
 			categories.select_symbol("71");
 			Assert.Equal("71", categories.current_symbol);
 			categories.process_ok();
-			Assert.Equal(potions, count(bag, potion));
-			Assert.Equal(0, count(hero, potion));
-			Assert.Equal((hero_weapons, companion_weapons), (count(hero, weapon), count(bag, weapon)));
+			Assert.Equal(potions, bag.item_number_from_id(Potion));
+			Assert.Equal(0, hero.item_number_from_id(Potion));
+			Assert.Equal((hero_weapons, companion_weapons), (weapons(hero), weapons(bag)));
 			close(window);
 		}
 
