@@ -220,8 +220,8 @@ public static class Interpolator
 
     static float SineEaseInOut(float t, float b, float c)
     {
-        if ((t = t * 2f) < 1f) return c / 2f * (float)System.Math.Sin(System.Math.PI * t / 2f) + b;
-        return -c / 2f * ((float)System.Math.Cos(System.Math.PI * --t / 2f) - 2f) + b;
+        if ((t = t * 2f) < 1f) return -c / 2f * ((float)System.Math.Cos(System.Math.PI * t / 2f) - 1f) + b;
+        return c / 2f * ((float)System.Math.Sin(System.Math.PI * --t / 2f) + 1f) + b;
     }
 
     static float SineEaseOutIn(float t, float b, float c)
