@@ -310,7 +310,7 @@ namespace PELRILOR.Base
 				}
 				
 				array[index] = item;
-				}catch{}
+				}catch{ throw; }
 			}
 			
 			return array;
@@ -921,7 +921,7 @@ namespace PELRILOR.Base
 		}
         public static void binary_write( this string[] enumerable, BinaryWriter bw ) 
 		{
-			bw.Write( enumerable.Length ); foreach( var item in enumerable) bw.Write( item ) ;
+			bw.Write( enumerable.Length ); foreach( var item in enumerable) bw.Write( item ?? "" ) ;
 		}
 		/// <summary>
 		/// A null array writes only a length of 0, so it reads back as an empty array, not null.
