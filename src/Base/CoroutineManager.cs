@@ -51,7 +51,9 @@ namespace PELRILOR.Base
 			while(delta.TotalMilliseconds>0)
 			{
 				yield return 0;
-				delta -= (Time.systemClock.Now.UtcDateTime-lastTime);
+				var now = Time.systemClock.Now.UtcDateTime;
+				delta -= (now-lastTime);
+				lastTime = now;
 			}
 		}
 
