@@ -40,6 +40,7 @@ namespace PELRILOR.Base
 			}
 			callback = null;
 			condition = null;
+			waiting_for_condition = false;
 		}
 
 		/// <summary>
