@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -30,6 +31,12 @@ namespace PELRILOR.Base{
 		Microsoft.Xna.Framework.Color _original_color = Microsoft.Xna.Framework.Color.White;
 
 		bool has_original_color = true;
+
+		[OnDeserialized]
+		private void restore_original_color(StreamingContext context){
+			if(has_original_color)
+				_original_color = xna_color;
+		}
 
 		public Color(){
 			has_original_color = false;
