@@ -300,9 +300,11 @@ namespace PELRILOR.Base{
 		internal void OnDeserializedMethod(StreamingContext context){
 			if(string.IsNullOrWhiteSpace(key))
 				return;
-			// Re-registers under the part before the first '#', taking texts from the entry under
-			// that prefix: "Title#12" becomes "Title" if that is free.
+			// Re-registers under the part before the first '#', keeping its own stored texts:
+			// "Title#12" becomes "Title" if that is free.
+			string old_key = key;
 			this.generate_key(key.Split('#')[0]);
+			this.copy_localizations_from(old_key);
 		}
 
 
