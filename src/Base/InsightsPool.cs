@@ -79,6 +79,9 @@ namespace PELRILOR.Base{
                 m = new InsightsMessage(e, t, DateTime.UtcNow);
             else
                 m = new InsightsMessage(error_description, t, DateTime.UtcNow);
+            if (parameters != null)
+                foreach (var p in parameters)
+                    m.Parameters[p.Key] = p.Value;
             // Dropping the oldest before adding keeps at most 1000 entries.
             if (logged_messages.Count > 999)
                 logged_messages.RemoveAt(0);
