@@ -69,9 +69,12 @@ namespace PELRILOR.Base
             {
                 // The Contains check keeps an object from being queued, and later disposed, twice.
                 // It scans the whole queue.
-                if (!disposeOnNextUpdate.Contains(disposable))
+                lock (disposeOnNextUpdate)
                 {
-                    disposeOnNextUpdate.Enqueue(disposable);
+                    if (!disposeOnNextUpdate.Contains(disposable))
+                    {
+                        disposeOnNextUpdate.Enqueue(disposable);
+                    }
                 }
                 return;
             }
@@ -84,9 +87,14 @@ namespace PELRILOR.Base
         /// </summary>
         public static void Update()
         {
-            if (disposeOnNextUpdate.Count > 0)
+            IDisposable disposable = null;
+            lock (disposeOnNextUpdate)
             {
-                var disposable = disposeOnNextUpdate.Dequeue();
+                if (disposeOnNextUpdate.Count > 0)
+                    disposable = disposeOnNextUpdate.Dequeue();
+            }
+            if (disposable != null)
+            {
                 DoDispose(disposable);
             }
             Update_Elements();
