@@ -114,6 +114,9 @@ namespace PELRILOR.Base
 					index / this.size_x,
 					cells [i]);
 			}
+			if (_table != null) {
+				prepare_table ();
+			}
 		}
 
 		public T this[int x, int y] { 
@@ -153,7 +156,9 @@ namespace PELRILOR.Base
 
 		public IEnumerable<IndexedItem2<T>> in_range (int imin, int imax, int jmin, int jmax)
 		{
-			// Only the upper bounds are clamped to the grid. The lower bounds are used as given.
+			// The bounds are clamped to the grid.
+			imin = Math.Max (imin, 0);
+			jmin = Math.Max (jmin, 0);
 			imax = Math.Min (imax, this.size_x);
 			jmax = Math.Min (jmax, this.size_y);
 			if (this._table != null) {
