@@ -154,6 +154,9 @@ namespace PELRILOR.Base
 				var x = index - z * (this.size_x * this.size_y) - y * this.size_x;
 				_cells [index] = new IndexedItem<T> (x, y, z, cells [i]);
 			}
+			if (this._table != null) {
+				prepare_table ();
+			}
 		}
 
 		public T this[int x, int y, int z] { 
@@ -198,6 +201,8 @@ namespace PELRILOR.Base
 
 		public IEnumerable<IndexedItem<T>> in_range (int imin, int imax, int jmin, int jmax)
 		{
+			imin = Math.Max (0, imin);
+			jmin = Math.Max (0, jmin);
 			imax = Math.Min (imax, this.size_x);
 			jmax = Math.Min (jmax, this.size_y);
 			if (this._table != null) {
@@ -226,7 +231,7 @@ namespace PELRILOR.Base
 
 		public IEnumerable<IndexedItem<T>> in_range_z_compensated (int imin, int imax, int jmin, int jmax, float z_compensation)
 		{
-			// Here both ends of each range are clamped to the grid, unlike in in_range.
+			// Here both ends of each range are clamped to the grid, as in in_range.
 			imin = Math.Max (0, imin);
 			imax = Math.Min (this.size_x, imax);
 			jmin = Math.Max (0, jmin);
