@@ -71,7 +71,10 @@ namespace PELRILOR.Base
 		{
 			RDictionary<TKey, TValue> result = new RDictionary<TKey, TValue>();
 			foreach (TKey k in Keys)
-				result[k] = (TValue) (this[k] as ICloneable).Clone();
+			{
+				ICloneable c = this[k] as ICloneable;
+				result[k] = c != null ? (TValue) c.Clone() : this[k];
+			}
 			return result;		
 		}
 
