@@ -70,9 +70,8 @@ namespace PELRILOR.Base
 		public WaitHandle registerTimeoutWait(IAsyncResult asyncResult)
 		{
 			waitHandle = asyncResult.AsyncWaitHandle;
-			// Fires once with executeOnlyOnce true. A timeout of 0 signals timed out at once
-			// unless the handle is already set, and a negative value waits forever.
-			ThreadPool.RegisterWaitForSingleObject(waitHandle, TimeoutCallback, this, this.timeout, true);
+			// Fires once with executeOnlyOnce true. A timeout that is not positive waits forever.
+			ThreadPool.RegisterWaitForSingleObject(waitHandle, TimeoutCallback, this, this.timeout > 0 ? this.timeout : Timeout.Infinite, true);
 			return waitHandle;
 		}
 
