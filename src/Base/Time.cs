@@ -51,9 +51,9 @@ namespace PELRILOR.Base
 				if (CompensationSeconds == 0)
 					return DateTimeOffset.Now;
 
-				// Subtracts the offset. For example, 5 gives a time 5 seconds earlier than the
+				// Adds the offset. For example, 5 gives a time 5 seconds later than the
 				// device clock.
-				return DateTimeOffset.Now - TimeSpan.FromSeconds(CompensationSeconds);
+				return DateTimeOffset.Now + TimeSpan.FromSeconds(CompensationSeconds);
 			}
 		}
 
@@ -62,7 +62,7 @@ namespace PELRILOR.Base
 			if (CompensationSeconds == 0)
 				return dateTimeOffset;
 
-			return dateTimeOffset - TimeSpan.FromSeconds(CompensationSeconds);
+			return dateTimeOffset + TimeSpan.FromSeconds(CompensationSeconds);
 		}
 	}
 }
