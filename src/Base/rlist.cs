@@ -224,9 +224,9 @@ namespace PELRILOR.Base
 		// unshift
 		public void unshift(T data)
 		{
-			// When the list is at capacity, the last item is dropped so the new front item doesn't
+			// When a fixed list is at capacity, the last item is dropped so the new front item doesn't
 			// grow it.
-			if( Capacity == Count )
+			if( @fixed && Count > 0 && Capacity == Count )
 				RemoveAt(Count - 1);
 			Insert(0, data);
 		}
