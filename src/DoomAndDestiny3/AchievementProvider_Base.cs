@@ -198,17 +198,17 @@ namespace DoomAndDestiny3
 			        MyDebug.LogMessage(LogType.Error, "achievements is null in syncronize in achievementprovider base");
 				}
 			
-			// Set before the null checks, so an early return below leaves syncronizing true.
+			// Set before the null checks; an early return below resets it to 0.
 			_syncronizing_id = 1;
 			
 			
-			if(GameLogic.achievements == null) { Sound.play_buzzer(); return;}
+			if(GameLogic.achievements == null) { _syncronizing_id = 0; Sound.play_buzzer(); return;}
  
             // The walk starts at index 1; if that entry is null, the sync ends here instead of
             // searching further.
             Game_Achievement achi = GameLogic.achievements[1];
 
-            if(achi == null) {Sound.play_buzzer(); return;}
+            if(achi == null) {_syncronizing_id = 0; Sound.play_buzzer(); return;}
             
 			
 			// Runs on a background task, so the Sleep calls don't block the game loop.
@@ -253,6 +253,7 @@ namespace DoomAndDestiny3
 				if(GameLogic.achievements == null)
 			    {
 			        MyDebug.LogMessage(LogType.Error, "achievements is null in forceSyncAchiRecursive in achievementprovider base");
+			        this._syncronizing_id = 0;
 			        return;
 				}
 
