@@ -531,7 +531,7 @@ namespace DoomAndDestiny3
 			InputManager.Active = true;
 			// After a pause that lost the device content, the game goes through Resuming so that
 			// SceneManager.resume runs before the next update.
-			if(GraphicsDevice != null && GraphicsDevice.IsContentLost)
+			if(GraphicsDevice != null && GraphicsDevice.IsContentLost && state >= GameState.Update)
 			{
 				state = GameState.Resuming;
 			}
