@@ -145,8 +145,12 @@ namespace DoomAndDestiny3
             GameLogic.aimesh.draw_mesh();
 
 
-            // Assumes the current scene is a map; unlike Disable, there is no null check here.
+            // Like Disable, returns early when the current scene is not a map.
             this.scene_map = SceneManager.scene as Scene_Map;
+
+            if (this.scene_map == null)
+                return;
+
             this.scene_map.spriteset.toggle_simplified_view(true);
 
 
