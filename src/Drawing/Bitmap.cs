@@ -166,7 +166,8 @@ namespace PELRILOR.Drawing
             if (width * height > 0)
             {
                 // A new target is taken from the pool without clearing, so it is cleared here. The
-                // previous texture is not released by this method.
+                // previous pooled target is returned to the pool first.
+                if (texture is RenderTarget2D) Graphics.release_rendertarget(texture as RenderTarget2D);
                 texture = Graphics.pool_rendertarget(this.width, this.height, DepthFormat.None, null, false);
                 clear();
             }
@@ -242,8 +243,8 @@ namespace PELRILOR.Drawing
             x = destination_rect.x;
             step_x = size_.X;
             y = destination_rect.y;
-            // Keeps the vertical step at least 1 so the loop always moves forward. step_x has no
-            // such guard, so a zero width would loop forever.
+            // Keeps both steps at least 1 so the loops always move forward.
+            step_x = Math.Max(1, size_.X);
             step_y = Math.Max(1, size_.Y);
             Rect source_rect = new Rect(source_rect_border.x, source_rect_border.y, size_.X, size_.Y);
             Rect rect = new Rect(0, 0, size_.X, size_.Y);
@@ -325,7 +326,7 @@ namespace PELRILOR.Drawing
 
             Point size_ = new Point(Math.Min(size, destination_rect.width) / 2, Math.Min(size, destination_rect.height) / 2); // scaled size
             x = destination_rect.x;
-            step_x = size_.X;
+            step_x = Math.Max(1, size_.X);
             y = destination_rect.y;
             step_y = Math.Max(1, size_.Y);
             Rect source_rect = new Rect(source_rect_border.x, source_rect_border.y, size_.X, size_.Y);
@@ -460,7 +461,7 @@ namespace PELRILOR.Drawing
                 // text is then shifted down by the lost height. For example, a squeeze of 0.4
                 // gives a height of 0.8 and a shift of 0.2 of the font size.
                 scale.Y = Math.Min(scale.X * 2, 1f);
-                if (scale.Y < 1) rect.y += (int)(font.size * (1f - scale.Y));
+                if (scale.Y < 1) rect = new Rect(rect.x, rect.y + (int)(font.size * (1f - scale.Y)), rect.width, rect.height);
                 position_offset = (rect.Size - font.text_sizef(text) * scale) / 2;
                 position_offset.Floor();
                 Graphics.DrawText(texture, font, text, rect.Pos + position_offset, scale);
