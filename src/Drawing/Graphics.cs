@@ -1255,7 +1255,7 @@ namespace PELRILOR.Drawing
         /// Pushes the fade so that update blocks other coroutines until brightness reaches 0. p is
         /// the number of frames.
         /// </summary>
-        public static void fadeout(int p) {  procedure_stack.Push(fadeout_proc(p)); }
+        public static void fadeout(int p) { if (p == 0) return; procedure_stack.Push(fadeout_proc(p)); }
         private static IEnumerator<bool> fadeout_proc(int p) {
             fadeTimer = p;
             fadeLenght = p;
@@ -1395,7 +1395,7 @@ namespace PELRILOR.Drawing
             ClearAndSetRenderTarget(ret, Color.Black);
             SpriteBatch.Begin(SpriteSortMode.Deferred);
             int i = 0;
-            for (int k = -rad1 / 2; k <= rad1 / 2; k += rad1 / rad2)
+            for (int k = -rad1 / 2; k <= rad1 / 2; k += Math.Max(1, rad1 / rad2))
             {
                 i++;
                 SpriteBatch.Draw(value,
@@ -2040,7 +2040,7 @@ namespace PELRILOR.Drawing
         {
 
             var renderTarget = pool_rendertarget(texture2D.Width, texture2D.Height, false);
-            SetRenderTarget(renderTarget);
+            ClearAndSetRenderTarget(renderTarget, Color.Transparent);
 
             int alpha_blur = 128;
             var color_blur = new PELRILOR.Base.Color(alpha_blur, alpha_blur, alpha_blur, alpha_blur);
