@@ -77,10 +77,10 @@ namespace PELRILOR.Drawing
 			} else if (gradient_back_cachedcolor != window_back_recolor)
 			{
 				RenderTarget2D rt = (gradient_back.texture as RenderTarget2D);
-				// References are zeroed before dispose so the old gradient is released even while
-				// other sprite sets still count it.
-				gradient_back.references = 0;
-				gradient_back.dispose();
+				// The cache drops its own reference; the old gradient is disposed only once no
+				// sprite set still counts it.
+				gradient_back.references -= 1;
+				if (gradient_back.references <= 0) gradient_back.dispose();
 				gradient_back = null;
 				disposed = true;
 			} else
@@ -297,6 +297,9 @@ namespace PELRILOR.Drawing
 					sprite.ox = 0;
 					sprite.oy = 0;
 					sprites[i] = sprite;
+				} else if (i == 0)
+				{
+					sprite.bitmap = gradient_back;
 				} else if (i == 1)
                 {
 					sprite.src_rect_set(border_source);
