@@ -138,8 +138,8 @@ namespace PELRILOR.Drawing
             }
             for (int i = 0; i < hsv.Length; i++)
             {
-                // Hue can exceed 360 or go negative here; HSVtoRGB wraps sectors with % 6, but a
-                // negative hue gives a negative sector that lands in default.
+                // Hue can exceed 360 or go negative here; HSVtoRGB wraps sectors into 0 to 5,
+                // negative ones included.
                 hsv[i][0] += delta;
                 float[] rgb = HSVtoRGB(hsv[i]);
                 data[i] = new Color(rgb[0], rgb[1], rgb[2], data[i].A / 255f);
@@ -151,7 +151,7 @@ namespace PELRILOR.Drawing
         private static float[] HSVtoRGB(float[] HSV)
         {
             // Sector of the colour wheel, 60 degrees each; for example 150 gives Hi 2 and f 0.5.
-            int Hi = (int)Math.Floor(HSV[0] / 60) % 6;
+            int Hi = ((int)Math.Floor(HSV[0] / 60) % 6 + 6) % 6;
             float f = HSV[0] / 60 - (float)Math.Floor(HSV[0] / 60);
 
             float p = HSV[2] * (1 - HSV[1]);
