@@ -42,8 +42,8 @@ namespace PELRILOR.Drawing
 					palettecolors.Add(data[i]);
 					id = palettecolors.Count - 1;
 				}
-				// The cast assumes at most 32768 distinct colours. A larger palette would wrap to
-				// negative indexes.
+				// The cast assumes at most 65536 distinct colours. Indexes are read back as
+				// unsigned values.
 				pixs.Add((short)id);
 			}
 			colors = palettecolors.ToArray();
@@ -82,14 +82,14 @@ namespace PELRILOR.Drawing
 			// An index past the end yields opaque black instead of throwing. A negative p still
 			// throws.
 			if (indexes.Length <= p) { return new Color(0, 0, 0, 255); }
-			return colors[indexes[p]];
+			return colors[(ushort)indexes[p]];
 		}
 
 		internal Color[] ToColorArray()
 		{
 			var arr = new Color[indexes.Length];
 			for (int i = 0; i < indexes.Length; i++) {
-				arr[i] = colors[indexes[i]];
+				arr[i] = colors[(ushort)indexes[i]];
 			}
 			return arr;
 		}
