@@ -23,7 +23,7 @@ public class Sprite : Sprite_DrawItem, IScreenElement
   {
     get
     {
-      return (MathF.Max(z, max_z)) / max_z;
+      return (MathF.Min(z, max_z)) / max_z;
     }
   }
 
@@ -36,7 +36,7 @@ public class Sprite : Sprite_DrawItem, IScreenElement
   }
   public Rectangle destination_rect
   {
-    get { return new Rectangle((int)(x - width * ox), (int)(y - height * oy), (int)(width * zoom_x), (int)(height * zoom_y)); }
+    get { return new Rectangle((int)(x - ox * zoom_x), (int)(y - oy * zoom_y), (int)(width * zoom_x), (int)(height * zoom_y)); }
   }
   public int left { get { return (int)(x - ox * zoom_x); } }
   public int top { get { return (int)(y - oy * zoom_y); } }
