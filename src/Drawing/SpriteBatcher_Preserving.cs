@@ -146,9 +146,9 @@ namespace PELRILOR.Drawing {
         /// <param name="transformMatrix"></param>
         public void DrawBatch(SamplerState batchSampler, DepthStencilState depthStencilState, RasterizerState rasterizerState, Matrix transformMatrix)
         {
-            // The opening blend state comes from the first item in sort order, and is Normal when
-            // the list is empty.
-            SpriteBlend blend = _batchItemList.FirstOrDefault()?.blend_type ?? SpriteBlend.Normal;
+            // The opening blend state comes from the first visible item in sort order, and is Normal
+            // when there is none.
+            SpriteBlend blend = _batchItemList.FirstOrDefault(i => i != null && i.visible)?.blend_type ?? SpriteBlend.Normal;
 
             var blendState = GraphicStates.SpriteBlend(blend);
                                 
