@@ -166,7 +166,10 @@ namespace PELRILOR.Drawing
 				if (flash_timer == 0)
 				{
 					flash_hide = false;
-					_flash_color.alpha = 0;
+					if (_flash_color != null)
+					{
+						_flash_color.alpha = 0;
+					}
 				}
 				refresh_color();
 			}
@@ -174,8 +177,8 @@ namespace PELRILOR.Drawing
 
 		public void refresh_color()
 		{
-			// The flash wins whenever its alpha is at least the base colour's alpha.
-			if (_flash_color == null || _color.alpha > _flash_color.alpha)
+			// A visible flash wins whenever its alpha is at least the base colour's alpha.
+			if (_flash_color == null || _flash_color.alpha == 0 || _color.alpha > _flash_color.alpha)
 			{
 				color_effect = this._color.original_color;
 				// Restores the translucency that was saved when the flash took over, and drops the
@@ -183,6 +186,7 @@ namespace PELRILOR.Drawing
 				if (additional_data != null && additional_data[0] != null)
 				{
 					translucency = (bool)additional_data[0];
+					additional_data[0] = null;
 					if (additional_data.Length == 1)
 					{
 						additional_data = null;
@@ -191,10 +195,13 @@ namespace PELRILOR.Drawing
 			}
 			else
 			{
-				// Saves the current translucency in slot 0 before forcing it on, so that blending
-				// the flash does not lose the old setting.
+				// Saves the translucency in slot 0 when the flash first takes over, before forcing
+				// it on, so that blending the flash does not lose the old setting.
 				additional_data = additional_data ?? new object[1];
-				additional_data[0] = _translucency;
+				if (additional_data[0] == null)
+				{
+					additional_data[0] = _translucency;
+				}
 				color_effect = (Microsoft.Xna.Framework.Color)this._flash_color;
 				translucency = true;
 			}
@@ -717,13 +724,23 @@ namespace PELRILOR.Drawing
 					vertices_dirty_h = false;
 				}
 
-				// Width only moves the right column, so the left corners stay as they are.
+				// Width only moves the right column, so the left corners stay as they are, except
+				// that the top left is rebuilt when the perspective pinch must be applied again.
 				if (vertices_dirty_w)
 				{
 					TRX();
 					TRY();
 					BRX();
 					BRY();
+					if (_perspective_x != 0)
+					{
+						TLX();
+						TLY();
+						var x = (vertexTL.Position + vertexTR.Position) / 2;
+						var xx = (vertexTR.Position - vertexTL.Position) / 2;
+						vertexTL.Position = x - xx * _perspective_x;
+						vertexTR.Position = x + xx * _perspective_x;
+					}
 
 					vertices_dirty_w = false;
 				}
