@@ -14,8 +14,11 @@ namespace PELRILOR.Drawing
         public static string gsub(this string text, string pattern, string value)
         {
             var matches = Regex.Matches(text, pattern);
+            var seen = new HashSet<string>();
             foreach (Match ma in matches)
             {
+                if (ma.Value.Length == 0 || !seen.Add(ma.Value))
+                    continue;
                 var list = new List<string>();
                 foreach (Group group in ma.Groups)
                     list.Add(group.Value);
@@ -31,8 +34,11 @@ namespace PELRILOR.Drawing
         public static string gsub(this string text, string pattern, Func<string[], string> func)
         {
             var matches = Regex.Matches(text, pattern);
+            var seen = new HashSet<string>();
             foreach (Match ma in matches)
             {
+                if (ma.Value.Length == 0 || !seen.Add(ma.Value))
+                    continue;
                 var list = new List<string>();
                 foreach (Group group in ma.Groups)
                     list.Add(group.Value);
