@@ -290,6 +290,7 @@ namespace PELRILOR.Drawing
                 {
                     water_current_xcolor = WaterSettings.water_xcolor;
                     PELRILOR.Base.Color c = new PELRILOR.Base.Color(water_current_xcolor);
+                    if (WaterMaxiTiles != null)
                     foreach (var tile in WaterMaxiTiles)
                     {
                         if (tile != null)
@@ -1566,7 +1567,7 @@ namespace PELRILOR.Drawing
                     new short[]{ 03, 04, 15, 08 },
                     new short[]{ 19, 18, 07, 14 }, 
                     new short[]{ 03, 18, 07, 14 }, 
-                    new short[]{ 14, 04, 07, 14 }, 
+                    new short[]{ 19, 04, 07, 14 }, 
                     new short[]{ 01, 02, 13, 14 },
                     new short[]{ 19, 18, 07, 08 }, 
                     new short[]{ 03, 18, 07, 08 }, 
@@ -1574,7 +1575,7 @@ namespace PELRILOR.Drawing
                     new short[]{ 03, 04, 07, 08 }, 
                     new short[]{ 17, 18, 13, 14 }, 
                     new short[]{ 17, 04, 13, 14 }, 
-                    new short[]{ 17, 15, 13, 08 },
+                    new short[]{ 17, 18, 13, 08 },
                     new short[]{ 17, 04, 13, 08 }, 
                     new short[]{ 11, 10, 15, 14 }, 
                     new short[]{ 11, 10, 15, 08 }, 
@@ -1803,7 +1804,7 @@ namespace PELRILOR.Drawing
                         Tile lost_tile3 = tiles[i, j - 1, z - 1];
                         if (lost_tile3 != null)
                             lost_tile3.dispose();
-                        tiles[i, j - 1, z - 1] = SetTile(i, j - 1, z - 1, _map_data[i, j, z - 1], false);
+                        tiles[i, j - 1, z - 1] = SetTile(i, j - 1, z - 1, _map_data[i, j - 1, z - 1], false);
                         process_walls(i, j - 1, z);
                     }
 
@@ -1924,7 +1925,7 @@ namespace PELRILOR.Drawing
                 new short[]{ 03, 04, 15, 08 },
                 new short[]{ 19, 18, 07, 14 }, 
                 new short[]{ 03, 18, 07, 14 }, 
-                new short[]{ 14, 04, 07, 14 }, 
+                new short[]{ 19, 04, 07, 14 }, 
                 new short[]{ 03, 04, 07, 14 },
                 new short[]{ 19, 18, 07, 08 }, 
                 new short[]{ 03, 18, 07, 08 }, 
