@@ -659,9 +659,9 @@ namespace PELRILOR.Drawing
 				// the viewport centre rather than its corner.
 				draw_transform
 					= Matrix.CreateTranslation(new Vector3(xna_viewport.X - _ox, xna_viewport.Y - _oy, 0))
-					* Matrix.CreateTranslation(new Vector3(-xna_viewport.Width / 2, -xna_viewport.Height / 2, 0))
+					* Matrix.CreateTranslation(new Vector3(-xna_viewport.X - xna_viewport.Width / 2, -xna_viewport.Y - xna_viewport.Height / 2, 0))
 					* Matrix.CreateScale(this.zoom, this.zoom, 1)
-					* Matrix.CreateTranslation(new Vector3(xna_viewport.Width / 2, xna_viewport.Height / 2, 0));
+					* Matrix.CreateTranslation(new Vector3(xna_viewport.X + xna_viewport.Width / 2, xna_viewport.Y + xna_viewport.Height / 2, 0));
 
 				// Kept in step with draw_transform so callers can map screen points back into
 				// viewport space.
@@ -757,8 +757,8 @@ namespace PELRILOR.Drawing
 			else if (item is Plane)
 			{
 				planes.Add(item as Plane);
-				// Planes are sorted by descending z, largest first, each time one is added.
-				planes.Sort(new System.Comparison<Plane>((Plane a, Plane b) => b.z.CompareTo(a.z)));
+				// Planes are sorted by ascending z, smallest first, each time one is added.
+				planes.Sort(new System.Comparison<Plane>((Plane a, Plane b) => a.z.CompareTo(b.z)));
 			}
 			else
 			{
