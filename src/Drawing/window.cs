@@ -289,6 +289,7 @@ namespace PELRILOR.Drawing
 
 				rectangle.Height = value;
 				openness_changed();
+				_visibility_dirty = true;
 				_back_rect_dirty = true;
 			}
 		}
@@ -497,6 +498,7 @@ namespace PELRILOR.Drawing
 			{
 				if (_back_opacity == value) { return; }
 				_back_opacity = value;
+				_visibility_dirty = true;
 				if (back_sprites != null)
 				{
 					back_sprites.opacity = _back_opacity;
@@ -825,6 +827,7 @@ namespace PELRILOR.Drawing
 		public virtual void resume()
 		{
 			dispose_back();
+			_back_rect_dirty = true;
 		}
 
 		public bool drawable
