@@ -69,6 +69,7 @@ namespace PELRILOR.Game
 			this.battle_center_y = int.MinValue;
 			this.battle_center_z = int.MinValue;
 			_player_index = index;
+			battle_result = BattleResult.Undecided;
 			player_index_to_lvup_check.Clear();
             player_index_to_lvup_check.Add(_player_index);
             init_members();
@@ -426,11 +427,11 @@ namespace PELRILOR.Game
 			{
 				action_battlers.AddRange(troop.members);
 			}
+			action_battlers.RemoveAll(x => x == null);
             if (GameLogic.IsClassicMode)
             {
                 reset_battle_turn_list();
             }
-			action_battlers.RemoveAll(x => x == null);
 		}
 
         public void reset_battle_turn_list()
