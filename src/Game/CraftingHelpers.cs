@@ -122,6 +122,8 @@ namespace PELRILOR.Game
                 else if (ingredient.slot_type == RecipeSlotType.Switch)
                 {
 
+                    if (GameLogic.map == null)
+                        continue;
                     var res = GameLogic.get_switch_set(null, ingredient.count,
                         event_id, GameLogic.map._map_id, GameLogic.island.island_id, player_index);
 
@@ -268,6 +270,8 @@ namespace PELRILOR.Game
                         break;
                     case RecipeSlotType.Switch:
 
+                        if (GameLogic.map == null)
+                            break;
                         var res = GameLogic.get_switch_set(item, ingredient.count, event_id,
                            GameLogic.map._map_id, GameLogic.island.island_id, player_index);
                         if (!res[ingredient.id])
