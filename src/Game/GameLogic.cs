@@ -639,6 +639,7 @@ namespace PELRILOR.Game
                             if (map.gameEventData.TryGetValue(event_id, out data))
                             {
                                 data.switches[switch_index] = value;
+                                return;
                             }
                             else
                             {
@@ -1648,6 +1649,7 @@ namespace PELRILOR.Game
                         // Set to -1 so that the loop increment restarts placement from the first
                         // island, now that the local placements have been undone.
                         current_island_set = -1;
+                        break;
                     }
                     else
                     {
@@ -1776,6 +1778,8 @@ namespace PELRILOR.Game
                         }
                     }
                 }
+                if (current_island_set < 0)
+                    continue;
                 if (!external_rect.Contains(kvp_island.Value.bounds))
                 {
                     throw new InvalidOperationException();
