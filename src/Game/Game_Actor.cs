@@ -225,18 +225,30 @@ namespace PELRILOR.Game
             // 85 and never also 84.
             if (temp_diff < -30)
             {
+                remove_state(82);
+                remove_state(83);
+                remove_state(84);
                 add_state(85);
             }
             else if (temp_diff < -10)
             {
+                remove_state(82);
+                remove_state(83);
+                remove_state(85);
                 add_state(84);
             }
             else if (temp_diff > 30)
             {
+                remove_state(82);
+                remove_state(84);
+                remove_state(85);
                 add_state(83);
             }
             else if (temp_diff > 10)
             {
+                remove_state(83);
+                remove_state(84);
+                remove_state(85);
                 add_state(82);
             }
             else
@@ -324,7 +336,7 @@ namespace PELRILOR.Game
                 int? ind = empty_slot(it_index);
                 if (ind != null)
                 {
-                    Game_BaseItem item = _equips.ElementAt(ind.Value);
+                    Game_BaseItem item = _equips[i];
                     // Slot 0 and the dual-wield second slot both map to etype 0, so the flag marks
                     // them as weapon slots.
                     item.set_equip(it_index == 0, etype_id);
@@ -458,10 +470,9 @@ namespace PELRILOR.Game
         {
             get
             {
-                // Unlike weapons, this does not skip null entries, so a null slot throws when
-                // enumerated.
+                // Like weapons, this skips null entries.
                 return
-                    _equips.Where(item => item.is_armor)
+                    _equips.Where(item => item != null && item.is_armor)
                            .Select(item => (Armor)item.@object);
             }
         }
@@ -500,16 +511,16 @@ namespace PELRILOR.Game
             // Dropping is only possible when something is equipped in the slot.
             if (drop_old && _equips[equipment_slot_id] == null)
                 drop_old = false;
-            // The trade runs before the type check, so on a type mismatch the new item has already
-            // left the party inventory and the old one has already been returned.
-            if (!trade_item_with_party(item, equips.ElementAt(equipment_slot_id), check_inventory, drop_old, spec_battle_idx))
+            // An item whose etype does not match the slot is rejected before the trade.
+            if (item != null
+                && equip_slots[equipment_slot_id] != ((EquipItem)item.@object).etype_id)
             {
                 refresh();
                 return;
             }
-            // An item whose etype does not match the slot is rejected after the trade.
-            if (item != null
-                && equip_slots[equipment_slot_id] != ((EquipItem)item.@object).etype_id)
+            // The trade runs after the type check, so on a type mismatch no item has left or
+            // returned to the party inventory.
+            if (!trade_item_with_party(item, equips.ElementAt(equipment_slot_id), check_inventory, drop_old, spec_battle_idx))
             {
                 refresh();
                 return;
@@ -782,15 +793,15 @@ namespace PELRILOR.Game
             // With no party there is nothing to trade, so the change goes ahead.
             if (party == null)
                 return true;
-            // Unequipping: the old item goes back to the party and false tells change_equip to
-            // stop without touching the slot.
+            // Unequipping: the old item goes back to the party and true tells change_equip to
+            // clear the slot.
             if (new_item == null)
             {
                 int num_recovered_items = party.gain_item(old_item, 1, battle_index, 0);
                 if(num_recovered_items>0 && old_item!=null && old_item.@object!=null)
                     create_map_loot(old_item, 1, this);
 
-                return false;
+                return true;
 
             }
             else
@@ -2154,7 +2165,7 @@ namespace PELRILOR.Game
             var result = (Game_Actor)MemberwiseClone();
             // Equipment items are cloned so the copy does not share its slot items; other arrays
             // and lists are still shared.
-            result._equips = _equips.Select(gbi => gbi.Clone()).ToArray();
+            result._equips = _equips.Select(gbi => gbi?.Clone()).ToArray();
             return result;
         }
 
@@ -2305,12 +2316,12 @@ namespace PELRILOR.Game
                                 }
                             }
                             
+                            cosplay_equipment = br.ReadArrayOfBin<Game_BaseItem>();
+
                             for (var i = 0; i < cosplay_equipment.Length; i++)
                             {
                                 cosplay_equipment[i] = GameLogic.FixReferences(cosplay_equipment[i]);
                             }
-
-                            cosplay_equipment = br.ReadArrayOfBin<Game_BaseItem>();
 
                             // Before version 222 the table has 16 entries, all -1 meaning no
                             // mapping.
