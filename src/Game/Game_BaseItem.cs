@@ -747,7 +747,7 @@ namespace PELRILOR.Game
 
         public bool broken {
             get {
-                return GameLogic.IsUnbreakableMode == false && durability <= 0 && @object != null && equip_object.max_durability > 0;
+                return GameLogic.IsUnbreakableMode == false && durability <= 0 && equip_object != null && equip_object.max_durability > 0;
             }
         }
         public int get_icon_recolor()
