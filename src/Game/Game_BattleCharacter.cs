@@ -277,8 +277,8 @@ namespace PELRILOR.Game
             {
                 var c = running_commands[j];
                 // c.start is the timer value at start (see Game_ClipCommand), not the frame in the
-                // clip, so after a cursor jump this comparison mixes the two counters.
-                if (clip_cursor <= c.start + c.duration)
+                // clip, so it is compared with the timer, which cursor jumps do not move.
+                if (clip_timer <= c.start + c.duration)
                 {
                     // Uses clip_timer, which never jumps, so a command's progress is not changed
                     // when loops move clip_cursor.
@@ -1294,9 +1294,9 @@ namespace PELRILOR.Game
             }
             if (tar.battler.dead)
             {
-                // The result of the recursive call is dropped, so when the targets run out during
-                // the skip this call still returns false.
-                setNextTargetSerialLoop(command);
+                // The result of the recursive call is passed on, so when the targets run out during
+                // the skip this call returns true.
+                return setNextTargetSerialLoop(command);
             }
             return false;
         }
