@@ -439,13 +439,13 @@ namespace PELRILOR.Game
 				}
 			}
 			add_icon_to_message();
-			if (time < 0)
+			if (delay > 0)
 			{
 				visible = false;
 			}
 		}
 
-		bool _visible; 
+		bool _visible = true; 
 		public bool visible 
 		{
 			get
