@@ -275,7 +275,7 @@ namespace PELRILOR.Game
                 }
             }
             else
-            if (current_rest == 0 || (state == 1 && action_in_progress && stanchezza_rest <= max_stanchezza))
+            if ((current_rest == 0 || (state == 1 && action_in_progress)) && stanchezza_rest <= max_stanchezza)
             {
                 if (action_in_progress && state != 1)
                 {
