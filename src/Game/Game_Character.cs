@@ -983,7 +983,7 @@ namespace PELRILOR.Game {
               break;
             // Builds a pose queue from (p0, p1) to (p2, p3), where the first of each pair is the
             // character index and the second a child step. Each index normally spans children 0 to
-            // 12. A child maps to direction ((c / 3) + 1) * 2 and pattern c % 3, so child 7 gives
+            // 11. A child maps to direction ((c / 3) + 1) * 2 and pattern c % 3, so child 7 gives
             // direction 6 with pattern 1.
             case MoveCommand.Code.START_STEPPING_PATTERN: {
               this.original_direction = this.direction;
@@ -991,7 +991,7 @@ namespace PELRILOR.Game {
               for (var parent_i = (int)p[0]; parent_i <= (int)p[2]; parent_i++)
               {
                 var child_start = 0;
-                var child_end = 12;
+                var child_end = 11;
                 if (parent_i == (int)p[0])
                 {
                   child_start = (int)p[1];
@@ -1137,7 +1137,7 @@ namespace PELRILOR.Game {
       /// <summary>
       /// Tries filter matches in order and keeps the first one that can be reached. Candidates
       /// still owned by the map are claimed for this character during the search and released
-      /// afterwards. With no mesh it returns before releasing them.
+      /// afterwards. With no mesh it releases them and returns.
       /// </summary>
       private void pathfinding_toward_filter(Game_Player closest_player, int filter_index, int impossible_jump) {
         find_path_error path_result = find_path_error.NO_RESULT;
@@ -1151,6 +1151,7 @@ namespace PELRILOR.Game {
             candidates.Add(candidate);
           }
           if (GameLogic.aimesh == null) {
+            GameLogic.map.release_filter_temporary(candidates);
             return;
           }
           for (int i = 0; i < candidates.Count; i++) {
@@ -2035,7 +2036,7 @@ namespace PELRILOR.Game {
       /// its commands are multiplied if that is enabled.
       /// </summary>
       public virtual void force_move_route(MoveRoute move_route) {
-        if (original_move_route != null) {
+        if (original_move_route == null) {
           memorize_move_route();
         }
         this.move_route = move_route;
