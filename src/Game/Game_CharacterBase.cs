@@ -657,7 +657,7 @@ namespace PELRILOR.Game
                         if (slot.particle_gen > 0)
                         {
                             // Directions 2, 4, 6 and 8 map to slot indices 0 to 3.
-                            int dir_i = d / 2 - 1;
+                            int dir_i = this.direction / 2 - 1;
                             DirData data = slot.directions[dir_i];
                             switch (this.direction)
                             {
@@ -1375,7 +1375,7 @@ namespace PELRILOR.Game
                         // above the water line or every tile above it up to the water line is
                         // empty.
                         bool surface = z >= WaterSettings.water_z ||
-                            Enumerable.Range(z, WaterSettings.water_z + 1).All(
+                            Enumerable.Range(z, WaterSettings.water_z - z + 1).All(
                             zi => GameLogic.map.map.tiles[feet_xi, feet_yi, zi + 1] == 0u);
 
                         if (surface)
@@ -1802,7 +1802,7 @@ namespace PELRILOR.Game
                     dz = GameLogic.map.map.calc_land_height(nx, ny, z) - z;
                     if (dz != 0)
                     {
-                        up_is_impassable = true;
+                        down_is_impassable = true;
                     }
                 }
                 else if (ym > 1 - col_y && ny < GameLogic.map.height - 1)
