@@ -76,16 +76,13 @@ namespace PELRILOR.Game {
 				y = br.ReadSingle();
 				z = br.ReadInt32();
 			}
-			if (GameData_World.version_id < 132) { return; }
-			move_speed = br.ReadInt32();
+			if (GameData_World.version_id >= 132) {
+				move_speed = br.ReadInt32();
+			}
 
 
 
-			if (GameData_World.version_id < 196) { return; }
-
-
-
-			if (position_changed) {
+			if (GameData_World.version_id >= 196 && position_changed) {
 				dir = br.ReadInt32();
 			}
 
