@@ -600,6 +600,10 @@ namespace PELRILOR.Game {
 			}
 
 			// A periodic ticket is re-added after it runs unless it was cancelled during that run.
+			if (events_to_remove.Count > 0) {
+				remove_schedules();
+				refresh();
+			}
 			if (sched.period != 0 && !currently_running_schedule_removed) {
 				sched.last_counter = counter;
 				sched.next_iteration();
@@ -625,9 +629,9 @@ namespace PELRILOR.Game {
 		}
 
 		internal void event_id_changed(int island_id, int map_id, int old_id, int new_id) {
-			// Only event_id is compared; island_id and map_id are not checked here.
+			// Only tickets on the given island and map with the old event id are changed.
 			foreach (var pair in scheduleList) {
-				if (pair.Value.event_id == old_id)
+				if (pair.Value.event_id == old_id && pair.Value.island_id == island_id && pair.Value.map_id == map_id)
 					pair.Value.event_id = new_id;
 			}
 		}
