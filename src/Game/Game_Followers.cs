@@ -826,8 +826,8 @@ namespace PELRILOR.Game
 				if (follower_dx)
 				{
 
-					int start = (int)x_start + simme;
-					for (int temp_x = start; temp_x <= (start + Math.Max(0, elem_to_place.Count() - 1)); temp_x++)
+					int start = (int)x_start - simme;
+					for (int temp_x = start; temp_x <= (x_start + Math.Max(0, elem_to_place.Count() - 1)); temp_x++)
 					{
 						if (simmetrico && (temp_x == target.x))
 							continue;
