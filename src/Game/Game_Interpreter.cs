@@ -843,7 +843,7 @@ namespace PELRILOR.Game
             {
                 static_power = get_int_or_variable(1, 2);
             }
-            player.suggest_equip((int)_params[0], 10, GameLogic.map.events[event_id]);
+            player.suggest_equip((int)_params[0], static_power, GameLogic.map.events[event_id]);
         }
 
         void c_RestartBackgroundSound()
@@ -1320,7 +1320,7 @@ namespace PELRILOR.Game
             }
 
             var erase = (int)_params[0] > 0;
-            var caller_type = _params.Length >= 6 ? (int)_params[6] : 0; //TYPE
+            var caller_type = _params.Length > 6 ? (int)_params[6] : 0; //TYPE
             var event_1_id = (int)_params[4]; //EVENTO di riferimento
             int island_id = this.island_id;
             Game_Character rif_char = null;
@@ -1387,7 +1387,7 @@ namespace PELRILOR.Game
         /// </summary>
         void c_ExploreMapCartography()
         {
-            var caller_type = _params.Length >= 6 ? (int)_params[6] : 0; //TYPE
+            var caller_type = _params.Length > 6 ? (int)_params[6] : 0; //TYPE
             var event_1_id = (int)_params[4];
             int island_id = this.island_id;
             Game_Character rif_char = null;
@@ -1843,7 +1843,7 @@ namespace PELRILOR.Game
 
             // With a localisation key the lines come from localisation and any plain continuation
             // lines in the list are skipped.
-            if (speechname != null)
+            if (!string.IsNullOrEmpty(speechname))
             {
                 var lines = new PELRILOR.Base.LocString(speechname).localization_array;
                 // A missing key is replaced by a visible error line, so the message still opens
@@ -2558,6 +2558,7 @@ namespace PELRILOR.Game
             // A count of zero skips the body entirely, and its loop entry is still pushed.
             if (count == 0)
             {
+                branch[indent] = 0;
                 command_skip();
                 return;
             }
@@ -2582,6 +2583,7 @@ namespace PELRILOR.Game
             
             if (characters == null || characters.Count == 0)
             {
+                branch[indent] = 0;
                 command_skip();
                 return;
             }
@@ -2894,7 +2896,7 @@ namespace PELRILOR.Game
             for (int i = (int)_params[0]; i <= (int)_params[1]; i++)
             {
                 // Commands without a target set parameter compute a value but write nothing.
-                if (_params.Length > 7)
+                if (_params.Length > 8)
                 {
                     var variable_set2 = get_variable_set((int)_params[8]);
                     if (variable_set2 == null) { return; }
@@ -3591,7 +3593,7 @@ namespace PELRILOR.Game
                 int amount_given = game_event.inventory.gain_item(item, value, -1);
                 if (amount_given > 0)
                 {                
-                    generate_drop(game_event, item, value, false);
+                    generate_drop(game_event, item, amount_given, false);
                 }
                 return 0;
             }
@@ -4384,7 +4386,7 @@ namespace PELRILOR.Game
             bool force_reset = Convert.ToBoolean(_params[8]);
             bool place_player_first = false;
             // Activity flags start at parameter 10.
-            bool[] activities = new bool[_params.Length - 10];
+            bool[] activities = new bool[Math.Max(0, _params.Length - 10)];
             int grid_size_x = (int)_params[5];
             int grid_size_y = (int)_params[6];
             int grid_pack = (int)_params[7];
