@@ -1378,10 +1378,9 @@ namespace PELRILOR.Game {
                     item_count.Item1.is_equippable = owner_actor == null ? false : owner_actor.equippable(item_count.Item1);
                     var diff = gain_item(item_count.Item1, item_count.Item2, sort: true);
                     // Items that no longer fit after re-adding are passed to
-                    // throw_item_away_action with their full original count, not with the part
-                    // that did not fit.
+                    // throw_item_away_action with the part that did not fit.
                     if (diff > 0) {
-                        if (throw_item_away_action != null) throw_item_away_action(item_count.Item1, item_count.Item2);
+                        if (throw_item_away_action != null) throw_item_away_action(item_count.Item1, diff);
                     }
                 }
             }
@@ -1610,7 +1609,7 @@ namespace PELRILOR.Game {
         }
 
         internal void remove_first_with_tag(int tag_id, int amount) {
-            internal_lose_tag(tag_id, amount, 0);
+            internal_lose_tag(tag_id, amount, -1);
         }
 
         private int internal_lose_tag(int tag, int amount, int fav_bag_index) {
