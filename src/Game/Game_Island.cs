@@ -677,7 +677,7 @@ namespace PELRILOR.Game
                     {
                         // Player-added events are keyed by the absolute id, so a negative id maps
                         // to its positive key. The first event for a key wins.
-                        if (!external_map.events.ContainsKey(-item.id))
+                        if (!external_map.events.ContainsKey(Math.Abs(item.id)))
                         {
 							if (item.id < 0)
 							{
