@@ -310,7 +310,7 @@ namespace PELRILOR.Game {
                 ((EventImplementation)impl).dx = x_in_new - ((EventImplementation)impl).x;
 
                 ((EventImplementation)impl).y = (int)y_in_new;
-                ((EventImplementation)impl).dx = y_in_new - ((EventImplementation)impl).y;
+                ((EventImplementation)impl).dy = y_in_new - ((EventImplementation)impl).y;
 
             }
 
@@ -614,6 +614,12 @@ namespace PELRILOR.Game {
 			bool breaking = new_damage >= tile_maxhp;
 			// Inside, for layers above 2, the model tiles in layers 3 to 5 are handled together.
 			if (!outside && point.Z > 2) {
+				if (breaking && carpet_depth >= 0) {
+					this.gameplay_begin_carpet_editing(point);
+					this.remove_and_drop_carpet(point, carpet_depth, drop_if_broken);
+					this.gameplay_end_carpet_editing();
+					new_damage = 0;
+				}
 				for (int dispersed_model_z = 3; dispersed_model_z < 6; dispersed_model_z ++) {
 					if (map.tiles[point.X, point.Y, dispersed_model_z] > 1) {
 						Point3 new_point = new Point3(point.X,point.Y, dispersed_model_z);
@@ -631,7 +637,7 @@ namespace PELRILOR.Game {
 				this.full_tiles_refresh(true);
 				if (breaking) {
 					if (tileInfo.placeable) {
-						if (drop_if_broken) {
+						if (drop_if_broken && carpet_depth < 0) {
 							this.drop_tileid(point, tileInfo);
 						}
 					}
@@ -764,7 +770,7 @@ namespace PELRILOR.Game {
 						uint id_of_carpet = uncombined_carpet / 48;
 						if (id_of_carpet > 0) {
 							TileInfo tileInfo = DataBase.tiles[(int) id_of_carpet];
-							if (id_of_carpet != 0 && tileInfo.placeable) {
+							if (id_of_carpet != 0 && tileInfo.placeable && drop) {
 								drop_tileid(point, tileInfo);
 							}
 						}
