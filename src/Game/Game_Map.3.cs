@@ -1030,7 +1030,7 @@ namespace PELRILOR.Game
 				z = ground_height_map[i];
 
 				gameplay_change_shadow(x, y, z, 16);
-				for (int z_rest = z; z_rest < ground_height_map[i + 1]; z_rest++)
+				for (int z_rest = z; y > 0 && z_rest < ground_height_map[i + 1]; z_rest++)
 				{
 					if (map.tiles[x, y-1, z_rest + 1] > 1)
 					{
