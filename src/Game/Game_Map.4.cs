@@ -47,7 +47,7 @@ namespace PELRILOR.Game
             bool new_position;
 
             //null version, as long as event data is the same, floating point version
-            if ((new_event.template.id != impl.template_id))
+            if ((new_event.template?.id != impl.template_id))
                 new_position = true;
             else
             {
@@ -557,7 +557,7 @@ namespace PELRILOR.Game
             var carpet_autotileinfo_id = (uint)(new_carpet_tile_id * 48);
             var carpet_layer = DataBase.tiles[new_carpet_tile_id].layer;
 
-            var new_carpet_ids  = new uint[Math.Max(carpet_layer-1, 3)];
+            var new_carpet_ids  = new uint[Math.Max(carpet_layer, 3)];
 
             for (int i = 0; i < new_carpet_ids.Length; i++)
                 new_carpet_ids[i] = uint.MaxValue;
