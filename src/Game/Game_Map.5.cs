@@ -227,6 +227,10 @@ namespace PELRILOR.Game
 								yield return null;
 								yield break;
 							}
+							if (implList != null){
+								resultList = implListToEventForFilter(implList);
+								implList = null;
+							}
 							float radius = cmd.parameters[0];
 							// Distance is compared squared to avoid a square root. For example, a
 							// radius of 3 keeps x when dx²+dy² < 9, so a point exactly on the
@@ -361,13 +365,21 @@ namespace PELRILOR.Game
 						}break;
 						case FilterCommand.Code.Z_COMPARE:{
 							int comp_operator = cmd.parameters[0];
-							// Z comparisons read current_event.z without the null guard that the
-							// coordinate commands use.
+							// Z_COMPARE reads current_event.z, so it uses the same null guard as
+							// the coordinate commands.
+							if (current_event == null){
+								yield return null;
+								yield break;
+							}
 							resultList = resultList.Where(x => !x.erased && value_comparison(x.z, comp_operator, current_event.z));
 						}break;
 						case FilterCommand.Code.Z_DISTANCE:{
 							int comp_operator = cmd.parameters[0];
 							int value_2 = cmd.parameters[1];
+							if (current_event == null){
+								yield return null;
+								yield break;
+							}
 							// Z_DISTANCE compares against the caller's height plus an offset. For
 							// example, operator 1 with offset 2 at z=5 keeps characters with z >=
 							// 7.
@@ -396,9 +408,13 @@ namespace PELRILOR.Game
 								resultList = implListToEventForFilter(implList);
 								implList = null;
 							}
-							// The cast throws if the caller is not a Game_Event, and it returns
-							// null for a null caller.
-							int current_id = (current_event as Game_Event).id;
+							// This command needs a calling Game_Event; any other caller yields a
+							// single null.
+							if (current_ev == null){
+								yield return null;
+								yield break;
+							}
+							int current_id = current_ev.id;
 							int value2 = GameLogic.get_variable_set(cmd.parameters[2], current_id, map_id, GameLogic.island.island_id, player.player_index)[cmd.parameters[3]];
 							resultList = resultList.Where(x => GameLogic.get_variable_set(cmd.parameters[0], x.id, map_id, GameLogic.island.island_id, player.player_index)[cmd.parameters[1]] == value2);
 						}break;
@@ -606,7 +622,7 @@ namespace PELRILOR.Game
 			if (type == "closest") {
 				// An empty path counts as "no path yet", so unreachable candidates never win. Ties
 				// keep the earlier candidate.
-				if (result.Count() == 0 || pathFindingPath.Count() < result.Count()) {
+				if (pathFindingPath.Count() > 0 && (result.Count() == 0 || pathFindingPath.Count() < result.Count())) {
 					result = pathFindingPath;
 					ev = ev2;
 				}
