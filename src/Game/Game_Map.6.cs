@@ -92,9 +92,9 @@ namespace PELRILOR.Game {
                 var myVehicle = vehicles.
                     FirstOrDefault(x => x.original_event_id == event_id);
                 vehicles.Remove(myVehicle);
-                // FirstOrDefault may find no vehicle, and the code reads myVehicle.original_event
-                // afterwards.
-                if (myVehicle.original_event != null) 
+                // FirstOrDefault may find no vehicle, so myVehicle is checked before
+                // myVehicle.original_event is read.
+                if (myVehicle != null && myVehicle.original_event != null) 
                     myVehicle.original_event.linked_to_vehicle = false;
 
             } else {
@@ -379,7 +379,7 @@ namespace PELRILOR.Game {
             int count = 0;
 
             foreach (Game_Player p in GameLogic.players) {
-                if (p.party.reinforcement_player_index < 0 && !p.is_passenger) {
+                if (p != null && p.party.reinforcement_player_index < 0 && !p.is_passenger) {
                     count++;
                     lcx += p.last_real_x;
                     // Height lifts the camera target: each z level moves it up by tileDepth / 32
