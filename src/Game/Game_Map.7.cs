@@ -882,9 +882,12 @@ namespace PELRILOR.Game
                             {
                                 removed++;
                             }
-                            // The tile is added to the breaking list even when the first damage
-                            // removed it. This keeps it for the retry loop on later calls.
-                            frozen_tiles_breaking.Add(frozen_tile);
+                            else
+                            {
+                                // The tile is added to the breaking list only when the first damage
+                                // did not remove it. This keeps it for the retry loop on later calls.
+                                frozen_tiles_breaking.Add(frozen_tile);
+                            }
                         }
                         else
                         {
