@@ -55,9 +55,9 @@ namespace PELRILOR.Game
 				frozen_tiles_by_z.RemoveAll(x => x.Count == 0);//Facilitates deletion of empty lists
 
 
-				// Picks the first list whose z is at or below the tile's; with no such list the
+				// Picks the last list whose z is at or above the tile's; with no such list the
 				// tile goes to the front.
-				List<int[]> frozen_col_le = frozen_tiles_by_z .FirstOrDefault(x => x .FirstOrDefault()[2] <= tile[2]);
+				List<int[]> frozen_col_le = frozen_tiles_by_z .LastOrDefault(x => x .FirstOrDefault()[2] >= tile[2]);
 				if(frozen_col_le == null)
 				{
 					frozen_tiles_by_z .Insert(0, new List<int[]>(){ tile });
