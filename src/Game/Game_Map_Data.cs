@@ -125,7 +125,7 @@ namespace PELRILOR.Game
 			{ // align ids
 				// Older data could hold loot whose stored id differs from its dictionary key; all
 				// ids are then reset to their keys.
-				if(Map.current_version_id < 127)
+				if(Map.current_version_id < 127 && loot != null)
 				{
 					bool any_key_different = false;
 					foreach(var kv in loot)
