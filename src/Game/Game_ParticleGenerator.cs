@@ -169,11 +169,10 @@ namespace PELRILOR.Game
             {
                 float radius = data.radius.generate();
                 s_angle = data.phi.generate();
-                float phi_angle_radians = MathHelper.ToRadians(s_angle);
+                float phi_angle_radians = MathHelper.ToRadians(s_angle + angle);
                 coords[0] += (float)(radius * Math.Cos(phi_angle_radians));
-                // Only the y offset includes the generator angle, while the x offset uses phi
-                // alone.
-                coords[1] += (float)(radius * Math.Sin(phi_angle_radians + angle));
+                // Both offsets include the generator angle as well as phi.
+                coords[1] += (float)(radius * Math.Sin(phi_angle_radians));
             }
             else
                 s_angle = 0;
