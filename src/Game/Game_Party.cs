@@ -758,12 +758,11 @@ namespace PELRILOR.Game
 				battle_actors.Remove(actor_id);
 				caterpillar.Remove(actor_id);
 				refresh_noreinf_actors();
-				// refresh_survival runs before the shares are subtracted; the hunger and thirst
-				// setters then trigger it again because the values change.
+				// The shares are subtracted before refresh_survival clamps the totals to the
+				// smaller maximum of the remaining party.
+				_hunger -= actor_hunger;
+				_thirst -= actor_thirst;
 				refresh_survival();
-
-				hunger -= actor_hunger;
-				thirst -= actor_thirst;
             }
 
 
