@@ -2338,8 +2338,8 @@ namespace PELRILOR.Game
 		{
 			int actor_index = i / 3 + 1;
 			int prev_cursor = quick_bar_cursor;
-			quick_bar_cursor = ((i + 1 + actor_index) %
-				quick_bar_total_slot_count) - 1;
+			quick_bar_cursor = (i + actor_index) %
+				quick_bar_total_slot_count;
 			if (quick_bar_cursor == prev_cursor)
 				activate_quick_bar_slot(quick_bar_cursor);
 		}
@@ -2939,9 +2939,9 @@ namespace PELRILOR.Game
 			{
 				if (tapestry)
 				{
-					int final_dest_x_floor = (int)final_dest_y;
-					if (final_dest_x_floor != final_dest_y)
-						final_dest_y = 1 + (int)final_dest_y;
+					int final_dest_x_floor = (int)final_dest_x;
+					if (final_dest_x_floor != final_dest_x)
+						final_dest_x = 1 + (int)final_dest_x;
 				}
 				GameLogic.map.gameplay_addEvent(eventTemplate_to_build.id, current_building_item_variant_id,
 					final_dest_x, final_dest_y, final_dest_z, this, false);
@@ -3418,10 +3418,9 @@ namespace PELRILOR.Game
 			transferring = br.ReadBoolean();
 			new_island_id = br.ReadInt32();
 			new_map_id = br.ReadInt32();
-			// new_x and new_y are written as floats but read back with ReadInt32. Both are four
-			// bytes, so the stream stays aligned.
-			new_x = br.ReadInt32();
-			new_y = br.ReadInt32();
+			// new_x and new_y are written as floats and read back as floats.
+			new_x = br.ReadSingle();
+			new_y = br.ReadSingle();
 			new_z = br.ReadInt32();
 			new_direction = br.ReadInt32();
 			player_index = br.ReadInt32();
@@ -4312,7 +4311,7 @@ namespace PELRILOR.Game
 							var subgraph = vehicle_hc.original_event.sub_character_slots[i];
 							if (subchar != null && subgraph != null && subgraph.character_name != null)
 								subchar.character_index = 1;
-							else
+							else if (subchar != null)
 								subchar.character_index = 0;
 						}
 					}
