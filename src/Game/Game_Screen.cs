@@ -1011,7 +1011,7 @@ namespace PELRILOR.Game
 				#region storm lightning
 				if (weather_type == Rpg.WeatherType.storm)
 				{
-					next_strike--;
+					next_strike -= this.weather_update_schedule;
 					if(next_strike <= 0)
 					{
 						this.lighting_strike();
