@@ -116,7 +116,7 @@ namespace PELRILOR.Game
 		{
 			// Returns without changes when the world data or switches are not loaded yet, which
 			// can happen during load or save.
-			if (PELRILOR.Rpg.DataBase.world == null || PELRILOR.Game.GameLogic.switches == null || GameLogic.world.active_islands == null)
+			if (PELRILOR.Rpg.DataBase.world == null || PELRILOR.Game.GameLogic.switches == null || GameLogic.world == null || GameLogic.world.active_islands == null)
 				return;
 
 			GameLogic.world.refresh_active_islands();
