@@ -247,6 +247,7 @@ namespace PELRILOR.Game
 					if (reservation.map_id == GameLogic.map.map_id && reservation.island_id ==
 						GameLogic.island.island_id && GameLogic.map.events.TryGetValue(reservation.map_event_id, out game_event)) {
 						this.interpreter.setup(reservation.player_index, game_event.list, game_event.id, 0);
+						return;
 					}
 				} else {
 					//共有イベント
