@@ -110,6 +110,7 @@ namespace PELRILOR.Game
 					sum += member.tgr;
 				}
 				float tgr_rand = GM.rand() * sum;
+				int count_before = alive_targets.Count;
 				foreach (Game_Battler member in alive_targets)
 				{
 					tgr_rand -= member.tgr;
@@ -121,6 +122,12 @@ namespace PELRILOR.Game
 						alive_targets.Remove(member);
 						break;
 					}
+				}
+				// Covers a value that ends up not below zero, such as a total threat of 0.
+				if (alive_targets.Count == count_before)
+				{
+					result.Add(alive_targets[0]);
+					alive_targets.RemoveAt(0);
 				}
 			}
 			return result.ToArray();
