@@ -331,7 +331,7 @@ namespace PELRILOR.Game
 
         /// <summary>
         /// Hidden only when the event's z is below the visibility table at all four corners of its
-        /// footprint. Positions whose top-left corner is off the map always count as visible.
+        /// footprint. Positions whose top-left or bottom-right corner is off the map always count as visible.
         /// </summary>
         public bool visible()
         {
@@ -346,6 +346,8 @@ namespace PELRILOR.Game
             };
 
             if (!GameLogic.map.map.valid(position_on_map.X, position_on_map.Y - 2))
+                return true;
+            if (!GameLogic.map.map.valid(position_on_map.X + map_character_x_dif, position_on_map.Y + map_character_y_dif - 2))
                 return true;
 
             var restrictor_left_up = GameLogic.map.map.visibility_ztable[(int)(position_on_map.X), (int)(position_on_map.Y - 2)];
@@ -392,7 +394,7 @@ namespace PELRILOR.Game
         /// </summary>
         public void get_off(int player_index_off)
         {
-            this.driving = false;
+            this.driving = this.additional_players.Count > 0;
             if (this.original_event == null)
             {
                 MyDebug.Break();
