@@ -203,6 +203,8 @@ namespace PELRILOR.Game
         {
             this.wave_points = contour_points;
             external_wave_points.Clear();
+            last_vchunk_x = int.MinValue;
+            last_vchunk_y = int.MinValue;
             frames_to_next_refresh = 0;
         }
     }
