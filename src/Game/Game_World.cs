@@ -986,13 +986,13 @@ namespace PELRILOR.Game {
 			var fow_updates = new SparseMatrix2Val<List<Point3>>(fogofwar.size_x, fogofwar.size_y);
 
 			void add_to_cell(Point3 point, int xx, int yy) {
-				// The list is created before the bounds checks, and the write happens only when
-				// the cell is inside the matrix.
-				if (fow_updates[xx, yy] == null) fow_updates[xx, yy] = new List<Point3>();
+				// The list is created after the bounds checks, so only cells inside the matrix
+				// are touched.
 				if (yy < 0) return;
 				if (xx < 0) return;
 				if (xx > fow_updates.size_x - 1) return;
 				if (yy > fow_updates.size_y - 1) return;
+				if (fow_updates[xx, yy] == null) fow_updates[xx, yy] = new List<Point3>();
 				fow_updates[xx, yy].Add(point);
 			}
 
@@ -1106,14 +1106,14 @@ namespace PELRILOR.Game {
 			var parent_x = x;
 			var parent_y = y;
 			if (island_id == 0) {
-				if (DataBase.world.loop_xy) DataBase.world.wrap_xy(ref x, ref y);
+				if (DataBase.world.loop_xy) DataBase.world.wrap_xy(ref parent_x, ref parent_y);
 			}
 			else {
 				var r = IslandPosition(island_id);
 				parent_x += r.X + GraphicSettings.map_border;
 				parent_y += r.Y + GraphicSettings.map_border;
 
-				if (DataBase.world.loop_xy) DataBase.world.wrap_xy(ref x, ref y);
+				if (DataBase.world.loop_xy) DataBase.world.wrap_xy(ref parent_x, ref parent_y);
 				if (r.Contains((float)parent_x, (float)parent_y)) return island_id;
 			}
 			// An abstract island id returns 0 here, unless it is the target of a randomized
@@ -1135,14 +1135,14 @@ namespace PELRILOR.Game {
 			var parent_x = x;
 			var parent_y = y;
 			if (island_id == 0) {
-				if (DataBase.world.loop_xy) DataBase.world.wrap_xy(ref x, ref y);
+				if (DataBase.world.loop_xy) DataBase.world.wrap_xy(ref parent_x, ref parent_y);
 			}
 			else {
 				var r = IslandPosition(island_id);
 				parent_x += r.X + GraphicSettings.map_border;
 				parent_y += r.Y + GraphicSettings.map_border;
 
-				if (DataBase.world.loop_xy) DataBase.world.wrap_xy(ref x, ref y);
+				if (DataBase.world.loop_xy) DataBase.world.wrap_xy(ref parent_x, ref parent_y);
 				r.Inflate(-GraphicSettings.map_border,-GraphicSettings.map_border);
 				if (r.Contains((float)parent_x, (float)parent_y)) return island_id;
 			}
@@ -1179,12 +1179,12 @@ namespace PELRILOR.Game {
 			var removed = 0;
 			if (eve == null) {
 				if (island_id < 0) {
-					removed = this.mapPins.RemoveAll(x => x.island_id == island_id && x.map_id == map_id && x.event_id == -1 && x.X==dX && x.Y==dY);
+					removed = this.mapPins.RemoveAll(x => x.island_id == island_id && x.map_id == map_id && (x.event_id == -1 || x.event_id == -999) && x.X==dX && x.Y==dY);
 				} else {
 					// When dX and dY are both 0, every pin of the map that is not tied to an event
 					// is removed.
 					if (dX == 0 && dY == 0) { // remove everything inside the map
-						removed = this.mapPins.RemoveAll(x => x.island_id == island_id && x.map_id == map_id && x.event_id == -1);
+						removed = this.mapPins.RemoveAll(x => x.island_id == island_id && x.map_id == map_id && (x.event_id == -1 || x.event_id == -999));
 					} else {
 						removed = this.mapPins.RemoveAll(x => x.island_id == island_id && x.map_id == map_id && x.X == dX && x.Y == dY);
 					}
@@ -1226,7 +1226,6 @@ namespace PELRILOR.Game {
 
 		internal void add_invisiblewall(Rectangle rect, bool keep_outside) {
 			var ws = new InvisibleWall(rect, keep_outside);
-			invisibleWalls = new List<InvisibleWall>();
 			invisibleWalls.Add(ws);
 		}
 		/// <summary>
