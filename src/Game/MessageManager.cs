@@ -153,10 +153,9 @@ namespace PELRILOR.Game
             if (messageQueue.Count > 0)
             {
                 QueuedMessage first = messageQueue.Peek();
-                // Indexes the messages array directly, so the queued player's slot must be
-                // non-null here.
-                Game_Message firstMessage = GameLogic.messages[first.player_index];
-                if (firstMessage.busy)
+                // A missing array or slot counts as idle; ShowMessageInternal creates it.
+                Game_Message firstMessage = GameLogic.messages?[first.player_index];
+                if (firstMessage != null && firstMessage.busy)
                     return;
 
                 // Delay counts down only while the target message is idle. With delay 3, the entry
@@ -285,21 +284,27 @@ namespace PELRILOR.Game
         }
 
         /// <summary>
-        /// Blank or whitespace-only choices are skipped, so a choice's index can differ from its
-        /// index in actions whenever an earlier entry is skipped.
+        /// Blank or whitespace-only choices are skipped, and each shown choice still runs the
+        /// action at its original index in actions.
         /// </summary>
         public static void setup_choices(int player_index, string[] choices, Action[] actions, MessageCancelType cancel_type)
         {
             Game_Message message = GameLogic.messages[player_index];
+            List<int> action_indices = new List<int>();
+            int index = 0;
             foreach (var choice in choices)
             {
                 if (!String.IsNullOrWhiteSpace(choice))
+                {
                     message.choices.push(choice);
+                    action_indices.Add(index);
+                }
+                index++;
             }
             message.choice_cancel_type = cancel_type;
             // Adds a handler and does not replace earlier ones, so handlers from earlier setups
             // stay attached unless Game_Message clears them.
-            message.choice_proc += (n) => actions[n]();
+            message.choice_proc += (n) => actions[action_indices[n]]();
         }
 
         /// <summary>
