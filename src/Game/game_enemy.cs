@@ -99,7 +99,7 @@ namespace PELRILOR.Game
 
 				if (GameLogic.IsClassicMode)
 				{
-					var pool_sp = data.actions.FirstOrDefault( x => x.condition_type == Rpg.Enemy.Action.Type.ClassicPoolSP);
+					var pool_sp = data.actions.FirstOrDefault( x => x != null && x.condition_type == Rpg.Enemy.Action.Type.ClassicPoolSP);
 					if (pool_sp != null)
 					{
 						// Pool parameters are start value, regen per turn and maximum, in that
@@ -108,7 +108,7 @@ namespace PELRILOR.Game
 						classic_pool_spr = pool_sp.condition_params[1];
 						classic_pool_spm = pool_sp.condition_params[2];
 					}
-					var pool_mp = data.actions.FirstOrDefault(x => x.condition_type == Rpg.Enemy.Action.Type.ClassicPoolMP);
+					var pool_mp = data.actions.FirstOrDefault(x => x != null && x.condition_type == Rpg.Enemy.Action.Type.ClassicPoolMP);
 					if (pool_mp != null)
 					{
 						classic_pool_mp = pool_mp.condition_params[0];
@@ -375,9 +375,9 @@ namespace PELRILOR.Game
 					depth++;
 				} else if (type == Rpg.Enemy.Drop_item.Type.IfVariable) {
 					depth++;
-				} else 	if (type == Rpg.Enemy.Drop_item.Type.Else) {
-					// Else lowers depth like End, so skipping an If body stops at its Else, which
-					// then runs.
+				} else 	if (type == Rpg.Enemy.Drop_item.Type.Else && depth == 1) {
+					// Else lowers depth like End only at the skipped branch's own level, so
+					// skipping an If body stops at its Else, which then runs.
 					depth--;	
 				} else if (type == Rpg.Enemy.Drop_item.Type.End) {
 					depth--;
@@ -493,8 +493,7 @@ namespace PELRILOR.Game
 		private bool condition_met_pool_sp(int player_index, Rpg.Enemy.Action action)
 		{
 			// The action needs the pool strictly above its second parameter, while
-			// pay_special_action_cost takes the fourth parameter; the payment has no lower bound
-			// here.
+			// pay_special_action_cost takes the fourth parameter; the payment stops at zero.
 			return (classic_pool_sp > action.condition_params[1]);
 		}
 		
@@ -733,7 +732,7 @@ namespace PELRILOR.Game
 			//check if the enemy has actions that the enemy can perform
 			//ie ones with valid conditions and such
 			var actions = (from a in enemy.actions 
-			               where action_valid(a) select a);
+			               where a != null && action_valid(a) select a);
 			
 			// With no valid action the slots keep whatever base.make_actions left in them.
 			if (actions.Count() == 0)
@@ -958,11 +957,11 @@ namespace PELRILOR.Game
 				}
 				else if (rpg_action.condition_type == Rpg.Enemy.Action.Type.ClassicPoolMP)
 				{
-					classic_pool_mp -= rpg_action.condition_params[3];
+					classic_pool_mp = Math.Max(classic_pool_mp - rpg_action.condition_params[3], 0);
 				}
 				else if (rpg_action.condition_type == Rpg.Enemy.Action.Type.ClassicPoolSP)
 				{
-					classic_pool_sp -= rpg_action.condition_params[3];
+					classic_pool_sp = Math.Max(classic_pool_sp - rpg_action.condition_params[3], 0);
 				}
 			}				  
 		}
