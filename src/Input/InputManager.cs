@@ -1181,7 +1181,7 @@ namespace PELRILOR.Input
 					int num3 = InputManager.input_to_gamepad_index[j];
 					// Connection is compared against this slot's state from the previous frame, so
 					// the connect log, capability refresh and event run once per connect.
-					bool isConnected = InputManager.gamepads[j].IsConnected;
+					bool isConnected = refresh_old_gamepads ? InputManager.oldGamepads[j].IsConnected : InputManager.gamepads[j].IsConnected;
 					GamePadState gamePadState = InputManager.GamePadGetState(num3);
 					InputManager.gamepads[j] = InputManager.DeadZoneFix(gamePadState);
 					if (gamePadState.IsConnected)
@@ -2148,10 +2148,10 @@ namespace PELRILOR.Input
 			// other combination gives null.
 			Buttons virtualButtons = InputManager.gamepads[player_index].GetVirtualButtons();
 			Buttons[] array = (from int f in Enum.GetValues(typeof(Buttons))
-			where (f & (int)virtualButtons) == f
+			where f != 0 && (f & (int)virtualButtons) == f
 			select f).Cast<Buttons>().ToArray<Buttons>();
-			// The zero-valued Buttons member matches every mask, so it is excluded as a single
-			// press.
+			// The zero-valued Buttons member matches every mask, so it is excluded from the
+			// array.
 			if (array.Length == 1 && array[0] != 0)
 			{
 				return array[0];
