@@ -161,6 +161,7 @@ namespace PELRILOR.Input
                 // Here the short press is resolved on a release event that arrives after the
                 // window. Without one, nothing fires and the state stays WaitingSecondPress.
                 if (now - time_first_release > time_for_double_press) {
+                    state = State.WaitingFirstPress;
                     return ShortPressed();
                 }
             } else if (state == State.WaitingFirstRelease) {
