@@ -329,7 +329,10 @@ namespace PELRILOR.Input
 
         public static GamePadState GetState(List<TouchLocation> game_space_touches)
         {
-            showTouchInput = delayShowTouch;
+            // In digital move mode the fade timer is driven by ParseDigitalMove, so it is only
+            // refreshed here for the other modes or while the pad is forced.
+            if (pad_active_forced || (InputManager.touch_move_mode != MovementVirtualControlMode.Digital && InputManager.touch_move_mode != MovementVirtualControlMode.FixedDigital))
+                showTouchInput = delayShowTouch;
             if (pad_active_forced)
             {
                 // Reads PrincipalButtonDestCountourRect, so the button layout must already exist
