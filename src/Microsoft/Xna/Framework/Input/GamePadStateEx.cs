@@ -67,6 +67,12 @@ namespace Microsoft.Xna.Framework.Input
                 virtualButtons |= Buttons.Start;
             if (state.IsButtonDown(Buttons.Back))
                 virtualButtons |= Buttons.Back;
+            if (state.IsButtonDown(Buttons.LeftStick))
+                virtualButtons |= Buttons.LeftStick;
+            if (state.IsButtonDown(Buttons.RightStick))
+                virtualButtons |= Buttons.RightStick;
+            if (state.IsButtonDown(Buttons.BigButton))
+                virtualButtons |= Buttons.BigButton;
 
             var leftThumb = state.ThumbSticks.Left;
             var rightThumb = state.ThumbSticks.Right;
