@@ -29,9 +29,8 @@ namespace Microsoft.Xna.Framework.Input
                 _v = _v | (int)(_state.Triggers.Left > triggerPressedThreshold ? Buttons.LeftTrigger : 0);
                 Buttons _buttons = (Buttons)(_v | (int)(_state.Triggers.Right > triggerPressedThreshold ? Buttons.RightTrigger : 0));
 
-                // The rebuilt state carries only these buttons, so the D-pad flags of the original
-                // state are dropped.
-                _state = new GamePadState(_state.ThumbSticks.Left, _state.ThumbSticks.Right, _state.Triggers.Left, _state.Triggers.Right, _buttons);
+                // The rebuilt state carries these buttons and keeps the D-pad of the original state.
+                _state = new GamePadState(_state.ThumbSticks, _state.Triggers, new GamePadButtons(_buttons), _state.DPad);
             }
 
             return _state;
