@@ -449,7 +449,7 @@ namespace PELRILOR.Rpg
                 // The whole brush must sit brushDrawCage cells inside the grid, otherwise the
                 // stamp is skipped. This margin keeps the neighbour reads in checkAdjacentHeight
                 // and setGrassyAround inside the array, up to a look distance of 8.
-                if (center.X - brushRadius < brushDrawCage || center.X + brushRadius > grid.GetLength(0) - brushDrawCage || center.Y - brushRadius < brushDrawCage || center.Y + brushRadius > grid.GetLength(1) - brushDrawCage)
+                if (center.X - brushRadius < brushDrawCage || center.X + brushRadius >= grid.GetLength(0) - brushDrawCage || center.Y - brushRadius < brushDrawCage || center.Y + brushRadius >= grid.GetLength(1) - brushDrawCage)
                 {
                     return;
                 }
