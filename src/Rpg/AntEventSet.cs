@@ -78,20 +78,22 @@ namespace PELRILOR.Rpg
 
             foreach (AntEventCondition e in events)
             {
-                // Carpet entries of -1 still index DataBase.tiles, so each listed value must be a
-                // valid tile index there.
+                // Carpet entries of -1 are skipped; every other listed value must be a valid tile
+                // index in DataBase.tiles.
                 if (e.carpets != null && e.carpets.Length > 0)
                 {
-                    bool exit = false;
+                    bool exit = e.carpets.All(c => c < 0);
                     foreach (int c in e.carpets)
                     {
+                        if (c < 0) continue;
                         // A carpet id packs tile index times 48 plus a sub-index, so dividing by
                         // 48 recovers the tile; the layer slot comes from the candidate tile's own
                         // layer. With 192 that is tile 4, with 432 tile 9.
                         if (grid[x, y].carpet_id[DataBase.tiles[c].layer] / 48 == c) exit = true;
                     }
                     // A condition with a non-empty carpet list is dropped unless at least one
-                    // listed tile sits on the cell; a null or empty list accepts any carpet.
+                    // listed tile sits on the cell; a null or empty list, or one holding only -1
+                    // entries, accepts any carpet.
                     if (!exit) continue;
                 }
 
@@ -281,11 +283,11 @@ namespace PELRILOR.Rpg
                 // layers below 5 or the later branch never fills.
                 if (i == DataBase.tiles[4].layer)
                 {
-                    event_bees.carpets[i] = 192;
+                    event_bees.carpets[i] = 4;
                 }
                 else if (i == DataBase.tiles[9].layer)
                 {
-                    event_bees.carpets[i] = 432;
+                    event_bees.carpets[i] = 9;
                 }
                 else
                 {
@@ -306,11 +308,11 @@ namespace PELRILOR.Rpg
             {
                 if (i == DataBase.tiles[4].layer)
                 {
-                    event_cricket.carpets[i] = 192;
+                    event_cricket.carpets[i] = 4;
                 }
                 else if (i == DataBase.tiles[9].layer)
                 {
-                    event_cricket.carpets[i] = 432;
+                    event_cricket.carpets[i] = 9;
                 }
                 else
                 {
@@ -347,11 +349,11 @@ namespace PELRILOR.Rpg
             {
                 if (i == DataBase.tiles[4].layer)
                 {
-                    event_grass.carpets[i] = 192;
+                    event_grass.carpets[i] = 4;
                 }
                 else if (i == DataBase.tiles[9].layer)
                 {
-                    event_grass.carpets[i] = 432;
+                    event_grass.carpets[i] = 9;
                 }
                 else
                 {
@@ -372,11 +374,11 @@ namespace PELRILOR.Rpg
             {
                 if (i == DataBase.tiles[4].layer)
                 {
-                    event_dried_grass.carpets[i] = 192;
+                    event_dried_grass.carpets[i] = 4;
                 }
                 else if (i == DataBase.tiles[9].layer)
                 {
-                    event_dried_grass.carpets[i] = 432;
+                    event_dried_grass.carpets[i] = 9;
                 }
                 else
                 {
@@ -398,11 +400,11 @@ namespace PELRILOR.Rpg
             {
                 if (i == DataBase.tiles[4].layer)
                 {
-                    event_flower.carpets[i] = 192;
+                    event_flower.carpets[i] = 4;
                 }
                 else if (i == DataBase.tiles[9].layer)
                 {
-                    event_flower.carpets[i] = 432;
+                    event_flower.carpets[i] = 9;
                 }
                 else
                 {
@@ -423,11 +425,11 @@ namespace PELRILOR.Rpg
             {
                 if (i == DataBase.tiles[4].layer)
                 {
-                    event_dolphin.carpets[i] = 192;
+                    event_dolphin.carpets[i] = 4;
                 }
                 else if (i == DataBase.tiles[9].layer)
                 {
-                    event_dolphin.carpets[i] = 432;
+                    event_dolphin.carpets[i] = 9;
                 }
                 else
                 {
@@ -448,11 +450,11 @@ namespace PELRILOR.Rpg
             {
                 if (i == DataBase.tiles[4].layer)
                 {
-                    event_bat.carpets[i] = 192;
+                    event_bat.carpets[i] = 4;
                 }
                 else if (i == DataBase.tiles[9].layer)
                 {
-                    event_bat.carpets[i] = 432;
+                    event_bat.carpets[i] = 9;
                 }
                 else
                 {
@@ -473,11 +475,11 @@ namespace PELRILOR.Rpg
             {
                 if (i == DataBase.tiles[4].layer)
                 {
-                    event_Seagull.carpets[i] = 192;
+                    event_Seagull.carpets[i] = 4;
                 }
                 else if (i == DataBase.tiles[9].layer)
                 {
-                    event_Seagull.carpets[i] = 432;
+                    event_Seagull.carpets[i] = 9;
                 }
                 else
                 {
