@@ -39,6 +39,11 @@ namespace PELRILOR.Rpg
             return true;
         }
 
+        public override int GetHashCode()
+        {
+            return id;
+        }
+
         /// <summary>
         /// int.MinValue marks "not computed yet"; the priority is read from features once and not
         /// recomputed if features change afterwards.
