@@ -192,7 +192,7 @@ namespace PELRILOR.Rpg
 
 			// The packed recolor is built only from PreviewIngredient slots, each mapped to its
 			// item's ingredient_color. A null result from get_recolor_packed becomes 0.
-			return CraftedProperties.get_recolor_packed(r.ingredients.Where((x) => x.slot_type == Recipe.RecipeSlotType.PreviewIngredient).Select((x) => DataBase.items[x.id].ingredient_color).ToArray()) ?? 0;
+			return CraftedProperties.get_recolor_packed(r.ingredients.Where((x) => x.slot_type == Recipe.RecipeSlotType.PreviewIngredient && x.id < 1000).Select((x) => DataBase.items[x.id].ingredient_color).ToArray()) ?? 0;
 
 		}
 
