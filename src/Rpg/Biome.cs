@@ -240,7 +240,7 @@ namespace PELRILOR.Rpg
 
             public object[] get_parameters_as_objects()
             {
-                return data.Select(x => ((object) x)).ToArray();
+                return (data ?? new int[0]).Select(x => ((object) x)).ToArray();
             }
 
             /// <summary>
