@@ -129,9 +129,9 @@ namespace PELRILOR.Rpg
                     else
                         anim_name = DataBase.animations[parameters[1] - 1].name;
 
-                    // The offset is shown only when there are at least three parameters, and the
+                    // The offset is shown only when there are at least four parameters, and the
                     // display then reads index 3.
-                    if (parameters.Length < 3)
+                    if (parameters.Length < 4)
                         r += $"Animation <{anim_name}> on {(RelativeTo) parameters[0]}";
                     else r += $"Animation <{anim_name}> on {(RelativeTo) parameters[0]} ({parameters[2]},{parameters[3]})";
                     break;
