@@ -91,7 +91,7 @@ namespace PELRILOR.Rpg
 
         public object[] get_parameters_as_objects()
         {
-            return data.Select(x => (object) x).ToArray();
+            return (data ?? new int[0]).Select(x => (object) x).ToArray();
         }
 
         public void clear()
@@ -138,7 +138,7 @@ namespace PELRILOR.Rpg
                 case Type.Variable:
                     return $"{DataBase.system.make_var_name(2, get_parameter(0), true)} = {get_parameter(1)}";
                 case Type.Switch:
-                    return DataBase.system.make_sw_name(2, data[0], true) + " = " + (get_parameter(1) > 0 ? "ON" : "OFF");
+                    return DataBase.system.make_sw_name(2, get_parameter(0), true) + " = " + (get_parameter(1) > 0 ? "ON" : "OFF");
                 case Type.InventorySize:
                     return $"Inventory Size : {data[0]}";
                 case Type.InventoryArmor:
