@@ -445,7 +445,7 @@ namespace PELRILOR.Rpg
             if (write_single_data)
             {
                //I will write each entry individually.
-               //there's no need to delete the old files, since they will be overwritten by the new ones.
+               //old files past the new length are deleted after the loop; the others are overwritten by the new ones.
                var p = path.Split('/');
                var last = p[1];
                var before = p[0];
@@ -480,6 +480,16 @@ namespace PELRILOR.Rpg
                   {
                      write_data(array[i], realname);
                      t.touched = false;
+                  }
+               }
+               foreach (var file in fileManager.GetFiles(before, "*.bin", false))
+               {
+                  var n = Path.GetFileNameWithoutExtension(file);
+                  Match match = compiled_digit_regex.Match(n);
+                  int ind;
+                  if (match.Success && int.TryParse(match.Value, out ind) && ind >= array.Length)
+                  {
+                     fileManager.DeleteFile(Path.Combine(before, n) + ".bin");
                   }
                }
             }
@@ -1690,11 +1700,11 @@ namespace PELRILOR.Rpg
          var sysrpg_clone = system.BinaryClone<SystemRpg>();
          sysrpg_clone.colored_lists = DataBase.system.colored_lists.BinaryClone<ColoredList>();
          LocalDictionary[] dics = new LocalDictionary[LocString.Dictionaries.Length];
-         // Starts at 1 because slot 0 is never loaded; every other slot must be loaded or this
-         // throws.
+         // Starts at 1 because slot 0 is never loaded; slots not yet loaded stay null in the
+         // snapshot.
          for (int i = 1; i < LocString.Dictionaries.Length; i++)
          {
-            dics[i] = LocString.Dictionaries[i].BinaryClone<LocalDictionary>(); //this is where the dictionaries are slow...
+            dics[i] = LocString.Dictionaries[i]?.BinaryClone<LocalDictionary>(); //this is where the dictionaries are slow...
          }
          LocString.dic_locked = true; //to avoid stuff like changing colored variables and autogen words in the middle of file read operations
          var res = new Database_Instance
@@ -1748,12 +1758,14 @@ namespace PELRILOR.Rpg
       /// </summary>
       public static void restore(Database_Instance copy)
       {
+         clear_cached_crafting();
+         clear_cached_islands();
          var old_version = SystemRpg.reading_version_id;
          SystemRpg.reading_version_id = DataBase.version; // the clone should be made with this version.
          LocString.Dictionaries = new LocalDictionary[copy.dictionaries.Length];
          for (int i = 1; i < copy.dictionaries.Length; i++)
          {
-            LocString.Dictionaries[i] = copy.dictionaries[i].BinaryClone<LocalDictionary>();//slowness shouldn't matter from now on...
+            LocString.Dictionaries[i] = copy.dictionaries[i]?.BinaryClone<LocalDictionary>();//slowness shouldn't matter from now on...
          }
          LocString.dic_locked = true;
          DataBase.actors = copy.actors.BinaryClone<Actor>();
@@ -1806,7 +1818,7 @@ namespace PELRILOR.Rpg
          {
             if (i != null)
             {
-               if (!String.IsNullOrWhiteSpace(i?.name.key))
+               if (!String.IsNullOrWhiteSpace(i?.name?.key))
                {
                   all_items.Add(i.id, i);
                }
