@@ -131,9 +131,9 @@ namespace PELRILOR.Rpg
 		public override string ToString()
 		{
 			if (delta == 0)
-				return value.ToString();
+				return value.ToString(CultureInfo.InvariantCulture);
 			// Writes the same forms Parse accepts, so text round-trips.
-			return string.Format("{0}{1}{2}", valueL, typeSign, valueR);
+			return string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", valueL, typeSign, valueR);
 		}
 		private string typeSign
 		{
