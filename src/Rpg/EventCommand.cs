@@ -473,9 +473,10 @@ namespace PELRILOR.Rpg
 
 			// An empty type array is written as null. ReadArrayOf<int>(true) on the reading side
 			// is paired with this.
+			int[] written_types = types;
 			if(types!=null && types.Length==0)
-				types = null;
-			bw.Write(types);
+				written_types = null;
+			bw.Write(written_types);
 
 			// Same zero-count convention as arrays, so a command whose listarrayint was never
 			// filled still round-trips.
@@ -1168,7 +1169,7 @@ namespace PELRILOR.Rpg
 						}
 						break;
 					case Code.ConditionalBranch:
-						var par_id2 = (int)item.parameters[0];
+						var par_id2 = (int)item.parameters[1];
 						var par_id2_item = par_id2 - 10000;
 						if ((ConditionalBranchType)item.parameters[0] == ConditionalBranchType.Item) {
 							if (current_item.type == ItemType.item && current_item.list_id == par_id2_item) {
@@ -2242,7 +2243,7 @@ namespace PELRILOR.Rpg
 							+ (string)DataBase.actors[(int)parameters[0]].name + " in " + parameters[1].ToString();
 					case Code.ChangeActorClass:
 						return tabs + ">" + string.Format("\\C[{0}]Change Actor Class -> ", party_command_color)
-							+ (string)DataBase.actors[(int)parameters[0]].name + " becomes " + (string)DataBase.classes[(int)parameters[0]].name;
+							+ (string)DataBase.actors[(int)parameters[0]].name + " becomes " + (string)DataBase.classes[(int)parameters[1]].name;
 					case Code.ChangeDurability:
 						return tabs + ">" + string.Format("\\C[{0}]Change Durability {1} {2} {3}", party_command_color, DataBase.system.terms.etypes[ints[2]],
 						traduci_iterate_actor_var(ints[0], ints[1], ints[6]),
