@@ -106,9 +106,9 @@ namespace PELRILOR.Rpg
             if (variants != null)
                 foreach (var variant in variants)
                 {
-                    // The pages array is created only when it is null, so an existing array keeps
-                    // its old length.
-                    if (variant.pages == null)
+                    // The pages array is recreated when it is null or its length differs from the
+                    // base page count.
+                    if (variant.pages == null || variant.pages.Length != pages.Length)
                         variant.pages = new Page[pages.Length];
                     //default to pages if no deviation is declared
                     if (variant.defined_pages == null)
@@ -258,8 +258,8 @@ namespace PELRILOR.Rpg
             {
                 if (page.conditions != null)
                 {
-                    // For ITEM conditions, parameters[0] is compared with the item id.
-                    if (page.conditions.Any(x => x.code == Page.ConditionCode.ITEM && x.parameters[0] == current_item.id))
+                    // For ITEM conditions, parameters[1] is compared with the item id.
+                    if (page.conditions.Any(x => x.code == Page.ConditionCode.ITEM && x.parameters[1] == current_item.id))
                         return true;
                 }
                 if (EventCommand.references(page.list, current_item))
@@ -274,8 +274,8 @@ namespace PELRILOR.Rpg
                 if (page.conditions != null)
                 {
                     // Crafted items are stored in ITEM conditions with 10000 added. For example,
-                    // parameters[0] = 10005 matches the crafted item whose list_id is 5.
-                    if (page.conditions.Any(x => x.code == Page.ConditionCode.ITEM && current_item.type == ItemType.item && current_item.list_id == x.parameters[0] - 10000))
+                    // parameters[1] = 10005 matches the crafted item whose list_id is 5.
+                    if (page.conditions.Any(x => x.code == Page.ConditionCode.ITEM && current_item.type == ItemType.item && current_item.list_id == x.parameters[1] - 10000))
                         return true;
                 }
                 if (EventCommand.references(page.list, current_item))
@@ -368,7 +368,7 @@ namespace PELRILOR.Rpg
         /// </summary>
         public void set_tag(int tag, bool value)
         {
-            if (tags.Contains(tag))
+            if (tags != null && tags.Contains(tag))
             {
                 if (!value)
                 {
@@ -711,8 +711,8 @@ namespace PELRILOR.Rpg
                                     parameters[2]
                                 );
                             case ConditionCode.ITEM:
-                                // For ITEM, parameters[1] indexes DataBase.items, while
-                                // references() compares parameters[0] with the item id.
+                                // For ITEM, parameters[1] indexes DataBase.items and
+                                // parameters[0] indexes DataBase.filters.
                                 return string.Format("Item {0} in {1}'s inventory", DataBase.items[parameters[1]].name, DataBase.filters[parameters[0]].name);
                             case ConditionCode.ACTOR:
                                 return string.Format("Actor {0} in Party", DataBase.actors[parameters[0]].name);
