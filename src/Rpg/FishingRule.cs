@@ -143,22 +143,22 @@ namespace PELRILOR.Rpg
           case RuleCode.Weapon:
           case RuleCode.Armor:
           case RuleCode.Item:
-            // For reward rules data_id is shown as the T value, value2 as the rate and value3 as
+            // For reward rules data_id is shown as the T value, value2 as the rate and value1 as
             // the quantity.
-            var id = data_id; var rate = value2; var qt = value3;
+            var id = data_id; var rate = value2; var qt = value1;
             var rt = string.Format("{0} T{1}[Rate:{2}]", Text_Extensions.indent, id, rate);
             switch (code)
             {
               case RuleCode.Item:
-                // data_id decides the table and value1 is the index into it; for example data_id
-                // 2001 with value1 2005 reads placeable_events[5].
-                if (data_id > 2000) return string.Format("{0} {1} x{2}", rt, DataBase.placeable_events[(value1 - 2000)].ToStringEx(ListDisplayMode.IconColoredName), qt);
-                if (data_id > 1000) return string.Format("{0} {1} x{2}", rt, DataBase.placeable_tiles[(value1 - 1000)].ToStringEx(ListDisplayMode.IconColoredName), qt);
-                return string.Format("{0} {1} x{2}", rt, DataBase.items[value1].ToStringEx(ListDisplayMode.IconColoredName), qt);
+                // value3 decides the table and is also the index into it; for example value3
+                // 2005 reads placeable_events[5].
+                if (value3 > 2000) return string.Format("{0} {1} x{2}", rt, DataBase.placeable_events[(value3 - 2000)].ToStringEx(ListDisplayMode.IconColoredName), qt);
+                if (value3 > 1000) return string.Format("{0} {1} x{2}", rt, DataBase.placeable_tiles[(value3 - 1000)].ToStringEx(ListDisplayMode.IconColoredName), qt);
+                return string.Format("{0} {1} x{2}", rt, DataBase.items[value3].ToStringEx(ListDisplayMode.IconColoredName), qt);
               case RuleCode.Armor:
-                return string.Format("{0} {1} x{2}", rt, DataBase.getPreconfArmor(value1).ToStringEx(ListDisplayMode.IconColoredName), qt);
+                return string.Format("{0} {1} x{2}", rt, DataBase.getPreconfArmor(value3).ToStringEx(ListDisplayMode.IconColoredName), qt);
               case RuleCode.Weapon:
-                return string.Format("{0} {1} x{2}", rt, DataBase.getPreconfWeapon(data_id).ToStringEx(ListDisplayMode.IconColoredName), qt);
+                return string.Format("{0} {1} x{2}", rt, DataBase.getPreconfWeapon(value3).ToStringEx(ListDisplayMode.IconColoredName), qt);
             }
             return "??? Feature non traducibile ???";
         }
