@@ -121,7 +121,7 @@ namespace PELRILOR.Rpg
             // Bounds are previewed only when a single family is listed. The distances are
             // percentages of the island size: with distanceFromOvest 10 and width 200, startX is
             // 20 and, with distanceFromEst 10, endX is 180.
-            if (list.GetLength(0) == 1)
+            if (list.GetLength(0) == 1 && families[list[0, 0]] != null)
             {
                 AntFamily af = families[list[0, 0]];
 
