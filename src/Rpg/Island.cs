@@ -264,7 +264,7 @@ namespace PELRILOR.Rpg
             loaded_maps = new List<Map>();
             // A new id is one past the highest existing island id, or 0 when there is no world or
             // no islands.
-            id = (DataBase.world?.islands?.Keys?.Max() + 1) ?? 0;
+            id = (DataBase.world?.islands?.Keys?.DefaultIfEmpty(-1).Max() + 1) ?? 0;
         }
 
         public Island(int id, string name, Rectangle bounds)
