@@ -480,10 +480,10 @@ public static class LanguagePreferences
             rres.AddRange(chars.Select(_ => _.ToString()));
 
 
-            // Characters are swapped between rows: the last character of row 3 ends row 0, and the
+            // Characters are swapped between rows: the last character of row 2 ends row 0, and the
             // skipped first character of row 0 ends row 3.
             if (i == 0)
-                rres.Add(res[3].Last().ToString());
+                rres.Add(res[2].Last().ToString());
             
             if (i == 3)
                 rres.Add(res[0].First().ToString());
