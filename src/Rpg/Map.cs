@@ -2076,9 +2076,12 @@ namespace PELRILOR.Rpg
             eventTemplateIdsThatAreColliders = new HashSet<int>();
             foreach (var event_template in DataBase.event_templates)
             {
+                if (event_template == null)
+                {
+                    continue;
+                }
                 event_template.is_ai_collider = false;
-                if (event_template == null
-                    || string.IsNullOrWhiteSpace(event_template.name))
+                if (string.IsNullOrWhiteSpace(event_template.name))
                 {
                     continue;
                 }
