@@ -504,16 +504,16 @@ namespace PELRILOR.Rpg
                     calc1[item.x, item.y] += 100;
                     if (item.z > 0)
                     {
-                        // Assumes the tile is not on the map's outer border. Otherwise these
-                        // indices fall outside calc1.
-                        calc1[item.x - 1, item.y] += 1;
-                        calc1[item.x + 1, item.y] += 1;
-                        calc1[item.x , item.y + 1] += 1;
-                        calc1[item.x , item.y - 1] += 1;
-                        calc1[item.x - 1, item.y - 1] += 1;
-                        calc1[item.x + 1, item.y - 1] += 1;
-                        calc1[item.x - 1, item.y + 1] += 1;
-                        calc1[item.x + 1, item.y + 1] += 1;
+                        // On the map's outer border, neighbours that fall outside calc1 are
+                        // skipped.
+                        for (int nx = item.x - 1; nx <= item.x + 1; nx++)
+                        {
+                            for (int ny = item.y - 1; ny <= item.y + 1; ny++)
+                            {
+                                if ((nx != item.x || ny != item.y) && nx >= 0 && ny >= 0 && nx < calc1.GetLength(0) && ny < calc1.GetLength(1))
+                                    calc1[nx, ny] += 1;
+                            }
+                        }
                     }
                 }
             }
