@@ -215,6 +215,10 @@ namespace PELRILOR.Rpg
 
             this.id_nodes_to_recycle.Clear();
             this.id_connections_to_recycle.Clear();
+            if (this.list_nodes == null)
+                this.list_nodes = new List<MapNode>();
+            if (this.connections == null)
+                this.connections = new List<MapNode.Connection>();
             this.list_nodes.Clear();
             this.connections.Clear();
 
@@ -237,6 +241,10 @@ namespace PELRILOR.Rpg
                 {
                     // A link's other end is whichever endpoint is not this node.
                     var conn = this.connections[id_conn];
+                    if (conn == null)
+                    {
+                        continue;
+                    }
                     int n;
                     if (conn.node_id_a == node.id)
                     {
@@ -265,11 +273,10 @@ namespace PELRILOR.Rpg
             }
             else
             {
-                // Each loop runs until it meets a node, so an empty row or column in that
-                // direction has no stopping point.
+                // Each loop runs until it meets a node or the edge of the map.
                 int c_x = x;
                 int c_y = y;
-                while (this.nodes[c_x, c_y, z] == null)
+                while (c_x < this.nodes.size_x - 1 && this.nodes[c_x, c_y, z] == null)
                 {
                     c_x++;
                     if (this.nodes[c_x, c_y, z] != null)
@@ -280,7 +287,7 @@ namespace PELRILOR.Rpg
                 c_x = x;
                 // c_x moves back to x here, but the search then continues in the negative x
                 // direction.
-                while (this.nodes[c_x, c_y, z] == null)
+                while (c_x > 0 && this.nodes[c_x, c_y, z] == null)
                 {
                     c_x--;
                     if (this.nodes[c_x, c_y, z] != null)
@@ -288,7 +295,7 @@ namespace PELRILOR.Rpg
                         connected_nodes.Add(this.nodes[c_x, c_y, z].id);
                     }
                 }
-                while (this.nodes[c_x, c_y, z] == null)
+                while (c_y < this.nodes.size_y - 1 && this.nodes[c_x, c_y, z] == null)
                 {
                     c_y++;
                     if (this.nodes[c_x, c_y, z] != null)
@@ -297,7 +304,7 @@ namespace PELRILOR.Rpg
                     }
                 }
                 c_y = y;
-                while (this.nodes[c_x, c_y, z] == null)
+                while (c_y > 0 && this.nodes[c_x, c_y, z] == null)
                 {
                     c_y--;
                     if (this.nodes[c_x, c_y, z] != null)
@@ -336,7 +343,7 @@ namespace PELRILOR.Rpg
 
             bool open_col_1 = tile_alive
                 && y != 0
-                && (map.tiles[x, y + 1, cool_h2] == 0);
+                && (map.tiles[x, y - 1, cool_h2] == 0);
 
             bool open_col_2 = tile_alive
             && (y != map.width - 1)
@@ -354,14 +361,15 @@ namespace PELRILOR.Rpg
                 open_col_1 || open_col_2 ||
                 is_floor_line_1 || is_floor_col_1)
             {
-                // nodeA is reassigned by the later create_node calls, so a flag set after one of
-                // them lands on the neighbour node, not on the cell's own node.
+                // nodeA is reassigned by the later create_node calls, so the cell's own node is
+                // kept in node_cell for its side flags.
                 var nodeCreate = create_node(x, y, z, out nodeA);
+                var node_cell = nodeA;
                 if (nodeCreate)
                 {
-                    if (open_line_1 || (is_floor_line_1 && z != cool_h))
+                    if (open_line_1)
                     {
-                        nodeA.obstacles[1] = true;
+                        node_cell.obstacles[1] = true;
                     }
                     else if (is_floor_line_1 && z != cool_h)
                     {
@@ -396,9 +404,9 @@ namespace PELRILOR.Rpg
                         create_node(x - 1, y, cool_h, out nodeA);
                     }
 
-                    if (open_line_2 || (is_floor_line_1 && z != cool_h1))
+                    if (open_line_2)
                     {
-                        nodeA.obstacles[2] = true;
+                        node_cell.obstacles[2] = true;
                     }
                     else if (is_floor_line_1 && z != cool_h1)
                     {
@@ -430,9 +438,9 @@ namespace PELRILOR.Rpg
                         create_node(x + 1, y, cool_h1, out nodeA);
                     }
 
-                    if (open_col_1 || (is_floor_col_1 && z != cool_h2))
+                    if (open_col_1)
                     {
-                        nodeA.obstacles[3] = true;
+                        node_cell.obstacles[3] = true;
                     }
                     else if (is_floor_col_1 && z != cool_h2)
                     {
@@ -464,9 +472,9 @@ namespace PELRILOR.Rpg
                         create_node(x, y - 1, cool_h2, out nodeA);
                     }
 
-                    if (open_col_2 || (is_floor_col_1 && z != cool_h3))
+                    if (open_col_2)
                     {
-                        nodeA.obstacles[0] = true;
+                        node_cell.obstacles[0] = true;
                     }
                     else if (is_floor_col_1 && z != cool_h3)
                     {
@@ -722,10 +730,11 @@ namespace PELRILOR.Rpg
             this.nodes = new SparseMatrix3Bin<MapNode>(
                        map.width, map.height, map.depth);
             // Each loaded node returns to its own cell. A null entry in list_nodes, left by a
-            // freed id, would fail here.
+            // freed id, is skipped.
             foreach (var node in this.list_nodes)
             {
-                this.nodes[node.x, node.y, node.z] = node;
+                if (node != null)
+                    this.nodes[node.x, node.y, node.z] = node;
             }
 
             // Only the enumerator is created; MoveNext is never called, so no nodes are generated
@@ -1655,6 +1664,8 @@ namespace PELRILOR.Rpg
 
             int dif_yb_ya = (int)Math.Abs(nodea.Y - nodeb.Y);
             int dif_xb_xa = (int)Math.Abs(nodea.X - nodeb.X);
+            int step_x = nodeb.X < nodea.X ? -1 : 1;
+            int step_y = nodeb.Y < nodea.Y ? -1 : 1;
             // When the points differ by more than one cell on both axes, the whole inner rectangle
             // is tested. For example, (2,2) to (5,6) tests x 3..4 and y 3..5. This case measures
             // height from level 3, not from nodea.Z.
@@ -1699,19 +1710,19 @@ namespace PELRILOR.Rpg
                     for (int i = 1; i < dif_xb_xa; i++)
                     {
                         int z = map.calc_land_height(
-                            (int)nodea.X + i, (int)nodea.Y, (int)nodea.Z
+                            (int)nodea.X + i * step_x, (int)nodea.Y, (int)nodea.Z
                         );
                         bool return_stuf;
                         if (for_build_mesh)
                         {
                             return_stuf =
-                                 this.event_matrix_map[(int)nodea.X + i, (int)nodea.Y, z] != null
+                                 this.event_matrix_map[(int)nodea.X + i * step_x, (int)nodea.Y, z] != null
                                   || Math.Abs(z - nodea.Z) > dim_ostacle;
                         }
                         else
                         {
                             return_stuf =
-                                 this.event_matrix_map[(int)nodea.X + i, (int)nodea.Y, z] != null
+                                 this.event_matrix_map[(int)nodea.X + i * step_x, (int)nodea.Y, z] != null
                                  || Math.Abs(z - nodea.Z) > dim_ostacle
                                      ||
                                  (
@@ -1761,15 +1772,15 @@ namespace PELRILOR.Rpg
 
                     for (int i = 1; i < dif_yb_ya; i++)
                     {
-                        int z = map.calc_land_height((int)nodea.X, (int)nodea.Y + i, (int)nodea.Z);
+                        int z = map.calc_land_height((int)nodea.X, (int)nodea.Y + i * step_y, (int)nodea.Z);
                         bool return_stuf;
                         if (for_build_mesh)
                         {
-                            return_stuf = this.event_matrix_map[(int)nodea.X, (int)nodea.Y + i, z] != null || Math.Abs(z - nodea.Z) > dim_ostacle;
+                            return_stuf = this.event_matrix_map[(int)nodea.X, (int)nodea.Y + i * step_y, z] != null || Math.Abs(z - nodea.Z) > dim_ostacle;
                         }
                         else
                         {
-                            return_stuf = this.event_matrix_map[(int)nodea.X, (int)nodea.Y + i, z] != null || Math.Abs(z - nodea.Z) > dim_ostacle
+                            return_stuf = this.event_matrix_map[(int)nodea.X, (int)nodea.Y + i * step_y, z] != null || Math.Abs(z - nodea.Z) > dim_ostacle
                                  || (
                                      (z < 3 && water_behave == water_behave.ONLY_ABOVEWATER) ||
                                      (z >= 3 && water_behave == water_behave.ONLY_UNDERWATER)
@@ -1865,19 +1876,19 @@ namespace PELRILOR.Rpg
             node_start.distanceToEnd = calculate_distance_with_xyz(node_start.x, node_start.y, node_start.z, node_end.x, node_end.y, node_end.z);
             openList.Add(node_start.id);
             openListNode.Add(node_start);
-            // Ordered by g + h. Later additions are appended and the list is not resorted, so
-            // nodes are expanded in the order they were opened.
+            // Ordered by g + h. The list is sorted again before each expansion, so the open node
+            // with the lowest g + h is expanded first.
             openList = openList.OrderBy(x => list_nodes[x].minCostStart + list_nodes[x].distanceToEnd).ToList();
 
             while (openList.Count > 0)
             {
+                openList = openList.OrderBy(x => list_nodes[x].minCostStart + list_nodes[x].distanceToEnd).ToList();
                 var currentNodeId = openList.First();
                 var currentNode = list_nodes[currentNodeId];
                 openList.RemoveAt(0);
 
-                // Links are tried cheapest first. Null link slots from dispose_node are not
-                // filtered here, so they would fail.
-                foreach (var conn_current in currentNode.connections.OrderBy(x => connections[x].cost))
+                // Links are tried cheapest first. Null link slots from dispose_node are skipped.
+                foreach (var conn_current in currentNode.connections.Where(x => connections[x] != null).OrderBy(x => connections[x].cost))
                 {
                     var connection_current = connections[conn_current];
                     int n;
