@@ -157,18 +157,17 @@ namespace PELRILOR.Rpg
             db_target_id = br.ReadInt32();
             free_space_for_new_particles = br.ReadBoolean();
             _color = br.ReadInt32();
-            // The first gate checks the version of the stream being read, while the inner gates
-            // check the current system version. Each later block is read only when the earlier one
-            // is present.
+            // Every gate checks the version of the stream being read. Each later block is read only
+            // when the earlier one is present.
             if (SystemRpg.reading_version_id >= 196)
             {
                 exit_rotation_linked = br.ReadBoolean();
-                if (DataBase.system.version_id >= 207)
+                if (SystemRpg.reading_version_id >= 207)
                 {
                     radial = br.ReadBoolean();
                     this.radius.binary_read(br);
                     this.phi.binary_read(br);
-                    if (DataBase.system.version_id >= 217)
+                    if (SystemRpg.reading_version_id >= 217)
                         phi_rotation_linked = br.ReadBoolean();
                 }
             }
