@@ -91,8 +91,8 @@ namespace PELRILOR.Rpg
 
 
     /// <summary>
-    /// A blank name gets the default; a duplicate gets _1, _2 and so on until unique. The scan also
-    /// covers this object if it is already in the list.
+    /// A blank name gets the default; a duplicate gets _1, _2 and so on until unique. The scan skips
+    /// this object if it is already in the list.
     /// </summary>
     public void validate_name()
     {
@@ -100,7 +100,7 @@ namespace PELRILOR.Rpg
       if (string.IsNullOrWhiteSpace(name))
         name = Vocab.get("negame_default_slot_name");
       var basename = name;
-      while (DataBase.playerInfos.Any(x => x.name == name))
+      while (DataBase.playerInfos.Any(x => x != this && x.name == name))
       {
         name = string.Format("{0}_{1}", basename, index);
         index++;
