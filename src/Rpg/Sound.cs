@@ -740,7 +740,7 @@ namespace PELRILOR.Rpg
 
             // A jingle paused the BGM. Once the jingle ends, the BGM resumes where it left off, or
             // restarts if the MediaPlayer now holds a different song.
-            if (meStoppingBGM && ME_sei != null && ME_sei.State == SoundState.Stopped)
+            if (meStoppingBGM && !Mute && (ME_sei == null || ME_sei.State == SoundState.Stopped))
             {
                 if (BGM_song != null)
                 {
@@ -748,7 +748,7 @@ namespace PELRILOR.Rpg
                     {
                         MediaPlayer.Resume();
                     }
-                    else
+                    else if (MediaPlayer.State != MediaState.Playing || BGMonMediaPlayer_song != BGM_song)
                     {
                         MediaPlayerPlay(BGM_song);
                     }
