@@ -88,7 +88,7 @@ namespace PELRILOR.Rpg
 
             set
             {
-                if (tags.Contains(DataBase.system.event_tag_placeable))
+                if (tags != null && tags.Contains(DataBase.system.event_tag_placeable))
                 {
                     if (!value)
                     {
