@@ -92,13 +92,14 @@ namespace PELRILOR.Rpg
         }
 
         /// <summary>
-        /// watercells is read back in binary_read but never written here, so both sides must change
+        /// watercells is written after the two tables and read back in binary_read, so both sides must change
         /// together to keep the file format aligned.
         /// </summary>
         public void binary_write(BinaryWriter bw)
         {
             bw.Write(water_subd_height_map);
             bw.Write(water_autotile_map);
+            bw.Write(watercells);
         }
 
         public void binary_read(BinaryReader br)
