@@ -124,9 +124,8 @@ namespace PELRILOR.Rpg
         public void TryConnect(WaterCell xcell, WaterConnection.Type type)
         {
             WaterConnection connection = null;
-            // The lookup uses the other cell's dictionary under its own id, not this cell's
-            // dictionary.
-            if (!xcell.connections.TryGetValue(xcell.id, out connection))
+            // The lookup reuses an existing link to the other cell from this cell's dictionary.
+            if (!this.connections.TryGetValue(xcell.id, out connection))
             {
                 connection = new WaterConnection(this, xcell, type);
                 this.connections[xcell.id] = connection;                
@@ -481,7 +480,7 @@ namespace PELRILOR.Rpg
                     for (int j = i + 1; j < splitting_connections.Count; j++)
                     {
                         bool connected_to_i = false;
-                        this.traverse_topology(splitting_connections[i].cell, (cell) =>
+                        this.traverse_childs(splitting_connections[i].cell, (cell) =>
                         {
                             if (cell == splitting_connections[j].cell)
                             {
@@ -501,6 +500,10 @@ namespace PELRILOR.Rpg
                 }
                 // normalize splitting connections (eliminate redundant connections)
                 var visited = new bool[splitting_connections.Count];
+                for (int k = 0; k < splitting_connections.Count; k++)
+                {
+                    visited[k] = equivalent_to_id[0, k];
+                }
                 for (int i = 0; i < splitting_connections.Count; i++)
                 {
                     for (int j = i + 1; j < splitting_connections.Count; j++)
@@ -512,7 +515,7 @@ namespace PELRILOR.Rpg
                             if (!visited[i] && i != 0)
                             {
                                 unsplitting_remove(splitting_connections[i].cell);
-                                this.traverse_topology(splitting_connections[i].cell, (cell) =>
+                                this.traverse_childs(splitting_connections[i].cell, (cell) =>
                                 {
                                     unsplitting_remove(cell);
                                     return false;
@@ -522,7 +525,7 @@ namespace PELRILOR.Rpg
                             if (!visited[j])
                             {
                                 unsplitting_remove(splitting_connections[j].cell);
-                                this.traverse_topology(splitting_connections[j].cell, (cell) =>
+                                this.traverse_childs(splitting_connections[j].cell, (cell) =>
                                 {
                                     unsplitting_remove(cell);
                                     return false;
@@ -609,6 +612,35 @@ namespace PELRILOR.Rpg
                     }
                     current.visited = true;
                     visited.Enqueue(current);
+                }
+            }
+            foreach (var cell in visited)
+            {
+                cell.visited = false;
+            }
+        }
+
+        private void traverse_childs(WaterCell starting_node, Predicate<WaterCell> stay_or_break_predicate)
+        {
+            Queue<WaterCell> visited = new Queue<WaterCell>();
+            starting_node.visited = true;
+            visited.Enqueue(starting_node);
+            Queue<WaterCell> queue = new Queue<WaterCell>(starting_node.connections.Values.Select(c => c.cell).Where(c => childs.ContainsKey(c.id)));
+            while (queue.Count > 0)
+            {
+                var current = queue.Dequeue();
+                if (stay_or_break_predicate(current))
+                {
+                    break;
+                }
+                current.visited = true;
+                visited.Enqueue(current);
+                foreach (var child in current.connections.Values)
+                {
+                    if (!child.cell.visited && childs.ContainsKey(child.cell.id))
+                    {
+                        queue.Enqueue(child.cell);
+                    }
                 }
             }
             foreach (var cell in visited)
