@@ -1123,7 +1123,8 @@ namespace PELRILOR.Scene
 
             if (fileManager.FileExists(filepath))
             {
-                load_game_slot_from_file(filepath);
+                if (load_game_slot_from_file(filepath) != LoadFileError.None)
+                    return false;
             }
             else
             {
