@@ -222,10 +222,11 @@ namespace PELRILOR.Scene
             index_dragdrop = grid_window.get_index_from_coords(mouse_pos);
 
             // The touch is first mapped into the item grid's coordinates. If no slot is hit there,
-            // the other container's grid is tried with that same mapped position.
+            // the touch is mapped again into the other container's grid and tried there.
             if (index_dragdrop < 0 && other_window != null)
             { //controlla l'altra finestra
                 grid_window = other_window;
+                mouse_pos = Vector2.Transform(touchpos, grid_window.viewport.inverse_draw_transform);
                 index_dragdrop = grid_window.get_index_from_coords(mouse_pos);
             }
 
