@@ -109,7 +109,7 @@ namespace PELRILOR.Scene
             multiplayer = !singleplayer;
             // In the zoomed touch UI, the quick bar, track window and survival sprites are
             // rearranged according to the layer's overrides.
-            if (InputManager.touch_zoom_ui)
+            if (InputManager.touch_zoom_ui && master_scene is Scene_Map)
             {
                 var scene_map = master_scene as Scene_Map;
                 SpriteSet_QuickSlot quick = scene_map.quickslot_windows.ElementAtOrDefault(0);
@@ -125,10 +125,10 @@ namespace PELRILOR.Scene
                     }
                 }
                 bool move = move_track_right();
-                // This uses quick.x even when quick is null, so a track window without a quick
-                // slot would throw.
+                // This uses quick.x, so the track window is repositioned only when a quick
+                // slot exists.
                 Window_Track track_window = scene_map.track_windows[player_index];
-                if (track_window != null)
+                if (track_window != null && quick != null)
                 {
                     if (move)
                     {
@@ -579,7 +579,10 @@ namespace PELRILOR.Scene
                             return;
                         }
                         else
+                        {
                             send_to_stack();
+                            layerFiberData.yielding = true;
+                        }
 
                         break;
                 }
