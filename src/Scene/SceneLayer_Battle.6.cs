@@ -859,7 +859,7 @@ namespace PELRILOR.Scene
                     {
                         min_pos.X = x;
                     }
-                    else if (x > max_pos.X)
+                    if (x > max_pos.X)
                     {
                         max_pos.X = x;
                     }
@@ -867,7 +867,7 @@ namespace PELRILOR.Scene
                     {
                         min_pos.Y = y;
                     }
-                    else if (y > max_pos.Y)
+                    if (y > max_pos.Y)
                     {
                         max_pos.Y = y;
                     }
@@ -875,7 +875,7 @@ namespace PELRILOR.Scene
                     {
                         min_pos.Z = z;
                     }
-                    else if (z > max_pos.Z)
+                    if (z > max_pos.Z)
                     {
                         max_pos.Z = z;
                     }
