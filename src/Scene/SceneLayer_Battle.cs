@@ -303,6 +303,7 @@ namespace PELRILOR.Scene
                 no_input_processing = true;
                 if (!InputManager.has_touches)
                     InputManager.turbo_activated_by_touch = false;
+                return;
             }
             if (InputManager.sleeping(0) || spriteset.intro_animation_going)
                 return;
