@@ -476,7 +476,7 @@ namespace PELRILOR.Scene
 		/// </summary>
 		bool manager_double_click(Vector2 pos)
 		{
-			if (!main_window.rectangle.Contains(pos)) return false;
+			if (!main_window.rectangle.Contains(Vector2.Transform(pos, viewport.inverse_draw_transform))) return false;
 			if (creative_mode)
 				return false;
 
@@ -539,8 +539,9 @@ namespace PELRILOR.Scene
 		/// </summary>
 		void write_map_legend(bool ctrl_pressed)
 		{
-			if (instruction_sprite != null)
-				instruction_sprite.bitmap.clear();
+			if (instruction_sprite == null)
+				return;
+			instruction_sprite.bitmap.clear();
 
 			var btmap = (Game.AdvancedBitmap)instruction_sprite.bitmap;
 			TermList commands = DataBase.system.terms.commands;
