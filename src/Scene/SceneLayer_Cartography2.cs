@@ -91,7 +91,7 @@ namespace PELRILOR.Scene
 			if (Input.InputManager.press(player_index, Command.L)
 				|| change_pin_id > 0)
 			{
-				if (icon_index_selected < 1)//<=0
+				if (icon_index_selected < step_count)
 					icon_index_selected = list_icon_id.Count - 1;//0==count => 1- step_count < 0 == -1
 				else
 					icon_index_selected -= step_count;// 1-(1) < 1
