@@ -1488,7 +1488,7 @@ namespace PELRILOR.Scene
                                         current_battle_actor_index = party.battle_actors.FindIndex(scene_map.quickslot_windows[player_index].actor_equip_compare.actor_id);
                                     }
 
-                                    int initial = Math.Max( current_battle_actor_index,0);
+                                    int initial = current_battle_actor_index < 0 ? party.battle_actors.Count - 1 : current_battle_actor_index;
 
                                     // 循环直到所有角色都检查
                                     while (current_battle_actor_index <= party.battle_actors.Count)
