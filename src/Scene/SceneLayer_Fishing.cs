@@ -309,7 +309,7 @@ namespace PELRILOR.Scene
                 return;
             }
             //SE HA ATTIVATO LA FINESTRA DI MESSAGGIO DI FINE MINIGIOCO
-            if(windows_recap.Count > 0 && windows_recap[player_index] != null && windows_recap[player_index].active) {
+            if(windows_recap.Count > 0 && windows_recap[0] != null && windows_recap[0].active) {
                 update_cursor_movement();
                 update_handling();
 
@@ -339,12 +339,12 @@ namespace PELRILOR.Scene
                 var pl = players_fishing[i];
                 //Se viene chiesto di interrompere prima della fine.
                 //Se vengono catturati tutti i pesci possibili allora termina
-                if (windows_recap.Count > 0 && windows_recap[pl.player_index] !=null && windows_recap[pl.player_index].active && pl.player_index != player_index && InputManager.trigger(pl.player_index, Command.C) && pl.get_state != Game_FishingInfo.State.EndWait) {
+                if (windows_recap.Count > 0 && windows_recap[i] !=null && windows_recap[i].active && pl.player_index != player_index && InputManager.trigger(pl.player_index, Command.C) && pl.get_state != Game_FishingInfo.State.EndWait) {
                     closepl(pl);
                 }
-                if (windows_recap.Count>0 && windows_recap[pl.player_index] != null && !windows_recap[pl.player_index].selected) {
-                    WindowManager.Select(player_index, windows_recap[pl.player_index]);
-                    windows_recap[pl.player_index].tab_pressed(false);
+                if (windows_recap.Count>0 && windows_recap[i] != null && !windows_recap[i].selected) {
+                    WindowManager.Select(player_index, windows_recap[i]);
+                    windows_recap[i].tab_pressed(false);
                 }
                 if (pl.get_state != Game_FishingInfo.State.Stopped) {
                     if (InputManager.trigger(pl.player_index,Command.B) || InputManager.trigger(pl.player_index,Command.START)) {
@@ -369,7 +369,7 @@ namespace PELRILOR.Scene
                             // wait restarted at 150 by other_trial_or_remove skips this step.
                             if (pl.init_wait == max_init_wait) {
                                 Rpg.Sound.play_SE("Audio/SE/Wind7", 80, 100);
-                                prepare_character_fishing(pl.player_index);
+                                prepare_character_fishing(i);
                             }
                             pl.init_wait--;
                         }
@@ -417,13 +417,13 @@ namespace PELRILOR.Scene
                                     // The prize depends on the last two strikes: a final yellow
                                     // hit draws from the yellow table, and a final green hit draws
                                     // from green only if the step before was also green. With
-                                    // num_stars of 1, case 1 reads index -1.
+                                    // num_stars of 1, a single green hit draws from green.
                                     switch (pl.strike_results[pl.minigame_step]) {
                                         case 0:
                                             pl.prize_tuple = select_item(list_yellow_items);
                                             break;
                                         case 1:
-                                            if (pl.strike_results[pl.minigame_step - 1] == 1) {
+                                            if (pl.minigame_step == 0 || pl.strike_results[pl.minigame_step - 1] == 1) {
                                                 pl.prize_tuple = select_item(list_green_items);
                                             }
                                             else {
@@ -490,7 +490,7 @@ namespace PELRILOR.Scene
             // only when no other player is left active.
             if(this.players_fishing.Any(x => x.player_index != pl.player_index && x.get_state != Game_FishingInfo.State.EndWait)) {
                 pl.change_state_endwait();
-                windows_recap[pl.player_index].wait();
+                windows_recap[players_fishing.IndexOf(pl)].wait();
             }
             else {
                 close_all();
@@ -853,9 +853,9 @@ namespace PELRILOR.Scene
 
         protected override Window_Base getMainWindow()
         {
-            // The main window is looked up at player_index - 1, while the rest of the scene
-            // indexes windows_recap by player_index itself.
-            return windows_recap[player_index-1];
+            // The main player joins first, so its recap window is the first in windows_recap,
+            // which follows the order of players_fishing.
+            return windows_recap[0];
         }
     }
 }
