@@ -402,7 +402,7 @@ namespace PELRILOR.Scene
                     // The whole stack in the source slot is moved. It is added to the destination
                     // before being removed from the source, so the count is read first and reused
                     // for both calls.
-                    int count = source_inv.get_amount_in(bag_index, slot_index);
+                    int count = Math.Min(source_inv.get_amount_in(bag_index, slot_index), inv.stack_free_in_bag(item, item.@object.max_stack_size, 0, this.bag_index));
                     // The move goes into the currently shown bag only (this.bag_index, not the
                     // source bag_index local), and can_add_bags false keeps a moved bag item from
                     // being equipped as a bag on the way.
