@@ -65,10 +65,11 @@ namespace PELRILOR.Scene
 							animation_source_coords = other_window.get_global_cell_center_coords(slot);
 							target_actor.change_equip(equip.etype_id, item, false, false, -1);
 							target_actor.on_equip_added_to_actor = null;
-                            // The equipped unit leaves the chest here and is also counted in
-                            // remain. For example total 3 with one auto-equipped: the chest drops
+                            // The equipped unit leaves the chest here and is taken out of both
+                            // total and remain. For example total 3 with one auto-equipped: the chest drops
                             // 1 now and 2 - 0 later if both fit in the bags.
                             other_inventory.remove_at_slot(0, slot, 1);
+							total = total - 1;
 							remain = remain - 1;
 							schedule_floatness_check(target_actor);
 						}
@@ -420,8 +421,8 @@ namespace PELRILOR.Scene
 			}
 			if (dest_inventory != null && potential_destination != null)
 			{
-				// The units leave the origin slot before gain_item. Note they are added back into
-				// dest_inventory, not into potential_destination.
+				// The units leave the origin slot before gain_item. Note they are added into
+				// potential_destination, which may be another party member.
 				dest_inventory.remove_at_slot(bag_index, slot_index, number_to_split);
 				if (dest_inventory.owner_actor == null)
 				{
@@ -432,9 +433,9 @@ namespace PELRILOR.Scene
 					animation_source_coords = item_grid_window.get_global_cell_center_coords(slot_index);
 				}
 
-				dest_inventory.on_item_added_to_slot = this.on_item_added_to_slot;
+				potential_destination.on_item_added_to_slot = this.on_item_added_to_slot;
 				// Units that cannot be placed are dropped on the map as loot, so none are lost.
-				int number_not_inserted = dest_inventory.gain_item(selected_item, number_to_split, bag_index, true, false);
+				int number_not_inserted = potential_destination.gain_item(selected_item, number_to_split, bag_index, true, false);
 
 				// lancio codice che droppa sulla mappa l'item non inserito - PROMPT
 				if (number_not_inserted > 0)
@@ -442,7 +443,7 @@ namespace PELRILOR.Scene
 					selected_item.create_map_loot(number_not_inserted, player);
 				}
 
-				dest_inventory.on_item_added_to_slot = null;
+				potential_destination.on_item_added_to_slot = null;
 				if (sprite_move_to_destination.Count > 0)
 				{
 					sprite_move_to_destination.Last().destination_reached = on_all_or_other_inv_changed;
