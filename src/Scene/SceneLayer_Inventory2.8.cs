@@ -391,7 +391,7 @@ namespace PELRILOR.Scene
 				break;
 			case Inventory_Command.GiveTo:
 				/* this can be a bag of item*/
-				bool from_other_window = (origin_window==other_window);
+				bool from_other_window = (origin_window!=other_window);
 				Window_Command_ActorChoice.give_target_actors_string_other_players(player_index, selected_item, actor, from_other_window, out option_texts, out list_actors, out enabled_options);
 				break;
 			}
@@ -633,8 +633,8 @@ namespace PELRILOR.Scene
 		/// <summary>
 		/// Transfers the whole stack at the source slot to the receiver's party. It returns false
 		/// when nothing was given, when the first bag is refused, or when part of the stack is left
-		/// over. In that last case the leftover becomes map loot and the source slot is not
-		/// touched.
+		/// over. In that last case the leftover becomes map loot and the source slot is
+		/// emptied.
 		/// </summary>
 		bool give_to_other_player(Game_Actor receiver_actor , bool from_actor_window = false)
 		{
@@ -812,8 +812,9 @@ namespace PELRILOR.Scene
 				}
 
 				// The leftover is dropped as map loot and the function returns early. The source
-				// slot then still holds the full stack.
+				// slot is emptied first.
 				item_to_give.create_map_loot(real_gained, player, receiver_actor);
+				source_inventory.remove_at_slot(start_bag, start_slot, amount_to_give);
 
 				return false;
 			}
