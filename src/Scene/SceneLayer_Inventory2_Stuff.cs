@@ -73,8 +73,8 @@ namespace PELRILOR.Scene
             if (itemobj == null || !itemobj.menu_ok)
             {
                 // Items that are not usable from the menu are still allowed through when their id
-                // is 1000 or more, so building items reach the placement branch below.
-                if (selected_item.@object.id < 1000)
+                // is above 1000 (or 1000 for seeds), so building items reach the placement branch below.
+                if (selected_item.@object.id < 1000 || (selected_item.@object.id == 1000 && !selected_item.has_tag(Tags.item_tag_seed)))
                 {
                     Sound.play_buzzer();
                     return;
@@ -100,8 +100,8 @@ namespace PELRILOR.Scene
 
                 return;
             }
-            // An id of exactly 1000 passes the check above but not this one, so it falls through
-            // to normal item use.
+            // A menu-usable item with an id of exactly 1000 does not pass this check, so it falls
+            // through to normal item use.
             if (selected_item.@object.id > 1000)
             {
                 if (!player.inside_map)
