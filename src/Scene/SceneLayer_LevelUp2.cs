@@ -615,7 +615,7 @@ namespace PELRILOR.Scene
             {
                 // The clock interaction disabled in start() is turned back on only when no other
                 // layer follows.
-                if (singleplayer) (master_scene as Scene_Map).clock_spriteset.interaction_enabled = true;
+                if (singleplayer && master_scene is Scene_Map scene_map) scene_map.clock_spriteset.interaction_enabled = true;
             }
 
                 base.begin_close(from_inventory, next_scene);
