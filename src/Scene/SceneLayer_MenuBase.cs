@@ -123,7 +123,7 @@ namespace PELRILOR.Scene
 						{
 							continue;
 						}
-						else if (db_window.popup_windows_rpg.Count > 0)
+						else if (db_window.popup_windows_rpg != null && db_window.popup_windows_rpg.Count > 0)
 						{
 							// With a list of popups, the window is skipped only when every popup
 							// belongs to this layer.
