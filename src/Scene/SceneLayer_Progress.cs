@@ -186,11 +186,10 @@ namespace PELRILOR.Scene
 		{
 			get
 			{
-				// The third term dereferences window_progressCompletion without a null check, so
-				// it assumes the completion window exists whenever neither earlier term is true.
+				// Every term checks its window for null, so either window may be missing.
 				return ((window_progressStatistic != null && window_progressStatistic.active) ||
 						 (window_progressCompletion != null && window_progressCompletion.active) ||
-						  window_progressCompletion.options_window != null);
+						 (window_progressCompletion != null && window_progressCompletion.options_window != null));
 			}
 		}
 
@@ -224,9 +223,8 @@ namespace PELRILOR.Scene
 				return;
 			}
 
-			// The completion window must exist here; with only_statistics this line would
-			// dereference null.
-			if (window_progressCompletion.options_window != null)
+			// The completion window is absent with only_statistics, so it is checked first.
+			if (window_progressCompletion != null && window_progressCompletion.options_window != null)
 			{
 				window_progressCompletion.options_window.update();
 			}
@@ -262,6 +260,11 @@ namespace PELRILOR.Scene
 			if (window_progressStatistic != null && window_progressStatistic.disposed)
 			{
 				window_progressStatistic = null;
+				if (window_progressCompletion == null)
+				{
+					begin_close(from_inventory);
+					return;
+				}
 				window_progressCompletion.visible = true;
 				window_progressCompletion.open();
 				window_progressCompletion.transitionBehav = TransitionBehaviour.openclose; //the first window to arrive at progressStatistics has no transition, this replace it
