@@ -368,7 +368,7 @@ internal class Scene_File : Scene_MenuBase
 			}
 			// Covers from the help window down to the last slot, adjusted for scrolling and capped
 			// at the render height.
-			return new Rectangle(help_window.x, help_window.y, lastOrDefault.right - help_window.x, Math.Min(lastOrDefault.bottom - help_window.y - savefile_viewport.oy, GraphicSettings.render_height));
+			return new Rectangle(help_window.x, help_window.y, lastOrDefault.right - help_window.x, Math.Min(lastOrDefault.bottom + savefile_viewport.y - help_window.y - savefile_viewport.oy, GraphicSettings.render_height));
 		}
 	}
 
