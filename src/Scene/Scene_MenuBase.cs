@@ -264,9 +264,9 @@ namespace PELRILOR.Scene
         {
             Window_DB_Base DB_window = window as Window_DB_Base;
 
-            // Exits when the cast fails, so a window that is not a Window_DB_Base never reaches
-            // the active and selected checks below.
-            if (!SortableGraphicItem.Valid(DB_window)) return null;
+            // Exits only for an invalid DB window; a window that is not a Window_DB_Base still
+            // reaches the active and selected checks below.
+            if (DB_window != null && !SortableGraphicItem.Valid(DB_window)) return null;
 
             if (DB_window != null && DB_window.popup_selected)
             {
