@@ -87,7 +87,8 @@ namespace PELRILOR.Scene
                     {
                         sd = new Game.Game_Strings.global_string_data { x = (int)@event.x, y = (int)@event.y };
                         sd.data = new List<string>();
-                        Game.GameLogic.strings[r] = sd;
+                        if (Game.GameLogic.strings != null)
+                            Game.GameLogic.strings[r] = sd;
                     }
                     while (sd.data.Count < string_index + 1) sd.data.Add("");
                     edit_window = new Window_TextEdit(0, sd.data[string_index], max_char, (string)DataBase.system.terms.vocab["insert_pin"].name);
@@ -116,6 +117,8 @@ namespace PELRILOR.Scene
                     r = new Game.Game_Strings.global_event_reference { island_id = Game.GameLogic.island.island_id, map_id = Game.GameLogic.map.map_id, event_id = entity_id };
                     // Reads the entry again by the same key used in start, so it must still exist
                     // when OK is pressed.
+                    if (Game.GameLogic.strings == null)
+                        break;
                     sd = Game.GameLogic.strings[r];
                     sd.data[string_index] = edit_window.name;
                     break;
