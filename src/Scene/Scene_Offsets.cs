@@ -446,6 +446,7 @@ namespace PELRILOR.Scene
 				clicked_on_reset = false;
 
 				Sound.play_ok();
+				int[] kept_offsets = { GameLogic.options.offset_top, GameLogic.options.offset_left, GameLogic.options.offset_right, GameLogic.options.offset_bot };
 				// Setting the stored top to -1 before rereading makes read_offsets_from_config
 				// take the default branch and set is_default; the stored options are not saved
 				// until OK.
@@ -454,6 +455,10 @@ namespace PELRILOR.Scene
 				GameLogic.options.offset_right = -1;
 				GameLogic.options.offset_bot = -1;
 				read_offsets_from_config();
+				GameLogic.options.offset_top = kept_offsets[0];
+				GameLogic.options.offset_left = kept_offsets[1];
+				GameLogic.options.offset_right = kept_offsets[2];
+				GameLogic.options.offset_bot = kept_offsets[3];
 				refresh_sprites();
 				return;
 			}
