@@ -69,6 +69,8 @@ namespace PELRILOR.Scene
         protected override void clear_all_windows()
         {
             help_window = null;
+            message_window = null;
+            yesno_save_window = null;
         }
         public override void resume()
         {
@@ -993,7 +995,7 @@ namespace PELRILOR.Scene
             var win = additional_cheats_window as Window_Pop_List;
             // The unfiltered index is used because the list can be filtered by typing, and
             // cheats_selection_list is indexed in its full order.
-            var selectedIndexUnfiltered = win.selectedIndexUnfiltered;
+            var selectedIndexUnfiltered = win.selectedIndex;
             var t1 = cheats_selection_list[selectedIndexUnfiltered] as Talent;
 
             // Index 0 is the "Remove all talents" row, so the talents are reset instead of one
