@@ -195,11 +195,11 @@ namespace PELRILOR.Scene
 		public Scene_Test_Levelup() : base() { }
 		internal override void start()
 		{
-			GameLogic.parties = lparty1 = new Game.Game_Party[] { new Game.Game_Party(0) };
-			GameLogic.players = lplayer1 = new Game.Game_Player[] { new Game.Game_Player(0) };
+			GameLogic.parties = lparty1 = new Game.Game_Party[] { new Game.Game_Party(0), new Game.Game_Party(1) };
+			GameLogic.players = lplayer1 = new Game.Game_Player[] { new Game.Game_Player(0), new Game.Game_Player(1) };
 			GameLogic.parties[0].add_actor(1, -1);
 			GameLogic.parties[0].add_actor(2, -1);
-			// Assumes parties has a second entry; here it has only one.
+			// Uses the second party entry.
 			GameLogic.parties[1].add_actor(3, -1);
 			GameLogic.actors[1].level = 5; GameLogic.actors[1].levelup_choice = new int[4] { 0, 0, 1, 0 };
 			GameLogic.actors[1].add_talent(21);
