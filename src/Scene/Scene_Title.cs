@@ -773,7 +773,10 @@ namespace PELRILOR.Scene
 				yield return 1;
 			window_text.dispose();
 			if (exit || info.name == final_name)
+			{
+				select_player_popup_window.activate(true);
 				yield break;
+			}
 
 			Exception error = null;
 			bool success = true;
@@ -1289,6 +1292,8 @@ namespace PELRILOR.Scene
 			{
 				// The checks run from the most specific window to the menu, so the rectangle
 				// returned is that of the topmost window.
+				if (popup_dlc_window != null)
+					return popup_dlc_window.rectangle;
 				if (options_window != null)
 					return options_window.rectangle;
 				if (select_player_popup_window != null && select_player_popup_window.new_game_window != null)
@@ -1297,8 +1302,6 @@ namespace PELRILOR.Scene
 					return select_player_popup_window.rectangle;
 				if (bookmark_select_win != null)
 					return bookmark_select_win.rectangle;
-				if (popup_dlc_window != null)
-					return popup_dlc_window.rectangle;
 				if (command_window != null)
 					return command_window.rectangle;
 				return new Rectangle();
