@@ -105,9 +105,10 @@ namespace PELRILOR.SpriteSet
             if (new_parent != parent_event)
             {
                 parent_event = new_parent;
-                // parent_event is dereferenced here and again at the end of this method, so a null
-                // parent throws even though the icon block below checks for null.
-                Sprite.GetCharacterSize(parent_event.character_name, out parent_event_w, out parent_event_h);
+                // parent_event is dereferenced here and again at the end of this method, so both
+                // places skip a null parent, as the icon block below does.
+                if (parent_event != null)
+                    Sprite.GetCharacterSize(parent_event.character_name, out parent_event_w, out parent_event_h);
             }
             foreach (var s in _sprites)
             {
@@ -154,6 +155,7 @@ namespace PELRILOR.SpriteSet
             }
             bmp.end_batch();
 
+            if (parent_event == null) return;
             // The anchor is raised by the character's height so the gauge sits above the sprite,
             // then mapped through the viewport's inverse draw transform.
             var pos = new Vector2(parent_event.screen_pos.X, parent_event.screen_pos.Y - parent_event_h);
