@@ -1230,7 +1230,7 @@ namespace PELRILOR.SpriteSet
 					xx_offset = 12;
 					// Bottom-screen bars place the gadget hints above the strip instead of below
 					// it.
-					height = 12 - button_sprite.height + xx_offset;
+					height = 12 - (this.button_sprite != null ? this.button_sprite.height : 24) + xx_offset;
 				}
 				for(int i = 0; i < party.activable_gadgets.Count; i++)
 				{
@@ -2009,7 +2009,10 @@ namespace PELRILOR.SpriteSet
 			{
 				if(this.face_rectangles[i] != null && this.face_rectangles[i].contains(pos))
 				{
-					if(this.started_inside)
+					bool tapped_inside = this.started_inside;
+					this.started_inside = false;
+					this.last_drag_cursor = -2;
+					if(tapped_inside)
 					{
 						var actor_id = party.battle_actors.ElementAtOrDefault(i);
 						if(this.player.busy)
@@ -2021,6 +2024,7 @@ namespace PELRILOR.SpriteSet
 				}
 			}
 
+			this.started_inside = false;
 			this.last_drag_cursor = -2;
 			this.select_this_window();
 			return true;
