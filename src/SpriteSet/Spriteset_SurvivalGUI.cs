@@ -134,7 +134,7 @@ namespace PELRILOR.SpriteSet
             base.show();
             // The icon grid follows the panel's own visibility after showing, so a hidden-by-flag
             // panel does not show it.
-            states_sprite.visible = visible;
+            states_sprite.visible = visible && !_detailed;
         }
 
         public override bool visible
