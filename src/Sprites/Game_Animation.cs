@@ -306,6 +306,11 @@ namespace PELRILOR.Sprites
                         bool set1 = pattern < 100;
                         int ani_size = set1 ? animation1_size : animation2_size;
                         Bitmap ani_bitmap = set1 ? ani_bitmap1 : ani_bitmap2;
+                        if (ani_bitmap == null)
+                        {
+                            sprite.visible = false;
+                            continue;
+                        }
                         // Swaps the sprite between the two sheets. The old bitmap's dispose is
                         // paired with the references++ below.
                         if (ani_bitmap != sprite.bitmap)
