@@ -485,14 +485,14 @@ namespace PELRILOR.Sprites
 						int item_id = party.activable_gadgets[item_index];
 						int sprite_int = (36 * i) + hours_visible;
 						int y_gadget = 9;
-                        // gadget_rect holds 6 entries and touch_rectangles only 3. Gadget indices
-                        // past those sizes would throw here and in reposition().
+                        // gadget_rect holds 6 entries. Gadget indices past that size would throw
+                        // here.
                         gadget_rect[item_index] = new PELRILOR.Base.Rect(sprite_int, y_gadget, 32, 32);
 						sede_bitmap.blt(sprite_int, y_gadget, gui_quickbar, new Rect(0, 92, 32, 32));
 						sede_bitmap.draw_icon_angle(DataBase.items[item_id].icon_index, sprite_int + 4, y_gadget + 4, true, angle);						
-						if (InputManager.should_show_button_hints(player_index))
+						if (InputManager.should_show_button_hints(player_index) && button_hint_sprites[item_index] != null)
 						{
-							// Assumes a hint sprite exists at this index. refresh_button_sprite
+							// Slots without a hint sprite are skipped. refresh_button_sprite
 							// nulls it when the item has no command list.
 							var hint = button_hint_sprites[item_index];
 							if (vertical)
@@ -543,7 +543,7 @@ namespace PELRILOR.Sprites
 						int y_gadget = 9;
 						sede_bitmap.blt(sprite_int, y_gadget, gui_quickbar, new Rect(0, 92, 32, 32));
 						sede_bitmap.draw_icon_angle(DataBase.items[item_id].icon_index, sprite_int + 4, y_gadget + 4, true, angle);						
-						if (InputManager.should_show_button_hints(player_index))
+						if (InputManager.should_show_button_hints(player_index) && button_hint_sprites[item_index] != null)
 						{
 							var hint = button_hint_sprites[item_index];
 							if (vertical)
@@ -914,6 +914,8 @@ namespace PELRILOR.Sprites
 
 			if(GameLogic.players.Length == 1)
 			{
+				if (touch_rectangles.Length < party.activable_gadgets.Count)
+					Array.Resize(ref touch_rectangles, party.activable_gadgets.Count);
 				if(GameLogic.players[0].party.activable_gadgets.Count > 0)
 				{
 					int i = 0;
@@ -1562,6 +1564,8 @@ namespace PELRILOR.Sprites
 		private void select_by_touch(int i)
 		{
 			if (GameLogic.map.interpreters[player_index].is_running)
+				return;
+			if (i >= party.activable_gadgets.Count)
 				return;
 			player.invoke_item(party.activable_gadgets[i]);
             // Every gadget except item 162 turns off the interior floor building mode.
