@@ -224,8 +224,9 @@ namespace PELRILOR.Sprites
     /// <param name="duration">Durée du shake</param>
     public void start_shake(int power, int speed, int duration)
     {
-      if(this.shake_duration > 0)
+      if(this.shake_duration > 0 || this.shake != 0)
         this.ox = this.saved_ox;
+      this.saved_ox = this.ox;
       // The sign of power gives the first direction and its absolute value the amplitude; a power
       // of 0 gives direction 0 and no motion.
       this.shake_direction = System.Math.Sign(power);
