@@ -404,7 +404,7 @@ namespace PELRILOR.Sprites
           break;
         case SpriteEffectType.blink:
           this.character.opacity = 255;
-          this.effect_duration = 0;
+          this.effect_duration = 10;
           this.battler_visible = true;
           break;
         case SpriteEffectType.collapse:
