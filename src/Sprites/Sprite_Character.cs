@@ -184,8 +184,8 @@ namespace PELRILOR.Sprites {
                                     sub_sprites.Add(sprite);
                                 }
                                 var s = sub_sprites[i] as Sprite_Character;
-                                if (s.character != character.sub_characters[i]) {
-                                    s.dispose();
+                                if (s == null || s.character != character.sub_characters[i]) {
+                                    sub_sprites[i].dispose();
                                     sub_sprites[i] = Create(viewport, character.sub_characters[i]);
                                 }
                                 break;
@@ -918,6 +918,7 @@ namespace PELRILOR.Sprites {
                 shadow_sprite.visible = visible;
             } else {
                 shadow_sprite.visible = false;
+                shadow_sprite.end_batch_sorting();
                 return;
             }
             // The shadow sits shadow_dz tiles lower and stays on the ground during a jump.
@@ -975,11 +976,13 @@ namespace PELRILOR.Sprites {
             // Plain shadows are hidden once screen shadow opacity falls to 32 or lower.
             if(Game.GameLogic.screen.shadow_opacity <= 32) {
                 shadow_sprite.visible = false;
+                shadow_sprite.end_batch_sorting();
                 return;
             }
             shadow_sprite.visible = true;
             shadow_sprite.zoom_y = zoom_y;
             shadow_sprite.y = y;
+            shadow_sprite.end_batch_sorting();
             
            
         }
