@@ -78,7 +78,7 @@ namespace PELRILOR.Sprites
                 float num5 = slow_exp + num2;
                 // Only one level is crossed per update; larger gains cross further levels on later
                 // updates.
-                if (num5 > num3) //This is a levelup!
+                if (num5 > num3 && actor.exp >= num3) //This is a levelup!
                 {
                     slow_level++;
                     num4 = Math.Min(actor.exp, (int)num3);
@@ -104,7 +104,7 @@ namespace PELRILOR.Sprites
         {
             base.SetParent(sprite);
             Game_Actor actor = this.actor;
-            if (last_actor != actor)
+            if (actor != null && last_actor != actor)
             {
                 last_actor = actor;
                 player_index = actor.player_index;
