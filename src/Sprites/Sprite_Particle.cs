@@ -108,7 +108,7 @@ namespace PELRILOR.Sprites
 
                 current_frames = (int)life;
                 // Frames per animation step, e.g. 12 fps gives 5; fps under 1 counts as 1.
-                soglia_di_cambio = 60 / Math.Max(1, anim_data.fps);
+                soglia_di_cambio = Math.Max(1, 60 / Math.Max(1, anim_data.fps));
             }
         }
 
