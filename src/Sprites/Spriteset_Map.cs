@@ -1201,16 +1201,16 @@ namespace PELRILOR.Sprites {
         public void dispose_characters(IEnumerable<Game_BattleCharacter> followers) {
             List<int> to_remove = new List<int>();
             foreach (var csprite in character_sprites) {
-                // This removes only the sprites of the given followers; their shadow, wind and
-                // light sets are not touched.
+                // This removes only the sprites of the given followers, including from the
+                // shadow, wind and light sets.
                 if (followers.Contains(csprite.Value.character)) {
                     to_remove.Add(csprite.Key);
                 }
             }
             foreach (var key in to_remove) {
-                character_sprites[key].dispose();
-                character_sprites.Remove(key);
-                character_sprites_to_update.Remove(key);
+                var removed_sprite = character_sprites[key];
+                removed_sprite.dispose();
+                remove_character(key, removed_sprite);
             }
         }
 
@@ -1545,8 +1545,8 @@ namespace PELRILOR.Sprites {
                         Game_Loot loot = null;
                         if (GameLogic.map.loot.TryGetValue(change, out loot)) {
                             Sprite_Loot sprite = Sprite_Loot.Create(viewport1_tilemap, loot);
-                            sprite.zoom_x = sprite.zoom_y = 1 * sprite.original_zoom;
                             if (sprite != null) {
+                                sprite.zoom_x = sprite.zoom_y = 1 * sprite.original_zoom;
                                 loot_sprites.Add(sprite);
                             }
                         }
