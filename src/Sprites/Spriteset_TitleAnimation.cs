@@ -374,7 +374,7 @@ namespace PELRILOR.Sprites {
 			}
 			// Starting x of the right-hand group, counted back from the right safe edge so the
 			// last banner ends at that edge.
-			pos_x = 1920 - right_edge - banner_spacing_right / 2 - banner_spacing_right * (right_count - 1); // aligned to left
+			pos_x = 1920 - right_edge - banner_spacing_right / 2 - banner_spacing_right * (left_count - 1); // aligned to left
 			for (int i = right_count; i < right_count + left_count; i++) {
 				DLC dlc = dlc_to_show[i];
 				var banner = make_banner_sprite(name: "banner/banner_tx_", xc: pos_x, yc: pos_y, z: 50, scale: this.banner_scale);
@@ -551,7 +551,7 @@ namespace PELRILOR.Sprites {
 				// centre (960, 540). For 4:3, f = 1.333 and the scale is about 0.889. The extra y
 				// term, 540*(1-scale)/scale (about 67 px here), pushes pieces down. The title
 				// keeps its y, and the background is never scaled.
-				if (f < 1.5 && name != "background") {
+				if (f < 1.5 && name != "background" && name != "xmas_background") {
 					float scale = 1 - (1.5f - f) / 1.5f;
 
 					sprite.zoom_y = scale;
