@@ -101,7 +101,7 @@ namespace PELRILOR.Sprites
         {
             // Every particle is disposed before the list is emptied, so no sprite stays on a
             // viewport after the set is released.
-            this.sprites.each(sprite => sprite.dispose());
+            this.sprites.each(sprite => { sprite.bitmap = null; sprite.dispose(); });
             this.sprites.Clear();
             // fog_bitmap is not disposed here; it comes from GraphicCache.system rather than being
             // created by this class.
@@ -427,14 +427,15 @@ namespace PELRILOR.Sprites
         {
           if(this.type == WeatherType.fog)
           {
+            int attempts = (this.viewport.width / 64) * (this.viewport.height / 64);
             do
             {
               // Positions fall on a 64 pixel grid offset by the scroll origin; the loop retries
-              // until no other particle is within 64 pixels.
+              // until no other particle is within 64 pixels, at most once per grid cell.
               sprite.x = GM.rand(this.viewport.width / 64) * 64 - sprite.height / 2 + this.ox;
               sprite.y = GM.rand(this.viewport.height / 64) * 64 - sprite.height / 2 + this.oy;
             }
-            while(this.sprites.Any(os => os != sprite && os.distance_from(sprite) < 64));
+            while(this.sprites.Any(os => os != sprite && os.distance_from(sprite) < 64) && --attempts > 0);
             // Fog z is 3 to 7 and zoom is 1, 1.25, 1.5 or 1.75, which varies depth and size
             // between clouds.
             sprite.z = 3 + GM.rand(5);
