@@ -453,8 +453,10 @@ namespace PELRILOR
 
                 // The z comes from the 32-pixel map cell under the marker, so the ping sorts
                 // correctly with the terrain it sits on.
-                circle_base_ping.z = GameLogic.map.map.visibility_ztable[circle_base_ping.x / 32, circle_base_ping.y / 32];
-                light_column_ping.z = GameLogic.map.map.visibility_ztable[light_column_ping.x / 32, light_column_ping.y / 32];
+                if (GameLogic.map.valid(circle_base_ping.x / 32, circle_base_ping.y / 32, 3))
+                    circle_base_ping.z = GameLogic.map.map.visibility_ztable[circle_base_ping.x / 32, circle_base_ping.y / 32];
+                if (GameLogic.map.valid(light_column_ping.x / 32, light_column_ping.y / 32, 3))
+                    light_column_ping.z = GameLogic.map.map.visibility_ztable[light_column_ping.x / 32, light_column_ping.y / 32];
 
                 Vector2 new_scale = Vector2.Transform(new Vector2(light_column_ping.x, light_column_ping.y), light_column_ping.viewport.draw_transform);
                 light_column_ping.zoom_y = new_scale.Y / light_column_ping.src_rect.height;
