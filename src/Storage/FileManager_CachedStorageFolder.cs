@@ -190,9 +190,10 @@ namespace PELRILOR.Storage
 				int old_count = connectedStreams.Count;
 				connectedStreams.RemoveAll(x =>
 				{
-					// Drops entries whose stream was collected or can no longer read. A closed
-					// stream reports CanRead false, so closing counts as disconnecting.
-					return !x.IsAlive || !((Stream)x.reference.Target).CanRead;
+					// Drops entries whose stream was collected or can neither read nor write. A closed
+					// stream reports both false, so closing counts as disconnecting.
+					var s = x.reference.Target as Stream;
+					return s == null || !(s.CanRead || s.CanWrite);
 				}
 				);
 			}
@@ -257,9 +258,10 @@ namespace PELRILOR.Storage
 				stream = File.Open(path, FileMode.Create, FileAccess.Write);
 				ConnectStream(stream, String.Format("OpenStreamWriteCreate {0}", relative_name));
 			}
-			// Only the write time is recorded. The cached size keeps its old value until the entry
-			// is removed.
+			// The write time is recorded and the cached size is dropped, so the next GetFileSize
+			// reads it from disk.
 			cached_write_times[path] = timeNow;
+			cached_file_sizes.Remove(path);
 			return stream;
 		}
 
@@ -400,6 +402,7 @@ namespace PELRILOR.Storage
 			base.CopyFile(source, target);
 			var winpath = getWinPath(target);
 			cached_write_times[winpath] = timeNow;
+			cached_file_sizes.Remove(winpath);
 		}
 
 		public override void FileMove(string original_filename, string backup_name)
