@@ -87,16 +87,18 @@ namespace PELRILOR.Storage
                     if (overrideRoot != null)
                     {
                         // An entry at the archive top level has an empty directory, so args is
-                        // empty here and args[0] throws. The outer catch then reports the whole
-                        // extraction as failed.
+                        // empty here and the entry name is kept as it is.
                         string dir = Path.GetDirectoryName(entryFileName);
                         string[] args = dir.Split(new char[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
 
                         // Swaps the first directory segment for overrideRoot, e.g.
                         // "data/maps/x.bin" with overrideRoot "save1" becomes "save1/maps/x.bin".
-                        // Replace changes every occurrence of that segment's text in dir, not just
-                        // the first.
-                        entryFileName = Path.Combine(dir.Replace(args[0], overrideRoot), Path.GetFileName(entryFileName));
+                        // Only the first segment is changed; deeper folders keep their names.
+                        if (args.Length > 0)
+                        {
+                            int first = dir.IndexOf(args[0], StringComparison.Ordinal);
+                            entryFileName = Path.Combine(dir.Substring(0, first) + overrideRoot + dir.Substring(first + args[0].Length), Path.GetFileName(entryFileName));
+                        }
                     }
 
                     // Entries whose path is absolute or climbs above the extraction root through
