@@ -1254,7 +1254,7 @@ namespace PELRILOR.Windows
                     return res;
                 }
             }
-            if (selected && GetType().IsInstanceOfType(t))
+            if (selected && t.IsInstanceOfType(this))
             { // or *IsAssignableFrom(t)*, changed since operator options are InputControls with responsibility for a single key only, but the key returns false on is InputControl_KeyboardLike
                 return this;
             }
