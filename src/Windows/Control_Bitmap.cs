@@ -343,15 +343,16 @@ namespace PELRILOR.Windows
                                 Rect src_rect = new Rect(2, 0, sizes[0], sizes[1]);
                                 int dir = Sc.direction;
                                 int pat = Sc.pattern;
+                                Bitmap accessory_bitmap;
                                 if (dir > 0 || pat > 0)
                                 {
                                     // A non-zero direction or pattern picks a derived accessory
                                     // bitmap named from those values.
-                                    bitmap = GraphicCache.accessory("?"+Sc.character_name+ "*" + dir + "*" + pat);
+                                    accessory_bitmap = GraphicCache.accessory("?"+Sc.character_name+ "*" + dir + "*" + pat);
                                 }
                                 else
                                 {
-                                    bitmap = GraphicCache.accessory(Sc.character_name);
+                                    accessory_bitmap = GraphicCache.accessory(Sc.character_name);
                                 }
                                 
 
@@ -366,8 +367,8 @@ namespace PELRILOR.Windows
                                 // The accessory is centred on the body's horizontal midpoint plus
                                 // the per-frame offset, bottom-aligned, then scaled by the body's
                                 // pixel scale.
-                                int dx = (int) (parent_rect_globals.x + ((this.src_rect.width / 2 + dd.x) - src_rect.width / 2)  * transformation_matrix.M11) ;
-                                int dy = (int) (parent_rect_globals.y + (this.src_rect.height + dd.y - src_rect.height) * transformation_matrix.M22);
+                                int dx = (int) (parent_rect_globals.x + (int)Math.Round(transformation_matrix.M41 / transformation_matrix.M11) + ((this.src_rect.width / 2 + dd.x) - src_rect.width / 2)  * transformation_matrix.M11) ;
+                                int dy = (int) (parent_rect_globals.y + (int)Math.Round(transformation_matrix.M42 / transformation_matrix.M22) + (this.src_rect.height + dd.y - src_rect.height) * transformation_matrix.M22);
                                                    
                                 Vector2 vs = new Vector2(dx, dy);
                                 Vector2 vs2 = new Vector2(dx + src_rect.width*transformation_matrix.M11, dy + src_rect.height * transformation_matrix.M22);
@@ -376,7 +377,7 @@ namespace PELRILOR.Windows
                                 Vector2 result2 = vs2;
 
                                 Rect draw_rect = new Rect((int)result1.X, (int)result1.Y, (int)(result2.X - result1.X), (int)(result2.Y - result1.Y));
-                                window.contents.blt(draw_rect, bitmap, src_rect);
+                                window.contents.blt(draw_rect, accessory_bitmap, src_rect);
                                 break;
                             }
                     }
@@ -386,6 +387,7 @@ namespace PELRILOR.Windows
 
        public override void dispose()
         {
+            bitmap = null;
             base.dispose();
         }
     }
