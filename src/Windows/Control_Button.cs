@@ -181,7 +181,7 @@ namespace PELRILOR.Windows
                     window.contents.fill_rect(rect_break,
                         new Color(Microsoft.Xna.Framework.Color.Yellow));
 
-                    window.change_color(new Color(Microsoft.Xna.Framework.Color.LightYellow), active);
+                    window.change_color(new Color(Microsoft.Xna.Framework.Color.Black), active);
                     window.draw_text_ex(draw_rect.x + 2, draw_rect.y, this._label, draw_rect.width, draw_rect.height,
                     1, false, 0);
                     return;
