@@ -415,7 +415,7 @@ namespace PELRILOR.Windows
             window_popList.x = Math.Max(0, Math.Min(window.viewport_width - window_popList.width, my_x));
             window_popList.y = Math.Max(0, Math.Min(window.viewport_height - window_popList.height, my_y));
 
-            if (window.viewport.zoom != 1)
+            if (window.viewport != null && window.viewport.zoom != 1)
             {
                 window_popList.y = window.y;
             }
