@@ -82,10 +82,11 @@ namespace PELRILOR.Windows
 
         protected override void Control_Button_clicked(object sender, EventClickArgs arg)
         {
-            // An inactive button plays the buzzer but still toggles and runs the base click.
+            // An inactive button plays the buzzer and does not toggle or run the base click.
             if (!active)
             {
                 Sound.play_buzzer();
+                return;
             }
             if (is_pressed)
             {
