@@ -71,6 +71,7 @@ namespace PELRILOR.Windows
             add_child(this.label);
             add_child(checkBox);
             clicked_handler += on_clicked;
+            accept_pressed += Control_CheckBoxLabel_accept_pressed;
         }
 
         public override int height
