@@ -42,7 +42,7 @@ namespace PELRILOR.Windows
         int split_rows = 1;
         int scrollbar_height = 16;
         int leftmost_index = 0;
-        public int index { get => size1; }
+        public int index { get => animation_index * 100 + frame_index; }
 
         System.Action<int> setter;
         Func<Bitmap> bp1_getter;
@@ -62,6 +62,8 @@ namespace PELRILOR.Windows
             setupSize(size1, size2);
             clicked_handler += on_choseGraphic;
             this.setter = setter;
+            animation_index = index / 100;
+            frame_index = index % 100;
         }
 
         public override void dispose()
@@ -124,7 +126,7 @@ namespace PELRILOR.Windows
                 int n = 0;
                 if (ncols1 != 0)
                     n = clicked.X / (size1 * ncols1);
-                if (ncols2 != 0)
+                else if (ncols2 != 0)
                     n = clicked.X / (size2 * ncols2);
                                 
                 if (n >= nrows1)
@@ -248,7 +250,7 @@ namespace PELRILOR.Windows
                 knob_w = Math.Min(draw_rect.width - knob_x, knob_w);
                 window.contents.fill_rect(new Rect(draw_rect.x + knob_x, 
                     draw_rect.bottom - scrollbar_height,
-                    knob_w, scrollbar_height), new PELRILOR.Base.Color(96,96,96,96));
+                    knob_w, scrollbar_height), new PELRILOR.Base.Color(Microsoft.Xna.Framework.Color.LightGray));
             }
         }
     }
