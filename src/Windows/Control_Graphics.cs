@@ -229,7 +229,7 @@ namespace PELRILOR.Windows {
                                     // Line the piece's horizontal centre up with the main cell's
                                     // centre, plus its per-direction x offset, which is in
                                     // unscaled units.
-                                    sub_graphics.x = (int)(sub.directions[sub_dir_pattern].x + draw_xgb - sub_draw_xgb + (int)(scale * (w / 2 - sub_w)));
+                                    sub_graphics.x = (int)((int)(scale * sub.directions[sub_dir_pattern].x) + draw_xgb - sub_draw_xgb + (int)(scale * (w / 2 - sub_w)));
                                     // Position of the piece's top relative to the control: main y
                                     // plus scaled offset, plus the difference in draw offsets,
                                     // plus the drop that aligns both bottoms.
@@ -349,14 +349,15 @@ namespace PELRILOR.Windows {
 
 
             split_rows = this.nrows;
+            n_splits = 1;
             // Add strips until the height fits with 64 pixels spare. 20 rows in 2 strips gives
-            // (20+1)/2 = 10 rows each; stop once the strips would pass the width less 128 or
+            // (20+2-1)/2 = 10 rows each; stop once the strips would pass the width less 128 or
             // exceed 10.
             while (requested_control_size.Y > GraphicSettings.render_height - 64) {
                 n_splits++;
                 // split_rows feeds the click and draw maths, so it must not reach zero while a
                 // sheet is set.
-                split_rows = (this.nrows + 1) / n_splits;
+                split_rows = (this.nrows + n_splits - 1) / n_splits;
                 requested_control_size.Y = split_rows * _s.Y;
                 requested_control_size.X = ncols * n_splits * _s.X;
                 if(requested_control_size.X > GraphicSettings.render_width - 128 || n_splits > 10) {
