@@ -253,21 +253,23 @@ namespace PELRILOR.Windows
                     {
                         // Category tables show entries even with a zero amount; other tables show
                         // an empty slot or a default icon.
-                        if (amount_array[i] > 0 || tableType == TableType.Category)
+                        int amount_index = filtered_to_unfiltered_map[i];
+                        int curr_amount = 1;
+
+                        if (amount_array != null && amount_index < amount_array.Length)
+                            curr_amount = amount_array[amount_index];
+
+                        if (curr_amount > 0 || tableType == TableType.Category)
                         {
                             var curr_object = item_list[filtered_to_unfiltered_map[i]];
-                            int curr_amount = 1;
-
-                            if (amount_array != null && i < amount_array.Count())
-                                curr_amount = amount_array[i];
 
                             img.icon_id = curr_object.@object.icon_index;
-                            img.item_amount = amount_array[i];
+                            img.item_amount = curr_amount;
                             
                             if (item_enabled != null && curr_object != null && item_enabled[i] == false)
                                 img.usable = false;
                             
-                            if (amount_array[i] == 0)
+                            if (curr_amount == 0)
                                 img.usable = false;
 
                             if (tableType == TableType.Phone)
@@ -363,10 +365,10 @@ namespace PELRILOR.Windows
             }
 
             // Slots past the item list report a null item but still pass their index.
-            if (item_index >= item_list.Length)
+            if (item_index >= filtered_to_unfiltered_map.Length)
                 on_clicked_item?.Invoke(selected_control, null, item_index);
             else
-                on_clicked_item?.Invoke(selected_control, item_list[item_index], item_index);
+                on_clicked_item?.Invoke(selected_control, item_list[filtered_to_unfiltered_map[item_index]], item_index);
         }
 
         /// <summary>
