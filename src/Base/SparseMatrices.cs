@@ -164,8 +164,7 @@ namespace PELRILOR.Base
 
         public override void binary_read(BinaryReader br)
         {
-            // Reading replaces the contents; an existing quick-access table is not rebuilt here
-            // and keeps its old cells.
+            // Reading replaces the contents; an existing quick-access table is rebuilt from them.
             _cells.Clear();
 
             this.size_x = br.ReadInt32();
@@ -184,6 +183,8 @@ namespace PELRILOR.Base
 			{
 				_cells[keylist[i]] = valueslist[i];
 			}
+			if (_table != null)
+				prepare_table();
         }
 
 		/// <summary>
@@ -676,6 +677,8 @@ namespace PELRILOR.Base
             {
                 _cells[keylist[i]] = valueslist[i];
             }
+            if (_table != null)
+                prepare_table();
             
         }
 
