@@ -141,6 +141,8 @@ namespace PELRILOR.Base
 				var index = keys [i]; 
 				_cells [index] = values [i];
 			}
+			if (_table != null)
+				prepare_table ();
 		}
 
 		public T this[int x, int y] { 
