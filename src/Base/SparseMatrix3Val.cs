@@ -225,8 +225,7 @@ namespace PELRILOR.Base
 
 		public override void binary_read(BinaryReader br)
 		{
-			// Only the dictionary is reloaded; an existing dense array is not rebuilt from the
-			// loaded data.
+			// The dictionary is reloaded; an existing dense array is rebuilt from the loaded data.
 			_cells.Clear();
 			size_x = br.ReadInt32();
 			size_y = br.ReadInt32();
@@ -244,6 +243,8 @@ namespace PELRILOR.Base
 					_cells[keys[i]] = values[i];
 				}
 			}
+			if (_table != null)
+				prepare_table();
 		}
 
 		public T this[int x, int y, int z]
