@@ -86,6 +86,23 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void A_flash_that_runs_out_leaves_the_sprite_as_it_was()
+		{
+			// A hide flash on a sprite that never had a colour flash runs to its end.
+			var hidden = new Sprite_DrawItem();
+			hidden.flash(null, 2);
+			hidden.update();
+			hidden.update();
+
+			// A colour flash of several ticks on an opaque sprite gives its opacity back.
+			var item = new Sprite_DrawItem();
+			item.flash(new PELRILOR.Base.Color(255, 0, 0, 255), 3);
+			Assert.True(item.translucency);
+			for (int i = 0; i < 3; i++) item.update();
+			Assert.False(item.translucency);
+		}
+
+		[Fact]
 		public void Only_a_blend_other_than_normal_or_a_tone_makes_a_special_effect()
 		{
 			var item = new Sprite_DrawItem();
