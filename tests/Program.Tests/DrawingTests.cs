@@ -135,6 +135,15 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void Pixel_data_of_more_than_32768_colours_reads_every_pixel()
+		{
+			var pixels = Enumerable.Range(0, 32800).Select(i => new XColor((uint)i | 0xFF000000)).ToArray();
+			var data = new PixelData(pixels);
+			Assert.Equal(pixels, data.ToColorArray());
+			Assert.Equal(pixels[32799], data.getPix(32799));
+		}
+
+		[Fact]
 		public void Pixel_data_reads_back_what_it_wrote()
 		{
 			var pixels = new[] { XColor.Red, new XColor(1, 2, 3, 4), XColor.Red, XColor.White };
