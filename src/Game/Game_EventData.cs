@@ -46,7 +46,7 @@ namespace PELRILOR.Game {
 			variables = new_event.variables;
 			erased = new_event.erased;
 
-			template_id = new_event.template.id;
+			template_id = new_event.template?.id ?? 0;
 			variant_id = new_event.variant_id;
 
 			move_speed = new_event.move_speed;
