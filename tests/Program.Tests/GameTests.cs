@@ -291,6 +291,49 @@ namespace Program.Tests
 			Assert.False(GameLogic.switches[3]);
 		}
 
+		// A message with no text key shows its own text lines, and a loop of zero passes skips its body even after a
+		// conditional branch at the same indent was taken.
+		[Fact]
+		public void The_interpreter_shows_a_message_of_text_lines_and_skips_a_loop_of_zero_passes()
+		{
+			new_game();
+			GameLogic.variables = new Game_Variables();
+			GameLogic.switches = new Game_Switches();
+			GameLogic.island = new Game_Island();
+			GameLogic.map = new Game_Map();
+			GameLogic.messages = new[] { new Game_Message() };
+			var message = new RList<EventCommand>
+			{
+				command(EventCommand.Code.ShowText, 0, "", 0, 0, (int)Game_Message.Position.Bottom),
+				command(EventCommand.Code.MessageTextLine, 0, "Hello"),
+				command(EventCommand.Code.Empty, 0),
+			};
+			var interpreter = new Game_Interpreter();
+			interpreter.setup(0, message);
+			interpreter.update();
+			Assert.Equal(new[] { "Hello" }, GameLogic.messages[0].texts.ToArray());
+
+			// if var 5 == 0: (nothing); loop 0 times: var 6 += 1.
+			var loop = new RList<EventCommand>
+			{
+				command(EventCommand.Code.ConditionalBranch, 0, (int)EventCommand.ConditionalBranchType.Variable, 5, 0, 0, 0, 0, 0),
+				command(EventCommand.Code.Empty, 1),
+				command(EventCommand.Code.BranchEnd, 0),
+				command(EventCommand.Code.Loop, 0, 1, 0, 0),
+				command(EventCommand.Code.ControlVariables, 1, 6, 6, 1, 0, 1, 0, 0, 0, 0),
+				command(EventCommand.Code.Empty, 1),
+				command(EventCommand.Code.RepeatAbove, 0),
+				command(EventCommand.Code.Empty, 0),
+			};
+			GameLogic.messages = new[] { new Game_Message() };
+			interpreter = new Game_Interpreter();
+			interpreter.setup(0, loop);
+			for (int frame = 0; frame < 5 && interpreter.is_running; frame++)
+				interpreter.update();
+			Assert.False(interpreter.is_running);
+			Assert.Equal(0, GameLogic.variables[6]);
+		}
+
 		[Fact]
 		public void A_tile_blocks_the_directions_its_flags_close()
 		{

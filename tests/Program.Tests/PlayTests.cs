@@ -76,6 +76,16 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void A_save_made_while_a_transfer_is_reserved_loads_with_its_target()
+		{
+			var player = new_game();
+			player.reserve_transfer(100, 80.5f, 81.5f, 0, 2, Game_Player.TransferType.HardChange);
+			var saved = Marshal.dump(DataManager.make_save_player());
+			var loaded = Marshal.load<GameData_Player>(new MemoryStream(saved)).players[0];
+			Assert.Equal((100, 80.5f, 81.5f, 0), (loaded.new_map_id, loaded.new_x, loaded.new_y, loaded.new_z));
+		}
+
+		[Fact]
 		public void The_boat_off_the_east_shore_is_boarded_sailed_and_left_with_the_A_button()
 		{
 			var player = new_game();
