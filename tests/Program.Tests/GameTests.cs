@@ -96,6 +96,30 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void A_dual_wielding_actor_is_set_up_with_two_weapon_slots()
+		{
+			new_game();
+			DataBase.classes[1].features.Add(new BaseItem.Feature(FeatureCode.SLOT_TYPE, Game_BattlerBase.SLOT_TYPE_DUAL_WIELD, 0));
+			var actor = new Game_Actor(1);
+
+			Assert.Equal(new[] { 0, 0, 2, 3, 4 }, actor.equip_slots);
+		}
+
+		[Fact]
+		public void A_removed_buff_leaves_the_turns_of_the_other_buffs_in_place()
+		{
+			new_game();
+			var actor = new Game_Actor(1);
+			actor.add_buff(Game_BattlerBase.PARAM_MHP, 3);
+			actor.add_buff(Game_BattlerBase.PARAM_ATK, 3);
+
+			actor.remove_buff(Game_BattlerBase.PARAM_MHP);
+			// The attack buff has turns left, so the end of an action keeps it.
+			actor.on_action_end();
+			Assert.True(actor.buff(Game_BattlerBase.PARAM_ATK));
+		}
+
+		[Fact]
 		public void Experience_raises_the_level_learns_the_skills_on_the_way_and_stops_at_the_max_level()
 		{
 			new_game();
@@ -332,6 +356,18 @@ namespace Program.Tests
 				interpreter.update();
 			Assert.False(interpreter.is_running);
 			Assert.Equal(0, GameLogic.variables[6]);
+		}
+
+		[Fact]
+		public void A_switch_of_an_event_kept_only_in_the_maps_event_data_is_set()
+		{
+			new_game();
+			GameLogic.island = new Game_Island();
+			GameLogic.map = new Game_Map();
+			GameLogic.map.gameEventData[4] = new Game_EventData { switches = new Game_Switches() };
+
+			GameLogic.set_switch_set(null, 2, 4, GameLogic.map.map_id, GameLogic.island.island_id, 0, 1, true);
+			Assert.True(GameLogic.map.gameEventData[4].switches[1]);
 		}
 
 		[Fact]
