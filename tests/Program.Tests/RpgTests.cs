@@ -177,6 +177,39 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void An_icon_recolor_skips_the_preview_ingredients_that_are_no_items()
+		{
+			DataBase.items = new[] { new Item(), new Item { id = 1, ingredient_color = 5 } };
+			var chest = new Armor();
+			chest.recipe = new Recipe
+			{
+				ingredients = new[]
+				{
+					new Recipe.RecipeIngredient { type = Recipe.IngredientType.Item, id = 1, count = 1, slot_type = Recipe.RecipeSlotType.PreviewIngredient },
+					new Recipe.RecipeIngredient { type = Recipe.IngredientType.Item, id = 1001, count = 1, slot_type = Recipe.RecipeSlotType.PreviewIngredient },
+				}
+			};
+
+			Assert.Equal(5, chest.get_icon_default_recolor());
+		}
+
+		[Fact]
+		public void The_default_event_set_drops_its_carpet_events_on_the_grass_carpet()
+		{
+			DataBase.tiles = Enumerable.Range(0, 10).Select(i => new TileInfo { id = i }).ToArray();
+			DataBase.tiles[4].layer = 1;
+			DataBase.tiles[9].layer = 2;
+			var grid = new Cell[3, 3];
+			grid[1, 1] = new Cell { tile = 1, hgt = 3, grassy = 2, carpet_id = new uint[5] };
+			// The carpet of tile 4 as Ant.drawGrassCarpets lays it: tile index times 48.
+			grid[1, 1].carpet_id[1] = 192;
+
+			// Moisture 60 and temperature 10 ask a roll of 60 for the climate check, so a roll of 0 draws an event.
+			Assert.True(AntEventSet.Defaults()[1].pickDropEvent(new Random(1), grid, 1, 1, 0, 60, 10));
+			Assert.NotEqual(0, grid[1, 1].event_id);
+		}
+
+		[Fact]
 		public void Equipment_skills_and_items_share_one_id_space()
 		{
 			var sword = new Weapon { id = 5 };
