@@ -117,6 +117,17 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void A_compact_keyboard_layout_expands_with_every_key_once()
+		{
+			// German lower layer: the home row "asdfghjklöä#" gives its last key to the top row, the bottom row "<yxcvbnm,./"
+			// ends with the top row's first key.
+			Assert.True(LanguagePreferences.GetKeyboard("ger1", out var keys));
+			Assert.Equal(new[] { "ß", "´", "#", "Back" }, keys.Skip(11).Take(4));
+			Assert.Single(keys, x => x == "/");
+			Assert.Equal(new[] { ".", "/", "^", "«" }, keys.SkipWhile(x => x != ".").Take(4));
+		}
+
+		[Fact]
 		public void Max_durability_applies_the_durability_rate_of_the_features()
 		{
 			var armor = new Armor { base_max_durability = 100 };
