@@ -232,6 +232,16 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void A_damaged_slot_save_is_not_loaded()
+		{
+			new_game("Bob");
+			File.WriteAllBytes(Path.Combine(folder, "Save_01.zip"), new byte[] { 1, 2, 3 });
+
+			// The load window (Scene_Load) plays the buzzer and stays instead of starting the map.
+			Assert.False(DataManager.load_game_slot(0));
+		}
+
+		[Fact]
 		public void The_slot_list_is_read_back_from_the_player_folders_in_its_order()
 		{
 			use_save_folder();
