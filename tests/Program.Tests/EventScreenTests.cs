@@ -218,6 +218,24 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void The_statistics_an_event_shows_alone_close_back_to_the_map()
+		{
+			new_game();
+			// The event command's call (Game_Interpreter): the statistics only, with no completion page after them.
+			SceneManagerProxy.set_progress_layer(0, true, false, false);
+			var screen = started<SceneLayer_Progress>();
+			var statistics = field<Window_ProgressStatistic>(screen, "window_progressStatistic");
+			// Each B press steps the count on, the last one closes the window and the screen with it.
+			run_until(() =>
+			{
+				if (!statistics.disposed)
+					statistics.on_cancel_pressed();
+				return statistics.disposed;
+			});
+			run_until(() => !SceneManager.scene.layers.Contains(screen));
+		}
+
+		[Fact]
 		public void A_double_tap_then_a_tap_on_the_cartography_map_places_a_pin_named_as_typed()
 		{
 			var map = open<SceneLayer_Cartography>(42, 49, 2);
