@@ -285,6 +285,7 @@ namespace PELRILOR.Sprites
 					return true;
 				}
 			}
+			started_inside = false;
 			last_drag_cursor = -2;
 			return true;
 		}
