@@ -86,6 +86,23 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void Four_gadgets_the_hero_owns_all_get_a_slot_on_the_clock_bar()
+		{
+			var player = new_game();
+			var gadgets = Enumerable.Range(1, DataBase.items.Length - 1).Where(id => DataBase.items[id] != null && DataBase.items[id].menu_ok).Take(4).ToList();
+			Assert.Equal(4, gadgets.Count);
+			foreach (var id in gadgets)
+				player.party.add_gadget(id);
+
+			// The clock bar lays its gadget slots out on the next frames.
+			run_until(() => !GameLogic.temp.daynight_clock_need_refresh);
+			game.RunOneFrame();
+			var clock = ((Scene_Map)SceneManager.scene).clock_spriteset;
+			var slots = field<Microsoft.Xna.Framework.Rectangle[]>(clock, "touch_rectangles");
+			Assert.Equal(4, slots.Count(r => !r.IsEmpty));
+		}
+
+		[Fact]
 		public void The_boat_off_the_east_shore_is_boarded_sailed_and_left_with_the_A_button()
 		{
 			var player = new_game();
