@@ -599,7 +599,7 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized {
         }
         foreach (var enemy in all_enemies) {
             bool has_mp_skills = false;
-            if (enemy.enemy.actions.Any(x => DataBase.skills[x.skill_id].mp_cost > 0)) {
+            if (enemy.enemy.actions.Any(x => x != null && DataBase.skills[x.skill_id].mp_cost > 0)) {
                 has_mp_skills = true;
             }
             var regen = enemy.regenerate_mp();
