@@ -242,7 +242,7 @@ namespace PELRILOR.Windows
             var rect = item_rect_for_text(index);
             bool show_mp = false, show_states = false;
             // An MP gauge is shown only when at least one of the enemy's actions costs MP.
-            if (enemy.enemy.actions.Any(x => DataBase.skills[x.skill_id].mp_cost > 0))
+            if (enemy.enemy.actions.Any(x => x != null && DataBase.skills[x.skill_id].mp_cost > 0))
             {
                 show_mp = true;
             }
