@@ -280,8 +280,8 @@ namespace Program.Tests
 			return new EventCommand(code, parameters, indent);
 		}
 
-		[Fact]
-		public void The_interpreter_runs_variables_switches_and_a_conditional_branch()
+		// A new game whose variables, switches, island, map and message the interpreter's commands act on.
+		static void new_interpreter_game()
 		{
 			new_game();
 			GameLogic.variables = new Game_Variables();
@@ -289,6 +289,12 @@ namespace Program.Tests
 			GameLogic.island = new Game_Island();
 			GameLogic.map = new Game_Map();
 			GameLogic.messages = new[] { new Game_Message() };
+		}
+
+		[Fact]
+		public void The_interpreter_runs_variables_switches_and_a_conditional_branch()
+		{
+			new_interpreter_game();
 			// var 5 = 3; var 5 += 4; if var 5 == 7: switch 2 on, else switch 3 on.
 			var list = new RList<EventCommand>
 			{
@@ -320,12 +326,7 @@ namespace Program.Tests
 		[Fact]
 		public void The_interpreter_shows_a_message_of_text_lines_and_skips_a_loop_of_zero_passes()
 		{
-			new_game();
-			GameLogic.variables = new Game_Variables();
-			GameLogic.switches = new Game_Switches();
-			GameLogic.island = new Game_Island();
-			GameLogic.map = new Game_Map();
-			GameLogic.messages = new[] { new Game_Message() };
+			new_interpreter_game();
 			var message = new RList<EventCommand>
 			{
 				command(EventCommand.Code.ShowText, 0, "", 0, 0, (int)Game_Message.Position.Bottom),
