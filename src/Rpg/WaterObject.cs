@@ -480,7 +480,7 @@ namespace PELRILOR.Rpg
                     for (int j = i + 1; j < splitting_connections.Count; j++)
                     {
                         bool connected_to_i = false;
-                        this.traverse_childs(splitting_connections[i].cell, (cell) =>
+                        this.traverse_topology(splitting_connections[i].cell, (cell) =>
                         {
                             if (cell == splitting_connections[j].cell)
                             {
@@ -488,7 +488,7 @@ namespace PELRILOR.Rpg
                                 return true; // this way we stop traversal
                             }
                             else return false;
-                        });
+                        }, c => childs.ContainsKey(c.id));
 
                         // The result of this check is ignored, so only the traverse above decides
                         // connectivity.
@@ -515,21 +515,21 @@ namespace PELRILOR.Rpg
                             if (!visited[i] && i != 0)
                             {
                                 unsplitting_remove(splitting_connections[i].cell);
-                                this.traverse_childs(splitting_connections[i].cell, (cell) =>
+                                this.traverse_topology(splitting_connections[i].cell, (cell) =>
                                 {
                                     unsplitting_remove(cell);
                                     return false;
-                                });
+                                }, c => childs.ContainsKey(c.id));
                                 visited[i] = true;
                             }
                             if (!visited[j])
                             {
                                 unsplitting_remove(splitting_connections[j].cell);
-                                this.traverse_childs(splitting_connections[j].cell, (cell) =>
+                                this.traverse_topology(splitting_connections[j].cell, (cell) =>
                                 {
                                     unsplitting_remove(cell);
                                     return false;
-                                });
+                                }, c => childs.ContainsKey(c.id));
                                 visited[j] = true;
                             }
                         }
@@ -586,13 +586,14 @@ namespace PELRILOR.Rpg
 
         /// <summary>
         /// Breadth-first walk that stops once the predicate returns true. The starting node is
-        /// never passed to the predicate, and the visited flags are reset afterwards.
+        /// never passed to the predicate, and the visited flags are reset afterwards. With within, only
+        /// the cells it accepts are walked.
         /// </summary>
-        public void traverse_topology(WaterCell starting_node, Predicate<WaterCell> stay_or_break_predicate)
+        public void traverse_topology(WaterCell starting_node, Predicate<WaterCell> stay_or_break_predicate, Predicate<WaterCell> within = null)
         {
             Queue<WaterCell> visited = new Queue<WaterCell>();
             starting_node.visited = true;
-            Queue<WaterCell> queue = new Queue<WaterCell>(starting_node.connections.Select(c => c.Value.cell));
+            Queue<WaterCell> queue = new Queue<WaterCell>(starting_node.connections.Select(c => c.Value.cell).Where(c => within == null || within(c)));
             visited.Enqueue(starting_node);
             while (queue.Count > 0)
             {
@@ -605,42 +606,13 @@ namespace PELRILOR.Rpg
                 {
                     foreach (var child in current.connections.Values)
                     {
-                        if (!child.cell.visited)
+                        if (!child.cell.visited && (within == null || within(child.cell)))
                         {
                             queue.Enqueue(child.cell);
                         }
                     }
                     current.visited = true;
                     visited.Enqueue(current);
-                }
-            }
-            foreach (var cell in visited)
-            {
-                cell.visited = false;
-            }
-        }
-
-        private void traverse_childs(WaterCell starting_node, Predicate<WaterCell> stay_or_break_predicate)
-        {
-            Queue<WaterCell> visited = new Queue<WaterCell>();
-            starting_node.visited = true;
-            visited.Enqueue(starting_node);
-            Queue<WaterCell> queue = new Queue<WaterCell>(starting_node.connections.Values.Select(c => c.cell).Where(c => childs.ContainsKey(c.id)));
-            while (queue.Count > 0)
-            {
-                var current = queue.Dequeue();
-                if (stay_or_break_predicate(current))
-                {
-                    break;
-                }
-                current.visited = true;
-                visited.Enqueue(current);
-                foreach (var child in current.connections.Values)
-                {
-                    if (!child.cell.visited && childs.ContainsKey(child.cell.id))
-                    {
-                        queue.Enqueue(child.cell);
-                    }
                 }
             }
             foreach (var cell in visited)
