@@ -302,7 +302,6 @@ namespace PELRILOR.Game
 			if (_buffs[param_id] == 0)
 				return;
 			erase_buff(param_id);
-			_buff_turns[param_id] = 0;
 			result.removed_buffs = result.removed_buffs.push(param_id).uniq;
 			refresh();
 		}
