@@ -241,10 +241,9 @@ namespace PELRILOR.Drawing
             // panel gives 5-pixel pieces.
             Point size_ = new Point(Math.Min(size, destination_rect.width) / 2, Math.Min(size, destination_rect.height) / 2); // scaled size
             x = destination_rect.x;
-            step_x = size_.X;
+            step_x = Math.Max(1, size_.X);
             y = destination_rect.y;
             // Keeps both steps at least 1 so the loops always move forward.
-            step_x = Math.Max(1, size_.X);
             step_y = Math.Max(1, size_.Y);
             Rect source_rect = new Rect(source_rect_border.x, source_rect_border.y, size_.X, size_.Y);
             Rect rect = new Rect(0, 0, size_.X, size_.Y);
