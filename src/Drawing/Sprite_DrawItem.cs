@@ -703,12 +703,7 @@ namespace PELRILOR.Drawing
 					BLX();
 					BRX();
 					if (_perspective_x != 0)
-					{
-						var x = (vertexTL.Position + vertexTR.Position) / 2;
-						var xx = (vertexTR.Position - vertexTL.Position) / 2;
-						vertexTL.Position = x - xx * _perspective_x;
-						vertexTR.Position = x + xx * _perspective_x;
-					}
+						pinch_top_edge();
 
 					vertices_dirty_x = false;
 				}
@@ -736,10 +731,7 @@ namespace PELRILOR.Drawing
 					{
 						TLX();
 						TLY();
-						var x = (vertexTL.Position + vertexTR.Position) / 2;
-						var xx = (vertexTR.Position - vertexTL.Position) / 2;
-						vertexTL.Position = x - xx * _perspective_x;
-						vertexTR.Position = x + xx * _perspective_x;
+						pinch_top_edge();
 					}
 
 					vertices_dirty_w = false;
@@ -798,6 +790,15 @@ namespace PELRILOR.Drawing
 		{
 			vertexTL.Position.Y = _y + (_ox + _sk_tx) * sin * _scx +
 			 _oy * cos * _scy;
+		}
+
+		// Narrows or widens the top edge around its middle by the perspective factor.
+		private void pinch_top_edge()
+		{
+			var x = (vertexTL.Position + vertexTR.Position) / 2;
+			var xx = (vertexTR.Position - vertexTL.Position) / 2;
+			vertexTL.Position = x - xx * _perspective_x;
+			vertexTR.Position = x + xx * _perspective_x;
 		}
 
 		private void TRX()
