@@ -1876,12 +1876,11 @@ namespace PELRILOR.Rpg
             node_start.distanceToEnd = calculate_distance_with_xyz(node_start.x, node_start.y, node_start.z, node_end.x, node_end.y, node_end.z);
             openList.Add(node_start.id);
             openListNode.Add(node_start);
-            // Ordered by g + h. The list is sorted again before each expansion, so the open node
-            // with the lowest g + h is expanded first.
-            openList = openList.OrderBy(x => list_nodes[x].minCostStart + list_nodes[x].distanceToEnd).ToList();
 
             while (openList.Count > 0)
             {
+                // Ordered by g + h before each expansion, so the open node with the lowest g + h
+                // is expanded first.
                 openList = openList.OrderBy(x => list_nodes[x].minCostStart + list_nodes[x].distanceToEnd).ToList();
                 var currentNodeId = openList.First();
                 var currentNode = list_nodes[currentNodeId];
