@@ -261,7 +261,7 @@ namespace PELRILOR.Windows
 
                         if (curr_amount > 0 || tableType == TableType.Category)
                         {
-                            var curr_object = item_list[filtered_to_unfiltered_map[i]];
+                            var curr_object = item_list[amount_index];
 
                             img.icon_id = curr_object.@object.icon_index;
                             img.item_amount = curr_amount;
