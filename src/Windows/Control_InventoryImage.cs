@@ -283,6 +283,7 @@ namespace PELRILOR.Windows
 
             if (curr_item != null)
             {
+                is_usable = (!icon_semi_transparent && _usable) || this.show_removing_amount;
                 window.draw_item_icon(curr_item, draw_rect.x, draw_rect.y,
                     enabled: is_usable);
             }
