@@ -346,7 +346,7 @@ namespace PELRILOR.Windows {
             }
 
             if (selected_item.@object.description.localization.Length > 0) {
-                y = y + write_on_more_lines(0, y, selected_item.@object.description.localization,
+                y = write_on_more_lines(0, y, selected_item.@object.description.localization,
                                     width_with_spacing, width_with_spacing, 1, 6, 0, null, 4);//-1 -> dynamic fontsize
             }
 
@@ -1959,10 +1959,10 @@ namespace PELRILOR.Windows {
             int child_height = Math.Min(24, module_h / skills.Count());
             // The divisor is at least 3, so one or two skills do not get a large gap between them.
             int v_spacing_new = (module_h - (child_height * skills.Count())) / Math.Max(3, skills.Count());
-            // It drops skills from the end until each row is at least 20 px tall. Example:
+            // It drops skills from the end, keeping at least one, until each row is at least 20 px tall. Example:
             // module_h 72 with 4 skills gives 18 px, so one skill is removed, and 3 skills give
             // min(24, 24) = 24. An empty list here would divide by zero.
-            while (child_height < 20) {
+            while (child_height < 20 && skills.Count > 1) {
                 skills.RemoveAt(skills.Count - 1);
                 child_height = Math.Min(24, module_h / skills.Count());
                 v_spacing_new = (module_h - (child_height * skills.Count())) / Math.Max(3, skills.Count());
@@ -2124,7 +2124,7 @@ namespace PELRILOR.Windows {
             string val;
             int ci = 0;
             if (!fixed_color) {
-                get_child_font_color(arr);
+                ci = get_child_font_color(arr);
             }
             Rect dest_rect_cursor = new Rect(xx, y - 6, IconValueW, IconValueW);
 
