@@ -19,6 +19,8 @@ namespace PELRILOR.Windows
         public bool allow_formatting;
 
         internal int font_size = 0;
+        // The font_size AutoWrap starts from: the label's own, before a wrap shrank it.
+        int? autowrap_font_size;
 
         float scale_x = 1.0f;
         float scale_y = 1.0f;
@@ -263,10 +265,12 @@ namespace PELRILOR.Windows
         public void AutoWrap(int autowrap_max_lines,int min_font_size=20)
         {
             // perform autowrapping
-            int prev_size = 0;
+            // Each wrap starts again from the label's own size, not from the size an earlier wrap
+            // shrank it to.
+            font_size = autowrap_font_size ??= font_size;
+            int prev_size = window.contents.font.size;
             if (font_size != 0)
             {
-                prev_size = window.contents.font.size;
                 window.contents.font.size = font_size;
             }
 
@@ -277,6 +281,7 @@ namespace PELRILOR.Windows
             while (wrapped.Count > autowrap_max_lines)
             {
                 window.contents.font.size -= 2;
+                font_size = window.contents.font.size;
                 wrapped = window.TextWrap(text, width - 8);
                 if (window.contents.font.size < min_font_size)
                     break;
@@ -296,8 +301,7 @@ namespace PELRILOR.Windows
 
             // Trailing spaces before each line break are removed.
             text = string.Join("\n", wrapped.ToArray()).Replace(" \n", "\n");
-            if (font_size != 0)
-                window.contents.font.size = prev_size;
+            window.contents.font.size = prev_size;
         }
         #endregion
     }
