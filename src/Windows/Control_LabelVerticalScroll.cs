@@ -184,11 +184,11 @@ namespace PELRILOR.Windows
             // global_window_rect is stored before the scrollbar is removed from the width, so
             // hover and cursor boxes include the scrollbar.
             global_window_rect = new Rect(draw_rect);
-            // A font_color set before the first draw is applied, but normal_color overrides it
-            // just below.
+            // A font_color set by the caller is applied; without one, every draw uses
+            // normal_color.
             if (font_color == null)
             {
-                font_color = new Base.Color(250, 250, 250, 255);
+                window.change_color(window.normal_color);
             }
             else
             {
@@ -198,7 +198,6 @@ namespace PELRILOR.Windows
             {
                 draw_rect.width -= scrollbar_width;
             }
-            window.change_color(window.normal_color);
 
             int text_width = draw_rect.width - 8;
             int tempsize = 0;
@@ -212,8 +211,9 @@ namespace PELRILOR.Windows
                 for (int i = top_row; i < System.Math.Min(_lines.Count, top_row + page_row_max); i++)
                 {
                     // The font size is set inside the loop because draw calls may change it. A
-                    // font_size of 0 sets size 0 here.
-                    window.contents.font.size = font_size;
+                    // font_size of 0 keeps the window's size.
+                    if (font_size != 0)
+                        window.contents.font.size = font_size;
                     // Rows are placed by their absolute index minus oy, so the scroll offset comes
                     // from oy and not from top_row.
                     window.draw_text_ex(x: draw_rect.x + 4, y: draw_rect.y + 2 + i * line_height - oy,
@@ -224,7 +224,8 @@ namespace PELRILOR.Windows
             {
                 for (int i = top_row; i < System.Math.Min(_lines.Count, top_row + page_row_max); i++)
                 {
-                    window.contents.font.size = font_size;
+                    if (font_size != 0)
+                        window.contents.font.size = font_size;
                     window.draw_text(x: draw_rect.x + 4, y: draw_rect.y + 2 + i * line_height - oy,
                         width: text_width, height: System.Math.Min(height - 4, line_height),
                         str: _lines[i], align: padding);
