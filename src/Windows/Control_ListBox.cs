@@ -510,7 +510,7 @@ namespace PELRILOR.Windows
 
         public override void cursor_down(bool wrap, bool shift_down)
         {
-            if (index < item_max - col_max || (wrap && wrap_enabled && col_max == 1))
+            if (item_max > 0 && (index < item_max - col_max || (wrap && wrap_enabled && col_max == 1)))
             {
                 // Modulo wraps from the last row to the first when wrapping is enabled for
                 // single-column lists.
@@ -525,7 +525,7 @@ namespace PELRILOR.Windows
 
         public override void cursor_up(bool wrap, bool shift_down)
         {
-            if (index >= col_max || (wrap && wrap_enabled && col_max == 1))
+            if (item_max > 0 && (index >= min_row + col_max || (wrap && wrap_enabled && col_max == 1)))
             {
                 // Wraps within the range starting at min_row, e.g. min_row 1, 10 items, index 1
                 // gives (0 - 1 + 10) % 10 + 1 = 10, which the setter clamps to 9.
@@ -561,9 +561,8 @@ namespace PELRILOR.Windows
             }
             else
             {
-                // On the last page this selects page_item_max - 1, a position counted from the
-                // list start rather than from the current page.
-                select(page_item_max - 1);
+                // On the last page this selects the last item.
+                select(this.item_max - 1);
             }
             return true;
         }
@@ -608,7 +607,7 @@ namespace PELRILOR.Windows
             }
             else
             {
-                select(this.page_item_max - 1);
+                select(this.item_max - 1);
             }
         }
     }
