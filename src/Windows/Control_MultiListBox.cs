@@ -105,10 +105,11 @@ namespace PELRILOR.Windows
             {
                 while (queued_procedures.Count > 0)
                 {
-                    // Queued procedures have not started yet, so one MoveNext runs them only to
-                    // their first yield and does not reach the flag check.
+                    // Queued procedures may not have started yet, so each one is run until it
+                    // ends, which passes its flag check and resets the flag.
                     rt_line_cache_stopping = true;
-                    queued_procedures.Dequeue().MoveNext();
+                    var queued = queued_procedures.Dequeue();
+                    while (queued.MoveNext()) ;
                 }
                 queued_procedures.Clear();
             }
@@ -142,6 +143,7 @@ namespace PELRILOR.Windows
                 else
                 {
                     clear_line_cache_rt();
+                    rt_line_cache = null;
                 }
             }
             
