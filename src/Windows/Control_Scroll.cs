@@ -77,7 +77,7 @@ namespace PELRILOR.Windows
             // Only clicks within scrollbar_width of the right edge count as scrollbar hits.
             if (relative_scrollbar_size >= 1f || global_window_rect?.width - pos.X > scrollbar_width) return false;
 
-            int relative_max_row = item_max - page_row_max;
+            int relative_max_row = row_max - page_row_max;
             float relative_window_size = (float)height*relative_scrollbar_size;
             // Maps the click so the thumb centre follows the pointer. For example, with height 200
             // and size 0.25, the thumb is 50 pixels tall. A click at Y 100 gives (100-25)/150 =
@@ -94,7 +94,7 @@ namespace PELRILOR.Windows
         {
             if (window.selected && InputManager.mouse_wheel != 0 && this.page_row_max > 1 && selected)
             {
-                float relative_max_row = active_row_count - page_row_max;
+                float relative_max_row = row_max - page_row_max;
                 // The wheel scrolls one row per unit, held between min_row and the last full page.
                 int absolute_cursor_pos = (int)(System.Math.Max(this.min_row, System.Math.Min(relative_max_row, top_row - InputManager.mouse_wheel)));
                 if (absolute_cursor_pos != top_row)
