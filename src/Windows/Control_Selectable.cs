@@ -176,9 +176,9 @@ namespace PELRILOR.Windows
                                 continue;
                             }
                         }
-                        if (direction.X != 0 && intersecting_candidate.Value.Y >= center.Y - delta)
+                        if (direction.X != 0 && intersecting_candidate.Value.Y >= center.Y - Math.Abs(delta))
                         {
-                            if (intersecting_candidate.Value.Bottom <= center.Y + delta)
+                            if (intersecting_candidate.Value.Bottom <= center.Y + Math.Abs(delta))
                             {
                                 intersecting_candidates.Add(intersecting_candidate);
                             }
@@ -222,9 +222,9 @@ namespace PELRILOR.Windows
                                     continue;
                                 }
                             }
-                            if (direction.X != 0 && intersecting_candidate.Value.Y >= center.Y - delta)
+                            if (direction.X != 0 && intersecting_candidate.Value.Y >= center.Y - Math.Abs(delta))
                             {
-                                if (intersecting_candidate.Value.Bottom <= center.Y + delta)
+                                if (intersecting_candidate.Value.Bottom <= center.Y + Math.Abs(delta))
                                 {
                                     intersecting_candidates.Add(intersecting_candidate);
                                 }
@@ -320,7 +320,7 @@ namespace PELRILOR.Windows
             base.Draw(parent_rect_globals);
             // Only stoppable controls register, so non-stoppable ones are never cursor targets.
             // Registration happens in both Draw and recalibrate so the rect follows window moves.
-            if (this.cursor_stoppable)
+            if (this.cursor_stoppable && player_index >= 0)
             {
                 var global_rect = (Microsoft.Xna.Framework.Rectangle)this.global_window_rect;
                 if (cursor_destination_rect != null)
@@ -336,7 +336,7 @@ namespace PELRILOR.Windows
         internal override void recalibrate()
         {
             base.recalibrate();
-            if (this.cursor_stoppable)
+            if (this.cursor_stoppable && player_index >= 0)
             {
                 var global_rect = (Microsoft.Xna.Framework.Rectangle)this.global_window_rect;
                 if (cursor_destination_rect != null)
