@@ -54,6 +54,7 @@ namespace PELRILOR.Windows {
             this.set_size(size);
             this.max = slider_bounds[1];
             this.min = slider_bounds[0];
+            this.value = this.min;
             this.getter = getter;
             this.setter = setter;
             // The starting position comes from the current setting value; if min equals max this
