@@ -179,7 +179,7 @@ namespace PELRILOR.Windows
         /// </summary>
         public void clear_text()
         {
-            this.text = null;
+            this.text = "";
             if (this.textInput != null)
             {
                 textInput.InputBuffer = "";
