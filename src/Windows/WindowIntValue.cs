@@ -124,6 +124,10 @@ namespace PELRILOR.Windows
         }
         public void apply_search()
         {
+            if (textbox_search == null)
+            {
+                return;
+            }
             on_research_changed(textbox_search.textbox.text);
         }
         public override void delete_pressed()
@@ -266,8 +270,7 @@ namespace PELRILOR.Windows
             listToVis.AddRange(nameList);
             ilistItemsToSearch = itemList;
             listToSearch = listToVis.Select(x => remove_id_and_codes(x)).ToList();
-            listbox.list.Clear();
-            listbox.list.AddRange(nameList);
+            on_research_changed(textbox_search?.textbox.text ?? "");
             listbox.refresh_scrollbar();
             listbox.selectedIndex = i;
             refresh();
@@ -278,7 +281,7 @@ namespace PELRILOR.Windows
         }
 
         internal Control_ListBox control_listbox => listbox;
-        internal bool control_search_selected => textbox_search.selected;
+        internal bool control_search_selected => textbox_search != null && textbox_search.selected;
 
         internal int[] disallowed_options
         {
@@ -393,7 +396,7 @@ namespace PELRILOR.Windows
             
             if(show_descriptions_on_select && ilistItemsToSearch != null)
             {
-                var item_2 = ilistItemsToSearch.ElementAtOrDefault(index);
+                var item_2 = ilistItemsToSearch.ElementAtOrDefault(elements_id_after_research != null && index >= 0 && index < elements_id_after_research.Length ? elements_id_after_research[index] : -1);
                 if (item_2 is BaseItem)
                 {
                     show_feedback(((BaseItem)item_2).description, 1.5f, default(Microsoft.Xna.Framework.Point), 164);
