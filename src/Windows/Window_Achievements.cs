@@ -183,7 +183,7 @@ namespace PELRILOR.Windows
                         }
                         activate(true);
                     }
-                    else if (this.index + 1 < this.item_max || show_online_achi_button)
+                    else if (this.index < this.item_max || show_online_achi_button)
                     {
                         if (
                             GameLogic.achievements[achi_index] == null)
