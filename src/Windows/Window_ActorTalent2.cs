@@ -273,6 +273,7 @@ namespace PELRILOR.Windows
             // Throws if either stack is empty. Callers check talents_to_show.Count before calling.
             reference_param_id = param_id_for_talent.Pop();
             talent_ids = talents_to_show.Pop();
+            talent_choosen = false;
             enabled = new bool[talent_ids.Length];
             for (int i = 0; i < talent_ids.Length; i++)
                 {
