@@ -475,7 +475,7 @@ namespace PELRILOR.Windows
                 }
 
                 if (overlap)
-                    spr.y = end_y_pos + delta - (line.Length * 24);
+                    spr.y = end_y_pos + delta - (lines_list.Count * 24);
                 else
                     spr.y = end_y_pos + window_spacing + delta;
                 spr.z = 200;
@@ -1058,7 +1058,7 @@ namespace PELRILOR.Windows
         {
             int spacing_between_each = 44;
             // More than four characters share 176 px; four or fewer are spaced 44 px apart.
-            if (header.characters.Count > 4)
+            if (header.characters != null && header.characters.Count > 4)
                 spacing_between_each = 176 / header.characters.Count;
             if (bmp != null)
             {
@@ -1094,7 +1094,7 @@ namespace PELRILOR.Windows
                     header.characters.Each_with_index((data, i) =>
                 {
                     draw_character(data.character_name, data.character_index, 4 + x + i * spacing_between_each + 22, y + 48);
-                    if (header.infos.player_controlling_actors != null)
+                    if (header.infos != null && header.infos.player_controlling_actors != null)
                     {
                         int ctrl_command_icon_index = DataBase.system.terms.commands[131].icon_index;
                         int ctrl_icon = header.infos.player_controlling_actors.ElementAtOrDefault(i);
@@ -1252,7 +1252,7 @@ namespace PELRILOR.Windows
                     byte alpha = enabled ? (byte)255 : translucent_alpha;
                     Color color = get_ui_color(3);
                     if (!enabled)
-                        color.alpha = alpha * 255f;
+                        color.alpha = alpha;
                     contents.blt(new Rect(x, y, (int)(24 * scale), (int)(24 * scale)),
                              bitmap, r,
                             color);
@@ -1506,7 +1506,7 @@ namespace PELRILOR.Windows
                 icon_list = all_icons.ToArray();
             }
             int icon_size = 24;
-            if (cramp)
+            if (cramp && icon_list.Length > 0)
                 icon_size = Math.Min(icon_size, width / icon_list.Length - spacebetween);
             if (icon_list.Length == 0)
                 return false;
