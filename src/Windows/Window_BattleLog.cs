@@ -157,7 +157,7 @@ namespace PELRILOR.Windows
 		/// </summary>
 		internal Rect back_rect { get { return new Rect (0, padding, width, line_number * line_height); } }
 
-		public PELRILOR.Base.Color back_color { get { return new PELRILOR.Base.Color (0.0f, 0.0f, 0.0f, back_opacity); } }
+		public PELRILOR.Base.Color back_color { get { return new PELRILOR.Base.Color (0.0f, 0.0f, 0.0f, 64); } }
 
 		public void draw_line (int line_number)
 		{
