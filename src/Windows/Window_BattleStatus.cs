@@ -640,6 +640,8 @@ namespace PELRILOR.Windows
                     {
                         iindex = 0;
                         change = 1;
+                        index = battleparty.battle_actors[iindex];
+                        act = GameLogic.actors[index];
                     }
                     if (!cursor_fix)
                     {
