@@ -117,7 +117,7 @@ namespace PELRILOR.Windows
 			big_buttons = InputManager.touch_friendly_ui;
 			if (big_buttons)
 			{
-				_item_height = System.Math.Min(4096 / row_limit - spacing_vertical, big_buttons_height);
+				_item_height = System.Math.Min(4096 / System.Math.Max(row_limit, 1) - spacing_vertical, big_buttons_height);
 				return;
 			}
 			_item_height = line_height;
