@@ -173,10 +173,9 @@ namespace PELRILOR.Windows
                                 icons += $"\\I[{GameLogic.actors[actorid].actor.icon_index}] ";
 
                             options.Add(string.Format((string)DataBase.system.terms.commands["command_craft_orderto_format1"].name, icons, selected_item.GetIconTextEx()));
-                            // Keys come from count, which counts every other player, not only the
-                            // ones listed. Keys can therefore skip numbers and need not match
+                            // Keys are the position of the option just added, so they match
                             // option positions.
-                            targets.Add(count, new List<Game_Player> { player });
+                            targets.Add(options.Count - 1, new List<Game_Player> { player });
                             enableds.Add(true);
                         }
                     }
