@@ -302,9 +302,14 @@ namespace PELRILOR.Windows
             Sound.play_ok();
             for (int i = 0; i < keys.Length; i++)
             {
-                // Live mapping gets the edited lists, then the fixed bindings are appended, so
-                // these lists also hold the fixed entries.
-                InputManager.input_mapping[keys[i]] = controls[i];
+                // Live mapping gets copies of the edited lists, then the fixed bindings are
+                // appended to those copies.
+                var live = new CommandList();
+                foreach (var btn in controls[i])
+                {
+                    live.Add(btn);
+                }
+                InputManager.input_mapping[keys[i]] = live;
             }
             foreach (var item in InputManager.fixed_input_mapping)
             {
@@ -416,6 +421,8 @@ namespace PELRILOR.Windows
                 if (kindex >= 0)
                     ar.Remove(kindex);
             }
+            if (index >= 0 && index < controls.Length && allowed_double_assigments.Contains(keys[index]))
+                ar.Clear();
 
             var cl = ar.Select(x => controls[x]).ToList();
             if (anypress is Keys)
