@@ -20,6 +20,7 @@ namespace PELRILOR.Windows
         EventHandler on_control_selected;
         Control_ItemDescription_Panel.Usage usage;
         public Game_BaseItem preview_item;
+		bool preview_generated;
 		int[] original_param_preview;
 		bool versione_ridotta;
 
@@ -88,6 +89,7 @@ namespace PELRILOR.Windows
 		{
 			this.reference_item = reference_item;
 			this.preview_item = preview_item;
+			preview_generated = false;
 			refresh();
 		}
 
@@ -106,12 +108,12 @@ namespace PELRILOR.Windows
 		}
         /// <summary>
         /// A preview is only generated when none was supplied. Once built it is stored in
-        /// preview_item, so later refreshes reuse it until set_reference_item replaces or clears
-        /// it.
+        /// preview_item, and later refreshes rebuild it from the current ingredients until
+        /// set_reference_item replaces or clears it.
         /// </summary>
         public override void refresh()
 		{
-			if (preview_item == null)
+			if (preview_item == null || preview_generated)
 			{
 				if (reference_item != null)
 				{
@@ -147,6 +149,7 @@ namespace PELRILOR.Windows
 						}
 					}
 					preview_item = new Game_BaseItem(new CraftedProperties(reference_item._class, reference_item.@object.id, previews.ToArray()));
+					preview_generated = true;
 				}
 			}
 
