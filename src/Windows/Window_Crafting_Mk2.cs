@@ -3173,7 +3173,7 @@ namespace PELRILOR.Windows
                 var favorite_inventory = check_favorite_inventory(gen_item, crafting_multiplier, player_dest.player_index);
                 if (favorite_inventory != null && favorite_inventory.available_space_for(gen_item) > 0)
                 {
-                    if(Crafting.favorite_event[player_dest.player_index] >= 0){
+                    if(Crafting.favorite_actor[player_dest.player_index] <= 0){
                         var event_index = Crafting.favorite_event[player_dest.player_index];
                         var icon_index = GameLogic.map.events[event_index].template.id;
                         // Event chests are encoded as negative icon ids (-id - 2000) so they
