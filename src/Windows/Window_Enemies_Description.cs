@@ -295,10 +295,8 @@ namespace PELRILOR.Windows
 					else if(damage_reductions[t].data_id != expected_id)
 					{
 						damage_reductions.Insert(t, null);
-                        // After inserting a gap, the following entry is taken as matching without
-                        // being checked, and expected_id moves past it.
-                        t++;
-                        expected_id++;
+                        // After inserting a gap, the shifted entry is checked again against the
+                        // next id on the following pass.
 					}
 					expected_id++;
 				}
