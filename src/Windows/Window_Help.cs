@@ -207,6 +207,8 @@ namespace PELRILOR.Windows
 
 		private int draw_item(Game_Actor user, Game_Battler target, Game_BaseItem selected_item)
 		{
+			if (scrolling_sprite != null) scrolling_sprite.dispose();
+			scrolling_sprite = null;
 			// Plain text is drawn only when no item is set; an item description takes priority.
 			if (!string.IsNullOrWhiteSpace(_text) && selected_item == null)
 			{
