@@ -170,8 +170,8 @@ namespace PELRILOR.Windows
                 if (game_actor != null)
                 {
                     game_actor.hp_change_rate = 0;
-                    if (GameLogic.IsClassicMode)
-                        game_actor.mp_change_rate = 0;
+                    game_actor.sp_change_rate = 0;
+                    game_actor.mp_change_rate = 0;
                 }
             }
 
