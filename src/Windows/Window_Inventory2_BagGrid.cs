@@ -163,8 +163,9 @@ namespace PELRILOR.Windows
 
         private void Grid_on_select_ext(object obj, object old_index)
         {
-            // obj is null for an empty selection, in which case this unboxing cast throws before
-            // the actor check.
+            // obj is null for an empty selection, in which case there is no bag to report.
+            if (obj == null)
+                return;
             int bag_id = (int)obj;
             if (actor == null)
             {
