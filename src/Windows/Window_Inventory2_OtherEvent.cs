@@ -165,6 +165,8 @@ namespace PELRILOR.Windows
         {
             @event = other_event;
             inventory = @event?.inventory;
+            if (@event == null)
+                return;
             on_major_change();
             refresh_event_sprites();
         }
