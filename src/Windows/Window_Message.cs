@@ -1059,7 +1059,7 @@ namespace PELRILOR.Windows
         }
         else if (player.message_mode == ScriptMessageMode.Center_Fixed)
         {
-            locked_pos = false;
+            locked_pos = true;
             this.x = Math.Max(0, Math.Min((GraphicSettings.render_width - this.width) / 2, GraphicSettings.render_width - render_size_x));
             this.y = (int)Math.Max(0, Math.Min((GraphicSettings.render_height - render_size_y) / 2, GraphicSettings.render_height - (render_size_y + 32 * scale) - GraphicSettings.safezone_offset_bottom_px));
             if (choice_window != null)
@@ -1192,6 +1192,7 @@ namespace PELRILOR.Windows
       contents.clear(true);
       if(spriteset_text != null)
       {
+          this.Moved -= spriteset_text.moved;
           spriteset_text.Dispose();
           spriteset_text = null;
       }
