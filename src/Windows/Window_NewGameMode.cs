@@ -115,7 +115,8 @@ namespace PELRILOR.Windows
             create_mods();
             // The top entry is the root's own tab index; the descent below starts from the frame,
             // so that entry is dropped.
-            stack.Pop();
+            if (stack.Count > 0)
+                stack.Pop();
 
             Control current = frame;
             // Walks back down one level per tab index, matching children by tab_index. A level
