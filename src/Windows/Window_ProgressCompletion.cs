@@ -987,7 +987,7 @@ namespace PELRILOR.Windows
             recipes_label.text = string.Format("\\I[{0}] {1} {2}/{3}", DataBase.system.terms.vocab[282].icon_index, Vocab.get("recipe_found"), owned_recipes, total_recipes);
             text_recipe_saved = recipes_label.text;
             int j = 0;
-            for (int i = 0; i <= templist_for_red.Count; i += items_per_row)
+            for (int i = 0; i < templist_for_red.Count; i += items_per_row)
             {
                 // Red recipes are placed first, filling rows in chunks of items_per_row.
                 lists_recipe_data[j].AddRange(templist_for_red.Skip(i).Take(items_per_row));
@@ -1498,10 +1498,10 @@ namespace PELRILOR.Windows
                 arrow.visible = true;
                 arrow.z = this.z + 5;
                 arrow.bitmap = GraphicCache.system("IconSetSquared");
-                arrow.bitmap.clear();
                 // The arrow draws into a fresh 66×66 bitmap; the cached icon set is used only as
                 // the blit source.
                 arrow.bitmap = new Bitmap(66, 66);
+                arrow.bitmap.clear();
 
                 if (i == 0)
                 {
