@@ -497,7 +497,7 @@ namespace PELRILOR.Windows
 		}
 		public void remove_handler(string symbol)
 		{
-			handler[symbol] = null;
+			handler.Remove(symbol);
 		}
 		protected void clear_handlers()
 		{
@@ -1160,6 +1160,8 @@ namespace PELRILOR.Windows
 			else
 			{		
 				TouchLocation first_pos = this.pressed_touches.FirstOrDefault(x => x.Id == touch.Id);
+				if (first_pos.State == TouchLocationState.Invalid)
+					return;
 				float releasePos = first_pos.Position.Y - touch.Position.Y;
 
 				// Scroll is measured in whole item heights from the press point;
@@ -1363,6 +1365,11 @@ namespace PELRILOR.Windows
 				Vector2 pressed_pos;
 				if (!try_get_pressed_touch(touch.Id, out pressed_pos))
 				{
+					if (touch.State == TouchLocationState.Released && can_close_touching_outside && !pressed_touches_id.Contains(touch.Id))
+					{
+						call_cancel_handler();
+						InputManager.sleep(player_index, 5);
+					}
 					return true;
 				}
 				// A press that began inside the contents is not treated as outside, so a drag
