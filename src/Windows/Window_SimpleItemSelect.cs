@@ -115,19 +115,23 @@ namespace PELRILOR.Windows
                 // Shrinks the shared font 2 points at a time until every wrapped line fits below
                 // the title; e.g. 5 lines at 24 need 120 px, so a 100 px area under the title
                 // drops the size to 20.
-                while (line_list.Count * contents.font.size > this.help_window.contents.height - draw_y)
+                while (line_list.Count * help_window.contents.font.size > this.help_window.contents.height - draw_y)
                 {
-                    contents.font.size -= 2; //this is pretty janky, it works for all our current descriptions
+                    help_window.contents.font.size -= 2; //this is pretty janky, it works for all our current descriptions
                 }
+                // draw_text_ex puts the font back to its default size after each line, so the
+                // shrunk size is set again for every line.
+                int font_size = help_window.contents.font.size;
                 foreach (var line in line_list)
                 {
+                    help_window.contents.font.size = font_size;
                     help_window.draw_text_ex(0, draw_y, line, help_window.contents.width, 24);
-                    draw_y += contents.font.size;
+                    draw_y += font_size;
                 }
             }
-            // The loop above changes the font size on this window's contents, so it must be put
-            // back, or later draw_item calls would draw list entries in the shrunken size.
-            contents.font.size = 24; //some font sizes changed, reset back to 24
+            // The loop above changes the font size on the help window's contents, so it must be put
+            // back, or later descriptions would start from the shrunken size.
+            help_window.contents.font.size = 24; //some font sizes changed, reset back to 24
         }
 
         public SimpleItem ItemAtIndex(int index) => _items.ElementAtOrDefault(index);
