@@ -175,7 +175,7 @@ namespace PELRILOR.Windows
 
 				if (iconIndex > 0)
 				{
-					draw_icon(iconIndex, rect.width - 24, rect.y);
+					draw_icon(iconIndex, rect.right - 24, rect.y);
 				}
 				else draw_skill_cost(rect, skill);
 			}
