@@ -25,8 +25,8 @@ namespace PELRILOR.Windows
         }
 
         /// <summary>
-        /// Starts halfway, so max 9 gives 4. When max is 1 this gives 0, which is below the 1..max
-        /// range that change_number enforces.
+        /// Starts halfway, so max 9 gives 4. When max is 1 this starts at 1, the lower end of the
+        /// 1..max range that change_number enforces.
         /// </summary>
         public Window_Split_Number(int player_index, PELRILOR.Game.Game_BaseItem selected_item, int max, int x, int y, int width, int height)
         {
@@ -38,7 +38,7 @@ namespace PELRILOR.Windows
             this.player_index = player_index;
             this.curr_item = selected_item;
             this.max = max;
-            number = max / 2;
+            number = Math.Max(max / 2, 1);
             index = 0;
             // Sets the digit count before refresh, because item_rect(0) uses cursor_width and so
             // depends on it.
