@@ -173,6 +173,7 @@ namespace PELRILOR.Windows
                 // Creative mode allows one more zoom level, which shows the whole world at 1/5
                 // pixel per tile.
                 max_zoom = 5;
+                Graphics.saveRenderTarget(1);
                 Graphics.ClearAndSetRenderTarget((RenderTarget2D)contents, Color.Black);
                 Graphics.SpriteBatch.Begin(
                     SpriteSortMode.Deferred, null,
@@ -180,6 +181,7 @@ namespace PELRILOR.Windows
                 DrawSeaAndIslands(pl_x_t, pl_y_t, view_rect_t, true);
                 Graphics.SpriteBatch.End();
                 DrawIslandBookmarks(pl_x_t, pl_y_t);
+                Graphics.restoreRenderTarget(1);
             }
             else
             {
