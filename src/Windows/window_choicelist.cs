@@ -131,7 +131,8 @@ namespace PELRILOR.Windows
         }
         internal override void call_ok_handler()
         {
-            GameLogic.messages[player_index].choice_proc(index);
+            Action<int> f = GameLogic.messages[player_index].choice_proc;
+            if (f != null) f(index);
             close();
         }
         internal override void call_cancel_handler()
