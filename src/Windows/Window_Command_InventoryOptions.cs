@@ -69,9 +69,8 @@ namespace PELRILOR.Windows
                     command = new Term(opt.Key.ToString());
                 }
                 string cmd_name = command.name.localization;
-                // The command enum name is stored here, so the ext read back in draw_item and
-                // window_width is the enum value's string form cast to int, not
-                // command.icon_index.
+                // The command enum name goes in as the symbol; the ext that draw_item and
+                // window_width read back as an int is command.icon_index, the last argument below.
                 var ext = opt.Key.ToString();
                 switch (opt.Key)
                 {
