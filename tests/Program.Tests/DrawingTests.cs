@@ -235,5 +235,28 @@ namespace Program.Tests
 			Assert.Equal(new[] { "aaa ", "bbb ", "ccc" }, font.TextWrap("aaa bbb ccc", 45));
 			Assert.Equal(new[] { "onetwo¶", "three" }, font.TextWrap("one\ntwo¶\nthree", 1000));
 		}
+
+		class LabelWindow : PELRILOR.Windows.Window_DB_Base
+		{
+			protected override void make_controls_list(object ext) { }
+		}
+
+		// Four lines at 24 and two at 22, where a letter is 10 and about 9 px wide: the label is drawn at the size it was
+		// wrapped at, the window's font is left as it was, and the next text wraps from the label's own size again.
+		[Fact]
+		public void A_label_shrunk_to_fit_its_lines_is_drawn_at_that_size_and_its_next_text_starts_from_its_own()
+		{
+			NewFont();
+			var window = new LabelWindow { contents = new Bitmap() };
+			var label = new PELRILOR.Windows.Control_Label("aaaa bbbb cccc dddd") { width = 94, font_size = 24, window = window };
+			label.AutoWrap(2, 10);
+			Assert.Equal("aaaa bbbb\ncccc dddd", label.text);
+			Assert.Equal(22, label.font_size);
+			Assert.Equal(24, window.contents.font.size);
+
+			label.text = "aaaa";
+			label.AutoWrap(2, 10);
+			Assert.Equal(24, label.font_size);
+		}
 	}
 }
