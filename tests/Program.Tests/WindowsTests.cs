@@ -207,5 +207,15 @@ namespace Program.Tests
 			Assert.Equal("", box.cut());
 			Assert.Equal("XYZab", box.text);
 		}
+
+		[Fact]
+		public void A_slider_at_its_minimum_clicked_at_its_low_end_sets_the_minimum()
+		{
+			// The options' input scale slider: bounds 0.5 to 2, the setting at 0.5.
+			float set = -1;
+			var slider = new Control_Slider(new PELRILOR.Base.Rect(0, 0, 100, 20), new[] { 0.5f, 2f }, () => 0.5f, f => set = f);
+			slider.invoke_clicked_handler(new Microsoft.Xna.Framework.Point(0, 10));
+			Assert.Equal(0.5f, set);
+		}
 	}
 }
