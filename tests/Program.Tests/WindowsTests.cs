@@ -217,5 +217,30 @@ namespace Program.Tests
 			slider.invoke_clicked_handler(new Microsoft.Xna.Framework.Point(0, 10));
 			Assert.Equal(0.5f, set);
 		}
+
+		/// <summary>
+		/// A command window that sets its touch rows up for a number of commands, as its initialize overloads do.
+		/// </summary>
+		class TouchCommands : Window_Command
+		{
+			public void set_up_rows(int commands) => initialize_big_buttons(commands);
+		}
+
+		[Fact]
+		public void An_empty_command_list_gets_full_touch_rows()
+		{
+			var touch = PELRILOR.Input.InputManager.touch_friendly_ui;
+			PELRILOR.Input.InputManager.touch_friendly_ui = true;
+			try
+			{
+				var window = new TouchCommands();
+				window.set_up_rows(0);
+				Assert.Equal(48, window.item_height);
+			}
+			finally
+			{
+				PELRILOR.Input.InputManager.touch_friendly_ui = touch;
+			}
+		}
 	}
 }
