@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input.Touch;
 using PELRILOR.Base;
 using PELRILOR.Game;
 using PELRILOR.Rpg;
@@ -203,6 +204,25 @@ namespace Program.Tests
 			talents.accept();
 			Assert.Contains(StrengthTalent, hero.talents_ids);
 			close(level_up);
+		}
+
+		[Fact]
+		public void A_tap_outside_the_split_pop_up_closes_it_and_splits_nothing()
+		{
+			companion();
+			var bag = GameLogic.players[0].actor.inventory;
+			var window = inventory();
+			int stack = slot_of(bag, x => x.is_item && x.@object.id == Vitamin);
+			int count = bag.count_at_slot(0, stack);
+			command(window, stack, "Split");
+			var split = field<Window_Split_Number>(window, "pop_split_window");
+
+			// A finger lifted at the screen's corner, away from the pop-up and not pressed on it.
+			var tap = new TouchLocation(1, TouchLocationState.Released, new Vector2(2, 2));
+			typeof(Window_Selectable).GetMethod("update_single_touch", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(split, new object[] { tap });
+			Assert.Null(field<Window_Split_Number>(window, "pop_split_window"));
+			Assert.Equal(count, bag.count_at_slot(0, stack));
+			close(window);
 		}
 	}
 
