@@ -2969,8 +2969,8 @@ namespace PELRILOR.Game
         public void reset_gauges()
         {
             hp_change_rate = 0;
-            if (GameLogic.IsClassicMode)
-                mp_change_rate = 0;
+            sp_change_rate = 0;
+            mp_change_rate = 0;
         }
 
         bool running_battle_setup = false;
