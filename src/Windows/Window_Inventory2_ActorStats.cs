@@ -116,9 +116,10 @@ namespace PELRILOR.Windows
 
         private void Grid_on_select_ext(object obj, object old_index)
         {
-            // Unlike the other windows a null selection is not guarded here and the cast would
-            // throw.
-            int index = (int)this.grid.selected_item;
+            // A null selection becomes -1 and is ignored, as in the other windows.
+            int index = (int)(this.grid.selected_item ?? -1);
+            if (index < 0)
+                return;
 
             if (this.actor != null)
                 this.command_select(index, false);
