@@ -151,9 +151,12 @@ namespace PELRILOR.Windows
                 throw new NullReferenceException($"command_select obj: {arg1}, old_index: {arg2}");
             }
 
+            // A null selection becomes -1 and is ignored, as in the other windows.
+            var selected = (int)(grid.selected_item ?? -1);
+            if (selected < 0)
+                return;
             // Throws if no handler is attached; command_select must be subscribed before the grid
             // raises a selection.
-            var selected = (int)grid.selected_item;
             command_select(selected);
             if (arg2 == null || arg1 == null || ((int)arg1) != ((int)arg2))
                 Sound.play_cursor(player_index);
