@@ -148,7 +148,6 @@ namespace PELRILOR.Windows
             options = new List<string>();
             targets = new Dictionary<int, List<Game_Player>>();
             enableds = new List<bool>();
-            int count = 0;
             foreach (var player in GameLogic.players)
             {
                 if (player.player_index != base_player.player_index)
@@ -179,7 +178,6 @@ namespace PELRILOR.Windows
                             enableds.Add(true);
                         }
                     }
-                    count++;
                 }
             }
             return targets.Count > 0;
