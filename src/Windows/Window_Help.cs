@@ -263,11 +263,6 @@ namespace PELRILOR.Windows
 						}
 					}
 				}
-				if (scrolling_sprite != null)
-				{
-					scrolling_sprite.dispose();
-					scrolling_sprite = null;
-				}
 				if (needScrolling)
 				{
 					scrolling_sprite = Sprite.Create();
