@@ -222,45 +222,16 @@ namespace PELRILOR.Game
             else if (temp_diff > 0 && shield_temp < 0)
                 temp_diff = Math.Max(0, temp_diff + shield_temp);
             // The stronger band is tested first so only one state per side is added; e.g. -35 adds
-            // 85 and never also 84.
-            if (temp_diff < -30)
+            // 85 and never also 84. Inside the neutral band from -10 to +10 no state is added.
+            int band_state = temp_diff < -30 ? 85 : temp_diff < -10 ? 84 : temp_diff > 30 ? 83 : temp_diff > 10 ? 82 : 0;
+            // Every other temperature state is removed, including ones added by an earlier check.
+            for (int state_id = 82; state_id <= 85; state_id++)
             {
-                remove_state(82);
-                remove_state(83);
-                remove_state(84);
-                add_state(85);
+                if (state_id != band_state)
+                    remove_state(state_id);
             }
-            else if (temp_diff < -10)
-            {
-                remove_state(82);
-                remove_state(83);
-                remove_state(85);
-                add_state(84);
-            }
-            else if (temp_diff > 30)
-            {
-                remove_state(82);
-                remove_state(84);
-                remove_state(85);
-                add_state(83);
-            }
-            else if (temp_diff > 10)
-            {
-                remove_state(83);
-                remove_state(84);
-                remove_state(85);
-                add_state(82);
-            }
-            else
-            {
-                // Inside the neutral band from -10 to +10, every temperature state is removed,
-                // including ones added by an earlier check.
-                remove_state(82);
-                remove_state(83);
-                remove_state(84);
-                remove_state(85);
-
-            }
+            if (band_state != 0)
+                add_state(band_state);
             if (states_dirty)
                 display_state_changes();
         }
