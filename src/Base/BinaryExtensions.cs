@@ -301,7 +301,6 @@ namespace PELRILOR.Base
 			T[] array = new T[(length = br.ReadInt32())];
 			for(int index = 0; index < length; index++) 
 			{
-				try{
 				T item = default(T);
 				if(br.ReadBoolean()) 
 				{
@@ -310,7 +309,6 @@ namespace PELRILOR.Base
 				}
 				
 				array[index] = item;
-				}catch{ throw; }
 			}
 			
 			return array;
