@@ -28,8 +28,11 @@ namespace PELRILOR.SpriteSet
             if (immediate)
             {
                 when_visible_position = dest;
-                if (!hidden) base.X = (int)dest.X;
-                if (!hidden) base.Y = (int)dest.Y;
+                if (!hidden)
+                {
+                    base.X = (int)dest.X;
+                    base.Y = (int)dest.Y;
+                }
             }
             else
             {
