@@ -71,28 +71,28 @@ namespace PELRILOR.Sprites
 
                 // Step size fills one whole level in 30 * 60 = 1800 updates; a 900-exp level
                 // advances by 0.5 per update.
-                float num = 30f * 60f;
-                float num2 = (actor.next_level_exp - actor.current_level_exp) / num;
-                float num3 = (float)actor.@class.exp_for_level(slow_level + 1);
-                int num4 = Math.Min(actor.exp, (int)num3);
-                float num5 = slow_exp + num2;
+                float level_fill_updates = 30f * 60f;
+                float exp_step = (actor.next_level_exp - actor.current_level_exp) / level_fill_updates;
+                float next_level_threshold = (float)actor.@class.exp_for_level(slow_level + 1);
+                int target_exp = Math.Min(actor.exp, (int)next_level_threshold);
+                float stepped_exp = slow_exp + exp_step;
                 // Only one level is crossed per update; larger gains cross further levels on later
                 // updates.
-                if (num5 > num3 && actor.exp >= num3) //This is a levelup!
+                if (stepped_exp > next_level_threshold && actor.exp >= next_level_threshold) //This is a levelup!
                 {
                     slow_level++;
-                    num4 = Math.Min(actor.exp, (int)num3);
-                    num5 = slow_exp + num2;
+                    target_exp = Math.Min(actor.exp, (int)next_level_threshold);
+                    stepped_exp = slow_exp + exp_step;
                 }
 
                 // Never overshoots the real exp or the end of the level being shown.
-                slow_exp = Math.Min(num4, num5);
-                int num6 = actor.@class.exp_for_level(slow_level + 1) -
+                slow_exp = Math.Min(target_exp, stepped_exp);
+                int level_exp_span = actor.@class.exp_for_level(slow_level + 1) -
                            actor.@class.exp_for_level(slow_level);
                 // rate is the animated fill inside slow_level and back_rate the target fill, e.g.
                 // 150 of a 100..300 level gives rate 0.25.
-                rate = (slow_exp - (float)actor.@class.exp_for_level(slow_level)) / num6;
-                back_rate = (num4 - (float)actor.@class.exp_for_level(slow_level)) / num6;
+                rate = (slow_exp - (float)actor.@class.exp_for_level(slow_level)) / level_exp_span;
+                back_rate = (target_exp - (float)actor.@class.exp_for_level(slow_level)) / level_exp_span;
                 refresh();
             }
 
