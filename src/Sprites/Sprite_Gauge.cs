@@ -94,19 +94,19 @@ namespace PELRILOR.Sprites
             {
                 // Inner width excludes both borders, e.g. 48 - 2 - 2 = 44; rate 0.5 fills 22
                 // pixels, rounded up so a tiny gain still shows one pixel.
-                int num = (int)Math.Ceiling((double)((gauge_width - borders[0].width - borders[2].width) *
+                int back_fill_width = (int)Math.Ceiling((double)((gauge_width - borders[0].width - borders[2].width) *
                                             back_rate));
-                abitmap.batch_blt(new Rect(x + borders[0].width - 1, y, num, 7), source_bitmap, bar[3]);
+                abitmap.batch_blt(new Rect(x + borders[0].width - 1, y, back_fill_width, 7), source_bitmap, bar[3]);
                 // End cap placed right after the filled part.
-                abitmap.batch_blt(x + (borders[0].width - 1) + num, y, source_bitmap, bar[4]);
+                abitmap.batch_blt(x + (borders[0].width - 1) + back_fill_width, y, source_bitmap, bar[4]);
             }
 
             if (rate > 0f)
             {
-                int num2 = (int)Math.Ceiling((double)((gauge_width - borders[0].width - borders[2].width) *
+                int fill_width = (int)Math.Ceiling((double)((gauge_width - borders[0].width - borders[2].width) *
                                              rate));
-                abitmap.batch_blt(new Rect(x + borders[0].width - 1, y, num2, 7), source_bitmap, bar[0]);
-                abitmap.batch_blt(x + (borders[0].width - 1) + num2, y, source_bitmap, bar[1]);
+                abitmap.batch_blt(new Rect(x + borders[0].width - 1, y, fill_width, 7), source_bitmap, bar[0]);
+                abitmap.batch_blt(x + (borders[0].width - 1) + fill_width, y, source_bitmap, bar[1]);
             }
 
             abitmap.batch_blt(new Rect(x + borders[0].width - 1, y, gauge_width - borders[0].width - borders[2].width + 2, 7),
