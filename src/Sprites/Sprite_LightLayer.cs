@@ -126,8 +126,8 @@ namespace PELRILOR.Sprites
         {
             // Offsets are in thousandths of the sprite size, e.g. 500 on a 32-wide sprite is 16
             // pixels.
-            float num = l.character.light_offset_x / 1000f * l.width;
-            float num2 = l.character.light_offset_y / 1000f * l.height;
+            float offset_x = l.character.light_offset_x / 1000f * l.width;
+            float offset_y = l.character.light_offset_y / 1000f * l.height;
             light_mask = get_light_mask_image(l.character.light_decay_type);
             Vector2 vector = l.character.screen_pos;
             if (l.character.light_color == null)
@@ -136,20 +136,20 @@ namespace PELRILOR.Sprites
                 l.character.light_color = new PELRILOR.Base.Color(255f, 255f, 255f, 255f);
             }
 
-            float num3 = l.character.light_color.alpha + dalpha;
+            float light_alpha = l.character.light_color.alpha + dalpha;
             // light_size is in tenths, e.g. 10 gives scale 1.0 before flicker.
-            float num4 = 0.1f * l.light_size * fscale;
+            float light_scale = 0.1f * l.light_size * fscale;
             Color color = new Color(l.character.light_color.red / 255f, l.character.light_color.green / 255f,
-                                    l.character.light_color.blue / 255f, num3 / 255f);
-            Graphics.SpriteBatch.Draw(light_mask, new Vector2(vector.X + num, vector.Y - num2),
+                                    l.character.light_color.blue / 255f, light_alpha / 255f);
+            Graphics.SpriteBatch.Draw(light_mask, new Vector2(vector.X + offset_x, vector.Y - offset_y),
                 null, color, 0f,
-                new Vector2(light_mask.width / 2, light_mask.height / 2), num4, SpriteEffects.None, 0f);
+                new Vector2(light_mask.width / 2, light_mask.height / 2), light_scale, SpriteEffects.None, 0f);
         }
 
         private void draw_cursor_light()
         {
-            int num = 16;
-            int num2 = -16;
+            int offset_x = 16;
+            int offset_y = -16;
             Bitmap light_mask_image = get_light_mask_image(EventTemplate.Page.DecayType.Linear);
             Vector2 position = Vector2.Zero;
             position.X = (int)(cursor_pos.X * 32f * 1f);
@@ -157,12 +157,12 @@ namespace PELRILOR.Sprites
             // mapped through the map transform.
             position.Y = (int)((cursor_pos.Y * 32f - cursor_pos.Z * GraphicSettings.tileDepth) * 1f);
             Vector2 vector = Vector2.Transform(position, GraphicSettings.spriteset_map_transform);
-            int num3 = 255 + dalpha;
-            float num4 = 0.1f * cursor_light_size * fscale;
-            Color color = new Color(num3, num3, num3, num3);
-            Graphics.SpriteBatch.Draw(light_mask_image, new Vector2(vector.X + num, vector.Y - num2),
+            int light_alpha = 255 + dalpha;
+            float light_scale = 0.1f * cursor_light_size * fscale;
+            Color color = new Color(light_alpha, light_alpha, light_alpha, light_alpha);
+            Graphics.SpriteBatch.Draw(light_mask_image, new Vector2(vector.X + offset_x, vector.Y - offset_y),
                 null, color, 0f,
-                new Vector2(light_mask_image.width / 2, light_mask_image.height / 2), num4, SpriteEffects.None, 0f);
+                new Vector2(light_mask_image.width / 2, light_mask_image.height / 2), light_scale, SpriteEffects.None, 0f);
         }
 
         private Bitmap get_light_mask_image(EventTemplate.Page.DecayType light_decay_type)
