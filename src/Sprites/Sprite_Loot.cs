@@ -34,7 +34,7 @@ namespace PELRILOR.Sprites
             this.loot = loot;
             PELRILOR.Game.Game_BaseItem item = loot.item;
             int recolor_type = 0;
-            int num = item.@object.icon_index;
+            int icon_index = item.@object.icon_index;
             ox = 0;
             oy = 0;
             if (item.crafted_properties == null && !item.is_equip)
@@ -42,50 +42,50 @@ namespace PELRILOR.Sprites
                 // Ids above 2000 refer to placeable events, offset by 2000 into their tables.
                 if (item._item_id > 2000UL)
                 {
-                    num = DataBase.placeable_events[item._item_id - 2000UL].icon_index;
+                    icon_index = DataBase.placeable_events[item._item_id - 2000UL].icon_index;
                     // Without an icon, the event's first page graphic is cut from its character
                     // sheet and scaled to fit 24 pixels.
-                    if (num <= 0)
+                    if (icon_index <= 0)
                     {
                         EventTemplate eventTemplate = DataBase.event_templates[item._item_id - 2000UL];
                         EventTemplate.Page.Graphic graphic = eventTemplate.pages[0].graphic;
                         bitmap = PELRILOR.Drawing.GraphicCache.character(graphic.character_name);
                         GetCharacterSize(graphic.character_name, out var width, out var height);
-                        int num2 = graphic.character_index;
-                        src_rect_set(new Microsoft.Xna.Framework.Rectangle((num2 % 4 * 3 + graphic.pattern) * width,
-                            (num2 / 4 * 4 + (graphic.direction / 2 - 1)) * height, width, height));
+                        int character_index = graphic.character_index;
+                        src_rect_set(new Microsoft.Xna.Framework.Rectangle((character_index % 4 * 3 + graphic.pattern) * width,
+                            (character_index / 4 * 4 + (graphic.direction / 2 - 1)) * height, width, height));
                         // e.g. a 32x48 frame gives min(0.75, 0.5) = 0.5.
                         original_zoom = Math.Min(24f / height, 24f / width);
-                        num = 0;
+                        icon_index = 0;
                     }
                 }
                 else if (item.@object.id > 1000)
                 {
                     src_rect_set(0, 0, 24, 24);
                     original_zoom = 1f;
-                    // Negative num is the signal to draw the icon into a private 24x24 bitmap
+                    // Negative icon_index is the signal to draw the icon into a private 24x24 bitmap
                     // below.
-                    num = -(int)item._item_id;
+                    icon_index = -(int)item._item_id;
                 }
             }
 
             recolor_type = item.get_icon_recolor();
             if (recolor_type > 0)
             {
-                bitmap = PELRILOR.Drawing.GraphicCache.recolor_icon(num, recolor_type);
+                bitmap = PELRILOR.Drawing.GraphicCache.recolor_icon(icon_index, recolor_type);
                 // Reference count raised because this sprite holds the recolored bitmap.
                 bitmap.references++;
                 src_rect_set(0, 0, 24, 24);
             }
-            else if (num > 0)
+            else if (icon_index > 0)
             {
                 bitmap = PELRILOR.Drawing.GraphicCache.system("IconSetSquared");
-                src_rect_set(IconSet.rect(num));
+                src_rect_set(IconSet.rect(icon_index));
             }
-            else if (num < 0)
+            else if (icon_index < 0)
             {
                 bitmap = new AdvancedBitmap(24, 24);
-                (bitmap as AdvancedBitmap).draw_icon(num, 0, 0);
+                (bitmap as AdvancedBitmap).draw_icon(icon_index, 0, 0);
             }
 
             // Anchored at bottom center so the item stands on its position.
@@ -137,33 +137,33 @@ namespace PELRILOR.Sprites
                 shadow.visible = false;
                 // Fractional water level inside a tile, used to sink the icon and order it against
                 // the water surface.
-                int num = loot.water_level % WaterSettings.water_subdivisions;
+                int water_sublevel = loot.water_level % WaterSettings.water_subdivisions;
                 update_floating_updown();
                 // Pattern 3 uses the offset of pattern 1, so the bob goes 0,1,2,1.
-                int num2 = floating_pattern == 3 ? 1 : floating_pattern;
+                int bob_pattern = floating_pattern == 3 ? 1 : floating_pattern;
                 if (ripples != null)
                 {
                     ripples.x = x;
                     ripples.y = y - 15;
                     ripples.z = z;
-                    ripples.dz = (0.125f + (num + 1f) / WaterSettings.water_subdivisions) / 255f;
+                    ripples.dz = (0.125f + (water_sublevel + 1f) / WaterSettings.water_subdivisions) / 255f;
                     ripples.visible = true;
                     ripples.zoom_x = 1f;
                     ripples.zoom_y = 1f;
-                    int num3 = ripples.bitmap.width / 2;
-                    int num4 = ripples.bitmap.height / 2;
-                    int num5 = floating_pattern;
+                    int frame_width = ripples.bitmap.width / 2;
+                    int frame_height = ripples.bitmap.height / 2;
+                    int ripple_frame = floating_pattern;
                     // Ripple texture is a 2x2 grid of frames selected by floating_pattern.
-                    ripples.src_rect_set(num5 % 2 * num3, num5 / 2 * num4, num3, num4);
+                    ripples.src_rect_set(ripple_frame % 2 * frame_width, ripple_frame / 2 * frame_height, frame_width, frame_height);
                 }
 
-                float num7 = (float)num / WaterSettings.water_subdivisions * GraphicSettings.tileDepth;
-                int num8 = height / 4;
+                float water_depth = (float)water_sublevel / WaterSettings.water_subdivisions * GraphicSettings.tileDepth;
+                int quarter_height = height / 4;
                 // Only the part of the water depth beyond a quarter of the icon's height sinks it.
-                float num9 = Math.Max(num7 - num8, 0f);
-                float num10 = num9 + 2 * (num2 - 1);
-                dz = (0.125f + (num + 2f) / WaterSettings.water_subdivisions) / 255f;
-                y -= (int)num10;
+                float depth_beyond_quarter = Math.Max(water_depth - quarter_height, 0f);
+                float y_offset = depth_beyond_quarter + 2 * (bob_pattern - 1);
+                dz = (0.125f + (water_sublevel + 2f) / WaterSettings.water_subdivisions) / 255f;
+                y -= (int)y_offset;
             }
             else
             {
