@@ -59,11 +59,11 @@ namespace PELRILOR.Sprites
                 if (parent_sprite.zoom_x != zoom_x)
                 {
                     // Rescales existing particles by the zoom ratio, e.g. 1 to 2 doubles them.
-                    float num = parent_sprite.zoom_x / zoom_x;
+                    float zoom_ratio = parent_sprite.zoom_x / zoom_x;
                     foreach (Sprite_Particle item in particles)
                     {
-                        item.zoom_x *= num;
-                        item.zoom_y *= num;
+                        item.zoom_x *= zoom_ratio;
+                        item.zoom_y *= zoom_ratio;
                     }
 
                     zoom_x = parent_sprite.zoom_x;
@@ -71,8 +71,8 @@ namespace PELRILOR.Sprites
                 }
             }
 
-            int num2 = generator.consume_particles();
-            if (num2 > 0)
+            int new_particles = generator.consume_particles();
+            if (new_particles > 0)
             {
                 // At the max particle count either the oldest are removed for room or no new ones
                 // appear this update.
@@ -81,36 +81,36 @@ namespace PELRILOR.Sprites
                     if (generator.data.free_space_for_new_particles)
                     {
                         // e.g. 10 of max 10 and 3 new removes the 3 oldest.
-                        int num3 = Math.Min(particles.Count - generator.data.max_particles + num2,
+                        int remove_count = Math.Min(particles.Count - generator.data.max_particles + new_particles,
                             particles.Count);
-                        for (int i = 0; i < num3; i++)
+                        for (int i = 0; i < remove_count; i++)
                         {
                             particles[i].dispose();
                         }
 
-                        particles.RemoveRange(0, num3);
+                        particles.RemoveRange(0, remove_count);
                     }
                     else
                     {
-                        num2 = 0;
+                        new_particles = 0;
                     }
                 }
 
-                for (int j = 0; j < num2; j++)
+                for (int j = 0; j < new_particles; j++)
                 {
                     Instantiate();
                 }
             }
 
-            for (int num4 = 0; num4 < particles.Count; num4++)
+            for (int particle_index = 0; particle_index < particles.Count; particle_index++)
             {
-                particles[num4].update();
-                if (particles[num4].opacity <= 0 || particles[num4].life <= 0f)
+                particles[particle_index].update();
+                if (particles[particle_index].opacity <= 0 || particles[particle_index].life <= 0f)
                 {
-                    particles[num4].dispose();
-                    particles.RemoveAt(num4);
+                    particles[particle_index].dispose();
+                    particles.RemoveAt(particle_index);
                     // Stepping back keeps the next particle from being skipped after RemoveAt.
-                    num4--;
+                    particle_index--;
                 }
             }
         }
