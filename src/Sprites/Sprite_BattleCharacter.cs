@@ -95,23 +95,23 @@ namespace PELRILOR.Sprites
     public static Sprite_BattleCharacter Create(Viewport viewport, Game_Battler battler, Game_Character character,
       float zoom = 1.0f, int sprite_index = 0)
     {
-      Sprite_BattleCharacter obj = null;
+      Sprite_BattleCharacter sprite = null;
       if(pool.Count > 0)
       {
-        obj = pool.Dequeue();
+        sprite = pool.Dequeue();
         // A pooled sprite still carries the previous colour tint, which is cleared before reuse.
-        obj.color.set(0, 0, 0, 0);
-        obj.refresh_color();
+        sprite.color.set(0, 0, 0, 0);
+        sprite.refresh_color();
       }else
       {
-        obj = new Sprite_BattleCharacter();
+        sprite = new Sprite_BattleCharacter();
       }
       // The sprite index is written onto the character before setup so the graphic is chosen with
       // it.
       character.sprite_id = sprite_index;
-      obj.setup(battler, character, zoom);
-      obj.viewport = viewport;
-      return obj;
+      sprite.setup(battler, character, zoom);
+      sprite.viewport = viewport;
+      return sprite;
     }
     public void setup(Game_Battler battler, Game_Character character, float zoom)
     {
