@@ -154,8 +154,8 @@ namespace PELRILOR.Sprites
                         // 36, so scale becomes 36/64 = 0.5625, kept within 0.5 to 1.0.
                         if (battlecharacter.battler.actor == null)
                         {
-                            var rect2 = (float)sprite.src_rect_width * scale;
-                            if (rect2 > dist)
+                            var scaled_width = (float)sprite.src_rect_width * scale;
+                            if (scaled_width > dist)
                             {
                                 scale = (float)dist / ((float)sprite.src_rect_width);
                                 scale = Mathf.Clamp(scale, 0.5f, 1.0f);
