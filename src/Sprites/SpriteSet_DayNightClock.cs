@@ -811,9 +811,9 @@ namespace PELRILOR.Sprites
 				}
 				else
 				{
-					Color color1 = time_colors[next_time_int - 2];
-					Color color2 = time_colors[next_time_int];
-					time_bitmap.gradient_fill_rect(new Rect(sprite_start, 0, time_length_px, bar_height_px), color1, color2);
+					Color prev_color = time_colors[next_time_int - 2];
+					Color next_color = time_colors[next_time_int];
+					time_bitmap.gradient_fill_rect(new Rect(sprite_start, 0, time_length_px, bar_height_px), prev_color, next_color);
 				}
 
 				if(backgrounds != null)
