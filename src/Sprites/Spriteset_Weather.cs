@@ -477,16 +477,16 @@ namespace PELRILOR.Sprites
         /// <summary>
         /// Fonction appelée lors de scrolling
         /// </summary>
-        /// <param name="v1">changement de position X</param>
-        /// <param name="v2">changement de position Y</param>
-        internal void transform_particles(float v1, float v2)
+        /// <param name="dx">changement de position X</param>
+        /// <param name="dy">changement de position Y</param>
+        internal void transform_particles(float dx, float dy)
         {
           foreach(Sprite sprite in this.sprites)
           {
             // Scroll deltas are truncated, so fractional scrolling of less than one pixel does not
             // move particles.
-            sprite.x += (int)v1;
-            sprite.y += (int)v2;
+            sprite.x += (int)dx;
+            sprite.y += (int)dy;
           }
         }
     }
