@@ -234,17 +234,17 @@ namespace PELRILOR.Sprites
                         result.Add(spr);
                     }
                 }
-                Sprite spr1 = new Sprite(true);
-                spr1.bitmap = bitmap;
-                spr1.src_rect_set(glyph.BoundsInTexture);
-                spr1.x = (int)p.X;
-                spr1.y = (int)p.Y;
+                Sprite fill_sprite = new Sprite(true);
+                fill_sprite.bitmap = bitmap;
+                fill_sprite.src_rect_set(glyph.BoundsInTexture);
+                fill_sprite.x = (int)p.X;
+                fill_sprite.y = (int)p.Y;
                 // Drawn one z above the shadow and outline copies so the fill covers them.
-                spr1.z = z + 1;
-                spr1.color = font.color;
-                spr1.viewport = viewport;
-                spriteSet.Add(new Tuple<Sprite, Vector2>(spr1, p));
-                result.Add(spr1);
+                fill_sprite.z = z + 1;
+                fill_sprite.color = font.color;
+                fill_sprite.viewport = viewport;
+                spriteSet.Add(new Tuple<Sprite, Vector2>(fill_sprite, p));
+                result.Add(fill_sprite);
                 spritePositions.Add(spriteSet.ToArray());
                 pos.X += glyph.Width + glyph.RightSideBearing;
             }
