@@ -268,12 +268,12 @@ namespace PELRILOR.Sprites
                 {
                     for (var j = i; j < battle_manager.battler_turn_list.Count; j++)
                     {
-                        var battler2 = battle_manager.battler_turn_list[j];
+                        var sequence_battler = battle_manager.battler_turn_list[j];
                         // Actors stay in the order even when dead, so they are shown greyed; dead
                         // enemies are dropped.
-                        if (battler2.enemy == null || battler2.dead == false)
+                        if (sequence_battler.enemy == null || sequence_battler.dead == false)
                         {
-                            active_sequence_player_battlers.Add(battler2);
+                            active_sequence_player_battlers.Add(sequence_battler);
                         }
                     }
                     break;
