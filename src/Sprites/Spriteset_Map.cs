@@ -454,9 +454,9 @@ namespace PELRILOR.Sprites {
             Tile water_tile = tilemap.water_tile[10];
 
             // The surface is lowered by the unfilled fraction of the cell. With 4 subdivisions,
-            // level 3 and z = 2, temp = 2 − 1/4 = 1.75 tile depths above ground.
-            float temp = watercell.z - ((float)(GraphicSettings.new_water_subdivisions - watercell.level) / GraphicSettings.new_water_subdivisions);
-            Tile tile = Tile.Create(water_tile.bitmap, watercell.x * 32, (watercell.y * 32) - (int)(temp * GraphicSettings.tileDepth), watercell.z, 0, water_tile.src_rect, water_tile.animation_off, water_tile.ownsItsBitmap, viewport1_tilemap);
+            // level 3 and z = 2, surface_height = 2 − 1/4 = 1.75 tile depths above ground.
+            float surface_height = watercell.z - ((float)(GraphicSettings.new_water_subdivisions - watercell.level) / GraphicSettings.new_water_subdivisions);
+            Tile tile = Tile.Create(water_tile.bitmap, watercell.x * 32, (watercell.y * 32) - (int)(surface_height * GraphicSettings.tileDepth), watercell.z, 0, water_tile.src_rect, water_tile.animation_off, water_tile.ownsItsBitmap, viewport1_tilemap);
 
             // The negative dz draws the water surface slightly behind other content at the same z.
             tile.dz = -1f / 510f;
@@ -475,8 +475,8 @@ namespace PELRILOR.Sprites {
             }
         }
         private void update_watercell_tile(WaterCell watercell, Tile tiletoupdate) {
-            float temp = watercell.z - ((float)(GraphicSettings.new_water_subdivisions - watercell.level) / GraphicSettings.new_water_subdivisions);
-            tiletoupdate.y = (watercell.y * 32) - (int)(temp * GraphicSettings.tileDepth);
+            float surface_height = watercell.z - ((float)(GraphicSettings.new_water_subdivisions - watercell.level) / GraphicSettings.new_water_subdivisions);
+            tiletoupdate.y = (watercell.y * 32) - (int)(surface_height * GraphicSettings.tileDepth);
         }
         private void load_tileset() {
             Performance.TC.tick("Spriteset_Map.load_tileset");
