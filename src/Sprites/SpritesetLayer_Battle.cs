@@ -233,7 +233,7 @@ namespace PELRILOR.Sprites{
                                 Microsoft.Xna.Framework.Vector2 current_position = new Microsoft.Xna.Framework.Vector2(pointers[i].x, pointers[i].y);
                                 Microsoft.Xna.Framework.Vector2 target_position;
                                 Microsoft.Xna.Framework.Vector2 directional_normal;
-                                Microsoft.Xna.Framework.Vector2 temp = new Microsoft.Xna.Framework.Vector2();
+                                Microsoft.Xna.Framework.Vector2 step = new Microsoft.Xna.Framework.Vector2();
                                 int pointer_delta = 10;
 
                                 if (sprite.battler is Game.Game_Actor)
@@ -255,10 +255,10 @@ namespace PELRILOR.Sprites{
                                 // jittering from integer truncation of the step.
                                 if (distance > 2.0f){
                                     directional_normal = Microsoft.Xna.Framework.Vector2.Normalize(directional_normal);
-                                    temp = directional_normal * Math.Min(distance, pointer_delta);
+                                    step = directional_normal * Math.Min(distance, pointer_delta);
                                     any_pointer_moving = true;
-                                    pointers[i].x += (int)temp.X;
-                                    pointers[i].y += (int)temp.Y;
+                                    pointers[i].x += (int)step.X;
+                                    pointers[i].y += (int)step.Y;
                                 }
                                 else
                                 {
@@ -297,7 +297,7 @@ namespace PELRILOR.Sprites{
                                 Microsoft.Xna.Framework.Vector2 current_position = new Microsoft.Xna.Framework.Vector2(pointers[i].x, pointers[i].y);
                                 Microsoft.Xna.Framework.Vector2 target_position;
                                 Microsoft.Xna.Framework.Vector2 directional_normal;
-                                Microsoft.Xna.Framework.Vector2 temp = new Microsoft.Xna.Framework.Vector2();
+                                Microsoft.Xna.Framework.Vector2 step = new Microsoft.Xna.Framework.Vector2();
                                 int pointer_delta = 10;
                                 if (sprite.battler is Game.Game_Actor)
                                 {
@@ -314,10 +314,10 @@ namespace PELRILOR.Sprites{
                                 if (distance > 2.0f)
                                 {
                                     directional_normal = Microsoft.Xna.Framework.Vector2.Normalize(directional_normal);
-                                    temp = directional_normal * Math.Min(distance, pointer_delta);
+                                    step = directional_normal * Math.Min(distance, pointer_delta);
                                     any_pointer_moving = true;
-                                    pointers[i].x += (int)temp.X;
-                                    pointers[i].y += (int)temp.Y;
+                                    pointers[i].x += (int)step.X;
+                                    pointers[i].y += (int)step.Y;
                                 }
                                 else
                                 {
