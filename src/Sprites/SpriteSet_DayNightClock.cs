@@ -484,13 +484,13 @@ namespace PELRILOR.Sprites
 					for(int item_index = 0; item_index < party.activable_gadgets.Count; item_index += 2)
 					{
 						int item_id = party.activable_gadgets[item_index];
-						int sprite_int = (36 * i) + hours_visible;
+						int gadget_offset = (36 * i) + hours_visible;
 						int y_gadget = 9;
                         // gadget_rect holds 6 entries. Gadget indices past that size would throw
                         // here.
-                        gadget_rect[item_index] = new PELRILOR.Base.Rect(sprite_int, y_gadget, 32, 32);
-						sede_bitmap.blt(sprite_int, y_gadget, gui_quickbar, new Rect(0, 92, 32, 32));
-						sede_bitmap.draw_icon_angle(DataBase.items[item_id].icon_index, sprite_int + 4, y_gadget + 4, true, angle);						
+                        gadget_rect[item_index] = new PELRILOR.Base.Rect(gadget_offset, y_gadget, 32, 32);
+						sede_bitmap.blt(gadget_offset, y_gadget, gui_quickbar, new Rect(0, 92, 32, 32));
+						sede_bitmap.draw_icon_angle(DataBase.items[item_id].icon_index, gadget_offset + 4, y_gadget + 4, true, angle);						
 						if (InputManager.should_show_button_hints(player_index) && button_hint_sprites[item_index] != null)
 						{
 							// Slots without a hint sprite are skipped. refresh_button_sprite
@@ -498,14 +498,14 @@ namespace PELRILOR.Sprites
 							var hint = button_hint_sprites[item_index];
 							if (vertical)
 							{
-								button_sprites_y[item_index] = y_gadget + sprite_int;
-								hint.y = sede_barra.y + sprite_int;
+								button_sprites_y[item_index] = y_gadget + gadget_offset;
+								hint.y = sede_barra.y + gadget_offset;
 								hint.x = sede_barra.x;
 							}
 							else
 							{
-								button_sprites_x[item_index] = sprite_int + 16;
-								hint.x = sede_barra.x + sprite_int + 16;
+								button_sprites_x[item_index] = gadget_offset + 16;
+								hint.x = sede_barra.x + gadget_offset + 16;
 							}
 							hint.update();
 						}
@@ -540,23 +540,23 @@ namespace PELRILOR.Sprites
 					for(int item_index = 1; item_index < GameLogic.players[0].party.activable_gadgets.Count; item_index += 2)
 					{
 						int item_id = party.activable_gadgets[item_index];
-						int sprite_int = sede_width - (36 * (j - 1)) - hours_visible - 32;
+						int gadget_offset = sede_width - (36 * (j - 1)) - hours_visible - 32;
 						int y_gadget = 9;
-						sede_bitmap.blt(sprite_int, y_gadget, gui_quickbar, new Rect(0, 92, 32, 32));
-						sede_bitmap.draw_icon_angle(DataBase.items[item_id].icon_index, sprite_int + 4, y_gadget + 4, true, angle);						
+						sede_bitmap.blt(gadget_offset, y_gadget, gui_quickbar, new Rect(0, 92, 32, 32));
+						sede_bitmap.draw_icon_angle(DataBase.items[item_id].icon_index, gadget_offset + 4, y_gadget + 4, true, angle);						
 						if (InputManager.should_show_button_hints(player_index) && button_hint_sprites[item_index] != null)
 						{
 							var hint = button_hint_sprites[item_index];
 							if (vertical)
 							{
-								button_sprites_y[item_index] = y_gadget + sprite_int;
-								hint.y = sede_barra.y + sprite_int;
+								button_sprites_y[item_index] = y_gadget + gadget_offset;
+								hint.y = sede_barra.y + gadget_offset;
 								hint.x = sede_barra.x + y_gadget + 16;
 							}
 							else
 							{
-								button_sprites_x[item_index] = sprite_int + 16;
-								hint.x = sede_barra.x + sprite_int + 16;
+								button_sprites_x[item_index] = gadget_offset + 16;
+								hint.x = sede_barra.x + gadget_offset + 16;
 							}
 							hint.update();
 						}
@@ -922,7 +922,7 @@ namespace PELRILOR.Sprites
 					int i = 0;
 					for(int item_index = 0; item_index < party.activable_gadgets.Count; item_index += 2)
 					{
-						int sprite_int = (36 * i) + hours_visible;
+						int gadget_offset = (36 * i) + hours_visible;
 						int y_gadget = 9;
 
 						if (vertical)
@@ -930,11 +930,11 @@ namespace PELRILOR.Sprites
 							// Touch rectangles are stored relative to (X, Y), matching how touch
 							// and drag positions are offset before Contains.
 							touch_rectangles[item_index].X = sede_barra.x + y_gadget - X - 50;
-							touch_rectangles[item_index].Y = sede_barra.y + sprite_int - Y;
+							touch_rectangles[item_index].Y = sede_barra.y + gadget_offset - Y;
 						}
 						else
 						{
-							touch_rectangles[item_index].X = (sede_barra.x - sede_barra.ox) + sprite_int - X;
+							touch_rectangles[item_index].X = (sede_barra.x - sede_barra.ox) + gadget_offset - X;
 							touch_rectangles[item_index].Y = (sede_barra.y - sede_barra.oy) + y_gadget - Y;
 						}
 						
@@ -951,17 +951,17 @@ namespace PELRILOR.Sprites
 					
 					for(int item_index = 1; item_index < GameLogic.players[0].party.activable_gadgets.Count; item_index += 2)
 					{
-						int sprite_int = sede_width - (36 * (j - 1)) - hours_visible - 32;
+						int gadget_offset = sede_width - (36 * (j - 1)) - hours_visible - 32;
 						int y_gadget = 9;
 						
 						if (vertical)
 						{
 							touch_rectangles[item_index].X = sede_barra.x + y_gadget - X - 50;
-							touch_rectangles[item_index].Y = sede_barra.y + sprite_int - Y;
+							touch_rectangles[item_index].Y = sede_barra.y + gadget_offset - Y;
 						}
 						else
 						{
-							touch_rectangles[item_index].X = (sede_barra.x - sede_barra.ox) + sprite_int - X;
+							touch_rectangles[item_index].X = (sede_barra.x - sede_barra.ox) + gadget_offset - X;
 							touch_rectangles[item_index].Y = (sede_barra.y - sede_barra.oy) + y_gadget - Y;
 						}
 						
