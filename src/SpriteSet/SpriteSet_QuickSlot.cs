@@ -1024,40 +1024,40 @@ namespace PELRILOR.SpriteSet
 					if(this.vertical)
 					{
 						int scale = 7;
-						int height2 = 12;
-						// Vertical gauges split the gauge area into two bars separated by height2:
+						int bar_gap = 12;
+						// Vertical gauges split the gauge area into two bars separated by bar_gap:
 						// with 68 px, (68 - 14 - 12) / 2 = 21 px each.
-						int height = (item_delta - scale * 2 - height2) / 2;
+						int height = (item_delta - scale * 2 - bar_gap) / 2;
 						int dy2 = x_actor + dy + j * scale + 24 - 2 - 6;
 						int dx2 = scale - scale/2;
 
 						this.contents.fill_rect(dx2 - 1, dy2 - 1, 8, height + 2, white);
 						this.contents.draw_dinamic_gauge_vertical(dx2, dy2, height, actor.hp_rate, actor.slow_hp_rate, actor.hp_change_rate, this.contents.hp_gauge_color1, this.contents.hp_gauge_color2, 0x12, 3, false, true, 6);
 
-						dy2 = dy2 + height + height2;
+						dy2 = dy2 + height + bar_gap;
 						this.contents.fill_rect(dx2 - 1, dy2 - 1, 8, height + 2, white);
 						this.contents.draw_dinamic_gauge_vertical(dx2, dy2, height, actor.mp_rate, actor.slow_mp_rate, actor.mp_change_rate, this.contents.mp_gauge_color1, this.contents.mp_gauge_color2, 0x12, 3, false, true, 6);
 
 						this.contents.draw_icon_with_scale(actor_hp1_index, yy_each_independent_cuore, x_actor + dy + j * scale, true, scale_cuori);
-						this.contents.draw_icon_with_scale(actor_hp2_index, yy_each_independent_cuore, x_actor + dy + height + height2 + j * scale, true, scale_cuori);
+						this.contents.draw_icon_with_scale(actor_hp2_index, yy_each_independent_cuore, x_actor + dy + height + bar_gap + j * scale, true, scale_cuori);
 					}
 					else
 					{
 						int scale = 7;
-						int width2 = 12;
-						int width = (item_delta - scale * 2 - width2 - 10) / 2;
+						int bar_gap = 12;
+						int width = (item_delta - scale * 2 - bar_gap - 10) / 2;
 						int dy2 = x_actor + dy + scale * 2;
 						int dx2 = yy_each_independent_cuore + 10;
 
 						this.contents.fill_rect(dy2 - 1, dx2 - 1, width + 2, 8, white);
 						this.contents.draw_dinamic_gauge_horizontal(dy2, dx2, width, actor.hp_rate, actor.slow_hp_rate, actor.hp_change_rate, this.contents.hp_gauge_color1, this.contents.hp_gauge_color2, 0x12, 3, false, true, 6);
 
-						dy2 = dy2 + width + width2;
+						dy2 = dy2 + width + bar_gap;
 						this.contents.fill_rect(dy2 - 1, dx2 - 1, width + 2, 8, white);
 						this.contents.draw_dinamic_gauge_horizontal(dy2, dx2, width, actor.mp_rate, actor.slow_mp_rate, actor.mp_change_rate, this.contents.mp_gauge_color1, this.contents.mp_gauge_color2, 0x12, 3, false, true, 6);
 
 						this.contents.draw_icon_with_scale(actor_hp1_index, x_actor + dy + j * scale, yy_each_independent_cuore, true, scale_cuori);
-						this.contents.draw_icon_with_scale(actor_hp2_index, x_actor + dy + width + width2 + j * scale, yy_each_independent_cuore, true, scale_cuori);
+						this.contents.draw_icon_with_scale(actor_hp2_index, x_actor + dy + width + bar_gap + j * scale, yy_each_independent_cuore, true, scale_cuori);
 					}
 				}
 				return;
@@ -1236,11 +1236,11 @@ namespace PELRILOR.SpriteSet
 				{
 					int fav_index = party.activable_gadgets[i];
 
-					int xx2 = yy + 4 + 32 * xx;
-					int yy2 = 2 + xx_offset;
+					int box_x = yy + 4 + 32 * xx;
+					int box_y = 2 + xx_offset;
 
-					this.contents.blt(xx2, yy2, this.quickbar_image, small_box_source_rect);
-					this.contents.draw_icon(DataBase.items[fav_index].icon_index, xx2 + 4, yy2 + 4);
+					this.contents.blt(box_x, box_y, this.quickbar_image, small_box_source_rect);
+					this.contents.draw_icon(DataBase.items[fav_index].icon_index, box_x + 4, box_y + 4);
 
 					Sprite sprite = button_sprites.Count < xx + 1 ? null : button_sprites[xx];
 					if(button_sprites.Count < xx + 1 || button_sprites[xx] == null)
@@ -1250,7 +1250,7 @@ namespace PELRILOR.SpriteSet
 					}
 					sprite.viewport = this.viewport;
 
-					sprite.x = this.CurrentX + xx2 + 4;
+					sprite.x = this.CurrentX + box_x + 4;
 					sprite.oy = 0;
 					sprite.y = this.CurrentY + height;
 					sprite.z = Z + 1;
