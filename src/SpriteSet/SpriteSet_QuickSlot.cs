@@ -1784,7 +1784,7 @@ namespace PELRILOR.SpriteSet
 				this.item_height = 24;
 			}
 
-			col += actor_delta * (int)(index / 4) + actor_spacing;
+			col += actor_delta * (index / 4) + actor_spacing;
 
 			if (index % 4 == 0)
 			{
@@ -1815,9 +1815,9 @@ namespace PELRILOR.SpriteSet
 
 			// Vertical swaps the axes: col advances along y and row along x.
 			if(this.vertical)
-				return new Rect(row + 2 + (int)(index / this.col_max) * (item_height + spacing_vertical), col, item_w, item_height + 10);
+				return new Rect(row + 2 + (index / this.col_max) * (item_height + spacing_vertical), col, item_w, item_height + 10);
 			else
-				return new Rect(col, row + 2 + (int)(index / this.col_max) * (item_height + spacing_vertical), item_w, item_height + 10);
+				return new Rect(col, row + 2 + (index / this.col_max) * (item_height + spacing_vertical), item_w, item_height + 10);
 		}
 
 		/// <summary>
@@ -1986,7 +1986,7 @@ namespace PELRILOR.SpriteSet
 			int fallback_cursor = this.player.quick_bar_cursor;
 
 			int start_index = this.top_row * this.col_max;
-			int end_index = Math.Min((int)this.item_max, this.top_row * this.col_max + this.page_item_max);
+			int end_index = Math.Min(this.item_max, this.top_row * this.col_max + this.page_item_max);
 			for (int i = start_index; i < end_index; i++)
 			{
 				if (item_rect(i)._xna_rectangle.Contains(pos))

@@ -391,7 +391,7 @@ namespace PELRILOR.SpriteSet
             //set source rectangle for multiplayer
             if (!singleplayer)
             {
-                int w = (int)(background.bitmap.width / 2);
+                int w = background.bitmap.width / 2;
                 // The split-screen background sheet holds two halves: the top-screen frame on the
                 // left and the bottom-screen frame on the right.
                 background.src_rect_set(w * (_pos_index / 2), 0, w, background.bitmap.height);
@@ -493,7 +493,7 @@ namespace PELRILOR.SpriteSet
                 }
                 // The split-screen grid is centered vertically on the background and sits 4 pixels
                 // off its side.
-                states_sprite.oy = (int)(states_sprite.height / 2);
+                states_sprite.oy = states_sprite.height / 2;
                 states_sprite.y = background.y + background.height / 2;
             }
             states_sprite.z = 5;
@@ -525,9 +525,9 @@ namespace PELRILOR.SpriteSet
                 // The labels show a tenth of the raw stat, e.g. 537 becomes 53. The setters raise
                 // the dirty flag only when the shown number changes, so the gauges below redraw
                 // only then.
-                hunger_99 = (int)(party.hunger / 10);
-                thirst_99 = (int)(party.thirst / 10);
-                sleep_99 = (int)(party.sleep / 10);
+                hunger_99 = party.hunger / 10;
+                thirst_99 = party.thirst / 10;
+                sleep_99 = party.sleep / 10;
                 if (hunger_dirty)
                 {
                     // Ceiling keeps any nonzero amount visible. For example, 1 of 1000 gives 1

@@ -179,8 +179,8 @@ namespace PELRILOR.Sprites
                 }
                 else
                 {
-                    ani_ox = (int)sprite.viewport.rect.Width / 2;
-                    ani_oy = (int)sprite.viewport.rect.Height / 2;
+                    ani_ox = sprite.viewport.rect.Width / 2;
+                    ani_oy = sprite.viewport.rect.Height / 2;
                 }
             }
             else
@@ -325,7 +325,7 @@ namespace PELRILOR.Sprites
                         // pattern 7 is at column 2, row 1.
                         int cols = Math.Max(sprite.bitmap.width, ani_size) / ani_size;
                         sprite.visible = true;
-                        sprite.src_rect_set(((pattern % 100) % cols) * ani_size, (int)((pattern % 100) / cols) * ani_size, ani_size, ani_size);
+                        sprite.src_rect_set(((pattern % 100) % cols) * ani_size, ((pattern % 100) / cols) * ani_size, ani_size, ani_size);
                         if (ani_mirror)
                         {
                             // Mirroring flips the horizontal offset and the rotation and inverts

@@ -251,7 +251,7 @@ namespace PELRILOR.Sprites
         case AnchorType.Front:
           return new Point(-width/2, 0);
         case AnchorType.Back:
-          return new Point((int)width/2, 0);
+          return new Point(width/2, 0);
         case AnchorType.A3:
           return new Point(0, 0);
         default:
@@ -265,7 +265,7 @@ namespace PELRILOR.Sprites
     {
       if(this.shake_duration > 0 || this.shake != 0)
       {
-        var delta = (int)(this.shake_speed * this.shake_direction);
+        var delta = this.shake_speed * this.shake_direction;
         // On the last frame, a step that would cross zero snaps shake to 0, so the sprite comes to
         // rest on its base position.
         if(this.shake_duration <= 1 && this.shake * (this.shake + delta) < 0)
@@ -276,12 +276,12 @@ namespace PELRILOR.Sprites
         {
           // Overshoot is reflected: with power 4 and shake 6, the result is 2 and the direction
           // turns negative.
-          this.shake = (int)this.shake_power - (this.shake - (int)this.shake_power);
+          this.shake = this.shake_power - (this.shake - this.shake_power);
           this.shake_direction = -1;
         }
         if(this.shake < -this.shake_power)
         {
-          this.shake = (int)-this.shake_power - (this.shake + (int)this.shake_power);
+          this.shake = -this.shake_power - (this.shake + this.shake_power);
           this.shake_direction = 1;
         }
         this.shake_duration--;
