@@ -289,8 +289,8 @@ namespace PELRILOR.Sprites
             }
             // Icon positions are in tiles of 32 pixels and are lifted by height just like the
             // character.
-            sprite.x = (int)(child.position.X * 32);
-            sprite.y = (int)(child.position.Y * 32 - child.quote * GraphicSettings.tileDepth);
+            sprite.x = (int)(child.position.X * GraphicSettings.tileSize);
+            sprite.y = (int)(child.position.Y * GraphicSettings.tileSize - child.quote * GraphicSettings.tileDepth);
             sprite.z = (int)(child.quote + 1);
             // The fractional part of the height, divided by 255, becomes a small depth offset.
             sprite.dz = (child.quote %1 / 255);

@@ -152,10 +152,10 @@ namespace PELRILOR.Sprites
             int offset_y = -16;
             Bitmap light_mask_image = get_light_mask_image(EventTemplate.Page.DecayType.Linear);
             Vector2 position = Vector2.Zero;
-            position.X = (int)(cursor_pos.X * 32f * 1f);
+            position.X = (int)(cursor_pos.X * GraphicSettings.tileSize * 1f);
             // Tile coordinates to pixels at 32 per tile, lifted by height times tileDepth, then
             // mapped through the map transform.
-            position.Y = (int)((cursor_pos.Y * 32f - cursor_pos.Z * GraphicSettings.tileDepth) * 1f);
+            position.Y = (int)((cursor_pos.Y * GraphicSettings.tileSize - cursor_pos.Z * GraphicSettings.tileDepth) * 1f);
             Vector2 vector = Vector2.Transform(position, GraphicSettings.spriteset_map_transform);
             int light_alpha = 255 + dalpha;
             float light_scale = 0.1f * cursor_light_size * fscale;

@@ -523,8 +523,8 @@ namespace PELRILOR.Sprites{
                 // Converts the battle centre from tiles to pixels (32 px per tile), then through
                 // the tilemap viewport transform, because the banner itself is drawn with no
                 // viewport.
-                start_battle_sprite.x = (int)((b_c_x * 32f) * 1f);
-                start_battle_sprite.y = (int)((b_c_y * 32f) * 1f);
+                start_battle_sprite.x = (int)((b_c_x * GraphicSettings.tileSize) * 1f);
+                start_battle_sprite.y = (int)((b_c_y * GraphicSettings.tileSize) * 1f);
                 Microsoft.Xna.Framework.Vector2 position = Microsoft.Xna.Framework.Vector2.Transform(new Microsoft.Xna.Framework.Vector2(start_battle_sprite.x, start_battle_sprite.y), parent_spriteset.viewport1_tilemap.draw_transform);
                 start_battle_sprite.x = (int)position.X;
                 start_battle_sprite.y = (int)position.Y;

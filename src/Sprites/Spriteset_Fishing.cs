@@ -130,8 +130,8 @@ namespace PELRILOR.Sprites
 				if(start_fish_sprite.angle < 1080)
 					start_fish_sprite.angle += 20;
 
-				start_fish_sprite.x = (int)(b_c_x * 32 * 1);
-				start_fish_sprite.y = (int)(b_c_y * 32 * 1);
+				start_fish_sprite.x = (int)(b_c_x * GraphicSettings.tileSize * 1);
+				start_fish_sprite.y = (int)(b_c_y * GraphicSettings.tileSize * 1);
 
 				// The banner has no viewport, so it draws in screen space. Its tile position
 				// (times 32 pixels) must go through the tilemap's draw transform to follow camera

@@ -456,7 +456,7 @@ namespace PELRILOR.Sprites {
             // The surface is lowered by the unfilled fraction of the cell. With 4 subdivisions,
             // level 3 and z = 2, surface_height = 2 − 1/4 = 1.75 tile depths above ground.
             float surface_height = watercell.z - ((float)(GraphicSettings.new_water_subdivisions - watercell.level) / GraphicSettings.new_water_subdivisions);
-            Tile tile = Tile.Create(water_tile.bitmap, watercell.x * 32, (watercell.y * 32) - (int)(surface_height * GraphicSettings.tileDepth), watercell.z, 0, water_tile.src_rect, water_tile.animation_off, water_tile.ownsItsBitmap, viewport1_tilemap);
+            Tile tile = Tile.Create(water_tile.bitmap, watercell.x * GraphicSettings.tileSize, (watercell.y * GraphicSettings.tileSize) - (int)(surface_height * GraphicSettings.tileDepth), watercell.z, 0, water_tile.src_rect, water_tile.animation_off, water_tile.ownsItsBitmap, viewport1_tilemap);
 
             // The negative dz draws the water surface slightly behind other content at the same z.
             tile.dz = -1f / 510f;
@@ -476,7 +476,7 @@ namespace PELRILOR.Sprites {
         }
         private void update_watercell_tile(WaterCell watercell, Tile tiletoupdate) {
             float surface_height = watercell.z - ((float)(GraphicSettings.new_water_subdivisions - watercell.level) / GraphicSettings.new_water_subdivisions);
-            tiletoupdate.y = (watercell.y * 32) - (int)(surface_height * GraphicSettings.tileDepth);
+            tiletoupdate.y = (watercell.y * GraphicSettings.tileSize) - (int)(surface_height * GraphicSettings.tileDepth);
         }
         private void load_tileset() {
             Performance.TC.tick("Spriteset_Map.load_tileset");
@@ -1100,8 +1100,8 @@ namespace PELRILOR.Sprites {
             if (tilemap.map_data != GameLogic.map.data) {
                 sync_tilemap_data();
             }
-            var tx = (int)(GameLogic.map.display_x * 32 * 1);
-            var ty = (int)(GameLogic.map.display_y * 32 * 1);
+            var tx = (int)(GameLogic.map.display_x * GraphicSettings.tileSize * 1);
+            var ty = (int)(GameLogic.map.display_y * GraphicSettings.tileSize * 1);
             if (tx != tilemap.ox || ty != tilemap.oy) {
                 tilemap.ox = tx;
                 tilemap.oy = ty;
@@ -1127,8 +1127,8 @@ namespace PELRILOR.Sprites {
                             Sprite sprite = Sprite.Create();
                             sprite.viewport = viewport1_tilemap;
                             sprite.bitmap = GraphicCache.system("crack");
-                            sprite.x = xyz.X * 32;
-                            sprite.y = xyz.Y * 32 - xyz.Z * GraphicSettings.tileDepth;
+                            sprite.x = xyz.X * GraphicSettings.tileSize;
+                            sprite.y = xyz.Y * GraphicSettings.tileSize - xyz.Z * GraphicSettings.tileDepth;
                             sprite.z = xyz.Z;
                             crack_sprites[i] = sprite;
                         }
@@ -1574,8 +1574,8 @@ namespace PELRILOR.Sprites {
             Performance.PC.tick("Spriteset_Map.update_weather()");
             weather.type = GameLogic.screen.weather_type;
             weather.power = GameLogic.screen.weather_power;
-            weather.ox = (int)(GameLogic.map.display_x * 32);
-            weather.oy = (int)(GameLogic.map.display_y * 32);
+            weather.ox = (int)(GameLogic.map.display_x * GraphicSettings.tileSize);
+            weather.oy = (int)(GameLogic.map.display_y * GraphicSettings.tileSize);
             weather.update();
             Performance.PC.tock("Spriteset_Map.update_weather()");
         }
@@ -1703,8 +1703,8 @@ namespace PELRILOR.Sprites {
 
             // Screen shake moves only the horizontal offset. The other viewports copy the tilemap
             // offsets so weather and overtint stay aligned.
-            viewport1_tilemap.ox = (int)(GameLogic.map.display_x * 1 * 32 - GameLogic.screen.shake);
-            viewport1_tilemap.oy = (int)(GameLogic.map.display_y * 1 * 32);
+            viewport1_tilemap.ox = (int)(GameLogic.map.display_x * 1 * GraphicSettings.tileSize - GameLogic.screen.shake);
+            viewport1_tilemap.oy = (int)(GameLogic.map.display_y * 1 * GraphicSettings.tileSize);
             viewport1_tilemap.zoom = 1f;
             viewport2_weather.color.set(GameLogic.screen.flash_color);
             viewport2_weather.ox = viewport1_tilemap.ox;
@@ -1746,14 +1746,14 @@ namespace PELRILOR.Sprites {
         public void transfer_weather(int source_island, int destination_island) {
             float x, y;
             GameLogic.world.change_reference_system(source_island, 0, 0, destination_island, out x, out y);
-            weather.transform_particles(x * 32, y * 32);
+            weather.transform_particles(x * GraphicSettings.tileSize, y * GraphicSettings.tileSize);
         }
 
         public void transfer_particles(int source_island, int destination_island) {
             float x, y;
             GameLogic.world.change_reference_system(source_island, 0, 0, destination_island, out x, out y);
             foreach (var pgen in pgen_sprites)
-                pgen.translate(x * 32, y * 32);
+                pgen.translate(x * GraphicSettings.tileSize, y * GraphicSettings.tileSize);
         }
 
         public static float[] get_mouse_cell_cohordinates(Vector2 position, Viewport viewport) {
@@ -1850,11 +1850,11 @@ namespace PELRILOR.Sprites {
             if (debug_show_chunks)
                 for (int chunk_x = 0; chunk_x < GameLogic.map.size_in_chunks_x; chunk_x++) {
                     for (int chunk_y = 0; chunk_y < GameLogic.map.size_in_chunks_y; chunk_y++) {
-                        int p1_x = ((chunk_x + 1) * GraphicSettings.chunk_size) * 32;
-                        int p1_y = ((chunk_y + 1) * GraphicSettings.chunk_size) * 32;
+                        int p1_x = ((chunk_x + 1) * GraphicSettings.chunk_size) * GraphicSettings.tileSize;
+                        int p1_y = ((chunk_y + 1) * GraphicSettings.chunk_size) * GraphicSettings.tileSize;
 
-                        debug_sprites.Add(CreateSegment(p1_x, p1_y, GraphicSettings.chunk_size * 32, 0));
-                        debug_sprites.Add(CreateSegment(p1_x, p1_y, GraphicSettings.chunk_size * 32, -90));
+                        debug_sprites.Add(CreateSegment(p1_x, p1_y, GraphicSettings.chunk_size * GraphicSettings.tileSize, 0));
+                        debug_sprites.Add(CreateSegment(p1_x, p1_y, GraphicSettings.chunk_size * GraphicSettings.tileSize, -90));
                     }
                 }
 
