@@ -552,8 +552,8 @@ namespace PELRILOR.Sprites
     {
       // Whiten starts at alpha 118 and falls by 10 each frame, reaching 0 on the last frames;
       // translucency turns on only above 32.
-      int num = System.Math.Max(128 - (16 - this.effect_duration) * 10, 0);
-      this.color = new Color(255f, 255f, 255f, (float)num);
+      int whiten_alpha = System.Math.Max(128 - (16 - this.effect_duration) * 10, 0);
+      this.color = new Color(255f, 255f, 255f, (float)whiten_alpha);
       this.translucency = this.color.alpha > 32;
     }
     /// <summary>
