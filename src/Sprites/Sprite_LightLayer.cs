@@ -129,7 +129,7 @@ namespace PELRILOR.Sprites
             float offset_x = l.character.light_offset_x / 1000f * l.width;
             float offset_y = l.character.light_offset_y / 1000f * l.height;
             light_mask = get_light_mask_image(l.character.light_decay_type);
-            Vector2 vector = l.character.screen_pos;
+            Vector2 screen_pos = l.character.screen_pos;
             if (l.character.light_color == null)
             {
                 // Missing color defaults to opaque white and is stored on the character.
@@ -141,7 +141,7 @@ namespace PELRILOR.Sprites
             float light_scale = 0.1f * l.light_size * fscale;
             Color color = new Color(l.character.light_color.red / 255f, l.character.light_color.green / 255f,
                                     l.character.light_color.blue / 255f, light_alpha / 255f);
-            Graphics.SpriteBatch.Draw(light_mask, new Vector2(vector.X + offset_x, vector.Y - offset_y),
+            Graphics.SpriteBatch.Draw(light_mask, new Vector2(screen_pos.X + offset_x, screen_pos.Y - offset_y),
                 null, color, 0f,
                 new Vector2(light_mask.width / 2, light_mask.height / 2), light_scale, SpriteEffects.None, 0f);
         }
@@ -156,11 +156,11 @@ namespace PELRILOR.Sprites
             // Tile coordinates to pixels at 32 per tile, lifted by height times tileDepth, then
             // mapped through the map transform.
             position.Y = (int)((cursor_pos.Y * GraphicSettings.tileSize - cursor_pos.Z * GraphicSettings.tileDepth) * 1f);
-            Vector2 vector = Vector2.Transform(position, GraphicSettings.spriteset_map_transform);
+            Vector2 screen_pos = Vector2.Transform(position, GraphicSettings.spriteset_map_transform);
             int light_alpha = 255 + dalpha;
             float light_scale = 0.1f * cursor_light_size * fscale;
             Color color = new Color(light_alpha, light_alpha, light_alpha, light_alpha);
-            Graphics.SpriteBatch.Draw(light_mask_image, new Vector2(vector.X + offset_x, vector.Y - offset_y),
+            Graphics.SpriteBatch.Draw(light_mask_image, new Vector2(screen_pos.X + offset_x, screen_pos.Y - offset_y),
                 null, color, 0f,
                 new Vector2(light_mask_image.width / 2, light_mask_image.height / 2), light_scale, SpriteEffects.None, 0f);
         }
