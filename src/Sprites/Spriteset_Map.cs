@@ -655,8 +655,8 @@ namespace PELRILOR.Sprites {
             sprite_wind_update.Remove(character);
             character_sprites.Remove(id);
         }
-        public void ToggleAreas(bool v) {
-            tilemap.show_areas = v;
+        public void ToggleAreas(bool show) {
+            tilemap.show_areas = show;
         }
         public void update_press_start_to_join(int curr_gamepad, Viewport viewport, bool other_players_can_join, bool last_can_join) {
             // The text is rebuilt only when the join state flips or the first time a pad is shown;
