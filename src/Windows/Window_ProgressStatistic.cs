@@ -124,13 +124,13 @@ namespace PELRILOR.Windows
 		protected override void make_controls_list(object ext)
 		{
 			TextPos textPos = measure_text_ex(Vocab.get("stats.daily_recap_title"));
-			int num = Math.Min(width - 12, textPos.max_x);
-			int x = base.x + (width - num) / 2;
+			int title_width = Math.Min(width - 12, textPos.max_x);
+			int x = base.x + (width - title_width) / 2;
 			Control_Label t = new Control_Label(Vocab.get("stats.daily_recap_title"), 0, 1f, 1f)
 			{
 				y = 6,
 				height = line_height + lx,
-				width = num,
+				width = title_width,
 				x = x,
 				font_size = 24
 			};
@@ -146,7 +146,7 @@ namespace PELRILOR.Windows
 				{
 					continue;
 				}
-				string text = text_stat_names[i];
+				string stat_name = text_stat_names[i];
 				StatType stat = stats_to_show[i];
 				Game_Statistic game_Statistic = GameLogic.statistics[player_index][stat];
 				if (game_Statistic != null)
@@ -171,53 +171,53 @@ namespace PELRILOR.Windows
 						}
 					}
 				}
-				string text2 = "";
+				string unit_suffix = "";
 				// Row 6 is time on the boat, shown in seconds, and row 7 is steps, shown in
 				// meters. update_numbers must use the same suffixes.
 				if (i == 6)
 				{
-					text2 = " " + Vocab.get("stats.seconds_abbrev");
+					unit_suffix = " " + Vocab.get("stats.seconds_abbrev");
 				}
 				if (i == 7)
 				{
-					text2 = " " + Vocab.get("stats.meters_abbrev");
+					unit_suffix = " " + Vocab.get("stats.meters_abbrev");
 				}
-				string text3 = string.Format("{0}{1} + {2}{3}", (int)displayed_values_daily[i], text2, (int)displayed_values_total[i], text2);
-				int num2 = Math.Min(width - 12, measure_text_ex(text3).max_x + 8);
-				int num3 = Math.Min(width - 12, measure_text_ex(text).max_x + 8);
-				int num4 = i;
+				string value_text = string.Format("{0}{1} + {2}{3}", (int)displayed_values_daily[i], unit_suffix, (int)displayed_values_total[i], unit_suffix);
+				int value_width = Math.Min(width - 12, measure_text_ex(value_text).max_x + 8);
+				int name_width = Math.Min(width - 12, measure_text_ex(stat_name).max_x + 8);
+				int row = i;
 				if (i >= 2 && GameLogic.IsUnbreakableMode)
 				{
-					num4--;
+					row--;
 				}
 				// In unbreakable mode, rows after the skipped row 2 move up one slot so no gap is
 				// left in the panel.
-				int row_y = base.y + num4 * 30;
-				Control_Label control_Label = new Control_Label(text, 0, 1f, 1f)
+				int row_y = base.y + row * 30;
+				Control_Label control_Label = new Control_Label(stat_name, 0, 1f, 1f)
 				{
 					font_size = 24,
 					y = row_y,
 					x = 24,
 					height = 24,
-					width = num3,
+					width = name_width,
 					padding = 0
 				};
-				Control_Label control_Label2 = new Control_Label(text3, 0, 1f, 1f)
+				Control_Label control_Label2 = new Control_Label(value_text, 0, 1f, 1f)
 				{
 					font_size = 24,
 					y = row_y,
-					x = control_Panel.width - num2 - 24,
+					x = control_Panel.width - value_width - 24,
 					height = 24,
-					width = num2,
+					width = value_width,
 					padding = 2
 				};
-				string text4 = ".";
+				string dots = ".";
 				// Dots are added until their measured width plus 8 no longer fits between the name
 				// and the value, which gives a dotted leader line.
-				for (int k = control_Label2.x - control_Label.right; measure_text_ex(text4).max_x + 8 < k; text4 += ".")
+				for (int k = control_Label2.x - control_Label.right; measure_text_ex(dots).max_x + 8 < k; dots += ".")
 				{
 				}
-				Control_Label t2 = new Control_Label(text4, 0, 1f, 1f)
+				Control_Label t2 = new Control_Label(dots, 0, 1f, 1f)
 				{
 					font_size = 24,
 					y = row_y,
@@ -232,12 +232,12 @@ namespace PELRILOR.Windows
 				control_Panel.add_child(t2);
 			}
 			TextPos textPos2 = measure_text_ex(Vocab.get("Continue"));
-			int num5 = Math.Min(width - 12, textPos2.max_x + 200);
-			int x2 = base.x + (width - num5) / 2;
+			int button_width = Math.Min(width - 12, textPos2.max_x + 200);
+			int x2 = base.x + (width - button_width) / 2;
 			int height = ((!InputManager.touch_friendly_ui) ? line_height : big_buttons_height);
 			next = new Control_Button(Vocab.get("Continue"), show_next)
 			{
-				width = num5,
+				width = button_width,
 				height = height,
 				x = x2,
 				y = y + (text_stat_names.Length + 1) * 30 + 28
@@ -268,8 +268,7 @@ namespace PELRILOR.Windows
 			// closes the window.
 			if (!added_to_total)
 			{
-				Game_Player[] array = GameLogic.players;
-				foreach (Game_Player game_Player in array)
+				foreach (Game_Player game_Player in GameLogic.players)
 				{
 					GameLogic.statistics[game_Player.player_index].AddToTotal(stats_to_show);
 				}
@@ -284,15 +283,15 @@ namespace PELRILOR.Windows
 				for (int j = 0; j < labels.Length; j++)
 				{
 					target_values_reached[j] = false;
-					int num = (int)displayed_values_daily[j];
+					int daily_value = (int)displayed_values_daily[j];
 					// The target is captured here, before any animation runs, so a second press
 					// can jump straight to the final totals.
-					target_values_total[j] = (int)displayed_values_total[j] + num;
-					int num2 = ((j == 7) ? 3 : 1);
+					target_values_total[j] = (int)displayed_values_total[j] + daily_value;
+					int min_change = ((j == 7) ? 3 : 1);
 					// Each row drains in about 300 frames, but never slower than 1 per frame (3
 					// for steps). For example, 1200 steps today gives max(3, 4) = 4 per frame, so
 					// 300 frames; 90 steps gives 3 per frame, so 30 frames.
-					change_per_frame[j] = Math.Max(num2, (float)num / 300f);
+					change_per_frame[j] = Math.Max(min_change, (float)daily_value / 300f);
 				}
 				return true;
 			}
@@ -337,16 +336,16 @@ namespace PELRILOR.Windows
 
 		private void update_numbers(int i)
 		{
-			string text2 = "";
+			string unit_suffix = "";
 			if (i == 6)
 			{
-				text2 = " " + Vocab.get("stats.seconds_abbrev");
+				unit_suffix = " " + Vocab.get("stats.seconds_abbrev");
 			}
 			if (i == 7)
 			{
-				text2 = " " + Vocab.get("stats.meters_abbrev");
+				unit_suffix = " " + Vocab.get("stats.meters_abbrev");
 			}
-			labels[i].text = string.Format("{0}{1} + {2}{3}", (int)displayed_values_daily[i], text2, (int)displayed_values_total[i], text2);
+			labels[i].text = string.Format("{0}{1} + {2}{3}", (int)displayed_values_daily[i], unit_suffix, (int)displayed_values_total[i], unit_suffix);
 		}
 	}
 }
