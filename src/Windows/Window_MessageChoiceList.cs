@@ -132,12 +132,12 @@ namespace PELRILOR.Windows
 		internal override void draw_item(int index)
 		{
 			Rect rect = this.item_rect_for_text(index);
-			int num = rect.y;
+			int text_y = rect.y;
 			if (this.big_buttons)
 			{
-				num = rect.y + this.item_height / 2 - 12;
+				text_y = rect.y + this.item_height / 2 - 12;
 			}
-			this.draw_text_ex(rect.x, num, this.command_name(index));
+			this.draw_text_ex(rect.x, text_y, this.command_name(index));
 			// A separator line is drawn above every row but the top one, only when rows are taller
 			// than 32.
 			if (this.item_height > 32 && index != this.top_row)
