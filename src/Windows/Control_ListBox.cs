@@ -204,9 +204,9 @@ namespace PELRILOR.Windows
             // covers both, e.g. index 7 and a click on 3 gives index 3, length 5.
             if (InputManager.keyPress(Keys.LeftShift))
             {
-                int num = Math.Max(new_index, this.index);
+                int last_index = Math.Max(new_index, this.index);
                 this.index = Math.Min(new_index, this.index);
-                this.multiselection_length = num + 1 - this.index;
+                this.multiselection_length = last_index + 1 - this.index;
             }
             else
             {
