@@ -208,7 +208,7 @@ namespace PELRILOR.Windows
                             foreach (Item.Effect effect in current_item.effects)
                                 target.item_effect_value(this.actor, current_item, effect, action_result);
 
-                            float num2 = target.sp_rate;
+                            float sp_rate = target.sp_rate;
                           
                             if (GameLogic.IsClassicMode)
                                 target.hp_change_rate -= (action_result.hp_damage + action_result.sp_damage + action_result.trample_damage) / (float)target.mhp;
@@ -218,7 +218,7 @@ namespace PELRILOR.Windows
                                 if (action_result.sp_damage < 0)
                                     target.sp_change_rate -= action_result.sp_damage / (float)target.msp;
                             }
-                            else if (num2 + target.sp_change_rate <= 0.0f && action_result.hp_damage > 0)
+                            else if (sp_rate + target.sp_change_rate <= 0.0f && action_result.hp_damage > 0)
                                 target.hp_change_rate -= 1f / target.mhp;                            
                             else
                             {
@@ -229,7 +229,7 @@ namespace PELRILOR.Windows
                                 else
                                     target.sp_change_rate = 0;
 
-                                if (action_result.trample_damage > 0 && (num2 + target.sp_change_rate <= 0.0))
+                                if (action_result.trample_damage > 0 && (sp_rate + target.sp_change_rate <= 0.0))
                                     target.hp_change_rate -= 1f / target.mhp;
                             }
 
