@@ -232,27 +232,27 @@ namespace PELRILOR.Windows
                 int another_offset2 = 4;
 
                 offset_x = tab_width7;
-                int t2 = 0;
+                int param_value = 0;
                 foreach (int ii in ii_int7)
                 {
                     if (ii >= 0)
                     {
-                        t2 = reference_ext.@params[ii];
+                        param_value = reference_ext.@params[ii];
                         // A stat of zero is drawn disabled.
-                        bool t3 = t2 != 0;
+                        bool has_value = param_value != 0;
                         // In classic mode, parameter 7 is labelled with the icon and term of
                         // parameter 25 instead of its own.
                         if(ii == 7 && GameLogic.IsClassicMode)
                         {
                             tab_index = create_control(offset1, icon_size + another_offset2, icon_inner_size + another_offset2, tab_index, panel1, offset_x,
-                            positive_param_up_down(t2, reference_ext.@params[ii], "{0}"), DataBase.system.terms.@params[25].icon_index, DataBase.system.terms.@params[25],
-                            t3);
+                            positive_param_up_down(param_value, reference_ext.@params[ii], "{0}"), DataBase.system.terms.@params[25].icon_index, DataBase.system.terms.@params[25],
+                            has_value);
                         }
                         else
                         {
                             tab_index = create_control(offset1, icon_size + another_offset2, icon_inner_size + another_offset2, tab_index, panel1, offset_x,
-                            positive_param_up_down(t2, reference_ext.@params[ii], "{0}"), DataBase.system.terms.@params[ii].icon_index, DataBase.system.terms.@params[ii],
-                            t3);
+                            positive_param_up_down(param_value, reference_ext.@params[ii], "{0}"), DataBase.system.terms.@params[ii].icon_index, DataBase.system.terms.@params[ii],
+                            has_value);
                         }
                     }
                     // The column advances even when an entry is skipped, so icons stay aligned on
@@ -267,11 +267,11 @@ namespace PELRILOR.Windows
                 {
 					if (ii >= 0)
 					{
-						t2 = reference_ext.@params[ii] ;
-						bool t3 = t2 != 0;
+						param_value = reference_ext.@params[ii] ;
+						bool has_value = param_value != 0;
 						tab_index = create_control(offset1, icon_size + another_offset2, icon_inner_size + another_offset2, tab_index, panel1, offset_x,
-						positive_param_up_down(t2, reference_ext.@params[ii], "{0}"), DataBase.system.terms.@params[ii].icon_index, DataBase.system.terms.@params[ii],
-						t3);
+						positive_param_up_down(param_value, reference_ext.@params[ii], "{0}"), DataBase.system.terms.@params[ii].icon_index, DataBase.system.terms.@params[ii],
+						has_value);
 					}
                     offset_x += tab_width7 + icon_size;
                 }
@@ -428,7 +428,7 @@ namespace PELRILOR.Windows
                         // the column.
                         if (dd != null && !dd.is_nil)
                         {
-                            Control_IconValue snaketongue = new Control_IconValue(dd, "", true, true, 0)
+                            Control_IconValue icon_control = new Control_IconValue(dd, "", true, true, 0)
                             {
                                 x = offset_x,
                                 y = offset1,
@@ -440,10 +440,10 @@ namespace PELRILOR.Windows
                             };
                             // The cursor rect is in window coordinates and is widened by half a
                             // gap on each side. This makes the whole gap pick the icon.
-                            snaketongue.cursor_destination_rect = new Rect(ik.x + snaketongue.x - tab_width_drops / 2, ik.y + snaketongue.y, snaketongue.width + tab_width_drops, snaketongue.height);
-                            snaketongue.cursor_size_boost = 3;
+                            icon_control.cursor_destination_rect = new Rect(ik.x + icon_control.x - tab_width_drops / 2, ik.y + icon_control.y, icon_control.width + tab_width_drops, icon_control.height);
+                            icon_control.cursor_size_boost = 3;
                             tab_index++;
-                            ik.add_child(snaketongue);
+                            ik.add_child(icon_control);
 
                             offset_x += tab_width_drops + icon_size;
                         }
@@ -452,7 +452,7 @@ namespace PELRILOR.Windows
 				else
 				{
 					int y2 = ik.bottom - line_height - 3;
-					Control_Label kiksfsfwe = new Control_Label("???",
+					Control_Label unknown_label = new Control_Label("???",
 														(int)Control.AlignmentEnum.Left,
 														1.0f, 1.0f)
 					{
@@ -462,7 +462,7 @@ namespace PELRILOR.Windows
 						height = line_height,
 						padding = 1
 					};
-					add_control(kiksfsfwe);
+					add_control(unknown_label);
 				}
 
                 offset_y = ik.y + ik.height + 12;
@@ -513,7 +513,7 @@ namespace PELRILOR.Windows
 							offset_x = 6;
 						}
 						Rpg.Skill y = DataBase.skills[x.skill_id];
-						Control_IconValue snaketongue = new Control_IconValue(y.icon_index, "", true, true, 0)
+						Control_IconValue icon_control = new Control_IconValue(y.icon_index, "", true, true, 0)
 						{
 							x = offset_x,
 							y = offset1,
@@ -523,10 +523,10 @@ namespace PELRILOR.Windows
 							tag = y,
 							tab_index = tab_index
 						};
-						snaketongue.cursor_destination_rect = new Rect(pp1.x + snaketongue.x - tab_width_affinity / 2, pp1.y + snaketongue.y, snaketongue.width + tab_width_affinity, snaketongue.height);
-						snaketongue.cursor_size_boost = 3;
+						icon_control.cursor_destination_rect = new Rect(pp1.x + icon_control.x - tab_width_affinity / 2, pp1.y + icon_control.y, icon_control.width + tab_width_affinity, icon_control.height);
+						icon_control.cursor_size_boost = 3;
 						tab_index++;
-						pp1.add_child(snaketongue);
+						pp1.add_child(icon_control);
 
 						offset_x += tab_width_affinity + icon_size;
 					}
@@ -534,7 +534,7 @@ namespace PELRILOR.Windows
 				else
 				{
 					int y2 = pp1.bottom - line_height - 3;
-					Control_Label kiksfsfwe = new Control_Label("???",
+					Control_Label unknown_label = new Control_Label("???",
 														(int)Control.AlignmentEnum.Left,
 														1.0f, 1.0f)
 					{
@@ -544,7 +544,7 @@ namespace PELRILOR.Windows
 						height = line_height,
 						padding = 1
 					};
-					add_control(kiksfsfwe);
+					add_control(unknown_label);
 				}
 
 				offset_y = pp1.y + pp1.height + 12;
@@ -584,7 +584,7 @@ namespace PELRILOR.Windows
 					offset1 = 14;
 					foreach (var x in list_immune)
 					{
-						Control_IconValue snaketongue = new Control_IconValue(DataBase.states[x.data_id].icon_index, "", true, true, 0)
+						Control_IconValue icon_control = new Control_IconValue(DataBase.states[x.data_id].icon_index, "", true, true, 0)
 						{
 							x = offset_x,
 							y = offset1,
@@ -594,10 +594,10 @@ namespace PELRILOR.Windows
 							tag = DataBase.states[x.data_id],
 							tab_index = tab_index
 						};
-						snaketongue.cursor_destination_rect = new Rect(pp1.x + snaketongue.x - tab_width_affinity / 2, pp1.y + snaketongue.y, snaketongue.width + tab_width_affinity, snaketongue.height);
-						snaketongue.cursor_size_boost = 3;
+						icon_control.cursor_destination_rect = new Rect(pp1.x + icon_control.x - tab_width_affinity / 2, pp1.y + icon_control.y, icon_control.width + tab_width_affinity, icon_control.height);
+						icon_control.cursor_size_boost = 3;
 						tab_index++;
-						pp1.add_child(snaketongue);
+						pp1.add_child(icon_control);
 
 						offset_x += tab_width_affinity + icon_size;
 					}
@@ -605,7 +605,7 @@ namespace PELRILOR.Windows
 				else
 				{
 					int y2 = pp1.bottom - line_height - 3;
-					Control_Label kiksfsfwe = new Control_Label("???",
+					Control_Label unknown_label = new Control_Label("???",
 														(int)Control.AlignmentEnum.Left,
 														1.0f, 1.0f)
 					{
@@ -615,7 +615,7 @@ namespace PELRILOR.Windows
 						height = line_height,
 						padding = 1
 					};
-					add_control(kiksfsfwe);
+					add_control(unknown_label);
 				}
 
 				offset_y = pp1.y + pp1.height + 12;
@@ -651,7 +651,7 @@ namespace PELRILOR.Windows
 					offset1 = 14;
 					foreach (var x in list_resistances)
 					{
-						Control_IconValue snaketongue = new Control_IconValue(DataBase.states[x.data_id].icon_index, "", true, true, 0)
+						Control_IconValue icon_control = new Control_IconValue(DataBase.states[x.data_id].icon_index, "", true, true, 0)
 						{
 							x = offset_x,
 							y = offset1,
@@ -661,10 +661,10 @@ namespace PELRILOR.Windows
 							tag = DataBase.states[x.data_id],
 							tab_index = tab_index
 						};
-						snaketongue.cursor_destination_rect = new Rect(pp1.x + snaketongue.x - tab_width_affinity / 2, pp1.y + snaketongue.y, snaketongue.width + tab_width_affinity, snaketongue.height);
-						snaketongue.cursor_size_boost = 3;
+						icon_control.cursor_destination_rect = new Rect(pp1.x + icon_control.x - tab_width_affinity / 2, pp1.y + icon_control.y, icon_control.width + tab_width_affinity, icon_control.height);
+						icon_control.cursor_size_boost = 3;
 						tab_index++;
-						pp1.add_child(snaketongue);
+						pp1.add_child(icon_control);
 
 						offset_x += tab_width_affinity + icon_size;
 					}
@@ -672,7 +672,7 @@ namespace PELRILOR.Windows
 				else
 				{
 					int y2 = pp1.bottom - line_height - 3;
-					Control_Label kiksfsfwe = new Control_Label("???",
+					Control_Label unknown_label = new Control_Label("???",
 														(int)Control.AlignmentEnum.Left,
 														1.0f, 1.0f)
 					{
@@ -682,7 +682,7 @@ namespace PELRILOR.Windows
 						height = line_height,
 						padding = 1
 					};
-					add_control(kiksfsfwe);
+					add_control(unknown_label);
 				}
 			}
 		}
@@ -698,18 +698,18 @@ namespace PELRILOR.Windows
 		/// </summary>
 		private int create_control(int y, int width, int height, int value_tab_index, Control_Panel panel, int xx, string text, int icon_index, object tag, bool enabled, Rect cursor_destination_rect = null, bool value_tab_index_add = true, int boost = 0)
 		{
-			Control_IconValue snaketongue = new Control_IconValue(icon_index, text, enabled, true, 0);
-			snaketongue.selected_changed += on_control_selected;
-			snaketongue.clicked_handler += on_control_clicked;
-			snaketongue.x = xx;
-			snaketongue.y = y;
-			snaketongue.width = width;
-			snaketongue.height = height;
-			snaketongue.selectable = true;
-			snaketongue.tag = tag;
-			snaketongue.cursor_destination_rect = cursor_destination_rect;
-			snaketongue.cursor_size_boost = boost;
-			snaketongue.tab_index = value_tab_index;
+			Control_IconValue icon_control = new Control_IconValue(icon_index, text, enabled, true, 0);
+			icon_control.selected_changed += on_control_selected;
+			icon_control.clicked_handler += on_control_clicked;
+			icon_control.x = xx;
+			icon_control.y = y;
+			icon_control.width = width;
+			icon_control.height = height;
+			icon_control.selectable = true;
+			icon_control.tag = tag;
+			icon_control.cursor_destination_rect = cursor_destination_rect;
+			icon_control.cursor_size_boost = boost;
+			icon_control.tab_index = value_tab_index;
 			if (value_tab_index_add)
 			{
 				value_tab_index++;
@@ -718,7 +718,7 @@ namespace PELRILOR.Windows
 			{
 				value_tab_index--;
 			}
-			panel.add_child(snaketongue);
+			panel.add_child(icon_control);
 			return value_tab_index;
 		}
 
