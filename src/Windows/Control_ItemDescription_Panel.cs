@@ -1584,10 +1584,10 @@ namespace PELRILOR.Windows {
             int[] resist_el_0 = indexees.Select(el_id => features.FirstOrDefault(f => f.code == FeatureCode.DAMAGE_REDUCTION && f.data_id == el_id)?.value ?? 0).Select(fl => (int)fl).ToArray();
             int[] resist_el_0_orig = indexees.Select(el_id => original_features.FirstOrDefault(f => f.code == FeatureCode.DAMAGE_REDUCTION && f.data_id == el_id)?.value ?? 0).Select(fl => (int)fl).ToArray();
             bool sufficient_lines = false;
-            var ccc = (Armor)selected_item.@object;
+            var armor = (Armor)selected_item.@object;
             foreach (int mult_one in proper_icon) {
                 if (mult_one >= 0) {
-                    if(ccc.@params[mult_one] != 0) {
+                    if(armor.@params[mult_one] != 0) {
                         sufficient_lines = true;
                     }
                 }
@@ -1611,7 +1611,7 @@ namespace PELRILOR.Windows {
 
             foreach (var item in dex_str_proper_order) {
                 if (item >= 0) {
-                    val = ccc.@params[item];
+                    val = armor.@params[item];
                     var show_bonus = val != 0;
                     // In classic mode, slot 6 uses the label and icon of param 23.
                     if (item == 6 && GameLogic.IsClassicMode) {
@@ -1633,7 +1633,7 @@ namespace PELRILOR.Windows {
             xx = hspacing;
             foreach (var item in proper_params) {
                 if (item >= 0) {
-                    val = ccc.@params[item];
+                    val = armor.@params[item];
                     bool show_bonus = val != 0;
                     value_tab_index = create_control(marginV, icon_w + marginIcon, icon_h + marginIcon, value_tab_index, panel_stat, xx,
                         this.positive_param_up_down(val, original_equip.@params[item]), DataBase.system.terms.@params[item].icon_index,
@@ -1660,7 +1660,7 @@ namespace PELRILOR.Windows {
             if (sufficient_lines) {
                 foreach (var item in proper_icon) {
                     if (item >= 0) {
-                        val = ccc.@params[item];
+                        val = armor.@params[item];
                         bool show_bonus = val != 0;
                         value_tab_index = create_control(marginV, icon_w + marginIcon, icon_h + marginIcon, value_tab_index, panel_stat, xx,
                             this.positive_param_up_down(val, original_equip.@params[item]), DataBase.system.terms.@params[item].icon_index,
@@ -1891,8 +1891,8 @@ namespace PELRILOR.Windows {
                 panel_stat.add_child(cc2);
             }
             if (show_recipe || hide_if_short_window) {
-                var str_desccc = CompiledRegexGame.convert_escape_characters_game(selected_item.@object.description.localization, window.player_index, this.reference_map_event_id);
-                var label = new Control_Label(str_desccc) {
+                var description_text = CompiledRegexGame.convert_escape_characters_game(selected_item.@object.description.localization, window.player_index, this.reference_map_event_id);
+                var label = new Control_Label(description_text) {
                     x = rune_attra_ico_width, width = panel_stat.width - (2 * rune_attra_ico_width), y = marginV, height = 18, font_size = 16,
                     scroll_text = true, allow_formatting = true
                 };
@@ -2418,8 +2418,8 @@ namespace PELRILOR.Windows {
                 // This centres the row of tag icons. The extra 6 px is an inner margin.
                 int xtra = (panel_item3.width - max_child_width) / 2 + 6;
                 foreach (var item in term_tags) {
-                    Control_IconValue cntrl6 = new Control_IconValue(item.icon_index, enabled: true, use_default_control_position: false) { x = xtra, y = lx, width = 24, height = line_height };
-                    panel_item3.add_child(cntrl6);
+                    Control_IconValue tag_icon_control = new Control_IconValue(item.icon_index, enabled: true, use_default_control_position: false) { x = xtra, y = lx, width = 24, height = line_height };
+                    panel_item3.add_child(tag_icon_control);
                     xtra += Hspacing;
                 }
             }
