@@ -2407,7 +2407,6 @@ namespace PELRILOR.Windows {
                     }
                 }
                 var term_tags = crafting_tag_to_show.Select(x => DataBase.system.terms.event_tiles_tags[x]).ToArray();
-                int nnn = 0;
                 int max_child_width = Math.Min(panel_item3.width, term_tags.Length * 36);
                 int Hspacing = 0;
                 if (term_tags.Length > 1) {
