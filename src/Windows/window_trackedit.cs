@@ -468,10 +468,10 @@ namespace PELRILOR.Windows
 				if (item._class == ItemType.achievement)
 				{
 					draw_icon_with_scale("achievements", new Point(32, 32), DataBase.achievements[item._item_id].icon_index, rect.x - 6, icony - 4, true, 0.75f);
-					int xxx = rect.width * 3 - 48;
+					int text_width = rect.width * 3 - 48;
 					if (touch_mode)
-						xxx += 48;
-					draw_text(rect.x + 24, rect.y, xxx, rect.height,item.@object.gameplay_name, (int)Control.AlignmentEnum.Left);
+						text_width += 48;
+					draw_text(rect.x + 24, rect.y, text_width, rect.height,item.@object.gameplay_name, (int)Control.AlignmentEnum.Left);
 				}
 				else
 				{
