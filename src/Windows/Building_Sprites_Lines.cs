@@ -235,16 +235,16 @@ namespace PELRILOR.Windows
                 bool wall = tileInfo.wall_id != 0 && tileInfo.layer == 0 && !building_player.building_mode_PavimentiInterni;
                 // Walls get extra height below the top face, one tileDepth for each wall level, so
                 // a 2-level wall is tileSize + 2*tileDepth tall.
-                Bitmap bitmap = new Bitmap((int)GraphicSettings.tileSize, (int)GraphicSettings.tileSize + (wall ? GraphicSettings.tileDepth * altezza_muro : 0));
+                Bitmap bitmap = new Bitmap(GraphicSettings.tileSize, GraphicSettings.tileSize + (wall ? GraphicSettings.tileDepth * altezza_muro : 0));
                 Bitmap bmp = GraphicCache.tileset(tileInfo.bitmap_name);
                 if (bmp == null)
                     return;
 
                 Base.Rect src_rect = new Base.Rect(tileInfo.make_source_rect());
-                src_rect.width = (int)GraphicSettings.tileSize;
-                src_rect.height = (int)GraphicSettings.tileSize;
+                src_rect.width = GraphicSettings.tileSize;
+                src_rect.height = GraphicSettings.tileSize;
 
-                bitmap.blt(new Base.Rect(0, 0, (int)GraphicSettings.tileSize, (int)GraphicSettings.tileSize), bmp, src_rect);
+                bitmap.blt(new Base.Rect(0, 0, GraphicSettings.tileSize, GraphicSettings.tileSize), bmp, src_rect);
 
                 //muri
                 if (wall)
@@ -1042,8 +1042,8 @@ namespace PELRILOR.Windows
                     if (location_bitmap != null)
                     {
                         Rectangle rect = tile.make_source_rect();
-                        rect.Width = (int)GraphicSettings.tileSize;
-                        rect.Height = (int)GraphicSettings.tileSize;
+                        rect.Width = GraphicSettings.tileSize;
+                        rect.Height = GraphicSettings.tileSize;
                         Base.Rect src_rect = new Base.Rect(rect);
                         s[id_linea].bitmap.blt(dest_rect_icon, location_bitmap, src_rect);
                     }
@@ -1099,8 +1099,8 @@ namespace PELRILOR.Windows
                     if (location_bitmap != null)
                     {
                         Rectangle rect = tile.make_source_rect();
-                        rect.Width = (int)GraphicSettings.tileSize;
-                        rect.Height = (int)GraphicSettings.tileSize;
+                        rect.Width = GraphicSettings.tileSize;
+                        rect.Height = GraphicSettings.tileSize;
                         Base.Rect src_rect = new Base.Rect(rect);
                         bitmap.blt(dest_rect_icon, location_bitmap, src_rect);
                     }

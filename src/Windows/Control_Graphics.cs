@@ -229,7 +229,7 @@ namespace PELRILOR.Windows {
                                     // Line the piece's horizontal centre up with the main cell's
                                     // centre, plus its per-direction x offset, which is in
                                     // unscaled units.
-                                    sub_graphics.x = (int)((int)(scale * sub.directions[sub_dir_pattern].x) + draw_xgb - sub_draw_xgb + (int)(scale * (w / 2 - sub_w)));
+                                    sub_graphics.x = (int)(scale * sub.directions[sub_dir_pattern].x) + draw_xgb - sub_draw_xgb + (int)(scale * (w / 2 - sub_w));
                                     // Position of the piece's top relative to the control: main y
                                     // plus scaled offset, plus the difference in draw offsets,
                                     // plus the drop that aligns both bottoms.

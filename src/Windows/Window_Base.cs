@@ -284,7 +284,7 @@ namespace PELRILOR.Windows
 
         internal virtual int fitting_height(int line_number)
         {
-            return (int)(line_number * line_height + standard_padding * 2);
+            return line_number * line_height + standard_padding * 2;
         }
 
         ///<summary> Creates the contents of a window.</summary>

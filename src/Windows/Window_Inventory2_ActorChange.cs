@@ -32,7 +32,7 @@ namespace PELRILOR.Windows
             this.player_index = player_index;
             // Starts on the first battle actor; ElementAtOrDefault yields 0 when the party is
             // empty.
-            this.actor_id = (int)this.party.battle_actors.ElementAtOrDefault(0);
+            this.actor_id = this.party.battle_actors.ElementAtOrDefault(0);
             setup(null);
         }
 

@@ -92,7 +92,7 @@ namespace PELRILOR.Windows
 
             this.player_index = player_index;
             this.viewport = vp;
-            this.actor_id = (int)this.party.battle_actors.ElementAtOrDefault(0);
+            this.actor_id = this.party.battle_actors.ElementAtOrDefault(0);
 
             this.setup(null);
         }

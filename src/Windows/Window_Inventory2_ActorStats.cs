@@ -57,7 +57,7 @@ namespace PELRILOR.Windows
                 this.initialize(0, 0, contents_width, contents_height);
             
             this.player_index = player_index;
-            this.actor_id = (int)this.party.battle_actors.ElementAtOrDefault(0);
+            this.actor_id = this.party.battle_actors.ElementAtOrDefault(0);
             this.setup(null);
         }
 

@@ -267,7 +267,7 @@ namespace PELRILOR.Windows
         {
             // Drops the selection when bag capacity no longer covers the cursor index, for example
             // after switching to a smaller bag.
-            if (!grid.selection_valid((int)grid.index))
+            if (!grid.selection_valid(grid.index))
             {
                 grid.unselect();
             }

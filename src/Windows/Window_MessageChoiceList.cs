@@ -77,7 +77,7 @@ namespace PELRILOR.Windows
 
 		public void reposition()
 		{
-			var best_width = (Math.Max(this.choice_width + 12, 96) + (int)padding * 2);
+			var best_width = (Math.Max(this.choice_width + 12, 96) + padding * 2);
 			// Rounds up to a multiple of 32, e.g. 150 becomes 160; the result is then capped at
 			// the viewport width.
 			best_width = ((best_width + 31) / 32) * 32;

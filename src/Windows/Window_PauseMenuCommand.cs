@@ -12,8 +12,8 @@ namespace PELRILOR.Windows
 {
     public class Window_PauseMenuCommand : Window_Command
     {
-        int _minwidth = (int)(160);
-        int _width = (int)(160);
+        int _minwidth = 160;
+        int _width = 160;
         public Window_PauseMenuCommand(int player_index, bool can_save)
         {
             big_buttons_height = 38;

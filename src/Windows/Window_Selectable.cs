@@ -294,7 +294,7 @@ namespace PELRILOR.Windows
 			{
 				// Rounds up to whole rows and never returns less than 1, so an empty list still
 				// counts one row. Example: 7 items in 3 columns give 3 rows.
-				return (int)MathHelper.Max((item_max + col_max - 1) / col_max, 1);
+				return MathHelper.Max((item_max + col_max - 1) / col_max, 1);
 			}
 		}
 		public override int contents_height
@@ -392,7 +392,7 @@ namespace PELRILOR.Windows
 		{
 			get
 			{
-				return (int)(index / col_max);
+				return index / col_max;
 			}
 		}
 		internal virtual int top_row

@@ -229,9 +229,9 @@ namespace PELRILOR.Windows
                 if (row_num >= 0 && row_num < r_max)
                 {
                     int col_num = (int)(touch.Position.X - (contents_pos.X + rectangle.X)) / button_width;
-                    if (col_num >= 0 && col_num < (int)col_max)
+                    if (col_num >= 0 && col_num < col_max)
                     {
-                        int index = row_num * (int)col_max + col_num;
+                        int index = row_num * col_max + col_num;
                         touchCount++;
                         if (this.index != index)
                         {

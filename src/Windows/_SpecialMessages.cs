@@ -205,7 +205,7 @@ namespace PELRILOR.Windows
 
             // Height comes from the measured text plus a 12 margin; the window adds 32 more for
             // its frame.
-            height = (int)font.measure_text_ex(text).max_y + 12;
+            height = font.measure_text_ex(text).max_y + 12;
             initialize(512, height + 32);
             center();
 
@@ -240,7 +240,7 @@ namespace PELRILOR.Windows
             {
                 // Scroll is pinned to the top; this window never scrolls.
                 scroll_pos = 0;
-                oy = (int)(0);
+                oy = 0;
 
                 if (PELRILOR.Input.InputManager.trigger(player_index, Input.Command.B, true) || PELRILOR.Input.InputManager.trigger(player_index, Input.Command.C, true))
                 {

@@ -393,8 +393,8 @@ namespace PELRILOR.Windows
             y = (int)(y * pixelsToTiles + view_rect_t.Y);
             return GameLogic.world.fogofwar_exploration_points.Any((p) =>
             {
-                int dx = x - (int)p.X;
-                int dy = y - (int)p.Y;
+                int dx = x - p.X;
+                int dy = y - p.Y;
                 return dx * dx + dy * dy < p.Z * p.Z;
             });
         }

@@ -616,7 +616,7 @@ namespace PELRILOR.Windows
                     ingredients.Add(new Recipe.RecipeIngredient
                     {
                         id = actual_itemid,
-                        count = (int)(amount * item.num_item),
+                        count = amount * item.num_item,
                         type = type,
                         slot_type = ingreInListed.slot_type
                     });
