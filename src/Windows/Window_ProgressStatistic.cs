@@ -125,17 +125,17 @@ namespace PELRILOR.Windows
 		{
 			TextPos textPos = measure_text_ex(Vocab.get("stats.daily_recap_title"));
 			int title_width = Math.Min(width - 12, textPos.max_x);
-			int x = base.x + (width - title_width) / 2;
-			Control_Label t = new Control_Label(Vocab.get("stats.daily_recap_title"), 0, 1f, 1f)
+			int title_x = base.x + (width - title_width) / 2;
+			Control_Label title_label = new Control_Label(Vocab.get("stats.daily_recap_title"), 0, 1f, 1f)
 			{
 				y = 6,
 				height = line_height + lx,
 				width = title_width,
-				x = x,
+				x = title_x,
 				font_size = 24
 			};
-			add_control(t);
-			Control_Panel control_Panel = new Control_Panel(null, new Rect(10, t.height + 6, width - 35, 274));
+			add_control(title_label);
+			Control_Panel control_Panel = new Control_Panel(null, new Rect(10, title_label.height + 6, width - 35, 274));
 			Color ui_color = get_ui_color(2);
 			control_Panel.SetBackground("gui_completion_panel", 64, new Rect(0, 0, 96, 96), ui_color);
 			add_control(control_Panel);
@@ -162,11 +162,11 @@ namespace PELRILOR.Windows
 					{
 						if (j != player_index)
 						{
-							Game_Statistic game_Statistic2 = GameLogic.statistics[j][stat];
-							if (game_Statistic2 != null)
+							Game_Statistic other_statistic = GameLogic.statistics[j][stat];
+							if (other_statistic != null)
 							{
-								displayed_values_daily[i] += game_Statistic2.today_steps;
-								displayed_values_total[i] += game_Statistic2.previous_total_steps;
+								displayed_values_daily[i] += other_statistic.today_steps;
+								displayed_values_total[i] += other_statistic.previous_total_steps;
 							}
 						}
 					}
@@ -193,7 +193,7 @@ namespace PELRILOR.Windows
 				// In unbreakable mode, rows after the skipped row 2 move up one slot so no gap is
 				// left in the panel.
 				int row_y = base.y + row * 30;
-				Control_Label control_Label = new Control_Label(stat_name, 0, 1f, 1f)
+				Control_Label name_label = new Control_Label(stat_name, 0, 1f, 1f)
 				{
 					font_size = 24,
 					y = row_y,
@@ -202,7 +202,7 @@ namespace PELRILOR.Windows
 					width = name_width,
 					padding = 0
 				};
-				Control_Label control_Label2 = new Control_Label(value_text, 0, 1f, 1f)
+				Control_Label value_label = new Control_Label(value_text, 0, 1f, 1f)
 				{
 					font_size = 24,
 					y = row_y,
@@ -214,32 +214,32 @@ namespace PELRILOR.Windows
 				string dots = ".";
 				// Dots are added until their measured width plus 8 no longer fits between the name
 				// and the value, which gives a dotted leader line.
-				for (int k = control_Label2.x - control_Label.right; measure_text_ex(dots).max_x + 8 < k; dots += ".")
+				for (int k = value_label.x - name_label.right; measure_text_ex(dots).max_x + 8 < k; dots += ".")
 				{
 				}
-				Control_Label t2 = new Control_Label(dots, 0, 1f, 1f)
+				Control_Label dots_label = new Control_Label(dots, 0, 1f, 1f)
 				{
 					font_size = 24,
 					y = row_y,
-					x = control_Label.right,
+					x = name_label.right,
 					height = 24,
-					width = control_Label2.x - control_Label.right,
+					width = value_label.x - name_label.right,
 					padding = 0
 				};
-				control_Panel.add_child(control_Label);
-				labels[i] = control_Label2;
-				control_Panel.add_child(control_Label2);
-				control_Panel.add_child(t2);
+				control_Panel.add_child(name_label);
+				labels[i] = value_label;
+				control_Panel.add_child(value_label);
+				control_Panel.add_child(dots_label);
 			}
 			TextPos textPos2 = measure_text_ex(Vocab.get("Continue"));
 			int button_width = Math.Min(width - 12, textPos2.max_x + 200);
-			int x2 = base.x + (width - button_width) / 2;
+			int button_x = base.x + (width - button_width) / 2;
 			int height = ((!InputManager.touch_friendly_ui) ? line_height : big_buttons_height);
 			next = new Control_Button(Vocab.get("Continue"), show_next)
 			{
 				width = button_width,
 				height = height,
-				x = x2,
+				x = button_x,
 				y = y + (text_stat_names.Length + 1) * 30 + 28
 			};
 			add_control(next);
