@@ -378,8 +378,7 @@ namespace PELRILOR.Windows
 
         public override string ToString()
         {
-            string whole_name = "InventoryImage Item: " + curr_item;
-            return whole_name;
+            return "InventoryImage Item: " + curr_item;
         }
 
         bool show_removing_amount;

@@ -485,8 +485,7 @@ namespace PELRILOR.Windows
                 if (!lines[i].Contains('¶'))
                 cursor_shift++;
             }
-            string new_text = string.Join("\n", lines);
-            return new_text;
+            return string.Join("\n", lines);
 
         }
 

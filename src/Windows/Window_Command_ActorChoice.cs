@@ -168,8 +168,7 @@ namespace PELRILOR.Windows {
             get {
                 // The actor for the current row is the first one in that row's target list. A
                 // multi-target row, such as a whole party, reports only that first actor.
-                Game_Actor result = target_list[index].ElementAtOrDefault(0);
-                return result;
+                return target_list[index].ElementAtOrDefault(0);
             }
 
             // The actor comes only from the target list. Assignments are ignored.

@@ -541,8 +541,7 @@ namespace PELRILOR.Windows
       }
       else
       {
-        Vector2 result = player.screen_pos_no_jump + new Vector2(x,y);
-        return result;
+        return player.screen_pos_no_jump + new Vector2(x,y);
       }
     }
 
