@@ -501,7 +501,7 @@ namespace PELRILOR.Windows
 		}
 
 
-		private void Grid_on_select_ext(object obj, object old_index)
+		private void Grid_on_select_ext(object new_index, object old_index)
 		{
 			if (statname_label != null)
 				statname_label.text = (String)DataBase.system.terms.commands[(82 + grid.index)].name;
@@ -509,7 +509,7 @@ namespace PELRILOR.Windows
 				statdesc_label.text = (String)DataBase.system.terms.commands[(86 + grid.index)].name;
 			// Plays the cursor sound only when the row actually changes or when either index is
 			// unknown.
-			if (old_index == null || obj == null || (int)obj != (int)old_index)
+			if (old_index == null || new_index == null || (int)new_index != (int)old_index)
 				Sound.play_cursor(player_index);
 		}
 

@@ -240,7 +240,7 @@ namespace PELRILOR.Windows
             }
         }
 
-        private void Grid_on_select_ext(object obj, object old_index)
+        private void Grid_on_select_ext(object new_index, object old_index)
         {
             // Guards against a grid index left over from a longer row after talent_ids shrinks.
             if (talent_ids.Length <= grid.index) { return; }
@@ -261,7 +261,7 @@ namespace PELRILOR.Windows
             }
             // The cursor sound plays only when the selection actually changes or the old index is
             // unknown.
-            if (old_index == null || obj == null || (int)obj != (int)old_index)
+            if (old_index == null || new_index == null || (int)new_index != (int)old_index)
             {
                 Rpg.Sound.play_cursor(player_index);
             }

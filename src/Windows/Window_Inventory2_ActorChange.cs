@@ -80,7 +80,7 @@ namespace PELRILOR.Windows
             }
         }
 
-        private void Grid_on_select_ext(object obj, object old_index)
+        private void Grid_on_select_ext(object new_index, object old_index)
         {
             // A null selection becomes -1 and is ignored, so no select event or sound fires.
             int index = (int)(this.grid.selected_item ?? -1);
@@ -91,7 +91,7 @@ namespace PELRILOR.Windows
                 this.command_select(index);
 
             // The cursor sound only plays when the index really moved or either side is unknown.
-            if (old_index == null || obj == null || (int)obj != (int)old_index)
+            if (old_index == null || new_index == null || (int)new_index != (int)old_index)
                 Sound.play_cursor(this.player_index);
         }
 

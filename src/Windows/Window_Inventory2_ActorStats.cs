@@ -114,7 +114,7 @@ namespace PELRILOR.Windows
             this.refresh_data();
         }
 
-        private void Grid_on_select_ext(object obj, object old_index)
+        private void Grid_on_select_ext(object new_index, object old_index)
         {
             // A null selection becomes -1 and is ignored, as in the other windows.
             int index = (int)(this.grid.selected_item ?? -1);
@@ -124,7 +124,7 @@ namespace PELRILOR.Windows
             if (this.actor != null)
                 this.command_select(index, false);
 
-            if (old_index == null || obj == null || (int)obj != (int)old_index)
+            if (old_index == null || new_index == null || (int)new_index != (int)old_index)
                 Sound.play_cursor(this.player_index);
         }
 

@@ -161,12 +161,12 @@ namespace PELRILOR.Windows
             return String.Format("x{0}", party.item_number_from_id(currency_id));
         }
 
-        private void Grid_on_select_ext(object obj, object old_index)
+        private void Grid_on_select_ext(object new_index, object old_index)
         {
-            // obj is null for an empty selection, in which case there is no bag to report.
-            if (obj == null)
+            // new_index is null for an empty selection, in which case there is no bag to report.
+            if (new_index == null)
                 return;
-            int bag_id = (int)obj;
+            int bag_id = (int)new_index;
             if (actor == null)
             {
                 return;
@@ -174,7 +174,7 @@ namespace PELRILOR.Windows
             command_select.Invoke(bag_id);
             // The cursor sound plays only when the index actually changed, so reselecting the same
             // cell is silent.
-            if (old_index == null || obj == null || (int)obj != (int)old_index)
+            if (old_index == null || new_index == null || (int)new_index != (int)old_index)
                 Sound.play_cursor(player_index);
         }
 

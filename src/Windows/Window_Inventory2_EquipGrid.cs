@@ -52,7 +52,7 @@ namespace PELRILOR.Windows
             add_control(grid, int.MinValue);
         }
 
-        private void Grid_on_select_ext(object obj, object old_index)
+        private void Grid_on_select_ext(object new_index, object old_index)
         {
             // A null selection maps to -1 and is ignored, so no command or sound fires with
             // nothing selected.
@@ -63,7 +63,7 @@ namespace PELRILOR.Windows
             {
                 command_select(slot);
             }
-            if (old_index == null || obj == null || (int)obj != (int)old_index)
+            if (old_index == null || new_index == null || (int)new_index != (int)old_index)
                 Sound.play_cursor(player_index);
         }
 

@@ -137,7 +137,7 @@ namespace PELRILOR.Windows
             base.on_major_change();
         }
 
-        private void Grid_on_select_ext(object obj, object old_index)
+        private void Grid_on_select_ext(object new_index, object old_index)
         {
             int slot = (int)(grid.selected_item ?? -1);
             if (slot < 0)
@@ -149,7 +149,7 @@ namespace PELRILOR.Windows
                     return;
                 command_select(slot);
             }
-            if (old_index == null || obj == null || (int)obj != (int)old_index)
+            if (old_index == null || new_index == null || (int)new_index != (int)old_index)
                 Sound.play_cursor(player_index);
         }
 

@@ -531,11 +531,11 @@ namespace PELRILOR.Windows
 
     public bool inspect_recipe_mode { get; set; }
 
-        private void Grid_on_select_ext(object obj, object old_index)
+        private void Grid_on_select_ext(object new_index, object old_index)
         {
             // The cursor sound plays only when the row actually changes, or when either index is
             // unknown.
-            if (old_index == null || obj == null || (int)obj != (int)old_index)
+            if (old_index == null || new_index == null || (int)new_index != (int)old_index)
             {
                 Sound.play_cursor( player_index);
             }
