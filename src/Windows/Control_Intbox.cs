@@ -152,17 +152,17 @@ namespace PELRILOR.Windows
             return true;
         }
 
-        private void assign_value(string obj)
+        private void assign_value(string new_text)
         {
-            if (string.IsNullOrEmpty(obj))
+            if (string.IsNullOrEmpty(new_text))
                 return;
             int v = getter();
             // A lone minus sign is kept as typed so a negative number can still be entered.
-            if (obj == "-")
+            if (new_text == "-")
                 return;
             // On parse failure TryParse sets v to 0, so unparsable text writes 0 clamped to the
             // range.
-            int.TryParse(obj, out v);
+            int.TryParse(new_text, out v);
             set(v);
         }
 

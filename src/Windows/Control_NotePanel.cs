@@ -19,9 +19,9 @@ namespace PELRILOR.Windows
             add_child(textbox);
         }
 
-        private void assign_value(string obj)
+        private void assign_value(string new_text)
         {
-            setter(obj);
+            setter(new_text);
             this.Invalidate();
         }
     }

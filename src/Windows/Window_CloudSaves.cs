@@ -271,7 +271,7 @@ namespace PELRILOR.Windows
 			base.update();
 		}
 
-		private void on_forceful_cloud_upload_finished(Task<bool> obj)
+		private void on_forceful_cloud_upload_finished(Task<bool> task)
 		{
 			enableButtons();
 		}

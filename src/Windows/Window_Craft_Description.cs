@@ -157,12 +157,12 @@ namespace PELRILOR.Windows
         }
 
         List<Game_BaseItem> selection_ingredient_preview = new List<Game_BaseItem>();
-		public void view_selected_ingredient_preview(Game_BaseItem obj)
+		public void view_selected_ingredient_preview(Game_BaseItem ingredient)
 		{
 			selection_ingredient_preview.Clear();
-			if (obj != null && obj.@object != null)
+			if (ingredient != null && ingredient.@object != null)
 			{
-				selection_ingredient_preview.Add(obj);
+				selection_ingredient_preview.Add(ingredient);
 			}
 			refresh();
 		}

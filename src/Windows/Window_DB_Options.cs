@@ -975,10 +975,10 @@ namespace PELRILOR.Windows
         /// Changing the player count replaces the per-player game arrays wholesale, so any existing
         /// messages, parties, players and troops are discarded.
         /// </summary>
-        private void toggle_multiplayer(bool obj) {
-            InputManager.multi_activate_in_android = obj;
-            InputManager.touch_friendly_ui = !obj;
-            if (obj) {
+        private void toggle_multiplayer(bool multiplayer_on) {
+            InputManager.multi_activate_in_android = multiplayer_on;
+            InputManager.touch_friendly_ui = !multiplayer_on;
+            if (multiplayer_on) {
                 MultiplayerSettings.maxPlayers = 4;
                 MultiplayerSettings.maxControllers = 4;
             }

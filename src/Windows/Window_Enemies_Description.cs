@@ -777,12 +777,12 @@ namespace PELRILOR.Windows
 		/// Keeps at most one previewed ingredient. A null item, or one without an object, just
 		/// clears the preview.
 		/// </summary>
-		public void view_selected_ingredient_preview(Game_BaseItem obj)
+		public void view_selected_ingredient_preview(Game_BaseItem ingredient)
 		{
 			selection_ingredient_preview.Clear();
-			if (obj != null && obj.@object != null)
+			if (ingredient != null && ingredient.@object != null)
 			{
-				selection_ingredient_preview.Add(obj);
+				selection_ingredient_preview.Add(ingredient);
 			}
 			refresh();
 		}
