@@ -134,21 +134,21 @@ namespace PELRILOR.Windows
         /// Passes the grid's selection to command_select. The cursor sound plays only when the
         /// index changed or either index is unknown.
         /// </summary>
-        private void Grid_on_select_ext(object arg1, object arg2)
+        private void Grid_on_select_ext(object new_index, object old_index)
         {
             if (grid == null)
             {
-                throw new NullReferenceException($"grid obj: {arg1}, old_index: {arg2}");
+                throw new NullReferenceException($"grid obj: {new_index}, old_index: {old_index}");
             }
 
             if (grid.disposed)
             {
-                throw new ObjectDisposedException($"grid obj: {arg1}, old_index: {arg2}");
+                throw new ObjectDisposedException($"grid obj: {new_index}, old_index: {old_index}");
             }
 
             if (command_select == null)
             {
-                throw new NullReferenceException($"command_select obj: {arg1}, old_index: {arg2}");
+                throw new NullReferenceException($"command_select obj: {new_index}, old_index: {old_index}");
             }
 
             // A null selection becomes -1 and is ignored, as in the other windows.
@@ -158,7 +158,7 @@ namespace PELRILOR.Windows
             // Throws if no handler is attached; command_select must be subscribed before the grid
             // raises a selection.
             command_select(selected);
-            if (arg2 == null || arg1 == null || ((int)arg1) != ((int)arg2))
+            if (old_index == null || new_index == null || ((int)new_index) != ((int)old_index))
                 Sound.play_cursor(player_index);
         }
         /// <summary>
