@@ -548,8 +548,8 @@ namespace PELRILOR.Windows
 
             // Length of the tag-20 name. Recipe names that start with that prefix are skipped past
             // it, so the letter filters look at the first letter after the prefix.
-            int lenghtThingy = DataBase.system.terms.it_tags[20].ToString().Count();
-            int thingy = lenghtThingy + 1;
+            int prefix_length = DataBase.system.terms.it_tags[20].ToString().Count();
+            int letter_index = prefix_length + 1;
 
             switch (sorting_Type)
             {
@@ -655,27 +655,27 @@ namespace PELRILOR.Windows
                             continue;
                         }
 
-                        // thingy is reset for each name. Without the prefix the first character
+                        // letter_index is reset for each name. Without the prefix the first character
                         // (index 0) is tested. With the prefix, spaces and colons after it are
                         // skipped. Example: prefix "Set" and name "Set: Oak" give index 5.
-                        thingy = 0;
+                        letter_index = 0;
                         if (item.item.@object.name.ToString().StartsWith(DataBase.system.terms.it_tags[20].ToString(), StringComparison.InvariantCultureIgnoreCase))
                         {
-                            thingy = lenghtThingy + 1;
+                            letter_index = prefix_length + 1;
                             if (item.item.@object.name.ToString() != (DataBase.system.terms.it_tags[20]?.ToString() + ":"))
                             {
-                                while (item.item.@object.name.ToString().Substring(thingy, 1).Equals(" ", StringComparison.CurrentCultureIgnoreCase) || item.item.@object.name.ToString().Substring(thingy, 1).Equals(":", StringComparison.CurrentCultureIgnoreCase))
+                                while (item.item.@object.name.ToString().Substring(letter_index, 1).Equals(" ", StringComparison.CurrentCultureIgnoreCase) || item.item.@object.name.ToString().Substring(letter_index, 1).Equals(":", StringComparison.CurrentCultureIgnoreCase))
                                 {
-                                    thingy++;
+                                    letter_index++;
                                 }
                             }
                             else
                             {
-                                thingy = 0;
+                                letter_index = 0;
                             }
                         }
 
-                        var c = item.item.@object.name.ToString().ToLowerInvariant()[thingy];
+                        var c = item.item.@object.name.ToString().ToLowerInvariant()[letter_index];
                         // For language 3 the ranges are compared by code point on the lowercased
                         // first character, not on Latin letters. The "continue" skips the Latin
                         // checks below.
