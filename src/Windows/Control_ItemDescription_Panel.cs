@@ -1120,8 +1120,8 @@ namespace PELRILOR.Windows {
             int default_font_size = 20;
 
             if (usableItem.damages[0].type != Damage.DamageType.None) {
-                Damage.DamageType typo = usableItem.damages[0].type;
-                string element = Vocab.get_ex("damage_{0:00}", (int)typo);
+                Damage.DamageType damage_type = usableItem.damages[0].type;
+                string element = Vocab.get_ex("damage_{0:00}", (int)damage_type);
                 add_child(new Control_Label(Vocab.get("type_skill") + " " + element, 0) { 
                     allow_formatting = true, x = lx, y = y, width = width, font_size = default_font_size
                 });

@@ -396,10 +396,10 @@ namespace PELRILOR.Windows
             
             if(show_descriptions_on_select && ilistItemsToSearch != null)
             {
-                var item_2 = ilistItemsToSearch.ElementAtOrDefault(elements_id_after_research != null && index >= 0 && index < elements_id_after_research.Length ? elements_id_after_research[index] : -1);
-                if (item_2 is BaseItem)
+                var item = ilistItemsToSearch.ElementAtOrDefault(elements_id_after_research != null && index >= 0 && index < elements_id_after_research.Length ? elements_id_after_research[index] : -1);
+                if (item is BaseItem)
                 {
-                    show_feedback(((BaseItem)item_2).description, 1.5f, default(Microsoft.Xna.Framework.Point), 164);
+                    show_feedback(((BaseItem)item).description, 1.5f, default(Microsoft.Xna.Framework.Point), 164);
                 }
             }
         }

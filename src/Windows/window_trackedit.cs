@@ -179,8 +179,8 @@ namespace PELRILOR.Windows
 				num_orders = myorders.Count();
 			}
 			List<Rpg.Recipe.RecipeIngredient> ingredients = find_all_ingredients_from_items(tracked_Items);
-			int tototal = num_track + num_orders + ingredients.Count();
-			if (tototal > max_lines)
+			int total_lines = num_track + num_orders + ingredients.Count();
+			if (total_lines > max_lines)
 			{
 				return true;
 			}
