@@ -584,7 +584,7 @@ namespace PELRILOR.Windows
             tag = null;
             if (parent != null)
             {
-                (parent as TreeNode).remove_child(this);
+                parent.remove_child(this);
             }
         }
         public bool check_selectable(Point click_pos)
@@ -895,7 +895,7 @@ namespace PELRILOR.Windows
                             var c_rect = new PELRILOR.Base.Rect(parent_rect_globals.x + c.x, parent_rect_globals.y + c.y, Math.Min(c.width, parent_rect_globals.width - c.x), Math.Min(c.height, parent_rect_globals.height - c.y));
                             if (c.invalid)
                             {
-                                var p = c.parent as TreeNode;
+                                var p = c.parent;
                                 // The nearest Control_Filler ancestor supplies the background
                                 // repainted under the cleared area.
                                 while (p != null && !(p is Control_Filler))

@@ -1492,7 +1492,7 @@ namespace PELRILOR.Windows
             }
             int[] icon_list = null;
 
-            var all_icons = actor.state_icons.Concat(actor.buff_icons) as IEnumerable<int>;
+            var all_icons = actor.state_icons.Concat(actor.buff_icons);
             int max_icon_count;
             if (!cramp)
             {
