@@ -548,9 +548,9 @@ namespace PELRILOR.Windows
 
             if (autowrap)
             {
-                var array = new Font().TextWrap(prompt, 484);
-                this.prompt = string.Join("\n", array);
-                prompt_lines = array.Count;
+                var wrapped_lines = new Font().TextWrap(prompt, 484);
+                this.prompt = string.Join("\n", wrapped_lines);
+                prompt_lines = wrapped_lines.Count;
 
                 lines = display_lines + 1 + prompt_lines;
             }
