@@ -338,7 +338,7 @@ namespace PELRILOR.Windows
 			else
 			{
                 int y2 = panel1.y + panel1.height / 2 - line_height / 2;
-                Control_Label phantom_stats_title7 = new Control_Label("???",
+                Control_Label unknown_stats_label = new Control_Label("???",
 													(int)Control.AlignmentEnum.Left,
 													1.0f, 1.0f)
                 {
@@ -348,7 +348,7 @@ namespace PELRILOR.Windows
                     height = line_height,
                     padding = 1
                 };
-                add_control(phantom_stats_title7);
+                add_control(unknown_stats_label);
 			}
 
             List<int[]> all_drops = new List<int[]>();
@@ -370,31 +370,31 @@ namespace PELRILOR.Windows
 			if (all_drops.Count > 0 || !discovered)
 			{
 				offset1 = 14;
-                Control_Panel ik = new Control_Panel(null, new Rect(5, panel1.y + panel1.height + 12, this.contents_width - 15, icon_size + 12));
-				add_control(ik);
+                Control_Panel drops_panel = new Control_Panel(null, new Rect(5, panel1.y + panel1.height + 12, this.contents_width - 15, icon_size + 12));
+				add_control(drops_panel);
 
                 string title_string2 = Vocab.get("drops") + ":";
 				size2 = measure_text_ex(title_string2, -1);
 				width_title_centering = Math.Min(128, (size2.max_x));
-				title_horizontal_offset = ik.x + (ik.width - width_title_centering) / 2;
-				Control_Label phantom_stats_title8 = new Control_Label(title_string2,
+				title_horizontal_offset = drops_panel.x + (drops_panel.width - width_title_centering) / 2;
+				Control_Label section_title = new Control_Label(title_string2,
 																		(int)Control.AlignmentEnum.Left,
 																		1.0f, 1.0f)
 				{
 					x = title_horizontal_offset,
-					y = ik.y - line_height / 2,
+					y = drops_panel.y - line_height / 2,
 					width = width_title_centering,
 					height = line_height,
 					font_size = 20
 				};
-				add_control(phantom_stats_title8);
+				add_control(section_title);
 
                 if (discovered)
                 {
                     // Spaces the drops evenly across the panel. For example, width 412 with 3
                     // drops gives (412 - 12 - 72) / 4 = 82. With many drops the gap can reach zero
                     // or less, and then icons start at x 6.
-                    int tab_width_drops = (ik.width - 12 - all_drops.Count * icon_size) / (all_drops.Count + 1);
+                    int tab_width_drops = (drops_panel.width - 12 - all_drops.Count * icon_size) / (all_drops.Count + 1);
                     if (tab_width_drops > 0)
                     {
                         offset_x = tab_width_drops + 6;
@@ -408,42 +408,42 @@ namespace PELRILOR.Windows
                     {
                         int i = y[1];
 
-                        Game_BaseItem dd = null;
+                        Game_BaseItem drop_item = null;
                         switch ((Enemy.Drop_item.Type)y[0])
                         {
                             case Enemy.Drop_item.Type.Item:
-                                dd = GameLogic.implementItem(i);
+                                drop_item = GameLogic.implementItem(i);
                                 break;
 
                             case Enemy.Drop_item.Type.Armor:
-                                dd = GameLogic.implementPreconfArmor(i);
+                                drop_item = GameLogic.implementPreconfArmor(i);
                                 break;
 
                             case Enemy.Drop_item.Type.Weapon:
-                                dd = GameLogic.implementPreconfWeapon(i);
+                                drop_item = GameLogic.implementPreconfWeapon(i);
                                 break;
                         }
 
                         // A drop that does not resolve to an item is skipped, and it does not move
                         // the column.
-                        if (dd != null && !dd.is_nil)
+                        if (drop_item != null && !drop_item.is_nil)
                         {
-                            Control_IconValue icon_control = new Control_IconValue(dd, "", true, true, 0)
+                            Control_IconValue icon_control = new Control_IconValue(drop_item, "", true, true, 0)
                             {
                                 x = offset_x,
                                 y = offset1,
                                 width = icon_size,
                                 height = icon_size,
                                 selectable = true,
-                                tag = dd.@object,
+                                tag = drop_item.@object,
                                 tab_index = tab_index
                             };
                             // The cursor rect is in window coordinates and is widened by half a
                             // gap on each side. This makes the whole gap pick the icon.
-                            icon_control.cursor_destination_rect = new Rect(ik.x + icon_control.x - tab_width_drops / 2, ik.y + icon_control.y, icon_control.width + tab_width_drops, icon_control.height);
+                            icon_control.cursor_destination_rect = new Rect(drops_panel.x + icon_control.x - tab_width_drops / 2, drops_panel.y + icon_control.y, icon_control.width + tab_width_drops, icon_control.height);
                             icon_control.cursor_size_boost = 3;
                             tab_index++;
-                            ik.add_child(icon_control);
+                            drops_panel.add_child(icon_control);
 
                             offset_x += tab_width_drops + icon_size;
                         }
@@ -451,7 +451,7 @@ namespace PELRILOR.Windows
                 }
 				else
 				{
-					int y2 = ik.bottom - line_height - 3;
+					int y2 = drops_panel.bottom - line_height - 3;
 					Control_Label unknown_label = new Control_Label("???",
 														(int)Control.AlignmentEnum.Left,
 														1.0f, 1.0f)
@@ -465,7 +465,7 @@ namespace PELRILOR.Windows
 					add_control(unknown_label);
 				}
 
-                offset_y = ik.y + ik.height + 12;
+                offset_y = drops_panel.y + drops_panel.height + 12;
             }
 			else
 			{
@@ -479,27 +479,27 @@ namespace PELRILOR.Windows
 			if (skills_actions.Count > 0 || !discovered)
 			{
                 int tab_width_affinity = (this.contents_width - 12 - skills_actions.Count * icon_size) / (skills_actions.Count + 1);
-                Control_Panel pp1 = new Control_Panel(null, new Rect(5, offset_y, this.contents_width - 15, icon_size + 12));
-				add_control(pp1);
+                Control_Panel section_panel = new Control_Panel(null, new Rect(5, offset_y, this.contents_width - 15, icon_size + 12));
+				add_control(section_panel);
 
 				offset1 = 14;
 				offset_x = tab_width_affinity;
 				string title_string2 = Vocab.get("powers") + ":";
 				size2 = measure_text_ex(title_string2, -1);
 				width_title_centering = Math.Min(128, (size2.max_x));
-				title_horizontal_offset = pp1.x + (pp1.width - width_title_centering) / 2;
+				title_horizontal_offset = section_panel.x + (section_panel.width - width_title_centering) / 2;
 
-				Control_Label phantom_stats_title8 = new Control_Label(title_string2,
+				Control_Label section_title = new Control_Label(title_string2,
 																		(int)Control.AlignmentEnum.Left,
 																		1.0f, 1.0f)
 				{
 					x = title_horizontal_offset,
-					y = pp1.y - line_height / 2,
+					y = section_panel.y - line_height / 2,
 					width = width_title_centering,
 					height = line_height,
 					font_size = 20
 				};
-				add_control(phantom_stats_title8);
+				add_control(section_title);
 
 				if (discovered)
 				{
@@ -507,7 +507,7 @@ namespace PELRILOR.Windows
 					{
 						// Wraps to a new row once x passes the panel width. The panel height stays
 						// at one row.
-						if (pp1.width < offset_x)
+						if (section_panel.width < offset_x)
 						{
 							offset1 += icon_size;
 							offset_x = 6;
@@ -523,17 +523,17 @@ namespace PELRILOR.Windows
 							tag = y,
 							tab_index = tab_index
 						};
-						icon_control.cursor_destination_rect = new Rect(pp1.x + icon_control.x - tab_width_affinity / 2, pp1.y + icon_control.y, icon_control.width + tab_width_affinity, icon_control.height);
+						icon_control.cursor_destination_rect = new Rect(section_panel.x + icon_control.x - tab_width_affinity / 2, section_panel.y + icon_control.y, icon_control.width + tab_width_affinity, icon_control.height);
 						icon_control.cursor_size_boost = 3;
 						tab_index++;
-						pp1.add_child(icon_control);
+						section_panel.add_child(icon_control);
 
 						offset_x += tab_width_affinity + icon_size;
 					}
 				}
 				else
 				{
-					int y2 = pp1.bottom - line_height - 3;
+					int y2 = section_panel.bottom - line_height - 3;
 					Control_Label unknown_label = new Control_Label("???",
 														(int)Control.AlignmentEnum.Left,
 														1.0f, 1.0f)
@@ -547,7 +547,7 @@ namespace PELRILOR.Windows
 					add_control(unknown_label);
 				}
 
-				offset_y = pp1.y + pp1.height + 12;
+				offset_y = section_panel.y + section_panel.height + 12;
 			}
 
 
@@ -558,25 +558,25 @@ namespace PELRILOR.Windows
 			if (list_immune.Count > 0 || !discovered)
 			{
                 int tab_width_affinity = (this.contents_width - 12 - list_immune.Count * icon_size) / (list_immune.Count + 1);
-                Control_Panel pp1 = new Control_Panel(null, new Rect(5, offset_y, this.contents_width - 15, icon_size + 12));
-				add_control(pp1);
+                Control_Panel section_panel = new Control_Panel(null, new Rect(5, offset_y, this.contents_width - 15, icon_size + 12));
+				add_control(section_panel);
 
 				string title_string2 = Vocab.get("immunities") + ":";
 				size2 = measure_text_ex(title_string2, -1);
 				width_title_centering = Math.Min(128, (size2.max_x));
-				title_horizontal_offset = pp1.x + (pp1.width - width_title_centering) / 2;
+				title_horizontal_offset = section_panel.x + (section_panel.width - width_title_centering) / 2;
 
-				Control_Label phantom_stats_title8 = new Control_Label(title_string2,
+				Control_Label section_title = new Control_Label(title_string2,
 																		(int)Control.AlignmentEnum.Left,
 																		1.0f, 1.0f)
 				{
 					x = title_horizontal_offset,
-					y = pp1.y - line_height / 2,
+					y = section_panel.y - line_height / 2,
 					width = width_title_centering,
 					height = line_height,
 					font_size = 20
 				};
-				add_control(phantom_stats_title8);
+				add_control(section_title);
 
 				if (discovered)
 				{
@@ -594,17 +594,17 @@ namespace PELRILOR.Windows
 							tag = DataBase.states[x.data_id],
 							tab_index = tab_index
 						};
-						icon_control.cursor_destination_rect = new Rect(pp1.x + icon_control.x - tab_width_affinity / 2, pp1.y + icon_control.y, icon_control.width + tab_width_affinity, icon_control.height);
+						icon_control.cursor_destination_rect = new Rect(section_panel.x + icon_control.x - tab_width_affinity / 2, section_panel.y + icon_control.y, icon_control.width + tab_width_affinity, icon_control.height);
 						icon_control.cursor_size_boost = 3;
 						tab_index++;
-						pp1.add_child(icon_control);
+						section_panel.add_child(icon_control);
 
 						offset_x += tab_width_affinity + icon_size;
 					}
 				}
 				else
 				{
-					int y2 = pp1.bottom - line_height - 3;
+					int y2 = section_panel.bottom - line_height - 3;
 					Control_Label unknown_label = new Control_Label("???",
 														(int)Control.AlignmentEnum.Left,
 														1.0f, 1.0f)
@@ -618,7 +618,7 @@ namespace PELRILOR.Windows
 					add_control(unknown_label);
 				}
 
-				offset_y = pp1.y + pp1.height + 12;
+				offset_y = section_panel.y + section_panel.height + 12;
 			}
 
 			// Resistance
@@ -626,24 +626,24 @@ namespace PELRILOR.Windows
 			if (list_resistances.Count > 0 || !discovered)
 			{
                 int tab_width_affinity = (this.contents_width - 12 - list_resistances.Count * icon_size) / (list_resistances.Count + 1);
-                Control_Panel pp1 = new Control_Panel(null, new Rect(5, offset_y, this.contents_width - 15, icon_size + 12));
-				add_control(pp1);
+                Control_Panel section_panel = new Control_Panel(null, new Rect(5, offset_y, this.contents_width - 15, icon_size + 12));
+				add_control(section_panel);
 
 				string title_string2 = Vocab.get("resistence") + ":";
 				size2 = measure_text_ex(title_string2, -1);
 				width_title_centering = Math.Min(128, (size2.max_x));
-				title_horizontal_offset = pp1.x + (pp1.width - width_title_centering) / 2;
-				Control_Label phantom_stats_title8 = new Control_Label(title_string2,
+				title_horizontal_offset = section_panel.x + (section_panel.width - width_title_centering) / 2;
+				Control_Label section_title = new Control_Label(title_string2,
 																		(int)Control.AlignmentEnum.Left,
 																		1.0f, 1.0f)
 				{
 					x = title_horizontal_offset,
-					y = pp1.y - line_height / 2,
+					y = section_panel.y - line_height / 2,
 					width = width_title_centering,
 					height = line_height,
 					font_size = 20
 				};
-				add_control(phantom_stats_title8);
+				add_control(section_title);
 
 				if (discovered)
 				{
@@ -661,17 +661,17 @@ namespace PELRILOR.Windows
 							tag = DataBase.states[x.data_id],
 							tab_index = tab_index
 						};
-						icon_control.cursor_destination_rect = new Rect(pp1.x + icon_control.x - tab_width_affinity / 2, pp1.y + icon_control.y, icon_control.width + tab_width_affinity, icon_control.height);
+						icon_control.cursor_destination_rect = new Rect(section_panel.x + icon_control.x - tab_width_affinity / 2, section_panel.y + icon_control.y, icon_control.width + tab_width_affinity, icon_control.height);
 						icon_control.cursor_size_boost = 3;
 						tab_index++;
-						pp1.add_child(icon_control);
+						section_panel.add_child(icon_control);
 
 						offset_x += tab_width_affinity + icon_size;
 					}
 				}
 				else
 				{
-					int y2 = pp1.bottom - line_height - 3;
+					int y2 = section_panel.bottom - line_height - 3;
 					Control_Label unknown_label = new Control_Label("???",
 														(int)Control.AlignmentEnum.Left,
 														1.0f, 1.0f)
