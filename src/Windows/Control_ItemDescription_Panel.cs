@@ -2003,13 +2003,13 @@ namespace PELRILOR.Windows {
             var txp = window.measure_text_ex(prmtl, 20);
             var title_size = Math.Min(panel_skills.width - 24, txp.max_x + 8);
             var title_x = panel_skills.x + ((panel_skills.width - title_size) / 2);
-            int fontss = 16;
+            int title_font_size = 16;
             if (v_spacing_new >= 3) {
-                fontss = 20;
+                title_font_size = 20;
             }
 
             Control_Label r = new Control_Label(prmtl) {
-                x = title_x, y = panel_skills.y - (line_height / 2), width = title_size, height = fontss + 1, font_size = fontss
+                x = title_x, y = panel_skills.y - (line_height / 2), width = title_size, height = title_font_size + 1, font_size = title_font_size
             };
             add_child(r);
         }
@@ -2071,13 +2071,13 @@ namespace PELRILOR.Windows {
                 var txp = window.measure_text_ex(prmtl, 20);
                 var title_size = Math.Min(panel_skills.width - 24, txp.max_x + 8);
                 var title_x = panel_skills.x + ((panel_skills.width - title_size) / 2);
-                int fontss = 16;
+                int title_font_size = 16;
                 if (v_spacing_new >= 3) {
-                    fontss = 20;
+                    title_font_size = 20;
                 }
                  
                 Control_Label r = new Control_Label(prmtl) { 
-                    x = title_x, y = panel_skills.y - (line_height / 2), width = title_size, height = fontss + 1, font_size = fontss 
+                    x = title_x, y = panel_skills.y - (line_height / 2), width = title_size, height = title_font_size + 1, font_size = title_font_size 
                 };
                 add_child(r);
             }

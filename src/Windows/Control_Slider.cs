@@ -141,8 +141,8 @@ namespace PELRILOR.Windows {
                 // Eleven ticks split the track into ten steps, one every 10% of the range.
                 var tickspacing = (float)(width - cursor_min_size) / (ntics - 1);
                 if(tick_size != 0) {
-                    for(int ticken = 0; ticken < ntics; ticken++) {
-                        window.contents.fill_rect(draw_rect.x + (cursor_min_size / 2) - 1 + (int)(tickspacing * ticken),
+                    for(int tick = 0; tick < ntics; tick++) {
+                        window.contents.fill_rect(draw_rect.x + (cursor_min_size / 2) - 1 + (int)(tickspacing * tick),
                             bywline + (bar.height / 2) + (tick_spacing / 2) - 2, 2, tick_size, light_color);
                     }
                 }
@@ -159,9 +159,9 @@ namespace PELRILOR.Windows {
 
              int ntics = 11;
              var tickspacing = (float)(height - cursor_min_size) / (ntics - 1);
-             for(int ticken = 0; ticken < ntics; ticken++) {
+             for(int tick = 0; tick < ntics; tick++) {
              window.contents.fill_rect(linpos + (bar.width / 2) + (tick_spacing / 2), 
-             draw_rect.y + (cursor_min_size / 2) - 1+ (int)(tickspacing * ticken), 
+             draw_rect.y + (cursor_min_size / 2) - 1+ (int)(tickspacing * tick), 
              tick_size, 2, light_color);
              }
             }

@@ -351,7 +351,7 @@ namespace PELRILOR.Windows {
             // If the straight-line target is invalid, cells offset a quarter turn to each side by
             // delta are tried; if both fail the first target is kept.
             if(!selection_valid(new_selection)) {
-                int bu = new_selection;
+                int first_target = new_selection;
                 var delta_dir = Vector2.Transform(direction, Matrix.CreateRotationZ((float)Math.PI / 2));
                 Vector2 pos = center + (delta_dir * delta);
                 new_selection = calc_next_selection_from(pos, direction);
@@ -360,7 +360,7 @@ namespace PELRILOR.Windows {
                     pos = center - (delta_dir * delta);
                     new_selection = calc_next_selection_from(pos, direction);
                     if(!selection_valid(new_selection))
-                        new_selection = bu;
+                        new_selection = first_target;
                 }
             }
             select_filtered_index(new_selection);

@@ -45,9 +45,9 @@ namespace PELRILOR.Windows
 			int y_correction = 0;
             if (ws is Window_Message)
             {
-                var wwm = (Window_Message)ws;
-                h_correction = wwm.dh_for_placement;
-                y_correction = wwm.dy_for_placement;
+                var message_window = (Window_Message)ws;
+                h_correction = message_window.dh_for_placement;
+                y_correction = message_window.dy_for_placement;
             }
             // Message windows may extend above their y or grow in height. The correction keeps the
             // drawn part on screen.
