@@ -119,18 +119,18 @@ namespace PELRILOR.Windows
             }
         }
 
-        protected bool ali = false;
+        protected bool _is_selected = false;
         public bool selected
         {
             get
             {
-                return ali;
+                return _is_selected;
             }
             set
             {
-                if (ali == value)
+                if (_is_selected == value)
                     return;
-                ali = value;
+                _is_selected = value;
                 refresh_cursor_alpha();
                 on_selection_changed();
             }

@@ -302,7 +302,7 @@ namespace PELRILOR.Windows
             if (popup_window == null) { return; }
             if (popup_window != window) { return; }
             // dismiss the current popup window
-            var reselect = popup_window.ali;
+            var reselect = popup_window._is_selected;
             // The close animation is run to completion synchronously before the popup is disposed.
             while(popup_window.closing)
             {
