@@ -766,7 +766,7 @@ namespace PELRILOR.Scene
         //バトルログウィンドウ作成
         public void create_log_window()
         {
-            log_window = (PELRILOR.Windows.Window_BattleLog)new PELRILOR.Windows.Window_BattleLog(player_index,large_win_width, log_win_height);
+            log_window = new PELRILOR.Windows.Window_BattleLog(player_index,large_win_width, log_win_height);
             log_window.viewport = viewport;
             log_window.visible = false;
 

@@ -566,7 +566,7 @@ namespace PELRILOR.Scene
                     else if (leftmost.battler.item_test(null, status_window.usableItem, false))
                     {
                         Sound.play_ok();
-                        if (status_window.actor != (Game_Battler)leftmost.battler)
+                        if (status_window.actor != leftmost.battler)
                         {
                             status_window.select(leftmost.battler.index);
                         }

@@ -866,7 +866,7 @@ namespace PELRILOR.Scene
 
 			// Truncates toward zero, so 1.7 gives 1 and -1.7 gives -1. The fraction stays in
 			// drag_movement.
-			int change_pin_id = (int)Math.Sign(drag_movement) * (int)Math.Abs(drag_movement);
+			int change_pin_id = Math.Sign(drag_movement) * (int)Math.Abs(drag_movement);
 			if (change_pin_id != 0)
 			{
 				create_icon_wheel();

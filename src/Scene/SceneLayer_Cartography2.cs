@@ -81,7 +81,7 @@ namespace PELRILOR.Scene
 		void drag_wheel_movement()
 		{
 			int step_count = 1;
-			int change_pin_id = (int)Math.Sign(drag_movement) * (int)Math.Abs(drag_movement);
+			int change_pin_id = Math.Sign(drag_movement) * (int)Math.Abs(drag_movement);
 			if (change_pin_id != 0)
 			{
 				step_count = Math.Abs(change_pin_id);

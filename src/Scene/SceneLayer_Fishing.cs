@@ -527,7 +527,7 @@ namespace PELRILOR.Scene
         {
             pl.generate_dim_cursor_minigame(pl.minigame_step);
             spriteset.create_or_refresh_bar(pl.player_index, pl.dim_green_area, pl.dim_yellow_area, pl.start_green_area, pl.start_yellow_area);
-            spriteset.modify_text_timer(pl.player_index, (float)pl.timer_minigame/60);
+            spriteset.modify_text_timer(pl.player_index, pl.timer_minigame/60);
             if (players_fishing.Count > 1) {
                 var index = pl.get_fishing_index_leader_character();
                 var total_index = get_index_fishing_ch(index, pl.player_index);
@@ -728,7 +728,7 @@ namespace PELRILOR.Scene
                 pl.cursor_speed *= -1;
             }
             spriteset.update_bars();
-            spriteset.modify_text_timer(pl.player_index, (float)pl.timer_minigame/60);
+            spriteset.modify_text_timer(pl.player_index, pl.timer_minigame/60);
             spriteset.move_cursor(pl.player_index, pl.cursor_minigame);
             // A release anywhere on the touch screen counts as a strike for every player in the
             // minigame.

@@ -31,7 +31,7 @@ namespace PELRILOR.Scene
                 // Progress added per frame, assuming 60 frames per second. With
                 // inventory_item_move_animation_duration = 0.5 the step is 1/0.5/60 ≈ 0.0333, so a
                 // move takes about 30 frames.
-                float t = 1f / (float)GraphicSettings.inventory_item_move_animation_duration * 1f / 60f;
+                float t = 1f / GraphicSettings.inventory_item_move_animation_duration * 1f / 60f;
                 var sprite_to_destination_coord = sprite_move_to_destination[i];
                 var item_move_t = sprite_to_destination_coord.t;
                 var item_sprite = sprite_to_destination_coord.sprite_item;

@@ -438,7 +438,7 @@ namespace PELRILOR.Scene
             int sorting_mode_backup = actor.inventory.sorting_mode;
             party.sort_all_item_in_inventories(actor.inventory.sorting_mode);
             PELRILOR.Rpg.Term term;
-            DataBase.system.terms.commands.TryGet("Inventory.SortingMode" + ((int)sorting_mode_backup).ToString(), out term);
+            DataBase.system.terms.commands.TryGet("Inventory.SortingMode" + sorting_mode_backup.ToString(), out term);
             string mode_name = term == null ? inventory.sorting_mode.ToString() : (string)term.name;
             show_hint_text(string.Format((string)DataBase.system.terms.commands["Inventory.SortingFormat"].name, mode_name), "");
             foreach(int actor_id in party.battle_actors)

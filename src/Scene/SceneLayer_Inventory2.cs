@@ -440,7 +440,7 @@ namespace PELRILOR.Scene {
             // to 299 the equipment grid, 100 to 199 the bag grid, and below 100 the item grid. The
             // 300 check runs first, so a value such as 305 becomes 5 and then matches neither of
             // the later ranges.
-            if ((int)selected_slot >= 300) {
+            if (selected_slot >= 300) {
                 select_actorchange = true;
                 selected_slot -= 300;
             }
