@@ -170,7 +170,7 @@ public abstract class Scene_Base
 			{
 				// Invalid means rebuild: the layers are copied before terminate clears them, and
 				// re-added after a fresh start.
-				SceneLayer_Base[] array = layers.ToArray();
+				SceneLayer_Base[] saved_layers = layers.ToArray();
 				pre_terminate();
 				terminate();
 				sceneFiberData.main_state = SceneFiberData.SceneMainState.Starting;
@@ -179,8 +179,7 @@ public abstract class Scene_Base
 				post_start();
 				initialized = true;
 				sceneFiberData.main_state = SceneFiberData.SceneMainState.Updating;
-				SceneLayer_Base[] array2 = array;
-				foreach (SceneLayer_Base layer in array2)
+				foreach (SceneLayer_Base layer in saved_layers)
 				{
 					add_layer(layer);
 				}
