@@ -105,9 +105,9 @@ internal class Scene_File : Scene_MenuBase
 				yield return item;
 			}
 		}
-		foreach (Window_Base item2 in base.get_all_windows())
+		foreach (Window_Base window in base.get_all_windows())
 		{
-			yield return item2;
+			yield return window;
 		}
 	}
 
