@@ -1127,14 +1127,14 @@ namespace PELRILOR.Scene
 			{
 				for (int ind = 0; ind < old_touches.Count; ind++)
 				{
-					var item2 = old_touches[ind];
-					if (item2.Id == item.Id)
+					var old_touch = old_touches[ind];
+					if (old_touch.Id == item.Id)
 					{
 						//test first touch
 						bool outside = false;
-						foreach (var item3 in first_touches)
+						foreach (var first_touch in first_touches)
 						{
-							outside = touchPos_outside_rect(item3.Position) && item3.Position.X > 0 && item3.Position.Y > 0 && item3.Position.X < Base.GraphicSettings.render_width && item3.Position.Y < Base.GraphicSettings.render_height;
+							outside = touchPos_outside_rect(first_touch.Position) && first_touch.Position.X > 0 && first_touch.Position.Y > 0 && first_touch.Position.X < Base.GraphicSettings.render_width && first_touch.Position.Y < Base.GraphicSettings.render_height;
 							if (outside)
 								break;
 						}
@@ -1142,21 +1142,21 @@ namespace PELRILOR.Scene
 						if (item.State == TouchLocationState.Released)
 						{
 							// ind steps back after removal so the next entry is not skipped.
-							old_touches.Remove(item2);
+							old_touches.Remove(old_touch);
 							ind--;
 						}
-						else if (item2.Position != item.Position && !outside)
+						else if (old_touch.Position != item.Position && !outside)
 						{
 							if (crossair == null || !crossair.visible)
 							{
-								old_touches.Remove(item2);
+								old_touches.Remove(old_touch);
 								old_touches.Add(item);
 
 								if (item.State == TouchLocationState.Invalid)
 									break;
 
-								float deltax = item2.Position.X - item.Position.X;
-								float deltay = item2.Position.Y - item.Position.Y;
+								float deltax = old_touch.Position.X - item.Position.X;
+								float deltay = old_touch.Position.Y - item.Position.Y;
 
 								if (deltay > 0)
 									move_down(Math.Abs(deltay));
