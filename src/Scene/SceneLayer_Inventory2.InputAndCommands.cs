@@ -362,15 +362,15 @@ namespace PELRILOR.Scene
             // The color's alpha is 164 on this Color constructor's scale.
             bitmap.clear(new PELRILOR.Base.Color(0f, 0f, 0f, 164f));
 
-            var text2 = item_grid_window.convert_escape_characters(text + full_size_text);
-            var measurement = bitmap.measure_text_ex(text2);
+            var display_text = item_grid_window.convert_escape_characters(text + full_size_text);
+            var measurement = bitmap.measure_text_ex(display_text);
             // When the combined text is too wide, it is redrawn with the escape codes wrapped
             // around the hint text, with full_size_text after a space.
             if (measurement.max_x > bitmap_connect_width)
             {
-                text2 = item_grid_window.convert_escape_characters("\\}\\}\\_" + text + "\\'\\{\\{" + " " + full_size_text);
+                display_text = item_grid_window.convert_escape_characters("\\}\\}\\_" + text + "\\'\\{\\{" + " " + full_size_text);
             }
-            bitmap.draw_text_ex(0, 0, text2, bitmap.width, bitmap.height);
+            bitmap.draw_text_ex(0, 0, display_text, bitmap.width, bitmap.height);
             bitmap.end_batch();
 
             hint_timer = duration_frames;
