@@ -808,7 +808,7 @@ namespace PELRILOR.Scene
 			if (real_gained>0)
 			{
 				if (item_to_give == null) {
-					throw new NullReferenceException("item3");
+					throw new NullReferenceException("item_to_give");
 				}
 
 				// The leftover is dropped as map loot and the function returns early. The source
