@@ -728,17 +728,17 @@ namespace PELRILOR.Scene
                 make_event_transparent(source_character as Game_Event, true);
             if (troop.battlecenter_character == null)
             {
-                var goodd = true;
+                var allow_rotations = true;
                 // A forced troop direction stops the optimizer from changing the direction.
                 if (troop.forced_direction != 0)
                 {
                     battle_direction = troop.forced_direction;
-                    goodd = false;
+                    allow_rotations = false;
                 }
 
 
                 battleposition_calculator.Setup(actor_characters, visible_enemy_characters, battle_center_x, battle_center_y, battle_center_z, battle_direction, 0, bottom_win_height);
-                var results = battleposition_calculator.find_optimal_battlecenter(goodd);
+                var results = battleposition_calculator.find_optimal_battlecenter(allow_rotations);
                 battle_center_x = results.Item1;
                 battle_center_y = results.Item2;
                 battle_center_z = results.Item3;
