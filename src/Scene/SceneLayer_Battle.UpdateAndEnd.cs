@@ -151,8 +151,8 @@ namespace PELRILOR.Scene
 				{
 					foreach (int index in battle_manager.player_index_to_lvup_check)
 					{
-						var xss = GameLogic.players[index].party.members;
-						List<int> list = (from x in xss where ((x as Game_Actor)).levelup_points_to_assign > 0 select ((x as Game_Actor)).actor_id).ToList();
+						var members = GameLogic.players[index].party.members;
+						List<int> list = (from x in members where ((x as Game_Actor)).levelup_points_to_assign > 0 select ((x as Game_Actor)).actor_id).ToList();
 						if(list.Count > 0)
 						{
 							// Each level-up screen calls after_levelup_closed when it closes. The
