@@ -425,8 +425,8 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized {
         started = true;
         first_turn_first_action = true;
 
-        var waiter4 = turn_start_procedure();
-        while (waiter4.MoveNext()) {
+        var turn_start_waiter = turn_start_procedure();
+        while (turn_start_waiter.MoveNext()) {
             yield return false;
         }
         turn_start();
@@ -620,12 +620,12 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized {
         // The next turn's events, sustained skills and autoskills run only while the battle is
         // still undecided.
         if (battle_manager.battle_result == BattleResult.Undecided) {
-            var waiter3 = process_event_interpreter_procedure(Game_Troop.BattleEventPhase.EndOfTroopTurn);
-            while (waiter3.MoveNext()) {
+            var event_waiter = process_event_interpreter_procedure(Game_Troop.BattleEventPhase.EndOfTroopTurn);
+            while (event_waiter.MoveNext()) {
                 yield return false;
             }
-            var waiter4 = turn_start_procedure();
-            while (waiter4.MoveNext()) {
+            var turn_start_waiter = turn_start_procedure();
+            while (turn_start_waiter.MoveNext()) {
                 yield return false;
             }
             turn_start();
