@@ -352,13 +352,13 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized {
 
     public void on_item_ok() {
         MyDebug.LogMessage("on_item_ok" + window_state_log());
-        var GI = item_window.item;
-        var item = (GI.@object as UsableItem);
+        var game_item = item_window.item;
+        var item = (game_item.@object as UsableItem);
         if (battle_manager.actor.input == null) {
             battle_manager.actor.make_actions();
         }
         battle_manager.actor.input.set_item(item_window.item);
-        battle_manager.selected_battlers = battle_manager.target_skill_or_item_translate(GI, out spriteset.is_random, out spriteset.is_distinct, out spriteset.target_count);
+        battle_manager.selected_battlers = battle_manager.target_skill_or_item_translate(game_item, out spriteset.is_random, out spriteset.is_distinct, out spriteset.target_count);
         item_window.hide();
         if (!turbo_mode) {
             help_window.show();
