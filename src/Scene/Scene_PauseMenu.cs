@@ -1154,10 +1154,9 @@ namespace PELRILOR.Scene
                 // so the system setting is unchanged afterwards.
                 bool opt_extra_exp = DataBase.system.opt_extra_exp;
                 DataBase.system.opt_extra_exp = true;
-                int m1 = m;
                 // Gives exactly the experience that is missing to the next level, so each battle
                 // actor rises by one level.
-                GameLogic.actors[m1].gain_exp(GameLogic.actors[m1].next_level_exp - GameLogic.actors[m1].exp);
+                GameLogic.actors[m].gain_exp(GameLogic.actors[m].next_level_exp - GameLogic.actors[m].exp);
                 DataBase.system.opt_extra_exp = opt_extra_exp;
             }
             cheats_window.activate(true);
