@@ -171,7 +171,7 @@ namespace PELRILOR.Scene
                 // Indexes count across all parties in order, so each character on the vehicle gets
                 // a unique running index. With 3 actors in the main party and 2 in a second, the
                 // indexes are 0,1,2 and 3,4.
-                foreach (int v1 in player.party.battle_actors) {
+                foreach (int actor_id in player.party.battle_actors) {
                     actor_indexes.Add(counter);
                     counter++;
                 }
@@ -181,7 +181,7 @@ namespace PELRILOR.Scene
                 var other_pl = player_fishing.additional_players;
                 foreach (var v in other_pl) {
                     actor_indexes = new List<int>();
-                    foreach (int v1 in GameLogic.parties[v].battle_actors) {
+                    foreach (int actor_id in GameLogic.parties[v].battle_actors) {
                         actor_indexes.Add(counter);
                         counter++;
                     }
