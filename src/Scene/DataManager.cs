@@ -3076,11 +3076,11 @@ namespace PELRILOR.Scene
             GameLogic.map.refresh_event_changes(true);
 
 
-            var array1 = GameLogic.map.vehicles.ToArray();
+            var vehicles_snapshot = GameLogic.map.vehicles.ToArray();
 
-            for (int i = 0; i < array1.Length; i++)
+            for (int i = 0; i < vehicles_snapshot.Length; i++)
             {
-                var vehicle = array1[i];
+                var vehicle = vehicles_snapshot[i];
                 // A vehicle's event id may have been stored negated; the absolute value is tried
                 // first, then the raw value.
                 var ev = GameLogic.map.events[Math.Abs(vehicle.original_event_id)];
