@@ -1829,10 +1829,10 @@ namespace PELRILOR.Scene
 
             if (character_to_move_after_loading != null)
             {
-                foreach (var ack2 in character_to_move_after_loading)
+                foreach (var pending_move in character_to_move_after_loading)
                 {
-                    var target = ack2.Item1;
-                    var new_pos = ack2.Item2;
+                    var target = pending_move.Item1;
+                    var new_pos = pending_move.Item2;
 
                     float x = new_pos[0];
                     float y = new_pos[1];
