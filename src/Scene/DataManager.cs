@@ -2639,17 +2639,17 @@ namespace PELRILOR.Scene
 
                     if (recipe.has_tag(20))
                     {
-                        var recipe2 = new Game_Loot(GameLogic.players[i].x, GameLogic.players[i].y, GameLogic.players[i].z, GameLogic.implementItem(r), 1);
+                        var loot = new Game_Loot(GameLogic.players[i].x, GameLogic.players[i].y, GameLogic.players[i].z, GameLogic.implementItem(r), 1);
 
-                        GameLogic.map.enqueue_loot(recipe2);
+                        GameLogic.map.enqueue_loot(loot);
                     }
                 }
 
                 foreach (var r in p.owned_gadgets)
                 {
-                    var recipe2 = new Game_Loot(GameLogic.players[i].x, GameLogic.players[i].y, GameLogic.players[i].z, GameLogic.implementItem(r), 1);
+                    var loot = new Game_Loot(GameLogic.players[i].x, GameLogic.players[i].y, GameLogic.players[i].z, GameLogic.implementItem(r), 1);
 
-                    GameLogic.map.enqueue_loot(recipe2);
+                    GameLogic.map.enqueue_loot(loot);
                 }
             }
 
