@@ -2112,35 +2112,35 @@ namespace PELRILOR.Scene
                 return DirectoryError.DirectoryDeleted;
             }
 
-            var X = lastFolderName.Split(new string[] { "_" }, StringSplitOptions.RemoveEmptyEntries);
+            var name_parts = lastFolderName.Split(new string[] { "_" }, StringSplitOptions.RemoveEmptyEntries);
 
 
-            // X[0] is compared to "Save" so the numbered slot directories (Save_01 and so on) are
+            // name_parts[0] is compared to "Save" so the numbered slot directories (Save_01 and so on) are
             // never read as players; "_bak" copies are also skipped.
-            if (Path.GetFileName(X[0]) == "Save")
+            if (Path.GetFileName(name_parts[0]) == "Save")
             {
                 return DirectoryError.NotSaveDir;
             }
 
-            if (X.Length < 2)
+            if (name_parts.Length < 2)
             {
                 return DirectoryError.InvalidFormat;
             }
 
-            if (X.Last() == "bak")
+            if (name_parts.Last() == "bak")
             {
                 return DirectoryError.NotSaveDir;
             }
 
-            var un = X.LastOrDefault();
+            var safe_name = name_parts.LastOrDefault();
 
 
-            if (string.IsNullOrWhiteSpace(un))
+            if (string.IsNullOrWhiteSpace(safe_name))
             {
                 return DirectoryError.InvalidFormat;
             }
 
-            string unsafename = string.Join("_", X.Take(X.Length - 1));
+            string unsafename = string.Join("_", name_parts.Take(name_parts.Length - 1));
 
 
             try
@@ -2148,7 +2148,7 @@ namespace PELRILOR.Scene
                 // The last "_" part is decoded as Base64 UTF-8 to get the display name. If it is
                 // not valid Base64, the directory is renamed to the name made from its undecoded
                 // part, and parsing starts again on the new path.
-                unsafename = MakeUnsafeFromSafe(un);
+                unsafename = MakeUnsafeFromSafe(safe_name);
             }
             catch
             {
