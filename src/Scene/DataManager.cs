@@ -686,15 +686,15 @@ namespace PELRILOR.Scene
 				{
 					// Slot and autosave writes (day == -1) keep backups_to_keep rotated backups; a
 					// daily save keeps just one.
-					int filesk = day == -1 ? backups_to_keep : 1;
+					int num_backups = day == -1 ? backups_to_keep : 1;
 
 					// Any unzipped directory with the same base name, and its _bk_ backups, are
 					// deleted first, so a loader never finds a stale directory next to the new
 					// archive.
-					DeleteEquivalentDirectoryAndBackups(filename_final, filesk);
+					DeleteEquivalentDirectoryAndBackups(filename_final, num_backups);
 					// Rotation has to happen before the rename, so the current final file becomes
 					// _bk_0 and is not overwritten.
-					fileManager.RotateBackupFiles(filename_final, filesk);
+					fileManager.RotateBackupFiles(filename_final, num_backups);
 
 					try
 					{
