@@ -449,8 +449,7 @@ namespace PELRILOR.Scene{
 				resolution = GraphicSettings.resolutions[2];
 			}
 			
-			var done = Graphics.SetScaled(resolution.X, resolution.Y);
-			return done;
+			return Graphics.SetScaled(resolution.X, resolution.Y);
 		}
 		
 		internal static void stack_scene(string scene_name, object[] parameters){ stack_scene(get_scene(scene_name, parameters)); }
