@@ -243,8 +243,7 @@ namespace PELRILOR.Scene
 
             // The nested action is returned without being run. The caller runs it step by step,
             // and the same log line appears for chained skills too.
-            var waiter = execute_action_procedure(user, skill, targets, true);
-            return waiter;
+            return execute_action_procedure(user, skill, targets, true);
         }
 
         public void execute_damage_proc(Game_Battler user,
