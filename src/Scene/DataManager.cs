@@ -1753,9 +1753,9 @@ namespace PELRILOR.Scene
                 // ones are created, and each entry's player_index is reset to its slot.
                 if (GameLogic.statistics.Length != MultiplayerSettings.maxPlayers)
                 {
-                    var array = GameLogic.statistics;
+                    var old_statistics = GameLogic.statistics;
                     GameLogic.statistics = new Game_Statistics[MultiplayerSettings.maxPlayers];
-                    Array.ConstrainedCopy(array, 0, GameLogic.statistics, 0, Math.Min(array.Length, GameLogic.statistics.Length));
+                    Array.ConstrainedCopy(old_statistics, 0, GameLogic.statistics, 0, Math.Min(old_statistics.Length, GameLogic.statistics.Length));
                 }
 
                 for (int i = 0; i < MultiplayerSettings.maxPlayers; i++)
