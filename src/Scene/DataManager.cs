@@ -1499,13 +1499,13 @@ namespace PELRILOR.Scene
 
 						using (Stream fileStream = fileManager.OpenStreamRead(Path.Combine(fow_directory, name)))
 						{
-							var array = new byte[fileStream.Length];
-							fileStream.Read(array, 0, (int)fileStream.Length);
+							var file_bytes = new byte[fileStream.Length];
+							fileStream.Read(file_bytes, 0, (int)fileStream.Length);
 							// File names carry a four-digit flat cell index, for example
 							// fogofwar_0019. With a grid 8 wide, that maps to cell (19 % 8, 19 /
 							// 8) = (3, 2). A file that fails to parse is logged and skipped, so
 							// one bad cell does not stop the others from loading.
-							GameLogic.world.fogofwar[index_parsed % GameLogic.world.fogofwar.size_x, index_parsed / GameLogic.world.fogofwar.size_x] = new FogOfWarElement(array);
+							GameLogic.world.fogofwar[index_parsed % GameLogic.world.fogofwar.size_x, index_parsed / GameLogic.world.fogofwar.size_x] = new FogOfWarElement(file_bytes);
 						}
 					}
 					catch (Exception e)
