@@ -782,8 +782,8 @@ public partial class SceneLayer_Battle : SceneLayer_Base_Linearized
     {
         // The member count is clamped to 3 or 4. For 4 the height is 4*(24+4)+24 = 136, and for 3
         // it is 3*27+24 = 105.
-        int num = Mathf.Clamp(party.members.Count(), 3, 4);
-        bottom_win_height = num * (24 + num) + 24;
+        int party_size = Mathf.Clamp(party.members.Count(), 3, 4);
+        bottom_win_height = party_size * (24 + party_size) + 24;
         status_window.width = medium_win_width;
         party_command_window.width = small_win_width;
         actor_command_window.width = small_win_width;
