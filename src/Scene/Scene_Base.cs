@@ -527,15 +527,15 @@ public abstract class Scene_Base
 	{
 		stringBuilder.AppendLine($"{GetType()}");
 		create_local_scene_report(stringBuilder, for_crash_report);
-		int num = 0;
+		int layer_index = 0;
 		stringBuilder.AppendLine(string.Empty);
 		stringBuilder.AppendLine("Following layers:");
 		foreach (SceneLayer_Base layer in layers)
 		{
 			stringBuilder.AppendLine(string.Empty);
-			stringBuilder.AppendLine($"{num}:{layer.GetType()}");
+			stringBuilder.AppendLine($"{layer_index}:{layer.GetType()}");
 			layer.create_local_layer_report(stringBuilder, for_crash_report);
-			num++;
+			layer_index++;
 		}
 	}
 
