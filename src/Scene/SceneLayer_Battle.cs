@@ -323,28 +323,28 @@ namespace PELRILOR.Scene
                     quick_action_rect = null;
             }
 
-            foreach (TouchLocation obj in InputManager.game_space_touches)
+            foreach (TouchLocation touch in InputManager.game_space_touches)
             {
                 for (int i = 0; i < old_touches.Count; i++)
                 {
-                    TouchLocation that = old_touches[i];
-                    if (that.Id == obj.Id)
+                    TouchLocation old_touch = old_touches[i];
+                    if (old_touch.Id == touch.Id)
                     {
 
-                        switch (obj.State)
+                        switch (touch.State)
                         {
                             case TouchLocationState.Released:
                                 // Removing at i shifts the list left, so i is decremented to avoid
                                 // skipping the next entry.
-                                old_touches.Remove(that);
+                                old_touches.Remove(old_touch);
                                 i--;
-                                if (quick_action_rect != null && quick_action_rect.contains(obj.Position) && !actor_command_window.active)
+                                if (quick_action_rect != null && quick_action_rect.contains(touch.Position) && !actor_command_window.active)
                                     confirm_any_window();
                                 if (status_window.active || is_nontarget_selection || party_command_window.active || actor_command_window.active)
-                                    select_target_by_click(obj);
+                                    select_target_by_click(touch);
                                 if (is_nontarget_selection)
                                 {
-                                    if (status_window.rect_cursor_all != null && status_window.rect_cursor_all.contains(obj.Position))
+                                    if (status_window.rect_cursor_all != null && status_window.rect_cursor_all.contains(touch.Position))
                                         status_window.process_ok_from_scene();
                                 }
                                 break;
@@ -358,16 +358,16 @@ namespace PELRILOR.Scene
                                 {
                                     InputManager.turbo_activated_by_touch = true;
                                     nottap = false;
-                                    if (!fast_target_selected && !skill_window.visible && (status_window.active || is_nontarget_selection) && (subject is Game_Actor) && select_target_by_click(obj))
+                                    if (!fast_target_selected && !skill_window.visible && (status_window.active || is_nontarget_selection) && (subject is Game_Actor) && select_target_by_click(touch))
                                         fast_target_selected = true;
                                 }
                                 else
                                 {
                                     if (float.IsNaN(turbo_touch_position.Y))
-                                        turbo_touch_position = obj.Position;
+                                        turbo_touch_position = touch.Position;
                                     // The hold is only counted while the finger stays within 8
                                     // pixels of where it first landed.
-                                    if ((turbo_touch_position - obj.Position).Length() <= turbo_touch_position_radius)
+                                    if ((turbo_touch_position - touch.Position).Length() <= turbo_touch_position_radius)
                                     {
                                         help_window.counter_turbo_touch--;
                                         nottap = false;
@@ -376,10 +376,10 @@ namespace PELRILOR.Scene
                                 break;
 
                             default:
-                                if (that.Position != obj.Position)
+                                if (old_touch.Position != touch.Position)
                                 {
-                                    old_touches.Remove(that);
-                                    old_touches.Add(obj);
+                                    old_touches.Remove(old_touch);
+                                    old_touches.Add(touch);
                                 }
 
 
@@ -387,12 +387,12 @@ namespace PELRILOR.Scene
                         }
                     }
                 }
-                if (obj.State == TouchLocationState.Pressed)
+                if (touch.State == TouchLocationState.Pressed)
                 {
-                    old_touches.Add(obj);
+                    old_touches.Add(touch);
                     // Only the newest press is kept as first touch.
                     first_touches.Clear();
-                    first_touches.Add(obj);
+                    first_touches.Add(touch);
                 }
             }
             // Any frame without a hold resets the hold position, the countdown and the
