@@ -337,9 +337,9 @@ namespace PELRILOR.Game
 					case Customization.Type.InventoryArmor:
 						{
 							inventory = inventory ?? new Game_Inventory(20);
-							Game_BaseItem item2 = GameLogic.implementPreconfArmor(item.data[0]);
+							Game_BaseItem armor = GameLogic.implementPreconfArmor(item.data[0]);
 							// A quantity of 0 or less still grants one item.
-							inventory.gain_item(item2, Math.Max(1, item.get_parameter(1)), -1, false, false);
+							inventory.gain_item(armor, Math.Max(1, item.get_parameter(1)), -1, false, false);
 							break;
 						}
 					case Customization.Type.InventoryItem:
@@ -349,8 +349,8 @@ namespace PELRILOR.Game
 					case Customization.Type.InventoryWeapon:
 						{
 							inventory = inventory ?? new Game_Inventory(20);
-							Game_BaseItem item3 = GameLogic.implementPreconfWeapon(item.data[0]);
-							inventory.gain_item(item3, Math.Max(1, item.get_parameter(1)), -1, false, false);
+							Game_BaseItem weapon = GameLogic.implementPreconfWeapon(item.data[0]);
+							inventory.gain_item(weapon, Math.Max(1, item.get_parameter(1)), -1, false, false);
 							break;
 						}
 				}
@@ -1049,9 +1049,9 @@ namespace PELRILOR.Game
             get
             {
                 // Only the first player counts. The distance is Manhattan and must be below 20.
-                float num = Math_Extensions.abs(distance_x_from(GameLogic.players[0].x));
-                float num2 = Math_Extensions.abs(distance_y_from(GameLogic.players[0].y));
-                return num + num2 < 20f;
+                float dist_x = Math_Extensions.abs(distance_x_from(GameLogic.players[0].x));
+                float dist_y = Math_Extensions.abs(distance_y_from(GameLogic.players[0].y));
+                return dist_x + dist_y < 20f;
             }
         }
 
