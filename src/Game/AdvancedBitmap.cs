@@ -628,8 +628,8 @@ namespace PELRILOR.Game
                     var event_template = DataBase.event_templates[icon_index - 2000];
                     if (event_template.pages.Length == 0) { return; }
                     var graphic = event_template.pages[0].graphic;
-                    var bitmap3 = GraphicCache.character(graphic.character_name);
-                    if (bitmap3 == null)
+                    var character_bitmap = GraphicCache.character(graphic.character_name);
+                    if (character_bitmap == null)
                         return;
 
                     draw_character(graphic.character_name, graphic.character_index, graphic.pattern, graphic.direction,
@@ -669,14 +669,14 @@ namespace PELRILOR.Game
                         {
                             var floor_info2 = DataBase.tiles[(int)floor_info.wall_id];
                             var floor_dst_rect = new Rect(5 + x, y, 14, 13);
-                            var bitmap2 = GraphicCache.tileset(floor_info2.bitmap_name);
+                            var floor_bitmap = GraphicCache.tileset(floor_info2.bitmap_name);
                             var floor_src_rect = new Rect(0, 0, 64, 64);
                             floor_src_rect.x = floor_info2.x * 64;
                             floor_src_rect.y = floor_info2.y * 96 + 32;
-                            blt(floor_dst_rect, bitmap2, floor_src_rect, (byte)(enabled ? 255 : 96));
+                            blt(floor_dst_rect, floor_bitmap, floor_src_rect, (byte)(enabled ? 255 : 96));
                         }
                         var tile_dst_rect = new Rect(5 + x, 13 + y, 14, 11);
-                        var bitmap3 = GraphicCache.tileset(floor_info.bitmap_name);
+                        var tile_bitmap = GraphicCache.tileset(floor_info.bitmap_name);
                         var tile_src_rect = new Rect(0, 0, 64, 48);
                         if (floor_info.autotile)
                         {
@@ -690,7 +690,7 @@ namespace PELRILOR.Game
                             tile_src_rect.width = 32;
                             tile_src_rect.height = 24;
                         }
-                        blt(tile_dst_rect, bitmap3, tile_src_rect, (byte)(enabled ? 255 : 96));
+                        blt(tile_dst_rect, tile_bitmap, tile_src_rect, (byte)(enabled ? 255 : 96));
                     }
                 }
             }
@@ -738,8 +738,8 @@ namespace PELRILOR.Game
                     var event_template = DataBase.event_templates[icon_index - 2000];
                     if (event_template.pages.Length == 0) { return; }
                     var graphic = event_template.pages[0].graphic;
-                    var bitmap3 = GraphicCache.character(graphic.character_name);
-                    if(bitmap3 == null) return;
+                    var character_bitmap = GraphicCache.character(graphic.character_name);
+                    if(character_bitmap == null) return;
                     // The character is drawn at 22 px scaled and anchored at the pivot, the same
                     // as the 22x22 at offset (12, 23) drawn by the unscaled path at scale 1.
                     var size = (int)(22 * scale);
@@ -775,14 +775,14 @@ namespace PELRILOR.Game
                         {
                             var floor_info2 = DataBase.tiles[(int)floor_info.wall_id];
                             var floor_dst_rect = new Rect(5 + x, y, (int)(scale * 14), (int)(scale * 13));
-                            var bitmap2 = GraphicCache.tileset(floor_info2.bitmap_name);
+                            var floor_bitmap = GraphicCache.tileset(floor_info2.bitmap_name);
                             var floor_src_rect = new Rect(0, 0, 64, 64);
                             floor_src_rect.x = floor_info2.x * 64;
                             floor_src_rect.y = floor_info2.y * 96 + 32;
-                            blt(floor_dst_rect, bitmap2, floor_src_rect, (byte)(enabled ? 255 : 96));
+                            blt(floor_dst_rect, floor_bitmap, floor_src_rect, (byte)(enabled ? 255 : 96));
                         }
                         var tile_dst_rect = new Rect(5 + x, (int)(scale * 13) + y, (int)(scale * 14), (int)(scale * 11));
-                        var bitmap3 = GraphicCache.tileset(floor_info.bitmap_name);
+                        var tile_bitmap = GraphicCache.tileset(floor_info.bitmap_name);
                         var tile_src_rect = new Rect(0, 0, 64, 48);
                         if (floor_info.autotile)
                         {
@@ -796,7 +796,7 @@ namespace PELRILOR.Game
                             tile_src_rect.width = 32;
                             tile_src_rect.height = 24;
                         }
-                        blt(tile_dst_rect, bitmap3, tile_src_rect, (byte)(enabled ? 255 : 96));
+                        blt(tile_dst_rect, tile_bitmap, tile_src_rect, (byte)(enabled ? 255 : 96));
                     }
                 }
             }
