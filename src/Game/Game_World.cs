@@ -998,13 +998,13 @@ namespace PELRILOR.Game {
 
 			while (fogofwar_exploration_points.Count > 0) {
 				var point = fogofwar_exploration_points.Dequeue();
-				var xxx = point.X - fogofwar_min_p.X;
-				var yyy = point.Y - fogofwar_min_p.Y;
-				var rrr = point.Z;
+				var rel_x = point.X - fogofwar_min_p.X;
+				var rel_y = point.Y - fogofwar_min_p.Y;
+				var radius = point.Z;
 				// Integer division truncates toward zero, so an offset between -1 and -255 still
 				// maps to chunk 0.
-				var xx = xxx / fow_chunk_size_in_tiles;
-				var yy = yyy / fow_chunk_size_in_tiles;
+				var xx = rel_x / fow_chunk_size_in_tiles;
+				var yy = rel_y / fow_chunk_size_in_tiles;
 				var handled_cnt = 1;
 				add_to_cell(point, xx, yy);
 
@@ -1014,35 +1014,35 @@ namespace PELRILOR.Game {
 				var y_up = (yy) * fow_chunk_size_in_tiles;
 
 				// A neighbour is added only when the circle crosses into it. For example, with
-				// yyy=250, r=10 and y_down=256, 260 > 256 adds the chunk below.
-				if (y_down < yyy + rrr) {
+				// rel_y=250, radius=10 and y_down=256, 260 > 256 adds the chunk below.
+				if (y_down < rel_y + radius) {
 					add_to_cell(point, xx, yy + 1);
 					handled_cnt++;
-					if (x_left > xxx - rrr) {
+					if (x_left > rel_x - radius) {
 						add_to_cell(point, xx - 1, yy + 1);
 						handled_cnt++;
 					}
-					if (x_right < xxx + rrr) {
+					if (x_right < rel_x + radius) {
 						add_to_cell(point, xx + 1, yy + 1);
 						handled_cnt++;
 					}
 				}
-				if (x_left > xxx - rrr) {
+				if (x_left > rel_x - radius) {
 					add_to_cell(point, xx - 1, yy);
 					handled_cnt++;
 				}
-				if (x_right < xxx + rrr) {
+				if (x_right < rel_x + radius) {
 					add_to_cell(point, xx + 1, yy);
 					handled_cnt++;
 				}
-				if (y_up > yyy - rrr) {
+				if (y_up > rel_y - radius) {
 					add_to_cell(point, xx, yy - 1);
 					handled_cnt++;
-					if (x_left > xxx - rrr) {
+					if (x_left > rel_x - radius) {
 						add_to_cell(point, xx - 1, yy - 1);
 						handled_cnt++;
 					}
-					if (x_right < xxx + rrr) {
+					if (x_right < rel_x + radius) {
 						add_to_cell(point, xx + 1, yy - 1);
 						handled_cnt++;
 					}
