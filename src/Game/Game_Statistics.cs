@@ -79,15 +79,15 @@ namespace PELRILOR.Game
 
 			// Keys and values are written as two separate arrays, so binary_read relies on Keys
 			// and Values enumerating in the same order.
-			var kk = this.data.Keys.ToArray();
+			var keys = this.data.Keys.ToArray();
 
-			bw.Write(kk.Length);
-			for (int i = 0; i < kk.Length; ++i)
-				bw.Write((int)kk[i]);
+			bw.Write(keys.Length);
+			for (int i = 0; i < keys.Length; ++i)
+				bw.Write((int)keys[i]);
 
-			var vv = this.data.Values.ToArray();
-			for (int i = 0; i < vv.Length; ++i)
-				bw.Write(vv[i]);
+			var values = this.data.Values.ToArray();
+			for (int i = 0; i < values.Length; ++i)
+				bw.Write(values[i]);
 
 			// The set section is written only from save format 191 on; binary_read uses the same
 			// test, so writer and reader must agree on version_id or the stream goes out of step.
@@ -138,13 +138,13 @@ namespace PELRILOR.Game
 			br.ReadInt32();
 
 			int count = br.ReadInt32();
-			int[] kk = new int[count];
+			int[] keys = new int[count];
 
 			for (int i = 0; i < count; ++i)
-				kk[i] = br.ReadInt32();
+				keys[i] = br.ReadInt32();
 
 			for (int i = 0; i < count; ++i)
-				this.data[(PELRILOR.Rpg.StatType)kk[i]] = PELRILOR.Base.BinaryExtensions.Read<Game_Statistic>(br);
+				this.data[(PELRILOR.Rpg.StatType)keys[i]] = PELRILOR.Base.BinaryExtensions.Read<Game_Statistic>(br);
 
 			if (PELRILOR.Game.GameData_Player.version_id >= 191)
 			{
