@@ -372,15 +372,15 @@ namespace PELRILOR.Game
 			float step_rad = (float)(Math.PI * 2 / (float)steps) % ((float)Math.PI * 2);
 			drop_dest_set = true;
 
-			int jj = 0;
-			while (jj < steps) { //flag dest
-				// Candidate angles alternate around theta: jj=0 gives theta, then theta - step,
+			int candidate = 0;
+			while (candidate < steps) { //flag dest
+				// Candidate angles alternate around theta: candidate=0 gives theta, then theta - step,
 				// theta + step, theta - 2 steps, theta + 2 steps, widening by 10 degrees each side
 				// until all 36 are tried.
-				int segno = (((int)jj % 2) * 2) - 1;
-				int multiplayer = (int)(jj + 1) / 2;
+				int segno = (((int)candidate % 2) * 2) - 1;
+				int multiplier = (int)(candidate + 1) / 2;
 
-				double dest_around_1_theta = theta + multiplayer * segno * step_rad;
+				double dest_around_1_theta = theta + multiplier * segno * step_rad;
 
 				var xrange = (float)Math.Cos(dest_around_1_theta) * r;
 				var yrange = (float)Math.Sin(dest_around_1_theta) * r;
@@ -420,11 +420,11 @@ namespace PELRILOR.Game
 						}
 					}
 				}
-				jj = jj + 1;
+				candidate = candidate + 1;
 			}
 
 			// Every direction rejected: the item falls straight down at its origin.
-			if (jj >= steps) {
+			if (candidate >= steps) {
 				drop_dest_x = orig_x;
 				drop_dest_y = orig_y;
 				r = 0.0f;
