@@ -377,8 +377,8 @@ namespace PELRILOR.Game
 				// Candidate angles alternate around theta: candidate=0 gives theta, then theta - step,
 				// theta + step, theta - 2 steps, theta + 2 steps, widening by 10 degrees each side
 				// until all 36 are tried.
-				int segno = (((int)candidate % 2) * 2) - 1;
-				int multiplier = (int)(candidate + 1) / 2;
+				int segno = ((candidate % 2) * 2) - 1;
+				int multiplier = (candidate + 1) / 2;
 
 				double dest_around_1_theta = theta + multiplier * segno * step_rad;
 
