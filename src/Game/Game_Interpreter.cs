@@ -3452,7 +3452,7 @@ namespace PELRILOR.Game
             // removals apply.
             if (id < 0)
             {
-                int findme = (-id) + 1;
+                int tag = (-id) + 1;
                 if (value >= 0) { return; }
                 bool include_equip = _params.Length > 4 && Convert.ToBoolean(_params[4]);
                 int target = 1;
@@ -3465,7 +3465,7 @@ namespace PELRILOR.Game
                 foreach (var game_char in characters)
                 {
                     if (game_char.inventory == null) { continue; }
-                    game_char.inventory.remove_first_with_tag(findme, -value);
+                    game_char.inventory.remove_first_with_tag(tag, -value);
                 }
                 GameLogic.map.release_filter_temporary(characters);
                 return ;
