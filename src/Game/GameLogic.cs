@@ -1539,13 +1539,13 @@ namespace PELRILOR.Game
             Rectangle tentative_pos = new Rectangle(x - new_block_radius, y - new_block_radius, new_block_radius * 2, new_block_radius * 2);
 
             tentative_pos = make_internal(tentative_pos, external_rect);
-            int tentation = 0;
+            int attempts = 0;
             while (placed_islands.Any(p => p.Value.bounds.Intersects(tentative_pos)))
             {
-                tentation++;
-                if (tentation > 50)
+                attempts++;
+                if (attempts > 50)
                 {
-                    tentation = 0;
+                    attempts = 0;
                     radius += 100;
                     if (radius > maxRadius)
                     {
@@ -1627,14 +1627,14 @@ namespace PELRILOR.Game
                 var kvp_island = islands_to_place.ElementAtOrDefault(current_island_set);
                 Game_Island_Data island = kvp_island.Value;
 
-                int tentation = 0;
+                int attempts = 0;
                 while (true)
                 {
-                    tentation++;
-                    if (tentation > max_iterations)
+                    attempts++;
+                    if (attempts > max_iterations)
                     {
                         radius += 25;
-                        tentation = 0;
+                        attempts = 0;
                         if (radius > maxRadius)
                         {
                             throw new GenerationFailedException();
