@@ -4694,12 +4694,12 @@ namespace PELRILOR.Game
 				baloon_shown_timer--;
 			Game_Character res = null;
 			var collident_list = events_intersecting_character(px, py, cx, cy, dest_z, dir);
-			bool amtello = collident_list.Any(x => x.priority_type != EventTemplate.Page.PriorityType.BelowCharacters);
+			bool any_not_below_characters = collident_list.Any(x => x.priority_type != EventTemplate.Page.PriorityType.BelowCharacters);
 			foreach (var character in collident_list)
 			{
 				if (character.through)
 					continue;
-				if (amtello && character.priority_type == EventTemplate.Page.PriorityType.BelowCharacters)
+				if (any_not_below_characters && character.priority_type == EventTemplate.Page.PriorityType.BelowCharacters)
 					continue;
 				if (character.priority_type == EventTemplate.Page.PriorityType.BelowCharacters &&
 					character.valid_interaction_event(actor))
