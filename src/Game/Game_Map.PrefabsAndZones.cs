@@ -744,8 +744,8 @@ namespace PELRILOR.Game
                     }
                     if (intersection_zones != null && intersection_zones.Count > 0)
                     {
-                        var zonezone = intersection_zones?.Max(x => x.max_dt);
-                        max_dt = Math.Max(zonezone ?? int.MinValue, temperature_level);
+                        var zones_max_dt = intersection_zones?.Max(x => x.max_dt);
+                        max_dt = Math.Max(zones_max_dt ?? int.MinValue, temperature_level);
                     }
                     else
                     {
