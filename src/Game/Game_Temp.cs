@@ -234,17 +234,17 @@ namespace PELRILOR.Game
         internal void dequeue_map_events_from_id(int map_event_id)
         {
 
-            bool agot = false;
+            bool found = false;
             foreach (var item in reserved_events)
             {
                 if (item.common_event_id == 0 && item.map_event_id == map_event_id)
                 {
-                    agot = true;
+                    found = true;
                     break;
                 }
             }
 
-            if (agot)
+            if (found)
             {
                 reserved_events = new Queue<EventReservation>( reserved_events.Where((evr) =>  evr.common_event_id != 0 || evr.map_event_id != map_event_id));
             }
