@@ -416,17 +416,17 @@ namespace PELRILOR.Game
                         int z = Math.Min(i + offset_z, GameLogic.map.map.depth - 1);
                         GameLogic.map.gameplay_changeTile(point.X, point.Y, z, tile_new_id);
 
-                        var carpetss = prefab.carpets[source_x, source_y, i];
-                        if (carpetss != null)
+                        var carpets = prefab.carpets[source_x, source_y, i];
+                        if (carpets != null)
                         {
-                            bool carpet_has_anything = carpetss.Any(x => x != 0);
+                            bool carpet_has_anything = carpets.Any(x => x != 0);
                             if (carpet_has_anything)
                             {
-                                for (int carpet_index = 0;  carpet_index < carpetss.Length; carpet_index++)
+                                for (int carpet_index = 0;  carpet_index < carpets.Length; carpet_index++)
                                 {
-                                    if (carpetss[carpet_index] > 0)
+                                    if (carpets[carpet_index] > 0)
                                     {
-                                        GameLogic.map.gameplay_changeCarpet(point.X, point.Y, z, (int)(carpetss[carpet_index] / 48));
+                                        GameLogic.map.gameplay_changeCarpet(point.X, point.Y, z, (int)(carpets[carpet_index] / 48));
                                     }
                                 }
                             }
