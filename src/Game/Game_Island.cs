@@ -847,10 +847,10 @@ namespace PELRILOR.Game
 		public TransferInfo[] doors_to_map(int map_id)
         {
 			List<TransferInfo> ret = new List<TransferInfo>();
-			TransferInfo[] arrr = island.all_doors.ToArray();
+			TransferInfo[] doors = island.all_doors.ToArray();
 			
 
-			foreach (var Set in arrr)
+			foreach (var Set in doors)
 			{
 				if (Set.Master.map_id != map_id)
 				{
