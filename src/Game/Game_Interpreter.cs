@@ -1241,15 +1241,15 @@ namespace PELRILOR.Game
         void c_AchievementStep()
         {
             var achievement_id = (int)_params[0];
-            var incrts = (int)_params[1];
-            if (incrts > 0)
+            var steps = (int)_params[1];
+            if (steps > 0)
             {
                 if (GameLogic.achievements == null)
                 {
                     MyDebug.LogMessage(LogType.Error, "achievements is null in c_AchievementStep in game interpreter");
                     return;
                 }
-                GameLogic.achievements.IncreaseSteps(achievement_id, incrts, false);
+                GameLogic.achievements.IncreaseSteps(achievement_id, steps, false);
             }
 
         }
