@@ -3388,17 +3388,17 @@ namespace PELRILOR.Game
 			else
 			{
 				bw.Write(true);
-				var te = tracked_Items.Select(x => x.item).ToArray();
-				bw.Write(te);
-				var te2 = tracked_Items.Select(x => x.num_item).ToArray();
-				bw.Write(te2);
+				var item_arr = tracked_Items.Select(x => x.item).ToArray();
+				bw.Write(item_arr);
+				var num_arr = tracked_Items.Select(x => x.num_item).ToArray();
+				bw.Write(num_arr);
 			}
 			if (GameData_Player.version_id < 200)
 				return;
 			if (!is_not_present)
 			{
-				var te = tracked_Items.Select(x => x.player_that_order_index).ToArray();
-				bw.Write(te);
+				var owner_arr = tracked_Items.Select(x => x.player_that_order_index).ToArray();
+				bw.Write(owner_arr);
 			}
 		}
 
@@ -3466,14 +3466,14 @@ namespace PELRILOR.Game
 				return;
 			if (data_is_present)
 			{
-				var item_arr = br.ReadArrayOf<int>(true);
-				if (item_arr == null)
-					item_arr = new int[0];
+				var owner_arr = br.ReadArrayOf<int>(true);
+				if (owner_arr == null)
+					owner_arr = new int[0];
 				// Bounds the copy by both lengths, so a shorter or missing owner array leaves the
 				// remaining items at this player's index.
-				for (int i = 0; i < Math.Min(item_arr.Length, tracked_Items.Count); i++)
+				for (int i = 0; i < Math.Min(owner_arr.Length, tracked_Items.Count); i++)
 				{
-					tracked_Items[i].player_that_order_index = item_arr[i];
+					tracked_Items[i].player_that_order_index = owner_arr[i];
 				}
 			}
 		}
