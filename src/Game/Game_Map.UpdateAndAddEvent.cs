@@ -533,9 +533,9 @@ namespace PELRILOR.Game
                 }
             }
 
-            int e2 = updatable_events.Count;
+            int event_count = updatable_events.Count;
 
-            for (int i=0; i < e2; i++)
+            for (int i=0; i < event_count; i++)
             {
                 updatable_events[i].update();
             }
