@@ -98,11 +98,11 @@ namespace PELRILOR.Game {
 		}
 
 		internal void gather_jump() {
-			float d0 = this.distance_x_from(player.x);
-			float d1 = this.distance_y_from(player.y);
-			if (d0.abs() < PX.Follow_Distance && d1.abs() < PX.Follow_Distance) {
+			float dist_x = this.distance_x_from(player.x);
+			float dist_y = this.distance_y_from(player.y);
+			if (dist_x.abs() < PX.Follow_Distance && dist_y.abs() < PX.Follow_Distance) {
 				if (gather) { return; }
-				jump(-d0, -d1, 0, JumpMode.Mantain);
+				jump(-dist_x, -dist_y, 0, JumpMode.Mantain);
 			}
 		}
 		
