@@ -421,7 +421,7 @@ namespace PELRILOR.Game
         {
             get
             {
-                var weapon = (Weapon)weapons.ElementAtOrDefault(0);
+                var weapon = weapons.ElementAtOrDefault(0);
                 if (weapon != null)
                 {
                     return weapon.icon_index;
