@@ -221,7 +221,7 @@ namespace PELRILOR.Game
                     crafted_properties.crafted_item = value;
                 }
             }
-            this._item_id = value == null ? 0 : value.crafting_id == 0 ? (UInt64)value.id : (UInt64)value.crafting_id;
+            this._item_id = value == null ? 0 : value.crafting_id == 0 ? (UInt64)value.id : value.crafting_id;
         }
         public string make_description_line(Game_Actor user, Game_Battler target, bool compact)
         {
@@ -244,7 +244,7 @@ namespace PELRILOR.Game
                     idz = idz.Skip(4).ToArray();
                 foreach (var el_id in idz)
                 {
-                    v = armor.@params[(int)el_id];
+                    v = armor.@params[el_id];
                     if (v != 0)
                     {
                         head += string.Format(" \\I[{0}]{1}", DataBase.system.terms.@params[el_id].icon_index, v);
@@ -293,7 +293,7 @@ namespace PELRILOR.Game
                     var vals = new int[] { 13, 14, 15, 16 };
                     foreach (var kodId in vals)
                     {
-                        v = weapon.@params[(int)kodId];
+                        v = weapon.@params[kodId];
                         if (v != 0)
                         {
                             head += string.Format(" \\I[{0}]{1}", DataBase.system.terms.@params[kodId].icon_index, v);
@@ -304,7 +304,7 @@ namespace PELRILOR.Game
                 int element = 0;
                 if (el != null)
                     element = el.data_id;
-                v = weapon.@params[(int)3] + Game_Actor.base_actor_damage_ui;
+                v = weapon.@params[3] + Game_Actor.base_actor_damage_ui;
                 if (v != 0)
                 {
                     head += string.Format(" \\I[{0}]{1}", DataBase.system.terms.elements[element].icon_index, v);
@@ -339,7 +339,7 @@ namespace PELRILOR.Game
                 var vals1 = new int[] { 4, 11, 5, 12 };
                 foreach (var kodId in vals1)
                 {
-                    v = weapon.@params[(int)kodId];
+                    v = weapon.@params[kodId];
                     if (v != 0)
                     {
                         head += string.Format(" \\I[{0}]{1}", DataBase.system.terms.@params[kodId].icon_index, v);
@@ -352,7 +352,7 @@ namespace PELRILOR.Game
                     var skills = weapon.features.Where(x => x.code == FeatureCode.SKILL_ADD).Select(x => DataBase.skills[x.data_id]);
                     if (states.Count() > 0)
                         head += " " + string.Join(" ", states.Select(x =>
-                        string.Format("\\I[{0}]{1}", DataBase.states[(int)x.data_id].icon_index, (int)((x.value + 0.0001f) * 100))));
+                        string.Format("\\I[{0}]{1}", DataBase.states[x.data_id].icon_index, (int)((x.value + 0.0001f) * 100))));
                     else if (skills.Count() > 0)
                         head += " " + DataBase.system.terms.commands[5].name + ": " + string.Join("", skills.Select(x => string.Format("\\I[{0}]", x.icon_index)));
                 }
@@ -392,7 +392,7 @@ namespace PELRILOR.Game
                             if (states.Count() > 0)
                             {
                                 string rt = "";
-                                var first = states.Select(x => DataBase.states[(int)x.data_id].icon_index).FirstOrDefault();
+                                var first = states.Select(x => DataBase.states[x.data_id].icon_index).FirstOrDefault();
                                 var val = (int)states.Select(x => (x.value + 0.0001f) * 100).FirstOrDefault();
                                 if (val < 100)
                                     rt = string.Format("+\\I[{0}]({1}%)", first,val);
