@@ -846,7 +846,7 @@ namespace PELRILOR.Game {
             CommonMoveRoute cmr = DataBase.system.common_routes[move_route_id];
             move_route_cmds.RemoveAt(move_route_index);
             for (int i = cmr.list.Length-1; i >= 0; i--) {
-              var cmd = cmr.list[(int)i];
+              var cmd = cmr.list[i];
               if ((MoveCommand.Code) cmd.code == MoveCommand.Code.END) continue;
               if (PX.Multiply_Commands && PX.Commands.Contains(cmd.code)) {
                 PX.Pixel.Times(() => 
@@ -1087,17 +1087,17 @@ namespace PELRILOR.Game {
         else
         {
           var p = stepping_pattern.Dequeue();
-          this.character_index = (int)p[0];
-          if (direction != (int)p[1])
+          this.character_index = p[0];
+          if (direction != p[1])
           {
             // direction_fix is lifted just for this call, so scripted patterns turn even fixed
             // characters. It is restored right after.
             var tmp = this.direction_fix;
             direction_fix = false;
-            sett_direction((int)p[1]);
+            sett_direction(p[1]);
             direction_fix = tmp;
           }
-          pattern = (int)p[2];
+          pattern = p[2];
         }
       }
 
