@@ -2935,7 +2935,7 @@ namespace PELRILOR.Game
                     }
                     // Bubbles rise at most 6 pixels above the surface: the depth below water in
                     // levels times tile depth is taken off.
-                    var ovezy = -(diff * GraphicSettings.tileDepth) + (int)(6);
+                    var ovezy = -(diff * GraphicSettings.tileDepth) + 6;
                     bolle_generator.override_limity = ovezy;
                     bolle_generator.generation_factor = 0.5f;
                     break;
@@ -3003,7 +3003,7 @@ namespace PELRILOR.Game
                     {
                         bolle_generator.resume();
                     }
-                    var ovezy = -(diff * GraphicSettings.tileDepth) + (int)(6);
+                    var ovezy = -(diff * GraphicSettings.tileDepth) + 6;
                     bolle_generator.override_limity = ovezy;
                     bolle_generator.generation_factor = 0.5f;
                     break;
