@@ -3549,7 +3549,7 @@ namespace PELRILOR.Game
                     // set.
                     if (item.is_equip)
                     { 
-                        var equip_object = (item as Game_BaseItem).equip_object;
+                        var equip_object = item.equip_object;
                         if (include_equip)
                         { 
                             var playerc = game_event as Game_Player;
@@ -3655,7 +3655,7 @@ namespace PELRILOR.Game
             }
             int gains = operate_value((int)_params[1], (int)_params[2], (int)_params[3], (int)_params[4]);
             int target = (int)_params[0];
-            var characters = get_characters((int)target, allow_cached: true);
+            var characters = get_characters(target, allow_cached: true);
             if (characters == null) { return; }
             foreach (var character in characters)
             {
