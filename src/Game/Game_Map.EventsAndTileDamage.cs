@@ -306,11 +306,11 @@ namespace PELRILOR.Game {
             if (worldevent_data.implementation != null) {
                 var impl = worldevent_data.implementation;
 
-                ((EventImplementation)impl).x = (int)x_in_new;
-                ((EventImplementation)impl).dx = x_in_new - ((EventImplementation)impl).x;
+                impl.x = (int)x_in_new;
+                impl.dx = x_in_new - impl.x;
 
-                ((EventImplementation)impl).y = (int)y_in_new;
-                ((EventImplementation)impl).dy = y_in_new - ((EventImplementation)impl).y;
+                impl.y = (int)y_in_new;
+                impl.dy = y_in_new - impl.y;
 
             }
 
