@@ -625,7 +625,7 @@ namespace PELRILOR.Game
                                 var c = carpets[i];
                                 if (c != 0)
                                 {
-                                    var tileinfo_id = (uint)(c / 48);
+                                    var tileinfo_id = c / 48;
                                     batch_refresh_operation.AddCarpet(0, tileinfo_id, pc.x, pc.y, pc.z, i + 1);
                                 }
                             }
