@@ -390,7 +390,7 @@ namespace PELRILOR.Game
 				return amount;
 
 
-			if (item_to_test.has_tag((int)ItemTags.blueprint) && !has_recipe_item((int)item_to_test.@object.id))
+			if (item_to_test.has_tag((int)ItemTags.blueprint) && !has_recipe_item(item_to_test.@object.id))
 			{
 
 				achievement_get_blueprint((int)item_to_test._item_id);
@@ -402,14 +402,14 @@ namespace PELRILOR.Game
 			}
 			// Unlocker items record the recipe but keep their full amount, so they still go into
 			// the inventory.
-			if (DataCache.unlocker_item_ids.Contains(item_to_test.@object.id) && !has_recipe_item((int)item_to_test.@object.id))
+			if (DataCache.unlocker_item_ids.Contains(item_to_test.@object.id) && !has_recipe_item(item_to_test.@object.id))
 			{
 				set_recipe(item_to_test);
 				//progression of tech tree
 			}
-			if (item_to_test.has_tag((int)ItemTags.gadget) && !has_gadget_item((int)item_to_test.@object.id))
+			if (item_to_test.has_tag((int)ItemTags.gadget) && !has_gadget_item(item_to_test.@object.id))
 			{
-				add_gadget((int)item_to_test.@object.id);
+				add_gadget(item_to_test.@object.id);
 				return amount - 1;
 			}
 
@@ -1826,42 +1826,42 @@ namespace PELRILOR.Game
 		{
 			get
 			{
-				return party_ability((int)ABILITY_ENCOUNTER_HALF);
+				return party_ability(ABILITY_ENCOUNTER_HALF);
 			}
 		}
 		internal bool encounter_none
 		{
 			get
 			{
-				return party_ability((int)ABILITY_ENCOUNTER_NONE);
+				return party_ability(ABILITY_ENCOUNTER_NONE);
 			}
 		}
 		internal bool cancel_surprise
 		{
 			get
 			{
-				return party_ability((int)ABILITY_CANCEL_SURPRISE);
+				return party_ability(ABILITY_CANCEL_SURPRISE);
 			}
 		}
 		internal bool raise_preemptive
 		{
 			get
 			{
-				return party_ability((int)ABILITY_RAISE_PREEMPTIVE);
+				return party_ability(ABILITY_RAISE_PREEMPTIVE);
 			}
 		}
 		internal bool gold_double
 		{
 			get
 			{
-				return party_ability((int)ABILITY_GOLD_DOUBLE);
+				return party_ability(ABILITY_GOLD_DOUBLE);
 			}
 		}
 		internal bool drop_item_double
 		{
 			get
 			{
-				return party_ability((int)ABILITY_DROP_ITEM_DOUBLE);
+				return party_ability(ABILITY_DROP_ITEM_DOUBLE);
 			}
 		}
 
