@@ -4043,7 +4043,7 @@ namespace PELRILOR.Game
 			get_trigger_there_center(0, out float fpx1, out float fpy1);
 			foreach (var eventToMaybeTrigger in events_intersecting_character(fpx1, fpy1, cx, cy, z, direction))
 			{
-				var ev = eventToMaybeTrigger as Game_Event;
+				var ev = eventToMaybeTrigger;
 				if (ev != null)
 					if (triggers.Contains(ev.trigger) && ev.normal_priority)
 					{
@@ -4129,7 +4129,7 @@ namespace PELRILOR.Game
 			bool triggered_event = false;
 			foreach (var eventToMaybeTrigger in events_intersecting_character(fpx, fpy, cx, cy, z_to_test, direction))
 			{
-				var ev = eventToMaybeTrigger as Game_Event;
+				var ev = eventToMaybeTrigger;
 				if (ev != null)
 				{
 					if (tag_filter <= 0 || ev.template.get_tag(tag_filter))
