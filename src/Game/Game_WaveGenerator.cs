@@ -157,8 +157,8 @@ namespace PELRILOR.Game
                 // centred on the chosen point.
                 float tangnentangle = MathHelper.ToRadians((selected_wave_point[2] + 90));
                 multi_particles_position_vector = new Vector2((float)(Math.Cos(tangnentangle)), (float)(Math.Sin(tangnentangle)));
-                selected_wave_point[0] -= (float)((total_wave_length / 2f) * multi_particles_position_vector.X);
-                selected_wave_point[1] -= (float)((total_wave_length / 2f) * multi_particles_position_vector.Y);
+                selected_wave_point[0] -= (total_wave_length / 2f) * multi_particles_position_vector.X;
+                selected_wave_point[1] -= (total_wave_length / 2f) * multi_particles_position_vector.Y;
             }
             else multi_particles_position_vector = Vector2.Zero;
         }
