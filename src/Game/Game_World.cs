@@ -904,7 +904,7 @@ namespace PELRILOR.Game {
 					foreach (var t in map.tiles.with_indices) {
 						// A tile value holds 48 entries per tile id, so the id is the value
 						// divided by 48. A value below 48 gives id 0 and is reported.
-						uint tid = (uint)(t.value / 48u);
+						uint tid = t.value / 48u;
 						if (tid == 0) tw.WriteLine($"Invalid Tile at {t.x},{t.y},{t.z} of island {island.id} map {level}");
 						TileInfo ti = DataBase.tiles[(int)tid];
 						if (ti.id == 0) tw.WriteLine($"Invalid TileInfo [{ti.name}] at [{tid}] found at {t.x},{t.y},{t.z} of island {island.id} map {level}");
@@ -915,7 +915,7 @@ namespace PELRILOR.Game {
 						if(tid.Length==0) tw.WriteLine($"Empty Carpet Array found at {t.x},{t.y},{t.z} of island {island.id} map {level}");
 						for (int i=0;i<tid.Length;i++) {
 							if (tid[i] == 0) continue;
-							uint u_tid = (uint)(tid[i] / 48u);
+							uint u_tid = tid[i] / 48u;
 							if (u_tid == 0) tw.WriteLine($"Invalid Carpet Value [{tid[i]}] found at layer {i} of {t.x},{t.y},{t.z} of island {island.id} map {level}");
 							TileInfo ti = DataBase.tiles[(int)u_tid];
 							if (ti.id == 0) tw.WriteLine($"Invalid Carpet TileInfo [{ti.name}] at [{u_tid}] found at layer {i} of {t.x},{t.y},{t.z} of island {island.id} map {level}");
