@@ -814,8 +814,7 @@ namespace PELRILOR.Game
 			{
 				sprites.AddRange(message_sprite_chars);
 			}
-			var rec = Drawing.Sprite.CalcEnclosingRect(sprites);
-			return rec; 
+			return Drawing.Sprite.CalcEnclosingRect(sprites); 
 		}
 	}
 }
