@@ -2361,8 +2361,7 @@ namespace PELRILOR.Game {
         float radius = (float)System.Math.Sqrt(x2 * x2 + y2 * y2);
         float angle = ((ang + 360) % 360);
         float r = radius;
-        bool ret = (start_angle <= angle && angle < end_angle ) && (start_radius <= r && r < end_radius);
-          return ret;
+        return (start_angle <= angle && angle < end_angle ) && (start_radius <= r && r < end_radius);
       }
 
       public bool inside_screen {
