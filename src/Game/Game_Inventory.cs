@@ -738,8 +738,7 @@ namespace PELRILOR.Game {
                     on_item_changed?.Invoke(item);
                 stacks_new_item[bag, slot] = false;
             }
-            var count_remains = count - amount;
-            return count_remains;
+            return count - amount;
         }
 
         /// <summary>
