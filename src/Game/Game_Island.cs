@@ -340,8 +340,7 @@ namespace PELRILOR.Game
                 return null;
             }
 
-			Map ret = island.setup_map(map_id, false);
-			return ret;
+			return island.setup_map(map_id, false);
 		}
 
 		internal Map setup_map_for_edit(int map_id)
