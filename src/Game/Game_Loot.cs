@@ -821,8 +821,7 @@ namespace PELRILOR.Game
 			var x_diff = Math.Pow(this.moving_x - new_loot.orig_x, 2);
 			var y_diff = Math.Pow(this.moving_y - new_loot.orig_y, 2);
 			var ris = x_diff + y_diff;
-			var radice = Math.Sqrt(ris);
-			return radice;
+			return Math.Sqrt(ris);
 		}
 
 		internal void FixReferences() {
