@@ -648,8 +648,7 @@ namespace PELRILOR.Game
         Point startPoint = new Point((int)end_ev.x, (int)end_ev.y);
 
         AStar_PathFinder pathFinder = new AStar_PathFinder(new SearchParameters(endPoint, startPoint, A_map));
-        List<Point> AStarPath = pathFinder.FindPath();
-        return AStarPath;
+        return pathFinder.FindPath();
     }
 
 	#region Filter_Utils
