@@ -33,8 +33,7 @@ namespace PELRILOR.Game
 		public Progress get_progress (int quest_id)
 		{
 			// Returns null when the quest has no recorded progress; nothing is created here.
-			Progress p = progresses.FirstOrDefault (x => x.quest_id == quest_id);
-			return p;
+			return progresses.FirstOrDefault (x => x.quest_id == quest_id);
 		}
 		#endregion
 		#region IO
