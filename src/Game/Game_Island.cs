@@ -849,29 +849,29 @@ namespace PELRILOR.Game
 			TransferInfo[] doors = island.all_doors.ToArray();
 			
 
-			foreach (var Set in doors)
+			foreach (var door in doors)
 			{
-				if (Set.Master.map_id != map_id)
+				if (door.Master.map_id != map_id)
 				{
 					// Two interior maps more than one id apart cannot connect, so they are
 					// skipped. Doors involving the exterior are always checked.
-					if (map_id != 10 && Set.Master.map_id != 10 && Math.Abs(Set.Master.map_id - map_id) > 1)
+					if (map_id != 10 && door.Master.map_id != 10 && Math.Abs(door.Master.map_id - map_id) > 1)
 					{
 						continue;
 					}
 					// On the exterior, a missing implementation is restored from the external map
 					// only if the event still has the same template. Otherwise the door is skipped
 					// for this call.
-					if (Set.MasterImplementation == null)
+					if (door.MasterImplementation == null)
 					{
-						if (Set.Master.map_id == 10)
+						if (door.Master.map_id == 10)
 						{
 							refresh_external_map();
 
-							if (external_map.events.ContainsKey(Set.Master.event_id)
-									&& external_map.events[Set.Master.event_id].template_id == Set.Master.template_id)
+							if (external_map.events.ContainsKey(door.Master.event_id)
+									&& external_map.events[door.Master.event_id].template_id == door.Master.template_id)
 							{
-								Set.MasterImplementation = external_map.events[Set.Master.event_id];
+								door.MasterImplementation = external_map.events[door.Master.event_id];
 							}
 							else {
 								continue;
@@ -879,12 +879,12 @@ namespace PELRILOR.Game
 						} else {
 							throw new NotImplementedException("Destroy and recreate doors to update masterimplementation definition");
 						}
-					} else if (Set.Master.map_id == 10)
+					} else if (door.Master.map_id == 10)
 					{
 						refresh_external_map();
 
-						if (external_map.events.ContainsKey(Set.Master.event_id)
-									&& external_map.events[Set.Master.event_id].template_id == Set.Master.template_id)
+						if (external_map.events.ContainsKey(door.Master.event_id)
+									&& external_map.events[door.Master.event_id].template_id == door.Master.template_id)
 						{
 						}
 						else {
@@ -895,18 +895,18 @@ namespace PELRILOR.Game
 					Game_EventData ev_data = null;
 					// The destination is recomputed unless the master event's data is marked
 					// erased.
-					if (!maps_data.TryGetValue(Set.Master.map_id, out mdata) || !mdata.eventData.TryGetValue(Set.Master.event_id, out ev_data) || (ev_data.erased == false))
+					if (!maps_data.TryGetValue(door.Master.map_id, out mdata) || !mdata.eventData.TryGetValue(door.Master.event_id, out ev_data) || (ev_data.erased == false))
 					{
-						if (Set.Slave.event_id != 0)
+						if (door.Slave.event_id != 0)
 						{
 							// An existing linked event on the same destination map is updated in
 							// place, which keeps its event id; a different map replaces it.
-							var newtarget = get_destination(Set.Master, Set.MasterImplementation);
-							if (newtarget == null || newtarget.map_id != Set.Slave.map_id)
+							var newtarget = get_destination(door.Master, door.MasterImplementation);
+							if (newtarget == null || newtarget.map_id != door.Slave.map_id)
 							{
-								Set.Slave = newtarget;
+								door.Slave = newtarget;
 							} else {
-								var slave = Set.Slave;
+								var slave = door.Slave;
 								slave.XY = newtarget.XY;
 								slave.Z = newtarget.Z;
 								slave.template_id = newtarget.template_id;
@@ -914,14 +914,14 @@ namespace PELRILOR.Game
 							}
 						}
 						else {
-							Set.Slave = get_destination(Set.Master, Set.MasterImplementation);
+							door.Slave = get_destination(door.Master, door.MasterImplementation);
 						}
-						if (Set.Slave == null) {
-							island.all_doors.Remove(Set);
+						if (door.Slave == null) {
+							island.all_doors.Remove(door);
 						} else {
-							if (Set.Slave.map_id == map_id)
+							if (door.Slave.map_id == map_id)
 							{						
-								ret.Add(Set);
+								ret.Add(door);
 							}
 						}
 					}
