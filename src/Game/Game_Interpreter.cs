@@ -4483,23 +4483,23 @@ namespace PELRILOR.Game
             var set_1 = get_variable_set((int)_params[6]);
             var set_2 = get_variable_set((int)_params[7]);
             var set_3 = get_variable_set((int)_params[8]);
-            int v1 = set_1[(int)_params[3]];
-            int v2 = set_2[(int)_params[4]];
-            int v3 = set_3[(int)_params[5]];
+            int tile_x = set_1[(int)_params[3]];
+            int tile_y = set_2[(int)_params[4]];
+            int tile_z = set_3[(int)_params[5]];
             
             int filter_id = (int)_params[2];
             var character = get_character(filter_id, allow_cached: true);
             if (character != null)
             {
-                v1 += (int)character.x;
-                v2 += (int)character.y;
-                v3 += character.z;
+                tile_x += (int)character.x;
+                tile_y += (int)character.y;
+                tile_z += character.z;
             }
             GameLogic.map.release_filter_temporary(character);
 
             Game_Variables variable_set = get_variable_set((int)_params[1]);
             int damage = variable_set[(int)_params[0]];
-            int result = GameLogic.map.damage_tile(new Point3(v1, v2, v3), damage);
+            int result = GameLogic.map.damage_tile(new Point3(tile_x, tile_y, tile_z), damage);
             if (result < 0)
             {
                 // A negative result throws so an enclosing try block ends the waiting sequence.
