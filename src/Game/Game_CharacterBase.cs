@@ -2935,8 +2935,7 @@ namespace PELRILOR.Game
                     }
                     // Bubbles rise at most 6 pixels above the surface: the depth below water in
                     // levels times tile depth is taken off.
-                    var ovezy = -(diff * GraphicSettings.tileDepth) + 6;
-                    bolle_generator.override_limity = ovezy;
+                    bolle_generator.override_limity = -(diff * GraphicSettings.tileDepth) + 6;
                     bolle_generator.generation_factor = 0.5f;
                     break;
                 case CharacterParticleGen.ColdBreath:
@@ -3003,8 +3002,7 @@ namespace PELRILOR.Game
                     {
                         bolle_generator.resume();
                     }
-                    var ovezy = -(diff * GraphicSettings.tileDepth) + 6;
-                    bolle_generator.override_limity = ovezy;
+                    bolle_generator.override_limity = -(diff * GraphicSettings.tileDepth) + 6;
                     bolle_generator.generation_factor = 0.5f;
                     break;
                 case CharacterParticleGen.ColdBreath:
