@@ -358,8 +358,7 @@ namespace PELRILOR.Game {
 					}
 				}
 			} else if (!moveok) {
-				float xyd = allowed_distance;
-				moveok = follow_position(diff_x, diff_y, xyd, true);
+				moveok = follow_position(diff_x, diff_y, allowed_distance, true);
 			}
 		}
 
