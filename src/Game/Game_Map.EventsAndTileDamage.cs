@@ -61,8 +61,7 @@ namespace PELRILOR.Game {
                         {
                             message_bak += "Original Stacktrace follows:" + stacktrace;
                         }
-                        AggregateException ax = new AggregateException(message_bak, ex);
-                        throw ax;
+                        throw new AggregateException(message_bak, ex);
                     }
                 }
             }
@@ -90,8 +89,7 @@ namespace PELRILOR.Game {
                             {
                                 message_bak += "Original Stacktrace follows:" + stacktrace;
                             }
-                            Exception wx = new AggregateException(message_bak, ex);
-                            throw wx;
+                            throw new AggregateException(message_bak, ex);
                         }
                     }
                 }
