@@ -2978,8 +2978,7 @@ namespace PELRILOR.Game
                 // If the item is already in another slot, the two slots swap.
                 if (existing_index != -1 && existing_index != fav_index)
                 {
-                    Game_BaseItem ss = favorite_items[fav_index];
-                    favorite_items[existing_index] = ss;
+                    favorite_items[existing_index] = favorite_items[fav_index];
                     favorite_items[fav_index] = selected_item.create_noninstanced_copy();
                 }
                 else if (favorite_items[fav_index] != null 
