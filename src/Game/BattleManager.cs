@@ -694,7 +694,7 @@ namespace PELRILOR.Game
 				return null;
 			}
 			int i;
-			int num = 0;
+			int target_count = 0;
 			List<Game_Battler> battlers = null;
             List<Game_Battler> actors = new List<Game_Battler>();
             UsableItem us = selected.@object as UsableItem;
@@ -810,9 +810,9 @@ namespace PELRILOR.Game
 				
                 case UsableItem.Scope._2_DistinctEnemies: 
 				{
-					num = Math.Min(2, troop.alive_members.Count());
+					target_count = Math.Min(2, troop.alive_members.Count());
 					battlers = new List<Game_Battler>();
-					battlers.AddRange(troop.alive_members.Take(num));
+					battlers.AddRange(troop.alive_members.Take(target_count));
 					random = true; 
                     distinct = true;
 					random_target_count = 2;
@@ -820,9 +820,9 @@ namespace PELRILOR.Game
 				}
                 case UsableItem.Scope._3_DistinctEnemies:
 				{
-					num = Math.Min(3, troop.alive_members.Count());
+					target_count = Math.Min(3, troop.alive_members.Count());
 					battlers = new List<Game_Battler>();
-					battlers.AddRange(troop.alive_members.Take(num));
+					battlers.AddRange(troop.alive_members.Take(target_count));
 					random = true; 
                     distinct = true;
 					random_target_count = 3;
@@ -831,9 +831,9 @@ namespace PELRILOR.Game
 				
 				case UsableItem.Scope._4_DistinctEnemies:
 				{
-					num = Math.Min(4, troop.alive_members.Count());
+					target_count = Math.Min(4, troop.alive_members.Count());
 					battlers = new List<Game_Battler>();
-					battlers.AddRange(troop.alive_members.Take(num));
+					battlers.AddRange(troop.alive_members.Take(target_count));
 					random = true; 
                     distinct = true;
 					random_target_count = 4;
