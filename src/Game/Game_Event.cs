@@ -1731,7 +1731,6 @@ namespace PELRILOR.Game
 				{
 					throw new NullReferenceException("template was null");
 				}
-                bool num = template.is_ai_collider;
                 GameLogic.map.schedule_event_update_change(id);
             }
             else if (!updateable)
