@@ -982,10 +982,10 @@ namespace PELRILOR.Game
 			}
 			if(this.weather_duration > 0)
 			{
-				int num = this.weather_duration;
+				int duration = this.weather_duration;
 				// Same 1/d easing as the screen fades; when a fade to 0 finishes, the type itself
 				// is reset to none.
-				this.weather_power = (this.weather_power * (float)(num - 1) + this.weather_power_target) / (float)num;
+				this.weather_power = (this.weather_power * (float)(duration - 1) + this.weather_power_target) / (float)duration;
 				this.weather_duration--;
 				if(this.weather_duration == 0 && this.weather_power_target == 0f)
 				{
