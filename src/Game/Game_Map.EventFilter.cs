@@ -97,10 +97,10 @@ namespace PELRILOR.Game
 								player.front_place_position(out x_1, out y_1, out z);
 								int x_2 = (int)x_1;
 								int y_2 = (int)y_1;
-								int pixel0 = (int)(x_1 * PX.Pixel);
-								int pixel1 = (int)(y_1 * PX.Pixel);
-								resultList = Game_CharacterBase.events_intersecting_character(pixel0 + player.collision_settings[0],
-																																		 pixel1 + player.collision_settings[1],
+								int pixel_x = (int)(x_1 * PX.Pixel);
+								int pixel_y = (int)(y_1 * PX.Pixel);
+								resultList = Game_CharacterBase.events_intersecting_character(pixel_x + player.collision_settings[0],
+																																		 pixel_y + player.collision_settings[1],
 																																		 player.collision_settings[2],
 																																		 player.collision_settings[3],
 																																			z, 0, null);
