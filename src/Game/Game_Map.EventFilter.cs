@@ -95,8 +95,6 @@ namespace PELRILOR.Game
 								// to pixels before the collision offsets, which are in pixels, are
 								// added.
 								player.front_place_position(out x_1, out y_1, out z);
-								int x_2 = (int)x_1;
-								int y_2 = (int)y_1;
 								int pixel_x = (int)(x_1 * PX.Pixel);
 								int pixel_y = (int)(y_1 * PX.Pixel);
 								resultList = Game_CharacterBase.events_intersecting_character(pixel_x + player.collision_settings[0],
