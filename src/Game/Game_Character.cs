@@ -1708,7 +1708,6 @@ namespace PELRILOR.Game {
         if (a<0) {
           return v2;
         }
-        int b = v2;
         return get_variable_set(v1)[v2];
       }
 
