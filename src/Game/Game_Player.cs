@@ -4742,7 +4742,6 @@ namespace PELRILOR.Game
 
 		internal override void move_pixel(int d, bool turn_ok = true)
 		{
-			int prev_dir = direction;
 			base.move_pixel(d, turn_ok);
 			if (!GameLogic.temp.building_mode[player_index] && ctrl_pressed)
 			{
