@@ -544,8 +544,6 @@ namespace PELRILOR.Game
                 Map ext_map = GameLogic.island.external_map;
                 TC.tocktick_console(".... helper.sync_with_external");
 
-                var base_map_data = maploaded_data;
-
                 Game_Map_Data island_map_data = null;
                 GameLogic.island.maps_data.TryGetValue(10, out island_map_data);
 
