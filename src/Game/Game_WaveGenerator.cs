@@ -180,7 +180,6 @@ namespace PELRILOR.Game
             }
             // Sits just above the water plane so the wave draws above it.
             coords[2] = WaterSettings.water_z + 0.001f;
-            double radian_gen = (selected_wave_point[2]) / 180f * Math.PI;
             float anglevar = -15;
             // Heads back toward the island, turned 15 degrees.
             p_angle = (selected_wave_point[2] + 180) + anglevar;
