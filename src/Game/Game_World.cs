@@ -981,7 +981,6 @@ namespace PELRILOR.Game {
 		/// </summary>
 		public void refresh_fogofwar() {
 
-			var sX = fogofwar.size_x;
 			
 			var fow_updates = new SparseMatrix2Val<List<Point3>>(fogofwar.size_x, fogofwar.size_y);
 
