@@ -710,19 +710,19 @@ namespace PELRILOR.Game
 							{
 								actualchars[k] = this.chars[k];
 							}
-							string actualcharssring = "";
+							string actualchars_string = "";
 							for (var k = 0; k < actualchars.Length; k++)
 							{
-								actualcharssring += this.chars[k].ToString();
+								actualchars_string += this.chars[k].ToString();
 							}
 							float xOffset = 18f;
 							if (PELRILOR.Drawing.Font.fonts.ContainsKey(font_name))
 							{
-								xOffset = PELRILOR.Drawing.Font.fonts[font_name].Where(x => x != null).FirstOrDefault().MeasureString(actualcharssring).X;
+								xOffset = PELRILOR.Drawing.Font.fonts[font_name].Where(x => x != null).FirstOrDefault().MeasureString(actualchars_string).X;
 							}
 							else
 							{
-								xOffset =PELRILOR.Drawing.Font.default_spritefont.MeasureString(actualcharssring).X;
+								xOffset =PELRILOR.Drawing.Font.default_spritefont.MeasureString(actualchars_string).X;
 							}
 							
 							var zoom = 1f; 
@@ -768,20 +768,20 @@ namespace PELRILOR.Game
 							{
 								actualchars[k] = this.chars[k];
 							}
-							string actualcharssring = "";
+							string actualchars_string = "";
 							for (var k = 0; k < actualchars.Length; k++)
 							{
-								actualcharssring += this.chars[k].ToString();
+								actualchars_string += this.chars[k].ToString();
 							}
 							float x_inc;
 							var xOffset = 1f;
 							if (PELRILOR.Drawing.Font.fonts.ContainsKey(font_name))
 							{
-								x_inc = PELRILOR.Drawing.Font.fonts[font_name].Where(x => x != null).FirstOrDefault().MeasureString(actualcharssring).X * xOffset;
+								x_inc = PELRILOR.Drawing.Font.fonts[font_name].Where(x => x != null).FirstOrDefault().MeasureString(actualchars_string).X * xOffset;
 							}
 							else
 							{
-								x_inc = PELRILOR.Drawing.Font.default_spritefont.MeasureString(actualcharssring).X * xOffset;
+								x_inc = PELRILOR.Drawing.Font.default_spritefont.MeasureString(actualchars_string).X * xOffset;
 							}
 							var y_inc = ((float)Math.Sin(t2 * Math.PI / 2) * 48) * xOffset;
 							message_sprite_chars[i].opacity = (byte)Math.Min(message_sprite_chars[i].opacity + (byte)(t2 * 255f), 255);
