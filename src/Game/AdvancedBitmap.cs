@@ -478,12 +478,12 @@ namespace PELRILOR.Game
                     restore_color();
                     return;
                 case "IC":
-                    int[] icon_index = CompiledRegex.obtain_escape_params(ref text);
-                    process_draw_icon(icon_index, pos);
+                    int[] icon_params = CompiledRegex.obtain_escape_params(ref text);
+                    process_draw_icon(icon_params, pos);
                     return;
                 case "I":
-                    int icon_index2 = CompiledRegex.obtain_escape_param(ref text);
-                    process_draw_icon(icon_index2, pos);
+                    int icon_index = CompiledRegex.obtain_escape_param(ref text);
+                    process_draw_icon(icon_index, pos);
                     return;
                 case "{":
                     make_font_bigger();
