@@ -114,9 +114,9 @@ namespace PELRILOR.Game
             int button_num = get_button_icon(button);
             if (button_num > 0)
             {
-                var icon_num2 = get_extra_button_icon(button);
-                if (icon_num2 > 0)
-                    return string.Format("\\RP\\I[{0}]\\RSP\\I[{1}]", button_num, icon_num2);
+                var extra_icon_num = get_extra_button_icon(button);
+                if (extra_icon_num > 0)
+                    return string.Format("\\RP\\I[{0}]\\RSP\\I[{1}]", button_num, extra_icon_num);
                 else
                     return string.Format("\\I[{0}]", button_num);
             }
