@@ -434,8 +434,7 @@ namespace PELRILOR.Game
                     {
                         c += word;
                     }
-                    var width2 = font.text_size(c).width;
-                    pos.x += width2;
+                    pos.x += font.text_size(c).width;
                     return;
             }
         }
