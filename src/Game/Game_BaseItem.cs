@@ -374,8 +374,8 @@ namespace PELRILOR.Game
                             if (target.eva < 0)
                                 eva = -target.eva;
                         }
-                        float hit2 = (Mathf.Clamp(user.hit+eva, 0f, 1f) * Mathf.Clamp(1f + HR - target.eva, 0f, 1f));
-                        effecttext = skill.make_description_line(user.atk, user.sat, user.mat, user.atk_elements.FirstOrDefault(), hit2, user.bonus_effect_feature_array(), GameLogic.IsClassicMode);
+                        float hit_rate = (Mathf.Clamp(user.hit+eva, 0f, 1f) * Mathf.Clamp(1f + HR - target.eva, 0f, 1f));
+                        effecttext = skill.make_description_line(user.atk, user.sat, user.mat, user.atk_elements.FirstOrDefault(), hit_rate, user.bonus_effect_feature_array(), GameLogic.IsClassicMode);
                     }
                     else
                     {
@@ -421,9 +421,9 @@ namespace PELRILOR.Game
                             if (user.hit > 1)
                                 HR = user.hit - 1;
                         }
-                        float hit2 = Mathf.Clamp(user.hit, 0f, 1f) * Mathf.Clamp(1f + HR - target.eva, 0f, 1f);
+                        float hit_rate = Mathf.Clamp(user.hit, 0f, 1f) * Mathf.Clamp(1f + HR - target.eva, 0f, 1f);
                         Effecttext = (@object as UsableItem).make_description_line(user.atk, user.sat, user.mat, user.atk_elements.FirstOrDefault(),
-                            hit2, user.bonus_effect_feature_array(), GameLogic.IsClassicMode);
+                            hit_rate, user.bonus_effect_feature_array(), GameLogic.IsClassicMode);
                     }
                     else
                     {
