@@ -528,8 +528,8 @@ namespace PELRILOR.Game
                         y++;
                     }
 
-                    var eventImpl2 = GameLogic.map.gameplay_addEvent(template_id, eventImpl.variant_id, x + x_delta, y + y_delta, offset_z + eventImpl.z, null, true);
-                    list.Add(eventImpl2);
+                    var placedEventImpl = GameLogic.map.gameplay_addEvent(template_id, eventImpl.variant_id, x + x_delta, y + y_delta, offset_z + eventImpl.z, null, true);
+                    list.Add(placedEventImpl);
                 }
          
 
