@@ -475,8 +475,6 @@ namespace PELRILOR.Game
             }
             List<EventImplementation> list = new List<EventImplementation>();
             Map map = GameLogic.map.map;
-            // emptyDeltas is computed but never read.
-            var emptyDeltas = events.All(x => x.dx == 0 && x.dy == 0);
             foreach (EventImplementation eventImpl in events)
             {
                 int template_id = eventImpl.template_id;
