@@ -1215,14 +1215,12 @@ namespace PELRILOR.Rpg
 						break;
 					case Code.ChangeWeapons:
 						var jj = (int)item.parameters[0];
-						var kk = jj - 10000;
 						if (current_item.type == ItemType.weapon && current_item.list_id == jj) {
 							return true;
 						}
 						break;
 					case Code.ChangeArmor:
 						var jjjjj = (int)item.parameters[0];
-						var kkkjk = jjjjj - 10000;
 						if (current_item.type == ItemType.armor && current_item.list_id == jjjjj) {
 							return true;
 						}
@@ -1256,7 +1254,6 @@ namespace PELRILOR.Rpg
 					case Code.ChangeEquip:
 						var jj2 = (int)item.parameters[1];
 						var weapon_id = (int)item.parameters[2];
-						var weapon_inner_id = weapon_id - 10000;
 						if (jj2 == 0) {
 							if (current_item.type == ItemType.weapon && current_item.list_id == weapon_id) {
 								return true;
