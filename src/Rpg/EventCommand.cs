@@ -1085,8 +1085,8 @@ namespace PELRILOR.Rpg
 						// Same direct-or-variable rule as ChangeItems, with parameters[4] as the
 						// selector. Only a direct id can be matched.
 						if ((item.parameters.Length <= 4 || 0 > (int)item.parameters[4])) {
-							var jj = (int)item.parameters[1];
-							var kk = jj - 10000;
+							var drop_id = (int)item.parameters[1];
+							var drop_item_id = drop_id - 10000;
 							// parameters[0] selects the kind: 0 armor, 1 weapon, 2 item. Kind 3
 							// and others are never matched.
 							switch ((int)item.parameters[0]) {
@@ -1103,11 +1103,11 @@ namespace PELRILOR.Rpg
 								case 2:
 									if (current_item is Item) {
 										// Item ids above 10000 point at preconfigured items and
-										// are matched by crafting_id. For example, 10007 gives kk
-										// = 7 and compares with getPreconfItem(7). Ids below 10000
+										// are matched by crafting_id. For example, 10007 gives
+										// drop_item_id = 7 and compares with getPreconfItem(7). Ids below 10000
 										// are compared as plain item ids. An id of exactly 10000
 										// matches neither branch.
-										if (kk < 0 && current_item.id == jj || kk > 0 && current_item.crafting_id == DataBase.getPreconfItem(kk).crafting_id) {
+										if (drop_item_id < 0 && current_item.id == drop_id || drop_item_id > 0 && current_item.crafting_id == DataBase.getPreconfItem(drop_item_id).crafting_id) {
 											return true;
 
 										}
@@ -1117,10 +1117,10 @@ namespace PELRILOR.Rpg
 						}
 						break;
 					case Code.ChangeEquip:
-						var kkj = (int)item.parameters[1];
+						var equip_type = (int)item.parameters[1];
 						// parameters[1] is the equip slot. Slot 0 holds a weapon, and every other
 						// slot holds armor.
-						if (kkj == 0) {
+						if (equip_type == 0) {
 							if (current_item is Weapon && DataBase.system.preconfigured_weapons[(int)item.parameters[2]].recipe_id == current_item.id) {
 								return true;
 							}
@@ -1188,12 +1188,12 @@ namespace PELRILOR.Rpg
 						}
 						break;
 					case Code.GetItemInfo:
-						var jjjj = (int)item.parameters[0];
-						var kkkklj = jjjj - 10000;
+						var info_id = (int)item.parameters[0];
+						var info_item_id = info_id - 10000;
 						if (current_item.type == ItemType.item) {
 							if (item.parameters.Length < 8 || 0 > (int)item.parameters[7])
 							{
-								if (current_item.list_id == kkkklj)
+								if (current_item.list_id == info_item_id)
 								{
 									return true;
 								}
@@ -1201,12 +1201,12 @@ namespace PELRILOR.Rpg
 						}
 						break;
 					case Code.ChangeItems:
-						var jjj = (int)item.parameters[0];
-						var kkk = jjj - 10000;
+						var change_id = (int)item.parameters[0];
+						var change_item_id = change_id - 10000;
 						if (current_item.type == ItemType.item) {
 							if (item.parameters.Length < 8 || 0 > (int)item.parameters[7])
 							{
-								if (current_item.list_id == kkk)
+								if (current_item.list_id == change_item_id)
 								{
 									return true;
 								}
@@ -1214,14 +1214,14 @@ namespace PELRILOR.Rpg
 						}
 						break;
 					case Code.ChangeWeapons:
-						var jj = (int)item.parameters[0];
-						if (current_item.type == ItemType.weapon && current_item.list_id == jj) {
+						var change_weapon_id = (int)item.parameters[0];
+						if (current_item.type == ItemType.weapon && current_item.list_id == change_weapon_id) {
 							return true;
 						}
 						break;
 					case Code.ChangeArmor:
-						var jjjjj = (int)item.parameters[0];
-						if (current_item.type == ItemType.armor && current_item.list_id == jjjjj) {
+						var change_armor_id = (int)item.parameters[0];
+						if (current_item.type == ItemType.armor && current_item.list_id == change_armor_id) {
 							return true;
 						}
 						break;
@@ -1252,15 +1252,15 @@ namespace PELRILOR.Rpg
 						}
 						break;
 					case Code.ChangeEquip:
-						var jj2 = (int)item.parameters[1];
-						var weapon_id = (int)item.parameters[2];
-						if (jj2 == 0) {
-							if (current_item.type == ItemType.weapon && current_item.list_id == weapon_id) {
+						var equip_type = (int)item.parameters[1];
+						var equip_id = (int)item.parameters[2];
+						if (equip_type == 0) {
+							if (current_item.type == ItemType.weapon && current_item.list_id == equip_id) {
 								return true;
 							}
 						}
 						else {
-							if (current_item.type == ItemType.armor && current_item.list_id == weapon_id) {
+							if (current_item.type == ItemType.armor && current_item.list_id == equip_id) {
 								return true;
 							}
 						}
@@ -1411,14 +1411,14 @@ namespace PELRILOR.Rpg
 							return invalid_command;
 						}
 
-						var sttt = (string)parameters[4];
+						var text_key = (string)parameters[4];
 						// Keys starting with "*" are drawn in the common-event colour.
-						if (sttt != null && sttt.StartsWith("*")) {
-							sttt = string.Format("\\SC\\C[{0}]{1}\\RC", common_event_color, sttt);
+						if (text_key != null && text_key.StartsWith("*")) {
+							text_key = string.Format("\\SC\\C[{0}]{1}\\RC", common_event_color, text_key);
 						}
 						return tabs + ">" +  "Text : " + string.Format("\\C[{0}]{1},{2},{3},{4},{5}",
 							text_param_color, parameters[0], parameters[1], background_options[(int)parameters[2]],
-							position_options[(int)parameters[3]], sttt);
+							position_options[(int)parameters[3]], text_key);
 
 					case Code.ShowChoices:
 						if (!(parameters[0] is string)) {
