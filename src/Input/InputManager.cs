@@ -94,10 +94,9 @@ namespace PELRILOR.Input
 					{
 						InputManager.monitored_keys.AddRange(triggerOperation.keys);
 					}
-					int num = triggerOperation.input_index;
 					// Button masks are OR-ed together so one check tells whether any handler
 					// listens to a pressed button.
-					InputManager.monitored_buttons[num] |= triggerOperation.buttons;
+					InputManager.monitored_buttons[triggerOperation.input_index] |= triggerOperation.buttons;
 					InputManager.monitored_backbutton |= triggerOperation.backbutton;
 					return;
 				}
@@ -108,8 +107,7 @@ namespace PELRILOR.Input
 					{
 						InputManager.monitored_keys.AddRange(multiPurposeKeyOperation.keys);
 					}
-					int num2 = multiPurposeKeyOperation.input_index;
-					InputManager.monitored_buttons[num2] |= multiPurposeKeyOperation.buttons;
+					InputManager.monitored_buttons[multiPurposeKeyOperation.input_index] |= multiPurposeKeyOperation.buttons;
 					InputManager.monitored_backbutton |= multiPurposeKeyOperation.backbutton;
 					return;
 				}
@@ -154,8 +152,7 @@ namespace PELRILOR.Input
 									InputManager.monitored_keys.Remove(item);
 								}
 							}
-							int num2 = triggerOperation.input_index;
-							InputManager.monitored_buttons[num2] &= ~triggerOperation.buttons;
+							InputManager.monitored_buttons[triggerOperation.input_index] &= ~triggerOperation.buttons;
 							InputManager.monitored_backbutton &= !triggerOperation.backbutton;
 						}
 						else if (inputOperation.type == OperationType.MultiPurposeKey)
@@ -168,8 +165,7 @@ namespace PELRILOR.Input
 									InputManager.monitored_keys.Remove(item2);
 								}
 							}
-							int num3 = multiPurposeKeyOperation.input_index;
-							InputManager.monitored_buttons[num3] &= ~multiPurposeKeyOperation.buttons;
+							InputManager.monitored_buttons[multiPurposeKeyOperation.input_index] &= ~multiPurposeKeyOperation.buttons;
 							InputManager.monitored_backbutton &= !multiPurposeKeyOperation.backbutton;
 						}
 						array[(int)inputOperation.type].Remove(inputOperation);
@@ -626,10 +622,7 @@ namespace PELRILOR.Input
 						}
 						else
 						{
-							Dictionary<Command, int> dictionary2 = dictionary;
-							Command command2 = command;
-							int num = dictionary2[command2];
-							dictionary2[command2] = num + 1;
+							dictionary[command]++;
 						}
 					}
 				}
@@ -1721,8 +1714,7 @@ namespace PELRILOR.Input
 
 		private static bool keyboardRelease(int controller_index, CommandList controls)
 		{
-			bool result = false;
-			return result;
+			return false;
 		}
 
 		public static bool keyboardTrigger(int controller_index, Keys key)
@@ -1737,8 +1729,7 @@ namespace PELRILOR.Input
 
 		private static bool keyboardPress(int controller_index, CommandList controls)
 		{
-			bool result = false;
-			return result;
+			return false;
 		}
 
 		public static bool keyClick(Keys key)
@@ -1927,8 +1918,7 @@ namespace PELRILOR.Input
 			{
 				// One wheel notch is 120 units, so a delta of 240 reads as 2. Partial notches
 				// truncate toward zero.
-				int num = (InputManager.mouse.ScrollWheelValue - InputManager.oldMouse.ScrollWheelValue) / 120;
-				return num;
+				return (InputManager.mouse.ScrollWheelValue - InputManager.oldMouse.ScrollWheelValue) / 120;
 			}
 		}
 
