@@ -131,11 +131,11 @@ namespace PELRILOR.Input
 			{
 				return;
 			}
-			int num = InputManager.player_to_input_index[player_index];
+			int input_index = InputManager.player_to_input_index[player_index];
 			object lockHandlers = InputManager.LockHandlers;
 			lock (lockHandlers)
 			{
-				List<InputOperation>[] array = InputManager.handlers_by_input_and_type[num];
+				List<InputOperation>[] array = InputManager.handlers_by_input_and_type[input_index];
 				List<InputOperation> list;
 				if (InputManager.registered_handlers.TryGetValue(owner, out list))
 				{
@@ -147,9 +147,9 @@ namespace PELRILOR.Input
 							TriggerOperation triggerOperation = (TriggerOperation)inputOperation;
 							if (triggerOperation.keys != null)
 							{
-								foreach (Keys item in triggerOperation.keys)
+								foreach (Keys key in triggerOperation.keys)
 								{
-									InputManager.monitored_keys.Remove(item);
+									InputManager.monitored_keys.Remove(key);
 								}
 							}
 							InputManager.monitored_buttons[triggerOperation.input_index] &= ~triggerOperation.buttons;
@@ -160,9 +160,9 @@ namespace PELRILOR.Input
 							MultiPurposeKeyOperation multiPurposeKeyOperation = (MultiPurposeKeyOperation)inputOperation;
 							if (multiPurposeKeyOperation.keys != null)
 							{
-								foreach (Keys item2 in multiPurposeKeyOperation.keys)
+								foreach (Keys key in multiPurposeKeyOperation.keys)
 								{
-									InputManager.monitored_keys.Remove(item2);
+									InputManager.monitored_keys.Remove(key);
 								}
 							}
 							InputManager.monitored_buttons[multiPurposeKeyOperation.input_index] &= ~multiPurposeKeyOperation.buttons;
@@ -466,65 +466,65 @@ namespace PELRILOR.Input
 
 		public static bool repeat(int player_index, Command command)
 		{
-			Dictionary<Command, int> dictionary = InputManager.command_repeats_array[player_index];
-			Dictionary<Command, bool> dictionary2 = InputManager.command_repeats_press_array[player_index];
+			Dictionary<Command, int> repeat_counters = InputManager.command_repeats_array[player_index];
+			Dictionary<Command, bool> repeat_press_marks = InputManager.command_repeats_press_array[player_index];
 			CommandList commandList = InputManager.input_mapping[command];
-			bool flag = InputManager.press(player_index, command);
-			if (!flag)
+			bool pressed = InputManager.press(player_index, command);
+			if (!pressed)
 			{
-				return flag;
+				return pressed;
 			}
 			// A command fires when it is absent from the counter table (first press) or its
 			// counter has reached repeat_timer_maxvalue. With the max of 15, update resets the
 			// counter to 1 and then counts 2, 3 … 15. A held command therefore fires on the first
 			// frame and then again every 14 frames.
-			bool flag2 = dictionary.ContainsKey(command) && dictionary[command] < InputManager.repeat_timer_maxvalue;
+			bool repeat_waiting = repeat_counters.ContainsKey(command) && repeat_counters[command] < InputManager.repeat_timer_maxvalue;
 			if (command == Command.LEFT || command == Command.DOWN || command == Command.RIGHT || command == Command.UP)
 			{
 				// The four directions share one repeat state. Rolling from LEFT to UP while held
 				// continues the same repeat cycle instead of firing again at once.
-				dictionary2[Command.LEFT] = flag2;
-				dictionary2[Command.DOWN] = flag2;
-				dictionary2[Command.UP] = flag2;
-				dictionary2[Command.RIGHT] = flag2;
+				repeat_press_marks[Command.LEFT] = repeat_waiting;
+				repeat_press_marks[Command.DOWN] = repeat_waiting;
+				repeat_press_marks[Command.UP] = repeat_waiting;
+				repeat_press_marks[Command.RIGHT] = repeat_waiting;
 			}
 			else
 			{
-				dictionary2[command] = flag2;
+				repeat_press_marks[command] = repeat_waiting;
 			}
-			return !flag2;
+			return !repeat_waiting;
 		}
 
 		public static bool buttonRepeat(int player_index, Command command)
 		{
-			Dictionary<Command, int> dictionary = InputManager.command_repeats_array[player_index];
-			Dictionary<Command, bool> dictionary2 = InputManager.command_repeats_press_array[player_index];
+			Dictionary<Command, int> repeat_counters = InputManager.command_repeats_array[player_index];
+			Dictionary<Command, bool> repeat_press_marks = InputManager.command_repeats_press_array[player_index];
 			CommandList commandList = InputManager.input_mapping[command];
-			bool flag = false;
+			bool pressed = false;
 			if (commandList.buttons != null)
 			{
 				foreach (Buttons buttons in commandList.buttons)
 				{
-					flag |= InputManager.buttonPress(player_index, buttons);
+					pressed |= InputManager.buttonPress(player_index, buttons);
 				}
 			}
-			if (!flag)
+			if (!pressed)
 			{
-				return flag;
+				return pressed;
 			}
-			bool flag2 = dictionary.ContainsKey(command) && dictionary[command] < InputManager.repeat_timer_maxvalue;
+			bool repeat_waiting = repeat_counters.ContainsKey(command) && repeat_counters[command] < InputManager.repeat_timer_maxvalue;
 			if (command == Command.LEFT || command == Command.DOWN || command == Command.RIGHT || command == Command.UP)
 			{
-				dictionary2[Command.LEFT] = flag2;
-				dictionary2[Command.DOWN] = flag2;
-				dictionary2[Command.UP] = flag2;
-				dictionary2[Command.RIGHT] = flag2;
+				repeat_press_marks[Command.LEFT] = repeat_waiting;
+				repeat_press_marks[Command.DOWN] = repeat_waiting;
+				repeat_press_marks[Command.UP] = repeat_waiting;
+				repeat_press_marks[Command.RIGHT] = repeat_waiting;
 			}
 			else
 			{
-				dictionary2[command] = flag2;
+				repeat_press_marks[command] = repeat_waiting;
 			}
-			return !flag2;
+			return !repeat_waiting;
 		}
 
 		public static bool trigger(int player_index, Command command, bool trigger_once = true)
@@ -540,22 +540,22 @@ namespace PELRILOR.Input
 			{
 				return false;
 			}
-			int num = InputManager.player_to_input_index[player_index];
-			bool flag = false;
+			int input_index = InputManager.player_to_input_index[player_index];
+			bool triggered = false;
 			foreach (Buttons gai_button in commandList.buttons)
 			{
-				flag |= InputManager.buttonClick(num, gai_button);
+				triggered |= InputManager.buttonClick(input_index, gai_button);
 			}
-			flag |= InputManager.keyboardTrigger(num, commandList);
+			triggered |= InputManager.keyboardTrigger(input_index, commandList);
 			if (commandList.backButton)
 			{
-				flag |= InputManager.clickBackbutton();
+				triggered |= InputManager.clickBackbutton();
 			}
-			if (trigger_once && flag)
+			if (trigger_once && triggered)
 			{
 				InputManager.already_triggered[player_index].Add(command);
 			}
-			return flag;
+			return triggered;
 		}
 
 		public static bool release(int player_index, Command command)
@@ -565,14 +565,14 @@ namespace PELRILOR.Input
 			{
 				return false;
 			}
-			int num = InputManager.player_to_input_index[player_index];
-			bool flag = false;
+			int input_index = InputManager.player_to_input_index[player_index];
+			bool released = false;
 			foreach (Buttons gai_button in commandList.buttons)
 			{
-				flag |= InputManager.buttonRelease(num, gai_button);
+				released |= InputManager.buttonRelease(input_index, gai_button);
 			}
-			flag |= InputManager.keyboardRelease(num, commandList);
-			return flag;
+			released |= InputManager.keyboardRelease(input_index, commandList);
+			return released;
 		}
 
 		private static bool clickBackbutton()
@@ -588,14 +588,14 @@ namespace PELRILOR.Input
 				throw new IndexOutOfRangeException(string.Format("player index was {0} there are {1} gamepads", player_index, InputManager.player_to_input_index.Length));
 			}
 			CommandList commandList = InputManager.input_mapping[command];
-			int num = InputManager.player_to_input_index[player_index];
-			bool flag = false;
+			int input_index = InputManager.player_to_input_index[player_index];
+			bool pressed = false;
 			foreach (Buttons b in commandList.buttons)
 			{
-				flag |= InputManager.buttonPress(num, b);
+				pressed |= InputManager.buttonPress(input_index, b);
 			}
-			flag |= InputManager.keyboardPress(num, commandList);
-			return flag;
+			pressed |= InputManager.keyboardPress(input_index, commandList);
+			return pressed;
 		}
 
 		public static void update()
@@ -1496,10 +1496,10 @@ namespace PELRILOR.Input
 			{
 				return true;
 			}
-			int num = InputManager.player_to_input_index[player_index];
+			int input_index = InputManager.player_to_input_index[player_index];
 			foreach (Buttons buttons in commandList.buttons)
 			{
-				if (InputManager.gamepads[num].IsButtonDown(buttons))
+				if (InputManager.gamepads[input_index].IsButtonDown(buttons))
 				{
 					return false;
 				}
