@@ -936,30 +936,30 @@ namespace PELRILOR.Input
 			Vector2 left = InputManager.gamepads[InputManager.player_to_input_index[player_index]].ThumbSticks.Left;
 			if (left.Length() > InputManager.GamePadStickSensibility)
 			{
-				int num = 0;
-				float num2 = 0f;
-				float num3 = 0f;
+				int best_dir = 0;
+				float best_dot = 0f;
+				float best_dot4 = 0f;
 				for (int i = 1; i < 10; i++)
 				{
 					// dirs is laid out like a numeric keypad: index i-1 holds the vector for key
 					// i, so 8 is up (0,-1) and 3 is down-right. Entry 5 is the zero vector, whose
 					// dot product is 0, so it never beats the strictly positive best.
-					float num4 = Vector2.Dot(left, InputManager.dirs[i - 1]);
-					if (num4 > num2)
+					float dot = Vector2.Dot(left, InputManager.dirs[i - 1]);
+					if (dot > best_dot)
 					{
-						num = i;
-						num2 = num4;
+						best_dir = i;
+						best_dot = dot;
 					}
 					// Even keys 2, 4, 6 and 8 are the four straight directions. dir4max records
 					// the nearest of those alongside the eight-way result, for callers that need a
 					// four-way fallback.
-					if (i % 2 == 0 && num4 > num3)
+					if (i % 2 == 0 && dot > best_dot4)
 					{
 						InputManager.dir4max[player_index] = i;
-						num3 = num4;
+						best_dot4 = dot;
 					}
 				}
-				return num;
+				return best_dir;
 			}
 			// Keypad directions when the stick is idle: up plus left is 7, up plus right is 9,
 			// down plus left is 1, down plus right is 3. Up takes priority over down when both are
@@ -1011,18 +1011,18 @@ namespace PELRILOR.Input
 			Vector2 right = InputManager.gamepads[InputManager.player_to_input_index[player_index]].ThumbSticks.Right;
 			if (right.Length() > InputManager.GamePadStickSensibility)
 			{
-				int num = 0;
-				float num2 = 0f;
+				int best_dir = 0;
+				float best_dot = 0f;
 				for (int i = 1; i < 10; i++)
 				{
-					float num3 = Vector2.Dot(right, InputManager.dirs[i - 1]);
-					if (num3 > num2)
+					float dot = Vector2.Dot(right, InputManager.dirs[i - 1]);
+					if (dot > best_dot)
 					{
-						num = i;
-						num2 = num3;
+						best_dir = i;
+						best_dot = dot;
 					}
 				}
-				return num;
+				return best_dir;
 			}
 			return 0;
 		}
@@ -1092,19 +1092,19 @@ namespace PELRILOR.Input
 			}
 			for (int i = 0; i < InputManager.player_to_input_index.Length; i++)
 			{
-				int num = InputManager.player_to_input_index[i];
+				int input_index = InputManager.player_to_input_index[i];
 				// Vibration time counts down one per frame. The motor is stopped on the frame the
 				// count reaches 0 and re-asserted at the stored force on the frames before it.
-				if (num < InputManager.gampad_vibration_duration.Length && num >= 0 && InputManager.gampad_vibration_duration[num] > 0)
+				if (input_index < InputManager.gampad_vibration_duration.Length && input_index >= 0 && InputManager.gampad_vibration_duration[input_index] > 0)
 				{
-					InputManager.gampad_vibration_duration[num]--;
-					if (InputManager.gampad_vibration_duration[num] == 0)
+					InputManager.gampad_vibration_duration[input_index]--;
+					if (InputManager.gampad_vibration_duration[input_index] == 0)
 					{
-						GamePad.SetVibration(num, 0f, 0f);
+						GamePad.SetVibration(input_index, 0f, 0f);
 					}
 					else
 					{
-						GamePad.SetVibration(num, InputManager.gampad_vibration_force[num], InputManager.gampad_vibration_force[num]);
+						GamePad.SetVibration(input_index, InputManager.gampad_vibration_force[input_index], InputManager.gampad_vibration_force[input_index]);
 					}
 				}
 			}
@@ -1123,8 +1123,8 @@ namespace PELRILOR.Input
 					break;
 				case InputMode.VirtualGamepad_Hybrid:
 				{
-					int num2 = InputManager.input_to_gamepad_index[j];
-					GamePadState realState = InputManager.GamePadGetState(num2);
+					int gamepad_index = InputManager.input_to_gamepad_index[j];
+					GamePadState realState = InputManager.GamePadGetState(gamepad_index);
 					VirtualGamepad_Hybrid.Update();
 					GamePadState virtualState;
 					if (InputManager.hybridgamepad_deactivated)
@@ -1171,22 +1171,22 @@ namespace PELRILOR.Input
 				case InputMode.Gamepad:
 				case InputMode.MouseKeyboardGamepad:
 				{
-					int num3 = InputManager.input_to_gamepad_index[j];
+					int gamepad_index = InputManager.input_to_gamepad_index[j];
 					// Connection is compared against this slot's state from the previous frame, so
 					// the connect log, capability refresh and event run once per connect.
 					bool isConnected = refresh_old_gamepads ? InputManager.oldGamepads[j].IsConnected : InputManager.gamepads[j].IsConnected;
-					GamePadState gamePadState = InputManager.GamePadGetState(num3);
+					GamePadState gamePadState = InputManager.GamePadGetState(gamepad_index);
 					InputManager.gamepads[j] = InputManager.DeadZoneFix(gamePadState);
 					if (gamePadState.IsConnected)
 					{
 						if (!isConnected)
 						{
 							MyDebug.WriteLine(string.Format("GP:{0} CONNECTED", j), MyDebug.LogFlags.General);
-							InputManager.refreshGamePadCapabilities(num3);
+							InputManager.refreshGamePadCapabilities(gamepad_index);
 							Action<int> gamepadConnected = InputManager.GamepadConnected;
 							if (gamepadConnected != null)
 							{
-								gamepadConnected(num3);
+								gamepadConnected(gamepad_index);
 							}
 						}
 					}
@@ -1226,25 +1226,25 @@ namespace PELRILOR.Input
 
 		private static bool update_gamepad_operations(int input_index, ref bool break_operation)
 		{
-			Buttons buttons = InputManager.curr_buttons[input_index];
-			Buttons buttons2 = InputManager.gamepads[input_index].GetVirtualButtons();
+			Buttons previous_buttons = InputManager.curr_buttons[input_index];
+			Buttons current_buttons = InputManager.gamepads[input_index].GetVirtualButtons();
 			List<InputOperation>[] array = InputManager.handlers_by_input_and_type[input_index];
-			InputManager.curr_buttons[input_index] = buttons2;
+			InputManager.curr_buttons[input_index] = current_buttons;
 			// Held buttons that some registered operation listens to. Only these drive the
 			// auto-repeat pass below; if nothing held is monitored, that pass is skipped.
-			Buttons pressedMonitored = buttons2 & InputManager.monitored_buttons[input_index];
+			Buttons pressedMonitored = current_buttons & InputManager.monitored_buttons[input_index];
 			if (pressedMonitored != 0)
 			{
 				foreach (TriggerOperation triggerOperation in array[3])
 				{
-					if (triggerOperation.allow_repeat && (triggerOperation.buttons & pressedMonitored) != 0 && (triggerOperation.modbuttons & buttons2) == triggerOperation.modbuttons)
+					if (triggerOperation.allow_repeat && (triggerOperation.buttons & pressedMonitored) != 0 && (triggerOperation.modbuttons & current_buttons) == triggerOperation.modbuttons)
 					{
 						Command command = triggerOperation.commands.FirstOrDefault<Command>();
-						int num = Array.IndexOf<int>(InputManager.player_to_input_index, input_index);
+						int player_index = Array.IndexOf<int>(InputManager.player_to_input_index, input_index);
 						// The operation is keyed by input index, but the repeat counters are per
 						// player, so the input index is mapped back to the player that owns it.
 						// Without a matching player, IndexOf gives -1.
-						if (command != default(Command) && InputManager.repeat(num, command) && triggerOperation.Triggered())
+						if (command != default(Command) && InputManager.repeat(player_index, command) && triggerOperation.Triggered())
 						{
 							break_operation = true;
 							// With multiplayer_break unset, only this loop stops and the frame
@@ -1262,15 +1262,15 @@ namespace PELRILOR.Input
 			}
 			// Buttons whose state differs from the previous frame, in either direction. Only these
 			// can start a non-repeating trigger, so a held button fires once and not every frame.
-			Buttons buttons3 = buttons2 ^ buttons;
-			if (buttons3 != 0)
+			Buttons changed_buttons = current_buttons ^ previous_buttons;
+			if (changed_buttons != 0)
 			{
-				Buttons changedMonitored = buttons3 & InputManager.monitored_buttons[input_index];
+				Buttons changedMonitored = changed_buttons & InputManager.monitored_buttons[input_index];
 				if (changedMonitored != 0)
 				{
 					foreach (TriggerOperation triggerOperation2 in array[3])
 					{
-						if ((triggerOperation2.buttons & changedMonitored) != 0 && (triggerOperation2.buttons & buttons2) != 0 && (triggerOperation2.modbuttons & buttons2) == triggerOperation2.modbuttons && triggerOperation2.Triggered())
+						if ((triggerOperation2.buttons & changedMonitored) != 0 && (triggerOperation2.buttons & current_buttons) != 0 && (triggerOperation2.modbuttons & current_buttons) == triggerOperation2.modbuttons && triggerOperation2.Triggered())
 						{
 							break_operation = true;
 							if (!InputManager.multiplayer_break)
@@ -1285,27 +1285,27 @@ namespace PELRILOR.Input
 			}
 			foreach (MultiPurposeKeyOperation multiPurposeKeyOperation in array[8])
 			{
-				if ((multiPurposeKeyOperation.buttons & buttons2) != 0 && (multiPurposeKeyOperation.modbuttons & buttons2) == multiPurposeKeyOperation.modbuttons)
+				if ((multiPurposeKeyOperation.buttons & current_buttons) != 0 && (multiPurposeKeyOperation.modbuttons & current_buttons) == multiPurposeKeyOperation.modbuttons)
 				{
 					if (multiPurposeKeyOperation.process_press())
 					{
-						int num2 = -1;
+						int player_index = -1;
 						for (int j = 0; j < InputManager.player_to_input_index.Length; j++)
 						{
 							if (InputManager.player_to_input_index[j] == input_index)
 							{
-								num2 = j;
+								player_index = j;
 								break;
 							}
 						}
 						// After a multi-purpose press is handled, its player is put to sleep for
 						// 10 frames, which swallows the held button instead of letting other
 						// handlers react to it.
-						InputManager.sleep(num2, 10);
+						InputManager.sleep(player_index, 10);
 						return true;
 					}
 				}
-				else if ((multiPurposeKeyOperation.buttons & buttons2) == 0 && (multiPurposeKeyOperation.modbuttons & buttons2) == multiPurposeKeyOperation.modbuttons && multiPurposeKeyOperation.process_release())
+				else if ((multiPurposeKeyOperation.buttons & current_buttons) == 0 && (multiPurposeKeyOperation.modbuttons & current_buttons) == multiPurposeKeyOperation.modbuttons && multiPurposeKeyOperation.process_release())
 				{
 					return true;
 				}
@@ -1342,77 +1342,77 @@ namespace PELRILOR.Input
 
 		public static void rumbleOrNotify(int player_index, InputManager.NotificationType type)
 		{
-			int num;
-			float num2;
+			int duration_millisec;
+			float force;
 			switch (type)
 			{
 			case InputManager.NotificationType.Disabled:
 				return;
 			case InputManager.NotificationType.DamageToPlayer:
-				num = 300;
-				num2 = 0.75f;
+				duration_millisec = 300;
+				force = 0.75f;
 				break;
 			case InputManager.NotificationType.DamageToEnemy:
-				num = 400;
-				num2 = 0.75f;
+				duration_millisec = 400;
+				force = 0.75f;
 				break;
 			case InputManager.NotificationType.MultiplayerRequest:
-				num = 300;
-				num2 = 0.75f;
+				duration_millisec = 300;
+				force = 0.75f;
 				break;
 			case InputManager.NotificationType.CursorMove:
-				num = 120;
-				num2 = 0f;
+				duration_millisec = 120;
+				force = 0f;
 				break;
 			case InputManager.NotificationType.ActionPlayerWithWeapon:
-				num = 200;
-				num2 = 0.6f;
+				duration_millisec = 200;
+				force = 0.6f;
 				break;
 			case InputManager.NotificationType.TEST:
-				num = 300;
-				num2 = 0.75f;
+				duration_millisec = 300;
+				force = 0.75f;
 				break;
 			case InputManager.NotificationType.Rumble10:
-				num = 200;
-				num2 = 0.2f;
+				duration_millisec = 200;
+				force = 0.2f;
 				break;
 			case InputManager.NotificationType.Rumble20:
-				num = 350;
-				num2 = 0.4f;
+				duration_millisec = 350;
+				force = 0.4f;
 				break;
 			case InputManager.NotificationType.Rumble30:
-				num = 450;
-				num2 = 0.65f;
+				duration_millisec = 450;
+				force = 0.65f;
 				break;
 			case InputManager.NotificationType.Rumble40:
-				num = 600;
-				num2 = 0.9f;
+				duration_millisec = 600;
+				force = 0.9f;
 				break;
 			case InputManager.NotificationType.Rumble_NUAI01:
-				num = 650;
-				num2 = 0.8f;
+				duration_millisec = 650;
+				force = 0.8f;
 				break;
 			case InputManager.NotificationType.Rumble_NUAI02:
-				num = 6000;
-				num2 = 1f;
+				duration_millisec = 6000;
+				force = 1f;
 				break;
 			case InputManager.NotificationType.STOP:
-				num = 0;
-				num2 = 0f;
+				duration_millisec = 0;
+				force = 0f;
 				break;
 			default:
-				num = 750;
-				num2 = 0.5f;
+				duration_millisec = 750;
+				force = 0.5f;
 				break;
 			}
 			// Any positive force starts a rumble. A zero force only calls rumble when the duration
 			// is also 0, as for STOP; CursorMove, with force 0 and duration 120, does nothing.
-			if (num2 > 0f)
+			if (force > 0f)
 			{
-				InputManager.rumble(player_index, num, num2);
+				InputManager.rumble(player_index, duration_millisec, force);
 				return;
 			}
-			if (num == 0)
+			if (duration_millisec == 0)
 			{
 				InputManager.rumble(player_index, 0, 0f);
 			}
