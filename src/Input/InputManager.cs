@@ -224,11 +224,11 @@ namespace PELRILOR.Input
 				// snapshot is re-added.
 				InputManager.DetachAllHandlersFrom(pause_owner, player_index, false);
 				InputManager.registered_handlers.Remove(pause_owner);
-				object obj;
-				if (InputManager.paused_handlers.TryGetValue(pause_owner, out obj))
+				object paused;
+				if (InputManager.paused_handlers.TryGetValue(pause_owner, out paused))
 				{
-					List<KeyValuePair<object, List<InputOperation>>> list = (List<KeyValuePair<object, List<InputOperation>>>)obj;
-					foreach (KeyValuePair<object, List<InputOperation>> keyValuePair in list)
+					List<KeyValuePair<object, List<InputOperation>>> snapshot = (List<KeyValuePair<object, List<InputOperation>>>)paused;
+					foreach (KeyValuePair<object, List<InputOperation>> keyValuePair in snapshot)
 					{
 						using (List<InputOperation>.Enumerator enumerator2 = keyValuePair.Value.GetEnumerator())
 						{
@@ -325,12 +325,12 @@ namespace PELRILOR.Input
 			}
 			if (InputManager.paused_handlers != null)
 			{
-				foreach (object obj in InputManager.paused_handlers.Values)
+				foreach (object paused in InputManager.paused_handlers.Values)
 				{
-					List<KeyValuePair<object, List<InputOperation>>> list2 = (List<KeyValuePair<object, List<InputOperation>>>)obj;
-					if (list2 != null)
+					List<KeyValuePair<object, List<InputOperation>>> snapshot = (List<KeyValuePair<object, List<InputOperation>>>)paused;
+					if (snapshot != null)
 					{
-						foreach (KeyValuePair<object, List<InputOperation>> keyValuePair in list2)
+						foreach (KeyValuePair<object, List<InputOperation>> keyValuePair in snapshot)
 						{
 							List<InputOperation> value = keyValuePair.Value;
 							if (value != null)
@@ -345,7 +345,7 @@ namespace PELRILOR.Input
 								value.Clear();
 							}
 						}
-						list2.Clear();
+						snapshot.Clear();
 					}
 				}
 				InputManager.paused_handlers.Clear();
@@ -1859,10 +1859,10 @@ namespace PELRILOR.Input
 				{
 					InputManager.onFavoriteInputModeChanged(0, InputMode.Keyboard);
 				}
-				List<InputOperation> list = array[2];
-				if (list.Count > 0)
+				List<InputOperation> double_click_handlers = array[2];
+				if (double_click_handlers.Count > 0)
 				{
-					foreach (DoubleClickOperation doubleClickOperation in from x in (from x in list
+					foreach (DoubleClickOperation doubleClickOperation in from x in (from x in double_click_handlers
 					select x as DoubleClickOperation)
 					where x != null && x.MouseValid && x.MouseButtonValid == mouseButton
 					select x)
@@ -1873,10 +1873,10 @@ namespace PELRILOR.Input
 						}
 					}
 				}
-				List<InputOperation> list2 = array[5];
-				if (list2.Count > 0)
+				List<InputOperation> click_handlers = array[5];
+				if (click_handlers.Count > 0)
 				{
-					foreach (ClickOperation clickOperation in from x in (from x in list2
+					foreach (ClickOperation clickOperation in from x in (from x in click_handlers
 					select x as ClickOperation)
 					where x != null && x.MouseValid && x.MouseButtonValid == mouseButton
 					select x)
@@ -1891,10 +1891,10 @@ namespace PELRILOR.Input
 					}
 				}
 			}
-			List<InputOperation> list3 = array[1];
-			if (list3.Count > 0)
+			List<InputOperation> drag_handlers = array[1];
+			if (drag_handlers.Count > 0)
 			{
-				foreach (DragOperation dragOperation in from x in (from x in list3
+				foreach (DragOperation dragOperation in from x in (from x in drag_handlers
 				select x as DragOperation)
 				where x != null && x.MouseValid && x.MouseButtonValid == mouseButton
 				select x)
@@ -2317,10 +2317,10 @@ namespace PELRILOR.Input
 			List<InputOperation>[] array = InputManager.handlers_by_input_and_type[0];
 			if (flag)
 			{
-				List<InputOperation> list = array[2];
-				if (list.Count > 0)
+				List<InputOperation> double_click_handlers = array[2];
+				if (double_click_handlers.Count > 0)
 				{
-					foreach (DoubleClickOperation doubleClickOperation in from x in (from x in list
+					foreach (DoubleClickOperation doubleClickOperation in from x in (from x in double_click_handlers
 					select x as DoubleClickOperation)
 					where x != null && x.TouchValid
 					select x)
@@ -2331,10 +2331,10 @@ namespace PELRILOR.Input
 						}
 					}
 				}
-				List<InputOperation> list2 = array[5];
-				if (list2.Count > 0)
+				List<InputOperation> click_handlers = array[5];
+				if (click_handlers.Count > 0)
 				{
-					foreach (ClickOperation clickOperation in from x in (from x in list2
+					foreach (ClickOperation clickOperation in from x in (from x in click_handlers
 					select x as ClickOperation)
 					where x != null && x.TouchValid && x.MouseButtonValid == 0
 					select x)
@@ -2346,10 +2346,10 @@ namespace PELRILOR.Input
 					}
 				}
 			}
-			List<InputOperation> list3 = array[1];
-			if (list3.Count > 0)
+			List<InputOperation> drag_handlers = array[1];
+			if (drag_handlers.Count > 0)
 			{
-				foreach (DragOperation dragOperation in from x in (from x in list3
+				foreach (DragOperation dragOperation in from x in (from x in drag_handlers
 				select x as DragOperation)
 				where x != null && x.TouchValid && x.MouseButtonValid == 0
 				select x)
