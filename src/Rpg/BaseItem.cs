@@ -521,18 +521,18 @@ namespace PELRILOR.Rpg
 						case FeatureCode.DAMAGE_REDUCTION:
 							// DAMAGE_REDUCTION names come from the params table offset by 18. For
 							// example, data_id 2 reads params[20].
-							return $"{DataBase.system.terms.@params[18 + (int)data_id].name.localization} {((value > 0) ? "+" : "")}{value}";
+							return $"{DataBase.system.terms.@params[18 + data_id].name.localization} {((value > 0) ? "+" : "")}{value}";
 
 						case FeatureCode.PARAM:
-							return $"{DataBase.system.terms.@params[(int)data_id].name.localization} {((value > 0) ? "+" : "")}{value}";
+							return $"{DataBase.system.terms.@params[data_id].name.localization} {((value > 0) ? "+" : "")}{value}";
 
 						case FeatureCode.XPARAM:
 							// Ratio values are shown as percentages: 0.15 gives "+15%", and
 							// negative values keep their own minus sign.
-							return $"{DataBase.system.terms.xparams[(int)data_id].name.localization} {((value > 0) ? "+" : "")}{(int)Math.Round(value * 100)}%";
+							return $"{DataBase.system.terms.xparams[data_id].name.localization} {((value > 0) ? "+" : "")}{(int)Math.Round(value * 100)}%";
 
 						case FeatureCode.SPARAM:
-							return $"{DataBase.system.terms.sparams[(int)data_id].name.localization} {((value > 0) ? "+" : "")}{(int)Math.Round(value * 100)}%";
+							return $"{DataBase.system.terms.sparams[data_id].name.localization} {((value > 0) ? "+" : "")}{(int)Math.Round(value * 100)}%";
 
 						case FeatureCode.CONDITIONAL_PARAM:
 							// For conditional features, value2 holds the tag index that the bonus
@@ -575,10 +575,10 @@ namespace PELRILOR.Rpg
 				switch (code)
 				{
 					case FeatureCode.DAMAGE_REDUCTION:
-						return $"{DataBase.system.terms.@params[18 + (int)data_id].ToStringEx(false)}: {value}";
+						return $"{DataBase.system.terms.@params[18 + data_id].ToStringEx(false)}: {value}";
 
 					case FeatureCode.DEBUFF_RATE:
-						return $"Debuff Rate - {DataBase.system.terms.@params[(int)data_id].ToStringEx(false)}: {(int)Math.Round(value * 100)}%";
+						return $"Debuff Rate - {DataBase.system.terms.@params[data_id].ToStringEx(false)}: {(int)Math.Round(value * 100)}%";
 
 					case FeatureCode.STATE_RATE:
 						return $"{Vocab.get("features_state_rate")}: {DataBase.states[data_id].ToStringEx(ListDisplayMode.IconColoredName)}: {(100 - (int)Math.Round(value * 100))}%";
@@ -615,13 +615,13 @@ namespace PELRILOR.Rpg
 							string.Format(Vocab.get("features_periodic_skill_format3"), DataBase.skills[data_id].ToStringEx(ListDisplayMode.IconColoredName), value_int, value2_int);
 
 					case FeatureCode.PARAM:
-						return $"{DataBase.system.terms.@params[(int)data_id].ToStringEx(false)} {((value > 0) ? "+" : "")}{value}";
+						return $"{DataBase.system.terms.@params[data_id].ToStringEx(false)} {((value > 0) ? "+" : "")}{value}";
 
 					case FeatureCode.XPARAM:
-						return $"{DataBase.system.terms.xparams[(int)data_id].ToStringEx(false)} {((value > 0) ? "+" : "")}{(int)Math.Round(value * 100)}%";
+						return $"{DataBase.system.terms.xparams[data_id].ToStringEx(false)} {((value > 0) ? "+" : "")}{(int)Math.Round(value * 100)}%";
 
 					case FeatureCode.SPARAM:
-						return $"{DataBase.system.terms.sparams[(int)data_id].ToStringEx(false)} {((value > 0) ? "+" : "")}{(int)Math.Round(value * 100)}%";
+						return $"{DataBase.system.terms.sparams[data_id].ToStringEx(false)} {((value > 0) ? "+" : "")}{(int)Math.Round(value * 100)}%";
 
 					case FeatureCode.CONDITIONAL_PARAM:
 						return string.Format(Vocab.get("features_cond_format3"), DataBase.system.terms.@params[data_id].ToStringEx(true), (value > 0 ? "+" : "") + value, DataBase.system.terms.it_tags[(int)value2].ToStringEx(true));

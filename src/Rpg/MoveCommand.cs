@@ -298,42 +298,42 @@ namespace PELRILOR.Rpg
                 if (v is int)
                 {
                     ints.Add((int)v);
-                    types[index] = (int)0;
+                    types[index] = 0;
                 }
                 else if (v is long)
                 {
                     int64s.Add((long)v);
-                    types[index] = (int)1;
+                    types[index] = 1;
                 }
                 else if (v is string)
                 {
                     strings.Add((string)v);
-                    types[index] = (int)2;
+                    types[index] = 2;
                 }
                 else if (v is bool)
                 {
                     bools.Add((bool)v);
-                    types[index] = (int)3;
+                    types[index] = 3;
                 }
                 else if (v is SE)
                 {
                     sEs.Add(v as SE);
-                    types[index] = (int)4;
+                    types[index] = 4;
                 }
                 else if (v is BGM)
                 {
                     bGMs.Add((BGM)v);
-                    types[index] = (int)5;
+                    types[index] = 5;
                 }
                 else if (v is MoveCommand)
                 {
                     moveCommands.Add(v as MoveCommand);
-                    types[index] = (int)6;
+                    types[index] = 6;
                 }
                 else if (v is MoveRoute)
                 {
                     moveRoutes.Add(v as MoveRoute);
-                    types[index] = (int)7;
+                    types[index] = 7;
                 }
                 else
                 {

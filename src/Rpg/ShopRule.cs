@@ -71,7 +71,7 @@ namespace PELRILOR.Rpg {
             bw.Write((int)code);
             // The field order here must match binary_read; there is no version check, so every
             // rule is always 20 bytes.
-            bw.Write((int)data_id);
+            bw.Write(data_id);
             bw.Write(value1);
             bw.Write(value2);
             bw.Write(value3);
