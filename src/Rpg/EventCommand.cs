@@ -2474,22 +2474,22 @@ namespace PELRILOR.Rpg
 		/// to p; otherwise the pair names a variable of that kind.
 		/// </summary>
 		private string get_list_or_variable(int v1, int v2, Func<int, string> p) {
-			int par3 = (int)parameters[v1];
-			int par4 = (int)parameters[v2];
-			if (par3 < 0) {
-				return p(par4);
+			int kind = (int)parameters[v1];
+			int value = (int)parameters[v2];
+			if (kind < 0) {
+				return p(value);
 			} else {
-				return DataBase.system.make_var_name(par3, par4, true);
+				return DataBase.system.make_var_name(kind, value, true);
 			}
 		}
 
 		private string get_list_or_variable(int v1, int v2, IListItem[] p) {
-			int par3 = (int)parameters[v1];
-			int par4 = (int)parameters[v2];
-			if (par3 < 0) {
-				return p[par4].ToStringEx();
+			int kind = (int)parameters[v1];
+			int value = (int)parameters[v2];
+			if (kind < 0) {
+				return p[value].ToStringEx();
 			} else {
-				return string.Format("[{0}]", DataBase.system.make_var_name(par3, par4, true));
+				return string.Format("[{0}]", DataBase.system.make_var_name(kind, value, true));
 			}
 		}
 
@@ -2498,12 +2498,12 @@ namespace PELRILOR.Rpg
 		/// other kind prints the bracketed variable name.
 		/// </summary>
 		private string get_int_or_variable(int v1, int v2) {
-			int par3 = (int)parameters[v1];
-			int par4 = (int)parameters[v2];
-			if (par3 < 0) {
-				return par4.ToString();
+			int kind = (int)parameters[v1];
+			int value = (int)parameters[v2];
+			if (kind < 0) {
+				return value.ToString();
 			} else {
-				return string.Format("[{0}]", DataBase.system.make_var_name(par3, par4, true));
+				return string.Format("[{0}]", DataBase.system.make_var_name(kind, value, true));
 			}
 		}
 
