@@ -1708,8 +1708,7 @@ namespace PELRILOR.Input
 
 		private static bool keyboardTrigger(int controller_index, CommandList controls)
 		{
-			bool result = false;
-			return result;
+			return false;
 		}
 
 		private static bool keyboardRelease(int controller_index, CommandList controls)
@@ -1719,12 +1718,11 @@ namespace PELRILOR.Input
 
 		public static bool keyboardTrigger(int controller_index, Keys key)
 		{
-			bool flag = false;
 			if (InputManager._sleeping[controller_index] > 0)
 			{
 				return false;
 			}
-			return flag;
+			return false;
 		}
 
 		private static bool keyboardPress(int controller_index, CommandList controls)

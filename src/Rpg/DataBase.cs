@@ -162,8 +162,7 @@ namespace PELRILOR.Rpg
             default: return null;
             case ItemType.skill: return skills[id];
             case ItemType.item:
-               var v = all_items[id];
-               return v;
+               return all_items[id];
             case ItemType.weapon: return weapons[id];
             case ItemType.armor: return armors[id];
          }
@@ -679,8 +678,7 @@ namespace PELRILOR.Rpg
       /// </summary>
       public static int getUnitPrice(BaseItem baseItem, CraftedProperties crafted_properties, bool isUnbreakableMode)
       {
-         int price = (int)getUnitPriceInternal(baseItem, crafted_properties, isUnbreakableMode, 10);
-         return price;
+         return (int)getUnitPriceInternal(baseItem, crafted_properties, isUnbreakableMode, 10);
       }
 
       /// <summary>

@@ -515,8 +515,7 @@ namespace PELRILOR.Rpg
                     }
                 }
 
-                string myString = string.Format(commandDescriptor.toStringFormat, paramsO.ToArray());
-                return myString;
+                return string.Format(commandDescriptor.toStringFormat, paramsO.ToArray());
             }
             return ((Code)code).ToString().ToSpacedCamelCase();
         }
