@@ -83,8 +83,8 @@ namespace PELRILOR.Input
 				}
 				// Operations are filed by their own input index and by type. The type's integer
 				// value must be below 10, the size of each per-input array.
-				List<InputOperation>[] array = InputManager.handlers_by_input_and_type[operation.input_index];
-				array[(int)operation.type].Add(operation);
+				List<InputOperation>[] handlers_by_type = InputManager.handlers_by_input_and_type[operation.input_index];
+				handlers_by_type[(int)operation.type].Add(operation);
 				switch (operation.type)
 				{
 				case OperationType.Trigger:
@@ -135,7 +135,7 @@ namespace PELRILOR.Input
 			object lockHandlers = InputManager.LockHandlers;
 			lock (lockHandlers)
 			{
-				List<InputOperation>[] array = InputManager.handlers_by_input_and_type[input_index];
+				List<InputOperation>[] handlers_by_type = InputManager.handlers_by_input_and_type[input_index];
 				List<InputOperation> list;
 				if (InputManager.registered_handlers.TryGetValue(owner, out list))
 				{
@@ -168,7 +168,7 @@ namespace PELRILOR.Input
 							InputManager.monitored_buttons[multiPurposeKeyOperation.input_index] &= ~multiPurposeKeyOperation.buttons;
 							InputManager.monitored_backbutton &= !multiPurposeKeyOperation.backbutton;
 						}
-						array[(int)inputOperation.type].Remove(inputOperation);
+						handlers_by_type[(int)inputOperation.type].Remove(inputOperation);
 						if (dispose && inputOperation.Disposable)
 						{
 							inputOperation.Dispose();
@@ -655,18 +655,18 @@ namespace PELRILOR.Input
 			}
 			// Mouse, then touch, then gamepad. The first source whose handler consumes the input
 			// stops the later ones for this frame.
-			bool flag = false;
-			if (!flag)
+			bool handled = false;
+			if (!handled)
 			{
-				flag = InputManager.Update_Mouse();
+				handled = InputManager.Update_Mouse();
 			}
-			if (!flag)
+			if (!handled)
 			{
-				flag = InputManager.Update_Touch();
+				handled = InputManager.Update_Touch();
 			}
-			if (!flag)
+			if (!handled)
 			{
-				flag = InputManager.Update_Gamepad(true);
+				handled = InputManager.Update_Gamepad(true);
 			}
 			// The sleep value works as a state. Above 0, inputs are wiped each frame while it
 			// counts down. At 0 it becomes -1, and every command is marked as already triggered.
@@ -1108,7 +1108,7 @@ namespace PELRILOR.Input
 					}
 				}
 			}
-			bool flag = false;
+			bool handled = false;
 			for (int j = 0; j < MultiplayerSettings.maxPlayers; j++)
 			{
 				InputMode inputMode = InputManager.player_to_input_mode[j];
@@ -1201,12 +1201,12 @@ namespace PELRILOR.Input
 				}
 				// Handlers are dispatched right after each slot is refreshed. A true result stops
 				// polling the remaining slots this frame.
-				if (InputManager.update_gamepad_operations(j, ref flag))
+				if (InputManager.update_gamepad_operations(j, ref handled))
 				{
 					return true;
 				}
 			}
-			return flag;
+			return handled;
 		}
 
 		private static void RestoreDirectTouchInteractionPause()
@@ -1228,14 +1228,14 @@ namespace PELRILOR.Input
 		{
 			Buttons previous_buttons = InputManager.curr_buttons[input_index];
 			Buttons current_buttons = InputManager.gamepads[input_index].GetVirtualButtons();
-			List<InputOperation>[] array = InputManager.handlers_by_input_and_type[input_index];
+			List<InputOperation>[] handlers_by_type = InputManager.handlers_by_input_and_type[input_index];
 			InputManager.curr_buttons[input_index] = current_buttons;
 			// Held buttons that some registered operation listens to. Only these drive the
 			// auto-repeat pass below; if nothing held is monitored, that pass is skipped.
 			Buttons pressedMonitored = current_buttons & InputManager.monitored_buttons[input_index];
 			if (pressedMonitored != 0)
 			{
-				foreach (TriggerOperation triggerOperation in array[3])
+				foreach (TriggerOperation triggerOperation in handlers_by_type[3])
 				{
 					if (triggerOperation.allow_repeat && (triggerOperation.buttons & pressedMonitored) != 0 && (triggerOperation.modbuttons & current_buttons) == triggerOperation.modbuttons)
 					{
@@ -1268,7 +1268,7 @@ namespace PELRILOR.Input
 				Buttons changedMonitored = changed_buttons & InputManager.monitored_buttons[input_index];
 				if (changedMonitored != 0)
 				{
-					foreach (TriggerOperation triggerOperation2 in array[3])
+					foreach (TriggerOperation triggerOperation2 in handlers_by_type[3])
 					{
 						if ((triggerOperation2.buttons & changedMonitored) != 0 && (triggerOperation2.buttons & current_buttons) != 0 && (triggerOperation2.modbuttons & current_buttons) == triggerOperation2.modbuttons && triggerOperation2.Triggered())
 						{
@@ -1283,7 +1283,7 @@ namespace PELRILOR.Input
 					}
 				}
 			}
-			foreach (MultiPurposeKeyOperation multiPurposeKeyOperation in array[8])
+			foreach (MultiPurposeKeyOperation multiPurposeKeyOperation in handlers_by_type[8])
 			{
 				if ((multiPurposeKeyOperation.buttons & current_buttons) != 0 && (multiPurposeKeyOperation.modbuttons & current_buttons) == multiPurposeKeyOperation.modbuttons)
 				{
@@ -1641,12 +1641,12 @@ namespace PELRILOR.Input
 
 		private static bool update_keyboard_operations()
 		{
-			List<InputOperation>[] array = InputManager.handlers_by_input_and_type[0];
+			List<InputOperation>[] handlers_by_type = InputManager.handlers_by_input_and_type[0];
 			foreach (Keys keys in InputManager.monitored_hotkeys)
 			{
 				if (InputManager.keyPress(keys))
 				{
-					foreach (HotkeyOperation hotkeyOperation in array[4])
+					foreach (HotkeyOperation hotkeyOperation in handlers_by_type[4])
 					{
 						if (hotkeyOperation.modifier1 == keys && (hotkeyOperation.modifier2 == Keys.None || !InputManager.keyboard.IsKeyUp(hotkeyOperation.modifier2)) && InputManager.keyboard.IsKeyDown(hotkeyOperation.key) && InputManager.oldKeyboard.IsKeyUp(hotkeyOperation.key) && hotkeyOperation.Execute())
 						{
@@ -1661,7 +1661,7 @@ namespace PELRILOR.Input
 				{
 					if (InputManager.keyboard.IsKeyDown(keys2))
 					{
-						foreach (InputOperation inputOperation in array[3])
+						foreach (InputOperation inputOperation in handlers_by_type[3])
 						{
 							TriggerOperation triggerOperation = (TriggerOperation)inputOperation;
 							if (triggerOperation.allow_repeat && triggerOperation.keys.Contains(keys2))
@@ -1684,7 +1684,7 @@ namespace PELRILOR.Input
 						}
 						if (InputManager.oldKeyboard.IsKeyUp(keys2))
 						{
-							foreach (InputOperation inputOperation2 in array[3])
+							foreach (InputOperation inputOperation2 in handlers_by_type[3])
 							{
 								TriggerOperation triggerOperation2 = (TriggerOperation)inputOperation2;
 								if (triggerOperation2.keys.Contains(keys2))
@@ -1774,44 +1774,44 @@ namespace PELRILOR.Input
 				return false;
 			}
 			InputManager.mouse_game_position = Vector2.Transform(new Vector2((float)InputManager.mouse.X, (float)InputManager.mouse.Y), InputManager.window_to_game_transform);
-			bool flag = false;
+			bool handled = false;
 			if (InputManager.mouse.LeftButton == ButtonState.Pressed)
 			{
 				if (InputManager.handle_mouse_click(0, InputManager.oldMouse.LeftButton == ButtonState.Released))
 				{
-					flag = true;
+					handled = true;
 				}
 			}
 			else if (InputManager.oldMouse.LeftButton == ButtonState.Pressed && InputManager.handle_mouse_released(0))
 			{
-				flag = true;
+				handled = true;
 			}
 			// The right button is checked only when the left button did not consume input.
-			if (!flag && InputManager.mouse.RightButton == ButtonState.Pressed)
+			if (!handled && InputManager.mouse.RightButton == ButtonState.Pressed)
 			{
 				if (InputManager.handle_mouse_click(1, InputManager.oldMouse.RightButton == ButtonState.Released))
 				{
-					flag = true;
+					handled = true;
 				}
 			}
 			else if (InputManager.oldMouse.RightButton == ButtonState.Pressed && InputManager.handle_mouse_released(1))
 			{
-				flag = true;
+				handled = true;
 			}
-			if (!flag)
+			if (!handled)
 			{
 				InputManager.handle_mouse_hover();
 			}
-			return flag;
+			return handled;
 		}
 
 		private static void handle_mouse_hover()
 		{
-			List<InputOperation>[] array = InputManager.handlers_by_input_and_type[0];
-			List<InputOperation> list = array[6];
-			if (list.Count > 0)
+			List<InputOperation>[] handlers_by_type = InputManager.handlers_by_input_and_type[0];
+			List<InputOperation> hover_handlers = handlers_by_type[6];
+			if (hover_handlers.Count > 0)
 			{
-				foreach (HoverOperation hoverOperation in from x in (from x in list
+				foreach (HoverOperation hoverOperation in from x in (from x in hover_handlers
 				select x as HoverOperation)
 				where x != null
 				select x)
@@ -1831,33 +1831,33 @@ namespace PELRILOR.Input
 
 		private static bool handle_mouse_released(int mouseButton)
 		{
-			List<InputOperation>[] array = InputManager.handlers_by_input_and_type[0];
-			List<InputOperation> list = array[1];
-			if (list.Count > 0)
+			List<InputOperation>[] handlers_by_type = InputManager.handlers_by_input_and_type[0];
+			List<InputOperation> drag_handlers = handlers_by_type[1];
+			if (drag_handlers.Count > 0)
 			{
-				bool flag = false;
-				foreach (DragOperation dragOperation in list.Select((InputOperation x) => x as DragOperation).Where((DragOperation x) => x.MouseValid && x.MouseButtonValid == mouseButton))
+				bool handled = false;
+				foreach (DragOperation dragOperation in drag_handlers.Select((InputOperation x) => x as DragOperation).Where((DragOperation x) => x.MouseValid && x.MouseButtonValid == mouseButton))
 				{
 					if (dragOperation.Running && dragOperation.Stop())
 					{
-						flag = true;
+						handled = true;
 					}
 				}
-				return flag;
+				return handled;
 			}
 			return false;
 		}
 
 		private static bool handle_mouse_click(int mouseButton, bool new_press)
 		{
-			List<InputOperation>[] array = InputManager.handlers_by_input_and_type[0];
+			List<InputOperation>[] handlers_by_type = InputManager.handlers_by_input_and_type[0];
 			if (new_press)
 			{
 				if (!InputManager.testing_touch)
 				{
 					InputManager.onFavoriteInputModeChanged(0, InputMode.Keyboard);
 				}
-				List<InputOperation> double_click_handlers = array[2];
+				List<InputOperation> double_click_handlers = handlers_by_type[2];
 				if (double_click_handlers.Count > 0)
 				{
 					foreach (DoubleClickOperation doubleClickOperation in from x in (from x in double_click_handlers
@@ -1871,7 +1871,7 @@ namespace PELRILOR.Input
 						}
 					}
 				}
-				List<InputOperation> click_handlers = array[5];
+				List<InputOperation> click_handlers = handlers_by_type[5];
 				if (click_handlers.Count > 0)
 				{
 					foreach (ClickOperation clickOperation in from x in (from x in click_handlers
@@ -1889,7 +1889,7 @@ namespace PELRILOR.Input
 					}
 				}
 			}
-			List<InputOperation> drag_handlers = array[1];
+			List<InputOperation> drag_handlers = handlers_by_type[1];
 			if (drag_handlers.Count > 0)
 			{
 				foreach (DragOperation dragOperation in from x in (from x in drag_handlers
@@ -2005,23 +2005,23 @@ namespace PELRILOR.Input
 			{
 				return false;
 			}
-			bool flag = false;
+			bool handled = false;
 			foreach (TouchLocation touchLocation in InputManager.GetGameSpaceTouches())
 			{
 				if (touchLocation.State == TouchLocationState.Pressed || touchLocation.State == TouchLocationState.Moved)
 				{
 					if (InputManager.handle_touch_pressed(touchLocation))
 					{
-						flag = true;
+						handled = true;
 					}
 				}
 				else if (touchLocation.State == TouchLocationState.Released && InputManager.handle_touch_released(touchLocation))
 				{
-					flag = true;
+					handled = true;
 				}
 				// When a handler consumes a touch, the current list is emptied. game_space_touches
 				// then shows nothing this frame, so other code does not react to the same touch.
-				if (flag)
+				if (handled)
 				{
 					InputManager._game_space_touches.Clear();
 					return true;
@@ -2286,21 +2286,21 @@ namespace PELRILOR.Input
 		private static bool handle_touch_released(TouchLocation touch)
 		{
 			InputManager.onFavoriteInputModeChanged(0, InputMode.VirtualGamepad_Hybrid);
-			List<InputOperation>[] array = InputManager.handlers_by_input_and_type[0];
-			List<InputOperation> list = array[1];
-			if (list.Count > 0)
+			List<InputOperation>[] handlers_by_type = InputManager.handlers_by_input_and_type[0];
+			List<InputOperation> drag_handlers = handlers_by_type[1];
+			if (drag_handlers.Count > 0)
 			{
-				bool flag = false;
+				bool handled = false;
 				// Touch release stops only running drags for touch button 0 and reports whether
 				// any of them consumed it.
-				foreach (DragOperation dragOperation in list.Select((InputOperation x) => x as DragOperation).Where((DragOperation x) => x.TouchValid && x.MouseButtonValid == 0))
+				foreach (DragOperation dragOperation in drag_handlers.Select((InputOperation x) => x as DragOperation).Where((DragOperation x) => x.TouchValid && x.MouseButtonValid == 0))
 				{
 					if (dragOperation.Running && dragOperation.Stop())
 					{
-						flag = true;
+						handled = true;
 					}
 				}
-				return flag;
+				return handled;
 			}
 			return false;
 		}
@@ -2311,11 +2311,11 @@ namespace PELRILOR.Input
 			// Invalid, which marks a new press. Only new presses may click or double-click; drags
 			// run on every frame.
 			TouchLocation touchLocation = InputManager.old_screen_space_touches.FirstOrDefault((TouchLocation x) => x.Id == touch.Id);
-			bool flag = touchLocation.State == TouchLocationState.Invalid;
-			List<InputOperation>[] array = InputManager.handlers_by_input_and_type[0];
-			if (flag)
+			bool new_press = touchLocation.State == TouchLocationState.Invalid;
+			List<InputOperation>[] handlers_by_type = InputManager.handlers_by_input_and_type[0];
+			if (new_press)
 			{
-				List<InputOperation> double_click_handlers = array[2];
+				List<InputOperation> double_click_handlers = handlers_by_type[2];
 				if (double_click_handlers.Count > 0)
 				{
 					foreach (DoubleClickOperation doubleClickOperation in from x in (from x in double_click_handlers
@@ -2329,7 +2329,7 @@ namespace PELRILOR.Input
 						}
 					}
 				}
-				List<InputOperation> click_handlers = array[5];
+				List<InputOperation> click_handlers = handlers_by_type[5];
 				if (click_handlers.Count > 0)
 				{
 					foreach (ClickOperation clickOperation in from x in (from x in click_handlers
@@ -2344,7 +2344,7 @@ namespace PELRILOR.Input
 					}
 				}
 			}
-			List<InputOperation> drag_handlers = array[1];
+			List<InputOperation> drag_handlers = handlers_by_type[1];
 			if (drag_handlers.Count > 0)
 			{
 				foreach (DragOperation dragOperation in from x in (from x in drag_handlers
