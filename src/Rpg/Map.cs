@@ -1466,16 +1466,16 @@ namespace PELRILOR.Rpg
                     {
                         int template_id = tuple.template_id;
 
-                        var pppp = events.Values.Where(eve => eve.x == point.X && eve.y == point.Y).ToList();
+                        var cell_events = events.Values.Where(eve => eve.x == point.X && eve.y == point.Y).ToList();
                         // Template 0 erases the existing events at this cell's placement heights
                         // instead of adding one.
                         if (template_id == 0)
                         {
-                            var ppp = pppp.Where(eve => eve.z == offset_z || eve.z == -1 || eve.z == offset_z + tuple.z)
+                            var height_events = cell_events.Where(eve => eve.z == offset_z || eve.z == -1 || eve.z == offset_z + tuple.z)
                                 .ToList();
-                            if (ppp.Count > 0)
+                            if (height_events.Count > 0)
                             {
-                                foreach (var eve in ppp)
+                                foreach (var eve in height_events)
                                 {
                                     destmap.remove_event(eve.id);
                                 }
@@ -1518,10 +1518,10 @@ namespace PELRILOR.Rpg
                         // template. A template with no pages replaces all of them.
                         if (delta.Length() == 0 && data_negative)
                         {
-                            var ppp = pppp.Where(eve => eve.z == eventimp.z || eve.z == -1).ToList();
-                            if (ppp.Count > 0)
+                            var height_events = cell_events.Where(eve => eve.z == eventimp.z || eve.z == -1).ToList();
+                            if (height_events.Count > 0)
                             {
-                                foreach (var eve in ppp.ToArray())
+                                foreach (var eve in height_events.ToArray())
                                 {
                                     if (DataBase.event_templates[eventimp.template_id].pages.Length == 0 ||
                                         DataBase.event_templates[eve.template_id].pages[0].priority_type ==
