@@ -78,9 +78,9 @@ namespace PELRILOR.Rpg
             face_name = br.ReadString();
             face_index = br.ReadInt32();
             // Count prefix for equips, matching equips.Count written first by binary_write.
-            int a = br.ReadInt32();
-            equips = new RList<int>(a);
-            for (int i = 0; i < a; i++)
+            int equip_count = br.ReadInt32();
+            equips = new RList<int>(equip_count);
+            for (int i = 0; i < equip_count; i++)
             {
                 equips.Add(br.ReadInt32());
             }

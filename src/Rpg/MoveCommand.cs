@@ -526,14 +526,14 @@ namespace PELRILOR.Rpg
         /// </summary>
         private string get_int_or_variable(int v1, int v2)
         {
-            int f = (int)parameters[v1];
-            int s = (int)parameters[v2];
+            int kind = (int)parameters[v1];
+            int value = (int)parameters[v2];
 
-            if (f < 0)
+            if (kind < 0)
             {
-                return s.ToString();
+                return value.ToString();
             }
-            return string.Format("[{0}]", DataBase.system.make_var_name(f, s));
+            return string.Format("[{0}]", DataBase.system.make_var_name(kind, value));
         }
 
         public int get_parameter(int index)
