@@ -769,17 +769,17 @@ namespace PELRILOR.Input
 
 		private static void CreateCrashButton()
 		{
-			float num = 50f;
-			int num2 = (int)num;
-			InputManager.ButtonCrashDestCountourRect = new Rectangle(GraphicSettings.render_width - 100, 6 + GraphicSettings.safezone_offset_top_px, num2, num2);
+			float button_size = 50f;
+			int button_size_px = (int)button_size;
+			InputManager.ButtonCrashDestCountourRect = new Rectangle(GraphicSettings.render_width - 100, 6 + GraphicSettings.safezone_offset_top_px, button_size_px, button_size_px);
 			InputManager.ButtonCrashDestPressedRect = InputManager.ButtonCrashDestCountourRect;
 		}
 
 		private static void CreatePauseButton()
 		{
-			float num = 50f;
-			int num2 = (int)num;
-			InputManager.ButtonPauseDestCountourRect = new Rectangle(6 + GraphicSettings.safezone_offset_left_px, 6 + GraphicSettings.safezone_offset_top_px, num2, num2);
+			float button_size = 50f;
+			int button_size_px = (int)button_size;
+			InputManager.ButtonPauseDestCountourRect = new Rectangle(6 + GraphicSettings.safezone_offset_left_px, 6 + GraphicSettings.safezone_offset_top_px, button_size_px, button_size_px);
 			// The hit area runs from the screen origin to the icon's bottom-right corner, so taps
 			// in the margin between the corner and the icon also count as pause.
 			InputManager.ButtonPauseDestPressedRect = new Rectangle(0, 0, InputManager.ButtonPauseDestCountourRect.Right, InputManager.ButtonPauseDestCountourRect.Bottom);
@@ -1083,12 +1083,12 @@ namespace PELRILOR.Input
 		{
 			if (refresh_old_gamepads)
 			{
-				GamePadState[] array = InputManager.oldGamepads;
+				GamePadState[] recycled_states = InputManager.oldGamepads;
 				InputManager.oldGamepads = InputManager.gamepads;
 				// The two state arrays are swapped instead of allocated each frame. The new
 				// current array still holds two-frame-old data until every slot is overwritten
 				// below.
-				InputManager.gamepads = array ?? new GamePadState[MultiplayerSettings.maxPlayers];
+				InputManager.gamepads = recycled_states ?? new GamePadState[MultiplayerSettings.maxPlayers];
 			}
 			for (int i = 0; i < InputManager.player_to_input_index.Length; i++)
 			{
@@ -1535,11 +1535,11 @@ namespace PELRILOR.Input
 
 		public static void refreshGamePadCapabilities(int pad_id)
 		{
-			// The previous colour and mode are read but not used to set flag, so the
+			// The previous colour and mode are read but not used to set color_changed, so the
 			// colour-changed event below does not fire from this path.
 			Color color = InputManager.player_colors[pad_id];
 			InputManager.player_colors[pad_id] = InputManager.gamepad_original_colors[pad_id];
-			bool flag = false;
+			bool color_changed = false;
 			GamePadCapabilities capabilities = GamePad.GetCapabilities((PlayerIndex)pad_id);
 			InputManager.NSwitchGamepadMode nswitchGamepadMode = InputManager.gamepad_gamepadMode[pad_id];
 			// The mode is inferred from the vibration motors. A right motor only gives
@@ -1562,7 +1562,7 @@ namespace PELRILOR.Input
 					InputManager.gamepad_controller_colors[pad_id][i] = InputManager.gamepad_controller_systemcolors[pad_id][i];
 				}
 			}
-			if (flag)
+			if (color_changed)
 			{
 				Action<int> gamePadColorChanged = InputManager.GamePadColorChanged;
 				if (gamePadColorChanged == null)
@@ -2135,14 +2135,14 @@ namespace PELRILOR.Input
 			// DetectAnyPress returns a value only when exactly one key or one button is down; any
 			// other combination gives null.
 			Buttons virtualButtons = InputManager.gamepads[player_index].GetVirtualButtons();
-			Buttons[] array = (from int f in Enum.GetValues(typeof(Buttons))
+			Buttons[] pressed_buttons = (from int f in Enum.GetValues(typeof(Buttons))
 			where f != 0 && (f & (int)virtualButtons) == f
 			select f).Cast<Buttons>().ToArray<Buttons>();
 			// The zero-valued Buttons member matches every mask, so it is excluded from the
 			// array.
-			if (array.Length == 1 && array[0] != 0)
+			if (pressed_buttons.Length == 1 && pressed_buttons[0] != 0)
 			{
-				return array[0];
+				return pressed_buttons[0];
 			}
 			return null;
 		}
@@ -2536,10 +2536,10 @@ namespace PELRILOR.Input
 
 		public static void DetachAllHandlersFromPlayer(int player_index, bool dispose)
 		{
-			object[] array = InputManager.registered_handlers.Keys.ToArray<object>();
-			for (int i = 0; i < array.Length; i++)
+			object[] owners = InputManager.registered_handlers.Keys.ToArray<object>();
+			for (int i = 0; i < owners.Length; i++)
 			{
-				InputManager.DetachAllHandlersFrom(array[i], player_index, dispose);
+				InputManager.DetachAllHandlersFrom(owners[i], player_index, dispose);
 			}
 		}
 
