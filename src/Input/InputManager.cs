@@ -64,19 +64,19 @@ namespace PELRILOR.Input
 			object lockHandlers = InputManager.LockHandlers;
 			lock (lockHandlers)
 			{
-				List<InputOperation> list;
-				if (!InputManager.registered_handlers.TryGetValue(owner, out list))
+				List<InputOperation> owner_handlers;
+				if (!InputManager.registered_handlers.TryGetValue(owner, out owner_handlers))
 				{
-					list = new List<InputOperation>();
-					InputManager.registered_handlers[owner] = list;
+					owner_handlers = new List<InputOperation>();
+					InputManager.registered_handlers[owner] = owner_handlers;
 				}
 				// Registering the same operation twice for an owner is a no-op, so it is not added
 				// to the type list twice.
-				if (list.Contains(operation))
+				if (owner_handlers.Contains(operation))
 				{
 					return;
 				}
-				list.Add(operation);
+				owner_handlers.Add(operation);
 				if (owner == (object)"DebugView" && operation.input_index != 0)
 				{
 					global::System.Diagnostics.Debugger.Break();
@@ -136,12 +136,12 @@ namespace PELRILOR.Input
 			lock (lockHandlers)
 			{
 				List<InputOperation>[] handlers_by_type = InputManager.handlers_by_input_and_type[input_index];
-				List<InputOperation> list;
-				if (InputManager.registered_handlers.TryGetValue(owner, out list))
+				List<InputOperation> owner_handlers;
+				if (InputManager.registered_handlers.TryGetValue(owner, out owner_handlers))
 				{
-					foreach (InputOperation inputOperation in list.ToArray())
+					foreach (InputOperation inputOperation in owner_handlers.ToArray())
 					{
-						list.Remove(inputOperation);
+						owner_handlers.Remove(inputOperation);
 						if (inputOperation.type == OperationType.Trigger)
 						{
 							TriggerOperation triggerOperation = (TriggerOperation)inputOperation;
@@ -197,19 +197,19 @@ namespace PELRILOR.Input
 				// overwritten by an empty one.
 				if (!InputManager.paused_handlers.ContainsKey(pause_owner))
 				{
-					List<KeyValuePair<object, List<InputOperation>>> list = new List<KeyValuePair<object, List<InputOperation>>>();
+					List<KeyValuePair<object, List<InputOperation>>> snapshot = new List<KeyValuePair<object, List<InputOperation>>>();
 					foreach (KeyValuePair<object, List<InputOperation>> keyValuePair in InputManager.registered_handlers)
 					{
-						list.Add(new KeyValuePair<object, List<InputOperation>>(keyValuePair.Key, keyValuePair.Value.ToList<InputOperation>()));
+						snapshot.Add(new KeyValuePair<object, List<InputOperation>>(keyValuePair.Key, keyValuePair.Value.ToList<InputOperation>()));
 					}
-					foreach (KeyValuePair<object, List<InputOperation>> keyValuePair2 in list)
+					foreach (KeyValuePair<object, List<InputOperation>> keyValuePair2 in snapshot)
 					{
 						// The owners and their lists are copied first, because detaching removes
 						// operations from the live lists and owners from the dictionary. The
 						// copies are what RestoreHandlers re-adds.
 						InputManager.DetachAllHandlersFrom(keyValuePair2.Key, player_index, false);
 					}
-					InputManager.paused_handlers.Add(pause_owner, list);
+					InputManager.paused_handlers.Add(pause_owner, snapshot);
 					InputManager.registered_handlers.Clear();
 				}
 			}
