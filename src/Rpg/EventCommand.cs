@@ -1872,13 +1872,13 @@ namespace PELRILOR.Rpg
 						}
 						// For each field, a non-negative variable kind in ints[4], ints[5] or
 						// ints[6] shows a variable name instead of the stored value.
-						var p = ints[4] >= 0 ? DataBase.system.make_var_name(ints[4], ints[2], true) : ints[2].ToString();
-						var r = ints[5] >= 0 ? DataBase.system.make_var_name(ints[5], ints[3], true) : ints[3].ToString();
-						var hmm = ints[6] >= 0 ? DataBase.system.make_var_name(ints[6], ints[0], true) : get_event_template_id((int)parameters[0]).ToString();
+						var pos_x = ints[4] >= 0 ? DataBase.system.make_var_name(ints[4], ints[2], true) : ints[2].ToString();
+						var pos_y = ints[5] >= 0 ? DataBase.system.make_var_name(ints[5], ints[3], true) : ints[3].ToString();
+						var template = ints[6] >= 0 ? DataBase.system.make_var_name(ints[6], ints[0], true) : get_event_template_id((int)parameters[0]).ToString();
 
-						var ppp = "Pos(" + p + "; " + r + ")";
+						var position = "Pos(" + pos_x + "; " + pos_y + ")";
 						return tabs + ">" + string.Format("\\C[{0}]Create Event [{1}] {2} Dir:{3}",
-							character_command_color, hmm, ppp, change_dir_options_ext[ints[1] / 2]);
+							character_command_color, template, position, change_dir_options_ext[ints[1] / 2]);
 
 					case Code.ChangePlayerFollowers:
 						if (ints.Count < 2) {
