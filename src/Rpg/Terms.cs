@@ -103,18 +103,18 @@ namespace PELRILOR.Rpg
             _list.Clear();
             foreach (var s in new_keys)
             {
-                int n = 0;
-                string str = s;
+                int icon_index = 0;
+                string key = s;
                 if (s.StartsWith("("))
                 {
                     var m = Regex.Match(s, @"^\((\d+)\)");
                     if (m.Success)
                     {
-                        int.TryParse(m.Groups[1].Value, out n);
-                        str = s.Substring(m.Index + m.Length);
+                        int.TryParse(m.Groups[1].Value, out icon_index);
+                        key = s.Substring(m.Index + m.Length);
                     }
                 }
-                _list.Add(new Term(str, n));
+                _list.Add(new Term(key, icon_index));
             }
         }
 
