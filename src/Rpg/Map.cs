@@ -342,9 +342,9 @@ namespace PELRILOR.Rpg
             var fromlist = carpet_autotile.in_range(minx, maxx, miny, maxy, minz, maxz);
             foreach (var indexeditem in fromlist)
             {
-                var cpy1 = new uint[indexeditem.value.Length];
-                Array.Copy(indexeditem.value, cpy1, cpy1.Length);
-                rtbl[indexeditem.x - minx, indexeditem.y - miny, indexeditem.z - minz] = cpy1;
+                var value_copy = new uint[indexeditem.value.Length];
+                Array.Copy(indexeditem.value, value_copy, value_copy.Length);
+                rtbl[indexeditem.x - minx, indexeditem.y - miny, indexeditem.z - minz] = value_copy;
             }
 
             return rtbl;

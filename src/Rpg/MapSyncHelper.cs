@@ -489,7 +489,7 @@ namespace PELRILOR.Rpg
             var depth = z_bounds[1] - z_bounds[0];
             SparseMatrix2Val<uint[]> out_slice = new SparseMatrix2Val<uint[]>(map.tiles.size_x, map.tiles.size_y);
 
-            var calc1 = new int[map.tiles.size_x, map.tiles.size_y];
+            var solid_score = new int[map.tiles.size_x, map.tiles.size_y];
             var slice_matrix_z_inner = map.tiles.make_subsparse_z(z_bounds[0], z_bounds[1]);
             // Each solid tile adds 100 to its own column, and each solid tile above the bottom
             // layer adds 1 to its 8 neighbours. mask_value needs every layer solid plus three
@@ -501,17 +501,17 @@ namespace PELRILOR.Rpg
                 var tile_info = DataBase.tiles[(int)(item.value  / 48)];
                 if (!tile_info.transparent && !DataBase.tiles[(int)tile_info.wall_id].transparent)
                 {
-                    calc1[item.x, item.y] += 100;
+                    solid_score[item.x, item.y] += 100;
                     if (item.z > 0)
                     {
-                        // On the map's outer border, neighbours that fall outside calc1 are
+                        // On the map's outer border, neighbours that fall outside solid_score are
                         // skipped.
                         for (int nx = item.x - 1; nx <= item.x + 1; nx++)
                         {
                             for (int ny = item.y - 1; ny <= item.y + 1; ny++)
                             {
-                                if ((nx != item.x || ny != item.y) && nx >= 0 && ny >= 0 && nx < calc1.GetLength(0) && ny < calc1.GetLength(1))
-                                    calc1[nx, ny] += 1;
+                                if ((nx != item.x || ny != item.y) && nx >= 0 && ny >= 0 && nx < solid_score.GetLength(0) && ny < solid_score.GetLength(1))
+                                    solid_score[nx, ny] += 1;
                             }
                         }
                     }
@@ -521,7 +521,7 @@ namespace PELRILOR.Rpg
             {
                 for (int j = 0; j < map.tiles.size_y; j++)
                 {
-                    if (calc1[i,j] >= mask_value)
+                    if (solid_score[i,j] >= mask_value)
                     {
                         var arr = new uint[depth];
                         for (int k = 0; k < depth; k++)
