@@ -2063,7 +2063,7 @@ namespace PELRILOR.Rpg
 
 					case Code.GetItemInfo:
 						var item_itemid = ints[0];
-						var _var_name_1 = ints[1] >= 0 ? DataBase.system.make_var_name(ints[1], ints[0], true) : DataBase.get_item(ints[0]).ToStringEx(ListDisplayMode.IconColoredName);
+						var _item_name = ints[1] >= 0 ? DataBase.system.make_var_name(ints[1], ints[0], true) : DataBase.get_item(ints[0]).ToStringEx(ListDisplayMode.IconColoredName);
 						var _itemInfoLabel = "";
 						var feature_enumid = ints[2];
 						// Feature id 0 reads the item id itself, matching the leading "Item ID"
@@ -2074,11 +2074,11 @@ namespace PELRILOR.Rpg
 							_itemInfoLabel = string.Format("{0}:Param[{1}]", (FeatureCode)ints[2], ints[3]);
 						}
 						return tabs + ">" + string.Format("\\C[{0}]Set Item Info -> Item[{1}]:{2}->[{3}]",
-							fade_command_color, _var_name_1, _itemInfoLabel, DataBase.system.make_var_name(ints[5], ints[4], true));
+							fade_command_color, _item_name, _itemInfoLabel, DataBase.system.make_var_name(ints[5], ints[4], true));
 					case Code.GetEventInfo:
-						var _var_name_1ww = ints[6] >= 0 ? DataBase.system.make_var_name(ints[1], ints[0], true) : DataBase.event_templates[(int)parameters[0]].ToString();
+						var _event_name = ints[6] >= 0 ? DataBase.system.make_var_name(ints[1], ints[0], true) : DataBase.event_templates[(int)parameters[0]].ToString();
 						return tabs + ">" + string.Format("\\C[{0}]Set Event Info -> Event[{1}]:{2}:Param[{3}]->[{4}]",
-							fade_command_color, _var_name_1ww, ((FeatureCode)ints[2]),
+							fade_command_color, _event_name, ((FeatureCode)ints[2]),
 							ints[3], DataBase.system.make_var_name(ints[5], ints[4], true));
 
 					case Code.BattleProcessing:
