@@ -340,7 +340,7 @@ namespace PELRILOR.Drawing
             // delta is the extra room the zoom leaves, measured in unzoomed units. At zoom 1 it is
             // 0, so both offsets are 0 for a 1920x1080 window.
             var delta = ((1.0f - back_viewport.zoom) / (back_viewport.zoom));
-            back_viewport.ox = (int) ((delta * PELRILOR.Base.GraphicSettings.window_width) / 2) + (int)((1920.0f * back_viewport.zoom - (int)PELRILOR.Base.GraphicSettings.window_width) / (2.0f * back_viewport.zoom));
+            back_viewport.ox = (int) ((delta * PELRILOR.Base.GraphicSettings.window_width) / 2) + (int)((1920.0f * back_viewport.zoom - PELRILOR.Base.GraphicSettings.window_width) / (2.0f * back_viewport.zoom));
             // When overscan is exactly 100, the vertical centring term is left out.
             if (PELRILOR.Base.GraphicSettings.overscan != 100.0f)
                 back_viewport.oy = (int)((delta * PELRILOR.Base.GraphicSettings.window_height) / 2) + (int)((1080.0f * back_viewport.zoom - PELRILOR.Base.GraphicSettings.window_height) / (2.0f * back_viewport.zoom));
@@ -348,8 +348,8 @@ namespace PELRILOR.Drawing
                 back_viewport.oy = (int)((delta * PELRILOR.Base.GraphicSettings.window_height) / 2);
             back_viewport.auto_dispose = false;
             back_viewport.is_screen_space = true;
-            back_viewport.width = (int) PELRILOR.Base.GraphicSettings.window_width;
-            back_viewport.height = (int) PELRILOR.Base.GraphicSettings.window_height;
+            back_viewport.width = PELRILOR.Base.GraphicSettings.window_width;
+            back_viewport.height = PELRILOR.Base.GraphicSettings.window_height;
             back_viewport.clip_viewport = new Microsoft.Xna.Framework.Graphics.Viewport(0, 0, PELRILOR.Base.GraphicSettings.window_width, PELRILOR.Base.GraphicSettings.window_height);
             MyDebug.WriteLine("------------------------------------", MyDebug.LogFlags.General);
             MyDebug.WriteLine(
@@ -911,7 +911,7 @@ namespace PELRILOR.Drawing
                 var oy_fix = back_viewport.oy;
                 back_viewport.zoom = PELRILOR.Base.GraphicSettings.render_height / 1080.0f * PELRILOR.Base.GraphicSettings.overscan / 100.0f;
                 var delta = ((1.0f - back_viewport.zoom) / (back_viewport.zoom));
-                back_viewport.ox = (int)((delta * PELRILOR.Base.GraphicSettings.window_width) / 2) + (int)((1920.0f * back_viewport.zoom - (int)PELRILOR.Base.GraphicSettings.render_width) / (2.0f * back_viewport.zoom));
+                back_viewport.ox = (int)((delta * PELRILOR.Base.GraphicSettings.window_width) / 2) + (int)((1920.0f * back_viewport.zoom - PELRILOR.Base.GraphicSettings.render_width) / (2.0f * back_viewport.zoom));
                 if (PELRILOR.Base.GraphicSettings.overscan != 100.0f)
                     back_viewport.oy = (int)((delta * PELRILOR.Base.GraphicSettings.window_height) / 2) + (int)((1080.0f * back_viewport.zoom - PELRILOR.Base.GraphicSettings.render_height) / (2.0f));
                 else

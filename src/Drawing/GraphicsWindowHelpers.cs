@@ -48,13 +48,13 @@ namespace PELRILOR.Drawing
 			Rectangle rect = (Rectangle)cursor_rect;
 			// The pooled target takes its size from cursor_rect; the caller receives it and
 			// handles its release.
-			RenderTarget2D tex = Graphics.pool_rendertarget((int)rect.Width, (int)rect.Height);
+			RenderTarget2D tex = Graphics.pool_rendertarget(rect.Width, rect.Height);
 			Graphics.ClearAndSetRenderTarget(tex);
 			Graphics.SpriteBatch.Begin(SpriteSortMode.Deferred);
 			// Always reads the fixed 32x32 cell at 64,64 with a 9-pixel border, whatever
 			// cursor_rect's position.
 			Rectangle cursorSource = new Rectangle(64, 64, 32, 32);
-			DrawWithBorder(windowskin, 9, (int)rect.Width, (int)rect.Height, 0, 0, cursorSource, true);
+			DrawWithBorder(windowskin, 9, rect.Width, rect.Height, 0, 0, cursorSource, true);
 			Graphics.SpriteBatch.End();
 			Graphics.restoreRenderTarget();
 

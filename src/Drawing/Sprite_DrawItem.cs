@@ -859,7 +859,7 @@ namespace PELRILOR.Drawing
 					// Skew pivots on the origin row, using oy and h as they are at the moment of
 					// setting; changing them later does not re-split the skew. With oy = 32 and h
 					// = 32, _sk_tx equals value and _sk_bx is 0, so only the top edge moves.
-					_sk_tx = (-_oy / (float)_h) * value;
+					_sk_tx = (-_oy / _h) * value;
 					_sk_bx = _sk_tx - value;
 					vertices_dirty_any = vertices_dirty_all = true;
 				}
@@ -1060,10 +1060,10 @@ namespace PELRILOR.Drawing
 			{
 				w = bitmap.width;
 				h = bitmap.height;
-				texCoordL = ((float)offset) / Math.Max(1f, (float)bitmap.width);
-				texCoordT = ((float)offset) / Math.Max(1f, (float)bitmap.height);
-				texCoordR = ((float)offset + bitmap.width) / bitmap.width;
-				texCoordB = ((float)offset + bitmap.height) / bitmap.height;
+				texCoordL = offset / Math.Max(1f, (float)bitmap.width);
+				texCoordT = offset / Math.Max(1f, (float)bitmap.height);
+				texCoordR = (offset + bitmap.width) / bitmap.width;
+				texCoordB = (offset + bitmap.height) / bitmap.height;
 			}
 
 			// Flips are done by swapping texture coordinates, so the corner positions stay the
