@@ -415,7 +415,7 @@ namespace Microsoft.Xna.Framework.Content
                     // "Content/music/a.ogg" is passed on as "music/a.ogg".
                     var _asset_name_minus_content_slash = pname;
                     if (pname.StartsWith("Content"))
-                        _asset_name_minus_content_slash = pname.Substring(((string)"Content").Length + 1);
+                        _asset_name_minus_content_slash = pname.Substring("Content".Length + 1);
 
 
                     // Only the existence check uses the full path; the name without the prefix
