@@ -548,7 +548,7 @@ namespace PELRILOR
         int pos_x = (int)(cell_pos[0] * 32 * 1);
         // The cell is turned into pixels with 32-pixel tiles, and height is removed by cell_pos[2]
         // tile depths, just as the player's position is worked out.
-        int pos_y = (int)((cell_pos[1] * 32 - ((float)cell_pos[2] * GraphicSettings.tileDepth)) * 1);
+        int pos_y = (int)((cell_pos[1] * 32 - (cell_pos[2] * GraphicSettings.tileDepth)) * 1);
 
         show_sprite_ping();
         place_sprites(circle_base_ping, light_column_ping, pos_x, pos_y, (int)cell_pos[2]);
