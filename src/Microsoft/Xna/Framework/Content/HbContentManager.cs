@@ -12,7 +12,6 @@ using PELRILOR.Base;
 
 using Stream = System.IO.Stream;
 
-using PlatformException = Microsoft.Xna.Framework.Content.ContentLoadException;
 using Effect = Microsoft.Xna.Framework.Graphics.Effect;
 using Texture = Microsoft.Xna.Framework.Graphics.Texture;
 
