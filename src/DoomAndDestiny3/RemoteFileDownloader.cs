@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Console = System.Diagnostics.Debug;
 
 namespace DoomAndDestiny3
 {
