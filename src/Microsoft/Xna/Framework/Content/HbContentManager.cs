@@ -394,10 +394,10 @@ namespace Microsoft.Xna.Framework.Content
                 using (var stream = this.OpenStream(originalAssetName))
                 {
                     //A non-premultipled alpha (.png, .gif).
-                    Texture2D texture01 = Texture2D.FromStream(lgraphicsDeviceService.GraphicsDevice, stream);
-                    texture01.Name = originalAssetName;
+                    Texture2D texture = Texture2D.FromStream(lgraphicsDeviceService.GraphicsDevice, stream);
+                    texture.Name = originalAssetName;
 
-                    return texture01;
+                    return texture;
                 }
             }
             else if (typeof(T) == typeof(SpriteFont))
@@ -478,10 +478,10 @@ namespace Microsoft.Xna.Framework.Content
                 using (var stream = this.OpenStream(assetName))
                 {
                     //A non-premultipled alpha (.png, .gif).
-                    Texture2D texture01 = Texture2D.FromStream(lgraphicsDeviceService.GraphicsDevice, stream);
-                    texture01.Name = originalAssetName;
+                    Texture2D texture = Texture2D.FromStream(lgraphicsDeviceService.GraphicsDevice, stream);
+                    texture.Name = originalAssetName;
 
-                    return texture01;
+                    return texture;
                 }
             }
 
