@@ -868,14 +868,14 @@ namespace PELRILOR.Drawing
             return material_colors;
         }
 
-        public void draw_ellipse(int v1, int v2, int width, int height, XnaColor color,bool fill = false)
+        public void draw_ellipse(int x, int y, int width, int height, XnaColor color,bool fill = false)
         {
             // Shapes write into the pixel buffer that start_pixel_editing fills. Nothing reaches
             // the texture until end_pixel_editing.
             if (drawing_data == null) throw new Exception("call start_pixel_editing and end_pixel_editing before and after this command");
             // Radii are half the size minus 1, so the outline stays inside the given box. Points
             // are not bounds checked.
-            foreach (Point point in GeometryHelper.ellipses(v1 + width / 2, v2 + height / 2, width / 2 - 1, height / 2 - 1, fill))
+            foreach (Point point in GeometryHelper.ellipses(x + width / 2, y + height / 2, width / 2 - 1, height / 2 - 1, fill))
             drawing_data[point.X + point.Y * this.width] = color.PackedValue;
         }
         public void draw_rectangle(int x, int y, int width, int height, XnaColor color)
