@@ -529,20 +529,20 @@ namespace PELRILOR.Drawing
         {
             gradient_fill_rect(rect, color1, color2, false);
         }
-        public void fill_rect(Rect rect, XnaColor color1)
+        public void fill_rect(Rect rect, XnaColor color)
         {
-            Graphics.fill_rect(texture, rect, color1, 0.5f);
+            Graphics.fill_rect(texture, rect, color, 0.5f);
         }
-        public void fill_rect(Rect rect, XnaColor color1, Effect fx)
+        public void fill_rect(Rect rect, XnaColor color, Effect fx)
         {
-            Graphics.fill_rect(texture, rect, color1, 0.5f,fx);
+            Graphics.fill_rect(texture, rect, color, 0.5f,fx);
         }
-        public void fill_rect(Rect rect, Color color1, int border_width, Color border_color)
+        public void fill_rect(Rect rect, Color color, int border_width, Color border_color)
         {
             // A null fill colour draws only the four border strips. The strips overlap at the
             // corners.
-            if (color1 != null)
-                fill_rect(rect, (XnaColor)color1);
+            if (color != null)
+                fill_rect(rect, (XnaColor)color);
             fill_rect(new Rect(rect.x, rect.y, rect.width, border_width), (XnaColor)border_color);
             fill_rect(new Rect(rect.x, rect.y, border_width, rect.height), (XnaColor)border_color);
             fill_rect(new Rect(rect.right - border_width, rect.y, border_width, rect.height), (XnaColor)border_color);
@@ -552,9 +552,9 @@ namespace PELRILOR.Drawing
         {
             gradient_fill_rect(new Rect(x,y,width,height), color1, color2, vertical);
         }
-        public void fill_rect(int x, int y, int width, int height, Color gauge_back_color)
+        public void fill_rect(int x, int y, int width, int height, Color color)
         {
-            fill_rect(new Rect(x, y, width, height), (XnaColor)gauge_back_color);
+            fill_rect(new Rect(x, y, width, height), (XnaColor)color);
         }
         public void blt(int x, int y, Bitmap source, Rect source_rect, byte alpha
             , float scale, Vector2 pivot = default)

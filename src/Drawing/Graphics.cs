@@ -1480,28 +1480,28 @@ namespace PELRILOR.Drawing
         /// Opens and closes a draw session around the fill only when none is open yet. Inside an
         /// open session the layer only matters if that session sorts by depth.
         /// </summary>
-        public static void fill_rect(Texture2D tex, Rect rect, Color gc1, float layer = 0.5f)
+        public static void fill_rect(Texture2D tex, Rect rect, Color color, float layer = 0.5f)
         {
             var mismatched_outer_drawing = drawing_over != null;
             if (!mismatched_outer_drawing)
             {
                 prepare_draw_over("fill_rect", tex, true);
             }
-            SpriteBatch.Draw(mono, rect, null, gc1, 0.0f, Vector2.Zero, SpriteEffects.None, layer);
+            SpriteBatch.Draw(mono, rect, null, color, 0.0f, Vector2.Zero, SpriteEffects.None, layer);
             if (!mismatched_outer_drawing)
             {
                 end_draw_over();
             }
         }
 
-        public static void fill_rect(Texture2D tex, Rect rect, Color gc1, float layer, Effect fx)
+        public static void fill_rect(Texture2D tex, Rect rect, Color color, float layer, Effect fx)
         {
             var mismatched_outer_drawing = drawing_over != null;
             if (!mismatched_outer_drawing)
             {
                 prepare_draw_over("fill_rect", tex, true, false, null, fx);
             }
-            SpriteBatch.Draw(mono, rect, null, gc1, 0.0f, Vector2.Zero, SpriteEffects.None, layer);
+            SpriteBatch.Draw(mono, rect, null, color, 0.0f, Vector2.Zero, SpriteEffects.None, layer);
             if (!mismatched_outer_drawing)
             {
                 end_draw_over();
