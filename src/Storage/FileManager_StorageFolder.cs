@@ -73,8 +73,7 @@ namespace PELRILOR.Storage
 		}
 		public override Stream OpenStreamRead(string name)
 		{
-			Stream stream = File.OpenRead(getWinPath(name));
-			return stream;
+			return File.OpenRead(getWinPath(name));
 		}
 
 		public override Stream OpenStreamWrite(string relative_name, FileMode mode)
@@ -136,8 +135,7 @@ namespace PELRILOR.Storage
 			var dirs = Directory.GetDirectories(rooted_base, "*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
 			// Returns paths relative to the resolved folder with leading and trailing separators
 			// trimmed.
-			var ret = dirs.Select(s => s.Remove(0,rooted_base.Length).Trim('\\').Trim('/')).ToArray();
-			return ret;
+			return dirs.Select(s => s.Remove(0,rooted_base.Length).Trim('\\').Trim('/')).ToArray();
 		}
 		
 		public override string[] GetFiles(string path, string pattern, bool recursive)
@@ -198,8 +196,7 @@ namespace PELRILOR.Storage
 
 		public override bool FileExists(string filename)
 		{
-			bool b = File.Exists(getWinPath(filename));
-			return b;
+			return File.Exists(getWinPath(filename));
 		}
 
 		public override bool DeleteFile(string target_filename)
@@ -315,8 +312,7 @@ namespace PELRILOR.Storage
 
 		protected string[] GetDirectories(string dirname)
 		{
-			string[] directories = Directory.GetDirectories(getWinPath(dirname));
-			return directories;
+			return Directory.GetDirectories(getWinPath(dirname));
 		}
 
 		public override bool DirectoryExists(string dirname)
@@ -326,8 +322,7 @@ namespace PELRILOR.Storage
 				return true;
 			}
 			string directory_path = getWinPath(dirname);
-			bool result = Directory.Exists(directory_path);
-			return result;
+			return Directory.Exists(directory_path);
 		}
 		public override void CreateDirectory(string directoryName)
 		{
@@ -352,8 +347,7 @@ namespace PELRILOR.Storage
 
 		public override DateTimeOffset GetLastWriteTime(string filename)
 		{
-			var date = File.GetLastWriteTime(getWinPath(filename));
-			return date;
+			return File.GetLastWriteTime(getWinPath(filename));
 		}
 		public override long GetFileSize(string filename)
 		{
@@ -361,8 +355,7 @@ namespace PELRILOR.Storage
 				{
 					'/'
 				}));
-			long size = new FileInfo(path).Length;
-			return size;
+			return new FileInfo(path).Length;
 		}
 		public override void FileMove(string source, string target)
 		{

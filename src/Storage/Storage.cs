@@ -360,8 +360,7 @@ namespace PELRILOR.Storage
             }
 
             Stream zipFileStream = fileManager.OpenStreamRead(packed_file_path);
-            var ret = new SharpZipLib.ZipFile(zipFileStream);
-            return ret;
+            return new SharpZipLib.ZipFile(zipFileStream);
         }
 
         /// <summary>
