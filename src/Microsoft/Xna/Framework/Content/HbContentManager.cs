@@ -430,8 +430,7 @@ namespace Microsoft.Xna.Framework.Content
                 else
                 {
 
-                    var asset = Song.FromUri(pname, new Uri(Path.Combine(AppContext.BaseDirectory, pname)));
-                    return asset;
+                    return Song.FromUri(pname, new Uri(Path.Combine(AppContext.BaseDirectory, pname)));
 
                 }
             }
@@ -441,8 +440,7 @@ namespace Microsoft.Xna.Framework.Content
 
                 using (Stream stream = this.OpenStream(pname))
                 {
-                    SoundEffect sound = SoundEffect.FromStream(stream);
-                    return sound;
+                    return SoundEffect.FromStream(stream);
                 }
             }
             else if (typeof(T) == typeof(Effect))
@@ -455,8 +453,7 @@ namespace Microsoft.Xna.Framework.Content
                     byte[] data = new byte[stream.Length];
                     stream.Read(data, 0, (int)stream.Length);
 
-                    Effect effect = new Effect(lgraphicsDeviceService.GraphicsDevice, data);
-                    return effect;
+                    return new Effect(lgraphicsDeviceService.GraphicsDevice, data);
                 }
             }
             return null;
@@ -493,8 +490,7 @@ namespace Microsoft.Xna.Framework.Content
             else if (typeof(T) == typeof(Song))
             {
 
-                var asset = Song.FromUri(assetName, new Uri(Path.Combine(AppContext.BaseDirectory, assetName)));
-                return asset;
+                return Song.FromUri(assetName, new Uri(Path.Combine(AppContext.BaseDirectory, assetName)));
 
             }
 
@@ -509,8 +505,7 @@ namespace Microsoft.Xna.Framework.Content
 
                 using (Stream stream = this.OpenStream(assetName))
                 {
-                    SoundEffect sound = SoundEffect.FromStream(stream);
-                    return sound;
+                    return SoundEffect.FromStream(stream);
                 }
             }
 
@@ -522,8 +517,7 @@ namespace Microsoft.Xna.Framework.Content
                     byte[] data = new byte[stream.Length];
                     stream.Read(data, 0, (int)stream.Length);
 
-                    Effect effect = new Effect(lgraphicsDeviceService.GraphicsDevice, data);
-                    return effect;
+                    return new Effect(lgraphicsDeviceService.GraphicsDevice, data);
                 }
             }
 
