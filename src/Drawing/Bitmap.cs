@@ -852,8 +852,7 @@ namespace PELRILOR.Drawing
             // Argument 0, the texture name, does not appear in the format string, so only the ids
             // and schemes make up the new name.
             string texturename = string.Format("Recolor({1},{2},{3},{4},{5},{6})", texture.Name, recolor_id, secondary_recolor, tertiary_recolor, original_color_scheme, secondary_color_scheme, tertiary_color_scheme);
-            Texture2D newtexture = Graphics.create_texture(width, height, color, "bitmap_recolor", texturename);
-            return newtexture;
+            return Graphics.create_texture(width, height, color, "bitmap_recolor", texturename);
         }
 
         internal static XnaColor[] make_material_colors()

@@ -923,8 +923,7 @@ namespace PELRILOR.Drawing
                 MyDebug.WriteLine( "Texture not found at " + path + ", replacing with placeholder file", MyDebug.LogFlags.General );
                 tex_result = TextureMissing;
             }
-            var bitmap = new Bitmap( tex_result );
-            return bitmap;
+            return new Bitmap( tex_result );
         }
 
         private static Bitmap load_bitmap_texture_from_stream ( string path, System.IO.MemoryStream stream )
@@ -936,8 +935,7 @@ namespace PELRILOR.Drawing
                 MyDebug.WriteLine( "Texture not found at " + path + ", replacing with placeholder file", MyDebug.LogFlags.General );
                 tex_result = TextureMissing;
             }
-            var bitmap = new Bitmap( tex_result );
-            return bitmap;
+            return new Bitmap( tex_result );
         }
 
         private static SpriteFont spritefont ( string name, string folder )
@@ -970,8 +968,7 @@ namespace PELRILOR.Drawing
         private static Effect spriteEffect ( string name, string folder )
         {
             name = string.Format( "{0}/{1}", folder, name );
-            var result = Content.Load<Effect>( name );
-            return result;
+            return Content.Load<Effect>( name );
         }
 
         /// <summary>

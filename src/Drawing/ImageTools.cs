@@ -214,8 +214,7 @@ namespace PELRILOR.Drawing
             {
                 h = 0;
             }
-            float[] hsv = new float[] { h, s, v };
-            return hsv;
+            return new float[] { h, s, v };
         }
 
     }
