@@ -159,8 +159,7 @@ namespace PELRILOR.Base
 		
 		public static string ArrayToString<T>(this T[] arr) {
 			// Output looks like "[3]{a,b,NULL}]"; null elements print as NULL.
-			string s = string.Format("[{0}]{{{1}}}]", arr.Length, string.Join(",", arr.Select(x=>x?.ToString() ?? "NULL")));
-			return s;
+			return string.Format("[{0}]{{{1}}}]", arr.Length, string.Join(",", arr.Select(x=>x?.ToString() ?? "NULL")));
 		}
 	}
 }

@@ -24,8 +24,7 @@ namespace PELRILOR.Base
             // example, length 10 takes 6 bytes and gives 8 characters. The 16-byte digest caps the
             // output at 24 characters, with padding.
             var truncated_hashed = hashed.Take((length / 2 + 2) / 3 * 3).ToArray();
-            string hashed_str =  System.Convert.ToBase64String(truncated_hashed);
-            return hashed_str;
+            return System.Convert.ToBase64String(truncated_hashed);
         }
 
         static MD5 md5Hasher = MD5.Create();

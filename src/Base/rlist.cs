@@ -297,8 +297,7 @@ namespace PELRILOR.Base
 		//  +
 		public RList<T> Concat()
 		{
-			var a = new RList<T>(this);
-			return a;
+			return new RList<T>(this);
 		}
 
 		// delete_at_bottom
