@@ -25,8 +25,7 @@ namespace DoomAndDestiny3
                 if (response.IsSuccessStatusCode)
                 {
 
-                    var responseBody = await response.Content.ReadAsStringAsync();
-                    return responseBody;
+                    return await response.Content.ReadAsStringAsync();
                 }
             }
             catch (Exception ex)
