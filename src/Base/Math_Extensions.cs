@@ -35,19 +35,19 @@ namespace PELRILOR.Base
 			return (int)Math.Round(value);
 		}
 		
-		internal static int ceil(this float p1) {
-			return (int)Math.Ceiling(p1);
+		internal static int ceil(this float value) {
+			return (int)Math.Ceiling(value);
 		}
 		
-		internal static int round(this float p1) {
-			return (int)Math.Round(p1);
+		internal static int round(this float value) {
+			return (int)Math.Round(value);
 		}		
 		
 		/// <summary>
 		/// Truncates toward zero, so negative values round up.
 		/// </summary>
-		internal static int floor(this float p1) {
-			return (int)p1;
+		internal static int floor(this float value) {
+			return (int)value;
 		}
 		
 		public static int Area(this Rectangle rect) {
