@@ -714,7 +714,7 @@ namespace PELRILOR.Drawing
             } 
         }
 
-        internal void set_pixel(int p1, int p2, Color color)
+        internal void set_pixel(int x, int y, Color color)
         {
         }
 
