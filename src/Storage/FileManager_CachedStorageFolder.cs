@@ -409,19 +409,19 @@ namespace PELRILOR.Storage
 		{
 			MountIfRequired(true);
 			base.FileMove(original_filename, backup_name);
-			var winpath1 = getWinPath(original_filename);
-			var winpath2 = getWinPath(backup_name);
-			if (cached_write_times.ContainsKey(winpath1))
+			var original_winpath = getWinPath(original_filename);
+			var backup_winpath = getWinPath(backup_name);
+			if (cached_write_times.ContainsKey(original_winpath))
 			{
-				cached_write_times.Remove(winpath1);
+				cached_write_times.Remove(original_winpath);
 			}
-			if (cached_file_sizes.ContainsKey(winpath1))
+			if (cached_file_sizes.ContainsKey(original_winpath))
 			{
-				cached_file_sizes.Remove(winpath1);
+				cached_file_sizes.Remove(original_winpath);
 			}
 			// Only the write time of the target is set; its size is not cached, so the next
 			// GetFileSize reads it from disk.
-			cached_write_times[winpath2] = timeNow;
+			cached_write_times[backup_winpath] = timeNow;
 		}
 
 		public override void RenameDirectory(string original_foldername, string backup_foldername)
