@@ -257,7 +257,7 @@ RCTRL-'-' REDUCE SAMPLING"
         {
             if (Font.default_spritefont == null) return;
 
-            var ff = Font.default_spritefont;
+            var font = Font.default_spritefont;
             spriteBatch.Begin();
             int y = 12;
 
@@ -275,16 +275,16 @@ RCTRL-'-' REDUCE SAMPLING"
                     draw_memory_view();
                     break;
             }
-            DrawText(spriteBatch, ff, "PERFORMANCE MODE ENABLED, HOLD F10 FOR HELP", new Rectangle(12, y, 512, 32));
+            DrawText(spriteBatch, font, "PERFORMANCE MODE ENABLED, HOLD F10 FOR HELP", new Rectangle(12, y, 512, 32));
             y += 30;
-            DrawText(spriteBatch, ff, String.Format("Sampling rate is 1/{0} frames", this.refresh_rate), new Rectangle(12, y, 512, 32));
+            DrawText(spriteBatch, font, String.Format("Sampling rate is 1/{0} frames", this.refresh_rate), new Rectangle(12, y, 512, 32));
             y += 30;
-            DrawText(spriteBatch, ff, (GameLogic.event_scheduler == null ? "No" : GameLogic.event_scheduler.Count().ToString())
+            DrawText(spriteBatch, font, (GameLogic.event_scheduler == null ? "No" : GameLogic.event_scheduler.Count().ToString())
                + " schedules running", new Rectangle(12, y, 512, 32));
             y += 30;
             if (showing_help == true)
             {
-                DrawText(spriteBatch, ff, DEBUG_HELP_TEXT, new Rectangle(12, y, 512, 32));
+                DrawText(spriteBatch, font, DEBUG_HELP_TEXT, new Rectangle(12, y, 512, 32));
             }
 
             spriteBatch.End();
@@ -303,7 +303,7 @@ RCTRL-'-' REDUCE SAMPLING"
             int gg_height = GraphicSettings.window_height - 48;
 
             double pending_error = 0;
-            int yy = 0;
+            int row = 0;
 
 
             Color bg_color = new Color(0, 0, 0, 196);
@@ -324,13 +324,13 @@ RCTRL-'-' REDUCE SAMPLING"
                 spriteBatch.Draw(Graphics.mono, new Rectangle(gg_xpos, gg_ypos, bar_width, gg_child_height), color: tv.color);
 
                 var lx = gg_xpos - 512;
-                spriteBatch.Draw(Graphics.mono, new Rectangle(lx, yy * 28 + 24 - 2, 24, 24), color: tv.color);
+                spriteBatch.Draw(Graphics.mono, new Rectangle(lx, row * 28 + 24 - 2, 24, 24), color: tv.color);
 
 
                 lx += 28;
                 spriteBatch.DrawString(Font.default_spritefont, String.Format("{0}: {1:0.000}",
                                 kvp.Key, tv.sensor.stopped_average / 1024),
-                                new Vector2(lx, (yy++) * 28 + 24),
+                                new Vector2(lx, (row++) * 28 + 24),
                                 Color.White);
 
 
@@ -365,7 +365,7 @@ RCTRL-'-' REDUCE SAMPLING"
 
 
             int xpos = 32, pos_x = xpos, bar_width = memory_bar_width, timings_xpos_base = GraphicSettings.window_width - bar_width - 24;
-            int yy = 0;
+            int row = 0;
             int col = 1;
             
             double grow_multiplier;
@@ -383,21 +383,21 @@ RCTRL-'-' REDUCE SAMPLING"
 
             foreach (var kvp in memory_content_cached_size)
             {
-                var smvc = kvp.Value;
+                var bin = kvp.Value;
                 // Each bin gets item rows in proportion to its share of roughly 80 - num_bins
                 // lines. The count is capped at the number of items the bin actually holds. For
                 // example, f = 0.3, multiplier 1.33 and 10 bins give ceil(0.3 * 1.33 * 70) = 28
                 // rows.
-                items_to_draw = (int)Math.Min(Math.Ceiling(smvc.f * grow_multiplier * (80 - num_bins)), smvc.largest_items.Count);
+                items_to_draw = (int)Math.Min(Math.Ceiling(bin.f * grow_multiplier * (80 - num_bins)), bin.largest_items.Count);
 
-                int pos_y = yy * 28 + pos_x;
+                int pos_y = row * 28 + pos_x;
                 // If the header plus its item rows would run past the bottom margin, the whole
                 // block starts at the top of the next column to the left.
                 if (pos_y + (items_to_draw + 1) * 28 > GraphicSettings.window_height - 24)
                 {
-                    yy = 0;
+                    row = 0;
                     col++;
-                    pos_y = yy * 28 + pos_x;
+                    pos_y = row * 28 + pos_x;
                 }
 
                 // Columns grow leftwards from the right edge, each 508 wide plus an 8 pixel gap.
@@ -406,31 +406,31 @@ RCTRL-'-' REDUCE SAMPLING"
 
 
                 int lx = timings_xpos;
-                spriteBatch.Draw(Graphics.mono, new Rectangle(lx, pos_y - 2, 24, 24), color: smvc.color);
+                spriteBatch.Draw(Graphics.mono, new Rectangle(lx, pos_y - 2, 24, 24), color: bin.color);
 
 
                 lx += 28;
                 spriteBatch.DrawString(Font.default_spritefont, String.Format("[{3:0.0%}] {0}: ({1}) {2:0.00} MB",
-                                    kvp.Key, smvc.count, smvc.size / 1024f / 1024f, smvc.f),
+                                    kvp.Key, bin.count, bin.size / 1024f / 1024f, bin.f),
                                     new Vector2(lx, pos_y),
                                     Color.White);
 
 
 
-                yy++;
-                pos_y = yy * 28 + pos_x;
+                row++;
+                pos_y = row * 28 + pos_x;
 
                 for (int i = 0; i < items_to_draw; i++)
                 {
                     // Items are read from the end of the list backwards, so the last entries are
                     // shown first.
-                    var de = smvc.largest_items[smvc.largest_items.Count - 1 - i];
+                    var de = bin.largest_items[bin.largest_items.Count - 1 - i];
                     spriteBatch.DrawString(Font.default_spritefont, String.Format(" -{0}: {1:0.000} MB",
                                     de.Item1, de.Item2 / 1024f / 1024f),
                                     new Vector2(lx, pos_y),
                                     Color.White);
-                    yy++;
-                    pos_y = yy * 28 + pos_x;
+                    row++;
+                    pos_y = row * 28 + pos_x;
                 }
             }
         }
