@@ -674,10 +674,10 @@ namespace PELRILOR.Drawing
 				// 16 pixels around the same centre.
 				if (_perspective_x != 0)
 				{
-					var x = (vertexTL.Position + vertexTR.Position) / 2;
-					var xx = (vertexTR.Position - vertexTL.Position) / 2;
-					vertexTL.Position = x - xx * _perspective_x;
-					vertexTR.Position = x + xx * _perspective_x;
+					var middle = (vertexTL.Position + vertexTR.Position) / 2;
+					var half_edge = (vertexTR.Position - vertexTL.Position) / 2;
+					vertexTL.Position = middle - half_edge * _perspective_x;
+					vertexTR.Position = middle + half_edge * _perspective_x;
 				}
 
 				vertices_dirty_all = vertices_dirty_x = vertices_dirty_y = vertices_dirty_w = vertices_dirty_h = false;
@@ -795,10 +795,10 @@ namespace PELRILOR.Drawing
 		// Narrows or widens the top edge around its middle by the perspective factor.
 		private void pinch_top_edge()
 		{
-			var x = (vertexTL.Position + vertexTR.Position) / 2;
-			var xx = (vertexTR.Position - vertexTL.Position) / 2;
-			vertexTL.Position = x - xx * _perspective_x;
-			vertexTR.Position = x + xx * _perspective_x;
+			var middle = (vertexTL.Position + vertexTR.Position) / 2;
+			var half_edge = (vertexTR.Position - vertexTL.Position) / 2;
+			vertexTL.Position = middle - half_edge * _perspective_x;
+			vertexTR.Position = middle + half_edge * _perspective_x;
 		}
 
 		private void TRX()
