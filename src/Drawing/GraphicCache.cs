@@ -457,12 +457,12 @@ namespace PELRILOR.Drawing
                         str_i = str_i.Remove( m.Index, m.Length );
                     }
                     if ( str_i.StartsWith( "?" ) ) {
-                        var tt = str_i.Split( '*' );
+                        var parts = str_i.Split( '*' );
                         // A "?" layer with an empty name before '*' adds no size.
-                        if ( string.IsNullOrWhiteSpace( tt[0] ) ) {
+                        if ( string.IsNullOrWhiteSpace( parts[0] ) ) {
                             width = height = 0;
                         } else {
-                            Sprite.GetGearSize( tt[0].Substring( 1 ), out width, out height );
+                            Sprite.GetGearSize( parts[0].Substring( 1 ), out width, out height );
                         }
                     } else {
                         Sprite.GetCharacterSize( str_i, out width, out height );
@@ -664,7 +664,7 @@ namespace PELRILOR.Drawing
             int i = recolored_icons_cache_map.FindIndex( index );
             if ( i < 0 ) {
 
-                var rr = IconSet.rect( icon_index );
+                var icon_rect = IconSet.rect( icon_index );
                 var first_finder_cursor = recolored_icon_finder_cursor;
                 recolored_icon_finder_cursor++;
                 i = recolored_icon_finder_cursor % recolored_icon_cache_total_size;
@@ -787,7 +787,7 @@ namespace PELRILOR.Drawing
                     // of blending over it. The override must be cleared afterwards, or every later
                     // draw stays opaque.
                     Graphics.overrideBlend = BlendState.Opaque; // erase previous data in target 
-                    recolored_icons_cache_bmp[i].blt( 0, 0, iconset, rr, 255 ); // write that data with it's own alpha
+                    recolored_icons_cache_bmp[i].blt( 0, 0, iconset, icon_rect, 255 ); // write that data with it's own alpha
                     Graphics.overrideBlend = null;
                     recolored_icons_cache_bmp[i].recolor( rec, gre, blu, 0, 1, 2 );
                 }
