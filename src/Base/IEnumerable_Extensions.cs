@@ -18,16 +18,16 @@ namespace PELRILOR.Base
 		public static void each<T1>(this IEnumerable<T1> a, Action<T1> action)
 		{
             if(!ReferenceEquals(a, null))
-                foreach (var aa in a)
-				    action(aa);
+                foreach (var item in a)
+				    action(item);
 		}
 
 		// inject
 		public static T2 Inject<T1, T2>(this IEnumerable<T1> a, T2 startingValue, Func<T2, T1, T2> function)
 		{
 			var result = startingValue;
-			foreach (var aa in a)
-				result = function(result, aa);
+			foreach (var item in a)
+				result = function(result, item);
 			return result;
 		}
 
@@ -37,10 +37,10 @@ namespace PELRILOR.Base
             if (a.Count() == 0)
                 return 0;
 			var result = int.MinValue;
-			foreach (var aa in a)
+			foreach (var item in a)
 			{
-				if (aa > result)
-					result = aa;
+				if (item > result)
+					result = item;
 			}
 			return result;
 		}
@@ -49,30 +49,30 @@ namespace PELRILOR.Base
             if (a.Count() == 0)
                 return 0;
 			var result = int.MaxValue;
-			foreach (var aa in a)
+			foreach (var item in a)
 			{
-				if (aa < result)
-					result = aa;
+				if (item < result)
+					result = item;
 			}
 			return result;
 		}
 		public static float max(this IEnumerable<float> a)
 		{
 			var result = float.MinValue;
-			foreach (var aa in a)
+			foreach (var item in a)
 			{
-				if (aa > result)
-					result = aa;
+				if (item > result)
+					result = item;
 			}
 			return result;
 		}
 		public static float min(this IEnumerable<float> a)
 		{
 			var result = float.MaxValue;
-			foreach (var aa in a)
+			foreach (var item in a)
 			{
-				if (aa < result)
-					result = aa;
+				if (item < result)
+					result = item;
 			}
 			return result;
 		}
