@@ -938,8 +938,7 @@ namespace PELRILOR.Base
         {
             if (_table != null)
             {
-                var tte = _table[i, j, k];
-                return new IndexedItem<T>(i, j, k, tte);
+                return new IndexedItem<T>(i, j, k, _table[i, j, k]);
             }
             // Empty cells come back as an item holding the default value, not null.
             return new IndexedItem<T>(i, j, k, this[i, j, k]);
