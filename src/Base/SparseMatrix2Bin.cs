@@ -211,8 +211,8 @@ namespace PELRILOR.Base
                 {
                     for (int j = jmin; j < jmax; j++)
                     {
-                        var vv = _table[i, j];
-                        if (!object.Equals(vv, default(T)))
+                        var value = _table[i, j];
+                        if (!object.Equals(value, default(T)))
                         {
                             // Each hit is a new IndexedItem2, so changing it does not alter the
                             // grid.
