@@ -144,16 +144,16 @@ namespace PELRILOR.Drawing
 			// back to the plain name asset.
 			if (fontSizes[cf] == null) {
 				var font_name = string.Format("{0}_{1}", name, default_spritefont_size[cf]);
-				var fon = GraphicCache.font(font_name);
+				var sprite_font = GraphicCache.font(font_name);
 				// A cached font whose texture has been disposed counts as an error here rather
 				// than being drawn.
-				if (fon != null && fon.Texture.IsDisposed) { throw new InvalidOperationException(); }
-				fontSizes[cf] = fon;
+				if (sprite_font != null && sprite_font.Texture.IsDisposed) { throw new InvalidOperationException(); }
+				fontSizes[cf] = sprite_font;
 			}
 			if (fontSizes[cf] == null) {
-				var fon = GraphicCache.font(string.Format("{0}", name));
-				if (fon != null && fon.Texture.IsDisposed) { throw new InvalidOperationException(); }
-				fontSizes[cf] = fon;
+				var sprite_font = GraphicCache.font(string.Format("{0}", name));
+				if (sprite_font != null && sprite_font.Texture.IsDisposed) { throw new InvalidOperationException(); }
+				fontSizes[cf] = sprite_font;
 			}
 		}
 
