@@ -6,7 +6,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// The battle (#16): an enemy on the start island met by touch, what the hero fights it with (the attack, a skill,
+	/// The battle: an enemy on the start island met by touch, what the hero fights it with (the attack, a skill,
 	/// a potion, a sword the class can equip), what it drops, the clips the battle plays, and the defeat's respawn.
 	/// </summary>
 	static partial class Program
@@ -59,7 +59,7 @@ namespace MakeData
 				new CraftingCategory(42) { kind = 5, command_name_id = 36, show_in_battle_equip_menu = true } }).ToArray();
 
 			// The slime: 4 HP and no SP (each hit takes 1 HP), it attacks, and drops a potion; its exp is a level's
-			// (Class.exp_for_level(2)), whose point takes a talent (#19). Its graphic's name lists it in the bestiary
+			// (Class.exp_for_level(2)), whose point takes a talent. Its graphic's name lists it in the bestiary
 			// (SceneLayer_Bestiary shows the enemies that have one).
 			var slime = new Enemy { id = slime_id, name = new LocString("Slime"), exp = 100, character_name = "Slime",
 				actions = new RList<Enemy.Action> { new Enemy.Action { skill_id = 1 } },

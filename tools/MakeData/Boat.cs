@@ -3,7 +3,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// The boat (#18; template 2 of the start island, StartIsland.cs): the common events the code runs by number when the
+	/// The boat (template 2 of the start island, StartIsland.cs): the common events the code runs by number when the
 	/// A button cannot land it, here with nothing to do (Game_Player.get_off_vehicle, Game_CommonEvent): 128 off the
 	/// island's map, 376 the boat out of sight.
 	/// </summary>

@@ -4,7 +4,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// Building (#18): a placeable tile and a placeable event, and a crate south-east of the start that gives them to
+	/// Building: a placeable tile and a placeable event, and a crate south-east of the start that gives them to
 	/// the player, who puts them on the quick bar (inventory, Favorite) and builds from there.
 	/// </summary>
 	static partial class Program

@@ -5,7 +5,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// #17 A map board on the start island: its ActionButton page opens the cartography screen (CartographyScreen with
+	/// A map board on the start island: its ActionButton page opens the cartography screen (CartographyScreen with
 	/// no marked point). The screen pans only over a world wider and taller than it shows (window_cartography clamps
 	/// the offsets to the world's size, and shows at most 3 pixels a tile), so an islet far south-east of the start
 	/// island makes the world 272 tiles across; it has no levels.

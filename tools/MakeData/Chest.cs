@@ -4,7 +4,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// #17 A chest on the start island: an event whose ActionButton page opens its inventory (BrowseProcessing), which
+	/// A chest on the start island: an event whose ActionButton page opens its inventory (BrowseProcessing), which
 	/// its customizations fill (InventorySize first, then the items). It holds shells and the coins the shop takes.
 	/// </summary>
 	static partial class Program

@@ -4,7 +4,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// #20: a fireplace on the start map, north of the start. Resting there notes the day (the clock's day, variable
+	/// A fireplace on the start map, north of the start. Resting there notes the day (the clock's day, variable
 	/// 11) in VariableIndex.LastFireplace, earns the achievement of the first rest, and asks for the save that
 	/// Scene_Map.perform_autosave writes under that day (Day_NNNN), which the load window lists.
 	/// </summary>

@@ -5,7 +5,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// #17 Fishing from a boat: a second boat of the start island's boat template (2) on the water west of the island,
+	/// Fishing from a boat: a second boat of the start island's boat template (2) on the water west of the island,
 	/// and further out a fishing spot that only a boat reaches. The spot's page (trigger VehicleActionButton, below the
 	/// characters so that the boat stands on it) runs FishingProcessing: three attempts kept in the spot's variable 1,
 	/// and a fish as the prize; once they are spent it says there is nothing more to catch.

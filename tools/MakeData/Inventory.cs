@@ -5,7 +5,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// #19, the inventory's commands: the items they act on and the second party member, given in play by event 70 on
+	/// The inventory's commands: the items they act on and the second party member, given in play by event 70 on
 	/// the south rows of the start map (talk to it with A).
 	/// </summary>
 	static partial class Program

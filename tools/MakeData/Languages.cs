@@ -4,7 +4,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// #19, the languages the options offer (terms.languages): a dictionary for each beside English, with no texts of
+	/// The languages the options offer (terms.languages): a dictionary for each beside English, with no texts of
 	/// its own, so that every key shows its English text (LocString.localization falls back to Dictionaries[1]).
 	/// </summary>
 	static partial class Program

@@ -7,7 +7,7 @@ using Code = PELRILOR.Rpg.EventCommand.Code;
 namespace MakeData
 {
 	/// <summary>
-	/// Map events on the start island, north-west of the start (#15): an elder who talks and offers a quest with a
+	/// Map events on the start island, north-west of the start: an elder who talks and offers a quest with a
 	/// choice, an old stone that completes it, a house with a door to its inside (level 100) and back, a stone that
 	/// brings rain, and the common events of the time of day (the hour passes, the clock that calls it).
 	/// </summary>

@@ -4,7 +4,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// #17 Two signs on the start island whose ActionButton pages open the name entry: one names the first hero
+	/// Two signs on the start island whose ActionButton pages open the name entry: one names the first hero
 	/// (NameProcessing: actor 1, up to 12 characters), the other the island (InsertIslandName). The island's switch 17
 	/// is on from the start, so its name shows (Game_Island.name_with_icon_as_shown_to_player) instead of "unknown".
 	/// </summary>

@@ -6,7 +6,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// #19, the phone menu's entries: a recipe item the statistics count and the crafting lists (a category of
+	/// The phone menu's entries: a recipe item the statistics count and the crafting lists (a category of
 	/// potions), and a talent the first level's point unlocks.
 	/// </summary>
 	static partial class Program

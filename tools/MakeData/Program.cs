@@ -130,7 +130,7 @@ namespace MakeData
 			Table("Extra", system.colored_lists);
 
 			// The heroes New Game offers (Window_NewGameMode's Nigel, Mike, Johnny and Francis are actors 1 to 4), of class 1;
-			// actor 1 is the party's first (SystemRpg.party_members). Actor 5 joins in play (#19's Companion).
+			// actor 1 is the party's first (SystemRpg.party_members). Actor 5, the Companion, joins in play (Inventory.cs).
 			// Each with the description the window shows when he is chosen (Window_NewGameMode.changing_description_character).
 			Table("Actors", Rows(6, Actor("Nigel", 1, "Nigel, an adventurer stranded on the island."), Actor("Mike", 2, "Mike, an adventurer stranded on the island."),
 				Actor("Johnny", 3, "Johnny, an adventurer stranded on the island."), Actor("Francis", 4, "Francis, an adventurer stranded on the island."), Companion()));
@@ -166,7 +166,7 @@ namespace MakeData
 				Achievement("Tiles Placed", (int)AchievementsIDs.PIECES_OF_ALOT), Achievement("Tiles Destroyed", 27),
 				Achievement("Throwables Made", (int)AchievementID.ThrowablesCreated), Achievement("Potions Made", (int)AchievementID.PotionsCreated),
 				Achievement("Buildings", (int)AchievementID.BuildingsBuilt),
-				new Achievement { id = fireplace_achievement_id, name = new LocString("Rested by a Fireplace"), enabled = true })); // #20
+				new Achievement { id = fireplace_achievement_id, name = new LocString("Rested by a Fireplace"), enabled = true }));
 
 			// The start island of the title's New Game (Scene_Title: start_island_id = 6), with the bookmark
 			// DataManager.ApplyStartingPoint starts from (the first one with an event) at the middle of its outside map.

@@ -5,7 +5,7 @@ using PELRILOR.Rpg;
 namespace MakeData
 {
 	/// <summary>
-	/// #17 A shop on the start island: an event whose ActionButton page runs ShopProcessing with a Currency rule (the
+	/// A shop on the start island: an event whose ActionButton page runs ShopProcessing with a Currency rule (the
 	/// coin). The shop's goods are its inventory (its customizations), and it holds coins to pay for what it buys. Its
 	/// inventory keeps the default 20 slots: after each trade the shop puts its coins back from slot 20 down
 	/// (Game_Inventory.sort_inventory_shop).
