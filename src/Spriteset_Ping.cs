@@ -453,10 +453,10 @@ namespace PELRILOR
 
                 // The z comes from the 32-pixel map cell under the marker, so the ping sorts
                 // correctly with the terrain it sits on.
-                if (GameLogic.map.valid(circle_base_ping.x / 32, circle_base_ping.y / 32, 3))
-                    circle_base_ping.z = GameLogic.map.map.visibility_ztable[circle_base_ping.x / 32, circle_base_ping.y / 32];
-                if (GameLogic.map.valid(light_column_ping.x / 32, light_column_ping.y / 32, 3))
-                    light_column_ping.z = GameLogic.map.map.visibility_ztable[light_column_ping.x / 32, light_column_ping.y / 32];
+                if (GameLogic.map.valid(circle_base_ping.x / GraphicSettings.tileSize, circle_base_ping.y / GraphicSettings.tileSize, 3))
+                    circle_base_ping.z = GameLogic.map.map.visibility_ztable[circle_base_ping.x / GraphicSettings.tileSize, circle_base_ping.y / GraphicSettings.tileSize];
+                if (GameLogic.map.valid(light_column_ping.x / GraphicSettings.tileSize, light_column_ping.y / GraphicSettings.tileSize, 3))
+                    light_column_ping.z = GameLogic.map.map.visibility_ztable[light_column_ping.x / GraphicSettings.tileSize, light_column_ping.y / GraphicSettings.tileSize];
 
                 Vector2 new_scale = Vector2.Transform(new Vector2(light_column_ping.x, light_column_ping.y), light_column_ping.viewport.draw_transform);
                 light_column_ping.zoom_y = new_scale.Y / light_column_ping.src_rect.height;
@@ -545,10 +545,10 @@ namespace PELRILOR
     {
         GameLogic.players[0].needs_hide_ping = false;
 
-        int pos_x = (int)(cell_pos[0] * 32 * 1);
+        int pos_x = (int)(cell_pos[0] * GraphicSettings.tileSize * 1);
         // The cell is turned into pixels with 32-pixel tiles, and height is removed by cell_pos[2]
         // tile depths, just as the player's position is worked out.
-        int pos_y = (int)((cell_pos[1] * 32 - (cell_pos[2] * GraphicSettings.tileDepth)) * 1);
+        int pos_y = (int)((cell_pos[1] * GraphicSettings.tileSize - (cell_pos[2] * GraphicSettings.tileDepth)) * 1);
 
         show_sprite_ping();
         place_sprites(circle_base_ping, light_column_ping, pos_x, pos_y, (int)cell_pos[2]);
@@ -575,7 +575,7 @@ namespace PELRILOR
         Matrix inverseViewMatrix = Matrix.Invert(viewport.draw_transform);
         var s = Vector2.Transform(mousePosition, inverseViewMatrix);
 
-        Vector2 cell_pos = s / 32;
+        Vector2 cell_pos = s / GraphicSettings.tileSize;
         int x_cell = (int)cell_pos.X;
         int y_cell = (int)cell_pos.Y;
 
