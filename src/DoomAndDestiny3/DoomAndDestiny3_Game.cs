@@ -162,8 +162,8 @@ namespace DoomAndDestiny3
             // The same seed goes to both GM and ReplayManager, so a replay can reproduce the
             // random sequence. The remainder is always below Int32.MaxValue, so the cast cannot
             // overflow.
-            Int32 temp = unchecked((Int32)(DateTime.Now.Ticks % Int32.MaxValue));
-			GM.init(temp);
+            Int32 seed = unchecked((Int32)(DateTime.Now.Ticks % Int32.MaxValue));
+			GM.init(seed);
 			InputManager.init(this);
 			TaskSupport.initialize();
 			Platform.Initialize(gameName, graphics, this);
@@ -175,7 +175,7 @@ namespace DoomAndDestiny3
             // TryGetValue leaves ddb null when the startup option is absent, and ReplayManager
             // receives that null.
             ApplicationSettings.startup_options.TryGetValue("ddb", out ddb);
-			ReplayManager.init(temp, ddb);
+			ReplayManager.init(seed, ddb);
 
 			GraphicCache.init(Content);
 			CommandList.Setup();
@@ -435,19 +435,19 @@ namespace DoomAndDestiny3
                     // Each debug line is drawn twice, first in black offset by one pixel and then
                     // in white, so the text stays readable on any background. Lines are spaced 20
                     // pixels apart starting at y 16.
-                    Int32 my = 16;
+                    Int32 line_y = 16;
                     String[] T = MyDebug.screen_buffer.ToArray();
                     foreach (String str in T)
                     {
                         spriteBatch.DrawString(sf, str,
-                            new Vector2(17,my+1)*f,
+                            new Vector2(17,line_y+1)*f,
                             Color.Black, 0, Vector2.Zero, f, SpriteEffects.None, 1f);
                             
                         spriteBatch.DrawString(sf, str,
-                            new Vector2(16,my)*f,
+                            new Vector2(16,line_y)*f,
                             Color.White, 0, Vector2.Zero, f, SpriteEffects.None, 1f);
 
-                        my += 20;
+                        line_y += 20;
                     }
 
                     spriteBatch.End();
