@@ -436,8 +436,7 @@ namespace DoomAndDestiny3
                     // in white, so the text stays readable on any background. Lines are spaced 20
                     // pixels apart starting at y 16.
                     Int32 line_y = 16;
-                    String[] T = MyDebug.screen_buffer.ToArray();
-                    foreach (String str in T)
+                    foreach (String str in MyDebug.screen_buffer.ToArray())
                     {
                         spriteBatch.DrawString(sf, str,
                             new Vector2(17,line_y+1)*f,
