@@ -324,21 +324,21 @@ namespace DoomAndDestiny3 {
 
 
                 }
-                foreach(Game_Player p1 in GameLogic.players) {
-                    Vector2 real_pos = Graphics.transformBufferToScreenSpace(p1.screen_pos);
+                foreach(Game_Player player in GameLogic.players) {
+                    Vector2 real_pos = Graphics.transformBufferToScreenSpace(player.screen_pos);
                     Vector2 position = Vector2.Zero;
                     Rectangle rect = Rectangle.Empty;
 
-                    DrawCharacterCollision(spriteBatch, out position, p1);
+                    DrawCharacterCollision(spriteBatch, out position, player);
 
-                    if(p1.current_building_item!=null) {
+                    if(player.current_building_item!=null) {
                         draw_dot(position.X, position.Y, Color.Red);
                     }
 
-                    if(p1.party.in_battle) {
+                    if(player.party.in_battle) {
                         // This assumes the current scene is a Scene_Map while a party is in
                         // battle; a player whose battle layer is null is skipped.
-                        SceneLayer_Battle layer = ((SceneManager.scene as Scene_Map).battlelayers[p1.player_index]);
+                        SceneLayer_Battle layer = ((SceneManager.scene as Scene_Map).battlelayers[player.player_index]);
                         if(layer==null) continue;
 
                         position = layer.average_battlers_pos();
