@@ -155,13 +155,11 @@ namespace PELRILOR.Base
 
 		public static string DebugDescription()
 		{
-			var tw = window_width;
-			var th = window_height;
 			return	$"render_height {render_height}\n" +
 					$"render_width {render_width}\n" +
 					$"aspect_ratio {aspect_ratio}\n" +
-					$"window_width {tw}\n" +
-					$"window_height {th}";
+					$"window_width {window_width}\n" +
+					$"window_height {window_height}";
 		}
 
 		public static long draw_frame_count = 0;
