@@ -1,8 +1,7 @@
 namespace PELRILOR.SpriteSet
 {
     /// <summary>
-    /// Indices in IconSetSquared of the badges drawn over item icons; the inventory windows draw
-    /// the same numbers.
+    /// Indices in IconSetSquared of the badges drawn over item icons.
     /// </summary>
     public static class IconId
     {

@@ -6,6 +6,7 @@ using PELRILOR.Base;
 using PELRILOR.Drawing;
 using PELRILOR.Game;
 using PELRILOR.Rpg;
+using PELRILOR.SpriteSet;
 
 namespace PELRILOR.Windows {
     public class Window_Command_ActorChoice : Window_Command {
@@ -394,14 +395,14 @@ namespace PELRILOR.Windows {
                     // Matching needs both the item id and the class, because ids can repeat across
                     // item classes.
                     if (item != null && item._item_id == selected_item._item_id && item._class == selected_item._class) {
-                        name += string.Format(" \\I[{0}]", 979);
+                        name += string.Format(" \\I[{0}]", IconId.INV_FAVORITE);
                         break;
                     }
                 }
                 Game_BaseItem battle_item = a.battle_weapon;
                 if (battle_item != null && !battle_item.is_nil) {
                     if (battle_item._item_id == selected_item._item_id && battle_item._class == selected_item._class) {
-                        name += string.Format(" \\I[{0}]", 977);
+                        name += string.Format(" \\I[{0}]", IconId.EQUIP);
                     }
                 }
 

@@ -5,6 +5,7 @@ using PELRILOR.Rpg;
 using PELRILOR.Game;
 using Microsoft.Xna.Framework;
 using PELRILOR.Drawing;
+using PELRILOR.SpriteSet;
 
 namespace PELRILOR.Windows
 {
@@ -114,14 +115,14 @@ namespace PELRILOR.Windows
 
                     if (favorited)
                     {
-                        draw_icon_with_scale_pivot(979, x - 8, y - 4, true, 0.5f, new Vector2(12, 12));
+                        draw_icon_with_scale_pivot(IconId.INV_FAVORITE, x - 8, y - 4, true, 0.5f, new Vector2(12, 12));
                     }
 
                     // The weapon badge takes priority over the costume badge since both use the
                     // same corner.
                     if (actor.battle_weapon != null && item != null && item._item_id == actor.battle_weapon._item_id && item._class == actor.battle_weapon._class)
                     {
-                        draw_icon_with_scale_pivot(977, x + 12 - 4, y + 12 - 5, true, 0.5f, new Vector2(12, 12));
+                        draw_icon_with_scale_pivot(IconId.EQUIP, x + 12 - 4, y + 12 - 5, true, 0.5f, new Vector2(12, 12));
                     }
                     else if (item != null && (i == 3 && actor.cosplay_equipment[1] != null || i == 2 && actor.cosplay_equipment[0] != null))
                     {

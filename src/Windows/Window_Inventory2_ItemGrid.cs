@@ -7,6 +7,7 @@ using PELRILOR.Drawing;
 using PELRILOR.Rpg;
 using PELRILOR.Game;
 using PELRILOR.Input;
+using PELRILOR.SpriteSet;
 
 namespace PELRILOR.Windows
 {
@@ -231,7 +232,7 @@ namespace PELRILOR.Windows
                         draw_slot(rect, item, amount, x, y);
                         if (favorited)
                         {
-                            draw_icon_with_scale_pivot(979, x - 8, y - 4, true, 0.5f, new Vector2(12, 12));
+                            draw_icon_with_scale_pivot(IconId.INV_FAVORITE, x - 8, y - 4, true, 0.5f, new Vector2(12, 12));
                         }
                         if (inventory.stacks_new_item[bag_index, i])
                         {
@@ -239,7 +240,7 @@ namespace PELRILOR.Windows
                         }
                         if (actor.battle_weapon != null && item != null && item._item_id == actor.battle_weapon._item_id && item._class == actor.battle_weapon._class)
                         {
-                            draw_icon_with_scale_pivot(977, x + 12 - 4, y + 12 - 5, true, 0.5f, new Vector2(12, 12));
+                            draw_icon_with_scale_pivot(IconId.EQUIP, x + 12 - 4, y + 12 - 5, true, 0.5f, new Vector2(12, 12));
                         }
                         return;
                     }
