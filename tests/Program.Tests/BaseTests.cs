@@ -269,6 +269,8 @@ namespace Program.Tests
 			Assert.Same(by_name, content.Load<SoundEffect>("BaseTestsAudio\\beep"));
 			Assert.NotSame(by_name, by_file);
 			Assert.Throws<ContentLoadException>(() => content.Load<SoundEffect>("BaseTestsAudio/none"));
+			// A song file no file manager holds is looked up in the program folder, not taken as null.
+			Assert.Throws<FileNotFoundException>(() => content.Load<Microsoft.Xna.Framework.Media.Song>("Content/BaseTestsAudio/none.ogg"));
 
 			content.Unload();
 			Assert.True(by_name.IsDisposed);

@@ -385,7 +385,8 @@ namespace Microsoft.Xna.Framework.Content
 
         /// <summary>
         /// Loads an asset whose name already has an extension. Songs are opened from a file
-        /// manager's path rather than a stream, and the other types are decoded from OpenStream.
+        /// manager's path, or from the program folder when no file manager holds them, rather
+        /// than a stream, and the other types are decoded from OpenStream.
         /// </summary>
         public object CustomReadAsset<T>(string originalAssetName)
         {
@@ -407,7 +408,7 @@ namespace Microsoft.Xna.Framework.Content
             else if (typeof(T) == typeof(Song))
             {
                 var pname = MakePathRooted(originalAssetName);
-                if (filemanagers != null)
+                if (filemanagers != null && filemanagers.Any(filemanager => filemanager.FileExists(pname)))
                 {
 
                     // The leading "Content" and one separator are removed, so
