@@ -272,6 +272,13 @@ namespace Program.Tests
 			// A song file no file manager holds is looked up in the program folder, not taken as null.
 			Assert.Throws<FileNotFoundException>(() => content.Load<Microsoft.Xna.Framework.Media.Song>("Content/BaseTestsAudio/none.ogg"));
 
+			// A raw name the fallback found starts with the root already: a file manager's copy is read under it.
+			var pack = Path.Combine(AppContext.BaseDirectory, "BaseTestsPack", "Content", "BaseTestsAudio");
+			Directory.CreateDirectory(pack);
+			File.WriteAllBytes(Path.Combine(pack, "beep.wav"), wav(4410));
+			content.AddFileManager(new FileManager_TitleContainer("BaseTestsPack"));
+			Assert.Equal(44 + 8820, content.OpenStream("Content/BaseTestsAudio/beep.wav").Length);
+
 			content.Unload();
 			Assert.True(by_name.IsDisposed);
 			Assert.True(by_file.IsDisposed);

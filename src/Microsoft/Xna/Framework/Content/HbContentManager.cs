@@ -166,7 +166,7 @@ namespace Microsoft.Xna.Framework.Content
 
                 try
                 {
-                    string assetPathName = Path.Combine(RootDirectory, assetName);
+                    string assetPathName = GetFilename(assetName).StartsWith(RootDirectory + Path.DirectorySeparatorChar) ? assetName : Path.Combine(RootDirectory, assetName);
 
                     // Names without an extension are taken as compiled content, so "Content/hero"
                     // is looked up as "Content/hero.xnb".
