@@ -304,7 +304,7 @@ namespace PELRILOR.Windows
 		public override bool arrow_left_pressed(Microsoft.Xna.Framework.Vector2 arg1, Microsoft.Xna.Framework.Vector2 arg2, PELRILOR.Base.IScreenElement isce)
 		{
 			// Left is refused for an achievement row when this is pressed. Right still applies.
-			if (tracked_Items[index] != null && tracked_Items[index].item._class == ItemType.achievement)
+			if (tracked_Items.ElementAtOrDefault(index) != null && tracked_Items[index].item._class == ItemType.achievement)
 			{
 				return false;
 			}

@@ -219,6 +219,25 @@ namespace Program.Tests
 		}
 
 		/// <summary>
+		/// A track editor whose held arrow is between repeats, so a press changes no count.
+		/// </summary>
+		class TrackRows : Window_TrackEdit
+		{
+			public TrackRows() { next_press_timer = 5; }
+		}
+
+		[Fact]
+		public void The_left_arrow_on_an_order_row_is_taken()
+		{
+			var item = new PELRILOR.Game.Game_BaseItem { _class = PELRILOR.Rpg.ItemType.item };
+			var window = new TrackRows();
+			window.tracked_Items.Add(new PELRILOR.Game.Game_Player.Tracked_item(item, 1, 0));
+			window.myorders.Add(new PELRILOR.Game.Game_Player.Tracked_item(item, 2, 0));
+			window._index = 1;
+			Assert.True(window.arrow_left_pressed(default, default, null));
+		}
+
+		/// <summary>
 		/// A command window that sets its touch rows up for a number of commands, as its initialize overloads do.
 		/// </summary>
 		class TouchCommands : Window_Command
