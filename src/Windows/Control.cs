@@ -157,7 +157,8 @@ namespace PELRILOR.Windows
         }
         static public void reselect_last(int player_index)
         {
-            ForceSelect(player_index, _last_selected_control[player_index], trigger_selection_changed: false);
+            if (_last_selected_control[player_index] != null)
+                ForceSelect(player_index, _last_selected_control[player_index], trigger_selection_changed: false);
         }
         static public void UnSelect(int pindex = 0)
         {

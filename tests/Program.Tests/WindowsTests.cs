@@ -237,6 +237,13 @@ namespace Program.Tests
 			Assert.True(window.arrow_left_pressed(default, default, null));
 		}
 
+		[Fact]
+		public void Reselecting_with_no_earlier_selection_leaves_none()
+		{
+			Control.reselect_last(3);
+			Assert.Null(Control.selected_control(3));
+		}
+
 		/// <summary>
 		/// A command window that sets its touch rows up for a number of commands, as its initialize overloads do.
 		/// </summary>
