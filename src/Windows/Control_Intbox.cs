@@ -160,9 +160,10 @@ namespace PELRILOR.Windows
             // A lone minus sign is kept as typed so a negative number can still be entered.
             if (new_text == "-")
                 return;
-            // On parse failure TryParse sets v to 0, so unparsable text writes 0 clamped to the
-            // range.
-            int.TryParse(new_text, out v);
+            // Unparsable text writes nothing; the box is reset from the getter when it loses
+            // selection.
+            if (!int.TryParse(new_text, out v))
+                return;
             set(v);
         }
 

@@ -244,6 +244,15 @@ namespace Program.Tests
 			Assert.Null(Control.selected_control(3));
 		}
 
+		[Fact]
+		public void Typing_a_letter_into_a_number_box_keeps_the_value()
+		{
+			int value = 15;
+			var box = new Control_Intbox(null, () => value, v => value = v);
+			box.textbox.paste("x");
+			Assert.Equal(15, value);
+		}
+
 		/// <summary>
 		/// A command window that sets its touch rows up for a number of commands, as its initialize overloads do.
 		/// </summary>
