@@ -30,7 +30,7 @@ namespace PELRILOR.Windows
         /// Float variant: values are shown multiplied by scaling_factor and rounded, so factor 10
         /// and value 1.23 display 12 and store back 1.2.
         /// </summary>
-        public Control_Intbox(string label, float scaling_factor, Func<float> getter, Action<float> setter, float min = -100, float max = 100) : this(label, () => (int)Math.Round(getter() * scaling_factor), (i) => { setter(i / scaling_factor); }, (int)Math.Round(min), (int)Math.Round(max),true)
+        public Control_Intbox(string label, float scaling_factor, Func<float> getter, Action<float> setter, float min = -100, float max = 100) : this(label, () => (int)Math.Round(getter() * scaling_factor), (i) => { setter(i / scaling_factor); }, (int)Math.Round(min * scaling_factor), (int)Math.Round(max * scaling_factor),true)
         {
         }
 

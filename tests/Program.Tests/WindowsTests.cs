@@ -253,6 +253,15 @@ namespace Program.Tests
 			Assert.Equal(15, value);
 		}
 
+		[Fact]
+		public void A_scaled_number_box_keeps_its_range_in_stored_units()
+		{
+			float value = 0;
+			var box = new Control_Intbox(null, 10, () => value, v => value = v);
+			box.set(150);
+			Assert.Equal(15f, value);
+		}
+
 		/// <summary>
 		/// A command window that sets its touch rows up for a number of commands, as its initialize overloads do.
 		/// </summary>
