@@ -40,6 +40,7 @@ namespace PELRILOR.Windows
 				else
 				{
 					button = new Control_Button(command.ToString(), a => { return true; });
+					add_child(button);
 				}
 				// Add throws if the same command appears twice in the list.
 				button_links.Add(command, button);

@@ -262,6 +262,14 @@ namespace Program.Tests
 			Assert.Equal(15f, value);
 		}
 
+		[Fact]
+		public void A_timeline_shows_a_button_for_each_command()
+		{
+			var clip = new PELRILOR.Rpg.BattleClip { list = new[] { new PELRILOR.Rpg.ClipCommand(), new PELRILOR.Rpg.ClipCommand() } };
+			var panel = new Control_TimelinePanel(clip, new PELRILOR.Base.Rect(0, 0, 200, 40));
+			Assert.Equal(2, panel.sub_controls.Count());
+		}
+
 		/// <summary>
 		/// A command window that sets its touch rows up for a number of commands, as its initialize overloads do.
 		/// </summary>
