@@ -116,9 +116,8 @@ namespace PELRILOR.Rpg
                 case Type.Variable:
                     return $"{DataBase.system.event_variables.ElementAt(get_parameter(0))} = {get_parameter(1)}";
                 case Type.Switch:
-                    // Unlike get_parameter, indexing data[0] directly needs at least one stored
-                    // parameter.
-                    return DataBase.system.event_switches.ElementAt(data[0]) + " = " + (get_parameter(1) > 0 ? "ON" : "OFF");
+                    // get_parameter reads missing data as 0, as after clear().
+                    return DataBase.system.event_switches.ElementAt(get_parameter(0)) + " = " + (get_parameter(1) > 0 ? "ON" : "OFF");
                 case Type.InventorySize:
                     return $"Slots : {data[0]}";
                 case Type.InventoryArmor:

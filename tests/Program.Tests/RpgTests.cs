@@ -128,6 +128,15 @@ namespace Program.Tests
 		}
 
 		[Fact]
+		public void A_cleared_customization_has_a_compact_switch_label()
+		{
+			DataBase.system = new SystemRpg { terms = new Terms(), event_switches = new[] { "Door", "" } };
+			var c = new Customization();
+			c.clear();
+			Assert.Equal("Door = OFF", c.ToStringCompact());
+		}
+
+		[Fact]
 		public void Max_durability_applies_the_durability_rate_of_the_features()
 		{
 			var armor = new Armor { base_max_durability = 100 };
