@@ -133,11 +133,11 @@ namespace PELRILOR.Game
             GM.gsub_ip(ref result, "\u0007STRING\\[(\\d+)\\,(\\d+)\\]", (i, j) => 
             {
 
-                var ev = GameLogic.map.filter_events(GameLogic.players[player_index],
-                    event_id, DataBase.filters[i], true).FirstOrDefault();
                 if (event_id == -1 && GameLogic.messages[player_index] != null)
                     event_id = GameLogic.messages[player_index].event_id;
                 if (event_id <= 0) return $" String {j}";
+                var ev = GameLogic.map.filter_events(GameLogic.players[player_index],
+                    event_id, DataBase.filters[i], true).FirstOrDefault();
 
                 if (!(ev is Game_Event)) throw new InvalidOperationException();
                 var event_ = ev as Game_Event;

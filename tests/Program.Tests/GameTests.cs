@@ -359,6 +359,21 @@ namespace Program.Tests
 			Assert.Equal(0, GameLogic.variables[6]);
 		}
 
+		// A STRING code in game text takes its filter's event from the message's event when no event id is given.
+		[Fact]
+		public void Game_text_shows_a_string_of_the_message_event()
+		{
+			new_interpreter_game();
+			GameLogic.players = new Game_Player[1];
+			DataBase.filters = new[] { new EventFilter(), new EventFilter { id = 1 } };
+			GameLogic.map.events[5] = new Game_Event { id = 5 };
+			GameLogic.messages[0].event_id = 5;
+			GameLogic.strings = new Game_Strings();
+			GameLogic.strings[5, GameLogic.map.map_id, GameLogic.island.island_id] =
+				new Game_Strings.global_string_data { data = new System.Collections.Generic.List<string> { "Hi" } };
+			Assert.Equal("Hi", CompiledRegexGame.convert_escape_characters_game(@"\STRING[1,0]", 0));
+		}
+
 		[Fact]
 		public void A_switch_of_an_event_kept_only_in_the_maps_event_data_is_set()
 		{
