@@ -417,9 +417,9 @@ namespace PELRILOR.Windows
                 else if (player.current_building_item._item_id < 2000)
                 {
 
-                    building_preview_sprite.color = color;
-
                     create_tile_building_preview_sprite(fdest_x, fdest_y, dest_z);
+
+                    building_preview_sprite.color = color;
                 }
                 else
                 {

@@ -75,6 +75,20 @@ namespace Program.Tests
 			Assert.Equal(4, GameLogic.players[0].party.item_number(post));
 		}
 
+		static Building_Sprites_Lines building => ((Scene_Map)SceneManager.scene).building_windows.FirstOrDefault();
+
+		// A plank's preview is rebuilt on each frame (its bitmap has no wall band); it still shows green on free ground.
+		[Fact]
+		public void The_plank_preview_in_front_of_the_hero_is_green()
+		{
+			var player = new_game();
+			stand(player, 53, 53, 6);
+			player.building_mode_start(GameLogic.implementItem(1060));
+			run_until(() => building?.building_preview_sprite != null);
+			game.RunOneFrame();
+			Assert.Equal(new Microsoft.Xna.Framework.Color(0, 128, 0, 128), building.building_preview_sprite.color.original_color);
+		}
+
 		[Fact]
 		public void A_save_made_while_a_transfer_is_reserved_loads_with_its_target()
 		{
