@@ -1203,10 +1203,11 @@ namespace PELRILOR.Windows
                         position = new Vector2(5, 7 * viewport.zoom);
                         position = Vector2.Transform(position, viewport.inverse_draw_transform);
                     }
-                    else if (viewport != null && viewport.zoom > 1f)
+                    else
                     {
                         position = new Vector2(GraphicSettings.render_width - GraphicSettings.safezone_offset_right_px - (40 + dim_width_backspritevertical - 5) * viewport.zoom, 5);
-                        position = Vector2.Transform(position, viewport.inverse_draw_transform);
+                        if (viewport != null && viewport.zoom > 1f)
+                            position = Vector2.Transform(position, viewport.inverse_draw_transform);
                     }
                     if (line_cursor_too && cursor_line != null)
                     {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using PELRILOR.Base;
 using PELRILOR.Game;
+using PELRILOR.Input;
 using PELRILOR.Rpg;
 using PELRILOR.Scene;
 using PELRILOR.SpriteSet;
@@ -87,6 +88,20 @@ namespace Program.Tests
 			run_until(() => building?.building_preview_sprite != null);
 			game.RunOneFrame();
 			Assert.Equal(new Microsoft.Xna.Framework.Color(0, 128, 0, 128), building.building_preview_sprite.color.original_color);
+		}
+
+		// With the interface unzoomed, the touch layout's strip stands at the right edge, and its selection frame over it.
+		[Fact]
+		public void The_building_selection_frame_sits_over_the_right_hand_strip()
+		{
+			var player = new_game();
+			var ui = ((Scene_Map)SceneManager.scene).ui_viewport;
+			ui.zoom = 1;
+			ui.update_draw_transform();
+			player.building_mode_start(GameLogic.implementItem(1060));
+			run_until(() => building?.building_preview_sprite != null);
+			Assert.True(InputManager.hybrid_ui);
+			Assert.InRange(building.cursor_item.x, building.line_list[0].x, building.line_list[0].x + building.line_list[0].width);
 		}
 
 		[Fact]
