@@ -283,14 +283,13 @@ namespace PELRILOR.Windows
             if (dest_z > player.z && !GameLogic.map.outside)
             {
                 // When building above the player indoors, the preview is rebuilt with one wall
-                // level for each level of height difference. oy is set to the top face so the
-                // extra wall hangs below the target cell.
+                // level for each level of height difference. oy is set to the full height, as the
+                // tile goes one level above the target cell.
                 if (building_preview_sprite.height != GraphicSettings.tileSize + GraphicSettings.tileDepth * (dest_z - player.z))
                 {
                     setup_building_item_preview(dest_z - player.z);
-                    // This oy applies only to the freshly rebuilt bitmap. Later frames take the
-                    // else branch and anchor at full height.
-                    building_preview_sprite.oy = GraphicSettings.tileSize;
+                    // The rebuilt bitmap and later frames (the else branch) anchor alike.
+                    building_preview_sprite.oy = building_preview_sprite.height;
                 }
                 else
                     building_preview_sprite.oy = building_preview_sprite.height;

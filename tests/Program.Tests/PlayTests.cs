@@ -104,6 +104,26 @@ namespace Program.Tests
 			Assert.InRange(building.cursor_item.x, building.line_list[0].x, building.line_list[0].x + building.line_list[0].width);
 		}
 
+		// In the house, facing the wall, with the plank given a wall (a band under its top face): the indoor floor mode (no
+		// band) turned off, as a gadget on the clock bar turns it off, rebuilds the preview, anchored at its full height as
+		// on the frames after.
+		[Fact]
+		public void Indoors_the_rebuilt_wall_preview_keeps_its_anchor()
+		{
+			var player = new_game();
+			player.reserve_transfer(100, 80.5f, 81.5f, 0, 2, Game_Player.TransferType.HardChange);
+			run_until(() => GameLogic.map.map_id == 100 && !player.transferring);
+			stand(player, 83, 80, 6);
+			DataBase.tiles[60].wall_id = 60;
+			player.building_mode_start(GameLogic.implementItem(1060));
+			player.building_mode_PavimentiInterni = true;
+			run_until(() => building?.building_preview_sprite != null);
+			player.building_mode_PavimentiInterni = false;
+			game.RunOneFrame();
+			DataBase.tiles[60].wall_id = 0;
+			Assert.Equal(GraphicSettings.tileSize + GraphicSettings.tileDepth, building.building_preview_sprite.oy);
+		}
+
 		[Fact]
 		public void A_save_made_while_a_transfer_is_reserved_loads_with_its_target()
 		{
