@@ -466,7 +466,10 @@ namespace PELRILOR.Sprites{
             {
                 var chara = this.enemy_characters[game_battler.index];
                 if (chara == null)
+                {
                     Base.MyDebug.LogMessage("https://tracker.example/c/7410-nullreferenceexception-player-sampleuser-scenelayerbattleupdatereinforcements chara was null index was " + game_battler.index);
+                    continue;
+                }
                 var sprite = Sprite_BattleCharacter.Create(parent_spriteset.viewport1_tilemap, game_battler, chara, 1f, chara.sprite_id);
 
 

@@ -144,6 +144,16 @@ namespace Program.Tests
 			run_until(() => slime.hp < slime.mhp);
 		}
 
+		// The enemy sprites are made again (as when reinforcements join); a member whose character is missing is left out.
+		[Fact]
+		public void A_troop_member_with_no_character_gets_no_sprite()
+		{
+			var battle = touch_the_slime();
+			battle.spriteset.dispose_enemies();
+			battle.spriteset.create_enemies(new Game_BattleCharacter[1]);
+			Assert.Empty(battle.spriteset.enemy_sprites);
+		}
+
 		static bool out_of_battle() => battle == null && !GameLogic.parties[0].in_battle;
 
 		[Fact]
