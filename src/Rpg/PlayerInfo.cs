@@ -125,9 +125,9 @@ namespace PELRILOR.Rpg
     public string GetMainDirectory()
     {
       // The readable prefix is shortened, while the Base64 suffix of the full name keeps folders
-      // for similar names apart.
+      // for similar names apart; its "/" is written as "-", which Base64 does not use.
       var txt = PathHelper.CoerceValidFileName(name, "", ApplicationSettings.max_save_prepart_length)
-        + "_" + Convert.ToBase64String(Encoding.UTF8.GetBytes(name));
+        + "_" + Convert.ToBase64String(Encoding.UTF8.GetBytes(name)).Replace('/', '-');
       // Deleted profiles keep their folder under the "_" prefix.
       if (deleted)
         return deleted_files_prefix + txt;

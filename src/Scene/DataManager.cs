@@ -2262,7 +2262,7 @@ namespace PELRILOR.Scene
 
         private static string MakeUnsafeFromSafe(string safeFileName)
         {
-            return Encoding.UTF8.GetString(System.Convert.FromBase64String(safeFileName));
+            return Encoding.UTF8.GetString(System.Convert.FromBase64String(safeFileName.Replace('-', '/')));
         }
         private static string make_world_filename(string world_name)
         {

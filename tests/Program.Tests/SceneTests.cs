@@ -266,6 +266,18 @@ namespace Program.Tests
 			Assert.Equal(anna.GetMainDirectory(), Path.GetFileName(DataBase.playerInfos[1].ActualFolder));
 		}
 
+		[Fact]
+		public void A_name_with_a_slash_in_its_Base64_is_one_slot_folder_read_back_by_its_name()
+		{
+			use_save_folder();
+			// "Zoé" is "Wm/DqQ==" in Base64.
+			var zoe = new PlayerInfo { name = "Zoé" };
+			DataManager.add_playerworld(zoe);
+
+			Assert.Equal("Zoé", Assert.Single(DataBase.playerInfos).name);
+			Assert.Equal(zoe.GetMainDirectory(), Path.GetFileName(DataBase.playerInfos[0].ActualFolder));
+		}
+
 		// A mail server on this machine that takes one mail and answers every other command with 250.
 		static string receive_one_mail(TcpListener listener)
 		{
