@@ -250,6 +250,9 @@ namespace PELRILOR.Scene
                         }
 
                         client.Port = smtp_port;
+                        // The code's own server takes the login over TLS (STARTTLS); a server the start options
+                        // name, such as a test server on this machine, is reached without it.
+                        client.EnableSsl = smtp_host == smtpClient;
                         client.Credentials = new NetworkCredential("SMTP_USERNAME", accountPassword);
                         client.Send(message);
                     }
