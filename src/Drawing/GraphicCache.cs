@@ -602,7 +602,7 @@ namespace PELRILOR.Drawing
                     // and active_indices only has 8 entries, so hp*vp must stay within 8 when a
                     // mask is used.
                     if ( te.active_indices == null || te.active_indices[k] ) {
-                        for ( int j = 0; j < vp; j++ ) {
+                        for ( int j = 0; j < av; j++ ) {
                             if ( te.active_dirs == null || te.active_dirs[j] ) {
                                 for ( int i = 0; i < ah; i++ ) {
                                     // Icons repeat the same 24x24 source in every cell. Other

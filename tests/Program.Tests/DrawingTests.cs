@@ -259,4 +259,41 @@ namespace Program.Tests
 			Assert.Equal(24, label.font_size);
 		}
 	}
+
+	// GraphicCache keeps its pictures in static caches and draws with the game's graphics device.
+	[Collection("DataBase")]
+	public class DrawingCacheTests
+	{
+		static DrawingCacheTests() => GameHost.Start();
+
+		// A character sheet of 1x1 cells, each its own colour, put in the character cache under its name.
+		static XColor[] Sheet(string name, int width, int height, List<Bitmap> keep)
+		{
+			var pixels = Enumerable.Range(0, width * height).Select(i => new XColor(i * 2, 100, 200)).ToArray();
+			var texture = new Texture2D(PELRILOR.Drawing.Graphics.Device, width, height);
+			texture.SetData(pixels);
+			keep.Add(new Bitmap(texture));
+			var cache = (Dictionary<string, WeakReference>)typeof(GraphicCache)
+				.GetField("Characters", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			cache["Graphics/Characters/" + name] = new WeakReference(keep[^1]);
+			return pixels;
+		}
+
+		static XColor[] Pixels(Bitmap bitmap)
+		{
+			var data = new XColor[bitmap.width * bitmap.height];
+			bitmap.texture.GetData(data);
+			return data;
+		}
+
+		// ---- composite character sheets ----
+
+		[Fact]
+		public void A_composite_of_a_single_character_copies_all_four_direction_rows()
+		{
+			var keep = new List<Bitmap>();
+			var pixels = Sheet("$Solo", 3, 4, keep);
+			Assert.Equal(pixels, Pixels(GraphicCache.composite_bitmap("*$Solo")));
+		}
+	}
 }
