@@ -607,8 +607,8 @@ namespace PELRILOR.Drawing
                                 for ( int i = 0; i < ah; i++ ) {
                                     // Icons repeat the same 24x24 source in every cell. Other
                                     // layers copy the matching cell from their own sheet.
-                                    var layout_index_h = i + hp * ( k % 4 );
-                                    var layout_index_v = j + vp * ( k / 4 );
+                                    var layout_index_h = i + ah * ( k % 4 );
+                                    var layout_index_v = j + av * ( k / 4 );
                                     if ( te.is_icon ) {
                                         clip_rect.x = 0;
                                         clip_rect.y = 0;

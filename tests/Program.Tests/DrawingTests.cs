@@ -295,5 +295,13 @@ namespace Program.Tests
 			var pixels = Sheet("$Solo", 3, 4, keep);
 			Assert.Equal(pixels, Pixels(GraphicCache.composite_bitmap("*$Solo")));
 		}
+
+		[Fact]
+		public void A_composite_of_a_sheet_of_eight_characters_puts_each_cell_where_it_was()
+		{
+			var keep = new List<Bitmap>();
+			var pixels = Sheet("Crowd", 12, 8, keep);
+			Assert.Equal(pixels, Pixels(GraphicCache.composite_bitmap("*Crowd")));
+		}
 	}
 }
