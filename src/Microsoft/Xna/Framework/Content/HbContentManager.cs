@@ -160,13 +160,15 @@ namespace Microsoft.Xna.Framework.Content
         /// </summary>
         protected override Stream OpenStream(string assetName)
         {
+            // Names found by Normalize already start with the root.
+            string rooted_name = GetFilename(assetName).StartsWith(RootDirectory + Path.DirectorySeparatorChar) ? assetName : Path.Combine(RootDirectory, assetName);
             if (filemanagers != null)
             {
                 Stream stream_length = null;
 
                 try
                 {
-                    string assetPathName = GetFilename(assetName).StartsWith(RootDirectory + Path.DirectorySeparatorChar) ? assetName : Path.Combine(RootDirectory, assetName);
+                    string assetPathName = rooted_name;
 
                     // Names without an extension are taken as compiled content, so "Content/hero"
                     // is looked up as "Content/hero.xnb".
@@ -218,13 +220,12 @@ namespace Microsoft.Xna.Framework.Content
             }
 
             // The base adds ".xnb" to every name, so a raw file (a name with its own extension) is
-            // opened here from the title folder. Names found by Normalize already start with the
-            // root.
+            // opened here from the title folder.
             if (Path.HasExtension(assetName))
             {
                 try
                 {
-                    return TitleContainer.OpenStream(GetFilename(assetName).StartsWith(RootDirectory + Path.DirectorySeparatorChar) ? assetName : Path.Combine(RootDirectory, assetName));
+                    return TitleContainer.OpenStream(rooted_name);
                 }
                 catch (FileNotFoundException fileNotFound)
                 {
