@@ -286,13 +286,8 @@ namespace PELRILOR.Windows
                 // level for each level of height difference. oy is set to the full height, as the
                 // tile goes one level above the target cell.
                 if (building_preview_sprite.height != GraphicSettings.tileSize + GraphicSettings.tileDepth * (dest_z - player.z))
-                {
                     setup_building_item_preview(dest_z - player.z);
-                    // The rebuilt bitmap and later frames (the else branch) anchor alike.
-                    building_preview_sprite.oy = building_preview_sprite.height;
-                }
-                else
-                    building_preview_sprite.oy = building_preview_sprite.height;
+                building_preview_sprite.oy = building_preview_sprite.height;
             }
             else
             {
