@@ -698,8 +698,9 @@ namespace PELRILOR.Drawing
                 recolored_icons_cache_map[i] = index;
                 // Negative indices are encoded: below -2000 means a placeable event (index minus
                 // 2000), and -1001 to -2000 means a tile (index minus 1000). Other negative values
-                // draw nothing on a reused bitmap.
+                // draw nothing. A reused slot is cleared first, as the icon branch below overwrites it.
                 if ( icon_index < 0 ) { //It's an event, draw the event icon.
+                    recolored_icons_cache_bmp[i].clear(true);
                     int cx = 0, cy = 0;
                     bool is_public = true;
                     // 200 is the alpha used for non-public drawing. is_public is always true here,
@@ -742,9 +743,7 @@ namespace PELRILOR.Drawing
                                 recolored_icons_cache_bmp[i].blt( dest_rect, bmp, out_rect, is_public ? (byte)255 : transl );
                             }
                         }
-                        // tid is read here outside the null check above, so a null tile entry
-                        // throws at this point.
-                        if ( tid.wall_id > 0 ) {
+                        if ( tid != null && tid.wall_id > 0 ) {
                             var wall_id = DataBase.tiles[(int)tid.wall_id];
                             if ( wall_id.wall_id > 0 ) {
                                 var deep_wall_id = DataBase.tiles[(int)wall_id.wall_id];

@@ -286,6 +286,32 @@ namespace Program.Tests
 			return data;
 		}
 
+		// ---- recolored icons ----
+
+		// An icon's slot, released as a sprite that showed it releases it, is taken again (the cursor set back to it) for
+		// the icon of tile 1, which has no entry: the slot comes back empty, with nothing left of the icon before.
+		[Fact]
+		public void A_tile_icon_with_no_tile_entry_comes_back_empty_in_a_reused_slot()
+		{
+			var cursor = typeof(GraphicCache).GetField("recolored_icon_finder_cursor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			var tiles = PELRILOR.Rpg.DataBase.tiles;
+			PELRILOR.Rpg.DataBase.tiles = new PELRILOR.Rpg.TileInfo[2];
+			try
+			{
+				var start = cursor.GetValue(null);
+				var icon = GraphicCache.recolor_icon(999, 0);
+				icon.fill_rect(new PELRILOR.Base.Rect(0, 0, 24, 24), XColor.Red);
+				icon.dispose();
+				cursor.SetValue(null, start);
+				Assert.Same(icon, GraphicCache.recolor_icon(-1001, 0));
+				Assert.All(Pixels(icon), pixel => Assert.Equal(0, pixel.A));
+			}
+			finally
+			{
+				PELRILOR.Rpg.DataBase.tiles = tiles;
+			}
+		}
+
 		// ---- composite character sheets ----
 
 		[Fact]
