@@ -283,18 +283,26 @@ namespace PELRILOR.Windows
         internal Control_ListBox control_listbox => listbox;
         internal bool control_search_selected => textbox_search != null && textbox_search.selected;
 
+        int[] disallowed_indexes;
         internal int[] disallowed_options
         {
             get
             {
-                return listbox.disabled_options;
+                return disallowed_indexes;
             }
             set
             {
-                listbox.disabled_options = value;
-                listbox.Invalidate(false);
+                disallowed_indexes = value;
+                refresh_disabled_rows();
                 refresh_ok_enabled();
             }
+        }
+        // The listbox greys rows as shown, so each disallowed full-list index is given to it as its
+        // row after the search.
+        void refresh_disabled_rows()
+        {
+            listbox.disabled_options = disallowed_indexes?.Select(id => Array.IndexOf(elements_id_after_research, id)).Where(row => row >= 0).ToArray();
+            listbox.Invalidate(false);
         }
         void on_research_changed(string string_to_research)
         {
@@ -332,6 +340,7 @@ namespace PELRILOR.Windows
                 listbox.list.Add(listToVis[id]);
             }
             elements_id_after_research = listOfElements.ToArray();
+            refresh_disabled_rows();
 
             if (elements_id_after_research.Count() > 0)
             {
@@ -408,9 +417,9 @@ namespace PELRILOR.Windows
         {
             if (disallowed_options != null)
             {
-                // disabled_options is compared with the row index in the listbox as shown, not
-                // with the unfiltered index.
-                ok_button.active = !disallowed_options.Contains(listbox.selectedIndex);
+                // disallowed_options holds full-list indexes, so the selected row is mapped back
+                // to its index in the full list.
+                ok_button.active = !disallowed_options.Contains(selectedIndex);
             }
             else
             {

@@ -295,4 +295,24 @@ namespace Program.Tests
 			}
 		}
 	}
+
+	// A window made with its skin and contents needs the game's graphics device and players, as at the title.
+	[Collection("DataBase")]
+	public class WindowsAtTheTitleTests : NewGameTests
+	{
+		// Entry 0 may not be picked: a search for "an" shows banana alone, entry 1 on row 0, which may be picked and is
+		// not greyed.
+		[Fact]
+		public void A_disallowed_entry_keeps_its_place_in_the_full_list_after_a_search()
+		{
+			var popup = new Window_Pop_List(300, 300, new System.Collections.Generic.List<string> { "apple", "banana", "cherry" });
+			popup.disallowed_options = new[] { 0 };
+			Assert.False(popup.ok_button.active);
+			popup.frame.sub_controls.OfType<Control_TextboxLabel>().Single().textbox.text = "an";
+			popup.apply_search();
+			Assert.Equal(1, popup.selectedIndex);
+			Assert.True(popup.ok_button.active);
+			Assert.Empty(popup.control_listbox.disabled_options);
+		}
+	}
 }
