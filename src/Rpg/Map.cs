@@ -970,7 +970,9 @@ namespace PELRILOR.Rpg
                     {
                         if (cell_grid[x, y].tunnel)
                         {
-                            if (z >= cell_grid[x, y].hgt && z <= cell_grid[x, y].heightMin)
+                            // A tunnel column is solid up to its floor; above it stays open up to
+                            // the top surface.
+                            if (z <= cell_grid[x, y].heightMin)
                             {
                                 tiles[x, y, z] = choosed_tile;
                             }
