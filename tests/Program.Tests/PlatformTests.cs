@@ -165,6 +165,29 @@ namespace Program.Tests
 			public override bool cloud_saves_require_commit { get { return false; } }
 		}
 
+		/// <summary>
+		/// A folder that counts the achievement saves written to it. A save is written in the background and reads
+		/// the game's file manager as it goes, so a test waits for its own saves before it gives the manager back:
+		/// a later one would land in the next test's folder.
+		/// </summary>
+		class SaveCountingFolder : FileManager_StorageFolder
+		{
+			public int achievement_saves;
+			public SaveCountingFolder(string folder) : base(folder) { }
+
+			public override void EndStorageAccess(StorageAccessRequest request_id, bool with_backup)
+			{
+				if (request_id == StorageAccessRequest.SaveAchievements)
+					System.Threading.Interlocked.Increment(ref achievement_saves);
+				base.EndStorageAccess(request_id, with_backup);
+			}
+
+			public void WaitForSaves(int count)
+			{
+				System.Threading.SpinWait.SpinUntil(() => achievement_saves >= count, TimeSpan.FromMinutes(1));
+			}
+		}
+
 		[Fact]
 		public void Achievement_changes_are_published_once_when_the_save_countdown_ends()
 		{
@@ -177,7 +200,8 @@ namespace Program.Tests
 				DataBase.achievements = new[] { null, new Achievement { enabled = true, steps_max = 1 }, new Achievement { enabled = true, steps_max = 4 } };
 				GameLogic.players = new Game_Player[0];
 				GameLogic.serviceprovider = new LocalOnly(folder);
-				DataManager.fileManager = new FileManager_StorageFolder(folder);
+				var files = new SaveCountingFolder(folder);
+				DataManager.fileManager = files;
 				var provider = new PublishRecorder();
 
 				// progress without completion: saved and published 30 updates later
@@ -187,6 +211,7 @@ namespace Program.Tests
 				Assert.Null(provider.published);
 				provider.Update();
 				Assert.Equal(new[] { 2 }, provider.published);
+				files.WaitForSaves(1);
 
 				// a completion brings the pending save to the next update; each changed achievement is published once
 				GameLogic.achievements.IncreaseSteps(2, 1);
@@ -197,6 +222,7 @@ namespace Program.Tests
 				for (int i = 0; i < 40; i++)
 					provider.Update();
 				Assert.Equal(3, provider.published.Count);
+				files.WaitForSaves(2);
 			}
 			finally
 			{
